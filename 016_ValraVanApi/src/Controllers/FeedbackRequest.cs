@@ -1,0 +1,9 @@
+namespace ValraVan.Api.Controllers;
+
+public record FeedbackRequest
+{
+    /// <summary>
+    /// Bool defaults to false, so a body omitting IsPositive reads as thumbs-down.
+    /// </summary>
+    public bool IsPositive { get; set; }
+}

@@ -1,0 +1,1 @@
+namespace ValraVan.Application.Abstractions.Inbox;

@@ -1,0 +1,3 @@
+using ValraVan.Application.Abstractions.Versioning;
+
+namespace ValraVan.Application.Abstractions.Inbox;

@@ -1,0 +1,8 @@
+using ValraVan.Application.Abstractions.Inbox.Escalation;
+using ValraVan.Domain.Sensitivity;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using ValraVan.Application.Abstractions.Localization;
+using ValraVan.Plugin.Abstractions;
+
+namespace ValraVan.Application.Notifications;

@@ -1,0 +1,4 @@
+using System.Threading.Channels;
+using ValraVan.Persistence;
+
+namespace ValraVan.Inbox.Contracts;

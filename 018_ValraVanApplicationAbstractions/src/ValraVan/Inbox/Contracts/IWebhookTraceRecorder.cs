@@ -1,0 +1,3 @@
+using ValraVan.Persistence;
+
+namespace ValraVan.Inbox.Contracts;

@@ -1,0 +1,22 @@
+namespace ValraVan.CollectiveOps.Abstractions;
+
+/// <summary>
+/// Persistence/reconstitution seam for the collective-op aggregate — the contextual mirror of
+/// engagement's <c>EngagementRepository</c> (VALRAVAN_COLLECTIVEOPS_DERIVATION.md "The Aggregate
+/// Boundary" / "Reference Pattern" — this mirror is why the pattern is confirmed, not asserted).
+/// <para>
+/// The concrete implementation is NOT this slice's concern. v1 is in-memory (the §7-S0 event store
+/// lands later); Postgres-backed reconstitution is the explicit non-goal (collectiveops minimal-v1
+/// non-goal 1). The aggregate buffers domain events the caller forwards to the transactional outbox
+/// (<c>IOutboxWriter.WriteAsync(uow.Events)</c>) — collectiveops deliberately reuses
+/// engagement's outbox/relay; the same substrate, not a fork (§5).
+/// </para>
+/// </summary>
+public interface ICollectiveOpRepository
+{
+    /// <summary>Loads (reconstitutes) the operation, or returns <c>null</c> when unknown.</summary>
+    Task<CollectiveOperation?> LoadAsync(string operationId, CancellationToken ct = default);
+
+    /// <summary>Persists every event the aggregate buffered since it was loaded.</summary>
+    Task SaveAsync(CollectiveOperation operation, CancellationToken ct = default);
+}

@@ -1,0 +1,5 @@
+namespace ValraVan.Infrastructure.Federation;
+/// <summary>
+/// Warn and Enforce are the only two modes.
+/// </summary>
+public enum ContractEnforcementMode { Warn, Enforce }

@@ -1,0 +1,108 @@
+using ValraVan.Application.Abstractions.Inbox;
+using Microsoft.EntityFrameworkCore;
+using ValraVan.Storage.EfCore;
+using ValraVan.Storage.EfCore.Entities;
+
+namespace ValraVan.Infrastructure.Inbox;
+
+/// <summary>
+/// EF Core implementation of <see cref="IInboxEventTypeOverrideStore"/>.
+/// </summary>
+public sealed class EfCoreInboxEventTypeOverrideStore : IInboxEventTypeOverrideStore
+{
+    private readonly IDbContextFactory<ValraVanDbContext> _dbFactory;
+
+    public EfCoreInboxEventTypeOverrideStore(IDbContextFactory<ValraVanDbContext> dbFactory)
+    {
+        _dbFactory = dbFactory;
+    }
+
+    /// <summary>
+    /// Synchronous counterpart of ListOverridesAsync with the same filter and projection. Returns
+    /// an empty list when the tenant has no overrides.
+    /// </summary>
+    public IReadOnlyList<InboxEventTypeOverrideRecord> GetOverrides(string tenantId)
+    {
+        // Each call creates and disposes its own context, so no tracked state carries over between
+        // calls.
+        using var ctx = _dbFactory.CreateDbContext();
+        return ctx.InboxEventTypeOverrides
+            .AsNoTracking()
+            .Where(o => o.TenantId == tenantId)
+            .Select(o => new InboxEventTypeOverrideRecord(o.ContentType, o.Behavior))
+            .ToList();
+    }
+
+    public async Task<IReadOnlyList<InboxEventTypeOverrideRecord>> ListOverridesAsync(
+        string tenantId, CancellationToken ct = default)
+    {
+        await using var ctx = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        return await ctx.InboxEventTypeOverrides
+            .AsNoTracking()
+            .Where(o => o.TenantId == tenantId)
+            .Select(o => new InboxEventTypeOverrideRecord(o.ContentType, o.Behavior))
+            .ToListAsync(ct).ConfigureAwait(false);
+    }
+
+    public async Task<IReadOnlyList<EventContentTypeCount>> GetObservedEventContentTypesAsync(
+        string tenantId, CancellationToken ct = default)
+    {
+        await using var ctx = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        // Distinct (ContentType, Source) observed in the pack's event stream,
+        // with per-pair counts. Groups by both so the picker can show the
+        // originating agent pack alongside the contentType.
+        var groups = await ctx.InboxMessageProjections
+            .AsNoTracking()
+            .Where(p => p.ServerTenantId == tenantId)
+            .GroupBy(p => new { p.ContentType, p.Source })
+            .Select(g => new EventContentTypeCount(
+                g.Key.ContentType, g.Key.Source, g.Count()))
+            .OrderByDescending(t => t.Count)
+            .ThenBy(t => t.ContentType)
+            .ThenBy(t => t.Source)
+            .ToListAsync(ct).ConfigureAwait(false);
+        // Sorted by count descending, then content type and source, so pairs with equal counts
+        // come back in a stable order between calls. An empty list means no projections exist for
+        // this tenant.
+        return groups;
+    }
+
+    public async Task SetOverrideAsync(
+        string tenantId, string contentType, string behavior, CancellationToken ct = default)
+    {
+        await using var ctx = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        // Read-then-write upsert: the lookup and the insert are not atomic, so two concurrent
+        // calls for a new (tenant, content type) pair can both reach the Add branch.
+        var existing = await ctx.InboxEventTypeOverrides
+                             .FirstOrDefaultAsync(o => o.TenantId == tenantId && o.ContentType == contentType, ct)
+                             .ConfigureAwait(false);
+        if (existing is not null)
+        {
+            // The entity is tracked, so this assignment alone is what SaveChangesAsync persists as
+            // an update.
+            existing.Behavior = behavior;
+        }
+        else
+        {
+            ctx.InboxEventTypeOverrides.Add(new EventTypeOverrideEntity
+            {
+                TenantId = tenantId,
+                ContentType = contentType,
+                Behavior = behavior
+            });
+        }
+        await ctx.SaveChangesAsync(ct).ConfigureAwait(false);
+    }
+
+    public async Task ClearOverrideAsync(
+        string tenantId, string contentType, CancellationToken ct = default)
+    {
+        await using var ctx = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        // ExecuteDeleteAsync runs a single DELETE in the database without loading or tracking
+        // entities, so no SaveChangesAsync is needed. Clearing a pair that has no override deletes
+        // zero rows and does not throw.
+        await ctx.InboxEventTypeOverrides
+            .Where(o => o.TenantId == tenantId && o.ContentType == contentType)
+            .ExecuteDeleteAsync(ct).ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,19 @@
+namespace ValraVan.Plugin.Abstractions.Manifest;
+
+/// <summary>
+/// Trust level of a plugin.
+/// </summary>
+public enum TrustLevel
+{
+    /// <summary>User plugin from manifest only.</summary>
+    Sandbox = 0,
+
+    /// <summary>User plugin with loadable code.</summary>
+    Standard = 1,
+
+    /// <summary>Space admin plugin.</summary>
+    Elevated = 2,
+
+    /// <summary>Site admin plugin.</summary>
+    System = 3,
+}

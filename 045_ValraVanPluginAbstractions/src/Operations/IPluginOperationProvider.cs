@@ -1,0 +1,9 @@
+namespace ValraVan.Plugin.Abstractions.Operations;
+
+public interface IPluginOperationProvider
+{
+    /// <summary>
+    /// Lists the operation names the plugin provides.
+    /// </summary>
+    IReadOnlyList<string> GetOperations();
+}

@@ -1,0 +1,13 @@
+namespace ValraVan.Plugin.Abstractions.Services;
+
+public enum TranscriptionFailureReason
+{
+    /// <summary>
+    /// Numbers may be stored or sent, so keep existing values.
+    /// </summary>
+    NoTranscriberAvailable = 0,
+    AudioTooLong = 1,
+    AudioEmpty = 2,
+    TranscriberError = 3,
+    PayloadTooLarge = 4,
+}

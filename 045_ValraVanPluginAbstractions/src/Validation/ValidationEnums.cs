@@ -1,0 +1,20 @@
+namespace ValraVan.Plugin.Abstractions.Validation;
+
+/// <summary>Closed rule vocabulary.</summary>
+public enum ValidationRuleKind { Required, Pattern, Range, Checksum, CrossField }
+
+/// <summary>
+/// Warn lets the action go ahead; Block stops it.
+/// </summary>
+public enum ValidationSeverity { Warn, Block }
+
+/// <summary>Where a rule is enforced.</summary>
+public enum ValidationEnforcementPoint { Editor, Gate, Projection }
+
+/// <summary>
+/// Value type a context entry holds.
+/// </summary>
+public enum ValidationContextType { Text, Number, Boolean, Date }
+
+/// <summary>Whether a validation target addresses an attribute (by name) or a document field (by property path).</summary>
+public enum ValidationTargetKind { Attribute, Field }

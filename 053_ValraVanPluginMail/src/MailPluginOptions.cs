@@ -1,0 +1,20 @@
+namespace ValraVan.Plugin.Mail;
+
+/// <summary>
+/// Configuration options for Mail plugin.
+/// Loaded from appsettings.json or injected via IOptions&lt;T&gt;.
+/// </summary>
+public sealed class MailPluginOptions
+{
+    /// <summary>Default mail provider (microsoft, google).</summary>
+    public string Provider { get; set; } = "microsoft";
+
+    /// <summary>Page size for mail list responses.</summary>
+    public int DefaultPageSize { get; set; } = 20;
+
+    /// <summary>Maximum body length for mail messages.</summary>
+    public int MaxBodyLength { get; set; } = 10000;
+
+    /// <summary>HTTP request timeout in seconds.</summary>
+    public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Text.Json.Serialization;
+
+namespace ValraVan.Plugin.Telegram.Commands;
+
+public sealed record ChannelBindRequestResponse(
+    string Code,
+    string BotUsername,
+    string OpenBotUrl,
+    DateTime ExpiresAtUtc);
+
+/// <summary>
+/// Reordering these positional parameters still compiles, since the bools and DateTimes share
+/// types.
+/// </summary>
+public sealed record ChannelStatusResponse(
+    bool Bound,
+    string? Username,
+    long? ChatId,
+    DateTime? BoundAtUtc,
+    bool StepUpFresh,
+    DateTime? StepUpFreshUntilUtc);

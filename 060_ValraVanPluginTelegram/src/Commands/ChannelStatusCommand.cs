@@ -1,0 +1,21 @@
+using ValraVan.Plugin.Abstractions;
+using ValraVan.Plugin.Abstractions.Dispatch;
+
+namespace ValraVan.Plugin.Telegram.Commands;
+
+/// <summary>
+/// Phase 4 master-prompt section 1.1 step 7-8. Returns the user's current binding state.
+/// </summary>
+public sealed class ChannelStatusCommand : IPluginCommand
+{
+    /// <summary>
+    /// The colon form of the operation name matches what the resolver accepts after stripping the
+    /// prefix.
+    /// </summary>
+    public string PluginName => "telegram";
+    public string OperationName => "channel:status";
+    public required ScopeContext Context { get; init; }
+
+    /// <summary>Response populated by <c>ChannelStatusHandler</c>.</summary>
+    public ChannelStatusResponse? Response { get; internal set; }
+}
