@@ -356,8 +356,8 @@ public sealed class FireChannelPool : IDisposable
         {
             // Both strategies drop the incoming message here; neither evicts an already queued
             // one.
-            case FireOverflowStrategy.DropOldest:
-            case FireOverflowStrategy.DropNewest:
+            case FireOverflowStrategy.DropSilent:
+            case FireOverflowStrategy.DropWithWarning:
                 // Dropping strategies: the message is discarded and counted
                 Interlocked.Increment(ref _mpscOverflows);
                 Interlocked.Increment(ref _messagesDropped);

@@ -67,6 +67,46 @@ internal sealed class MPSCRingBuffer
         }
     }
 
+    /// <summary>
+    /// Moves up to <paramref name="destination"/>.Length items into <paramref name="destination"/>.
+    /// Must only be called from the single consumer thread. A slot whose producer won the CAS but
+    /// has not written it yet is waited for briefly; if it stays empty the drain stops there and
+    /// the loss is counted in <see cref="SpinTimeoutLosses"/>.
+    /// </summary>
+    public int DequeueUpTo(Span<object> destination)
+    {
+        var head = _head;
+        var tail = Volatile.Read(in _tail);
+        var count = 0;
+        while (count < destination.Length && head != tail)
+        {
+            ref var slot = ref _buffer[head & _mask];
+            var item = Volatile.Read(ref slot);
+            if (item is null)
+            {
+                var spinner = new SpinWait();
+                while (item is null && !spinner.NextSpinWillYield)
+                {
+                    spinner.SpinOnce();
+                    item = Volatile.Read(ref slot);
+                }
+
+                if (item is null)
+                {
+                    Interlocked.Increment(ref _spinTimeoutLosses);
+                    break;
+                }
+            }
+
+            destination[count++] = item;
+            slot = null;
+            head++;
+        }
+
+        _head = head;
+        return count;
+    }
+
     /// <summary>Approximate current item count.</summary>
     public int Count
     {

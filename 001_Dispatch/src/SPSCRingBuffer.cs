@@ -60,6 +60,26 @@ internal sealed class SPSCRingBuffer
         return true;
     }
 
+    /// <summary>
+    /// Moves up to <paramref name="destination"/>.Length items into <paramref name="destination"/>.
+    /// Must only be called from the consumer thread. Returns the number of items written.
+    /// </summary>
+    public int DequeueUpTo(Span<object> destination)
+    {
+        var head = _head;
+        var tail = _tail;
+        var count = 0;
+        while (count < destination.Length && head != tail)
+        {
+            destination[count++] = _buffer[head]!;
+            _buffer[head] = null;
+            head = (head + 1) & _mask;
+        }
+
+        Volatile.Write(ref _head, head);
+        return count;
+    }
+
     /// <summary>Approximate current item count.</summary>
     public int Count
     {

@@ -1,4 +1,5 @@
 using System.Diagnostics.Metrics;
+using Dispatch.Diagnostics;
 
 namespace Dispatch.Telemetry;
 
