@@ -59,6 +59,7 @@ public sealed class EfCoreOutboxStore : IOutboxStore
             // (e.g. DateTimeOffset ?? nulls-first ordering differs across SQLite/SQL Server/PG/MySQL).
             var window = batchSize * 4;
             var candidates = await _db.Set<OutboxEntry>()
+                .AsNoTracking()
                 .Where(e => e.Status == EntryStatus.Pending)
                 .OrderBy(e => e.CreatedAt)
                 .ThenBy(e => e.Sequence)
@@ -87,8 +88,12 @@ public sealed class EfCoreOutboxStore : IOutboxStore
                     .SetProperty(e => e.LockedUntil, lockedUntil),
                     cancellationToken).ConfigureAwait(false);
 
+            // Untracked, so the stamped LockedUntil is read back rather than a tracked stale copy.
             var rows = await _db.Set<OutboxEntry>()
+                .AsNoTracking()
                 .Where(e => ids.Contains(e.Id))
+                .OrderBy(e => e.CreatedAt)
+                .ThenBy(e => e.Sequence)
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);
 

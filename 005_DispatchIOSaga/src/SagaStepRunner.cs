@@ -392,7 +392,7 @@ internal sealed class SagaStepRunner<TState, TContext> : ISagaStepRunner<TState,
                     case SagaStepStatus.Running:
                         // Invocation is not atomic with its recording, so an action may have run whose outcome
                         // was never written.
-                        if (_options.InDoubtPolicy == SagaStepInDoubtPolicy.Fail)
+                        if (_options.InDoubtPolicy == SagaInDoubtPolicy.Fail)
                         {
                             entry.Status = SagaStepStatus.InDoubt;
                             entry.ErrorCode = "saga.step.in-doubt";

@@ -139,7 +139,7 @@ internal sealed partial class ModuleRuntime : IAsyncDisposable
 		{
 			// The State accessors take _stateLock again; Monitor locks are reentrant, so this
 			// nests safely. A Faulted module must be stopped before it can start again.
-			if (State is not (ModuleState.NotStarted or ModuleState.Stopped))
+			if (State is not (ModuleState.Registered or ModuleState.Stopped))
 				throw new InvalidOperationException($"Module '{Name}' cannot start from state '{State}'.");
 			State = ModuleState.Starting;
 		}

@@ -1,5 +1,3 @@
-using Dispatch.Configuration;
-using Dispatch.Common.Resilience;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;

@@ -9,7 +9,7 @@ namespace ValraVan.Entities.Abstractions
         /// The caller builds the URL, method, body and optional idempotency key; the sender adds
         /// none of them.
         /// </summary>
-        Task<WebhookResult> SendAsync(string url, string method, string bodyJson,
+        Task<WebhookResult> SendAsync(string url, string method, string? bodyJson,
             string? idempotencyKey = null, CancellationToken ct = default);
     }
 }

@@ -5,7 +5,7 @@ using System.Text;
 namespace ValraVan.Federation;
 
 /// <summary>
-/// Reads the length-prefixed fields that <see cref="CanonicalWriter"/> wrote.
+/// Reads the length-prefixed fields that <see cref="CanonicalBytes"/> wrote.
 /// </summary>
 /// <remarks>
 /// The reader never throws. A field that is missing, cut short or not valid

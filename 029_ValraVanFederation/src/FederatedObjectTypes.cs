@@ -14,12 +14,12 @@ namespace ValraVan.Federation
         public static readonly FederatedObjectType Memory = new(
             Name: "memory",
             Version: 1,
-            Description:
+            Risk:
                 "Written into the agent's recall surface. A peer can aim a note at a query "
                 + "the local agent will plausibly run, and days later the agent recalls it "
                 + "as its own knowledge and acts on it. Durable, delayed and semantically "
                 + "targeted; the operator sees a plausible idea, not a message from anybody.",
-            NeedsApproval: true);
+            RequiresPermit: true);
 
         /// <summary>
         /// Puts a request on this host's Approvals page, and changes nothing else.
@@ -27,13 +27,13 @@ namespace ValraVan.Federation
         public static readonly FederatedObjectType ApprovalRequest = new(
             Name: "approval-request",
             Version: 1,
-            Description:
+            Risk:
                 "Puts a request on the operator's Approvals page. Nothing runs on arrival and "
                 + "nothing is authorised: the operator decides, locally, and the grant is "
                 + "spendable only by the peer that raised it. The risk is the operator -- a "
                 + "peer choosing the sentence shown at the moment of decision, and a peer able "
                 + "to ask often enough that the page stops being read.",
-            NeedsApproval: true);
+            RequiresPermit: true);
 
         /// <summary>
         /// Asks this host to act under its own rules. Nothing runs on arrival.
@@ -41,14 +41,14 @@ namespace ValraVan.Federation
         public static readonly FederatedObjectType ActionRequest = new(
             Name: "action-request",
             Version: 1,
-            Description:
+            Risk:
                 "Runs an action on this host. Nothing runs on arrival: the first message "
                 + "raises an approval and a person answers it; a second message presenting "
                 + "that approval invokes, as the peer, through every gate the local agent "
                 + "passes. The risk is that a granted approval is a standing permission until "
                 + "it is spent or expires -- and that consent, unlike the approval, is a "
                 + "grant the operator must make to that peer by name.",
-            NeedsApproval: true);
+            RequiresPermit: true);
 
         /// <summary>
         /// Reports what a person decided about something this peer asked.
@@ -56,12 +56,12 @@ namespace ValraVan.Federation
         public static readonly FederatedObjectType ApprovalAnswer = new(
             Name: "approval-answer",
             Version: 1,
-            Description:
+            Risk:
                 "Reports what a person decided about something this peer asked. It authorises "
                 + "nothing: an action request is authorised by the approval row on the host "
                 + "that runs it, and this is only a report of one. The risk is a peer "
                 + "learning that a decision was made and when.",
-            NeedsApproval: false);
+            RequiresPermit: false);
 
         /// <summary>
         /// Reports whether an action this peer asked for ran on this host.
@@ -69,12 +69,12 @@ namespace ValraVan.Federation
         public static readonly FederatedObjectType ActionResult = new(
             Name: "action-result",
             Version: 1,
-            Description:
+            Risk:
                 "Reports whether a peer's action request ran. It carries whether and never "
                 + "why: which rule refused, whether an action exists and whether a plugin is "
                 + "installed all stay in this host's own log. The risk is a peer learning "
                 + "that something of theirs ran, and when.",
-            NeedsApproval: false);
+            RequiresPermit: false);
 
         /// <summary>
         /// Offers terms between two hosts. It can permit nothing on its own.
@@ -82,12 +82,12 @@ namespace ValraVan.Federation
         public static readonly FederatedObjectType ContractProposal = new(
             Name: "contract-proposal",
             Version: 1,
-            Description:
+            Risk:
                 "An offer to agree terms with this host, signed by the peer alone. It permits "
                 + "nothing on arrival: it becomes an offer a person decides on, and only a "
                 + "countersignature sent back makes it an agreement. The risk is a peer "
                 + "proposing repeatedly to make a person choose.",
-            NeedsApproval: false);
+            RequiresPermit: false);
 
         /// <summary>
         /// Answers a proposal with a second signature. It confers no new authority.
@@ -95,11 +95,11 @@ namespace ValraVan.Federation
         public static readonly FederatedObjectType ContractAcceptance = new(
             Name: "contract-acceptance",
             Version: 1,
-            Description:
+            Risk:
                 "A peer countersigning terms this host proposed, which is what makes them an "
                 + "agreement. It carries no new terms — only the same document with a second "
                 + "signature — so it grants exactly what was already offered and nothing else.",
-            NeedsApproval: false);
+            RequiresPermit: false);
 
         /// <summary>
         /// Proposes moving an existing relationship onto a key this host has never seen.
@@ -107,14 +107,14 @@ namespace ValraVan.Federation
         public static readonly FederatedObjectType IdentityRotation = new(
             Name: "identity-rotation",
             Version: 1,
-            Description:
+            Risk:
                 "Moves an existing relationship onto a new key. It is refused unless it is "
                 + "signed by the generation before it, in a chain rooted at the key this host "
                 + "verified out of band, so it cannot introduce a key nobody authorised. The "
                 + "risk is that a peer whose CURRENT key is compromised can rotate to another "
                 + "one the attacker holds -- which is true of any chain, and is why a "
                 + "compromise is answered by withdrawing rather than by waiting.",
-            NeedsApproval: false);
+            RequiresPermit: false);
 
         /// <summary>
         /// Withdraws a key, so that nothing accepts it any more.
@@ -122,13 +122,13 @@ namespace ValraVan.Federation
         public static readonly FederatedObjectType KeyRevocation = new(
             Name: "key-revocation",
             Version: 1,
-            Description:
+            Risk:
                 "Marks one of a peer's keys as never to be used again. It is refused unless "
                 + "it is signed by a key entitled to say it -- the key itself, or a LATER "
                 + "generation of the same chain, never an earlier one. The risk is denial: "
                 + "somebody holding a stolen key can revoke it, which stops the theft and "
                 + "also stops the owner until they rotate.",
-            NeedsApproval: false);
+            RequiresPermit: false);
 
         /// <summary>
         /// Every type this host knows.

@@ -99,7 +99,7 @@ public sealed class IdentityKeyPair : IDisposable
         var unsigned = new FederationIdentity(
             Generation: Generation,
             SignatureAlgorithm: FederationAlgorithms.Signature,
-            SigningPublicKey: _signing.ExportMLDsaPublicKey(),
+            SignaturePublicKey: _signing.ExportMLDsaPublicKey(),
             KemAlgorithm: FederationAlgorithms.Kem,
             KemPublicKey: _kem.ExportEncapsulationKey(),
             CreatedAt: CreatedAt,

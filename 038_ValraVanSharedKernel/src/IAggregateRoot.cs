@@ -36,3 +36,10 @@ public interface IAggregateRoot<TKey> : IEntity<TKey>
     /// </summary>
     bool IsDeleted { get; }
 }
+
+/// <summary>
+/// Aggregate root with a string identifier.
+/// </summary>
+public interface IAggregateRoot : IAggregateRoot<string>, IEntity
+{
+}

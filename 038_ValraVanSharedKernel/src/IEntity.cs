@@ -30,3 +30,10 @@ public interface IEntity<TKey> where TKey : IEquatable<TKey>
     /// </summary>
     void MarkAsUpdated(DateTime timestamp);
 }
+
+/// <summary>
+/// Entity with a string identifier.
+/// </summary>
+public interface IEntity : IEntity<string>
+{
+}

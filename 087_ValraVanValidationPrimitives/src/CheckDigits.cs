@@ -51,7 +51,7 @@ namespace ValraVan.Validation.Primitives
 			int mod;
 			string alphaNumeric;
 			string rearranged;
-			Span<char> buffer;
+			scoped Span<char> buffer;
 
 			normalized = string.Empty;
 

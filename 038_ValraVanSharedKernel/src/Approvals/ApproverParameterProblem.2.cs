@@ -10,4 +10,4 @@ namespace ValraVan.SharedKernel.Approvals;
 /// <param name="Message">
 /// What the author should read; says what the engine will actually do.
 /// </param>
-public sealed record ApproverParameterProblem(string Code, string Message);
+public sealed partial record ApproverParameterProblem(string Code, string Message);

@@ -3,4 +3,4 @@ namespace ValraVan.SharedKernel.Approvals;
 /// <summary>
 /// A parameter-targeting problem, described by a code and a message.
 /// </summary>
-public sealed record ApproverParameterProblem(string Code, string Message);
+public sealed partial record ApproverParameterProblem;

@@ -10,7 +10,7 @@ namespace ValraVan.SharedKernel.Approvals;
 /// <c>approvers: "[]"</c> authors "nobody may approve" (it must replace a card default with an
 /// answer), whereas no <c>approvers</c> at all authors nothing.
 /// </param>
-public sealed record ApproverTargetParse(
+public sealed partial record ApproverTargetParse(
     bool Present,
     IReadOnlyList<ApproverTarget> Targets,
     IReadOnlyList<string> Rejected)

@@ -1,0 +1,49 @@
+using ValraVan.Api.A2A;
+using ValraVan.Api.Extensions;
+using ValraVan.Api.WebSocket;
+using ValraVan.ApiHost;
+using ValraVan.Hosting;
+using ValraVan.Identity.Abstractions;
+using ValraVan.MCP.Server.Extensions;
+
+/// <summary>
+/// The program's start: composes the host's services, the request pipeline and the endpoints, then runs.
+/// </summary>
+public partial class Program
+{
+    /// <summary>Audiences a Keycloak bearer token may carry when Authentication:ValidAudiences is not set.</summary>
+    public static readonly string[] DefaultValidAudiences = ["valravan-api", "account"];
+
+    public static void Main(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.ConfigureKestrelHttps();
+        ApiHostComposition.ConfigureServices(builder);
+
+        var app = builder.Build();
+        app.UseValraVanPipeline();
+        app.UseAntiforgery();
+
+        app.MapValraVanHealthChecks();
+        app.MapControllers();
+        app.MapAuthEndpoints();
+        app.MapLocalBlobs();
+        app.MapBridgeBootstrap();
+        app.MapBridgeReleases();
+        app.MapFederation();
+        app.MapGraphAdmin();
+        app.MapHeartbeatAdmin();
+        app.MapHeartbeatPin();
+        app.MapTenantInfo();
+        app.MapAgentCard();
+        app.MapSyncWebSocket();
+        app.MapBridgeWebSocket();
+        app.MapMcpDistributed(
+            loopbackGuard: SecurityPosture.McpLoopbackGuardFor(app.Configuration),
+            mapOAuthEndpoints: !IdentityDriver.IsSinglePrincipal(app.Configuration));
+        app.MapRazorComponents<ValraVan.Api.Components.App>()
+            .AddInteractiveServerRenderMode();
+
+        app.Run();
+    }
+}
