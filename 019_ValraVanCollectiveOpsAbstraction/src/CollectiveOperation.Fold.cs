@@ -51,7 +51,7 @@ public sealed partial class CollectiveOperation
             case MemberPredicatesEvaluated e:
                 foreach (var r in e.Results)
                     if (_members.TryGetValue(r.MemberId, out var s))
-                        _members[r.MemberId] = s with { Predicate = r.Satisfied ? PredicateState.Satisfied : PredicateState.Unsatisfied };
+                        _members[r.MemberId] = s with { Predicate = r.Satisfied ? PredicateState.Satisfied : PredicateState.NotSatisfied };
                 break;
             case GoalReached:
                 Status = CollectiveOpStatus.GoalReached;

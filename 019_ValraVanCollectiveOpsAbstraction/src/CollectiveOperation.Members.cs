@@ -49,7 +49,7 @@ public sealed partial class CollectiveOperation
         // A predicate passes only if it changes the member's current state; repeating the same
         // answer raises no event.
         var pfresh = predicates.Where(p => _members.TryGetValue(p.MemberId, out var s)
-            && (p.Satisfied ? PredicateState.Satisfied : PredicateState.Unsatisfied) != s.Predicate).ToList();
+            && (p.Satisfied ? PredicateState.Satisfied : PredicateState.NotSatisfied) != s.Predicate).ToList();
         if (fresh.Count == 0 && pfresh.Count == 0) return;
 
         bool wasGoalReached = Status == CollectiveOpStatus.GoalReached;
@@ -77,7 +77,7 @@ public sealed partial class CollectiveOperation
     /// </summary>
     public IReadOnlyCollection<MemberRef> MembersNeedingReevaluation() =>
         _members.Values.Where(s => GoalMath.IsDiverged(s)
-            || s.Outcome is MemberActionOutcomeKind.Completed or MemberActionOutcomeKind.AlreadyCompleted)
+            || s.Outcome is MemberActionOutcomeKind.Applied or MemberActionOutcomeKind.NoOp)
             .Select(s => s.Member).ToList();
 
     /// <summary>Re-evaluated member predicates re-enter the fold. Members that stop being achieved
@@ -86,7 +86,7 @@ public sealed partial class CollectiveOperation
     public void ReevaluatePredicates(IReadOnlyList<MemberPredicateResult> results)
     {
         var fresh = results.Where(p => _members.TryGetValue(p.MemberId, out var s)
-            && (p.Satisfied ? PredicateState.Satisfied : PredicateState.Unsatisfied) != s.Predicate).ToList();
+            && (p.Satisfied ? PredicateState.Satisfied : PredicateState.NotSatisfied) != s.Predicate).ToList();
         if (fresh.Count == 0) return;
 
         bool wasGoalReached = Status == CollectiveOpStatus.GoalReached;

@@ -10,7 +10,7 @@ namespace ValraVan.CollectiveOps.Abstractions
         /// </summary>
         public static bool IsAchieved(MemberStanding s)
             => s.Predicate == PredicateState.Satisfied ||
-               (s.Outcome is MemberActionOutcomeKind.Executed or MemberActionOutcomeKind.AlreadyAtTarget
+               (s.Outcome is MemberActionOutcomeKind.Applied or MemberActionOutcomeKind.NoOp
                 && s.Predicate != PredicateState.NotSatisfied);
 
         /// <summary>
@@ -18,7 +18,7 @@ namespace ValraVan.CollectiveOps.Abstractions
         /// achieved.
         /// </summary>
         public static bool IsDiverged(MemberStanding s)
-            => s.Outcome is MemberActionOutcomeKind.Executed or MemberActionOutcomeKind.AlreadyAtTarget
+            => s.Outcome is MemberActionOutcomeKind.Applied or MemberActionOutcomeKind.NoOp
                && s.Predicate == PredicateState.NotSatisfied;
 
         /// <summary>

@@ -199,7 +199,7 @@ public class RedisRateLimiter : IRateLimiter, IDisposable
             FailOpen(ex);
             // Reports the full limit as remaining because nothing could be read; the cancellation
             // token is never passed to the store call.
-            return RateLimitResult.Allowed(limit, limit, DateTimeOffset.UtcNow.Add(window));
+            return RateLimitResult.Allowed(limit, limit, DateTimeOffset.UtcNow.Add(window), 0);
         }
     }
 

@@ -12,7 +12,7 @@ public enum FieldKind { Scalar, List, Date }
 /// selecting the value, how to render it, an optional child path, and an optional
 /// prefix and URL path for rendering the value as a link.
 /// </summary>
-public sealed record FieldSpec(
+public sealed partial record FieldSpec(
     string Label,
     string[] Path,
     FieldKind Kind = FieldKind.Scalar,

@@ -1,7 +1,8 @@
 namespace ValraVan.Inbox.Contracts;
 
 /// <summary>Status of an item in the local Inbox Item DB, distinct from the message's current
-/// status at its source.</summary>
+/// status at its source: the vertical vocabulary every source domain maps its own status into
+/// (see <see cref="InboxLocalStatusMapping"/>), so queries across the inbox read cleanly.</summary>
 public enum InboxLocalStatus
 {
     /// <summary>
@@ -13,4 +14,5 @@ public enum InboxLocalStatus
     Resolved,
     Reopened,
     Escalated,
+    InProgress,
 }

@@ -3,21 +3,6 @@ using System.Linq;
 
 namespace ValraVan.Inbox.Contracts;
 
-/// <summary>
-/// Vertical status vocabulary that every source domain maps its own
-/// status into, so queries across the inbox read cleanly.
-/// </summary>
-public enum InboxLocalStatus
-{
-    Open,
-    Acked,
-    InProgress,
-    Resolved,
-    Escalated,
-    Deferred,
-    Reopened
-}
-
 public static class InboxLocalStatusMapping
 {
     /// <summary>

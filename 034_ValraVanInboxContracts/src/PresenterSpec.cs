@@ -38,9 +38,9 @@ public sealed record ConditionSpec(string[] Path, string EqualTo, bool Negate = 
 /// A label/value row: shown when its value path exists; an optional render spec rewrites a bare
 /// key-style value into the human form (a bare pull request number plus the org/repo pair becomes
 /// `Repo#180` linking out) — the provider's presentation logic, since the host is blind to both.
-public sealed record FieldSpec(
-    string Label,
-    string[] Path,
-    string[] UrlFrom = null!,
-    string? LinkText = null,
-    string? TemplateWithout = null);
+public sealed partial record FieldSpec
+{
+    public string[] UrlFrom { get; init; } = null!;
+    public string? LinkText { get; init; }
+    public string? TemplateWithout { get; init; }
+}

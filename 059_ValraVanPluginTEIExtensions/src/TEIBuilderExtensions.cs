@@ -66,16 +66,16 @@ public static class TEIBuilderExtensions
     public static IServiceCollection AddTEIReranker(
         this IServiceCollection services,
         IConfiguration configuration,
-        string sectionName = "Plugins:TEI")
+        string teiSectionPath = "Plugins:TEI")
     {
         services.Configure<TEIRerankerOptions>(opts =>
         {
-            var rerankEp = configuration[$"{sectionName}:RerankEndpoint"];
+            var rerankEp = configuration[$"{teiSectionPath}:RerankEndpoint"];
             // Blank settings leave the option's existing value in place instead of overwriting it.
             if (!string.IsNullOrWhiteSpace(rerankEp))
                 opts.Endpoint = rerankEp!;
 
-            var rerankModel = configuration[$"{sectionName}:RerankModel"];
+            var rerankModel = configuration[$"{teiSectionPath}:RerankModel"];
             if (!string.IsNullOrWhiteSpace(rerankModel))
                 opts.ModelName = rerankModel!;
         });

@@ -14,5 +14,11 @@ namespace ValraVan.RegionPacks.Abstractions
         /// be traced.
         /// </summary>
         public string JurisdictionCode { get; }
+
+        public RegionPackNotPopulatedException(string jurisdictionCode)
+            : base($"Region pack '{jurisdictionCode}' is not populated.")
+        {
+            JurisdictionCode = jurisdictionCode;
+        }
     }
 }

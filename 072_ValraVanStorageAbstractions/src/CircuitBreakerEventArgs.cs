@@ -25,7 +25,7 @@ public class CircuitBreakerOpenedEventArgs : StorageInfrastructureEventArgs
     /// <summary>
     /// Gets a sanitized error message safe for logging.
     /// </summary>
-    public string SanitizedErrorMessage => ExceptionSanitizer.Sanitize(LastException, includeStackTrace: false);
+    public string SanitizedErrorMessage => ExceptionSanitizer.Sanitize(LastException);
 }
 
 /// <summary>

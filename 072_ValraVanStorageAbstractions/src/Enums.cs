@@ -28,7 +28,13 @@ public enum ConnectionStatus
     /// <summary>
     /// Connection to storage provider is disconnected.
     /// </summary>
-    Disconnected
+    Disconnected,
+
+    /// <summary>Same as <see cref="Healthy"/>.</summary>
+    Connected = Healthy,
+
+    /// <summary>Same as <see cref="Unhealthy"/>.</summary>
+    Error = Unhealthy
 }
 
 /// <summary>
@@ -39,7 +45,7 @@ public enum BackoffStrategy
     /// <summary>
     /// Constant delay between retries.
     /// </summary>
-    Fixed,
+    Constant,
 
     /// <summary>
     /// Linear increase in delay between retries.
@@ -106,7 +112,7 @@ public enum DeadLetterResolution
     /// <summary>
     /// The message has not been resolved yet.
     /// </summary>
-    Unresolved,
+    Pending,
 
     /// <summary>
     /// The message was retried.

@@ -9,5 +9,7 @@ public enum PluginRelationalProvider
     /// <summary>
     /// This value maps to a schema within the home store that matches its type.
     /// </summary>
-    Sqlite
+    Sqlite,
+    /// <summary>Same as <see cref="Postgres"/>.</summary>
+    PostgreSql = Postgres
 }

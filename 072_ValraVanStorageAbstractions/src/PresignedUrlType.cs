@@ -6,5 +6,9 @@ public enum PresignedUrlType
     /// Get allows reading the object; Put allows uploading it.
     /// </summary>
     Get,
-    Put
+    Put,
+    /// <summary>Same as <see cref="Get"/>.</summary>
+    Download = Get,
+    /// <summary>Same as <see cref="Put"/>.</summary>
+    Upload = Put
 }

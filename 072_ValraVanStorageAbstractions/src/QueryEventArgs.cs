@@ -16,7 +16,7 @@ public class QueryExecutionFailedEventArgs : StorageInfrastructureEventArgs
     /// Gets a sanitized error message safe for logging.
     /// Redacts passwords, connection strings, and other sensitive data.
     /// </summary>
-    public string SanitizedErrorMessage => ExceptionSanitizer.Sanitize(Exception, includeStackTrace: false);
+    public string SanitizedErrorMessage => ExceptionSanitizer.Sanitize(Exception);
 
     /// <summary>
     /// Gets the retry count before failure.

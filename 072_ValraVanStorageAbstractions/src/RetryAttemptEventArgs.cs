@@ -30,7 +30,7 @@ public class RetryAttemptEventArgs : StorageInfrastructureEventArgs
     /// <summary>
     /// Gets a sanitized error message safe for logging.
     /// </summary>
-    public string SanitizedErrorMessage => ExceptionSanitizer.Sanitize(Exception, includeStackTrace: false);
+    public string SanitizedErrorMessage => ExceptionSanitizer.Sanitize(Exception);
 
     /// <summary>
     /// Gets the backoff strategy used.

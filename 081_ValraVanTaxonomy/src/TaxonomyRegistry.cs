@@ -59,7 +59,7 @@ public sealed class TaxonomyRegistry : ITaxonomyRegistry
                 _termToCanonical[$"{pluginKey}:{pluginTerm}"] = canonicalLower;
 
                 // Reverse index: canonical name → plugin registration
-                var term = new TaxonomyTerm(canonicalLower, pluginKey, pluginTerm);
+                var term = new TaxonomyTerm(canonicalLower, pluginKey, pluginTerm, null, null);
                 _canonicalToTerms.AddOrUpdate(canonicalLower,
                     _ => [term],
                     (_, list) => { lock (list) { list.RemoveAll(t => string.Equals(t.PluginKey, pluginKey, StringComparison.OrdinalIgnoreCase) && string.Equals(t.PluginTerm, pluginTerm, StringComparison.OrdinalIgnoreCase) && t.Language == term.Language); list.Add(term); } return list; });

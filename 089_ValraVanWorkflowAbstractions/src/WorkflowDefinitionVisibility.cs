@@ -45,19 +45,19 @@ public static class WorkflowDefinitionVisibility
             : await store.GetLatestAsync(WorkflowScope.Platform, key, ct).ConfigureAwait(false);
 
         // Tenant first: when both scopes define the key, the platform version is still fetched
-        // only to set Overrides.
+        // only to set ShadowedByTenantVersion.
         var chosen = mine ?? fromPlatform;
         if (chosen is null)
         {
             return null;
         }
 
-        // FromPlatform is true exactly when the tenant has no version of its own, and Overrides is
-        // true only when both scopes define the key.
+        // IsPlatform is true exactly when the tenant has no version of its own, and
+        // ShadowedByTenantVersion is true only when both scopes define the key.
         return new ScopedWorkflowDefinition(
             chosen,
-            FromPlatform: mine == null,
-            Overrides: mine != null && fromPlatform != null);
+            IsPlatform: mine == null,
+            ShadowedByTenantVersion: mine != null && fromPlatform != null);
     }
 
     /// <summary>
@@ -91,10 +91,10 @@ public static class WorkflowDefinitionVisibility
         // Tenant entries come first, then the platform keys it does not override, so each key
         // appears at most once if each scope's active set has unique keys.
         visible.AddRange(mine.Select(v => new ScopedWorkflowDefinition(
-            v, FromPlatform: false, Overrides: platformKeys.Contains(v.Definition.Key))));
+            v, IsPlatform: false, ShadowedByTenantVersion: platformKeys.Contains(v.Definition.Key))));
         visible.AddRange(fromPlatform
             .Where(v => !mineKeys.Contains(v.Definition.Key))
-            .Select(v => new ScopedWorkflowDefinition(v, FromPlatform: true, Overrides: false)));
+            .Select(v => new ScopedWorkflowDefinition(v, IsPlatform: true, ShadowedByTenantVersion: false)));
 
         return visible.AsReadOnly();
     }

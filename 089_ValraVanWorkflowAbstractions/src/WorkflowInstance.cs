@@ -25,7 +25,7 @@ public sealed class WorkflowInstance : AggregateRoot
 
     /// <summary>
     /// Returns a fresh empty list for a token with no applied actions, so callers never get null;
-    /// only effects of kind Action are recorded here.
+    /// only plugin-op effects are recorded here.
     /// </summary>
     public IReadOnlyList<(string Node, string EffectId, string CorrelationId)> AppliedEffectsFor(TokenId tokenId) =>
         _appliedByToken.TryGetValue(tokenId, out var list)
@@ -287,9 +287,9 @@ public sealed class WorkflowInstance : AggregateRoot
                 Completed = true;
                 break;
 
-            // Only Action effects count as applied; other kinds fall through the switch and leave
+            // Only plugin-op effects count as applied; other kinds fall through the switch and leave
             // no state.
-            case EffectApplied e when e.Kind == WorkflowEffectKind.Action:
+            case EffectApplied e when e.Kind == WorkflowEffectKind.PluginOp:
                 if (!_appliedByToken.TryGetValue(e.TokenId, out var applied))
                     _appliedByToken[e.TokenId] = applied = new List<(string, string, string)>();
                 applied.Add((e.Node, e.EffectId, e.CorrelationId));

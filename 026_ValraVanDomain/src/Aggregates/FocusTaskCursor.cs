@@ -10,6 +10,7 @@ public enum BoundaryStatus
     Relevant = 0,
     OutOfScope = 1,
     Unexplored = 2,
+    ConfirmedClean = 3,
 }
 
 /// <summary>
@@ -55,6 +56,8 @@ public enum FocusStatus
     Dormant = 1,
     Processed = 2,
     Dismissed = 3,
+    /// <summary>Another name for Processed, the status a commit sets.</summary>
+    Committed = Processed,
 }
 
 /// <summary>
@@ -68,6 +71,10 @@ public enum FocusTaskStatus
     Pending = 0,
     Claimed = 1,
     Completed = 2,
+    /// <summary>Other names: Open and Available for Pending, Done for Completed.</summary>
+    Open = Pending,
+    Available = Pending,
+    Done = Completed,
 }
 
 /// <summary>
@@ -81,6 +88,7 @@ public enum ModelTier
     Haiku = 1,
     Sonnet = 2,
     Opus = 3,
+    Deep = 4,
 }
 
 /// <summary>

@@ -12,4 +12,7 @@ public enum ChangeType
     Prompt = 1,
     ToolCall = 2,
     Response = 3,
+    Code = 4,
+    Command = 5,
+    Summary = 6,
 }

@@ -1,5 +1,4 @@
 using System;
-using ValraVan.Domain.Enums;
 
 namespace ValraVan.Domain.Entities;
 
@@ -124,15 +123,15 @@ public sealed record ThreadStats
     /// <summary>
     /// Number of prompts in the conversation.
     /// </summary>
-    public int PromptsCount { get; init; }
+    public int PromptsCount { get; set; }
 
     /// <summary>
     /// Number of tool calls.
     /// </summary>
-    public int ToolCallsCount { get; init; }
+    public int ToolCallsCount { get; set; }
 
     /// <summary>
     /// Number of agent responses.
     /// </summary>
-    public int ResponsesCount { get; init; }
+    public int ResponsesCount { get; set; }
 }

@@ -21,6 +21,7 @@ public enum FocusItemType
     Memory = 1,
     Experience = 2,
     Vector = 3,
+    Context = 4,
 }
 
 /// <summary>

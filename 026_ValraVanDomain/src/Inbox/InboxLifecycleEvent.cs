@@ -17,6 +17,13 @@ public enum InboxLifecycleAction
     Comment = 6,
     WorkflowStepApproved = 7,
     WorkflowStepRejected = 8,
+    Acked = 9,
+    Deferred = 10,
+    Resolved = 11,
+    Reopened = 12,
+    Escalated = 13,
+    Deescalated = 14,
+    Commented = 15,
 }
 
 /// <summary>
@@ -28,6 +35,10 @@ public enum InboxLifecycleOrigin
     Agent = 1,
     Workflow = 2,
     Plugin = 3,
+    UserCommand = 4,
+    IngestorRefresh = 5,
+    IngestorTerminal = 6,
+    Application = 7,
 }
 
 /// <summary>
@@ -40,6 +51,8 @@ public enum InboxResolution
     /// </summary>
     Completed = 0,
     Rejected = 1,
+    /// <summary>Another name for Completed.</summary>
+    Done = Completed,
 }
 
 /// <summary>
@@ -53,4 +66,8 @@ public enum LocalStatus
     Resolved = 3,
     Reopened = 4,
     Escalated = 5,
+    /// <summary>Other names: New and Pending for Open, Acknowledged for Acked.</summary>
+    New = Open,
+    Pending = Open,
+    Acknowledged = Acked,
 }

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
 using ValraVan.SharedKernel;
-using ValraVan.Identity.Keycloak.Configuration;
+using ValraVan.Identity.Keycloak;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 

@@ -19,15 +19,15 @@ public sealed class RsRegionPack : IRegionPack
     // carried over to 30 June.
     private static readonly IReadOnlyList<LeaveTypeDef> Catalog =
     [
-        new("godisnji_odmor", "1/12_per_month", CountsAgainstMonthlyCap: false, MonthlyExtraMethod: "deducts",
-            PaidPct: "100%", CarryoverBehaviour: "to_30_june", DefaultAllotmentDays: 20),
+        new("godisnji_odmor", "1/12_per_month", IsAdditivePool: false, BalanceImpact: "deducts",
+            PayRule: "100%", CarryoverRule: "to_30_june", MinDaysPerYear: 20),
         new("placeno_odsustvo", "fixed", false, "deducts", "100%", "none", 5),
-        new("bereavement", "per_event", CountsAgainstMonthlyCap: true, MonthlyExtraMethod: "additive",
-            PaidPct: "100%", CarryoverBehaviour: "none", DefaultAllotmentDays: 5),
+        new("bereavement", "per_event", IsAdditivePool: true, BalanceImpact: "additive",
+            PayRule: "100%", CarryoverRule: "none", MinDaysPerYear: 5),
         new("blood_donation", "per_event", true, "additive", "100%", "none", 2),
         // Sick leave paid at 65% or 100% depending on reason and day index.
-        new("bolovanje", "per_event", CountsAgainstMonthlyCap: false, MonthlyExtraMethod: "none",
-            PaidPct: "65_or_100_by_reason_and_day_index", CarryoverBehaviour: "none", DefaultAllotmentDays: 0),
+        new("bolovanje", "per_event", IsAdditivePool: false, BalanceImpact: "none",
+            PayRule: "65_or_100_by_reason_and_day_index", CarryoverRule: "none", MinDaysPerYear: 0),
     ];
 
     /// <summary>

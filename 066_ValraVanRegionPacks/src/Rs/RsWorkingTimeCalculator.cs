@@ -20,6 +20,6 @@ public sealed class RsWorkingTimeCalculator : IWorkingTimeCalculator
         var regular = Math.Min(worked, StandardWeeklyMinutes);
         // For example 2,700 worked minutes split into 2,400 regular and 300 overtime.
         var overtime = worked - regular;
-        return new WorkweekRollup(worked, regular, overtime, OvertimePremiumMultiplier: 1.26m);
+        return new WorkweekRollup(worked, regular, overtime, OvertimeMultiplier: 1.26m);
     }
 }

@@ -1,4 +1,4 @@
-namespace ValraVan.Workflow.Abstractions.Observation;
+namespace ValraVan.Workflow.Abstractions;
 
 /// <summary>
 /// Record equality compares Tokens and Participants by reference, not by their contents.

@@ -1,6 +1,4 @@
-using ValraVan.Workflow.Abstractions.Runtime;
-
-namespace ValraVan.Workflow.Abstractions.Observation;
+namespace ValraVan.Workflow.Abstractions;
 
 public sealed record WorkflowQuery(
     string?           TenantId      = null,

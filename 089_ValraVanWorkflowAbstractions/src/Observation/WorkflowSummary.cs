@@ -1,7 +1,4 @@
-using ValraVan.Workflow.Abstractions.Definitions;
-using ValraVan.Workflow.Abstractions.Runtime;
-
-namespace ValraVan.Workflow.Abstractions.Observation;
+namespace ValraVan.Workflow.Abstractions;
 
 /// <summary>
 /// Immutable snapshot of one workflow; FailureReason may be null, so readers must handle its

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace ValraVan.Workflow.Abstractions.Runtime;
+namespace ValraVan.Workflow.Abstractions;
 
 /// <summary>
 /// The cell of path history. Each element identifies a cell on the fractal trajectory,

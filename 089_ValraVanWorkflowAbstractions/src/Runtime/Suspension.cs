@@ -1,4 +1,4 @@
-namespace ValraVan.Workflow.Abstractions.Runtime;
+namespace ValraVan.Workflow.Abstractions;
 
 /// <summary>
 /// The durable record of a parked effect. Carried on SuspendToken and Suspended;

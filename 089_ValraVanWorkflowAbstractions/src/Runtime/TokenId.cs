@@ -1,4 +1,4 @@
-namespace ValraVan.Workflow.Abstractions.Runtime;
+namespace ValraVan.Workflow.Abstractions;
 
 /// <summary>Engine-minted, dense and monotone for debuggability. Opaque to the core.</summary>
 public readonly record struct TokenId(long Value)
