@@ -217,6 +217,9 @@ public class QdrantSemanticBackend : ISemanticStorageBackend
         return (info.VectorCount, info.Dimension);
     }
 
+    /// <summary>Nothing to release: the vector store comes from the container and stays owned by it.</summary>
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+
     private string GetCollectionName(string baseName)
     {
         if (string.IsNullOrEmpty(baseName))

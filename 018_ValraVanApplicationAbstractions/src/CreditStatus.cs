@@ -1,5 +1,3 @@
-using ValraVan.Domain.Leases;
-
 namespace ValraVan.Application.Abstractions;
 
 /// <summary>Read model of the consumer's GridCredit balance.</summary>

@@ -27,10 +27,10 @@ public sealed class CollectiveOpLaunchHandler
         if (!await driver.IsResolvableAsync(cmd.Action, ct))
             return ResultFactory.Fail<CollectiveOpSummary>("E_ACTION_UNRESOLVABLE");
 
-        // Only AlwaysDenied stops the launch here; any other disposition lets the operation
+        // Only OtpRequired stops the launch here; any other disposition lets the operation
         // proceed.
         var disp = await driver.EvaluateConsentAsync(cmd.Action, scope, ct);
-        if (disp == OtpDisposition.AlwaysDenied)
+        if (disp == OtpDisposition.OtpRequired)
             return ResultFactory.Fail<CollectiveOpSummary>("E_OTP_NOT_BATCHABLE");
 
         var all = await _candidates.GetCandidatesAsync(cmd.Action, scope.TenantId, ct);

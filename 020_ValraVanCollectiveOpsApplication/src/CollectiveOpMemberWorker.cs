@@ -141,11 +141,11 @@ public sealed class CollectiveOpMemberWorker : BackgroundService
 
             // Idempotent-at-target: Apply only when the member is not already at target.
             MemberActionResult actionResult;
-            // A member already at target counts as Success without ApplyAsync, so replaying work
+            // A member already at target counts as NoOp without ApplyAsync, so replaying work
             // after a lost save does not apply the action twice.
             if (await driver.IsAtTargetAsync(standing.Member, op.ActionRef, ct).ConfigureAwait(false))
             {
-                actionResult = new MemberActionResult(MemberActionOutcomeKind.Success);
+                actionResult = new MemberActionResult(MemberActionOutcomeKind.NoOp);
             }
             else
             {

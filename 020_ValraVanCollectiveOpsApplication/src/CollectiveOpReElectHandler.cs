@@ -39,8 +39,8 @@ public sealed class CollectiveOpReElectHandler
             return ResultFactory.Fail<CollectiveOpSummary>("E_OP_NOT_FOUND");
         }
 
-        // Only Dynamic operations may re-elect; any other mode fails before candidates are read.
-        if (op.Mode != ElectionMode.Dynamic)
+        // Only Standing operations may re-elect; any other mode fails before candidates are read.
+        if (op.Mode != ElectionMode.Standing)
             return ResultFactory.Fail<CollectiveOpSummary>("E_NOT_STANDING");
 
         var candidates = await _candidates.GetCandidatesAsync(op.ActionRef, scope.TenantId, ct);
@@ -58,7 +58,7 @@ public sealed class CollectiveOpReElectHandler
         // one.
         var achieved = op.Members.Values.Count(s => GoalMath.IsAchieved(s));
         var diverged = op.Members.Values.Count(s => GoalMath.IsDiverged(s));
-        var escalated = op.Members.Values.Count(s => s.Outcome == MemberActionOutcomeKind.Escalate);
+        var escalated = op.Members.Values.Count(s => s.Outcome == MemberActionOutcomeKind.Failed);
 
         var summary = new CollectiveOpSummary(
             op.OperationId,

@@ -165,15 +165,15 @@ public sealed class CollectiveOpSweeper(
                 // Driver resolvable again: clear a previous stall.
                 var freshUnstall = op.ClearStall(now);
 
-                // 2) advance the members' own transitions. Auction re-elects; candidates
+                // 2) advance the members' own transitions. Standing re-elects; candidates
                 //    are only fetched when re-election or goal evaluation needs them.
-                var needsCandidates = op.Mode == ElectionMode.Auction || !string.IsNullOrEmpty(op.Goal.TargetPredicate);
-                // When neither auction re-election nor a goal predicate is in play, the candidate
+                var needsCandidates = op.Mode == ElectionMode.Standing || !string.IsNullOrEmpty(op.Goal.TargetPredicate);
+                // When neither standing re-election nor a goal predicate is in play, the candidate
                 // source is not called.
                 IReadOnlyList<CollectiveOpCandidate> by = needsCandidates
                     ? await candidates.GetCandidatesAsync(op.ActionRef, tenantId, ct).ConfigureAwait(false)
                     : [];
-                if (op.Mode == ElectionMode.Auction)
+                if (op.Mode == ElectionMode.Standing)
                 {
                     var pred = op.ElectionPredicate;
                     // With no election predicate, every candidate wins.

@@ -54,10 +54,10 @@ public sealed class InMemoryCollectiveOpReadStore : ICollectiveOpReadStore
             _streams.Select(kv => CollectiveOperation.FromHistory(kv.Key, kv.Value))
                     .Where(op => op.TenantId == tenantId
                         && op.Status != CollectiveOpStatus.Closed
-                        && (op.Mode == ElectionMode.RunUntilGoal || op.Goal.Deadline.HasValue
+                        && (op.Mode == ElectionMode.Standing || op.Goal.Deadline.HasValue
                             || !string.IsNullOrEmpty(op.Goal.TargetPredicate)))
                     .Select(op => new CollectiveOpSweepCandidate(
-                        op.OperationId, op.ActionRef,
+                        op.OperationId, op.TenantId, op.Status, op.Mode, op.Goal.Deadline.HasValue,
                         !string.IsNullOrEmpty(op.Goal.TargetPredicate)))
                     .ToList());
 
@@ -68,7 +68,7 @@ public sealed class InMemoryCollectiveOpReadStore : ICollectiveOpReadStore
         // into more than one.
         var achieved = op.Members.Values.Count(GoalMath.IsAchieved);
         var diverged = op.Members.Values.Count(GoalMath.IsDiverged);
-        var stopped = op.Members.Values.Count(s => s.Outcome == MemberActionOutcomeKind.StoppedByCondition);
+        var stopped = op.Members.Values.Count(s => s.Outcome == MemberActionOutcomeKind.Failed);
 
         return new CollectiveOpSummary(
             op.OperationId, op.TenantId, op.Status, op.Members.Count,

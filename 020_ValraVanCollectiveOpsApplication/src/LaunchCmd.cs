@@ -9,5 +9,5 @@ public sealed record LaunchCmd(
     ActionRef Action,
     Goal Goal,
     string ElectionPredicate,
-    ElectionMode Mode = ElectionMode.Horizon,
-    BatchPolicy Policy = BatchPolicy.BestEffort);
+    ElectionMode Mode = ElectionMode.Snapshot,
+    BatchPolicy Policy = BatchPolicy.SkipFailed);

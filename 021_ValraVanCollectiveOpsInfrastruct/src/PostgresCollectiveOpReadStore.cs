@@ -50,7 +50,7 @@ public sealed class PostgresCollectiveOpReadStore : ICollectiveOpReadStore
                 switch (e)
                 {
                     case CollectiveOpLaunched l:
-                        // A Launched event for a row that already exists resets status to Open and
+                        // A Launched event for a row that already exists resets status to Active and
                         // overwrites the action, mode, deadline and predicate flag; TenantId and
                         // OpId stay as stored.
                         if (op is null)
@@ -60,7 +60,7 @@ public sealed class PostgresCollectiveOpReadStore : ICollectiveOpReadStore
                                 TenantId = l.TenantId,
                                 OpId = l.OperationId,
                                 ActionRef = SerialiseActionRef(l.ActionRef),
-                                Status = (int)CollectiveOpStatus.Open,
+                                Status = (int)CollectiveOpStatus.Active,
                                 Mode = (int)l.Mode,
                                 Deadline = l.Goal.Deadline,
                                 HasPredicate = l.Goal.TargetPredicate is { Length: > 0 },
@@ -69,7 +69,7 @@ public sealed class PostgresCollectiveOpReadStore : ICollectiveOpReadStore
                         else
                         {
                             op.ActionRef = SerialiseActionRef(l.ActionRef);
-                            op.Status = (int)CollectiveOpStatus.Open;
+                            op.Status = (int)CollectiveOpStatus.Active;
                             op.Mode = (int)l.Mode;
                             op.Deadline = l.Goal.Deadline;
                             op.HasPredicate = l.Goal.TargetPredicate is { Length: > 0 };
@@ -152,7 +152,7 @@ public sealed class PostgresCollectiveOpReadStore : ICollectiveOpReadStore
                         {
                             var m = op.Members.FirstOrDefault(x => x.MemberId == pred.MemberId);
                             if (m is null) continue;
-                            m.PredicateState = pred.Satisfied ? (int)PredicateState.Satisfied : (int)PredicateState.Unsatisfied;
+                            m.PredicateState = pred.Satisfied ? (int)PredicateState.Satisfied : (int)PredicateState.NotSatisfied;
                             RefreshAchievedDiverged(m, e.OccurredAt);
                         }
                         break;
@@ -186,9 +186,9 @@ public sealed class PostgresCollectiveOpReadStore : ICollectiveOpReadStore
 
                     case GoalReached:
                         if (op is null) { LogOrphan(e); break; }
-                        op.Status = (int)CollectiveOpStatus.Achieved;
+                        op.Status = (int)CollectiveOpStatus.GoalReached;
                         // Only the first GoalReached sets the timestamp; later ones still set
-                        // status to Achieved.
+                        // status to GoalReached.
                         op.GoalReachedAt ??= e.OccurredAt;
                         break;
 
@@ -253,7 +253,7 @@ public sealed class PostgresCollectiveOpReadStore : ICollectiveOpReadStore
         var rows = await db.CollectiveOps.AsNoTracking()
             .Where(o => o.TenantId == tenantId
                 && o.Status != (int)CollectiveOpStatus.Closed
-                && (o.Mode == (int)ElectionMode.CompletionLive || o.Deadline != null || o.HasPredicate))
+                && (o.Mode == (int)ElectionMode.Standing || o.Deadline != null || o.HasPredicate))
             .ToListAsync(ct);
         return [.. rows.Select(o => new CollectiveOpSweepCandidate(o.OpId, o.TenantId, (CollectiveOpStatus)o.Status, (ElectionMode)o.Mode, o.Deadline.HasValue, o.HasPredicate))];
     }
@@ -274,11 +274,11 @@ public sealed class PostgresCollectiveOpReadStore : ICollectiveOpReadStore
     private static void RefreshAchievedDiverged(CollectiveOpMemberProjectionEntity m, DateTime occurredAt)
     {
         var ps = (PredicateState)m.PredicateState;
-        var actionDone = m.ActionOutcome is (int)MemberActionOutcomeKind.Succeeded or (int)MemberActionOutcomeKind.AlreadyDone;
+        var actionDone = m.ActionOutcome is (int)MemberActionOutcomeKind.Applied or (int)MemberActionOutcomeKind.NoOp;
         // A satisfied predicate alone counts as achieved even with no action outcome; with Unknown
-        // predicate a Succeeded or AlreadyDone outcome suffices.
-        var achieved = ps == PredicateState.Satisfied || (actionDone && ps != PredicateState.Unsatisfied);
-        var diverged = actionDone && ps == PredicateState.Unsatisfied;
+        // predicate an Applied or NoOp outcome suffices.
+        var achieved = ps == PredicateState.Satisfied || (actionDone && ps != PredicateState.NotSatisfied);
+        var diverged = actionDone && ps == PredicateState.NotSatisfied;
         // AchievedAt is only set on the transition from not achieved to achieved, so repeated
         // confirming events keep the first time.
         if (achieved && !m.Achieved) m.AchievedAt = occurredAt;
@@ -288,7 +288,7 @@ public sealed class PostgresCollectiveOpReadStore : ICollectiveOpReadStore
 
     /// <summary>Maps a projection row to its summary.</summary>
     private static CollectiveOpSummary Map(CollectiveOpProjectionEntity e) => new(
-        OpId: e.OpId,
+        OperationId: e.OpId,
         TenantId: e.TenantId,
         Status: (CollectiveOpStatus)e.Status,
         Total: e.Total,

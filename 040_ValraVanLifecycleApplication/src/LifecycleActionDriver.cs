@@ -44,10 +44,10 @@ public sealed class LifecycleActionDriver : ICollectiveActionDriver
             && this.adapters.TryResolve(scheme.AdapterKey, out _);
     }
 
-    /// <summary>Consent is always granted: the action is reported as active.</summary>
+    /// <summary>Consent is always granted: the action is not OTP-gated.</summary>
     public Task<OtpDisposition> EvaluateConsentAsync(
         ActionRef action, OperationScope scope, CancellationToken ct = default)
-        => Task.FromResult(OtpDisposition.Active);
+        => Task.FromResult(OtpDisposition.NotGated);
 
     public async Task<bool> IsAtTargetAsync(
         MemberRef member, ActionRef action, CancellationToken ct = default)
@@ -93,13 +93,13 @@ public sealed class LifecycleActionDriver : ICollectiveActionDriver
         if (scheme is null || r is null)
         {
             return new MemberActionResult(
-                MemberActionOutcomeKind.HardFail, "lifecycle_scheme_not_found");
+                MemberActionOutcomeKind.Failed, "lifecycle_scheme_not_found");
         }
 
         // Idempotency (GAP-2): a member already at its target needs no fire.
         if (await this.IsAtTargetAsync(member, action, ct).ConfigureAwait(false))
         {
-            return new MemberActionResult(MemberActionOutcomeKind.AlreadyAtTarget);
+            return new MemberActionResult(MemberActionOutcomeKind.NoOp);
         }
 
         // Every fire is attributed to the member's own tenant with a fixed actor name, never to
@@ -110,18 +110,18 @@ public sealed class LifecycleActionDriver : ICollectiveActionDriver
                 ToEntityRef(member),
                 actor,
                 r.TransitionName,
-                predicateContext: null,
-                context: formInput,
-                inboundParams: null,
+                context: null,
+                formInput: formInput,
+                eventContext: null,
                 ct: ct)
             .ConfigureAwait(false);
 
         // Engine failures are passed through as a hard fail with the engine's own error code and
         // message.
         return result.Success
-            ? new MemberActionResult(MemberActionOutcomeKind.Succeeded)
+            ? new MemberActionResult(MemberActionOutcomeKind.Applied)
             : new MemberActionResult(
-                MemberActionOutcomeKind.HardFail, result.ErrorCode, result.ErrorMessage);
+                MemberActionOutcomeKind.Failed, result.ErrorCode, result.ErrorMessage);
     }
 
     /// <summary>PM-P10 (F-P10-01), store-and-forward eligibility:

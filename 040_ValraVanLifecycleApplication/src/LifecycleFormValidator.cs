@@ -9,7 +9,7 @@ namespace ValraVan.Lifecycle.Application;
 /// fields and type conformance — <see cref="FormFieldType.Number"/> must parse,
 /// <see cref="FormFieldType.Boolean"/> must parse as a bool,
 /// <see cref="FormFieldType.Date"/> must parse as a date, and
-/// <see cref="FormFieldType.Choice"/> must match one of its
+/// <see cref="FormFieldType.Enum"/> must match one of its
 /// <see cref="FormField.Options"/> (ordinal). This is what makes a form a real
 /// structured input to a transition rather than an informational descriptor.
 /// Returns the human-readable list of violations; empty means the context is valid.
@@ -58,8 +58,8 @@ public static class LifecycleFormValidator
                     if (!DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
                         violations.Add($"Field '{field.Name}' must be a date (got '{text}').");
                     break;
-                case FormFieldType.Choice:
-                    // A Choice field with no options rejects every non-empty value; the message
+                case FormFieldType.Enum:
+                    // An Enum field with no options rejects every non-empty value; the message
                     // then lists an empty set.
                     if (field.Options is null || !field.Options.Contains(text, StringComparer.Ordinal))
                         violations.Add(

@@ -122,7 +122,7 @@ public static class SchemeLints
                 {
                     // For non-plugin effects the kind finding is reported alone, so a blank name
                     // there does not also produce compensation_name_blank.
-                    if (effect.Kind != EffectKind.PluginOperation)
+                    if (effect.Kind != EffectKind.PluginOp)
                     {
                         findings.Add(new LintFinding(
                             "compensation_on_non_plugin_op",

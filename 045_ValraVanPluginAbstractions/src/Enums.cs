@@ -4,7 +4,10 @@ public enum PluginType
 {
     Native,
     Scripted,
-    Hybrid
+    Hybrid,
+    BuiltIn,
+    ApiProvider,
+    Service
 }
 
 public enum PluginOperation
@@ -15,7 +18,23 @@ public enum PluginOperation
     Upsert,
     Delete,
     Exec,
-    Hydrate
+    Hydrate,
+    None,
+    Read,
+    GetById,
+    Search,
+    Create,
+    Update,
+    Write,
+    Execute,
+    ExecuteCommand,
+    Custom,
+    CustomAction,
+    Describe,
+    Discover,
+    LoadContent,
+    Route,
+    RunTask
 }
 
 public enum PluginResultType
@@ -25,7 +44,8 @@ public enum PluginResultType
     Cached,
     Async,
     Deleted,
-    Error
+    Error,
+    StreamItems
 }
 
 public enum PluginTaskStatus
@@ -45,5 +65,11 @@ public enum Scope
     Global,
     Tenant,
     Project,
-    User
+    User,
+
+    /// <summary>Visible to everyone; the result default when no scope applies.</summary>
+    Public,
+
+    /// <summary>Bound to the grid node that runs the plugin (local drivers).</summary>
+    GridNode
 }

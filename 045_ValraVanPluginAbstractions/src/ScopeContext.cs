@@ -32,7 +32,7 @@ namespace ValraVan.Plugin.Abstractions
         /// id rather than letting an empty custody key through. Pass
         /// <paramref name="projectId"/> only for a project-scoped request.
         /// </summary>
-        public static ScopeContext FromAuthenticated(string userId, string tenantId, string email,
+        public static ScopeContext FromAuthenticated(string userId, string tenantId, string? email = null,
             string? projectId = null,
             CallerChannel callerChannel = CallerChannel.Unknown,
             string? ownerEmail = null,

@@ -7,12 +7,12 @@ namespace ValraVan.Saga;
 /// <param name="StepId">Identifier of the step that triggered the event.</param>
 /// <param name="ErrorCode">
 /// Stable machine-readable failure code; populated only for
-/// <see cref="LedgerAuditEvent.StepFailed"/> and rollback events. Enables
+/// <see cref="LedgerAuditEvent.Failed"/> and rollback events. Enables
 /// alerting and metrics aggregation without regex on exception messages.
 /// </param>
 /// <param name="ErrorMessage">
 /// Human-readable failure description; populated only for
-/// <see cref="LedgerAuditEvent.StepFailed"/> and rollback events.
+/// <see cref="LedgerAuditEvent.Failed"/> and rollback events.
 /// </param>
 public readonly record struct LedgerAuditRecord(
     LedgerAuditEvent Event,
@@ -22,6 +22,6 @@ public readonly record struct LedgerAuditRecord(
 {
     /// <summary>True when this event was emitted during rollback execution.</summary>
     public bool IsRollback => Event is
-        LedgerAuditEvent.RollbackStarted or
-        LedgerAuditEvent.RollbackCompleted;
+        LedgerAuditEvent.Compensated or
+        LedgerAuditEvent.CompensationFailed;
 }

@@ -13,12 +13,12 @@ namespace ValraVan.Saga;
 /// <remarks>
 /// Kind mapping, fixed here so the generator merely calls this:
 /// <list type="bullet">
-/// <item><description><see cref="WorkflowEffectKind.AuthoredFailure"/> becomes a
+/// <item><description><see cref="WorkflowEffectKind.Fail"/> becomes a
 /// refused step carrying <see cref="SagaStepErrorCodes.AuthoredFailure"/> and the
 /// declared reason;</description></item>
-/// <item><description><see cref="WorkflowEffectKind.SubprocessCall"/> becomes a
+/// <item><description><see cref="WorkflowEffectKind.Subprocess"/> becomes a
 /// <see cref="SagaStepKind.Subprocess"/> step;</description></item>
-/// <item><description><see cref="WorkflowEffectKind.StatusTransition"/> becomes a
+/// <item><description><see cref="WorkflowEffectKind.StatusProjection"/> becomes a
 /// <see cref="SagaStepKind.StatusProjection"/> step;</description></item>
 /// <item><description>every other kind that resolves in the caller's action catalog
 /// becomes a step carrying the effect's plugin / operation / action id / parameters /
@@ -66,7 +66,7 @@ public static class WorkflowEffectPlan
             // A declared failure is authored data, not a condition: compile it straight
             // into the failure step, before any catalog binding and with no orphan
             // branching.
-            if (effect.Kind == WorkflowEffectKind.AuthoredFailure)
+            if (effect.Kind == WorkflowEffectKind.Fail)
             {
                 // A refused step leaves Kind at its default, PluginOp, with an empty plugin and
                 // operation. The refusal code is what marks it.
@@ -86,8 +86,8 @@ public static class WorkflowEffectPlan
             // orphaned or dropped, whatever their orphan policy.
             var stepKind = effect.Kind switch
             {
-                WorkflowEffectKind.SubprocessCall => (SagaStepKind?)SagaStepKind.Subprocess,
-                WorkflowEffectKind.StatusTransition => (SagaStepKind?)SagaStepKind.StatusProjection,
+                WorkflowEffectKind.Subprocess => (SagaStepKind?)SagaStepKind.Subprocess,
+                WorkflowEffectKind.StatusProjection => (SagaStepKind?)SagaStepKind.StatusProjection,
                 _ => bindAction(effect),
             };
 
@@ -171,9 +171,9 @@ public static class WorkflowEffectPlan
         if (effect.CompensationOperationName is null)
             return null;
 
-        // UserFunction is the only effect kind treated as a plugin op here. Every other kind with
+        // PluginOp is the only effect kind treated as a plugin op here. Every other kind with
         // a compensation name is refused.
-        if (effect.Kind != WorkflowEffectKind.UserFunction ||
+        if (effect.Kind != WorkflowEffectKind.PluginOp ||
             string.IsNullOrWhiteSpace(effect.CompensationOperationName))
         {
             return new SagaStepPayload

@@ -129,6 +129,8 @@ namespace ValraVan.Storage.EfCore
 
             // Retry with per-attempt event emission
 
+            // MaxRetries 0 means no retrying; Polly refuses a retry strategy with no attempts.
+            if (_options.Retry.MaxRetries > 0)
             builder.AddRetry(new RetryStrategyOptions
             {
                 MaxRetryAttempts = _options.Retry.MaxRetries,
@@ -137,7 +139,7 @@ namespace ValraVan.Storage.EfCore
                 DelayGenerator = args => ValueTask.FromResult<TimeSpan?>(
                     _errorDetector.GetRecommendedRetryDelay(
                         args.Outcome.Exception,
-                        attemptNumber: args.AttemptNumber + 1)),
+                        retryAttempt: args.AttemptNumber + 1)),
 
                 ShouldHandle = args =>
                 {
@@ -275,7 +277,7 @@ namespace ValraVan.Storage.EfCore
                 {
                     return await operation(ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (_errorDetector.IsDeadlock(ex))
+                catch (Exception ex) when (_options.EnableDeadlockRetry && _errorDetector.IsDeadlock(ex))
                 {
                     // The counter is shared across all outer retry attempts of this call, so only
                     // the first deadlock run can be cancelled through ct.

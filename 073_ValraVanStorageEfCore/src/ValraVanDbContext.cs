@@ -365,11 +365,12 @@ public class ValraVanDbContext : DbContext
             entity.Property(e => e.WorkflowStepInstanceId).HasColumnName("workflow_step_instance_id");
 
             // NOW() is the database's clock, not the application's. It is written only when the
-            // insert omits the column.
+            // insert omits the column. SQLite has no NOW(); its migrations use CURRENT_TIMESTAMP.
+            string now = Database.ProviderName == "Microsoft.EntityFrameworkCore.Sqlite" ? "CURRENT_TIMESTAMP" : "NOW()";
             entity.Property(e => e.CreatedAt).HasColumnName("created_at")
-                .HasDefaultValueSql("NOW()");
+                .HasDefaultValueSql(now);
             entity.Property(e => e.UpdatedAt).HasColumnName("updated_at")
-                .HasDefaultValueSql("NOW()");
+                .HasDefaultValueSql(now);
 
             // OD-86 §3.2 R2 — review-window read indexes: `(tenant_id, user_id, status, priority, created_at)`
             // serves the pending-section read.

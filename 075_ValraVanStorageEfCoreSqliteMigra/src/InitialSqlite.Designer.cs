@@ -14,9 +14,5 @@ namespace ValraVan.Storage.EfCore.Sqlite.Migrations
     [Migration("20260807222004_InitialSqlite")]
     partial class InitialSqlite
     {
-        /// <inheritdoc />
-        protected override void BuildTargetModel(ModelBuilder modelBuilder)
-        {
-        }
     }
 }

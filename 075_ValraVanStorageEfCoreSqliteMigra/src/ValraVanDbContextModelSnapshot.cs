@@ -10,7 +10,7 @@ namespace ValraVan.Storage.EfCore.Sqlite.Migrations
     /// Ties this snapshot to ValraVanDbContext. EF's migration tooling compares the current model
     /// with this snapshot to work out the next migration.
     /// </summary>
-    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::ValraVan.Storage.EfCore.Sqlite.ValraVanDbContext))]
+    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::ValraVan.Storage.EfCore.ValraVanDbContext))]
     internal class ValraVanDbContextModelSnapshot : global::Microsoft.EntityFrameworkCore.Infrastructure.ModelSnapshot
     {
         /// <summary>

@@ -183,7 +183,7 @@ internal sealed class QdrantSearchOperations : QdrantOperationsBase
                 limit: (ulong)limit,
                 payloadSelector: null,
                 vectorsSelector: null,
-                offset: null,
+                offset: 0,
                 lookupFrom: null,
                 readConsistency: null,
                 shardKeySelector: null,

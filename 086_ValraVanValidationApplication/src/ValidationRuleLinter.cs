@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Abstractions.Validation;
 using NReco.Linq;
+using ValraVan.Predicates;
 
 namespace ValraVan.Validation.Application;
 
@@ -116,7 +117,7 @@ public static class ValidationRuleLinter
         IReadOnlySet<string> identifiers;
         // Any exception thrown by Extract is treated as a parse failure and reported with its
         // message.
-        try { identifiers = ConditionVariables.Extract(rule.Condition); }
+        try { identifiers = NRecoPredicateCore.ExtractVariables(rule.Condition); }
         catch (Exception e)
         {
             findings.Add(new("invalid_condition", "Condition does not parse: " + e.Message));
@@ -161,6 +162,6 @@ public static class ValidationRuleLinter
 }
 
 /// <summary>
-/// Code is a stable machine key, such as "unknown_target". Message is the human-readable text.
+/// Code is a stable machine key, such as "unknown_target". Detail is the human-readable text.
 /// </summary>
-public sealed record RuleLintFinding(string Code, string Message);
+public sealed record RuleLintFinding(string Code, string Detail);

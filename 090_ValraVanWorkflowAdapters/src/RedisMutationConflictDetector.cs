@@ -34,9 +34,9 @@ public sealed class RedisMutationConflictDetector : IMutationConflictDetector
     {
         try
         {
-            // One sorted set per aggregate and source; members are template ids scored by start
-            // time in Unix milliseconds.
-            var setKey = $"mut-conflict:{aggregateKey}:{source}";
+            // One sorted set per aggregate; members are template ids scored by start time in Unix
+            // milliseconds.
+            var setKey = $"mut-conflict:{aggregateKey}";
             var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             // For example, nowMs 1,000,000 gives sinceMs 940,000, so scores up to 939,999 are
             // dropped.

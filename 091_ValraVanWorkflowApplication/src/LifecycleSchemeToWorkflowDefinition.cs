@@ -18,26 +18,26 @@ public static class LifecycleSchemeToWorkflowDefinition
             Id: s.Id,
             s.Id,
             Grants: s.Grants.Select(g => new WorkflowFieldGrant(g.Field, g.Editable)).ToList(),
-            IsTerminal: s.IsTerminal)).ToList();
+            Terminal: s.IsTerminal)).ToList();
 
         var transitions = scheme.Transitions.Select(t => new WorkflowTransition(
             Id: t.Id,
             Name: t.Name,
-            From: t.FromStateId,
-            To: t.ToStateId,
-            Condition: t.Condition,
+            FromNodeId: t.FromStateId,
+            ToNodeId: t.ToStateId,
+            Guard: t.Condition,
             Effects: MapEffects(t))).ToList();
 
         // The entity type serves as both the id and the name of the single required participant.
-        var participant = new WorkflowParticipant(scheme.EntityType, scheme.EntityType, Required: true);
+        var participant = new WorkflowParticipant(scheme.EntityType, scheme.EntityType, Owned: true);
         return new WorkflowDefinition(
-            Id: scheme.SchemeId,
+            Key: scheme.SchemeId,
             Version: scheme.Version,
             Participants: [participant],
             Vars: [],
             Nodes: nodes,
             Transitions: transitions,
-            InitialNode: scheme.InitialStateId);
+            InitialNodeId: scheme.InitialStateId);
     }
 
     private static List<WorkflowEffect> MapEffects(LifecycleTransition t)
@@ -48,10 +48,10 @@ public static class LifecycleSchemeToWorkflowDefinition
         // "approve" gives "approve:__status".
         effects.Add(new WorkflowEffect(
             Id: $"{t.Id}:__status",
-            Kind: WorkflowEffectKind.SetStatus,
-            Plugin: "",
-            Operation: "",
-            Params: new Dictionary<string, string>(StringComparer.Ordinal)
+            Kind: WorkflowEffectKind.StatusProjection,
+            PluginName: "",
+            OperationName: "",
+            Parameters: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["status"] = t.ToStateId
             },
@@ -64,22 +64,22 @@ public static class LifecycleSchemeToWorkflowDefinition
         // Any effect kind not listed here is treated as an action.
         var kind = e.Kind switch
         {
-            EffectKind.Action => WorkflowEffectKind.Action,
-            EffectKind.Condition => WorkflowEffectKind.Condition,
-            EffectKind.ExitModule => WorkflowEffectKind.ExitModule,
-            _ => WorkflowEffectKind.Action
+            EffectKind.PluginOp => WorkflowEffectKind.PluginOp,
+            EffectKind.Webhook => WorkflowEffectKind.Webhook,
+            EffectKind.SetField => WorkflowEffectKind.SetField,
+            _ => WorkflowEffectKind.PluginOp
         };
 
         return new WorkflowEffect(
             Id: e.Id,
             Kind: kind,
-            Plugin: e.PluginName,
-            Operation: e.OperationName,
-            Params: e.Parameters,
-            CompensationOperation: e.CompensationOperationName,
-            OrphanPolicy: e.OrphanPolicy == OrphanPolicy.Compensate
-                ? WorkflowOrphanPolicy.Compensate
-                : WorkflowOrphanPolicy.Fail,
+            PluginName: e.PluginName,
+            OperationName: e.OperationName,
+            Parameters: e.Parameters,
+            CompensationOperationName: e.CompensationOperationName,
+            OrphanPolicy: e.OrphanPolicy == OrphanPolicy.Drop
+                ? WorkflowOrphanPolicy.Drop
+                : WorkflowOrphanPolicy.Block,
             ActionId: e.ActionId,
             ContinueOnFailure: e.ContinueOnFailure);
     }

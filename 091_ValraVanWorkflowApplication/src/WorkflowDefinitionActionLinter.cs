@@ -61,7 +61,7 @@ public static class WorkflowDefinitionActionLinter
             foreach (var effect in transition.Effects)
             {
                 // These effect kinds carry no action target; they are not checked here.
-                if (effect.Kind is WorkflowEffectKind.PublishEvent or WorkflowEffectKind.StartConcern or WorkflowEffectKind.StartWorkflow)
+                if (effect.Kind is WorkflowEffectKind.Subprocess or WorkflowEffectKind.StatusProjection or WorkflowEffectKind.Fail)
                 {
                     continue;
                 }

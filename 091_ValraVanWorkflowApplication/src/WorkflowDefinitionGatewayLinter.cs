@@ -429,7 +429,7 @@ namespace ValraVan.Workflow.Application
                         {
                             // Only operation invocations need a compensation. Other effect kinds
                             // are not checked, whatever their CompensationOperationName holds.
-                            if (effect.Kind == WorkflowEffectKind.OperationInvocation &&
+                            if (effect.Kind == WorkflowEffectKind.PluginOp &&
                                 string.IsNullOrWhiteSpace(effect.CompensationOperationName))
                             {
                                 findings.Add(new LintFinding(

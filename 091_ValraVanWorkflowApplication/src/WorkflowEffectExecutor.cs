@@ -57,7 +57,7 @@ namespace ValraVan.Workflow.Application
         /// <param name="entity">The entity the declaring transition acted on (resolved from the triggering event via the
         /// vocabulary) - provides the status adapter, the <c>$entityType</c> scope for plugin operations and the
         /// source for <c>$entity.*</c> effect-parameter tokens.</param>
-        /// <param name="statusValue">The <c>target</c> of a <see cref="WorkflowEffectKind.Entity"/> effect. Ignored for
+        /// <param name="statusValue">The <c>target</c> of a <see cref="WorkflowEffectKind.StatusProjection"/> effect. Ignored for
         /// all other effects, whose behaviour comes from their resolved action and their parameters.</param>
         /// <param name="idempotencyKey">The effect's deterministic <c>{transitionId}:{effectId}</c> marker, or
         /// <see langword="null"/> to skip the at-most-once gate (no store composed, or a test).</param>
@@ -92,7 +92,7 @@ namespace ValraVan.Workflow.Application
 
             // action-id-keyed dispatch (ADR-014) needs the action catalog; entity (status) effects
             // do not reference an action at all (OOP model: the declaration IS the definition) - no resolution
-            var resolution = effect.Kind == WorkflowEffectKind.Entity ? null : _actionResolver.Resolve(effect.ActionId);
+            var resolution = effect.Kind == WorkflowEffectKind.StatusProjection ? null : _actionResolver.Resolve(effect.ActionId);
             if (resolution is not null && !resolution.Found) // plan 16 V3: orphan effect - warn/fail per policy, never silent
             {
                 // Orphan handling runs before the idempotency claim, so a dropped or failed orphan
@@ -123,7 +123,7 @@ namespace ValraVan.Workflow.Application
 
             try
             {
-                if (effect.Kind == WorkflowEffectKind.Entity)
+                if (effect.Kind == WorkflowEffectKind.StatusProjection)
                 {
                     var statusAdapter = _adapters.Get(entity.AdapterKey);
                     if (statusAdapter is null)

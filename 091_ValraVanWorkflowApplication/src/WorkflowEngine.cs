@@ -324,25 +324,25 @@ public sealed partial class WorkflowEngine
         // One status correlation per ledger, so a retried projection on the same ledger reuses the
         // same id.
         var correlationId = WorkflowSagaCorrelation.ForStep(ledgerId, StatusEffectId,
-                compensation: false);
+                isCompensation: false);
         var statusEffect = new WorkflowEffect(
-            StatusEffectId, WorkflowEffectKind.Core, string.Empty, StatusEffectId,
+            StatusEffectId, WorkflowEffectKind.StatusProjection, string.Empty, StatusEffectId,
             new Dictionary<string, string>(), null, default(WorkflowOrphanPolicy),
             "core:__status", false, false, null);
 
         // Attempted is recorded before the call, so a throw during execution leaves an attempted
         // row with no settlement.
-        @case.RecordEffectAttempted(tokenId, transition.ToNodeId, StatusEffectId, WorkflowEffectKind.Core,
+        @case.RecordEffectAttempted(tokenId, transition.ToNodeId, StatusEffectId, WorkflowEffectKind.StatusProjection,
             correlationId);
         var outcome = await _effects.ExecuteAsync(statusEffect, entity, null, status, scope, correlationId, ct).ConfigureAwait(false);
         if (outcome.Success)
         {
-            @case.RecordEffectApplied(tokenId, transition.ToNodeId, StatusEffectId, WorkflowEffectKind.Core,
+            @case.RecordEffectApplied(tokenId, transition.ToNodeId, StatusEffectId, WorkflowEffectKind.StatusProjection,
                 correlationId);
         }
         else
         {
-            @case.RecordEffectFailed(tokenId, transition.ToNodeId, StatusEffectId, WorkflowEffectKind.Core,
+            @case.RecordEffectFailed(tokenId, transition.ToNodeId, StatusEffectId, WorkflowEffectKind.StatusProjection,
                 correlationId, outcome.ErrorCode ?? EffectFailed, outcome.ErrorMessage);
         }
     }
@@ -378,7 +378,7 @@ public sealed partial class WorkflowEngine
                 }
                 // A join token is picked only once it is ready; split and decision tokens are
                 // picked as soon as they arrive.
-                return at.Gateway!.Type != GatewayType.Concurrent || JoinIsReady(@case, definition, t);
+                return at.Gateway!.Type != GatewayType.Join || JoinIsReady(@case, definition, t);
             });
             if (arrived is null)
             {
@@ -399,7 +399,7 @@ public sealed partial class WorkflowEngine
 
             switch (gateway.Type)
             {
-                case GatewayType.Parallel:
+                case GatewayType.Fork:
                     // Split into one token per out-transition target.
                     var targets = definition.Transitions
                         .Where(t => string.Equals(t.FromNodeId, node.Id, StringComparison.Ordinal))
@@ -417,7 +417,7 @@ public sealed partial class WorkflowEngine
                     // pass.
                     continue;
 
-                case GatewayType.Concurrent:
+                case GatewayType.Join:
                     var joinScope = arrived.Scope;
                     var retained = @case.Marking
                         .Where(t => t.Scope.Equals(joinScope)
@@ -428,8 +428,8 @@ public sealed partial class WorkflowEngine
                     // with no threshold is a definition defect and throws.
                     int required = gateway.JoinPolicy switch
                     {
-                        JoinPolicy.And => @case.ExpectedBranchCount(joinScope) ?? retained.Count,
-                        JoinPolicy.Any => 1,
+                        JoinPolicy.All => @case.ExpectedBranchCount(joinScope) ?? retained.Count,
+                        JoinPolicy.OneOf => 1,
                         JoinPolicy.Quorum => gateway.Threshold
                             ?? throw new InvalidOperationException(
                                 $"Quorum join '{node.Id}' has no Threshold."),
@@ -479,7 +479,7 @@ public sealed partial class WorkflowEngine
                     }
                     continue;
 
-                case GatewayType.Exclusive:
+                case GatewayType.Decision:
                     // XOR: exactly ONE out-transition fires. Guards are evaluated IN AUTHORED ORDER and the
                     // first that holds fires; the out-transition with NO guard is
                     // the default (else) branch and is held in reserve — it fires only when no guard holds.
@@ -563,10 +563,10 @@ public sealed partial class WorkflowEngine
         {
             // ExpectedBranchCount is a credited high-water; absent one, every token in the
             // branch scope is expected.
-            JoinPolicy.And => @case.ExpectedBranchCount(branchScope)
+            JoinPolicy.All => @case.ExpectedBranchCount(branchScope)
                 ?? @case.Marking.Count(t => t.Scope.Equals(branchScope)),
             // A first-wins join: the FIRST arrival fires.
-            JoinPolicy.Any => 1,
+            JoinPolicy.OneOf => 1,
             JoinPolicy.Quorum => joinNode.Threshold ?? int.MaxValue,
             _ => int.MaxValue,
         };

@@ -213,9 +213,9 @@ public sealed partial class WorkflowEngine
         return resolution is { Found: true } found
             ? found.Dispatch switch
             {
-                EffectDispatch.CompensationTrigger => SagaStepKind.Compensation,
-                EffectDispatch.PluginOperation => SagaStepKind.PluginOp,
-                _ => SagaStepKind.Core,
+                EffectDispatch.SetField => SagaStepKind.SetField,
+                EffectDispatch.Webhook => SagaStepKind.Webhook,
+                _ => SagaStepKind.PluginOp,
             }
             : null;
     }
@@ -238,7 +238,7 @@ public sealed partial class WorkflowEngine
             }
 
             // Each step correlates to the SAME ledger that ran it.
-            string stepCorrelation = WorkflowSagaCorrelation.ForStep(ledgerId, effect.Id, compensation: false);
+            string stepCorrelation = WorkflowSagaCorrelation.ForStep(ledgerId, effect.Id, isCompensation: false);
             if (orphaned.Contains(effect.Id))
             {
                 // A step dropped from the plan is recorded as attempted and applied, so its
@@ -282,7 +282,7 @@ public sealed partial class WorkflowEngine
             }
             // The compensation correlation is built from the same ledger, so each undo lines up
             // with the forward step it balances.
-            string comp = WorkflowSagaCorrelation.ForStep(ledgerId, r.StepId, compensation: true);
+            string comp = WorkflowSagaCorrelation.ForStep(ledgerId, r.StepId, isCompensation: true);
             if (r.Event == LedgerAuditEvent.Compensated)
             {
                 @case.RecordCompensated(r.StepId, comp);

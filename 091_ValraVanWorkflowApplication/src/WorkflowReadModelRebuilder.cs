@@ -41,7 +41,7 @@ public sealed class WorkflowReadModelRebuilder
         // Each stored name is queried separately, so a case written under both names yields two
         // start envelopes; the Distinct below collapses them.
         foreach (var eventType in WorkflowEventTypeMap.StoredNamesFor(typeof(WorkflowStarted)))
-            starts.AddRange(await _eventStore.GetEventsByTypeAsync(eventType, ct: ct).ConfigureAwait(false));
+            starts.AddRange(await _eventStore.GetEventsByTypeAsync(eventType, cancellationToken: ct).ConfigureAwait(false));
         var projected = 0;
         var missing = 0;
 

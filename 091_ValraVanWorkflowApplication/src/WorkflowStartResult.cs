@@ -1,4 +1,4 @@
-using ValraVan.Kernel;
+using ValraVan.SharedKernel;
 using ValraVan.Workflow.Abstractions;
 using ValraVan.Entities.Abstractions;
 using ValraVan.Lifecycle.Abstractions;

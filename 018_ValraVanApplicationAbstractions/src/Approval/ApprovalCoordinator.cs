@@ -31,42 +31,16 @@ public enum ApprovalRaiseResult
     /// every raise path — channel approval, SMS trust, typed command — carries the same
     /// guarantee. Caller should fail-closed with a "no eligible approver" reason.</summary>
     NoEligibleApprover,
+    Raised = Delivered,
+    NoChannelAvailable = NoChannel,
+    AllChannelsFailed = NoChannel,
+    UnasssignableApprovers = NoEligibleApprover,
 }
-
-/// <summary>
-/// RequestId identifies the persisted request; for NoEligibleApprover nothing was persisted or
-/// dispatched.
-/// </summary>
-public sealed record ApprovalRaiseOutcome(
-    string RequestId,
-    ApprovalRaiseResult Result);
 
 /// <summary>
 /// Pending is the only state a decision may move from; Approved, Denied and Expired are terminal.
 /// </summary>
-public enum ApprovalStatus { Pending, Approved, Denied, Expired }
-
-public sealed record ApprovalDecider(string Platform, string PlatformUserId);
-
-/// <summary>
-/// ApprovedAt stays null until a decision is recorded, and DecidedBy is null while the request is
-/// Pending.
-/// </summary>
-public sealed record ApprovalRequest(
-    string Id,
-    string UserId,
-    string TenantId,
-    string TargetAgentId,
-    string FocusKey,
-    string ActionDescription,
-    string Channel,
-    string ChannelRecipient,
-    string ExistingSessionId,
-    DateTime CreatedAt,
-    DateTime ExpiresAt,
-    DateTime? ApprovedAt,
-    ApprovalStatus Status,
-    string DecidedBy = null);
+public enum ApprovalStatus { Pending, Approved, Denied, Expired, Rejected = Denied, TimedOut = Expired }
 
 public interface IApprovalRequestStore
 {
@@ -84,7 +58,7 @@ public interface IApprovalRequestStore
     Task UpdateStatusAsync(
         string requestId,
         ApprovalStatus status,
-        DateTime? approvedAt,
+        DateTime? approvedAt = null,
         string decidedBy = null,
         CancellationToken ct = default);
 
@@ -149,24 +123,19 @@ public enum ApprovalDecisionResult
     Recorded,
     NotFound,
     NotOwner,
-    NotEligible,
+    NotEligible = NotOwner,
     AlreadyResolved,
     Expired,
     Invalid,
+    /// <summary>Wrong tenant, or a non-owner deciding a request that names no targets.</summary>
+    Forbidden,
+    Decided = Recorded,
+    Applied = Recorded,
+    BadRequest = Invalid,
+    MissingRequestId = Invalid,
+    WrongTenant = Forbidden,
+    AlreadyDecided = AlreadyResolved,
 }
-
-/// <summary>
-/// The minted handle fields are set only on decisions that mint one; Status is null when nothing
-/// was recorded.
-/// </summary>
-public sealed record ApprovalDecisionOutcome(
-    ApprovalDecisionResult Result,
-    string RequestId,
-    ApprovalStatus? Status = null,
-    string TargetAgentId = null,
-    string FocusKey = null,
-    string ChannelMintedHandleName = null,
-    DateTime? MintedHandleExpiresAt = null);
 
 /// <summary>
 /// Publish wakes any waiter on the same requestId; WaitAsync returns null when the timeout passes

@@ -100,7 +100,7 @@ public sealed record ApprovalDecider(
         return target.Type switch
         {
             ApproverTargetType.Role => Roles.Contains(target.Value, StringComparer.Ordinal),
-            ApproverTargetType.User => !string.IsNullOrEmpty(UserId) && string.Equals(UserId, target.Value, StringComparison.Ordinal),
+            ApproverTargetType.UserId => !string.IsNullOrEmpty(UserId) && string.Equals(UserId, target.Value, StringComparison.Ordinal),
             ApproverTargetType.Group => Groups.Any(g => string.Equals(ApproverTargets.NormalizeGroup(g), ApproverTargets.NormalizeGroup(target.Value), StringComparison.Ordinal)),
             _ => false,
         };

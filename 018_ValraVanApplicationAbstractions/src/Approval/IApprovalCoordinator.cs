@@ -3,11 +3,6 @@ using ValraVan.SharedKernel.Approvals;
 namespace ValraVan.Application.Abstractions.Approval;
 
 /// <summary>
-/// Status is null when no decision arrived inside the wait window.
-/// </summary>
-public sealed record ApprovalAwaitOutcome(ApprovalAwaitResult Result, ApprovalStatus? Status);
-
-/// <summary>
 /// The shared, non-blocking RAISE half of the approval flow -- the symmetric counterpart
 /// of <see cref="IApprovalSignal"/> (which is the blocking AWAIT half) and
 /// <see cref="IApprovalDecisionService"/> (which is the DECIDE half), all held on the
@@ -93,4 +88,9 @@ public enum ApproverEligibility
     /// ambiguity never regresses the no-alternate-approver path and
     /// local/dev use (where neither path is wired) keeps working.</summary>
     Undeterminable = 2,
+
+    Eligible = SomeoneIsEligible,
+    NoEligibleApprover = NoOneIsEligible,
+    Nobody = NoOneIsEligible,
+    Indeterminate = Undeterminable,
 }

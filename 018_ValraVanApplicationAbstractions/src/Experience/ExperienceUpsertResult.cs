@@ -1,4 +1,3 @@
-using ValraVan.Domain.Models.FocusExperience;
 using System.Text.Json;
 
 namespace ValraVan.Application.Abstractions.Experience;

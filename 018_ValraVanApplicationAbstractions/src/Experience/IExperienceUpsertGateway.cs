@@ -1,6 +1,5 @@
 using ValraVan.Application;
 using ValraVan.Domain;
-using ValraVan.Domain.Content;
 
 namespace ValraVan.Application.Abstractions.Experience;
 

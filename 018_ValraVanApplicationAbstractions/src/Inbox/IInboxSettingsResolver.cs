@@ -13,7 +13,7 @@ public interface IInboxSettingsResolver
     /// </summary>
     Task<AiFormatterOptions> ResolveAsync(
         Domain.Entities.Inbox inbox,
-        EventTypeOverride? eventType = null,
+        InboxEventTypeOverrideRecord? eventType = null,
         AiFormatterOptions? callerOverride = null,
         CancellationToken cancellationToken = default);
 }

@@ -39,14 +39,3 @@ public record GraphNode(
     DateTime? LinksComputedAt,
     int OutgoingLinkCount = 0,
     int IncomingLinkCount = 0);
-
-/// <summary>
-/// A link/relationship from or to a node.
-/// </summary>
-public sealed record GraphLink(
-    string FromId,
-    string ToId,
-    double Strength,
-    string? ConnectionType,
-    IReadOnlyList<string>? HowToResolve,
-    IReadOnlyList<string>? MatchingTags = null);

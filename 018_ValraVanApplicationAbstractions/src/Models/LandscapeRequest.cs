@@ -1,5 +1,3 @@
-using ValraVan.Kernel;
-
 namespace ValraVan.Application.Abstractions.Models;
 
 /// <summary>

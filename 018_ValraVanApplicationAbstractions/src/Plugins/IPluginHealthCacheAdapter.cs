@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Threading;
 using Polly;
 using Polly.Timeout;
-using ValraVan.Application.Observability;
 
 namespace ValraVan.Application.Abstractions.Plugins;
 

@@ -22,16 +22,16 @@ public static class JiraIssueScheme
         // Done and Won't do are flagged non-terminal because Reopen leaves both. New is the only
         // initial state.
         return new LifecycleScheme(
-            SchemeId, SchemaVersion: 1, AdapterKey,
-            States:
+            SchemeId, version: 1, AdapterKey,
+            states:
             [
-                new LifecycleState(StNew, "New", Initial: true, Terminal: false, []),
+                new LifecycleState(StNew, "New", IsInitial: true, IsTerminal: false, []),
                 new LifecycleState(StInProgress, "In progress", false, false, []),
                 new LifecycleState(StReopened, "Reopened", false, false, []),
                 new LifecycleState(StDone, "Done", false, false, []),
                 new LifecycleState(StWontDo, "Won't do", false, false, []),
             ],
-            Transitions:
+            transitions:
             [
                 // Ack: a fresh issue moves to In progress; a reopened issue settles back to it.
                 Ack(StNew),

@@ -23,4 +23,25 @@ public enum CallerChannel
     /// <summary>An internal SYSTEM-account call (scheduler, system:full MCP).
     /// Proof = the SYSTEM JWT in the caller's bearer; never reaches a provider.</summary>
     System = 3,
+
+    /// <summary>The server-rendered UI.</summary>
+    Ui = 4,
+
+    /// <summary>A REST API call.</summary>
+    RestApi = 5,
+
+    /// <summary>An MCP tool call carrying a user identity.</summary>
+    Mcp = 6,
+
+    /// <summary>The heartbeat (proactive notification) channel.</summary>
+    Heartbeat = 7,
+
+    /// <summary>A host-internal service acting for a user (e.g. a workflow step).</summary>
+    InternalService = 8,
+
+    /// <summary>An effect of an authored process (workflow) definition.</summary>
+    AuthoredProcess = 9,
+
+    /// <summary>Same value as <see cref="Interactive"/>.</summary>
+    User = Interactive,
 }

@@ -10,4 +10,19 @@ public enum ConsentOutcome
     OtpSatisfied = 2,
     AskUser = 3,
     Denied = 4,
+
+    /// <summary>Allowed, with obligations the caller must honour.</summary>
+    AllowedWithObligations = 5,
+
+    /// <summary>The engine runs in <c>OnlyInternal</c> mode and the plugin is not Internal.</summary>
+    BlockedByEngineMode = 6,
+
+    /// <summary>Same value as <see cref="Denied"/>.</summary>
+    Deny = Denied,
+
+    /// <summary>Same value as <see cref="Allowed"/>.</summary>
+    Granted = Allowed,
+
+    /// <summary>Same value as <see cref="AskUser"/>.</summary>
+    NeedsUserApproval = AskUser,
 }

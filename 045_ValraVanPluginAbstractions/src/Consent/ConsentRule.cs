@@ -1,19 +1,5 @@
 namespace ValraVan.Plugin.Abstractions.Consent;
 
-/// <summary>Where a consent rule came from, used to break specificity ties deterministically.</summary>
-public enum ConsentRuleSource
-{
-    /// <summary>Declared in a manifest.</summary>
-    Manifest = 0,
-
-    /// <summary>Declared by a loaded plugin itself.</summary>
-    PluginDeclared = 1,
-
-    /// <summary>Established at runtime via the consent callback and persisted back to the
-    /// provider.</summary>
-    UserGranted = 2,
-}
-
 /// <summary>
 /// An effective consent rule. <c>Plugin</c>/<c>Capability</c>/<c>Operation</c>/<c>OperationString</c>
 /// are optional match selectors — <c>null</c> in any field means "don't match by this field". Rules

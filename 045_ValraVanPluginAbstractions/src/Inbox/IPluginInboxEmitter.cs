@@ -34,17 +34,3 @@ public interface IPluginInboxEmitter
         PluginInboxDraft item,
         CancellationToken ct = default);
 }
-
-/// <summary>
-/// Declared kind of an inbox field.
-/// </summary>
-public enum InboxFieldKind
-{
-    /// <summary>
-    /// A declared kind for an inbox field.
-    /// </summary>
-    Text,
-    Number,
-    Flag,
-    Timestamp
-}

@@ -22,5 +22,17 @@ public enum InboxFieldKind
     /// App-supplied predicate grammar for fields only the plugin vocabulary understands,
     /// such as a receipt defaulting to the selected tile's archived sender.
     /// </summary>
-    Custom
+    Custom,
+
+    /// <summary>Declared value kinds of a field.</summary>
+    Text,
+    Number,
+    Flag,
+    Timestamp,
+
+    /// <summary>A pick from suggested options (the inbox's own fields).</summary>
+    Choice,
+
+    /// <summary>A value list the plugin enumerates; <c>Values</c> may be empty (open list).</summary>
+    Enumerable
 }

@@ -16,4 +16,13 @@ public enum TrustLevel
 
     /// <summary>Site admin plugin.</summary>
     System = 3,
+
+    /// <summary>Community plugin; the default given to a synthetic manifest.</summary>
+    Community = 4,
+
+    /// <summary>First-party plugin; consent auto-granted when no rule matches.</summary>
+    Internal = 5,
+
+    /// <summary>Third-party plugin; consent denied when no rule matches.</summary>
+    External = 6,
 }

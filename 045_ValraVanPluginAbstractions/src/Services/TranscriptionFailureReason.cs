@@ -10,4 +10,14 @@ public enum TranscriptionFailureReason
     AudioEmpty = 2,
     TranscriberError = 3,
     PayloadTooLarge = 4,
+    UnsupportedFormat = 5,
+
+    NoDriverConfigured = NoTranscriberAvailable,
+    NoDriverAvailable = NoTranscriberAvailable,
+    DurationTooLong = AudioTooLong,
+    TooLong = AudioTooLong,
+    EmptyTranscript = AudioEmpty,
+    BytesTooLarge = PayloadTooLarge,
+    TooLargeForDriver = PayloadTooLarge,
+    DriverFailed = TranscriberError,
 }

@@ -1,5 +1,3 @@
-using ValraVan.Domain.Meetings;
-
 namespace ValraVan.Plugin.Abstractions.Services;
 
 /// <summary>

@@ -10,4 +10,7 @@ public enum PageState
     NeedsConsent,
     RoleBlocked,
     Unhealthy,
+
+    /// <summary>Same value as <see cref="Ready"/>.</summary>
+    Visible = Ready,
 }

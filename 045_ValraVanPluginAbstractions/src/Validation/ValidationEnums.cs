@@ -14,7 +14,26 @@ public enum ValidationEnforcementPoint { Editor, Gate, Projection }
 /// <summary>
 /// Value type a context entry holds.
 /// </summary>
-public enum ValidationContextType { Text, Number, Boolean, Date }
+public enum ValidationContextType
+{
+    Text,
+    Number,
+    Boolean,
+    Date,
+    Decimal = Number,
+    Bool = Boolean,
+    DateTime = Date,
+}
 
-/// <summary>Whether a validation target addresses an attribute (by name) or a document field (by property path).</summary>
-public enum ValidationTargetKind { Attribute, Field }
+/// <summary>Whether a validation target addresses an attribute (by name) or a document field (by property path).
+/// Numbers follow position, so append new members at the end.</summary>
+public enum ValidationTargetKind
+{
+    Attribute,
+    Field,
+    ToolInvocation,
+    JobDefinition,
+    JobInstance,
+    UserAction,
+    AgentMessage,
+}

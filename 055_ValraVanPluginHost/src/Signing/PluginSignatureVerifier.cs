@@ -108,7 +108,7 @@ public sealed class PluginSignatureVerifier : IPluginSignatureVerifier, IDisposa
         {
             return new SignatureVerificationResult(
                 SignatureVerificationStatus.NoTrustedKeys,
-                SignerKeyId: null,
+                MatchedKeyId: null,
                 $"No trusted publisher keys are configured; signature verification is disabled.");
         }
 
@@ -116,7 +116,7 @@ public sealed class PluginSignatureVerifier : IPluginSignatureVerifier, IDisposa
         {
             return new SignatureVerificationResult(
                 SignatureVerificationStatus.Missing,
-                SignerKeyId: null,
+                MatchedKeyId: null,
                 "Manifest has no `signature` field.");
         }
 
@@ -129,7 +129,7 @@ public sealed class PluginSignatureVerifier : IPluginSignatureVerifier, IDisposa
         {
             return new SignatureVerificationResult(
                 SignatureVerificationStatus.VerifierError,
-                SignerKeyId: null,
+                MatchedKeyId: null,
                 $"Signature is not valid base64: {ex.Message}");
         }
 
@@ -165,7 +165,7 @@ public sealed class PluginSignatureVerifier : IPluginSignatureVerifier, IDisposa
         // Reached when every key returned false or threw.
         return new SignatureVerificationResult(
             SignatureVerificationStatus.InvalidSignature,
-            SignerKeyId: null,
+            MatchedKeyId: null,
             $"Signature did not verify against any of the {_keys.Count} configured trusted keys.");
     }
 

@@ -22,7 +22,8 @@ public static class EfCoreBuilderExtensions
         this StorageBuilder builder,
         Action<DbContextOptionsBuilder> configure) where TContext : DbContext
     {
-        builder.Services.AddDbContext<TContext>(configure);
+        // Singleton options, so the singleton factory below can use them too.
+        builder.Services.AddDbContext<TContext>(configure, ServiceLifetime.Scoped, ServiceLifetime.Singleton);
         builder.Services.AddDbContextFactory<TContext>(configure);
         // Registering the concrete context as DbContext lets services that take the base type
         // share the scoped instance.

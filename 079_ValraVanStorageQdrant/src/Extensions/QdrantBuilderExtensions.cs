@@ -36,7 +36,7 @@ public static class QdrantBuilderExtensions
             return new QdrantClient(
                 host,
                 port,
-                useHttps: options.UseHttps,
+                https: options.UseHttps,
                 apiKey: options.ApiKey,
                 grpcTimeout: TimeSpan.FromSeconds(30),
                 loggerFactory: loggerFactory);

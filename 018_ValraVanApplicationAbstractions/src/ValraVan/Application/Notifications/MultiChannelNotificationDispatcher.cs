@@ -1,5 +1,4 @@
 using ValraVan.Application.Abstractions.Inbox.Escalation;
-using ValraVan.Domain.Sensitivity;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using ValraVan.Application.Abstractions.Localization;

@@ -1,4 +1,3 @@
 using System.Threading.Channels;
-using ValraVan.Persistence;
 
 namespace ValraVan.Inbox.Contracts;

@@ -1,3 +1,1 @@
-using ValraVan.Persistence;
-
 namespace ValraVan.Inbox.Contracts;
