@@ -43,6 +43,9 @@ public sealed class Result<T> : Result
 
     public static new Result<T> Failure(Error error) => new(false, default, error);
 
+    /// <summary>A value converts to a success result.</summary>
+    public static implicit operator Result<T>(T value) => Success(value);
+
     /// <summary>Failure from a message and a code (see <see cref="ResultErrorCodes"/>).</summary>
     public static Result<T> Failure(string message, string code) => Failure(new Error(code, message));
 

@@ -113,16 +113,16 @@ public sealed class WorkflowBackedLifecycleEngine : ILifecycleEnginePort
             // The case starts at the state just used to pick the transition, so the advance runs
             // from the same state the legality check saw.
             existing = WorkflowInstance.Start(
-                id: id,
+                caseId: id,
                 definitionKey: definition.Key,
-                definitionVersion: definition.Version,
-                subject: new Dictionary<string, string>(StringComparer.Ordinal)
+                version: definition.Version,
+                participants: new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["subject"] = $"{entity.EntityType}:{entity.EntityId}",
                 },
-                markingNodeId: caseState,
-                variables: new Dictionary<string, string>(StringComparer.Ordinal),
-                businessKey: null);
+                initialNode: caseState,
+                startInput: new Dictionary<string, string>(StringComparer.Ordinal),
+                definitionScope: null);
 
             try
             {

@@ -29,6 +29,13 @@ public sealed class GitHubPlugin : PluginBase
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly GitHubPluginOptions _options;
 
+    public GitHubPlugin(IHttpClientFactory httpClientFactory, IOptions<GitHubPluginOptions> options)
+        : base("github", "GitHub issues, pull requests, repositories and code search", "2.0.0")
+    {
+        _httpClientFactory = httpClientFactory;
+        _options = options.Value;
+    }
+
     private static readonly HashSet<string> s_validSearchTypes = new(StringComparer.OrdinalIgnoreCase)
         { "issues", "repositories", "code", "commits", "topics", "users" };
 

@@ -24,6 +24,14 @@ public sealed class GoogleDrivePlugin : PluginBase
     /// </summary>
     private const int MaxContentDownloadBytes = 5 * 1024 * 1024;
 
+    public GoogleDrivePlugin(IHttpClientFactory httpClientFactory, IOptions<GoogleDrivePluginOptions> options, ILogger<GoogleDrivePlugin> logger)
+        : base("gdrive", "Google Drive search, read, list and export via the Drive v3 API", "1.0.0")
+    {
+        _httpClientFactory = httpClientFactory;
+        _options = options.Value;
+        _logger = logger;
+    }
+
     /// <summary>
     /// "read_content", "folder_list" and "export" have no operation of their own. They are reached
     /// only through the "action" parameter.

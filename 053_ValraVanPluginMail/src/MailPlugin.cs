@@ -24,6 +24,15 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
     private readonly MailPluginOptions _options;
     private readonly ILogger<MailPlugin> _logger;
 
+    public MailPlugin(IHttpClientFactory httpClientFactory, IOptions<MailPluginOptions> options, ILogger<MailPlugin> logger)
+        : base("mail", "Mail — search, read, list, draft and send email via Microsoft Graph and Gmail", "0.1.0",
+            knowledgeStore: null, logger: logger)
+    {
+        _httpClientFactory = httpClientFactory;
+        _options = options.Value;
+        _logger = logger;
+    }
+
     /// <summary>
     /// Discover and Read map to search and read in ResolveAction, and Execute maps to list unless
     /// an action is given.

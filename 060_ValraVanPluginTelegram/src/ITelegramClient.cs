@@ -31,14 +31,15 @@ public interface ITelegramClient
         string botToken, long? offset, int timeoutSeconds, CancellationToken ct = default);
 
     /// <summary>
-    /// This overload takes no parse mode, so the text is sent as plain text.
+    /// This overload sends <see cref="TelegramParseModes.MarkdownV2"/>, so the text must already be
+    /// escaped (<see cref="TelegramMarkdown.EscapeV2"/>).
     /// </summary>
     Task<bool> SendMessageWithTokenAsync(string botToken, long chatId, string text, CancellationToken ct = default);
 
     /// <summary>Plain-text send with an explicit Bot API <c>parse_mode</c>. Pass
     /// <see cref="TelegramParseModes.MarkdownV2"/> for inline links — without that mode the
     /// Telegram client renders <c>[label](url)</c> as literal characters and the link is dead.
-    /// Pass <c>null</c> to fall through to the plain-text default.</summary>
+    /// Pass <c>null</c> to send plain text.</summary>
     Task<bool> SendMessageWithTokenAsync(
         string botToken,
         long chatId,
@@ -48,7 +49,7 @@ public interface ITelegramClient
 
     /// <summary>Send that returns the sent message's <c>message_id</c>, for callers that save the id.</summary>
     Task<long?> SendMessageReturningIdAsync(
-        string botToken, long chatId, string text, string? parseMode, CancellationToken ct = default);
+        string botToken, long chatId, string text, string? parseMode = null, CancellationToken ct = default);
 
     /// <summary><see cref="SendMessageReturningIdAsync"/> with a pick-list keyboard attached —
     /// the focus_pick picker (#53).</summary>
@@ -63,7 +64,7 @@ public interface ITelegramClient
         CancellationToken ct = default);
 
     /// <summary>Send a message with an inline keyboard. <paramref name="keyboard"/> is a list of
-    /// rows; each row a list of <see cref="InlineButton"/>, encoded to the
+    /// rows; each row a list of <see cref="InlineKeyboardButton"/>, encoded to the
     /// Bot API's <c>reply_markup</c> shape.</summary>
     Task<bool> SendMessageWithKeyboardAsync(
         string botToken,

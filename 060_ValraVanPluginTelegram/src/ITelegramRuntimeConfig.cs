@@ -32,12 +32,3 @@ public enum TelegramResolveStatus
     /// <summary>No Telegram connection configured for this user.</summary>
     NotConfigured,
 }
-
-/// <summary>Inbound transport: provider pushes to our webhook, api long-polls Bot API.</summary>
-public enum TelegramTransport
-{
-    /// <summary>Provider POSTs to our webhook endpoint.</summary>
-    Webhook,
-    /// <summary>api polls <c>getUpdates</c> outbound.</summary>
-    Polling
-}

@@ -353,7 +353,7 @@ public sealed class TelegramFocusCommand
         return rest.Trim();
     }
 
-    private static FocusCommandResult Say(string plain) => new(Escape(plain));
+    private static FocusCommandResult Say(string plain) => new(Escape(plain), Array.Empty<string>());
 
     /// <summary>
     /// Escape prose for <c>ParseMode.MarkdownV2</c>.

@@ -64,7 +64,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
                 prompt.UserId, prompt.TenantId, prompt.InboxItemId);
             return;
         }
-        var cfg = await _runtime.GetForUserAsync(prompt.UserId, prompt.TenantId, chainName: "", ct);
+        var cfg = await _runtime.GetForUserAsync(prompt.UserId, prompt.TenantId, email: "", ct);
         if (!cfg.IsConfigured) return;
 
         // DispatchFailed wins over tier, so a failed escalation still shows the dispatch-failure
@@ -90,6 +90,15 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
         if (!ok) _logger.LogWarning("Heartbeat prompt delivery failed for inbox {Item} → chat {Chat}", prompt.InboxItemId, binding.ChatId);
     }
 
+    /// <summary>The tenant's users with a bound chat — the receivers of a tenant-wide prompt.</summary>
+    public async Task<IReadOnlyList<string>> ListSubscribedUsersAsync(string tenantId, CancellationToken ct = default)
+    {
+        var users = new List<string>();
+        await foreach (var b in _bindings.GetByTenantAsync(tenantId, ct))
+            if (!users.Contains(b.UserId, StringComparer.Ordinal)) users.Add(b.UserId);
+        return users;
+    }
+
     // ── Bridge dispatch (IUserAgentDispatcher) ──────────────────────────────────
 
     public async Task<UserDispatchResult> DispatchAsync(UserDispatchRequest req, CancellationToken ct = default)
@@ -104,16 +113,13 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
             var focusScope = ScopeContext.FromAuthenticated(
                 userId: req.UserId,
                 tenantId: req.TenantId,
-                componentScope: null,
-                locale: null,
-                channel: ValraVan.Plugin.Abstractions.Consent.CallerChannel.Heartbeat,
-                channelAddress: null);
+                callerChannel: ValraVan.Plugin.Abstractions.Consent.CallerChannel.Heartbeat);
             var focus = await _channelFocus.ResolveAsync(focusScope, TelegramChannel.For(binding.ChatId), ct);
             // The millisecond suffix makes each dispatch of the same item a new conversation, e.g.
             // "hb:<id>:1700000000000" and a later tap get separate ids.
             var conversation = $"hb:{req.InboxItemId:N}:{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
-            await _bridge.SendPromptAsync(req.AgentId, req.Prompt, thermostatProfile: focus,
-                conversationId: conversation, replyToAddress: replyTo, ct: ct);
+            await _bridge.SendPromptAsync(req.AgentId, req.Prompt, focusKey: focus,
+                requestId: conversation, replyTo: replyTo, ct: ct);
             return UserDispatchResult.Succeeded();
         }
         catch (OperationCanceledException) { throw; }
@@ -147,7 +153,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
             await SendPlainAsync(binding, chatId, "Couldn't find that item — it may have been resolved already.", ct);
             return;
         }
-        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, chainName: "", ct);
+        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, email: "", ct);
         if (!cfg.IsConfigured) return;
 
         // Unknown verbs fall through with no reply.
@@ -201,7 +207,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
         }
         var pinned = await _agents.GetAsync(pinAgentId, ct);
         // A pinned agent that is not Available is rejected rather than replaced by another agent.
-        if (pinned is null || pinned.Status != AgentStatus.Available)
+        if (pinned is null || pinned.Status != AgentStatus.Online)
         {
             await SendPlainAsync(binding, chatId,
                 $"Pinned agent {pinAgentId} is offline. Bring it online and tap Run again.", ct);
@@ -249,13 +255,13 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
     private async Task HandleShowAsync(InboxItem item, TelegramBinding binding, long chatId, CancellationToken ct)
     {
         // Reply with the item's own summary.
-        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, chainName: "", ct);
+        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, email: "", ct);
         var sb = new StringBuilder(800);
         sb.Append(item.Title).Append('\n');
         sb.Append("Source: ").Append(item.Source ?? "system").Append("\n\n");
         // Summary is capped at 1500 characters plus an ellipsis.
         sb.Append(string.IsNullOrEmpty(item.Summary) ? "(no summary recorded)" : Truncate(item.Summary, 1500));
-        await _client.SendMessageWithTokenAsync(cfg.BotToken, chatId, sb.ToString(), ct: ct);
+        await _client.SendMessageWithTokenAsync(cfg.BotToken, chatId, sb.ToString(), parseMode: null, ct: ct);
     }
 
     /// <summary>Build the dispatch prompt from an inbox item so the agent receives the item's
@@ -277,9 +283,9 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
     private async Task SendPlainAsync(TelegramBinding binding, long chatId, string text, CancellationToken ct)
     {
         // Config is re-read per message, so every reply uses the user's current bot token.
-        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, chainName: "", ct);
+        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, email: "", ct);
         if (!cfg.IsConfigured) return;
-        await _client.SendMessageWithTokenAsync(cfg.BotToken, chatId, text, ct: ct);
+        await _client.SendMessageWithTokenAsync(cfg.BotToken, chatId, text, parseMode: null, ct: ct);
     }
 
     // ── Verbs ───────────────────────────────────────────────────────────────────
@@ -334,7 +340,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
     {
         var agent = await _agents.GetAsync(agentId, ct);
         if (agent is null) return $"📌 Pinned: {agentId} (not found in registry — repin in /fleet)";
-        var statusStr = agent.Status == AgentStatus.Available ? "online" : "offline";
+        var statusStr = agent.Status == AgentStatus.Online ? "online" : "offline";
         return $"📌 Pinned: {agent.FriendlyName ?? agent.Name} ({agent.Kind}, {statusStr})";
     }
 
@@ -343,7 +349,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
         var scope = new ScopeContext { TenantId = binding.TenantId, UserId = binding.UserId };
         // Only deferred items; the outstanding snapshot passes a null filter instead.
         var items = await _inbox.ListAsync(scope, new InboxFilter { Status = "deferred" }, ct);
-        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, chainName: "", ct);
+        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, email: "", ct);
         if (!cfg.IsConfigured) return;
         if (items.Count == 0)
         {
@@ -387,7 +393,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
     {
         var scope = new ScopeContext { TenantId = binding.TenantId, UserId = binding.UserId };
         var items = await _inbox.ListAsync(scope, null, ct);
-        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, chainName: "", ct);
+        var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, email: "", ct);
         if (!cfg.IsConfigured) return;
         if (items.Count == 0)
         {

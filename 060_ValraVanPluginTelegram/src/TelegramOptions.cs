@@ -3,10 +3,13 @@ using ValraVan.Plugin.Abstractions;
 
 namespace ValraVan.Plugin.Telegram;
 
+/// <summary>Inbound transport: provider pushes to our webhook, api long-polls Bot API.</summary>
 public enum TelegramTransport
 {
     Disabled,
+    /// <summary>api polls <c>getUpdates</c> outbound.</summary>
     Polling,
+    /// <summary>Provider POSTs to our webhook endpoint.</summary>
     Webhook
 }
 
@@ -19,6 +22,8 @@ public sealed class TelegramOptions
     public string BotUsername { get; set; } = "";
     public string WebhookUrl { get; set; } = "";
     public string WebhookSecret { get; set; } = "";
+    /// <summary>Bot API base URL; every call goes to <c>{ApiBaseUrl}/bot{token}/{method}</c>.</summary>
+    public string ApiBaseUrl { get; set; } = "https://api.telegram.org";
 }
 
 /// <summary>

@@ -136,7 +136,7 @@ public sealed class TelegramProgressRelay : BackgroundService
         if (existing is { } messageId)
         {
             // Plain text (mode null), so tool names in the line need no Markdown escaping.
-            await client.EditMessageTextAsync(cfg.BotToken, chatId, messageId, line, mode: null, ct);
+            await client.EditMessageTextAsync(cfg.BotToken, chatId, messageId, line, parseMode: null, ct);
             return;
         }
 
@@ -144,7 +144,7 @@ public sealed class TelegramProgressRelay : BackgroundService
         // progress message and record it so this and the other replicas edit
         // rather than stack another message. The Redis key appears only then,
         // so a reader that finds it may treat the status as live.
-        var sent = await client.SendMessageReturningIdAsync(cfg.BotToken, chatId, line, mode: null, ct);
+        var sent = await client.SendMessageReturningIdAsync(cfg.BotToken, chatId, line, parseMode: null, ct);
         // A failed send leaves no message key, so the next rendered event tries to open a message
         // again.
         if (sent is { } openedMessageId)

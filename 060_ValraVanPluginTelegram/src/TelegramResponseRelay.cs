@@ -170,7 +170,7 @@ public sealed class TelegramResponseRelay : BackgroundService
                 var line = TelegramProgressLine.Finished(succeeded, toolCount);
 
                 var client = scope.ServiceProvider.GetRequiredService<ITelegramClient>();
-                await client.EditMessageTextAsync(botToken, chatId, id, line, mode: null, ct);
+                await client.EditMessageTextAsync(botToken, chatId, id, line, parseMode: null, ct);
             }
 
             // Cleared even when no message id was found, so counter and gate keys from events that

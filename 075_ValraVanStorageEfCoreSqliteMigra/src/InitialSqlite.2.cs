@@ -5,8 +5,11 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace ValraVan.Storage.EfCore.Sqlite.Migrations
 {
-    /// <inheritdoc />
-    public partial class InitialSqlite : Migration
+    /// <summary>
+    /// Alters ORegs and Views, tables no ValraVan schema holds; it has no DbContext or Migration
+    /// attribute, so EF never runs it (it once stood as InitialSqlite's Up).
+    /// </summary>
+    public partial class ViewRowColumns : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

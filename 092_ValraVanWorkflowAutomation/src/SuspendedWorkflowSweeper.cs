@@ -22,13 +22,13 @@ using Microsoft.Extensions.Logging;
 /// Per suspension:
 /// - <b>Timer expiry</b> - a TIMER-triggered suspension carries
 ///   <see cref="SuspensionRecord.ExpiresAt"/>; once due it is resumed
-///   with <see cref="ResumeDecision.TimerFired"/> so the engine
-///   follows the <c>Fire=Timer</c> route. Checked FIRST (an overdue
+///   with <see cref="ResumeDecision.Expired"/> so the engine
+///   follows the expiry route. Checked FIRST (an overdue
 ///   timer needs no child/approval lookup).
 /// - <b>Call activity</b> - when the suspension carries a child
 ///   <c>CaseId</c> that has reached a terminal child status, the
-///   parent resumes with the matching decision (Advance on
-///   <c>Completed</c>, Fail on <c>Failed</c>).
+///   parent resumes with the matching decision (Approved on
+///   <c>Completed</c>, Denied on <c>Failed</c>).
 /// - <b>Approval / signal</b> - falls back to the approval-request
 ///   status (Approved/TimedOut/Rejected) as before.
 ///
@@ -65,7 +65,7 @@ public sealed class SuspendedWorkflowSweeper(
                 if (sus.ExpiresAt is { } expiresAt && clock.GetUtcNow() >= expiresAt)
                 {
                     var timerAdvance = await engine
-                        .ResumeAsync(sus.RequestId, ResumeDecision.TimerFired, ct)
+                        .ResumeAsync(sus.RequestId, ResumeDecision.Expired, ct)
                         .ConfigureAwait(false);
                     // A resume counts when the case moved on or suspended again on a later step;
                     // any other outcome is left uncounted.
@@ -97,8 +97,8 @@ public sealed class SuspendedWorkflowSweeper(
                     // and the parent keeps waiting.
                     var childDecision = child.Summary.Status switch
                     {
-                        WorkflowStatus.Completed => ResumeDecision.Advance,
-                        WorkflowStatus.Failed => ResumeDecision.Fail,
+                        WorkflowStatus.Completed => ResumeDecision.Approved,
+                        WorkflowStatus.Failed => ResumeDecision.Denied,
                         _ => (ResumeDecision?)null, // child still running
                     };
                     if (childDecision is not { } d)
@@ -124,13 +124,13 @@ public sealed class SuspendedWorkflowSweeper(
                     continue;
                 }
 
-                // TimedOut maps to TimerFired, so an approval that timed out takes the same route
+                // TimedOut maps to Expired, so an approval that timed out takes the same route
                 // as an expired timer.
                 var decision = request.Status switch
                 {
-                    ApprovalStatus.Approved => ResumeDecision.Advance,
-                    ApprovalStatus.TimedOut => ResumeDecision.TimerFired,
-                    ApprovalStatus.Rejected => ResumeDecision.Fail,
+                    ApprovalStatus.Approved => ResumeDecision.Approved,
+                    ApprovalStatus.TimedOut => ResumeDecision.Expired,
+                    ApprovalStatus.Rejected => ResumeDecision.Denied,
                     _ => (ResumeDecision?)null,
                 };
                 if (decision is not { } approvalDecision)

@@ -44,7 +44,7 @@ public sealed class WorkflowResumeBusSubscriber : BackgroundService
             case "approved":
                 return ResumeDecision.Approved;
             case "expired":
-                return ResumeDecision.TimedOut;
+                return ResumeDecision.Denied;
             default:
                 return ResumeDecision.Denied;
         }

@@ -14,19 +14,19 @@ public sealed class CoreActionProvider : IActionProvider
     /// </summary>
     public ActionProviderRank Rank => ActionProviderRank.Core;
 
-    /// <summary>One POCO per <c>core:*</c> id. SchemaHash null (static, no ParameterSchema to fold in).</summary>
+    /// <summary>One POCO per <c>core:*</c> id. No input schema (static, no ParameterSchema to fold in).</summary>
     public IReadOnlyList<ActionDescriptor> Provide() =>
         new[]
         {
-            new ActionDescriptor("core:set-field", ActionBinding.Table, ActionIntent.Mutation,
-                Destructive: true, Idempotent: true, CostClass: ActionCostClass.Cheap,
-                Notifies: null, SchemaHash: null, Title: "Set Field",
+            new ActionDescriptor("core:set-field", ActionBinding.SetField, ActionIntent.Mutate,
+                Destructive: true, Idempotent: true, CostClass: ActionCostClass.Trivial,
+                Notifies: null, InputSchema: null, Title: "Set Field",
                 Description: "Set a field on the governed entity via its lifecycle adapter."),
-            new ActionDescriptor("core:webhook", ActionBinding.Stateless, ActionIntent.External,
+            new ActionDescriptor("core:webhook", ActionBinding.Webhook, ActionIntent.Notify,
                 // NOT idempotent: a webhook POST that TIMES OUT may have been delivered before the
                 // timeout — replaying it is not a no-op.
-                Destructive: true, Idempotent: false, CostClass: ActionCostClass.Cheap,
-                Notifies: null, SchemaHash: null, Title: "Webhook",
+                Destructive: true, Idempotent: false, CostClass: ActionCostClass.Trivial,
+                Notifies: null, InputSchema: null, Title: "Webhook",
                 Description: "POST/PUT to an external URL via the SSRF-guarded sender."),
         };
 }

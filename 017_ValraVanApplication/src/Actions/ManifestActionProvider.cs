@@ -13,25 +13,23 @@ public sealed class ManifestActionProvider : IActionProvider
 
     public ManifestActionProvider(IPluginManifestOps ops) { this.ops = ops; }
 
-    public ActionProviderRank Rank => ActionProviderRank.ManifestActions;
+    public ActionProviderRank Rank => ActionProviderRank.Manifest;
 
     public IReadOnlyList<ActionDescriptor> Provide()
     {
         List<ActionDescriptor> list = new List<ActionDescriptor>();
 
         // Each installed operation becomes one descriptor with id "kind:id". Two operations
-        // sharing kind and id would produce duplicate ids. They are all marked interactive,
-        // non-mutating and trivial in cost, whatever the operation actually does.
+        // sharing kind and id would produce duplicate ids. They are all marked
+        // non-destructive and trivial in cost, whatever the operation actually does.
         list.AddRange(ops.All().Select(o =>
             new ActionDescriptor(
-                o.Kind + ":" + o.Id,
-                ActionBinding.PluginOperation,
-                ActionIntent.Command,
-                Interactive: true,
-                Mutates: false,
-                Cost: ActionCostClass.Trivial,
-                PluginId: null,
-                Label: o.Kind + " · " + o.Id)));
+                o.Item1 + ":" + o.Item2,
+                ActionBinding.PluginOp,
+                ActionIntent.Mutate,
+                Destructive: false,
+                CostClass: ActionCostClass.Trivial,
+                Title: o.Item1 + " · " + o.Item2)));
         // Convert to ReadOnlyList
         return list.AsReadOnly();
     }

@@ -14,23 +14,21 @@ public sealed class SystemToolActionProvider : IActionProvider
     /// The rank decides how this provider is ordered relative to the plugin and typed-command
     /// providers.
     /// </summary>
-    public ActionProviderRank Rank => ActionProviderRank.SystemCapabilities;
+    public ActionProviderRank Rank => ActionProviderRank.SystemTool;
 
     public IReadOnlyList<ActionDescriptor> Provide()
     {
         List<ActionDescriptor> list = new List<ActionDescriptor>();
         // Ids take the form "sys:tool:op", matching the catalog keys. Intent comes from the
-        // catalog, so Command entries keep their Command class even though Mutates is false here.
+        // catalog, so Mutate entries keep their Mutate class even though Destructive is false here.
         list.AddRange(SystemToolCatalog.Entries.Select(e =>
             new ActionDescriptor(
                 "sys:" + e.Tool + ":" + e.Op,
-                ActionBinding.SystemTool,
+                ActionBinding.Dispatch,
                 e.Intent,
-                Interactive: false,
-                Mutates: false,
-                Cost: ActionCostClass.Trivial,
-                PluginId: null,
-                Label: e.Tool + " · " + e.Op)));
+                Destructive: false,
+                CostClass: ActionCostClass.Trivial,
+                Title: e.Tool + " · " + e.Op)));
 
         return list.AsReadOnly();
     }

@@ -12,7 +12,7 @@ public sealed class TypedCommandActionProvider : IActionProvider
 
     public TypedCommandActionProvider(IPluginActionSource source) { this.source = source; }
 
-    public ActionProviderRank Rank => ActionProviderRank.TypedCommands;
+    public ActionProviderRank Rank => ActionProviderRank.TypedCommand;
 
     public IReadOnlyList<ActionDescriptor> Provide()
     {

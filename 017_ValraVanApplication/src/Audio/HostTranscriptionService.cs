@@ -61,10 +61,10 @@ public sealed class HostTranscriptionService : ITranscriptionService
             var result = await _driver.TranscribeAsync(
                 request.AudioBytes,
                 new ValraVan.AI.Audio.TranscriptionOptions(
-                    LanguageHint: request.LanguageHint,
+                    Language: request.LanguageHint,
                     Prompt: request.Prompt,
                     ResponseFormat: null,
-                    ContentType: request.SourceContentType),
+                    SourceContentType: request.SourceContentType),
                 ct).ConfigureAwait(false);
 
             // An empty or whitespace-only transcript counts as UnsupportedFormat, never as a
@@ -76,10 +76,10 @@ public sealed class HostTranscriptionService : ITranscriptionService
 
             return new TranscriptionOutcome(
                 Success: true,
-                Text: result.Text.Trim(),
+                Transcript: result.Text.Trim(),
                 FailureReason: null,
                 Model: result.Model,
-                Language: result.Language,
+                DetectedLanguage: result.Language,
                 DurationSeconds: result.DurationSeconds);
         }
         catch (Exception ex)
@@ -97,8 +97,8 @@ public sealed class HostTranscriptionService : ITranscriptionService
     /// FailureReason rather than those fields.
     /// </summary>
     private static TranscriptionOutcome Fail(TranscriptionFailureReason reason) => new(
-        Success: false, Text: null, FailureReason: reason,
-        Model: null, Language: null, DurationSeconds: null);
+        Success: false, Transcript: null, FailureReason: reason,
+        Model: null, DetectedLanguage: null, DurationSeconds: null);
 }
 
 /// <summary>Host-side knobs for audio transcription.</summary>

@@ -246,12 +246,11 @@ public sealed class AggregateFocusMemoryStore : IFocusMemoryStore
                 }
 
                 // Without a producer the new focus is created as "system". The focus key is used
-                // as both its id and its name.
+                // as both its key and its text.
                 focus = Domain.Aggregates.Focus.Create(
-                    id: focusKey,
-                    name: focusKey,
-                    createdBy: string.IsNullOrWhiteSpace(producedBy) ? "system" : producedBy!,
-                    description: null);
+                    focusKey: focusKey,
+                    focusText: focusKey,
+                    agentId: string.IsNullOrWhiteSpace(producedBy) ? "system" : producedBy!);
             }
 
             // The mutation runs again on every attempt, so it has to give the right result when

@@ -144,7 +144,7 @@ public sealed class HeartbeatChatOrchestrator : BackgroundService
             .GetAsync(evt.TenantId, evt.UserId, ct)
             .ConfigureAwait(false);
 
-        // Stays false for a missing pin, a missing card, or any status but Running, which all lead
+        // Stays false for a missing pin, a missing card, or any status but Online, which all lead
         // to the confirm prompt.
         var canAutoDispatch = false;
 
@@ -154,11 +154,11 @@ public sealed class HeartbeatChatOrchestrator : BackgroundService
 
         if (isAutoTriageTier)
         {
-            // Probe presence: the pinned agent must be in Running status.
+            // Probe presence: the pinned agent must be Online.
             if (!string.IsNullOrEmpty(pinAgentId))
             {
                 var card = await registry.GetAsync(pinAgentId, ct).ConfigureAwait(false);
-                canAutoDispatch = card is not null && card.Status is AgentStatus.Running;
+                canAutoDispatch = card is not null && card.Status is AgentStatus.Online;
             }
         }
 

@@ -154,13 +154,13 @@ public sealed class HeartbeatSynthesisWriteBackService : BackgroundService
                 tenantId: tenantId,
                 aggregateId: aggregate.Id,
                 aggregateKey: aggregateKey,
-                pluginName: "heartbeat",
-                activityType: "agent_synthesis",
+                source: "heartbeat",
+                action: "agent_synthesis",
                 actor: string.IsNullOrEmpty(evt.AgentId) ? "agent" : evt.AgentId,
-                originLifecycleHash: null,
-                emittedAt: evt.CompletedAtUtc,
-                sequence: aggregate.Lifecycle.LifecycleSequence + 1,
-                payloadJson: payload,
+                actorUserId: null,
+                at: evt.CompletedAtUtc,
+                lifecycleSequence: aggregate.Lifecycle.LifecycleSequence + 1,
+                detailsJson: payload,
                 ct: ct).ConfigureAwait(false);
 
             _logger.LogInformation(

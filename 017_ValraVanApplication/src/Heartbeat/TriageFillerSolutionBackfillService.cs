@@ -57,7 +57,7 @@ public sealed class TriageFillerSolutionBackfillService : BackgroundService
             _logger.LogInformation(
                 "Triage filler-solution backfill done — scanned {Scanned}, cleared {Cleared} twin footprints",
                 result.Scanned,
-                result.Backfilled);
+                result.Cleared);
         }
         catch (OperationCanceledException)
         {
@@ -109,7 +109,7 @@ public sealed class TriageFillerSolutionBackfillService : BackgroundService
                             ct,
                             4,
                             logger: logger,
-                            context: $"Experience {experience.Id} filler-clear").ConfigureAwait(false))
+                            subject: $"Experience {experience.Id} filler-clear").ConfigureAwait(false))
                         continue;
                 }
                 catch (ValraVan.Storage.Abstractions.ConcurrencyException ex)
@@ -153,7 +153,7 @@ public sealed class TriageFillerSolutionBackfillService : BackgroundService
             experience.Problem,
             stripSolution ? string.Empty : experience.Solution,
             stripOutcome ? string.Empty : experience.Outcome,
-            contextReferences: null);
+            eventNarrative: null);
         return true;
     }
 

@@ -1,4 +1,3 @@
-using ValraVan.Application.Cqrs;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Abstractions.Inbox;
 

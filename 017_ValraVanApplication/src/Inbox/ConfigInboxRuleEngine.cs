@@ -9,7 +9,7 @@ namespace ValraVan.Application.Inbox;
 /// <summary>
 /// D4: compiled regex rules from <see cref="InboxRulesOptions"/>, matched in declaration order against
 /// <c>Title + ' ' + Summary</c> filtered by Source / ContentType. D4.1 merges tenant DB rules
-/// (<see cref="InboxRuleType.Correlation"/> and <see cref="InboxRuleType.Category"/>) ahead of config rules.
+/// (<see cref="InboxRuleType.Correlation"/> and <see cref="InboxRuleType.CategoryMark"/>) ahead of config rules.
 /// Safe-by-default: each rule is only consulted when the adapter didn't set the field. No config rules
 /// and no DB rules → a pure no-op. DB rules are loaded per tenant from
 /// <see cref="ValraVan.Application.Abstractions.Inbox.IInboxRuleStore"/> (short TTL cache; optional).
@@ -18,7 +18,7 @@ public sealed class ConfigInboxRuleEngine : IInboxRuleEngine
 {
     /// <summary>
     /// Rule compiled from either source. Null Sources or ContentTypes means no filter. Template is
-    /// used only by Correlation rules, and Category only by Category rules.
+    /// used only by Correlation rules, and Category only by CategoryMark rules.
     /// </summary>
     private sealed record CompiledRule(string Name, Regex Pattern, IReadOnlyList<string>? Sources,
         IReadOnlyList<string>? ContentTypes, string? Template, InboxRuleType RuleType, string? Category)
@@ -138,7 +138,7 @@ public sealed class ConfigInboxRuleEngine : IInboxRuleEngine
     {
         foreach (var rule in rules)
         {
-            if (rule.RuleType != InboxRuleType.Category) continue;
+            if (rule.RuleType != InboxRuleType.CategoryMark) continue;
             if (string.IsNullOrEmpty(rule.Category)) continue;
             if (!rule.Matches(draft)) continue;
             if (!rule.Pattern.IsMatch(haystack)) continue;
@@ -189,10 +189,10 @@ public sealed class ConfigInboxRuleEngine : IInboxRuleEngine
             if (string.IsNullOrWhiteSpace(r.TitlePattern)) continue;
             var ruleType = ParseRuleType(r.RuleType);
             if (ruleType == InboxRuleType.Correlation && string.IsNullOrWhiteSpace(r.CorrelationTemplate)) continue;
-            if (ruleType == InboxRuleType.Category && string.IsNullOrWhiteSpace(r.Category)) continue;
-            // Discard and Route rows are skipped because this engine only fills category and
+            if (ruleType == InboxRuleType.CategoryMark && string.IsNullOrWhiteSpace(r.Category)) continue;
+            // View and ApprovalGate rows are skipped because this engine only fills category and
             // correlation.
-            if (ruleType is InboxRuleType.Discard or InboxRuleType.Route) continue;
+            if (ruleType is InboxRuleType.View or InboxRuleType.ApprovalGate) continue;
             try
             {
                 // The 50 ms timeout caps each match on a stored pattern. An invalid pattern throws

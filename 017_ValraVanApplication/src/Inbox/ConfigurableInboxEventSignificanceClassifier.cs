@@ -86,10 +86,10 @@ public sealed class ConfigurableInboxEventSignificanceClassifier : IInboxEventSi
     }
 
     /// <summary>
-    /// Parsing ignores case. Null or unrecognised text falls back to Informational.
+    /// Parsing ignores case. Null or unrecognised text falls back to Ignore.
     /// </summary>
     public static InboxEventBehavior ParseBehavior(string? value)
         => Enum.TryParse<InboxEventBehavior>(value, ignoreCase: true, out var b)
             ? b
-            : InboxEventBehavior.Informational;
+            : InboxEventBehavior.Ignore;
 }

@@ -29,12 +29,12 @@ public sealed class ConfiguredInboxIngestActor : IInboxIngestActor
         {
             return Task.FromResult<ScopeContext?>(null);
         }
-        // The service account acts as both requester and authenticated principal, so it is the
-        // only identity the scope carries.
+        // The service account is both the user and the email, so it is the only identity the
+        // scope carries.
         ScopeContext scope = ScopeContext.FromAuthenticated(
-            requestingUserEmail: user,
+            userId: user,
             tenantId: tenantId,
-            authenticatedPrincipal: user);
+            email: user);
         return Task.FromResult<ScopeContext?>(scope);
     }
 }

@@ -29,7 +29,7 @@ public sealed class DefaultInboxEventSignificanceClassifier : IInboxEventSignifi
         // notification-level.
         if (string.IsNullOrWhiteSpace(contentType))
         {
-            return InboxEventBehavior.NotificationOnly;
+            return InboxEventBehavior.Ignore;
         }
 
         // Lowercasing first lets the ordinal token match below ignore case in the event's content
@@ -50,9 +50,9 @@ public sealed class DefaultInboxEventSignificanceClassifier : IInboxEventSignifi
         {
             if (discriminator.Contains(token, StringComparison.Ordinal))
             {
-                return InboxEventBehavior.PushesStatus;
+                return InboxEventBehavior.StartNewOrResurface;
             }
         }
-        return InboxEventBehavior.NotificationOnly;
+        return InboxEventBehavior.Ignore;
     }
 }

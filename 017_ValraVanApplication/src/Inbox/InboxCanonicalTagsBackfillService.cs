@@ -11,6 +11,8 @@ namespace ValraVan.Application.Inbox;
 /// </summary>
 public sealed class InboxCanonicalTagsBackfillService
 {
+    private const int PageSize = 500;
+
     private readonly IInboxService _store;
     private readonly IInboxClassificationService _classification;
     private readonly ILogger<InboxCanonicalTagsBackfillService> _logger;
@@ -31,7 +33,7 @@ public sealed class InboxCanonicalTagsBackfillService
         int tagged = 0;
         int failed = 0;
 
-        await foreach (IReadOnlyList<InboxItem> page in _store.StreamAllForReindexAsync(tenantId, ct).ConfigureAwait(false))
+        await foreach (IReadOnlyList<InboxItem> page in _store.StreamByTenantAsync(tenantId, PageSize, ct).ConfigureAwait(false))
         {
             foreach (InboxItem item in page)
             {
@@ -45,8 +47,8 @@ public sealed class InboxCanonicalTagsBackfillService
                     IReadOnlyList<string> tags = _classification.Classify(item.Source, item.ContentJson);
                     // Empty results leave existing tags untouched and are not counted as tagged.
                     if (tags.Count == 0) continue;
-                    await _store.UpdateCanonicalTagsAsync(
-                        tenantId, item.AggregateKey, tags.ToArray(), ct).ConfigureAwait(false);
+                    await _store.BulkUpdateCanonicalTagsAsync(
+                        [(Guid.Parse(item.Id), tags.ToArray())], ct).ConfigureAwait(false);
                     tagged++;
                 }
                 catch (Exception ex)

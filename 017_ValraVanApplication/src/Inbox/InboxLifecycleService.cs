@@ -294,7 +294,7 @@ public sealed class InboxLifecycleService : IInboxLifecycleService
         "system";
 
     private async Task<InboxAggregate> Require(string key, ScopeContext scope, CancellationToken ct) =>
-        await _resolver.ResolveAsync(key, scope, remoteHint: null, ct).ConfigureAwait(false)
+        await _resolver.ResolveAsync(key, scope, hint: null, ct).ConfigureAwait(false)
         ?? throw new AggregateNotFoundException(key);
 
     private async Task PublishAsync(InboxAggregate agg, ScopeContext scope, InboxLifecycleOrigin origin, CancellationToken ct)
@@ -359,13 +359,13 @@ public sealed class InboxLifecycleService : IInboxLifecycleService
 
             _audit.Log(new ValraVan.Application.Audit.AuditEvent
             {
-                Action       = ValraVan.Application.Audit.AuditAction.Custom,
+                Action       = ValraVan.Application.Audit.AuditAction.Update,
                 Outcome      = ValraVan.Application.Audit.AuditOutcome.Success,
                 ActorId      = ActorReference(scope),
                 ActorType    = origin == InboxLifecycleOrigin.UserCommand
-                    ? ValraVan.Application.Audit.ActorType.Human
+                    ? ValraVan.Application.Audit.ActorType.User
                     : origin is InboxLifecycleOrigin.IngestorRefresh or InboxLifecycleOrigin.IngestorTerminal
-                        ? ValraVan.Application.Audit.ActorType.Service
+                        ? ValraVan.Application.Audit.ActorType.System
                         : ValraVan.Application.Audit.ActorType.Agent,
                 TenantId     = scope.TenantId,
                 ResourceType = "inbox-aggregate",
@@ -510,11 +510,11 @@ public sealed class InboxLifecycleService : IInboxLifecycleService
         Dictionary<string, string> properties) =>
         new(
             AggregateKey: baseEvt.AggregateKey,
-            SourceSlug: baseEvt.Source?.ToLowerInvariant() ?? "",
+            Source: baseEvt.Source?.ToLowerInvariant() ?? "",
             Action: action,
             Origin: origin,
-            LifecycleSequence: (ulong)baseEvt.LifecycleSequence,
+            LifecycleSequence: baseEvt.LifecycleSequence,
             At: baseEvt.At,
-            Scope: scope,
-            RouteProperties: properties);
+            ActorScope: scope,
+            Properties: properties);
 }

@@ -23,18 +23,18 @@ public sealed class InboxOwnFields : IInboxFieldSource
     public IReadOnlyList<InboxFieldDescriptor> Fields { get; } = new[]
     {
         new InboxFieldDescriptor(
-            "status", "Status", InboxFieldKind.Choice,
-            Options: new[] { "pending", "pending_approval", "acknowledged", "reopened", "deferred", "completed", "rejected" }),
+            "status", "Status", InboxFieldKind.Choice, [],
+            new[] { "pending", "pending_approval", "acknowledged", "reopened", "deferred", "completed", "rejected" }),
         new InboxFieldDescriptor(
-            "priority", "Priority", InboxFieldKind.Choice,
-            Options: new[] { "low", "medium", "high", "urgent", "critical", "highest", "blocker" }),
-        new InboxFieldDescriptor("source", "Source", InboxFieldKind.Choice),
-        new InboxFieldDescriptor("content_type", "Content type", InboxFieldKind.Choice),
-        new InboxFieldDescriptor("category", "Category", InboxFieldKind.Choice),
-        new InboxFieldDescriptor("title", "Title", InboxFieldKind.Choice),
-        new InboxFieldDescriptor("summary", "Summary", InboxFieldKind.Choice),
-        new InboxFieldDescriptor("source_url", "Source URL", InboxFieldKind.Choice),
-        new InboxFieldDescriptor("correlation_id", "Thread", InboxFieldKind.Choice),
-        new InboxFieldDescriptor("aggregate_key", "Belongs to", InboxFieldKind.Choice),
+            "priority", "Priority", InboxFieldKind.Choice, [],
+            new[] { "low", "medium", "high", "urgent", "critical", "highest", "blocker" }),
+        new InboxFieldDescriptor("source", "Source", InboxFieldKind.Choice, [], []),
+        new InboxFieldDescriptor("content_type", "Content type", InboxFieldKind.Choice, [], []),
+        new InboxFieldDescriptor("category", "Category", InboxFieldKind.Choice, [], []),
+        new InboxFieldDescriptor("title", "Title", InboxFieldKind.Choice, [], []),
+        new InboxFieldDescriptor("summary", "Summary", InboxFieldKind.Choice, [], []),
+        new InboxFieldDescriptor("source_url", "Source URL", InboxFieldKind.Choice, [], []),
+        new InboxFieldDescriptor("correlation_id", "Thread", InboxFieldKind.Choice, [], []),
+        new InboxFieldDescriptor("aggregate_key", "Belongs to", InboxFieldKind.Choice, [], []),
     };
 }

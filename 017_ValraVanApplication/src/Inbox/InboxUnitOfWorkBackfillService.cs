@@ -79,12 +79,15 @@ public sealed class InboxUnitOfWorkBackfillService : BackgroundService
         IReadOnlyList<IAggregateKeyEnricher> enrichers,
         CancellationToken ct)
     {
-        // ToDictionary throws if two enrichers share a connector name differing only by case, and
+        // ToDictionary throws if two enrichers share a source name differing only by case, and
         // that happens before any row is read.
-        var enricherByConnector = enrichers.ToDictionary(e => e.Connector, StringComparer.OrdinalIgnoreCase);
+        var enricherBySource = enrichers.ToDictionary(e => e.Source, StringComparer.OrdinalIgnoreCase);
 
         int processed = 0, derived = 0, skipped = 0;
-        var batches = store.EnumerateUnitOfWorkBackfillAsync(BatchSize, ct);
+        // Only rows of sources with a registered enricher are read, so an unregistered source's
+        // raw key never becomes a unit of work.
+        var batches = store.StreamMissingUnitOfWorkAsync(enricherBySource.Keys.ToList(), BatchSize, ct)
+            .GetAsyncEnumerator(ct);
         try
         {
             int batch = 0;
@@ -97,6 +100,7 @@ public sealed class InboxUnitOfWorkBackfillService : BackgroundService
                     _logger.LogWarning("InboxUnitOfWorkBackfill: stopped after {MaxBatches} batches (safety cap); rerun to continue", MaxBatches);
                     break;
                 }
+                var updates = new List<(Guid Id, string UnitOfWork)>();
                 foreach (var row in batches.Current)
                 {
                     // Cancellation is checked per row, so a stop request ends the run mid-batch.
@@ -107,29 +111,18 @@ public sealed class InboxUnitOfWorkBackfillService : BackgroundService
                     processed++;
                     try
                     {
-                        var grouped = row.GroupedConnectorTypeId;
-                        // The connector is the text before the first '/', so "abc/def" looks up
-                        // "abc". A value without '/' is used whole.
-                        var slash = grouped.IndexOf('/');
-                        var connector = slash < 0 ? grouped : grouped[..slash];
                         string? key = null;
-                        var source = "none";
-                        if (enricherByConnector.TryGetValue(connector, out var enricher))
+                        if (enricherBySource.TryGetValue(row.Source, out var enricher))
                         {
-                            key = enricher.Enrich(row.BodyJson)?.AggregateKey;
-                            if (key is not null) source = "";
+                            key = enricher.TryDeriveUnitOfWork(row.AggregateKey, row.Title);
                         }
-                        if (key is not null)
+                        if (!string.IsNullOrEmpty(key))
                         {
-                            await store.SetUnitOfWorkIdIfAbsentAsync(row.MessageId, key, source, ct).ConfigureAwait(false);
-                            derived++;
+                            updates.Add((row.Id, key));
                         }
                         else
                         {
-                            // Everything has a UoW: rows no rule/enricher attributes are marked
-                            // explicitly unattributed, never left for a nightly re-evaluation.
-                            await store.SetUnitOfWorkIdIfAbsentAsync(row.MessageId, null,
-                                InboxUnitOfWorkDerivation.SourceUnattributed, ct).ConfigureAwait(false);
+                            // Rows no enricher attributes keep no unit of work.
                             skipped++;
                         }
                     }
@@ -141,12 +134,25 @@ public sealed class InboxUnitOfWorkBackfillService : BackgroundService
                     }
                     catch (Exception ex)
                     {
-                        // Skipped covers both failed rows and rows marked unattributed. The log
+                        // Skipped covers both failed rows and rows left unattributed. The log
                         // line does not tell them apart.
                         skipped++;
                         _logger.LogWarning(ex, "InboxUnitOfWorkBackfill: failed to enrich {MessageId}, skipping",
-                            row.MessageId.Value);
+                            row.Id);
                     }
+                }
+
+                if (updates.Count == 0) continue;
+                try
+                {
+                    await store.BulkUpdateUnitOfWorkAsync(updates, ct).ConfigureAwait(false);
+                    derived += updates.Count;
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A failed batch write is logged and its rows counted as skipped.
+                    skipped += updates.Count;
+                    _logger.LogWarning(ex, "InboxUnitOfWorkBackfill: batch write of {Count} rows failed, skipping", updates.Count);
                 }
             }
         }

@@ -39,9 +39,9 @@ public sealed class CatalogEffectActionResolver : IEffectActionResolver
         // including one added later, falls to the default arm and is reported as an orphan.
         return action.Binding switch
         {
-            ActionBinding.Plugin => EffectResolution.Resolved(EffectDispatch.Plugin),
-            ActionBinding.Dispatch => EffectResolution.Resolved(EffectDispatch.Dispatch),
-            ActionBinding.Definition => EffectResolution.Resolved(EffectDispatch.Definition),
+            ActionBinding.PluginOp => EffectResolution.Resolved(EffectDispatch.PluginOp),
+            ActionBinding.Webhook => EffectResolution.Resolved(EffectDispatch.Webhook),
+            ActionBinding.SetField => EffectResolution.Resolved(EffectDispatch.SetField),
             _ => LogUnexecutable(actionId, action.Binding),
         };
     }

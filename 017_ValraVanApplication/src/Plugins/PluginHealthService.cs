@@ -85,19 +85,19 @@ public sealed class PluginHealthService : IPluginHealthService
                 .Select(slug => BuildOperationHealth(plugin, slug, scopedStats, now))
                 .ToList();
 
-            // Only Down counts here; Yellow or Unknown operations leave the plugin enabled.
-            var anyDegraded = operations.Any(o => o.Status == OperationStatus.Down);
+            // Only Broken counts here; Degraded or Unknown operations leave the plugin healthy.
+            var anyDegraded = operations.Any(o => o.Status == OperationStatus.Broken);
             // A plugin whose load status is anything other than "loaded", compared
             // case-insensitively, is reported disabled even when every operation is healthy.
             var enabled = string.Equals(plugin.LoadStatus, "loaded", StringComparison.OrdinalIgnoreCase) && !anyDegraded;
 
             result.Add(new PluginHealth(
                 Name: plugin.Name,
-                Description: plugin.DisplayName,
+                DisplayName: plugin.DisplayName,
                 Version: plugin.Version,
                 LoadStatus: plugin.LoadStatus,
-                Enabled: enabled,
-                IsConfigured: isConfigured,
+                Healthy: enabled,
+                CredentialsConfigured: isConfigured,
                 Operations: operations,
                 Capabilities: plugin.Capabilities,
                 TrustLevel: plugin.TrustLevel));
@@ -182,7 +182,7 @@ public sealed class PluginHealthService : IPluginHealthService
         var records = new List<InvocationSample>(success + failure);
         // Counters carry only a last timestamp, so every success is stamped at lastSuccessAt and
         // every failure at lastFailureAt. A missing timestamp falls back to now, which places
-        // those samples inside the one-hour Down window.
+        // those samples inside the one-hour Broken window.
         var anchorSuccess = lastSuccess ?? now;
         var anchorFailure = lastFailure ?? now;
         for (var i = 0; i < success; i++)
@@ -201,15 +201,15 @@ public sealed class PluginHealthService : IPluginHealthService
                 : null;
 
         return new OperationHealth(
-            OpId: opSlug,
+            Name: opSlug,
             Status: status,
-            SuccessCount7d: success,
-            FailureCount7d: failure,
+            SuccessCount: success,
+            FailCount: failure,
             LastSuccessAt: lastSuccess,
             LastFailureAt: lastFailure,
             LastError: lastError,
             Example: example,
-            RegistryToolName: registryToolName);
+            McpToolName: registryToolName);
     }
 
     private static int ParseInt(Dictionary<string, string> stats, string key)

@@ -13,11 +13,11 @@ public static class StatusRule
     /// <summary>Window length, in records: we look at up to this many most-recent invocations.</summary>
     public const int WindowSize = 20;
 
-    /// <summary>One calendar hour — used for the Down rule.</summary>
+    /// <summary>One calendar hour — used for the Broken rule.</summary>
     public static readonly TimeSpan RecentHourWindow = TimeSpan.FromHours(1);
 
     /// <summary>
-    /// A failure inside this window flips Green to Yellow.
+    /// A failure inside this window flips Ok to Degraded.
     /// </summary>
     public static readonly TimeSpan RecentFailureWindow = TimeSpan.FromMinutes(5);
 
@@ -54,43 +54,43 @@ public static class StatusRule
             return OperationStatus.Unknown;
         }
 
-        // Down: every invocation in the last hour failed.
+        // Broken: every invocation in the last hour failed.
         var hourAgo = now - RecentHourWindow;
         var recentWindow = window.Where(r => r.InvokedAt >= hourAgo).ToList();
-        // Down needs at least one sample in the last hour; a quiet hour falls through to the rate
+        // Broken needs at least one sample in the last hour; a quiet hour falls through to the rate
         // checks.
         if (recentWindow.Count > 0 && recentWindow.All(r => !r.Success))
         {
-            return OperationStatus.Down;
+            return OperationStatus.Broken;
         }
 
-        // For example, 9 successes among the 20 newest samples gives 0.45, which is Down; 15 of 20
-        // gives 0.75, which is Yellow.
+        // For example, 9 successes among the 20 newest samples gives 0.45, which is Broken; 15 of 20
+        // gives 0.75, which is Degraded.
         var successRate = (double)window.Count(r => r.Success) / window.Count;
 
-        // A sub-50% success rate is objectively broken — Yellow is wrong, Down is right.
+        // A sub-50% success rate is objectively broken — Degraded is wrong, Broken is right.
         if (successRate < 0.5)
         {
-            return OperationStatus.Down;
+            return OperationStatus.Broken;
         }
 
-        // A failure younger than five minutes gives Yellow even when the rate is at or above 0.8;
+        // A failure younger than five minutes gives Degraded even when the rate is at or above 0.8;
         // a 100% rate cannot reach here with any failure present.
         var mostRecentFailure = window.Where(r => !r.Success).MaxBy(r => r.InvokedAt);
         if (mostRecentFailure is not null
             && now - mostRecentFailure.InvokedAt < RecentFailureWindow
             && successRate < 1.0)
         {
-            return OperationStatus.Yellow;
+            return OperationStatus.Degraded;
         }
 
-        // Rates from 0.5 up to but not including 0.8 are Yellow regardless of when the last
+        // Rates from 0.5 up to but not including 0.8 are Degraded regardless of when the last
         // failure happened.
         if (successRate < 0.8)
         {
-            return OperationStatus.Yellow;
+            return OperationStatus.Degraded;
         }
 
-        return OperationStatus.Green;
+        return OperationStatus.Ok;
     }
 }

@@ -193,8 +193,8 @@ public class ExperienceEmbeddingService
         // returned as the page to resume from.
         var processedSoFar = (page - 1) * batchSize;
         var remaining = Math.Max(0, totalCount - processedSoFar);
-        return new EmbeddingSweepResult(processed, errors, Added: remaining,
-            AggregatedPageSize: remaining > 0 ? page : null);
+        return new EmbeddingSweepResult(processed, errors, Remaining: remaining,
+            ResumeFromPage: remaining > 0 ? page : null);
     }
 
     /// <summary>
@@ -221,9 +221,9 @@ public class ExperienceEmbeddingService
 
         if (totalToProcess == 0)
         {
-            // Added carries the unembedded count even when nothing was processed, for example when
+            // Remaining carries the unembedded count even when nothing was processed, for example when
             // the limit is zero or there are no rows to embed.
-            return new EmbeddingSweepResult(0, 0, Added: (int)unembeddedCount, AggregatedPageSize: null);
+            return new EmbeddingSweepResult(0, 0, Remaining: (int)unembeddedCount, ResumeFromPage: null);
         }
 
         await EnsureCollectionExistsAsync(cancellationToken).ConfigureAwait(false);
@@ -296,7 +296,7 @@ public class ExperienceEmbeddingService
 
         // Read the actual leftover count instead of guessing.
         var leftover = (int)await _experienceRepository.CountUnembeddedAsync(cancellationToken).ConfigureAwait(false);
-        return new EmbeddingSweepResult(processed, errors, Added: leftover, AggregatedPageSize: null);
+        return new EmbeddingSweepResult(processed, errors, Remaining: leftover, ResumeFromPage: null);
     }
 
     /// <summary>
@@ -422,7 +422,7 @@ public class ExperienceEmbeddingService
             cancellationToken,
             maxAttempts: 4,
             logger: _logger,
-            successMessage: "Experience " + experience.Id + " embedded-flag");
+            subject: "Experience " + experience.Id + " embedded-flag");
     }
 
     /// <summary>

@@ -135,7 +135,7 @@ public partial class ExperienceGraphService : IExperienceGraphService
                 ExperienceId = experienceId,
                 Title = experience?.Title,
                 Category = experience?.Category,
-                Tags = experience?.Tags ?? Array.Empty<string>(),
+                Tags = experience?.Tags ?? [],
                 NeedsRecomputation = true
             };
         }
@@ -279,8 +279,8 @@ public partial class ExperienceGraphService : IExperienceGraphService
         var similar = await _vectorStore.SearchAsync(
             "experiences",
             embedding,
-            topK: topK + 1, // +1 to exclude self
-            minScore: 0.0,
+            limit: topK + 1, // +1 to exclude self
+            scoreThreshold: 0.0,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         // Collect the strongest candidate per target (deduplicate same-experience
@@ -861,6 +861,37 @@ public partial class ExperienceGraphService : IExperienceGraphService
         };
     }
 
+    /// <summary>
+    /// Recounts the stored links by type with a full scan and writes the totals back as the
+    /// counters. Values that do not parse as a link are not counted.
+    /// </summary>
+    private async Task<(long Hard, long Strong, long Soft)> RebuildLinkCountersFromScanAsync(CancellationToken ct)
+    {
+        long hard = 0, strong = 0, soft = 0;
+        await foreach (var json in _graphStore.ScanLinkValuesAsync(ct).ConfigureAwait(false))
+        {
+            ExperienceGraphLink? link;
+            try
+            {
+                link = JsonSerializer.Deserialize<ExperienceGraphLink>(json, SafeJson.CamelCase);
+            }
+            catch (JsonException)
+            {
+                continue;
+            }
+
+            switch (link?.LinkType)
+            {
+                case GraphLinkType.Hard: hard++; break;
+                case GraphLinkType.Strong: strong++; break;
+                case GraphLinkType.Soft: soft++; break;
+            }
+        }
+
+        await _graphStore.SetLinkCountsAsync(hard, strong, soft, ct).ConfigureAwait(false);
+        return (hard, strong, soft);
+    }
+
     public async Task RecordComputationRunAsync(CancellationToken cancellationToken = default)
     {
         await _graphStore.SetLastComputationRunAsync(DateTime.UtcNow, cancellationToken).ConfigureAwait(false);
@@ -1086,7 +1117,7 @@ public partial class ExperienceGraphService : IExperienceGraphService
                     ExperienceId = id,
                     Title = experience?.Title ?? "Unknown",
                     Category = experience?.Category ?? "Uncategorized",
-                    Tags = experience?.Tags ?? Array.Empty<string>()
+                    Tags = experience?.Tags ?? []
                 };
             }
         }

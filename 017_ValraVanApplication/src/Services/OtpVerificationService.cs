@@ -43,7 +43,7 @@ public sealed class OtpVerificationService : IOtpVerificationService
         // The consent correlation id falls back to the challenge id, so a token always links to
         // some identifier even when the challenge stored none.
         var token = _consentTokenService.CreateSignedToken(
-            kind:          "otp",
+            type:          "otp",
             userId:        userId,
             pluginName:    result.PluginName,
             operation:     result.Operation,

@@ -57,10 +57,10 @@ public sealed class LabelDrivenBumpSignalProvider : IBumpSignalProvider
 
     private static VersionRule? ToRule(LabelLevel level) => level switch
     {
-        LabelLevel.Minor => new VersionRule("label:minor", "minor", null, Breaking: false),
+        LabelLevel.Minor => new VersionRule("label:minor", "minor", null, LineSpawn: false),
         // breaking still bumps the MINOR line
-        LabelLevel.Breaking => new VersionRule("label:breaking", "minor", null, Breaking: false),
-        LabelLevel.Patch => new VersionRule("label:patch", "patch", null, Breaking: false),
+        LabelLevel.Breaking => new VersionRule("label:breaking", "minor", null, LineSpawn: false),
+        LabelLevel.Patch => new VersionRule("label:patch", "patch", null, LineSpawn: false),
         _ => null,
     };
 

@@ -56,7 +56,7 @@ public sealed class MajorBranchGraduationStrategy : IGraduationStrategy
         // 2. Create the fresh line — version begins at 0.0.0, and it remembers
         //    which line the cut came off.
         VersionLedger fresh = VersionLedger.Create(
-            tenantId, workUnitId, newLine, "0.0.0", newLine, fromLedger.Line, sawBreakingChange: true,
+            tenantId, workUnitId, newLine, "0.0.0", newLine, fromLedger.Line, staged: true,
             initialStage: initialStage);
         await _ledgers.SaveAsync(fresh, ct).ConfigureAwait(false);
         _logger.LogInformation(

@@ -11,4 +11,7 @@ public enum ActionBinding
     SetField = 3,
     Saga = 4,
     Dispatch = 5,
+    Tool = 6,
+    View = 7,
+    Resource = 8,
 }

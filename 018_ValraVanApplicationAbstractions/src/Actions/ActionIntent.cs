@@ -11,4 +11,6 @@ public enum ActionIntent
     Notify = 3,
     Generate = 4,
     Escalate = 5,
+    Create = 6,
+    Write = 7,
 }

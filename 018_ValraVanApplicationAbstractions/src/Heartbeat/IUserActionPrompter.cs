@@ -15,4 +15,11 @@ public interface IUserActionPrompter
     /// nothing to the caller.
     /// </summary>
     Task PromptAsync(UserActionPrompt prompt, CancellationToken ct = default);
+
+    /// <summary>
+    /// Users of the tenant who take prompts from this channel, for tenant-wide fan-out. A channel
+    /// that keeps no such list has none.
+    /// </summary>
+    Task<IReadOnlyList<string>> ListSubscribedUsersAsync(string tenantId, CancellationToken ct = default)
+        => Task.FromResult<IReadOnlyList<string>>([]);
 }

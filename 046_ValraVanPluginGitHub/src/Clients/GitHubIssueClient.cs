@@ -29,8 +29,8 @@ public sealed class GitHubIssueClient : IGitHubIssueClient
 		// The repo string goes straight into the request path, so it is validated before any
 		// client is created or request is sent.
 		GitHubRepoSpec.Validate(repo);
-		// The base URL from the factory is discarded; the relative paths below rely on the
-		// returned client already having its base address set.
+		// The default owner from the factory is not needed, since repo is "owner/name"; the
+		// relative paths below rely on the returned client already having its base address set.
 		var (http, _) = await _clients.CreateAsync(scope, ct);
 		using var response = await http.PostAsJsonAsync($"/repos/{repo}/issues/{number}/comments", new { body = text }, ct);
 		// A non-success status throws HttpRequestException, so callers see a failed post as an

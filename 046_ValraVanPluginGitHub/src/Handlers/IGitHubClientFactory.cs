@@ -3,7 +3,7 @@ namespace ValraVan.Plugin.GitHub.Handlers;
 public interface IGitHubClientFactory
 {
     /// <summary>
-    /// Returns a client tied to the given scope along with its base URL.
+    /// Returns a client tied to the given scope along with the configured default owner.
     /// </summary>
-    Task<(HttpClient Http, string BaseUrl)> CreateAsync(Abstractions.ScopeContext context, CancellationToken ct);
+    Task<(HttpClient Client, string DefaultOwner)> CreateAsync(Abstractions.ScopeContext context, CancellationToken ct);
 }

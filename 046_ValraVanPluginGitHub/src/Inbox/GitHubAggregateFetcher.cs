@@ -342,13 +342,16 @@ public sealed class GitHubAggregateFetcher : IInboxAggregateRemoteFetcher
         };
 
         // An absent or unparseable timestamp leaves RemoteUpdatedAt null instead of throwing.
-        snapshot.RemoteUpdatedAt = DateTime.TryParse(
-            pushedAt,
-            CultureInfo.InvariantCulture,
-            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal,
-            out var parsed)
-            ? parsed
-            : null;
+        snapshot = snapshot with
+        {
+            RemoteUpdatedAt = DateTime.TryParse(
+                pushedAt,
+                CultureInfo.InvariantCulture,
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal,
+                out var parsed)
+                ? parsed
+                : null,
+        };
 
         return snapshot;
     }

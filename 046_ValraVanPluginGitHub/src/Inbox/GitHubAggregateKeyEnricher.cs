@@ -21,7 +21,7 @@ public sealed class GitHubAggregateKeyEnricher : IAggregateKeyEnricher
             ["owner"] = parsed.Owner,
             ["repo"] = parsed.Repo,
             ["number"] = parsed.Number.ToString(CultureInfo.InvariantCulture),
-            ["isPullRequest"] = parsed.IsPullRequest ? "true" : "false",
+            ["isPullRequest"] = parsed.IsPr ? "true" : "false",
         };
     }
 

@@ -81,8 +81,8 @@ public sealed class GitHubInboxActionProvider : IInboxActionProvider
         }
 
         return new InboxOfferedAction(
-            Verb: $"github.{resource}_read",
-            Title: "Refresh from GitHub",
+            Operation: $"github.{resource}_read",
+            Label: "Refresh from GitHub",
             Parameters: parameters);
     }
 

@@ -24,7 +24,7 @@ internal static partial class GitHubRepoSpec
         && OwnerRepoPattern().IsMatch(ownerRepo)
         && !ownerRepo.Contains("..", StringComparison.Ordinal);
 
-    public static string Validate(string? ownerRepo, string paramName)
+    public static string Validate(string? ownerRepo, string paramName = "repo")
     {
         if (!IsValid(ownerRepo))
             throw new ArgumentException(

@@ -39,7 +39,7 @@ public sealed class MailClientFactory
     /// <remarks>
     /// A caller with no valid mailbox of their own gets <c>CREDENTIALS_NOT_CONFIGURED</c> and connects one.
     /// </remarks>
-    public async Task<MailTarget> CreateAsync(ScopeContext context, string? connectionName, CancellationToken ct)
+    public async Task<MailTarget> CreateAsync(ScopeContext context, string? connectionName = null, CancellationToken ct = default)
     {
         // Used only when the document holds no connections and the top-level credential is used
         // instead.

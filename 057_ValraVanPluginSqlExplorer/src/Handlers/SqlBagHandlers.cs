@@ -42,7 +42,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             // Params arrives as a JSON text array of PluginParam; malformed JSON throws
             // JsonException here and nothing is saved.
             if (!string.IsNullOrEmpty(message.Params))
-                finding.Params = JsonSerializer.Deserialize<List<PluginParam>>(message.Params);
+                finding.Params = JsonSerializer.Deserialize<List<PluginParam>>(message.Params, SafeJson.CamelCase);
             // Related is only set when it has at least one entry, so an empty array leaves the
             // finding's default untouched.
             if (message.Related is { Length: > 0 })

@@ -4,10 +4,10 @@ using System.Text.Json.Serialization;
 namespace ValraVan.Plugin.Telegram.Commands;
 
 public sealed record ChannelBindRequestResponse(
-    string Code,
+    string BindCode,
     string BotUsername,
-    string OpenBotUrl,
-    DateTime ExpiresAtUtc);
+    string BotUrl,
+    DateTime ExpiresAt);
 
 /// <summary>
 /// Reordering these positional parameters still compiles, since the bools and DateTimes share
@@ -17,6 +17,6 @@ public sealed record ChannelStatusResponse(
     bool Bound,
     string? Username,
     long? ChatId,
-    DateTime? BoundAtUtc,
-    bool StepUpFresh,
-    DateTime? StepUpFreshUntilUtc);
+    DateTime? BoundAt,
+    bool IsConfigured,
+    DateTime? LastInboundAt);

@@ -12,13 +12,13 @@ public interface ILanguageContext
     Task<LanguageSelection> GetAsync(CancellationToken ct = default);
 
     /// <summary>Stores the viewer's own language election.</summary>
-    Task SetUserLanguageAsync(string lang, CancellationToken ct = default);
+    Task SetUserLanguageAsync(string? lang, CancellationToken ct = default);
 
     /// <summary>The tenant's default language.</summary>
     Task<string?> GetTenantDefaultAsync(CancellationToken ct = default);
 
     /// <summary>Stores the tenant's default language.</summary>
-    Task SetTenantDefaultAsync(string lang, CancellationToken ct = default);
+    Task SetTenantDefaultAsync(string? lang, CancellationToken ct = default);
 }
 
 /// <summary>
@@ -29,15 +29,9 @@ public interface ILanguageContext
 public enum LanguageSource
 {
     /// <summary>The viewer's own election (MyLanguage setting).</summary>
-    UserElection,
+    User,
     /// <summary>Their tenant's default (TenantDefaultLanguage setting).</summary>
-    TenantDefault,
+    Tenant,
     /// <summary>No settings anywhere set a language — the one platform floor.</summary>
     PlatformFloor
 }
-
-/// <summary>
-/// A resolved language selection: the one BCP-47 tag the request runs in, and the layer it came
-/// from.
-/// </summary>
-public sealed record LanguageSelection(string Language, LanguageSource Source);

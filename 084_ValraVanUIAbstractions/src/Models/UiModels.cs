@@ -11,24 +11,6 @@ namespace ValraVan.UI.Abstractions.Models;
 // never shared by reference across the boundary.
 
 /// <summary>
-/// The status of a participating agent as the UI shows it. The host
-/// populates this from its SR-tracked per-agent running/idle/error
-/// knowledge (design doc §4.2 Status row), not from the agent's own
-/// self-report.
-/// </summary>
-public enum UiAgentStatus
-{
-    /// <summary>Idle: completed its last assigned task and waiting for the next.</summary>
-    Idle,
-
-    /// <summary>Actively executing a task.</summary>
-    Running,
-
-    /// <summary>Stopped reporting healthy heartbeats or reported a fault.</summary>
-    Error,
-}
-
-/// <summary>
 /// One participating agent's identity, binding (read-only here), skills,
 /// and current activity (design doc §4.2's display rows: identity Agent
 /// Name/Friendly Name/Role/Status, coordination binding Workstation

@@ -7,5 +7,9 @@ public enum UiPluginReadinessStatus
 {
     Ready = 0,
     Warn = 1,
-    Blocked = 2
+    Blocked = 2,
+
+    /// <summary>Other names the host uses: Degraded is yellow (Warn), Unavailable is red (Blocked).</summary>
+    Degraded = Warn,
+    Unavailable = Blocked
 }

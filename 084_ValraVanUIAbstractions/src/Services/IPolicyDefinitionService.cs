@@ -10,7 +10,7 @@ public sealed record UiValidationRuleDraft(
     string TargetCode,
     string Kind,
     IReadOnlyDictionary<string, string> Params,
-    string Condition,
+    string? Condition,
     string Severity,
     IReadOnlyDictionary<string, string> Message,
     IReadOnlyList<string> Enforcement);

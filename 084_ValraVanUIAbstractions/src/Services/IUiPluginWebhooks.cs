@@ -1,20 +1,5 @@
 namespace ValraVan.UI.Abstractions.Services;
 
-/// <summary>View-model for a single tenant webhook registration row.</summary>
-public record UiWebhookRegistrationView(
-    string? ExternalWebhookId,
-    string EventKey,
-    bool IsActive,
-    DateTimeOffset UpdatedUtc);
-
-/// <summary>Result of a webhook-secret generation request; Secret is revealed exactly once.</summary>
-public record UiWebhookGenerateResult(
-    bool Success,
-    string? Error,
-    DateTimeOffset? GeneratedUtc,
-    DateTimeOffset? ExpiresUtc,
-    string? Secret);
-
 /// <summary>
 /// Plugin-scoped webhook secret management. Tenant comes from UiScopeResolver
 /// inside the implementation; no tenant parameters here.

@@ -1,12 +1,5 @@
 namespace ValraVan.UI.Abstractions.Services;
 
-/// <summary>View-model for a saga definition row.</summary>
-public record UiSagaDefinitionRow(
-    string SagaId,
-    int Version,
-    string Status,
-    DateTimeOffset CreatedUtc);
-
 /// <summary>
 /// Definitions are versioned per saga id; a null version means the latest, and instantiation only
 /// ever uses published versions.

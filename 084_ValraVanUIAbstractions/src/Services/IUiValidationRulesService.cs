@@ -2,59 +2,34 @@ using System.Text.Json;
 
 namespace ValraVan.UI.Abstractions.Services;
 
-/// <summary>A contributing plugin that has a domain configured.</summary>
+/// <summary>A validatable target a contributing plugin offers (kind, code and display name).</summary>
 public record UiValidationTarget(
-    string PluginKey,
-    string DisplayName,
-    string DomainDbName,
-    string DomainEntityName);
+    string Kind,
+    string Code,
+    string DisplayName);
 
-/// <summary>One selectable context value at a dotted path.</summary>
+/// <summary>One selectable context variable: its name and value type.</summary>
 public record UiValidationContextVar(
-    string Path,
-    string RootKey,
-    string TenantEditable);
+    string Name,
+    string Type);
 
-/// <summary>View-model for one configured validation rule for a plugin.</summary>
+/// <summary>View-model for one active validation rule (newest version per code) of a plugin.</summary>
 public record UiValidationRuleRow(
-    string EntityType,
-    string RuleCode,
-    string Stage,
-    string Severity,
-    int ProfileMinimum,
+    string Code,
     int Version,
-    bool IsActive,
-    string Source,
-    string RuleJson);
-
-/// <summary>Outcome of a rule mutation.</summary>
-public record UiRulePublishResult(bool Success, string? Error = null, Guid? RuleId = null);
-
-/// <summary>An ephemeral validation finding for a record (never stored or sent outward).</summary>
-public record UiValidationHint(
-    string RuleCode,
+    string TargetKind,
+    string TargetCode,
+    string Kind,
     string Severity,
-    int ProfileMinimum,
-    string Message,
-    string? NextNavigation);
+    string? Condition,
+    IReadOnlyDictionary<string, string> Params,
+    IReadOnlyDictionary<string, string> Message,
+    IReadOnlyList<string> Enforcement);
 
 /// <summary>
 /// Verdict is per checked record; Message explains warn or reject outcomes and may be null on pass.
 /// </summary>
 public record UiRuleDryRunRow(Guid EntityId, string Label, string Verdict, string? Message);
-
-/// <summary>
-/// Checked should equal Passed + Warned + Rejected + Incomplete, e.g. 10 = 6 + 2 + 1 + 1; Error set
-/// means the run failed before producing rows.
-/// </summary>
-public record UiRuleDryRunResult(
-    int Checked,
-    int Passed,
-    int Warned,
-    int Rejected,
-    int Incomplete,
-    IReadOnlyList<UiRuleDryRunRow> Rows,
-    string? Error = null);
 
 /// <summary>
 /// Authoring + read service for read-time validation rules over the active tenant's contributing plugin
@@ -77,11 +52,12 @@ public interface IUiValidationRulesService
     /// <summary>Authors/edits a bespoke rule and publishes the new version.</summary>
     Task<UiRulePublishResult> PublishAsync(UiValidationRuleDraft draft, CancellationToken ct = default);
 
-    /// <summary>Draft what-if: runs the supplied rule against recent records without storing anything.</summary>
+    /// <summary>Draft what-if: runs the supplied draft, or the published rule by code, against recent
+    /// records without storing anything.</summary>
     Task<UiRuleDryRunResult> DryRunAsync(
-        string ruleCode,
-        UiValidationRuleDraft draft,
-        int limit,
+        string ruleCode = "",
+        UiValidationRuleDraft? draft = null,
+        int limit = 500,
         CancellationToken ct = default);
 
     /// <summary>Promotes a bespoke rule.</summary>

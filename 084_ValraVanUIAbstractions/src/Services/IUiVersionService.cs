@@ -3,43 +3,6 @@ namespace ValraVan.UI.Abstractions.Services;
 /// <summary>View-model for one retained finalization preview page.</summary>
 public record UiVersionLedgerPage(int? Major, int? Minor, int? Patch, string Notes, string Path);
 
-/// <summary>View-model for one lineage's version ledger (current version + preview pages).</summary>
-public record UiVersionLedger(
-    string WorkUnitId,
-    string Name,
-    string Line,
-    string? BoundBranch,
-    int ConfiguredMajor,
-    int ConfiguredMinor,
-    int? PublishedMajor,
-    int? PublishedMinor,
-    int? PublishedPatch,
-    string CurrentStage,
-    string? ReleaseNotes,
-    int? FoundationalPublishedMajor,
-    int? FoundationalPublishedMinor,
-    int FoundationalConfiguredMajor,
-    int FoundationalConfiguredMinor,
-    IReadOnlyList<UiVersionLedgerPage> Pages);
-
-/// <summary>Outcome of a finalize (publish / retry-outward) request.</summary>
-public record UiVersionFinalizeResult(
-    bool Success,
-    int? Major,
-    int? Minor,
-    int? Patch,
-    bool OutwardPending,
-    string? Error,
-    string? PublishedVersionLabel,
-    string? PublishedPatch);
-
-/// <summary>Outcome of a major-bump request.</summary>
-public record UiMajorBumpResult(
-    int FromMajor,
-    int ToMajor,
-    bool DueSlipped,
-    IReadOnlyList<string>? NarrowedStatusVocabulary);
-
 /// <summary>
 /// Versioning actions. The shell's implementation resolves the active tenant from its own scope;
 /// callers pass WorkUnitId/Line only.

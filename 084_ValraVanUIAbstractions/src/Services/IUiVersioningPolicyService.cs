@@ -2,22 +2,6 @@ using System.Text.Json;
 
 namespace ValraVan.UI.Abstractions.Services;
 
-/// <summary>
-/// User-addressable codes the versioning library recognises: display names, activatable event keys, and the lineage lifecycle stages.
-/// Drives the form's selectors instead of free text / hard-coded UI lists.
-/// </summary>
-public record UiVersioningPolicyVocabulary(
-    IReadOnlyDictionary<string, string> EventDisplayNames,
-    IReadOnlyList<string> ActivatableEvents,
-    IReadOnlyList<string> Stages);
-
-/// <summary>A saved policy paired with its lineage, for the settings list.</summary>
-public record UiVersioningPolicyRow(
-    string WorkUnitId,
-    string Name,
-    string Line,
-    JsonElement Policy);
-
 /// <summary>One lineage as a candidate for using an existing policy.</summary>
 public record UiVersioningPolicySource(
     string WorkUnitId,
@@ -31,29 +15,6 @@ public record UiPolicyHolder(
     string Name,
     string Line,
     string Shape);
-
-/// <summary>The effective policy for one lineage plus which lineages hold it, for the screen.</summary>
-public record UiVersioningPolicyDetail(
-    string WorkUnitId,
-    string Line,
-    bool IsOwn,
-    bool IsInheritedFromLine,
-    bool IsInheritedFromFoundationalSoftware,
-    bool IsNotGrouped,
-    JsonElement? Policy,
-    IReadOnlyList<UiPolicyHolder> Holders,
-    UiVersioningPolicyProvenance Provenance,
-    WorkUnitVersioningConfig Defaults,
-    bool PromoteOnWorkflowCommit);
-
-/// <summary>Outcome of a policy upsert/delete request.</summary>
-public record UiVersioningPolicyResult(
-    bool Success,
-    string? Error,
-    string? Id,
-    bool SupersededFoundationHolder,
-    int BumpsRemapped,
-    CascadeClearResult? CascadeClear);
 
 /// <summary>
 /// Versioning-policy read/write port. Tenant comes from UiScopeResolver inside the implementation;

@@ -2,24 +2,6 @@ using System.Text.Json;
 
 namespace ValraVan.UI.Abstractions.Services;
 
-/// <summary>View-model for one workflow-definition summary row.</summary>
-public record UiWorkflowDefinitionRow(
-    string Key,
-    int LatestPublishedVersion,
-    IReadOnlyList<int> PublishedVersions);
-
-/// <summary>Detail view for one workflow definition — raw document JSON plus the
-/// declared status contract and, when present, the source graph.</summary>
-public record UiWorkflowDefinitionDetail(
-    string Key,
-    int Version,
-    string DefinitionJson,
-    IReadOnlyList<string> StatusVocabulary,
-    JsonElement? SourceGraph);
-
-/// <summary>Outcome of a retire (unpublish) request.</summary>
-public record UiWorkflowRetireResult(bool Success, string? Error, bool HadDefinitions);
-
 /// <summary>
 /// Workflow-definition management: list, load one, unpublish, and publish.
 /// </summary>

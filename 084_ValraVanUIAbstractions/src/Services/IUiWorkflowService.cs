@@ -11,31 +11,6 @@ public enum UiWorkflowWaitKind
     Subprocess = 2,
 }
 
-/// <summary>View-model for one workflow-monitor row.</summary>
-public record UiWorkflowRow(
-    string CaseId,
-    string DefinitionKey,
-    string DefinitionVersion,
-    string CurrentNode,
-    string Status,
-    DateTimeOffset? UpdatedUtc);
-
-/// <summary>Detail view for one workflow case: the live snapshot plus decoded history/result/transitions.</summary>
-public record UiWorkflowDetail(
-    string CaseId,
-    string DefinitionKey,
-    string DefinitionVersion,
-    int SnapshotLatestEventSequence,
-    string? CurrentNode,
-    string Status,
-    string? ParentWorkflowCaseId,
-    DateTimeOffset? UpdatedUtc,
-    string? CurrentPath,
-    string? HistoryJson,
-    string? ResultJson,
-    string? TransitionsJson,
-    IReadOnlyList<UiWorkflowSubprocess> Subprocesses);
-
 /// <summary>
 /// Workflow monitoring. Tenant comes from UiScopeResolver inside
 /// the implementation; no tenant parameters here.

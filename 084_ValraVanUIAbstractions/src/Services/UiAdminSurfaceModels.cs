@@ -7,7 +7,7 @@ public sealed record UiWebhookRegistrationView(
     string PluginKey,
     string Algorithm,
     string SignatureHeader,
-    string SecretMasked,
+    string SecretPreview,
     bool IsActive,
     DateTime CreatedAt,
     DateTime? UpdatedAt);
@@ -16,10 +16,10 @@ public sealed record UiWebhookRegistrationView(
 public sealed record UiWebhookGenerateResult(
     bool Success,
     string? Error,
-    string SourceId,
-    string WebhookUrl,
-    string? Secret,
-    bool Rotated);
+    string? SourceId = null,
+    string? WebhookUrl = null,
+    string? Secret = null,
+    bool WasUpdate = false);
 
 /// <summary>Result of testing plugin API credentials with a platform provider.</summary>
 public sealed record UiPluginCredentialTestResult(

@@ -33,10 +33,10 @@ public sealed record UiReplayItemsPage(
 /// </summary>
 public sealed record UiReplayStatus(
     string Stage,
-    int? Done,
-    int? Total,
-    string? CurrentItem,
-    string? Message);
+    int? Done = null,
+    int? Total = null,
+    string? CurrentItem = null,
+    string? Message = null);
 
 /// <summary>
 /// Outcome of importing one replay container: counts of imported, failed and skipped items, plus

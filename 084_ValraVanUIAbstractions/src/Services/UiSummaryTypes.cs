@@ -5,7 +5,7 @@ namespace ValraVan.UI.Abstractions.Services;
 /// <summary>Outcome of one collective-step submission: the derived status, the member totals and
 /// each member's status.</summary>
 public sealed record UiCollectiveOpStatusResult(
-    string Status,
+    string OpStatus,
     int Total,
     int Achieved,
     int Failed,

@@ -46,7 +46,7 @@ public sealed class AttachmentOcrTextExtractor : IAttachmentOcrTextExtractor
         if (images.Count == 0) return null;
 
         var languages = ParseLanguages(_options.Languages);
-        var ocrOptions = new OcrOptions(Language: languages);
+        var ocrOptions = new OcrOptions(Languages: languages);
 
         var collected = new List<string>(images.Count);
         foreach (var img in images)

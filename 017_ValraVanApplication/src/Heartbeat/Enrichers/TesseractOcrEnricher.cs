@@ -51,7 +51,7 @@ public sealed class TesseractOcrEnricher : IEventEnricher
         if (images.Count == 0) return null;
 
         var languages = ParseLanguages(_options.Languages);
-        var ocrOptions = new ValraVan.AI.Ocr.OcrOptions(Language: languages);
+        var ocrOptions = new ValraVan.AI.Ocr.OcrOptions(Languages: languages);
 
         var lines = new List<string>(images.Count + 1) { "Extracted text from images:" };
         bool emittedAny = false;

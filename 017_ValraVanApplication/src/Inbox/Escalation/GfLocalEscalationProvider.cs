@@ -93,10 +93,10 @@ public sealed class GfLocalEscalationProvider : IEscalationDestinationProvider
             .OrderBy(o => o.Email, StringComparer.OrdinalIgnoreCase)
             .Take(MaxResults)
             .Select(o => new EscalationTarget(
-                id: o.UserId,
-                displayName: string.IsNullOrWhiteSpace(o.Email) ? o.UserId : o.Email,
-                kind: "user",
-                subLabel: null))
+                Id: o.UserId,
+                DisplayName: string.IsNullOrWhiteSpace(o.Email) ? o.UserId : o.Email,
+                Kind: "user",
+                Hint: null))
             .ToList();
     }
 

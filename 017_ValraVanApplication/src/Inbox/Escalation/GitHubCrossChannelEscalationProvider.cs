@@ -117,10 +117,10 @@ public sealed class GitHubCrossChannelEscalationProvider : IEscalationDestinatio
                 // Repos are picked by their full name — id and
                 // displayName are both full name.
                 targets.Add(new EscalationTarget(
-                    id: fullName,
-                    displayName: fullName,
-                    kind: "repository",
-                    subLabel: null));
+                    Id: fullName,
+                    DisplayName: fullName,
+                    Kind: "repository",
+                    Hint: null));
             }
 
             return targets;

@@ -114,10 +114,10 @@ public sealed class JiraCrossChannelEscalationProvider
                     : null;
 
                 targets.Add(new EscalationTarget(
-                    id: key,
-                    displayName: string.IsNullOrWhiteSpace(name) ? key : name,
-                    kind: "project",
-                    subLabel: null));
+                    Id: key,
+                    DisplayName: string.IsNullOrWhiteSpace(name) ? key : name,
+                    Kind: "project",
+                    Hint: null));
             }
 
             return targets;
@@ -188,8 +188,8 @@ public sealed class JiraCrossChannelEscalationProvider
                 targets.Add(new EscalationTarget(
                     accountId,
                     string.IsNullOrWhiteSpace(display) ? accountId : display,
-                    kind: "user",
-                    subLabel: email));
+                    Kind: "user",
+                    Hint: email));
             }
             return targets;
         }

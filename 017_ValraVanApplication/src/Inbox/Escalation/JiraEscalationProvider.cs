@@ -105,10 +105,10 @@ public sealed class JiraEscalationProvider : IEscalationDestinationProvider
                 : null;
 
             targets.Add(new EscalationTarget(
-                id: accountId,
-                displayName: string.IsNullOrWhiteSpace(displayName) ? accountId : displayName,
-                kind: "user",
-                subLabel: email));
+                Id: accountId,
+                DisplayName: string.IsNullOrWhiteSpace(displayName) ? accountId : displayName,
+                Kind: "user",
+                Hint: email));
         }
 
         return targets;
@@ -152,8 +152,8 @@ public sealed class JiraEscalationProvider : IEscalationDestinationProvider
                 : null;
 
             options.Add(new EscalationPriorityOption(
-                id: id,
-                displayName: string.IsNullOrWhiteSpace(name) ? id : name));
+                Id: id,
+                DisplayName: string.IsNullOrWhiteSpace(name) ? id : name));
         }
 
         return options;

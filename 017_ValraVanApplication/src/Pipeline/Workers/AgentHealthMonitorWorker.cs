@@ -79,7 +79,7 @@ public class AgentHealthMonitorWorker : BackgroundService
     private async Task CheckAgentHealthAsync(CancellationToken ct)
     {
         var onlineAgents = await _registry.GetAvailableAsync(
-            capabilityId: null, ct).ConfigureAwait(false);
+            userId: null, ct).ConfigureAwait(false);
 
         var staleCount = 0;
 
@@ -98,7 +98,7 @@ public class AgentHealthMonitorWorker : BackgroundService
                         agent.AgentId, (int)timeSinceHeartbeat.TotalSeconds);
 
                     await _registry.UpdateStatusAsync(
-                        agent.AgentId, AgentStatus.Unavailable, ct).ConfigureAwait(false);
+                        agent.AgentId, AgentStatus.Offline, ct).ConfigureAwait(false);
                     // The callback increments this shared counter, so the total is only exact if
                     // ForEachItemAsync runs items one at a time.
                     staleCount++;
@@ -119,7 +119,7 @@ public class AgentHealthMonitorWorker : BackgroundService
             _logger.LogDebug("Health check passed: {Count} agents online", onlineAgents.Count);
         }
 
-        // Decommissioning runs after the stale sweep, so agents marked Unavailable in this pass
+        // Decommissioning runs after the stale sweep, so agents marked Offline in this pass
         // are already in a terminal state. They are still removed only once their last heartbeat
         // is older than DecommissionAfterSeconds.
         await DecommissionDeadAgentsAsync(ct).ConfigureAwait(false);
@@ -128,7 +128,7 @@ public class AgentHealthMonitorWorker : BackgroundService
     /// <summary>
     /// Permanently removes agents that have been unreachable for longer than
     /// <see cref="AgentHealthMonitorOptions.DecommissionAfterSeconds"/>.
-    /// Only agents that are in a terminal state (Unavailable or Offline) and
+    /// Only agents that are in a terminal state (Offline) and
     /// have no remaining work assigned are eligible.
     /// </summary>
     private async Task DecommissionDeadAgentsAsync(CancellationToken ct)
@@ -153,8 +153,7 @@ public class AgentHealthMonitorWorker : BackgroundService
             async agent =>
             {
                 // Only decommission agents that are already in a terminal state
-                if (agent.Status != AgentStatus.Unavailable
-                    && agent.Status != AgentStatus.Offline)
+                if (agent.Status != AgentStatus.Offline)
                 {
                     return;
                 }
@@ -219,7 +218,7 @@ public class AgentHealthMonitorOptions
     public int HeartbeatTimeoutSeconds { get; set; } = 90;
 
     /// <summary>
-    /// How long (in seconds) a dead agent (Unavailable or Offline) can remain
+    /// How long (in seconds) a dead agent (Offline) can remain
     /// unreachable before being permanently removed from the registry.
     /// Set to 0 to disable decommissioning.
     /// Default: 86400 (24 hours).

@@ -132,7 +132,7 @@ public sealed class PluginCredentialService : IPluginCredentialService
                 RefreshToken: tokenResult.RefreshToken,
                 ExpiresAt: tokenResult.ExpiresAt,
                 Email: tokenResult.Email,
-                Scopes: tokenResult.Scopes ?? Array.Empty<string>(),
+                GrantedScopes: tokenResult.Scopes ?? Array.Empty<string>(),
                 ConnectedAt: DateTime.UtcNow);
 
             await projector.StoreAsync(pendingAuth.UserContext, completed, ct).ConfigureAwait(false);

@@ -25,6 +25,16 @@ public class PluginOperationFailedException : Exception
     {
     }
 
+    /// <summary>A failed call of <paramref name="operationName"/> on <paramref name="pluginName"/>;
+    /// the message is the plugin's error text.</summary>
+    public PluginOperationFailedException(string pluginName, string operationName, string error, string? errorCode)
+        : base(error)
+    {
+        PluginName = pluginName;
+        OperationName = operationName;
+        ErrorCode = errorCode;
+    }
+
     public string? PluginName { get; }
     public string? OperationName { get; }
     public string? ErrorCode { get; }
