@@ -14,7 +14,9 @@ public enum AgentStatus
     Offline,
     Busy,
     Degraded,
-    Retired
+    Retired,
+    Available,
+    Connected
 }
 
 public enum FocusTier

@@ -106,10 +106,8 @@ public sealed class PluginHealthTool
         // fallback. Email may end up null.
         var email = principal.FindFirst("email")?.Value
                     ?? principal.FindFirst(ClaimTypes.Email)?.Value;
-        var clientId = _identityProvider.GetClientId(principal);
 
-        // A null clientId is passed on, since the null-forgiving operator only silences the
-        // warning. The scope is tagged as coming from the MCP channel.
-        return ScopeContext.FromAuthenticated(userId, tenantId, email, clientId!, CallerChannel.Mcp);
+        // The scope is tagged as coming from the MCP channel.
+        return ScopeContext.FromAuthenticated(userId, tenantId, email, callerChannel: CallerChannel.Mcp);
     }
 }

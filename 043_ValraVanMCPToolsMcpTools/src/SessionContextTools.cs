@@ -7,7 +7,6 @@ using ValraVan.SharedKernel;
 using ValraVan.Application.Interfaces;
 using ValraVan.Application.DTOs;
 using ValraVan.Identity.Abstractions;
-using ValraVan.MCP.Context;
 using ValraVan.Domain.Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

@@ -348,7 +348,7 @@ public sealed class PluginHost : IPluginHost, IPluginRegistry
                 _dispatchAuditLog.LogAsync(new PluginAuditEvent(
                     PluginName: pluginName,
                     EventType: success ? "dispatch_completed" : "dispatch_failed",
-                    Message: success ? $"{operation} completed in {durationMs:F0}ms" : $"{operation} {outcome} after {durationMs:F0}ms: {errorMessage}",
+                    Details: success ? $"{operation} completed in {durationMs:F0}ms" : $"{operation} {outcome} after {durationMs:F0}ms: {errorMessage}",
                     Timestamp: default,
                     UserId: request.Context.UserId,
                     TenantId: request.Context.TenantId), CancellationToken.None);
@@ -1207,11 +1207,11 @@ public sealed class PluginHost : IPluginHost, IPluginRegistry
       try
       {
         _auditRing.Record(pluginName, new PluginCallAuditEntry(
-          When: DateTime.UtcNow,
+          TimestampUtc: DateTime.UtcNow,
           Resource: resource,
           Operation: operation,
-          SubjectId: context.UserId ?? string.Empty,
-          Allowed: success));
+          ScopeUserId: context.UserId ?? string.Empty,
+          Success: success));
       }
       catch
       {

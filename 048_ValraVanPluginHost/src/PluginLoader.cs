@@ -482,8 +482,8 @@ public sealed class PluginLoader : IPluginLoader, IDisposable
     }
 
     /// <summary>
-    /// With no verifier registered, this gate always passes. With one registered, only Verified
-    /// passes unconditionally. NotConfigured and MissingSignature pass only when RequireSignature
+    /// With no verifier registered, this gate always passes. With one registered, only Valid
+    /// passes unconditionally. NoTrustedKeys and Missing pass only when RequireSignature
     /// is false, and every other status fails.
     /// </summary>
     private bool VerifyManifestSignature(PluginManifest manifest)
@@ -493,13 +493,13 @@ public sealed class PluginLoader : IPluginLoader, IDisposable
         var result = _signatureVerifier.Verify(manifest);
         switch (result.Status)
         {
-            case ValraVan.Plugin.Host.Signing.SignatureVerificationStatus.Verified:
+            case ValraVan.Plugin.Host.Signing.SignatureVerificationStatus.Valid:
                 _logger.LogInformation(
                     "Plugin {Name}: signature verified against trusted key {KeyId}",
                     manifest.Name, result.MatchedKeyId);
                 return true;
 
-            case ValraVan.Plugin.Host.Signing.SignatureVerificationStatus.NotConfigured:
+            case ValraVan.Plugin.Host.Signing.SignatureVerificationStatus.NoTrustedKeys:
                 // No keys configured. If RequireSignature=true, this is a fail-closed error.
                 if (_signatureVerifier.RequireSignature)
                 {
@@ -513,7 +513,7 @@ public sealed class PluginLoader : IPluginLoader, IDisposable
                     manifest.Name);
                 return true;
 
-            case ValraVan.Plugin.Host.Signing.SignatureVerificationStatus.MissingSignature:
+            case ValraVan.Plugin.Host.Signing.SignatureVerificationStatus.Missing:
                 if (_signatureVerifier.RequireSignature)
                 {
                     _logger.LogError(
@@ -866,7 +866,7 @@ public sealed class PluginLoader : IPluginLoader, IDisposable
             foreach (var field in manifest.CredentialFields)
             {
                 if (string.IsNullOrWhiteSpace(field.Key)) continue;
-                _redactionRegistry.RegisterProperty(pluginKey, field.Key, ValraVan.Redaction.Abstractions.RedactionKind.MustRedact, "credential");
+                _redactionRegistry.RegisterProperty(pluginKey, field.Key, ValraVan.Redaction.Abstractions.RedactionKind.Must, "credential");
             }
             _logger.LogInformation(
                 "Plugin {Plugin}: registered {Count} MustRedact rules from manifest credentialFields[]",

@@ -1,5 +1,6 @@
 namespace ValraVan.UI.Kit;
 
+using ValraVan.Plugin.Abstractions;
 using ValraVan.UI.Abstractions;
 using ValraVan.UI.Abstractions.Localization;
 using ValraVan.UI.Abstractions.Models;

@@ -44,7 +44,7 @@ public sealed class WorkflowResumeBusSubscriber : BackgroundService
             case "approved":
                 return ResumeDecision.Approved;
             case "expired":
-                return ResumeDecision.Denied;
+                return ResumeDecision.Expired;
             default:
                 return ResumeDecision.Denied;
         }

@@ -255,6 +255,12 @@ public sealed class InboxFilter
     /// preset may set them too and they AND with this. Never used by the
     /// producer/observer.</summary>
     public string? Expression { get; init; }
+
+    /// <summary>Only rows not yet acknowledged.</summary>
+    public bool UnreadOnly { get; init; }
+
+    /// <summary>Row cap for a plain list; null takes the store's default.</summary>
+    public int? Take { get; init; }
 }
 
 /// <summary>

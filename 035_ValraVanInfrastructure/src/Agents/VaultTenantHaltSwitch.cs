@@ -65,7 +65,7 @@ public sealed class VaultTenantHaltSwitch : ITenantHaltSwitch
          {
             await _audit.LogAsync(new AuditEvent
             {
-               Action = AuditAction.ConfigurationChanged,
+               Action = AuditAction.ConfigurationChange,
                ActorId = actor,
                TenantId = tenantId,
                ResourceType = "tenant-kill-switch",

@@ -24,14 +24,13 @@ public sealed class EfCoreFocusAttachmentStore(IDbContextFactory<ValraVan.Storag
         {
             db.FocusAttachments.Add(new FocusAttachmentEntity
             {
-                Id = Guid.NewGuid(),
                 TenantId = tenantId,
                 FocusKey = focusKey,
                 Name = name,
                 ContentType = contentType,
                 Content = content,
                 CreatedBy = createdBy,
-                CreatedAt = DateTimeOffset.UtcNow
+                CreatedAtUtc = DateTime.UtcNow
             });
         }
         else
@@ -41,6 +40,7 @@ public sealed class EfCoreFocusAttachmentStore(IDbContextFactory<ValraVan.Storag
             // A null creator on an overwrite keeps the earlier creator, and CreatedAt is never
             // changed, so it records the first save, not the latest.
             existing.CreatedBy = createdBy ?? existing.CreatedBy;
+            existing.UpdatedAtUtc = DateTime.UtcNow;
         }
 
         // The lookup and the insert are two steps, so two first saves of one name racing here can
@@ -55,14 +55,13 @@ public sealed class EfCoreFocusAttachmentStore(IDbContextFactory<ValraVan.Storag
         return await db.FocusAttachments
             .AsNoTracking()
             .Where(a => a.TenantId == tenantId && a.FocusKey == focusKey)
-            .Select(a => new FocusAttachmentMetadata
-            {
-                Name = a.Name,
-                ContentType = a.ContentType,
-                SizeBytes = a.Content.Length,
-                CreatedBy = a.CreatedBy,
-                CreatedAt = a.CreatedAt
-            })
+            .Select(a => new FocusAttachmentMetadata(
+                a.Name,
+                a.ContentType,
+                a.Content.Length,
+                a.CreatedBy ?? string.Empty,
+                a.CreatedAtUtc,
+                a.UpdatedAtUtc))
             .OrderBy(a => a.Name)
             .ToListAsync(ct)
             .ConfigureAwait(false);
@@ -75,12 +74,13 @@ public sealed class EfCoreFocusAttachmentStore(IDbContextFactory<ValraVan.Storag
         return await db.FocusAttachments
             .AsNoTracking()
             .Where(a => a.TenantId == tenantId && a.FocusKey == focusKey && a.Name == name)
-            .Select(a => new FocusAttachmentRecord
-            {
-                Name = a.Name,
-                ContentType = a.ContentType,
-                Content = a.Content
-            })
+            .Select(a => new FocusAttachmentRecord(
+                a.Name,
+                a.ContentType,
+                a.Content,
+                a.Content.Length,
+                a.CreatedBy ?? string.Empty,
+                a.CreatedAtUtc))
             .FirstOrDefaultAsync(ct)
             .ConfigureAwait(false);
     }

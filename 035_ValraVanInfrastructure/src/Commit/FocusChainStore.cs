@@ -62,7 +62,7 @@ public class FocusChainStore : IFocusChainStore
     }
 
     /// <summary>
-    /// Gets all descendant snapshots for a focus through chain links.
+    /// Gets the snapshot chain of a focus: its latest snapshot, then each parent in turn, newest first.
     /// </summary>
     public async Task<IReadOnlyList<FocusCommitSummary>> GetChainAsync(
         string focusKey,
@@ -70,48 +70,29 @@ public class FocusChainStore : IFocusChainStore
     {
         var summaries = new List<FocusCommitSummary>();
 
-        var latest = await _coherenceStore.GetLatestAsync(focusKey, ct).ConfigureAwait(false);
-        if (latest == null)
+        // The list runs from the latest snapshot back through parent links; an empty list means
+        // the focus has no snapshot. A link seen twice ends the walk.
+        var seen = new HashSet<string>(StringComparer.Ordinal);
+        for (var current = await LatestAsync(focusKey, ct).ConfigureAwait(false);
+             current != null && seen.Add(current.SnapshotId);
+             current = await ParentOfAsync(current, ct).ConfigureAwait(false))
         {
-            return summaries;
-        }
-
-        var current = latest;
-        // The list runs from the latest snapshot back through Parent links, newest first; an empty
-        // list means the focus has no snapshot.
-        while (current != null)
-        {
-            var coherenceJson = await _coherenceStore.CaptureCoherenceAsync(current, 1, ct).ConfigureAwait(false);
-            var memoryJson = await _memoryStore.CaptureAsync(current, 1, ct).ConfigureAwait(false);
-
-            summaries.Add(new FocusCommitSummary
-            {
-                SnapshotId = current.DatabaseId ?? Guid.NewGuid().ToString(),
-                FocusKey = current.FocusKey,
-                OrderedActivityCount = CountJsonArray(coherenceJson.CoherenceJournalJson),
-                InMemoryEntryCount = CountJsonArray(memoryJson),
-                HasRecoveryState = !string.IsNullOrWhiteSpace(coherenceJson.CoreRuntimeStateJson),
-                FailureJournalRecordCount = 0,
-                PersistedCachedPayloadCount = 0,
-                CreatedAt = DateTime.UtcNow
-            });
-
-            if (current.Parent != null)
-            {
-                current = current.Parent;
-            }
-            else
-            {
-                break;
-            }
+            summaries.Add(new FocusCommitSummary(
+                current.SnapshotId,
+                current.FocusKey,
+                current.CommittedAt,
+                current.CommittedBy,
+                current.Summary ?? string.Empty,
+                CountJsonArray(current.MemoriesJson),
+                current.ExperienceIds.Length));
         }
 
         return summaries;
     }
 
     /// <summary>
-    /// Imports state from another commit with strict ordering.
-    /// Safe cherry-pick: checks parent chain compatibility before importing.
+    /// Imports state from another commit: its memories into the target focus's memory store and
+    /// its experiences as items of the target focus. Checks parent chain compatibility first.
     /// </summary>
     public async Task ImportFromCommitAsync(
         string targetFocusKey,
@@ -128,106 +109,74 @@ public class FocusChainStore : IFocusChainStore
             throw new KeyNotFoundException($"Source snapshot {sourceSnapshotId} not found");
         }
 
-        var targetEntity = await _coherenceStore.GetLatestAsync(targetFocusKey, ct).ConfigureAwait(false);
-
-        // Build focus tree for lineage resolution
+        // Focus lineage from both chains: each focus points at the focus of its parent snapshot.
         var focusTree = new Dictionary<string, string?>();
-
-        // Add target's parent chain
-        var current = targetEntity as FocusSnapshotEntity;
-        while (current != null)
+        foreach (var start in new[] { await LatestAsync(targetFocusKey, ct).ConfigureAwait(false), sourceEntity })
         {
-            // Snapshots with no ParentFocusKey add nothing to the tree, so a chain of root-only
-            // snapshots yields an empty map.
-            if (!string.IsNullOrEmpty(current.ParentFocusKey))
+            var seen = new HashSet<string>(StringComparer.Ordinal);
+            for (var current = start; current != null && seen.Add(current.SnapshotId);
+                 current = await ParentOfAsync(current, ct).ConfigureAwait(false))
             {
-                // Later snapshots overwrite earlier entries for the same FocusKey, so the oldest
-                // parent key in the chain wins.
-                focusTree[current.FocusKey] = current.ParentFocusKey;
+                var parent = await ParentOfAsync(current, ct).ConfigureAwait(false);
+                if (parent != null && parent.FocusKey != current.FocusKey)
+                    focusTree[current.FocusKey] = parent.FocusKey;
             }
-            current = current.Parent;
         }
 
-        // Add source's parent chain
-        var sourceCurrent = sourceEntity as FocusSnapshotEntity;
-        while (sourceCurrent != null)
+        // A lineage that leads from the target back to itself cannot be ordered.
+        var visited = new HashSet<string>(StringComparer.Ordinal) { targetFocusKey };
+        for (var key = targetFocusKey; focusTree.TryGetValue(key, out var up) && up != null; key = up)
         {
-            if (!string.IsNullOrEmpty(sourceCurrent.ParentFocusKey))
+            if (!visited.Add(up))
             {
-                // Source links are written after target links and overwrite any target entry with
-                // the same FocusKey.
-                focusTree[sourceCurrent.FocusKey] = sourceCurrent.ParentFocusKey;
+                throw new InvalidOperationException(
+                    $"Cannot import from {sourceSnapshotId} into {targetFocusKey}: " +
+                    $"parent chain would be corrupted. Use cherry-pick commands only on focuses " +
+                    $"whose parent hasn't changed.");
             }
-            sourceCurrent = sourceCurrent.Parent;
         }
 
-        // Resolve import order: ancestors first, then descendants (strictly ordered)
-        var importOrder = TopologicalOrderResolver.ResolveStrictOrder(
-            targetFocusKey,
-            focusTree);
-
-        // Only the target and keys that have a recorded parent survive this filter; keys without a
-        // parent link drop out before validation.
-        var validFoci = importOrder.Where(k => k == targetFocusKey || focusTree.ContainsKey(k)).ToList();
-
-        // Check valid import ordering
-        if (!TopologicalOrderResolver.ValidateImport(targetFocusKey, validFoci.ToArray(), focusTree))
+        if (options.ImportMemories)
         {
-            throw new InvalidOperationException(
-                $"Cannot import from {sourceSnapshotId} into {targetFocusKey}: " +
-                $"parent chain would be corrupted. Use cherry-pick commands only on focuses " +
-                $"whose parent hasn't changed.");
-        }
-
-        // Import coherence journal
-        if (options.ImportCoherenceJournal)
-        {
-            _logger.LogInformation(
-                "[FocusChain] Importing coherence journal from {Source} to {Target}",
-                sourceSnapshotId, targetFocusKey);
-        }
-
-        // Import core runtime state
-        if (options.ImportRuntimeState)
-        {
-            // Core state is restored before objective state, both from the source snapshot.
-            await _coherenceStore.RestoreCoreRuntimeStateAsync(sourceEntity, ct).ConfigureAwait(false);
-            await _coherenceStore.RestoreObjectiveRuntimeStateAsync(sourceEntity, ct).ConfigureAwait(false);
-        }
-
-        // Import in-memory state
-        if (options.ImportInMemoryState && targetEntity != null)
-        {
-            var merged = new List<FocusMemoryEntry>();
-
-            // First restore target's own state
-            await _memoryStore.RestoreAsync(targetEntity, default!, ct).ConfigureAwait(false);
-            await _memoryStore.RestoreAsync(sourceEntity, default!, ct).ConfigureAwait(false);
-
-            // Restore actual merged state from store
-            var memorySnapshot = await _memoryStore.CaptureAsync(targetEntity, 1, ct).ConfigureAwait(false);
-            var entries = JsonSerializer.Deserialize<IReadOnlyList<FocusMemoryEntry>>(memorySnapshot)
-                ?? (IReadOnlyList<FocusMemoryEntry>)Array.Empty<FocusMemoryEntry>();
-
-            foreach (var entry in entries)
+            var present = (await _memoryStore.GetAllAsync(targetFocusKey, ct).ConfigureAwait(false))
+                .Select(m => m.Id).ToHashSet(StringComparer.Ordinal);
+            var entries = JsonSerializer.Deserialize<List<FocusMemoryEntry>>(sourceEntity.MemoriesJson, SafeJson.CamelCase) ?? [];
+            foreach (var entry in entries.Where(e => present.Add(e.Id)))
             {
-                // An empty ImportEntryIds keeps every captured entry; a non-empty list keeps only
-                // entries whose EntryId it contains.
-                if (!options.ImportEntryIds.Any() || options.ImportEntryIds.Contains(entry.EntryId))
-                {
-                    merged.Add(entry);
-                }
+                await _memoryStore.AppendAsync(targetFocusKey, entry, ct).ConfigureAwait(false);
             }
+        }
 
-            // The final restore replaces the target's memory with only the filtered entries, so
-            // entries left out of the filter are dropped.
-            await _memoryStore.RestoreAsync(targetEntity, merged, ct).ConfigureAwait(false);
+        if (options.HardLinkExperiences && sourceEntity.ExperienceIds.Length > 0)
+        {
+            var json = await _coherenceStore.GetFocusJsonAsync(targetFocusKey, ct).ConfigureAwait(false);
+            var focus = (string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize<FocusData>(json, SafeJson.CamelCase))
+                        ?? new FocusData { FocusKey = targetFocusKey };
+            focus.Items ??= [];
+            foreach (var id in sourceEntity.ExperienceIds.Where(id => options.ExperienceFilter is null || options.ExperienceFilter.Contains(id)))
+            {
+                if (focus.Items.Any(i => i.Type == "experience" && i.DatabaseId == id)) continue;
+                focus.Items.Add(new FocusItem { Key = id, Type = "experience", DatabaseId = id, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow });
+            }
+            await _coherenceStore.SetFocusJsonAsync(targetFocusKey, JsonSerializer.Serialize(focus, SafeJson.CamelCase), ct).ConfigureAwait(false);
         }
 
         _logger.LogInformation(
             "[FocusChain] Import complete from {Source} to {Target}",
             sourceSnapshotId, targetFocusKey);
     }
+
+    private Task<FocusSnapshotEntity?> LatestAsync(string focusKey, CancellationToken ct) =>
+        _dbContext.FocusSnapshots.AsNoTracking()
+            .Where(s => s.FocusKey == focusKey)
+            .OrderByDescending(s => s.CommittedAt)
+            .FirstOrDefaultAsync(ct);
+
+    private async Task<FocusSnapshotEntity?> ParentOfAsync(FocusSnapshotEntity snapshot, CancellationToken ct) =>
+        string.IsNullOrEmpty(snapshot.ParentSnapshotId)
+            ? null
+            : await _dbContext.FocusSnapshots.AsNoTracking()
+                .FirstOrDefaultAsync(s => s.SnapshotId == snapshot.ParentSnapshotId, ct).ConfigureAwait(false);
 
     private int CountJsonArray(string json)
     {

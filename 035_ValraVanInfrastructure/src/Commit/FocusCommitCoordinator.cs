@@ -67,8 +67,8 @@ public class FocusCommitCoordinator : IFocusCommitCoordinator
             return new FocusCommitResult(
                 Success: false,
                 SnapshotId: null,
-                MemoriesCount: 0,
-                ExperiencesCount: 0,
+                MemoriesPreserved: 0,
+                ExperiencesLanded: 0,
                 CachePurged: 0,
                 Error: $"Skipped: '{focusKey}' is the default focus (snapshot disabled per Phase-0 policy).");
         }
@@ -187,7 +187,7 @@ public class FocusCommitCoordinator : IFocusCommitCoordinator
             "Focus {FocusKey} committed as snapshot {SnapshotId}: {MemoryCount} memories, {ExperienceCount} experiences, {CachePurged} cache entries purged",
             focusKey, snapshotId, memories.Count, experienceIds.Count, cachePurged);
 
-        return new FocusCommitResult(true, snapshotId, memories.Count, experienceIds.Count, cachePurged);
+        return new FocusCommitResult(true, snapshotId, memories.Count, experienceIds.Count, cachePurged, null);
     }
 
     /// <summary>
@@ -209,12 +209,15 @@ public class FocusCommitCoordinator : IFocusCommitCoordinator
             FocusKey: entity.FocusKey,
             CommittedAt: entity.CommittedAt,
             CommittedBy: entity.CommittedBy,
-            Summary: entity.Summary,
+            Summary: entity.Summary ?? string.Empty,
             FocusDataJson: entity.FocusDataJson,
             MemoriesJson: entity.MemoriesJson,
             ExperienceIds: entity.ExperienceIds,
             AuditLogJson: entity.AuditLogJson,
-            TasksJson: entity.TasksJson
+            TasksJson: entity.TasksJson ?? string.Empty,
+            Metadata: entity.MetadataJson is null
+                ? new Dictionary<string, object?>()
+                : JsonSerializer.Deserialize<Dictionary<string, object?>>(entity.MetadataJson) ?? new Dictionary<string, object?>()
         );
     }
 
@@ -235,9 +238,9 @@ public class FocusCommitCoordinator : IFocusCommitCoordinator
             FocusKey: s.FocusKey,
             CommittedAt: s.CommittedAt,
             CommittedBy: s.CommittedBy,
-            Summary: s.Summary,
-            MemoriesCount: CountJsonArray(s.MemoriesJson),
-            ExperiencesCount: s.ExperienceIds.Length
+            Summary: s.Summary ?? string.Empty,
+            MemoryCount: CountJsonArray(s.MemoriesJson),
+            ExperienceCount: s.ExperienceIds.Length
         )).ToList();
     }
 

@@ -108,8 +108,8 @@ public sealed partial class FederationNegotiation : IFederationNegotiation
 
         var proposal = new ContractProposal(
             self.Publish(),
-            name: this.Name(),
-            note: Trim(note),
+            ClaimedName: this.Name(),
+            Note: Trim(note),
             contract);
 
         var refusal = await this.sender.SendAsync(
@@ -192,7 +192,7 @@ public sealed partial class FederationNegotiation : IFederationNegotiation
         // the bare refusal through.
         await this.contracts.RecordAsync(contract, ct).ConfigureAwait(false);
 
-        var accepted = new ContractAcceptance(self.Publish(), name: this.Name(), contract);
+        var accepted = new ContractAcceptance(self.Publish(), ClaimedName: this.Name(), contract);
 
         var refusal = await this.sender.SendAsync(
             peer,

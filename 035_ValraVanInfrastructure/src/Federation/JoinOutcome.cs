@@ -1,7 +1,7 @@
 namespace ValraVan.Infrastructure.Federation;
 
 public sealed record JoinOutcome(
-    string Refusal,
+    string? Refusal,
     string? Fingerprint = null,
     string? ServerName = null,
     string? RelayBaseUrl = null,

@@ -105,11 +105,13 @@ public sealed partial class RelayPollService : BackgroundService
     /// <summary>Collects once, landing everything the relay hands over. Public so it is directly testable.</summary>
     public async Task<int> PollOnceAsync(CancellationToken ct)
     {
-        // A missing mailbox is passed as an empty string rather than null; BatchSize caps the pass
+        // The identity is read once per pass, so every message in the batch opens against the same
+        // fingerprint and key; the mailbox is this instance's fingerprint. BatchSize caps the pass
         // at 50, and whatever is left waits for the next tick.
-        IReadOnlyList<byte[]> collected = await relay
-            .ReceiveAsync(relayOptions.CurrentValue.Mailbox ?? string.Empty, BatchSize, ct)
-            .ConfigureAwait(false);
+        ValraVan.Federation.IdentityKeyPair identity = await identities.GetAsync(ct).ConfigureAwait(false);
+        IReadOnlyList<byte[]> collected = (await relay
+            .CollectAsync(identity.Fingerprint, ct)
+            .ConfigureAwait(false)).Take(BatchSize).ToList();
         // Returning before creating the scope keeps an empty pass from resolving any stores.
         if (collected.Count == 0) return 0;
 
@@ -118,9 +120,6 @@ public sealed partial class RelayPollService : BackgroundService
         await using AsyncServiceScope scope = scopes.CreateAsyncScope();
         IServiceProvider sp = scope.ServiceProvider;
 
-        // The identity is read once per pass, so every message in the batch opens against the same
-        // fingerprint and key.
-        ValraVan.Federation.IdentityKeyPair identity = await identities.GetAsync(ct).ConfigureAwait(false);
         IFederationPeerStore peers = sp.GetRequiredService<IFederationPeerStore>();
         FederationInbox inbox = sp.GetRequiredService<FederationInbox>();
         IFederationContractStore contracts = sp.GetRequiredService<IFederationContractStore>();
@@ -208,7 +207,8 @@ public sealed partial class RelayPollService : BackgroundService
     {
         // Kinds that resolve as not requiring a permit skip the contract read entirely; a kind
         // that does not resolve falls through and must be permitted like any other.
-        if (FederatedObjectTypes.Resolve(envelope.Kind) is { RequiresPermit: false }) return true;
+        if (FederatedObjectTypes.Resolve(envelope.Kind, out FederatedObjectType? known) is null
+            && known is { RequiresPermit: false }) return true;
 
         // A blank or missing contract id never reaches the store and counts as no contract, which
         // fails the check below.

@@ -1,4 +1,5 @@
 using ValraVan.Storage.EfCore;
+using ValraVan.Storage.EfCore.Entities;
 using ValraVan.Application.Abstractions.Heartbeat;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -6,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace ValraVan.Infrastructure.Heartbeat;
 
 /// <summary>
-/// Persists <see cref="SilentEventRecord"/>s to <c>silent_event</c>.
+/// Persists <see cref="SilentEventRecord"/>s to <c>silent_events</c>.
 ///
 /// <para>Best-effort by contract — a failed write is logged as a warning rather than
 /// thrown, because a broken audit write must not abort the signal in flight. Only
@@ -21,63 +22,37 @@ public sealed class EfCoreSilentEventLog(
 {
     /// <summary>
     /// Never throws except for cancellation. Record fields are copied one to one, apart from
-    /// truncation and the JSON columns below.
+    /// truncation to the column lengths.
     /// </summary>
     public async Task WriteAsync(SilentEventRecord @record, CancellationToken ct = default)
     {
         try
         {
             await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
-            db.Set<ValraVan.Framework.Persistence.SilentEvent>().Add(new ValraVan.Framework.Persistence.SilentEvent
+            db.SilentEvents.Add(new SilentEventEntity
             {
-                RecordedAtUtc = record.OccurredAtUtc,
+                Id = Guid.NewGuid(),
                 TenantId = record.TenantId,
-                WorkspaceId = record.WorkspaceId,
-                ProjectId = record.ProjectId,
-                SessionKey = record.SessionKey,
-                Code = record.Code,
-                SignalId = record.SignalId,
-                SourceEntityPath = record.SourceEntityPath,
-                RootSignalId = record.RootSignalId,
-                RootSourceEntityPath = record.RootSourceEntityPath,
-                CompositeId = record.CompositeId,
-                MemberSignalIds = record.MemberSignalIds is { Count: > 0 }
-                    ? System.Text.Json.JsonSerializer.Serialize(record.MemberSignalIds)
-                    : null,
-                AttemptNumber = record.AttemptNumber,
-                RetryReason = Truncate(record.RetryReason, 1000),
-                RetryRequested = record.RetryRequested,
-                CountsTowardParkThresholds = record.CountsTowardParkThresholds,
-                SyntheticId = record.SyntheticId,
-                Reason = Truncate(record.Reason, 2000),
-                Signal = record.Signal,
-                SignalType = record.SignalType,
-                Subject = Truncate(record.Subject, 500),
-                SourcePayloadJson = System.Text.Json.JsonSerializer.Serialize(record.SourcePayload is { Count: > 0 }
-                    ? new Dictionary<string, object?>(record.SourcePayload)
-                    {
-                        ["threadUrl"] = record.ThreadUrl,
-                        ["carriedSignalIds"] = record.CarriedSignalIds,
-                    }
-                    : new Dictionary<string, object?>
-                    {
-                        ["threadUrl"] = record.ThreadUrl,
-                        ["carriedSignalIds"] = record.CarriedSignalIds,
-                    }),
-                RecordJson = System.Text.Json.JsonSerializer.Serialize(record),
+                Source = record.Source,
+                EventType = record.EventType,
+                Summary = Truncate(record.Summary, 1024),
+                Urgency = record.Urgency,
+                Category = record.Category,
+                Reason = Truncate(record.Reason, 1024),
+                ClassifiedAt = record.ClassifiedAt,
             });
             await db.SaveChangesAsync(ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            logger.LogWarning(ex, "Silent-event write failed for {Code}, signal {SignalId}, project {ProjectId}",
-                record.Code, record.SignalId ?? "—", record.ProjectId ?? "—");
+            logger.LogWarning(ex, "Silent-event write failed for {Source} {EventType}, tenant {TenantId}",
+                record.Source, record.EventType, record.TenantId);
         }
     }
 
     /// <summary>
-    /// Cuts to max characters including the ellipsis. With max 500, a 600-character subject keeps
-    /// 499 characters plus the ellipsis. Null and empty values pass through unchanged.
+    /// Cuts to max characters including the ellipsis. With max 1024, a 1100-character summary keeps
+    /// 1023 characters plus the ellipsis. Null and empty values pass through unchanged.
     /// </summary>
     private static string? Truncate(string? s, int max) =>
         string.IsNullOrEmpty(s) || s.Length <= max ? s : string.Concat(s.AsSpan(0, max - 1), "…");

@@ -6,14 +6,14 @@ namespace ValraVan.Infrastructure.Heartbeat;
 
 /// <summary>
 /// EF Core implementation of <see cref="ISilentEventReadStore"/>. Reads the
-/// <c>silent_event</c> table and summarises the most frequent groups of silent
+/// <c>silent_events</c> table and summarises the most frequent groups of silent
 /// events recorded since a given time.
 /// </summary>
 public sealed class EfCoreSilentEventReadStore(
     IDbContextFactory<ValraVanDbContext> dbFactory) : ISilentEventReadStore
 {
     /// <summary>
-    /// Groups by code and source path within the window and takes the top groups by count, with
+    /// Groups by source and category within the window and takes the top groups by count, with
     /// ties broken by most recent. A top of zero or less yields an empty list.
     /// </summary>
     public async Task<IReadOnlyList<SilentEventBucket>> GetSilentSummaryAsync(
@@ -21,16 +21,16 @@ public sealed class EfCoreSilentEventReadStore(
     {
         await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
-        // Two fetches: the grouped counts, then the latest reason of each group.
-        var groups = await db.Set<ValraVan.Framework.Persistence.SilentEvent>().AsNoTracking()
-            .Where(x => x.RecordedAtUtc >= since)
-            .GroupBy(x => new { x.Code, x.SourceEntityPath })
+        // Two fetches: the grouped counts, then the latest summary of each group.
+        var groups = await db.SilentEvents.AsNoTracking()
+            .Where(x => x.ClassifiedAt >= since)
+            .GroupBy(x => new { x.Source, x.Category })
             .Select(g => new
             {
-                g.Key.Code,
-                g.Key.SourceEntityPath,
+                g.Key.Source,
+                g.Key.Category,
                 Count = g.Count(),
-                LastSeen = g.Max(x => x.RecordedAtUtc)
+                LastSeen = g.Max(x => x.ClassifiedAt)
             })
             .OrderByDescending(g => g.Count)
             .ThenByDescending(g => g.LastSeen)
@@ -44,26 +44,18 @@ public sealed class EfCoreSilentEventReadStore(
 
         foreach (var entry in groups)
         {
-            // The same window filter is reused so the sample reason comes from within the counted
-            // range. A null source path compares as SQL null, so that group may get no sample
-            // reason.
-            var latestReason = await db.Set<ValraVan.Framework.Persistence.SilentEvent>().AsNoTracking()
-                .Where(x => x.RecordedAtUtc >= since
-                    && x.Code == entry.Code
-                    && x.SourceEntityPath == entry.SourceEntityPath)
-                .OrderByDescending(x => x.RecordedAtUtc)
-                .Select(x => x.Reason)
+            // The same window filter is reused so the sample summary comes from within the counted
+            // range.
+            var latestSummary = await db.SilentEvents.AsNoTracking()
+                .Where(x => x.ClassifiedAt >= since
+                    && x.Source == entry.Source
+                    && x.Category == entry.Category)
+                .OrderByDescending(x => x.ClassifiedAt)
+                .Select(x => x.Summary)
                 .FirstOrDefaultAsync(ct)
                 .ConfigureAwait(false);
 
-            buckets.Add(new SilentEventBucket
-            {
-                Code = entry.Code,
-                SourceEntityPath = entry.SourceEntityPath,
-                Count = entry.Count,
-                LastSeenUtc = entry.LastSeen,
-                SampleReason = latestReason,
-            });
+            buckets.Add(new SilentEventBucket(entry.Source, entry.Category, entry.Count, entry.LastSeen, latestSummary));
         }
 
         return buckets;

@@ -46,7 +46,7 @@ public sealed class HttpTriageChatClient : ITriageChatClient
         };
 
         // A trailing slash on the base URL is trimmed so the path never has a double slash.
-        var url = $"{_options.ChatBaseUrl.TrimEnd('/')}/v1/chat/completions";
+        var url = $"{_options.Endpoint?.TrimEnd('/')}/v1/chat/completions";
         var client = _httpFactory.CreateClient(HttpClientName);
         // Request serialisation uses s_json, so null temperature, max_tokens and response_format
         // are left out and the server defaults apply.

@@ -141,7 +141,7 @@ public sealed class SystemStateAggregator : ISystemStateAggregator, IDisposable
     {
         try
         {
-            var agents = await _agentRegistry.GetAvailableAsync(capability: null, ct).ConfigureAwait(false);
+            var agents = await _agentRegistry.GetAvailableAsync(userId: null, ct).ConfigureAwait(false);
             var busyCount = 0;
             foreach (var a in agents)
                 if (a.Status == AgentStatus.Busy) busyCount++;

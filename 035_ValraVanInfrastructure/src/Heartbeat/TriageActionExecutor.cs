@@ -401,8 +401,8 @@ public sealed class TriageActionExecutor : ITriageActionExecutor
             };
 
             var realtimeEvent = new FocusRealtimeEvent(
-                EventType: "heartbeat:note",
-                Source: "heartbeat",
+                Type: "heartbeat:note",
+                FocusKey: "heartbeat",
                 Payload: payload);
 
             await _realtimeGateway.RouteAsync(realtimeEvent, ct).ConfigureAwait(false);
@@ -441,7 +441,7 @@ public sealed class TriageActionExecutor : ITriageActionExecutor
         IReadOnlyList<AgentCard> agents;
         if (!string.IsNullOrWhiteSpace(role))
         {
-            agents = await _agentRegistry.GetAvailableBySkillAsync(role, environment: null, ct).ConfigureAwait(false);
+            agents = await _agentRegistry.GetAvailableBySkillAsync(role, userId: null, ct).ConfigureAwait(false);
             // A role with no available agent widens to any available agent rather than failing the
             // escalation.
             if (agents.Count == 0)
@@ -449,12 +449,12 @@ public sealed class TriageActionExecutor : ITriageActionExecutor
                 _logger.LogInformation(
                     "No available agent with skill {Role} for event {EventId}; falling back to first-available",
                     role, evt.Id);
-                agents = await _agentRegistry.GetAvailableAsync(environment: null, ct).ConfigureAwait(false);
+                agents = await _agentRegistry.GetAvailableAsync(userId: null, ct).ConfigureAwait(false);
             }
         }
         else
         {
-            agents = await _agentRegistry.GetAvailableAsync(environment: null, ct).ConfigureAwait(false);
+            agents = await _agentRegistry.GetAvailableAsync(userId: null, ct).ConfigureAwait(false);
         }
 
         if (agents.Count > 0)
@@ -483,8 +483,8 @@ public sealed class TriageActionExecutor : ITriageActionExecutor
                 await _bridgeGateway.SendPromptAsync(
                     agent.AgentId,
                     instruction,
-                    source: replySource,
-                    idempotencyKey: $"heartbeat-{evt.Id}",
+                    focusKey: replySource,
+                    requestId: $"heartbeat-{evt.Id}",
                     ct: ct).ConfigureAwait(false);
 
                 _logger.LogInformation(
@@ -560,7 +560,7 @@ public sealed class TriageActionExecutor : ITriageActionExecutor
         try
         {
             agents = await _agentRegistry
-                .GetAvailableAsync(environment: null, ct)
+                .GetAvailableAsync(userId: null, ct)
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
@@ -589,7 +589,7 @@ public sealed class TriageActionExecutor : ITriageActionExecutor
                 agent.AgentId,
                 BuildNoteSynthesisInstruction(evt, decision, inboxItemId),
                 source,
-                idempotencyKey: $"heartbeat-note-{evt.Id}",
+                requestId: $"heartbeat-note-{evt.Id}",
                 replyTo,
                 ct).ConfigureAwait(false);
 

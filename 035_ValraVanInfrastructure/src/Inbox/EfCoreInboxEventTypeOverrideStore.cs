@@ -48,22 +48,17 @@ public sealed class EfCoreInboxEventTypeOverrideStore : IInboxEventTypeOverrideS
         string tenantId, CancellationToken ct = default)
     {
         await using var ctx = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
-        // Distinct (ContentType, Source) observed in the pack's event stream,
-        // with per-pair counts. Groups by both so the picker can show the
-        // originating agent pack alongside the contentType.
-        var groups = await ctx.InboxMessageProjections
+        // Distinct content types observed in the tenant's inbox rows, with counts.
+        var groups = await ctx.InboxItems
             .AsNoTracking()
-            .Where(p => p.ServerTenantId == tenantId)
-            .GroupBy(p => new { p.ContentType, p.Source })
-            .Select(g => new EventContentTypeCount(
-                g.Key.ContentType, g.Key.Source, g.Count()))
+            .Where(p => p.TenantId == tenantId)
+            .GroupBy(p => p.ContentType)
+            .Select(g => new EventContentTypeCount(g.Key, g.Count()))
             .OrderByDescending(t => t.Count)
             .ThenBy(t => t.ContentType)
-            .ThenBy(t => t.Source)
             .ToListAsync(ct).ConfigureAwait(false);
-        // Sorted by count descending, then content type and source, so pairs with equal counts
-        // come back in a stable order between calls. An empty list means no projections exist for
-        // this tenant.
+        // Sorted by count descending, then content type, so types with equal counts come back in
+        // a stable order between calls. An empty list means no rows exist for this tenant.
         return groups;
     }
 

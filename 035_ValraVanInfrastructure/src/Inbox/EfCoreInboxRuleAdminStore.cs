@@ -35,7 +35,7 @@ public sealed class EfCoreInboxRuleAdminStore : IInboxRuleAdminStore
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         var rows = await db.InboxRules.AsNoTracking()
             .Where(r => r.TenantId == tenantId
-                && r.RuleType == InboxRuleType.ApprovalGate
+                && r.RuleType == nameof(InboxRuleType.ApprovalGate)
                 && r.Enabled)
             .OrderBy(r => r.Priority).ThenBy(r => r.CreatedAt)
             .ToListAsync(ct).ConfigureAwait(false);
@@ -113,12 +113,12 @@ public sealed class EfCoreInboxRuleAdminStore : IInboxRuleAdminStore
     public async Task<int> RecomputeUncategorizedHeadsAsync(string tenantId,
         Func<InboxItemCategoryRow, string?> computeCategory, CancellationToken ct = default)
     {
-        // Only thread heads (no ThreadRootId) with a null or empty category are loaded, tracked,
+        // Only thread heads (no ParentItemId) with a null or empty category are loaded, tracked,
         // since they are modified below.
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         var heads = await db.InboxItems
             .Where(i => i.TenantId == tenantId
-                && i.ThreadRootId == null
+                && i.ParentItemId == null
                 && (i.Category == null || i.Category == ""))
             .ToListAsync(ct).ConfigureAwait(false);
 
@@ -129,7 +129,7 @@ public sealed class EfCoreInboxRuleAdminStore : IInboxRuleAdminStore
         foreach (var h in heads)
         {
             var row = new InboxItemCategoryRow(
-                h.Source, h.Title, h.CorrelationKey, h.PayloadJson, h.SourceMessageId, h.ReceivedAt);
+                h.Id, h.Title, h.Summary, h.Source, h.ContentType, h.Category, h.CorrelationId);
             // The callback decides the category per head; a null or empty result leaves that head
             // untouched and uncounted.
             var Category = computeCategory(row);

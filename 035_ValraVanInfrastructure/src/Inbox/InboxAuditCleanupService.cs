@@ -1,3 +1,4 @@
+using Dispatch.IO;
 using ValraVan.Storage.EfCore;
 
 using Microsoft.EntityFrameworkCore;
@@ -85,20 +86,18 @@ public sealed class InboxAuditCleanupService : BackgroundService
             // This is a set-based delete run in the database: no rows are loaded or tracked, and
             // the count comes back. With the default 30 days, events more than 30 days older than
             // the sweep go.
-            var eventsPruned = await db.InboxEvents
-                .Where(e =>
-                    e.ItemId == null &&
-                    e.CreatedAt < silentBefore)
+            var eventsPruned = await db.SilentEvents
+                .Where(e => e.ClassifiedAt < silentBefore)
                 .ExecuteDeleteAsync(ct).ConfigureAwait(false);
 
             // --- Delivered outbox rows: acknowledged and old ---
-            var outboxBefore = DateTime.UtcNow.AddDays(-_options.DispatchedOutboxRetentionDays);
-            // Rows with FailedAt set are kept however old, even if DeliveredAt is also set.
-            var outboxPruned = await db.InboxDispatchOutbox
+            var outboxBefore = DateTimeOffset.UtcNow.AddDays(-_options.DispatchedOutboxRetentionDays);
+            // Only rows in the Dispatched state go; failed or pending ones are kept however old.
+            var outboxPruned = await db.Set<OutboxEntry>()
                 .Where(o =>
-                    o.DeliveredAt != null &&
-                    o.FailedAt == null &&
-                    o.DeliveredAt < outboxBefore)
+                    o.Status == EntryStatus.Dispatched &&
+                    o.DispatchedAt != null &&
+                    o.DispatchedAt < outboxBefore)
                 .ExecuteDeleteAsync(ct).ConfigureAwait(false);
 
             _logger.LogInformation(

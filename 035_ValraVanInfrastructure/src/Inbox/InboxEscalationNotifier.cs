@@ -2,6 +2,7 @@ using ValraVan.Application.Abstractions.Inbox;
 using ValraVan.Application.Abstractions.Inbox.Escalation;
 
 using Microsoft.Extensions.DependencyInjection;
+using ValraVan.Plugin.Abstractions;
 using Microsoft.Extensions.Logging;
 
 namespace ValraVan.Infrastructure.Inbox;
@@ -109,7 +110,7 @@ public sealed class InboxEscalationNotifier : IEscalationNotifier
             // The row goes to one address only. Raised and closed notices reuse AggregateKey, and
             // their SourceIds differ only in the prefix; for key "k1" and user "u1" they are
             // "escalated:k1:u1" and "escalation-closed:k1:u1".
-            await producer.EmitToAddressAsync(tenantId, userId, draft, ct).ConfigureAwait(false);
+            await producer.EmitAsync(ScopeContext.FromAuthenticated(userId, tenantId), draft, ct).ConfigureAwait(false);
 
             _logger.LogInformation(
                 "{What} for escalation {AggregateKey} delivered to the inbox of {UserId}",

@@ -74,29 +74,13 @@ public sealed class InboxPresenterMigrationService(
 
         foreach (var item in stale)
         {
-            var view = InboxPresenters.Render(item.ContentType, InboxPresenters.Parse(item.Payload));
-            if (view.Kind == ApplyKind.None)
-            {
-                // A None render is reset to an empty view, so Title and Summary are truncated from
-                // default values and not from the unapplied render.
-                view = default;
-            }
-
-            item.Title = InboxPresenters.Truncate(view.Title, 500);
-            item.Summary = InboxPresenters.Truncate(view.Summary, 2000);
-            // Cleared, not left at the old workflow's run id: an item with no asserted
-            // workflow state must not keep pointing at one.
-            item.WorkflowId = view.Kind == ApplyKind.None ? null : InboxPresenters.Truncate(view.WorkflowId, 128);
-            // The current presenter version is stamped into the views. That takes the row out of
+            // The current presenter version is stamped with the view. That takes the row out of
             // StaleAsync's PresenterVersion filter on the next batch, so the loop moves on.
-            item.Views = InboxPresenters.Compose(
-                InboxPresenters.StampVersion(view.Extra, InboxPresenters.VersionFor(item.ContentType)),
-                InboxPresenters.ParseExtra(item.Views),
-                item.ContentType);
-            item.ViewsUpdatedAt = DateTime.UtcNow;
-            // Rows rendered with ApplyKind.None are stamped but do not move the cursor. oldest
-            // stays MaxValue when every row in the batch was None.
-            if (view.Kind != ApplyKind.None && item.UpdatedAt < oldest)
+            (item.PresentedJson, item.PresenterVersion) =
+                InboxPresentation.Render(item.ContentType, item.ContentJson, item.Tags);
+            // Rows whose content gave no view are stamped but do not move the cursor. oldest
+            // stays MaxValue when no row in the batch got a view.
+            if (item.PresentedJson is not null && item.UpdatedAt < oldest)
             {
                 oldest = item.UpdatedAt;
             }
@@ -221,24 +205,15 @@ public sealed class InboxPresenterMigrationService(
     private static async Task<IReadOnlyList<(string ContentType, string Source, int Count)>> SourcedButGenericAsync(
         ValraVanDbContext db, CancellationToken ct)
     {
-        // Content types are matched by exact string against every registered presenter. Anything
-        // unclaimed counts as generic.
-        var claimed = Presenters.All.Select(s => s.ContentType).ToList();
-
-        var rows = await db.InboxItems
-            .Where(e => !claimed.Contains(e.ContentType))
-            .GroupBy(e => new
-            {
-                e.ContentType,
-                // Prefer the producer's declared name, else the wire identity.
-                Source = !string.IsNullOrWhiteSpace(e.SourceApplicationName)
-                    ? e.SourceApplicationName
-                    : !string.IsNullOrWhiteSpace(e.SourceKey) ? e.SourceKey : e.SourceId ?? "unattributed",
-            })
+        // Grouped in the database; a type counts as generic when no presenter (direct or family)
+        // claims it.
+        var rows = (await db.InboxItems
+            .GroupBy(e => new { e.ContentType, e.Source })
             .Select(g => new { g.Key.ContentType, g.Key.Source, Count = g.Count() })
-            .OrderByDescending(r => r.Count)
             .ToListAsync(ct)
-            .ConfigureAwait(false);
+            .ConfigureAwait(false))
+            .Where(r => InboxPresenters.Find(r.ContentType) is null)
+            .OrderByDescending(r => r.Count);
 
         return rows
             .Select(r => (r.ContentType, r.Source, r.Count))

@@ -78,7 +78,9 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         // Each row sets its own LifecycleSequence, starting at 0. SaveLifecycleAsync later
         // compares against this value, so a newly created aggregate must start from the same
         // number.
-        var aggregate = InboxAggregate.Create(tenantId, aggregateKey, snap);
+        var aggregate = InboxAggregate.Create(Guid.NewGuid(), tenantId, aggregateKey, HeadKind, snap, DateTime.UtcNow);
+        var contentJson = snap.ContentJson?.RootElement.GetRawText() ?? "{}";
+        var presented = InboxPresentation.Render(aggregate.ContentType, contentJson, snap.Tags);
 
         // Only the head row is inserted here. Child events are written through the producer in
         // AttachEventAsync.
@@ -86,35 +88,19 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         {
             Id = aggregate.Id,
             TenantId = tenantId,
-            UserId = aggregate.Snapshot.UserId ?? "unknown",
+            UserId = aggregate.Remote.UserId ?? "unknown",
             Source = snap.Source,
             AggregateKey = aggregateKey,
             ParentItemId = null,
             LifecycleSequence = 0,
             // The not-null contentType column carries the aggregate's kind on parent rows.
-            ContentType = aggregate.AggregateKind,
+            ContentType = aggregate.ContentType,
             Title = ClampField(snap.Title, 500),
             Summary = ClampField(snap.Summary, 2000),
-            ContentJson = snap.ContentJson?.RootElement.GetRawText() ?? "{}",
+            ContentJson = contentJson,
             // Seed the presentation envelope with the parent row.
-            PresentedJson = PresentationContractFactory.ClampBuild(
-                new InboxPresentationContract
-                {
-                    Identity = new InboxPresentationIdentity(
-                        snap.DisplayKey
-                        ?? ((aggregate.AggregateKey?.Length ?? 0) > 0
-                            ? aggregate.AggregateKey![^(Math.Min(9, aggregate.AggregateKey.Length))..]
-                            : null),
-                        snap.UnitOfWork,
-                        snap.VersionBranch,
-                        snap.CandidateUnitOfWork),
-                    Presentation = new InboxPresentationView(snap.Title, null, null, null),
-                    Data = snap.ContentJson?.RootElement
-                        ?? JsonDocument.Parse("{}").RootElement
-                },
-                aggregate.AggregateKind, aggregate.Scope,
-                ClampField(snap.Title, 500)),
-            PresenterVersion = InboxPresentationContract.Version,
+            PresentedJson = presented.ContentJson,
+            PresenterVersion = presented.Version,
             Priority = snap.Priority,
             Tags = snap.Tags?.ToArray() ?? Array.Empty<string>(),
             CanonicalTags = InboxTagCanonicalizer.Canonicalize(snap.Tags),
@@ -125,7 +111,6 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
             RemoteUpdatedAt = snap.RemoteUpdatedAt,
             UnitOfWork = snap.UnitOfWork,
             SourceUrl = snap.SourceUrl,
-            DisplayKey = AggregatePresentationKeyPolicy.Resolve(aggregate.AggregateKind, aggregate, snap.DisplayKey)
         });
 
         // 23505 is the PostgreSQL unique-violation code. The insert can lose a race when two
@@ -147,8 +132,7 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
             throw new InvalidOperationException($"GetOrCreate raced on '{aggregateKey}' but no winning row was found", ex);
         }
 
-        // The freshly created aggregate is returned without a round trip. Its DisplayKey fallback
-        // is the key's last up to 9 characters, so "src:t1:12345678901" gives "345678901".
+        // The freshly created aggregate is returned without a round trip.
         return aggregate;
     }
 
@@ -184,9 +168,9 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         // A significant child resurfaces the head so it sorts above stale rows;
         // the classifier alone decides significance.
         var significance = _classifier.Classify(eventDraft.ContentType, aggregate.Source, tenantId);
-        // Only SignificantResurfacing bumps or reopens the head. Other classifications leave the
+        // Only StartNewOrResurface bumps or reopens the head. Other classifications leave the
         // head's lifecycle untouched.
-        if (significance == InboxEventBehavior.SignificantResurfacing)
+        if (significance == InboxEventBehavior.StartNewOrResurface)
         {
             await ResurfaceHeadAsync(tenantId, aggregateKey,
                 $"New {eventDraft.ContentType} activity", ct).ConfigureAwait(false);
@@ -268,7 +252,7 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         return resurfaced;
     }
 
-    // Approval-expiry sweep: moves every aggregate head whose approval request is older than
+    // Approval-expiry sweep: moves every pending-approval head whose window (ExpiresAt) ended by
     // asOf to a system-expired terminal (Status=completed, Resolution=expired). No tenant
     // filter — the expiry worker iterates all tenants.
     public async Task<int> ExpireOverdueApprovalRowsAsync(DateTime asOf, int max = 500, CancellationToken ct = default)
@@ -278,8 +262,8 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         // The first query caps the batch at max ids. The update then runs against only those ids.
         var dueIds = await db.InboxItems.AsNoTracking()
             .Where(e => e.ParentItemId == null
-                && e.Status != "completed"
-                && e.ApprovalRequestedAt != null && e.ApprovalRequestedAt <= asOf)
+                && e.Status == InboxApprovals.PendingStatus
+                && e.ExpiresAt != null && e.ExpiresAt <= asOf)
             .Select(e => e.Id)
             .Take(max)
             .ToListAsync(ct)
@@ -362,7 +346,7 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
 
     /// <summary>
     /// Reconciliation candidates: OPEN aggregate heads ('pending' and 'deferred') whose
-    /// LastNotifiedAt is older than asOf - maxAge and whose LastReconciledAt is NULL or older
+    /// UpdatedAt is older than asOf - maxAge and whose LastReconciledAt is NULL or older
     /// than asOf - maxAge. No tenant filter — the worker iterates all tenants.
     /// </summary>
     public async Task<IReadOnlyList<InboxReconciliationCandidate>> ListReconciliationCandidatesAsync(
@@ -372,17 +356,17 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         // Example: asOf 12:00 with maxAge 2h gives a cutoff of 10:00. A head last notified at
         // 09:30 and never reconciled qualifies.
         var cutoff = asOf - maxAge;
-        // Ordered by LastNotifiedAt, so the longest-silent heads are taken first when max
+        // Ordered by UpdatedAt, so the longest-silent heads are taken first when max
         // truncates the list.
         return await db.InboxItems.AsNoTracking()
             .Where(e => e.ParentItemId == null
                 && (e.Status == "pending" || e.Status == "deferred")
-                && e.LastNotifiedAt != null && e.LastNotifiedAt <= cutoff
+                && e.UpdatedAt <= cutoff
                 && (e.LastReconciledAt == null || e.LastReconciledAt <= cutoff))
-            .OrderBy(e => e.LastNotifiedAt)
+            .OrderBy(e => e.UpdatedAt)
             .Take(max)
             .Select(e => new InboxReconciliationCandidate(
-                e.TenantId, e.AggregateKey, e.Title, e.Status == "deferred"))
+                e.TenantId, e.AggregateKey!, e.Source))
             .ToListAsync(ct)
             .ConfigureAwait(false);
     }
@@ -545,14 +529,13 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         ValidateKey(aggregateKey);
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
-        // A session id takes precedence over an agent id. The result is null when the head is
-        // missing or has neither.
-        return await db.InboxItems.AsNoTracking()
-            .Where(e => e.TenantId == tenantId && e.AggregateKey == aggregateKey
-                && e.ParentItemId == null)
-            .Select(e => e.EscalatorSessionId != null
-                ? e.EscalatorSessionId.Value.ToString()
-                : e.EscalatorAgentId)
+        // The escalator is the user recorded on the newest "escalated" activity. The result is
+        // null when there is none.
+        return await db.InboxActivity.AsNoTracking()
+            .Where(a => a.TenantId == tenantId && a.AggregateKey == aggregateKey
+                && a.Action == "escalated")
+            .OrderByDescending(a => a.At)
+            .Select(a => a.ActorUserId ?? a.Actor)
             .FirstOrDefaultAsync(ct)
             .ConfigureAwait(false);
     }
@@ -629,24 +612,13 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         // below then matches nothing.
         var row = await db.InboxItems.AsNoTracking()
             .Where(e => e.TenantId == tenantId && e.Id == itemId)
-            .Select(e => new { e.Title, e.Tags })
+            .Select(e => new { e.Title, e.Tags, e.ContentType })
             .FirstOrDefaultAsync(ct)
             .ConfigureAwait(false);
 
         // Blank content is parsed as "{}". Malformed JSON throws here, before any write.
-        var display = JsonDocument.Parse(string.IsNullOrWhiteSpace(contentJson) ? "{}" : contentJson).RootElement;
-        var presentedJson = PresentationContractFactory.ClampBuild(
-            new InboxPresentationContract
-            {
-                Identity = new InboxPresentationIdentity(
-                    display.TryGetProperty("displayKey", out var key) ? key.GetString() : null,
-                    display.TryGetProperty("unitOfWork", out var uow) ? uow.GetString() : null,
-                    display.TryGetProperty("versionBranch", out var vb) ? vb.GetString() : null,
-                    display.TryGetProperty("candidateUnitOfWork", out var cuow) ? cuow.GetString() : null),
-                Presentation = new InboxPresentationView(row?.Title ?? string.Empty, null, null, null),
-                Data = display
-            }, "inbox", "Task", null);
-        var presenterVersion = 1;
+        using var display = JsonDocument.Parse(string.IsNullOrWhiteSpace(contentJson) ? "{}" : contentJson);
+        var (presentedJson, presenterVersion) = InboxPresentation.Render(row?.ContentType, contentJson, row?.Tags);
 
         await db.InboxItems
             .Where(e => e.TenantId == tenantId && e.Id == itemId)
@@ -676,7 +648,7 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
             .Where(e => e.TenantId == tenantId
                 && e.ParentItemId == null
                 && e.AggregateKey == aggregateKey)
-            .Select(e => new { e.RemoteUpdatedAt, e.RemoteVersion, e.UnitOfWork, e.Title, e.Source })
+            .Select(e => new { e.RemoteUpdatedAt, e.RemoteVersion, e.UnitOfWork, e.Title, e.Source, e.ContentType })
             .FirstOrDefaultAsync(ct)
             .ConfigureAwait(false);
         // RemoteUpdatedAt, RemoteVersion and UnitOfWork fall back to stored values. Title, Summary
@@ -685,24 +657,7 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         var remoteVersion = snapshot.RemoteVersion ?? current?.RemoteVersion;
         var unitOfWork = snapshot.UnitOfWork ?? current?.UnitOfWork;
 
-        var display = JsonDocument.Parse(contentJson).RootElement;
-        // The presentation title falls back from the snapshot title to the stored title, then to
-        // Source, then to an empty string.
-        var presentationTitle = !string.IsNullOrWhiteSpace(snapshot.Title)
-            ? snapshot.Title
-            : !string.IsNullOrWhiteSpace(current?.Title) ? current!.Title : current?.Source ?? string.Empty;
-        var presentedJson = PresentationContractFactory.ClampBuild(
-            new InboxPresentationContract
-            {
-                Identity = new InboxPresentationIdentity(
-                    display.TryGetProperty("displayKey", out var key) ? key.GetString() : null,
-                    display.TryGetProperty("unitOfWork", out var uow) ? uow.GetString() : null,
-                    display.TryGetProperty("versionBranch", out var vb) ? vb.GetString() : null,
-                    display.TryGetProperty("candidateUnitOfWork", out var cuow) ? cuow.GetString() : null),
-                Presentation = new InboxPresentationView(presentationTitle, null, null, null),
-                Data = display
-            }, "inbox", "Task", null);
-        var presenterVersion = 1;
+        var (presentedJson, presenterVersion) = InboxPresentation.Render(current?.ContentType, contentJson, snapshot.Tags);
 
         await db.InboxItems
             .Where(e => e.TenantId == tenantId
@@ -764,6 +719,7 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        var eventList = events.ToList();
 
         // Optimistic concurrency: we submit the client's last-known LifecycleSequence as the
         // expected pre-save value. If the DB has advanced past it because a concurrent write
@@ -776,7 +732,9 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         await strategy.ExecuteAsync(async () =>
         {
             await using var tx = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
-            var expectedPreSaveSeq = aggregate.PreSaveLifecycleSequence;
+            // Each staged transition bumped the sequence by one, so the stored value is behind by
+            // the number of events.
+            var expectedPreSaveSeq = aggregate.Lifecycle.LifecycleSequence - eventList.Count;
 
             // The WHERE includes the expected pre-save sequence, so a writer that has moved the
             // row on makes this update match zero rows.
@@ -814,15 +772,14 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
                 // Only a mismatch is worth retrying after a reload. A missing head throws a
                 // separate exception type.
                 if (exists)
-                    throw new InboxConcurrencyException(
-                        $"Inbox aggregate '{aggregate.AggregateKey}' LifecycleSequence mismatch; reload and retry.");
-                throw new InboxAggregateMissingException(
-                    $"Inbox aggregate '{aggregate.AggregateKey}' does not exist in tenant '{aggregate.TenantId}'.");
+                    throw new InboxAggregateConcurrencyException(
+                        aggregate.Id.ToString(), aggregate.AggregateKey, expectedPreSaveSeq, aggregate.Lifecycle.LifecycleSequence);
+                throw new AggregateNotFoundException(aggregate.AggregateKey);
             }
 
             // Activity rows are added only after the conditional update succeeded. A rejected save
             // therefore leaves no audit rows.
-            db.InboxActivity.AddRange(events.Select(e => InboxActivityMapper.Map(e, aggregate)));
+            db.InboxActivity.AddRange(eventList.Select(e => InboxActivityMapper.Map(e, aggregate)));
             await db.SaveChangesAsync(ct).ConfigureAwait(false);
             await tx.CommitAsync(ct).ConfigureAwait(false);
         }).ConfigureAwait(false);
@@ -841,6 +798,9 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
                 e.ParentItemId == null, ct)
             .ConfigureAwait(false);
     }
+
+    /// <summary>The aggregation kind a new head row carries in its content-type column.</summary>
+    private const string HeadKind = "Message";
 
     /// <summary>
     /// Builds the domain aggregate from a head row. ContentType carries the aggregate kind on head
@@ -889,8 +849,8 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
             id: e.Id,
             tenantId: e.TenantId,
             aggregateKey: e.AggregateKey,
-            aggregateKind: e.ContentType,
-            snapshot: snapshot,
+            contentType: e.ContentType,
+            remote: snapshot,
             lifecycle: lifecycle,
             createdAt: e.CreatedAt,
             updatedAt: e.UpdatedAt);

@@ -72,37 +72,46 @@ public sealed partial class PostgresInboxProducer : IInboxProducer
         IReadOnlyList<string>? approverTargets = null)
     {
         var now = DateTime.UtcNow;
-
-        // Classify the event's significance once, on the shared path. The classifier also names a
-        // normalised correlation id so an upstream draft still awaiting significance folds the
-        // downstream event in.
-        var targetUserId = approverTargets?.FirstOrDefault(t =>
-            t.StartsWith("user:", StringComparison.OrdinalIgnoreCase))?
-            [5..];
-        var sigCorrelation = NormalizeCorrelationForSignificance(draft.CorrelationId, tenantId, targetUserId);
-        var classification = (_classifier?.Classify(draft) ?? InboxEventSignificance.Insignificant)
-            .WithCorrelation(sigCorrelation);
-        // The draft's request to await significance is honoured only when the classifier also says
-        // awaiting. With no classifier, the item is classified Insignificant.
-        var initiallyAwaiting = classification.Awaiting() && draft.AwaitingSignificance;
+        // Tenant rules (category, correlation, ...) shape the draft before it is stored.
+        draft = _ruleEngine.Apply(draft, tenantId);
 
         var entity = new InboxItemEntity
         {
             Id = Guid.NewGuid(),
             TenantId = tenantId,
             UserId = userId,
-            ItemType = draft.ItemType,
+            Source = draft.Source,
+            SourceId = draft.SourceId,
+            SourceUrl = draft.SourceUrl,
+            ContentType = draft.ContentType,
             Title = ClampField(draft.Title, MaxTitleLen)!,
             Summary = ClampField(draft.Summary, MaxSummaryLen),
             ContentJson = ClampField(draft.ContentJson, MaxContentJsonLen),
-            Status = initiallyAwaiting ? InboxItemStatus.AwaitingSignificance : InboxItemStatus.Pending,
+            Status = "pending",
             Priority = draft.Priority,
+            Category = draft.Category,
+            SuggestedAction = draft.SuggestedAction,
+            SuggestedOperation = draft.SuggestedOperation,
+            OperationParametersJson = draft.OperationParameters.Count > 0
+                ? System.Text.Json.JsonSerializer.Serialize(draft.OperationParameters)
+                : null,
+            Tags = draft.Tags.ToArray(),
+            SecurityFlags = draft.SecurityFlags.ToArray(),
+            EscalationTtlSec = draft.EscalationTtlSec,
+            ExpiresAt = draft.ExpiresAt,
+            RemoteUpdatedAt = draft.RemoteUpdatedAt,
+            RemoteVersion = draft.RemoteVersion,
+            ExperienceId = draft.ExperienceId,
+            RelatedItemIds = draft.RelatedItemIds.Count > 0 ? draft.RelatedItemIds.ToArray() : null,
+            ParentItemId = draft.ParentItemId,
+            AggregateKey = draft.AggregateKey,
+            UnitOfWork = draft.UnitOfWork,
             CreatedAt = now,
             UpdatedAt = now
         };
 
-        // The normalised correlation id is stored in its own nullable column, not in ContentJson.
-        entity.CorrelationId = classification.CorrelationId;
+        // The correlation id is stored in its own nullable column, not in ContentJson.
+        entity.CorrelationId = draft.CorrelationId;
 
         // ApproverTargets ride in the ContentJson envelope.
         if (approverTargets is not null && draft.ContentJson is not null)
@@ -173,9 +182,9 @@ public sealed partial class PostgresInboxProducer : IInboxProducer
             .Where(i => i.TenantId == tenantId && i.CorrelationId == correlationId);
         // Only narrow by contentType when the caller asks for one.
         if (!string.IsNullOrWhiteSpace(contentType))
-            query = query.Where(i => i.ItemType == contentType);
+            query = query.Where(i => i.ContentType == contentType);
         // A superseded/resolved row could still match; prefer the still-actionable one.
-        query = query.OrderByDescending(i => i.Status == InboxWorkflowStatus.Working.Canonical);
+        query = query.OrderByDescending(i => i.Status != "completed" && i.Status != "rejected");
         var id = await query.Select(i => (Guid?)i.Id).FirstOrDefaultAsync(ct).ConfigureAwait(false);
         return id;
     }

@@ -58,7 +58,7 @@ public sealed class PostgresInboxStore : IInboxService
     {
         var tokens = new List<string>(1 + scope.Roles.Count + scope.Groups.Count);
         if (!string.IsNullOrEmpty(scope.UserId))
-            tokens.Add($"{ApproverTargetType.User}:{scope.UserId}");
+            tokens.Add($"{ApproverTargetType.UserId}:{scope.UserId}");
         foreach (var role in scope.Roles)
             tokens.Add($"{ApproverTargetType.Role}:{role}");
         foreach (var group in scope.Groups)
@@ -95,7 +95,7 @@ public sealed class PostgresInboxStore : IInboxService
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         return await Visible(db, scope)
-            .CountAsync(e => !e.IsRead, ct).ConfigureAwait(false);
+            .CountAsync(e => e.AckedAt == null, ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -127,13 +127,13 @@ public sealed class PostgresInboxStore : IInboxService
         if (filter?.Status != null) q = q.Where(e => e.Status == filter.Status);
         if (filter?.ContentType != null) q = q.Where(e => e.ContentType == filter.ContentType);
         if (filter?.Source != null) q = q.Where(e => e.Source == filter.Source);
-        if (filter?.UnreadOnly == true) q = q.Where(e => !e.IsRead);
+        if (filter?.UnreadOnly == true) q = q.Where(e => e.AckedAt == null);
         var rows = await q.OrderByDescending(e => e.CreatedAt).Take(filter?.Take ?? 50)
             .Select(e => new
             {
                 Entity = e,
                 ChildCount = db.InboxItems.Count(c => c.ParentItemId == e.Id),
-                HasUnseenActivity = db.InboxActivities.Any(a => a.AggregateId == e.Id && a.At > (e.AckedAt ?? e.CreatedAt)),
+                HasUnseenActivity = db.InboxActivity.Any(a => a.AggregateId == e.Id && a.At > (e.AckedAt ?? e.CreatedAt)),
             })
             .ToListAsync(ct).ConfigureAwait(false);
         return rows
@@ -163,14 +163,17 @@ public sealed class PostgresInboxStore : IInboxService
             {
                 Entity = e,
                 ChildCount = db.InboxItems.Count(c => c.ParentItemId == e.Id),
-                HasUnseenActivity = db.InboxActivities.Any(a => a.AggregateId == e.Id && a.At > (e.AckedAt ?? e.CreatedAt)),
+                HasUnseenActivity = db.InboxActivity.Any(a => a.AggregateId == e.Id && a.At > (e.AckedAt ?? e.CreatedAt)),
             })
             .ToListAsync(ct).ConfigureAwait(false);
 
-        return new InboxPagedResult(
-            rows.Select(r => MapToItem(r.Entity, r.ChildCount, hasUnseenActivity: r.HasUnseenActivity)).ToArray(),
-            total,
-            page, pageSize);
+        return new InboxPagedResult
+        {
+            Items = rows.Select(r => MapToItem(r.Entity, r.ChildCount, hasUnseenActivity: r.HasUnseenActivity)).ToArray(),
+            TotalCount = total,
+            Page = page,
+            PageSize = pageSize,
+        };
     }
 
     public async Task<InboxItem?> GetByIdAsync(ScopeContext scope, Guid id, CancellationToken ct = default)
@@ -212,7 +215,7 @@ public sealed class PostgresInboxStore : IInboxService
 
         // Items and activities are each capped at limit, then the merged list is cut back to limit
         // by CreatedAt.
-        var activities = await db.InboxActivities
+        var activities = await db.InboxActivity
             .Where(a => a.AggregateId == aggregateId)
             .OrderByDescending(a => a.At)
             .Take(limit)
@@ -697,7 +700,7 @@ public sealed class PostgresInboxStore : IInboxService
             .Where(e => sinceUtc == null || e.ResolvedAt >= sinceUtc)
             .OrderByDescending(e => e.ResolvedAt)
             .Take(limit)
-            .Select(e => new InboxResolvedItem(e.Id.ToString(), e.Title, e.Status, e.ResolvedAt, e.ResolvedBy, e.ResolutionNote))
+            .Select(e => new InboxResolvedItem(e.Id, e.Title, e.ContentType, e.ResolutionNote ?? e.Status, e.ResolvedAt))
             .ToListAsync(ct).ConfigureAwait(false);
     }
 

@@ -53,7 +53,7 @@ public sealed class EfCoreLifecycleSchemeStore : ILifecycleSchemeStore, ITenantS
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         // Expects at most one row per tenant, scheme id and version; duplicates make
         // SingleOrDefault throw.
-        var row = await db.LifecycleSchemes.SingleOrDefaultAsync(
+        var row = await db.LifecycleSchemeVersions.SingleOrDefaultAsync(
             s => s.TenantId == tenantId && s.SchemeId == schemeId && s.Version == version, ct);
         return Deserialize(row);
     }
@@ -63,7 +63,7 @@ public sealed class EfCoreLifecycleSchemeStore : ILifecycleSchemeStore, ITenantS
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         // Picks the highest version number, not the newest by time; with versions 1, 2 and 5
         // stored, version 5 is returned.
-        var row = await db.LifecycleSchemes
+        var row = await db.LifecycleSchemeVersions
             .Where(s => s.TenantId == tenantId && s.SchemeId == schemeId)
             .OrderByDescending(s => s.Version)
             .FirstOrDefaultAsync(ct);
@@ -79,14 +79,13 @@ public sealed class EfCoreLifecycleSchemeStore : ILifecycleSchemeStore, ITenantS
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         // Reads use the same serializer options, so the stored JSON round-trips in camelCase.
         var json = System.Text.Json.JsonSerializer.Serialize<LifecycleScheme>(scheme, SafeJson.CamelCase);
-        db.LifecycleSchemes.Add(new LifecycleSchemeVersionEntity
+        db.LifecycleSchemeVersions.Add(new LifecycleSchemeVersionEntity
         {
             TenantId = tenantId,
             SchemeId = scheme.SchemeId,
             Version = scheme.Version,
             SchemeJson = json,
-            CreatedAtUtc = DateTimeOffset.UtcNow,
-            UpdatedAtUtc = DateTimeOffset.UtcNow,
+            CreatedAt = DateTime.UtcNow,
         });
         await db.SaveChangesAsync(ct);
     }

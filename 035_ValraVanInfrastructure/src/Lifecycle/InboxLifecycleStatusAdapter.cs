@@ -33,16 +33,16 @@ public sealed class InboxLifecycleStatusAdapter : IEntityLifecycleAdapter, IEnti
     public IReadOnlyList<string> StateVocabulary { get; }
 
     /// <summary>
-    /// Declares a reject-write drift policy; what that triggers is decided by the lifecycle engine.
+    /// Declares a lock drift policy; what that triggers is decided by the lifecycle engine.
     /// </summary>
-    public DriftPolicy DriftPolicy => DriftPolicy.RejectWrite;
+    public DriftPolicy DriftPolicy => DriftPolicy.Lock;
 
     public async Task<string?> ReadStateAsync(EntityRef entity, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var row = await db.InboxLifecycleStatuses.SingleOrDefaultAsync(
-            x => x.TenantId == entity.TenantId && x.DocType == entity.DocType && x.EntityId == entity.EntityId, ct);
-        return row?.Status;
+            x => x.TenantId == entity.TenantId && x.AdapterKey == entity.AdapterKey && x.EntityId == entity.EntityId, ct);
+        return row?.StatusId;
     }
 
     /// <summary>
@@ -62,7 +62,7 @@ public sealed class InboxLifecycleStatusAdapter : IEntityLifecycleAdapter, IEnti
 
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var row = await db.InboxLifecycleStatuses.SingleOrDefaultAsync(
-            x => x.TenantId == entity.TenantId && x.DocType == entity.DocType && x.EntityId == entity.EntityId, ct);
+            x => x.TenantId == entity.TenantId && x.AdapterKey == entity.AdapterKey && x.EntityId == entity.EntityId, ct);
 
         // This adapter never creates the status row; the mirror has to exist already, and a
         // missing row is an error rather than an insert.
@@ -74,9 +74,9 @@ public sealed class InboxLifecycleStatusAdapter : IEntityLifecycleAdapter, IEnti
         }
 
         // Writing the current state again is a no-op and skips SaveChanges.
-        if (!string.Equals(row.Status, targetStateId, StringComparison.Ordinal))
+        if (!string.Equals(row.StatusId, targetStateId, StringComparison.Ordinal))
         {
-            row.Status = targetStateId;
+            row.StatusId = targetStateId;
             await db.SaveChangesAsync(ct);
         }
     }

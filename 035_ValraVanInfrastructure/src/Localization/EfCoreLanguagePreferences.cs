@@ -30,7 +30,7 @@ public sealed class EfCoreLanguagePreferences : ILanguagePreferences
         // being unique.
         var row = await db.UserLanguages
             .SingleOrDefaultAsync(l => l.TenantId == tenantId && l.UserId == userId, ct);
-        return row?.LanguageCode;
+        return row?.Lang;
     }
 
     public async Task SetUserLanguageAsync(string tenantId, string userId, string lang, CancellationToken ct = default)
@@ -49,14 +49,14 @@ public sealed class EfCoreLanguagePreferences : ILanguagePreferences
             {
                 TenantId = tenantId,
                 UserId = userId,
-                LanguageCode = code,
-                UpdatedAt = DateTimeOffset.UtcNow,
+                Lang = code,
+                UpdatedAt = DateTime.UtcNow,
             });
         }
         else
         {
-            row.LanguageCode = code;
-            row.UpdatedAt = DateTimeOffset.UtcNow;
+            row.Lang = code;
+            row.UpdatedAt = DateTime.UtcNow;
         }
         await db.SaveChangesAsync(ct);
     }
@@ -65,7 +65,7 @@ public sealed class EfCoreLanguagePreferences : ILanguagePreferences
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var row = await db.TenantLanguages.SingleOrDefaultAsync(t => t.TenantId == tenantId, ct);
-        return row?.DefaultLanguageCode;
+        return row?.Lang;
     }
 
     public async Task SetTenantDefaultAsync(string tenantId, string lang, CancellationToken ct = default)
@@ -79,14 +79,14 @@ public sealed class EfCoreLanguagePreferences : ILanguagePreferences
             db.TenantLanguages.Add(new TenantLanguageEntity
             {
                 TenantId = tenantId,
-                DefaultLanguageCode = code,
-                UpdatedAt = DateTimeOffset.UtcNow,
+                Lang = code,
+                UpdatedAt = DateTime.UtcNow,
             });
         }
         else
         {
-            row.DefaultLanguageCode = code;
-            row.UpdatedAt = DateTimeOffset.UtcNow;
+            row.Lang = code;
+            row.UpdatedAt = DateTime.UtcNow;
         }
         await db.SaveChangesAsync(ct);
     }

@@ -54,19 +54,18 @@ public sealed class StandaloneTenantSeeder : IHostedService
             if (existing is null)
             {
                 var connString = _configuration.GetConnectionString("ValraVanConnection") ?? "";
-                // Owner name order: Username key, then User ID key, then the OS user. For
-                // "Host=db;Username=svc" the owner becomes svc@localhost.
+                // Database role order: Username key, then User ID key, then the OS user. For
+                // "Host=db;Username=svc" the role becomes svc.
                 var dbUser = FirstNonEmpty(ExtractConnKey(connString, "Username"), ExtractConnKey(connString, "User ID"), Environment.UserName) ?? "localhost";
 
-                var tenant = new Tenant
-                {
-                    TenantId = tenantId,
-                    TenantName = "Default Workspace (standalone)",
-                    OwnerEmail = $"{dbUser}@localhost",
-                    Status = TenantStatus.Active,
-                    CreatedAt = DateTime.UtcNow,
-                    Description = "Default workspace for single-node deployment. FK target for RawEvent.TenantId."
-                };
+                // Default workspace for single-node deployment. FK target for RawEvent.TenantId.
+                var tenant = Tenant.Create(
+                    tenantId,
+                    "Default Workspace (standalone)",
+                    identityRealm: "standalone",
+                    secretNamespace: $"tenants/{tenantId}",
+                    databaseName: ExtractConnKey(connString, "Database") ?? string.Empty,
+                    databaseRole: dbUser);
                 // Find then insert is not atomic; two hosts starting together against one database
                 // could both try the insert, and the loser only gets the warning.
                 await ((IRepository<Tenant>)tenants).InsertAsync(tenant, cancellationToken).ConfigureAwait(false);

@@ -4,6 +4,9 @@ using System.Text.Json;
 using ValraVan.Configuration.Abstractions;
 using ValraVan.Application.Abstractions.MultiTenant;
 using ValraVan.Plugin.Abstractions.Storage;
+using ValraVan.Storage.EfCore;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -323,6 +326,55 @@ public sealed partial class UserIdentityMigration : IHostedService
             }
         }
 
+        return moved;
+    }
+
+    /// <summary>
+    /// Re-files every row of the workspace's tables that names a source user id: each mapped table
+    /// with a <c>UserId</c> column (and, where it has one, a <c>TenantId</c> column equal to the
+    /// workspace), all in one transaction.
+    /// </summary>
+    private async Task<int> MoveRowsAsync(List<string> sources, string target, CancellationToken ct)
+    {
+        await using var scope = _scopeFactory.CreateAsyncScope();
+        var context = scope.ServiceProvider.GetService<ValraVanDbContext>();
+        if (context is null)
+        {
+            return 0;
+        }
+
+        DbConnection connection = context.Database.GetDbConnection();
+        await OpenAsync(connection, ct).ConfigureAwait(false);
+        await using DbTransaction transaction = await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
+
+        int moved = 0;
+        foreach (var entity in context.Model.GetEntityTypes())
+        {
+            string? table = entity.GetTableName();
+            if (table is null || entity.GetViewName() is not null)
+            {
+                continue;
+            }
+
+            var store = StoreObjectIdentifier.Table(table, entity.GetSchema());
+            string? user = entity.FindProperty("UserId")?.GetColumnName(store);
+            if (user is null)
+            {
+                continue;
+            }
+
+            string? tenant = entity.FindProperty("TenantId")?.GetColumnName(store);
+            await using DbCommand command = connection.CreateCommand();
+            command.Transaction = transaction;
+            string names = string.Join(", ", sources.Select((source, i) => Parameter(command, "s" + i, source)));
+            command.CommandText =
+                $"update {(entity.GetSchema() is { } schema ? Quote(schema) + "." : "")}{Quote(table)} " +
+                $"set {Quote(user)} = {Parameter(command, "target", target)} where {Quote(user)} in ({names})" +
+                (tenant is null ? "" : $" and {Quote(tenant)} = {Parameter(command, "tenant", _workspace.TenantId)}");
+            moved += await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+        }
+
+        await transaction.CommitAsync(ct).ConfigureAwait(false);
         return moved;
     }
 

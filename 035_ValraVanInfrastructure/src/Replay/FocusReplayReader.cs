@@ -53,7 +53,7 @@ public sealed class FocusReplayReader : IFocusReplayReader
         // a) Domain events for this stream, ordered by StoredAt.
         var streamId = focusKey;
         // The focus key is used directly as the event stream id.
-        var streamEvents = await _events.GetEventsAsync(streamId, ct: ct).ConfigureAwait(false);
+        var streamEvents = await _events.GetEventsAsync(streamId, ct).ConfigureAwait(false);
 
         // A null result from the store is treated as an empty stream.
         foreach (var env in streamEvents ?? Enumerable.Empty<EventEnvelope>())
@@ -64,19 +64,12 @@ public sealed class FocusReplayReader : IFocusReplayReader
             CollectAgentId(env, agentIds);
         }
 
-        // b) Inference events per tracked agent within [From,To], looked up by AgentId.
+        // b) Recent inference events of this focus per tracked agent; [From,To] is applied below.
         //    If no agents have been seen, the stage is omitted.
         foreach (var agentId in agentIds)
         {
-            // Missing bounds are passed as default values, so the store receives an unset range
-            // rather than null.
-            var inferenceEntries = await _inference.GetEventsAsync(
-                agentId: agentId,
-                eventType: null,
-                from: query?.From ?? default,
-                to: query?.To ?? default,
-                take: Cap,
-                ct: ct).ConfigureAwait(false);
+            var inferenceEntries = await _inference.GetRecentAsync(
+                focusKey, agentId, Cap, ct).ConfigureAwait(false);
 
             // A null result counts as no entries for that agent.
             foreach (var ie in inferenceEntries ?? Enumerable.Empty<ValraVan.Application.Abstractions.Models.InferenceEventEntry>())
@@ -85,7 +78,7 @@ public sealed class FocusReplayReader : IFocusReplayReader
             }
         }
 
-        // c) Latest FocusSnapshotEntity for this stream, newest CreatedAt first.
+        // c) Latest FocusSnapshotEntity for this focus, newest CommittedAt first.
         try
         {
             // A fresh context per call keeps this reader independent of any request-scoped
@@ -94,32 +87,27 @@ public sealed class FocusReplayReader : IFocusReplayReader
 
             var snapshotEntity = await db.Set<ValraVan.Storage.EfCore.Entities.FocusSnapshotEntity>()
                 .AsNoTracking()
-                .Where(s => s.StreamId == focusKey)
-                .OrderByDescending(s => s.CreatedAt)
+                .Where(s => s.FocusKey == focusKey)
+                .OrderByDescending(s => s.CommittedAt)
                 .FirstOrDefaultAsync(ct).ConfigureAwait(false);
 
             // With no snapshot row the timeline still returns, with a null snapshot.
             if (snapshotEntity is not null)
             {
-                // ItemCount is the length of the persisted Items array; the raw data is kept
-                // under Data for richer consumers.
-                var itemCount = CountSnapshotItems(snapshotEntity.FocusData);
+                // ItemCount is the length of the persisted Items array.
+                var itemCount = CountSnapshotItems(snapshotEntity.FocusDataJson);
 
-                // The raw snapshot JSON is stored as a string under Data, so consumers see it as a
-                // JSON string, not a nested object.
-                var doc = JsonSerializer.SerializeToDocument(new Dictionary<string, object>
+                snapshot = new FocusTimelineSnapshot
                 {
-                    ["StreamId"] = snapshotEntity.StreamId,
-                    ["ItemCount"] = itemCount,
-                    ["EventCount"] = snapshotEntity.EventCount,
-                    ["CreatedAt"] = snapshotEntity.CreatedAt,
-                    ["Data"] = snapshotEntity.FocusData
-                });
-
-                snapshot = new FocusTimelineSnapshot { FocusKey = focusKey, Body = doc };
+                    SnapshotId = snapshotEntity.SnapshotId,
+                    CommittedAt = snapshotEntity.CommittedAt,
+                    CommittedBy = snapshotEntity.CommittedBy,
+                    Synthesis = snapshotEntity.Summary,
+                    ItemCount = itemCount,
+                };
                 _logger.LogDebug(
-                    "Queried snapshot for FocusKey={FocusKey}: ItemCount={ItemCount}, EventCount={EventCount}, CreatedAt={CreatedAt}",
-                    focusKey, itemCount, snapshotEntity.EventCount, snapshotEntity.CreatedAt);
+                    "Queried snapshot for FocusKey={FocusKey}: ItemCount={ItemCount}, CommittedAt={CommittedAt}",
+                    focusKey, itemCount, snapshotEntity.CommittedAt);
             }
         }
         catch (Exception ex)
@@ -150,7 +138,7 @@ public sealed class FocusReplayReader : IFocusReplayReader
             }).ToList();
         }
 
-        return new FocusTimeline(focusKey, sorted, snapshot);
+        return new FocusTimeline { FocusKey = focusKey, Entries = sorted, Snapshot = snapshot };
     }
 
     /// <summary>

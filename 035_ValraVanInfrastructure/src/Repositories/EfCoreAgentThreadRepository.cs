@@ -181,7 +181,7 @@ public class EfCoreAgentThreadRepository : IAgentThreadRepository
             .Take(pageSize)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
 
-        return new PagedResult<AgentThread>(items, total, page, pageSize);
+        return new PagedResult<AgentThread> { Items = items, TotalCount = total, Page = page, PageSize = pageSize };
     }
 
     /// <summary>

@@ -40,7 +40,7 @@ public class EfCoreConversationCacheRepository : IConversationCacheRepository
         await using var ctx = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         return await ctx.ConversationCaches
             .AsNoTracking()
-            .OrderByDescending(c => c.SavedAt)
+            .OrderByDescending(c => c.UpdatedAt)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
     }
@@ -87,7 +87,7 @@ public class EfCoreConversationCacheRepository : IConversationCacheRepository
     }
 
     /// <summary>
-    /// SavedAt ties are broken by Key, so the order is stable for items saved at the same instant.
+    /// UpdatedAt ties are broken by Key, so the order is stable for items saved at the same instant.
     /// </summary>
     public async Task<IEnumerable<ConversationCache>> FindByConversationIdAsync(string conversationId, CancellationToken cancellationToken = default)
     {
@@ -95,7 +95,7 @@ public class EfCoreConversationCacheRepository : IConversationCacheRepository
         return await ctx.ConversationCaches
             .Where(c => c.ConversationId == conversationId)
             .AsNoTracking()
-            .OrderByDescending(c => c.SavedAt)
+            .OrderByDescending(c => c.UpdatedAt)
             .ThenBy(c => c.Key)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -115,8 +115,8 @@ public class EfCoreConversationCacheRepository : IConversationCacheRepository
     }
 
     /// <summary>
-    /// Boundary rule: an item whose ExpiryDate equals the cutoff is deleted, and items with a null
-    /// ExpiryDate never expire. This is the exact complement of CountActiveAsync, so with asOf
+    /// Boundary rule: an item whose ExpiresAt equals the cutoff is deleted, and items with a null
+    /// ExpiresAt never expire. This is the exact complement of CountActiveAsync, so with asOf
     /// equal to cutoff, deleted plus active equals CountAllAsync. ExecuteDeleteAsync runs one
     /// set-based statement that bypasses the change tracker and SaveChanges.
     /// </summary>
@@ -124,7 +124,7 @@ public class EfCoreConversationCacheRepository : IConversationCacheRepository
     {
         await using var ctx = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         return await ctx.ConversationCaches
-            .Where(c => c.ExpiryDate != null && c.ExpiryDate <= cutoff)
+            .Where(c => c.ExpiresAt != null && c.ExpiresAt <= cutoff)
             .ExecuteDeleteAsync(cancellationToken)
             .ConfigureAwait(false);
     }
@@ -152,7 +152,7 @@ public class EfCoreConversationCacheRepository : IConversationCacheRepository
     {
         await using var ctx = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         return await ctx.ConversationCaches
-            .Where(c => c.ExpiryDate == null || c.ExpiryDate > asOf)
+            .Where(c => c.ExpiresAt == null || c.ExpiresAt > asOf)
             .LongCountAsync(cancellationToken)
             .ConfigureAwait(false);
     }
@@ -161,7 +161,7 @@ public class EfCoreConversationCacheRepository : IConversationCacheRepository
     {
         await using var ctx = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         return await ctx.ConversationCaches
-            .Where(c => c.ConversationId == conversationId && (c.ExpiryDate == null || c.ExpiryDate > asOf))
+            .Where(c => c.ConversationId == conversationId && (c.ExpiresAt == null || c.ExpiresAt > asOf))
             .LongCountAsync(cancellationToken)
             .ConfigureAwait(false);
     }

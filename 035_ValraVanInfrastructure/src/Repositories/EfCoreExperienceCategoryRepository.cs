@@ -20,14 +20,10 @@ public class EfCoreExperienceCategoryRepository : IExperienceCategoryRepository
         // tracking carries over between calls.
         await using var context = await _factory.CreateDbContextAsync(cancellationToken);
         
-        // Copies the entity with `with`, so the caller's instance is left unchanged and only the
-        // returned copy carries the id and timestamp. A null or empty Id becomes "cat-" plus the
-        // first 8 characters of a new Guid, for example "cat-1a2b3c4d" (12 characters).
-        var entityToInsert = entity with 
-        { 
-            Id = string.IsNullOrEmpty(entity.Id) ? $"cat-{Guid.NewGuid().ToString().Substring(0, 8)}" : entity.Id,
-            UpdatedAt = DateTime.UtcNow
-        };
+        // The entity carries its own id from construction; only the timestamp is stamped here, on
+        // the caller's instance.
+        var entityToInsert = entity;
+        entityToInsert.MarkAsUpdated();
 
         context.Set<ExperienceCategory>().Add(entityToInsert);
         await context.SaveChangesAsync(cancellationToken);
@@ -38,11 +34,7 @@ public class EfCoreExperienceCategoryRepository : IExperienceCategoryRepository
     public async Task<ExperienceCategory?> GetByIdAsync(string id, CancellationToken cancellationToken = default)
     {
         await using var context = await _factory.CreateDbContextAsync(cancellationToken);
-        // Loads Tags, Children and Parent. GetAllAsync leaves out Parent.
         return await context.Set<ExperienceCategory>()
-            .Include(c => c.Tags)
-            .Include(c => c.Children)
-            .Include(c => c.Parent)
             .FirstOrDefaultAsync(c => c.Id.ToString() == id, cancellationToken);
     }
 
@@ -50,8 +42,6 @@ public class EfCoreExperienceCategoryRepository : IExperienceCategoryRepository
     {
         await using var context = await _factory.CreateDbContextAsync(cancellationToken);
         return await context.Set<ExperienceCategory>()
-            .Include(c => c.Tags)
-            .Include(c => c.Children)
             .ToListAsync(cancellationToken);
     }
 
@@ -59,7 +49,8 @@ public class EfCoreExperienceCategoryRepository : IExperienceCategoryRepository
     {
         await using var context = await _factory.CreateDbContextAsync(cancellationToken);
         
-        var entityToUpdate = entity with { UpdatedAt = DateTime.UtcNow };
+        var entityToUpdate = entity;
+        entityToUpdate.MarkAsUpdated();
 
         // In a fresh context, Update marks the entity and its reachable graph as modified, so
         // every column is written. If no row matches, SaveChanges throws instead of returning

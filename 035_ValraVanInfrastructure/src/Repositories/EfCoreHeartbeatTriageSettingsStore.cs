@@ -29,9 +29,9 @@ public sealed class EfCoreHeartbeatTriageSettingsStore : IHeartbeatTriageSetting
         await using var context = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
         var entity = await context.HeartbeatTriageSettings
             .AsNoTracking()
-            .FirstOrDefaultAsync(e => e.Key == SingletonKey, ct)
+            .FirstOrDefaultAsync(e => e.Id == SingletonKey, ct)
             .ConfigureAwait(false);
-        return entity?.JsonPayload;
+        return entity?.SettingsJson;
     }
 
     public async Task SaveAsync(string settingsJson, string updatedBy, CancellationToken ct = default)
@@ -40,23 +40,23 @@ public sealed class EfCoreHeartbeatTriageSettingsStore : IHeartbeatTriageSetting
         // Tracked (no AsNoTracking) so that editing the loaded row turns into an UPDATE when the
         // changes are saved.
         var existing = await context.HeartbeatTriageSettings
-            .FirstOrDefaultAsync(e => e.Key == SingletonKey, ct)
+            .FirstOrDefaultAsync(e => e.Id == SingletonKey, ct)
             .ConfigureAwait(false);
         // Two first saves racing can both see no row and both try to insert the same key.
         if (existing is null)
         {
             context.HeartbeatTriageSettings.Add(new HeartbeatTriageSettingsEntity
             {
-                Key         = SingletonKey,
-                JsonPayload = settingsJson,
-                UpdatedAtUtc = DateTime.UtcNow,
+                Id          = SingletonKey,
+                SettingsJson = settingsJson,
+                UpdatedAt   = DateTime.UtcNow,
                 UpdatedBy   = updatedBy,
             });
         }
         else
         {
-            existing.JsonPayload  = settingsJson;
-            existing.UpdatedAtUtc = DateTime.UtcNow;
+            existing.SettingsJson = settingsJson;
+            existing.UpdatedAt    = DateTime.UtcNow;
             existing.UpdatedBy    = updatedBy;
         }
 
@@ -71,7 +71,7 @@ public sealed class EfCoreHeartbeatTriageSettingsStore : IHeartbeatTriageSetting
     {
         await using var context = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
         await context.HeartbeatTriageSettings
-            .Where(e => e.Key == SingletonKey)
+            .Where(e => e.Id == SingletonKey)
             .ExecuteDeleteAsync(ct)
             .ConfigureAwait(false);
     }

@@ -10,9 +10,9 @@ using Microsoft.Extensions.Logging;
 namespace ValraVan.Infrastructure.Repositories;
 
 /// <summary>
-/// EF Core VersionLedger persistence. Pending domain events are committed
-/// through the <see cref="IEventStore"/> inside the same context as the
-/// ledger row, so the ledger and its events are saved together.
+/// EF Core VersionLedger persistence. Without a unit of work the ledger row is
+/// saved first and its pending domain events are then appended to the
+/// <see cref="IEventStore"/>; staged writes are discarded if that append fails.
 /// </summary>
 public class EfCoreVersionLedgerRepository : IVersionLedgerRepository
 {
@@ -91,13 +91,9 @@ public class EfCoreVersionLedgerRepository : IVersionLedgerRepository
     {
         // Copied before saving so the events handed to the event store are a fixed list taken at
         // this point.
-        var pendingEvents = ledger.DomainEvents.ToList();
+        var pendingEvents = ledger.GetUncommittedEvents().ToList();
 
         await using var context = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
-
-        // Tracking starts before any entity is attached, so the staged-write tracker sees this
-        // context's writes.
-        _stagedWrites.StartTracking(context);
 
         // Queried without loading the row, so Update marks the caller's instance as modified
         // rather than merging it with database values.
@@ -111,12 +107,6 @@ public class EfCoreVersionLedgerRepository : IVersionLedgerRepository
         {
             context.VersionLedgers.Add(ledger);
         }
-
-        // Events are staged on the same context as the ledger, so the one SaveChangesAsync below
-        // commits both or neither.
-        await _eventStore
-            .ExecuteAtomicallyAsync(context, ledger.Version, pendingEvents, ct)
-            .ConfigureAwait(false);
 
         try
         {
@@ -133,9 +123,25 @@ public class EfCoreVersionLedgerRepository : IVersionLedgerRepository
                 "Full reload + merge needed.");
         }
 
-        // Called only after a successful save; moving it earlier would clear events that might
-        // still be rolled back.
-        ledger.MarkAsCommitted();
+        // The capture is taken before the append, so on failure only writes staged after it are
+        // discarded.
+        var staged = _stagedWrites.Capture();
+        try
+        {
+            // Version was bumped once per pending event, so the stream stood at Version - count.
+            if (pendingEvents.Count > 0)
+                await _eventStore.AppendBatchAsync(pendingEvents, ledger.Version - pendingEvents.Count, ct)
+                    .ConfigureAwait(false);
+        }
+        catch
+        {
+            staged.DiscardAdded();
+            throw;
+        }
+
+        // Called only after a successful append; moving it earlier would drop events that were
+        // never stored.
+        ledger.ClearUncommittedEvents();
     }
 
     // ── Idempotency airlock ──────────────────────────────────────────────
@@ -145,7 +151,7 @@ public class EfCoreVersionLedgerRepository : IVersionLedgerRepository
         string correlationId, string contentType, CancellationToken ct = default)
     {
         await using var context = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
-        return await context.VersionBumpQueue.AsNoTracking()
+        return await context.VersionBumpLog.AsNoTracking()
             .AnyAsync(e => e.LedgerId == ledgerId
                         && e.Line == line
                         && e.TriggerItemId == triggerItemId
@@ -164,9 +170,8 @@ public class EfCoreVersionLedgerRepository : IVersionLedgerRepository
         CancellationToken ct = default)
     {
         await using var context = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
-        _stagedWrites.StartTracking(context);
 
-        context.VersionBumpQueue.Add(new VersionBumpQueueEntity
+        context.VersionBumpLog.Add(new VersionBumpLogEntity
         {
             TenantId       = tenantId,
             LedgerId       = ledgerId,
@@ -175,15 +180,14 @@ public class EfCoreVersionLedgerRepository : IVersionLedgerRepository
             RuleId         = ruleId,
             CorrelationId  = correlationId,
             ContentType    = contentType,
+            ClaimedAt      = DateTime.UtcNow,
         });
 
         try
         {
             await context.SaveChangesAsync(ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (_errorDetector.IsConflict(ex)
-            && ex as System.Data.Common.DbException is { } dbEx
-            && _errorDetector.ClassifyProviderError(dbEx) == ProviderErrorKind.IdempotencyConflict)
+        catch (DbUpdateException ex) when (_errorDetector.IsUniqueConstraintViolation(ex))
         {
             throw new BumpAlreadyClaimedException(
                 $"Bump already claimed for ledger {ledgerId}/{line}, item {triggerItemId}, rule {ruleId}");

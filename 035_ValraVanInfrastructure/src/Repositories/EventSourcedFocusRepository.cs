@@ -369,9 +369,9 @@ public class EventSourcedFocusRepository : IFocusRepository
                 committedAt: data.CommittedAt,
                 committedBy: data.CommittedBy,
                 snapshotId: data.SnapshotId,
-                closedReason: null,
+                digestSummary: null,
                 focusVector: data.FocusVector,
-                version: data.Version,
+                snapshotVersion: data.Version,
                 memories: data.Memories?.Select(m => new FocusMemory
                 {
                     Id = m.Id,

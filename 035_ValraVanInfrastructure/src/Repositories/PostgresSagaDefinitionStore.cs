@@ -49,12 +49,12 @@ public sealed class PostgresSagaDefinitionStore : ISagaDefinitionStore
                 Name = definition.Name,
                 Description = definition.Description,
                 Json = definition.Json,
-                CreatedAt = _clock.GetUtcNow().UtcDateTime
+                CreatedAtUtc = _clock.GetUtcNow().UtcDateTime
             });
         }
         else
         {
-            // CreatedAt is left untouched on update, so it keeps the time the version was first
+            // CreatedAtUtc is left untouched on update, so it keeps the time the version was first
             // stored.
             existing.Name = definition.Name;
             existing.Description = definition.Description;

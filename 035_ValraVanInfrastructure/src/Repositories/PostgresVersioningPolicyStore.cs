@@ -24,7 +24,7 @@ public sealed class PostgresVersioningPolicyStore : IVersioningPolicyStore
     {
         await using var ctx = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
         // AsNoTracking because this result is only read and never saved back.
-        var e = await ctx.VersioningPolicies.AsNoTracking()
+        var e = await ctx.VersionPolicies.AsNoTracking()
             .FirstOrDefaultAsync(p => p.TenantId == tenantId && p.WorkUnitId == workUnitId, ct).ConfigureAwait(false);
         return e is null ? new VersioningPolicyConfig() : Deserialize(e.PolicyJson);
     }
@@ -34,7 +34,7 @@ public sealed class PostgresVersioningPolicyStore : IVersioningPolicyStore
         await using var ctx = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
         // This lookup is tracked so that editing the found entity is picked up by
         // SaveChangesAsync.
-        var e = await ctx.VersioningPolicies
+        var e = await ctx.VersionPolicies
             .FirstOrDefaultAsync(p => p.TenantId == tenantId && p.WorkUnitId == workUnitId, ct).ConfigureAwait(false);
         // Serialization and deserialization share one options instance so stored JSON round-trips
         // with the same settings.
@@ -43,7 +43,7 @@ public sealed class PostgresVersioningPolicyStore : IVersioningPolicyStore
         // clock.
         var now = DateTime.UtcNow;
         if (e is null)
-            ctx.VersioningPolicies.Add(new VersionPolicyEntity
+            ctx.VersionPolicies.Add(new VersionPolicyEntity
             {
                 TenantId = tenantId,
                 WorkUnitId = workUnitId,
@@ -63,7 +63,7 @@ public sealed class PostgresVersioningPolicyStore : IVersioningPolicyStore
         await using var ctx = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
         // Deletes in a single statement without loading the row; deleting a missing policy is a
         // no-op, not an error.
-        await ctx.VersioningPolicies
+        await ctx.VersionPolicies
             .Where(p => p.TenantId == tenantId && p.WorkUnitId == workUnitId)
             .ExecuteDeleteAsync(ct).ConfigureAwait(false);
     }
@@ -71,7 +71,7 @@ public sealed class PostgresVersioningPolicyStore : IVersioningPolicyStore
     public async Task<IReadOnlyList<(string WorkUnitId, VersioningPolicyConfig Config)>> ListAsync(string tenantId, CancellationToken ct = default)
     {
         await using var ctx = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
-        var rows = await ctx.VersioningPolicies.AsNoTracking()
+        var rows = await ctx.VersionPolicies.AsNoTracking()
             .Where(p => p.TenantId == tenantId)
             .Select(p => new { p.WorkUnitId, p.PolicyJson })
             .ToListAsync(ct).ConfigureAwait(false);

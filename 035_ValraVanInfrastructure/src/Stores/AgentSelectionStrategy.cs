@@ -33,7 +33,7 @@ public class AgentSelectionStrategy : IAgentSelectionStrategy
     {
         // Fetches every available agent regardless of role; the role filter is applied locally by
         // eligible so that each step sees the same candidate set.
-        var available = await _registry.GetAvailableAsync(role: null, ct).ConfigureAwait(false);
+        var available = await _registry.GetAvailableAsync(userId: null, ct).ConfigureAwait(false);
         excludeAgentIds ??= new HashSet<string>();
 
         // The Equals test is already covered by Contains, so any agent whose name contains the
@@ -45,7 +45,7 @@ public class AgentSelectionStrategy : IAgentSelectionStrategy
         // Roles are compared by their ordinal order, so a higher role also satisfies a lower
         // requirement.
         bool eligible(AgentCard a) =>
-            a.Status == AgentStatus.Idle &&
+            a.Status == AgentStatus.Available &&
             (!requiredRole.HasValue || a.Role >= requiredRole.Value);
 
         var candidates = available.Where(eligible).ToList();

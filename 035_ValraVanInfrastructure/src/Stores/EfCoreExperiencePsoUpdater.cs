@@ -38,7 +38,7 @@ public class EfCoreExperiencePsoUpdater : IExperiencePsoUpdater
 
         // The experience id is the primary key of the PSO row, so each experience has at most one
         // row.
-        var psoEntity = await db.ExperiencePsos.FindAsync(new object[] { experienceId }, ct);
+        var psoEntity = await db.ExperiencePso.FindAsync(new object[] { experienceId }, ct);
 
         // Remember whether the row is new before the null-coalescing assignment replaces it; only
         // a new row needs Add, since a found row is already tracked and saved through change
@@ -49,42 +49,27 @@ public class EfCoreExperiencePsoUpdater : IExperiencePsoUpdater
             ExperienceId = experienceId
         };
 
-        // Every field is overwritten from pso, so the stored row always mirrors the latest update
-        // and never merges with older values.
-        psoEntity.Version = pso.NewVersion;
-        psoEntity.PositionVectorJson = pso.NewPositionVector;
-        psoEntity.VelocityVectorJson = pso.NewVelocityVector;
-        psoEntity.BehaviorDescriptorsJson = pso.NewBehaviorDescriptors;
-        psoEntity.TransformationProgramJson = pso.NewTransformationProgram;
-        psoEntity.Applicability = pso.NewApplicability;
-        psoEntity.Score = pso.NewScore;
-        psoEntity.SimilarityContextJson = pso.NewSimilarityContext;
-        psoEntity.PersonalBestVectorJson = pso.NewPersonalBestVector;
-        psoEntity.PersonalBestBehaviorDescriptorsJson = pso.NewPersonalBestBehaviorDescriptors;
-        psoEntity.PersonalBestScore = pso.NewPersonalBestScore;
-        psoEntity.GlobalBestExperienceId = pso.NewGlobalBestExperienceId;
-        psoEntity.GlobalBestScore = pso.NewGlobalBestScore;
-        psoEntity.GlobalBestApplicability = pso.NewGlobalBestApplicability;
-        psoEntity.NeighborhoodSize = pso.NewNeighborhoodSize;
-        psoEntity.SwarmDiversity = pso.NewSwarmDiversity;
-        psoEntity.LastTrainedAt = pso.LastTrainedAt;
+        // The whole extraction is overwritten from pso, so the stored row always mirrors the
+        // latest update and never merges with older values.
+        psoEntity.PsoJson = System.Text.Json.JsonSerializer.Serialize(pso);
+        psoEntity.ExtractedAt = DateTime.UtcNow;
 
         if (isNew)
-            db.ExperiencePsos.Add(psoEntity);
+            db.ExperiencePso.Add(psoEntity);
 
         // The PSO row is saved before the tags are touched; if the tag update fails, the PSO
         // change stays committed.
         await db.SaveChangesAsync(ct);
 
         // Update suggested tags on the experience
-        if (pso.SuggestedTags is { Length: > 0 } suggested)
+        if (pso.SuggestedTags is { Count: > 0 } suggested)
         {
             // Tags go through the repository rather than this context so the aggregate's own rules
             // and events apply; a missing experience silently skips tagging.
             var experience = await _experiences.GetByIdAsync(experienceId, ct);
             if (experience is not null)
             {
-                experience.AddTags(suggested);
+                experience.AddTags(suggested.ToArray());
                 // Only persist when adding the tags actually changed the aggregate.
                 if (experience.GetUncommittedEvents().Count > 0)
                     await _experiences.UpdateAsync(experience, ct);

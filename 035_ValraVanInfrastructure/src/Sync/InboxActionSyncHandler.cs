@@ -250,11 +250,11 @@ public sealed class InboxActionSyncHandler : ISyncIntentHandler
     /// </summary>
     private async Task ReportAsync(SyncIntent intent, bool ok, string? detail, bool alreadyDone, CancellationToken ct)
     {
-        // KindVersion is 1: there is exactly one outcome contract.
+        // Version is 1: there is exactly one outcome contract.
         if (!await _appender.AppendAsync(
                 new SyncIntent(
                     OutcomeKind,
-                    KindVersion: 1,
+                    Version: 1,
                     intent.CommandId,
                     JsonSerializer.SerializeToElement(new { ok, detail, alreadyDone }, SyncIntent.Json)),
                 ct).ConfigureAwait(false))

@@ -64,8 +64,7 @@ public sealed class InboxDetailSyncHandler(
 
         ScopeContext scope = ScopeContext.FromAuthenticated(
             actor.Value.UserId,
-            actor.Value.TenantId,
-            correlationId: null);
+            actor.Value.TenantId);
 
         try
         {

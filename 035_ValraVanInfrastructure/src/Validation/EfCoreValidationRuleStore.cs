@@ -75,12 +75,10 @@ public sealed class EfCoreValidationRuleStore : IValidationRuleStore
             TenantId = tenantId,
             PluginKey = rule.PluginKey,
             RuleCode = rule.Code,
-            SchemaName = rule.SchemaName,
             Version = next,
-            Severity = rule.Severity,
             RuleJson = JsonSerializer.Serialize(rule, SafeJson.CamelCase),
             Retired = retired,
-            CreatedAt = DateTimeOffset.UtcNow,
+            CreatedAt = DateTime.UtcNow,
         });
 
         await ctx.SaveChangesAsync(ct).ConfigureAwait(false);

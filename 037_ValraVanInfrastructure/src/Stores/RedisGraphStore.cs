@@ -104,7 +104,7 @@ public class RedisGraphStore : IGraphStore
         }
     }
 
-    public async Task<(long hard, long strong, long soft)> GetLinkCountsAsync(CancellationToken ct = default)
+    public async Task<(long Hard, long Strong, long Soft)> GetLinkCountsAsync(CancellationToken ct = default)
     {
         var entries = await _db.HashGetAllAsync(LinkStatsKey);
         long hard = 0, strong = 0, soft = 0;

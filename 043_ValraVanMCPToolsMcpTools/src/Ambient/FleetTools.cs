@@ -252,8 +252,7 @@ public class FleetTools
                 UserId: userId,
                 FocusKey: focusKey ?? "",
                 MinRole: (CapabilityRole)roleParsed,
-                RequiredModel: null,  // MCP fleet tool doesn't expose model selection
-                TaskPayload: instruction)).ConfigureAwait(false);
+                TaskDescription: instruction)).ConfigureAwait(false);
 
             if (!result.Success)
             {

@@ -35,8 +35,8 @@ public sealed class KeycloakOtpProvider : IOtpProvider
         // This never authenticates: callers must recognise the "OTP_CHALLENGE:keycloak" error as a
         // signal to start step-up auth rather than treat it as a plain failure.
         return Task.FromResult(new OtpResult(
-            IsAuthenticated: false,
-            Token: null,
+            Verified: false,
+            ConsentToken: null,
             Error: "OTP_CHALLENGE:keycloak"));
     }
 }

@@ -43,7 +43,7 @@ public sealed class McpElicitationOtpProvider : IOtpProvider
 
             // Generate a synthetic OTP token
             var token = $"otp:{request.CorrelationId}:{DateTime.UtcNow.Ticks}";
-            return Task.FromResult(new OtpResult(IsAuthenticated: true, Token: token, Error: null));
+            return Task.FromResult(new OtpResult(Verified: true, ConsentToken: token, Error: null));
         }
 
         // Outside Development the result is always unauthenticated, so OneShot-level operations
@@ -53,8 +53,8 @@ public sealed class McpElicitationOtpProvider : IOtpProvider
             request.PluginName, request.Operation, request.Capability);
 
         return Task.FromResult(new OtpResult(
-            IsAuthenticated: false,
-            Token: null,
+            Verified: false,
+            ConsentToken: null,
             Error: "OTP via MCP elicitation not yet available. Configure Allow rules or run in Development mode."));
     }
 }

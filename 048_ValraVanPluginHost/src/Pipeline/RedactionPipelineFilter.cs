@@ -43,10 +43,10 @@ public sealed class RedactionPipelineFilter
         string pluginKey,
         CancellationToken ct = default)
     {
-        // Only MustTokenize rules are applied here; rules of any other kind have no effect at this
+        // Only Must rules are applied here; rules of any other kind have no effect at this
         // point.
         var mustRedactRules = _registry.GetRulesForPlugin(pluginKey)
-            .Where(r => r.Kind == RedactionKind.MustTokenize)
+            .Where(r => r.Kind == RedactionKind.Must)
             .ToList();
 
         // With no applicable rules the original result goes back untouched: no audit entry is
@@ -71,9 +71,9 @@ public sealed class RedactionPipelineFilter
 
         // Log that redaction happened so we can track token coverage
         await _auditLog.LogAsync(new PluginAuditEvent(
-            PluginKey: pluginKey,
+            PluginName: pluginKey,
             EventType: "redaction_applied",
-            Message: $"Tokenized {mustRedactRules.Count} MustRedact rules, categories: " +
+            Details: $"Tokenized {mustRedactRules.Count} MustRedact rules, categories: " +
                      $"{string.Join(", ", mustRedactRules.Select(r => r.Category).Distinct())}"), ct)
             .ConfigureAwait(false);
 

@@ -181,8 +181,8 @@ public sealed class AuditingConfigurationStore : IConfigurationStore
     private void Record(string operation, bool success)
         => _audit.Record(_ownedPluginKey, new PluginCallAuditEntry(
             TimestampUtc: DateTime.UtcNow,
-            ResourceType: ResourceTag,
+            Resource: ResourceTag,
             Operation: operation,
-            Subject: string.Empty,  // Configuration ops are key/value-shaped; no subject is recorded
+            ScopeUserId: string.Empty,  // Configuration ops are key/value-shaped; no subject is recorded
             Success: success));
 }

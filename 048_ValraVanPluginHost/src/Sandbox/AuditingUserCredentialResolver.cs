@@ -140,8 +140,8 @@ public sealed class AuditingUserCredentialResolver : IUserCredentialResolver
     private void Record(ScopeContext context, string operation, bool success)
         => _audit.Record(_ownedPluginKey, new PluginCallAuditEntry(
             TimestampUtc: DateTime.UtcNow,
-            ResourceType: ResourceTag,
+            Resource: ResourceTag,
             Operation: operation,
-            Subject: context.UserId ?? string.Empty,
+            ScopeUserId: context.UserId ?? string.Empty,
             Success: success));
 }

@@ -60,9 +60,9 @@ public sealed class PluginNamespaceGate
                 // names so the operator can see which two assemblies
                 // collide. The law (I.11) is: one plugin per key.
                 throw new PluginNamespaceConflictException(
-                    namespaceKey: key,
-                    existingClaimant: existingClaimant,
-                    newClaimant: displayName);
+                    key: key,
+                    firstClaimant: existingClaimant,
+                    secondClaimant: displayName);
             }
 
             // Same plugin loading twice — benign re-claim. Acceptance test:

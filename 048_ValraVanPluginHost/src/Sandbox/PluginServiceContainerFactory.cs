@@ -8,7 +8,6 @@ using ValraVan.Configuration.Abstractions;
 using ValraVan.Identity.Abstractions;
 using ValraVan.Application.Abstractions.Plugins;
 using ValraVan.Plugin.Abstractions;
-using ValraVan.Plugin.Host.Registry;
 
 namespace ValraVan.Plugin.Host.Sandbox;
 
@@ -150,8 +149,8 @@ public sealed class PluginServiceContainerFactory
         _capabilities[pluginKey] = new PluginCapabilities(
             ConfigNamespace: configNamespace,
             HasUserCredentialResolver: hostResolver is not null,
-            HasNamespaceConfigStore: hostStore is not null,
-            ForbiddenResolveTypes: ForbiddenTypeNames);
+            HasConfigurationStore: hostStore is not null,
+            ForbiddenTypes: ForbiddenTypeNames);
 
         // Let the plugin host register its plugin-specific services on top of the namespace bindings.
         configure?.Invoke(services, _hostServices);

@@ -620,7 +620,7 @@ public sealed class LuaPlugin : IPlugin, IDisposable
         // The type match is case-insensitive, and a missing type defaults to "single".
         return typeStr.ToLowerInvariant() switch
         {
-            "single" => PluginResult.Single(
+            "single" => PluginResult.Ok(
                 resultTable.Get("item").Table is { } itemTable
                     ? JsonDocument.Parse(SerializeCapped(TableToObject(itemTable)))
                     : null!,
@@ -662,7 +662,7 @@ public sealed class LuaPlugin : IPlugin, IDisposable
                 Operation = operation,
                 Duration = duration
             },
-            _ => PluginResult.Single(null!, Name, operation, duration)
+            _ => PluginResult.Ok(null!, Name, operation, duration)
         };
     }
 

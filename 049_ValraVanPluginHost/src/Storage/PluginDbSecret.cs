@@ -1,5 +1,3 @@
-using ValraVan.Plugin.Host.Abstractions;
-
 namespace ValraVan.Plugin.Host.Storage;
 
 /// <summary>

@@ -418,9 +418,9 @@ public class ConsentRules : ComponentBase
     private string _newPluginName = "";
     private string _newOperation = "";
     /// <summary>
-    /// New rules default to Session until another level button is chosen.
+    /// New rules default to AllowOtp until another level button is chosen.
     /// </summary>
-    private UiConsentLevel _newLevel = UiConsentLevel.Session;
+    private UiConsentLevel _newLevel = UiConsentLevel.AllowOtp;
     private DateTime? _newExpiresAt;
     private IReadOnlyList<string>? _pluginNames;
     private IReadOnlyList<string>? _operations;
@@ -487,7 +487,7 @@ public class ConsentRules : ComponentBase
     {
         var req = new UiAddConsentRuleRequest(
             PluginName: string.IsNullOrWhiteSpace(_newPluginName) ? null : _newPluginName.Trim(),
-            OperationDisplay: string.IsNullOrWhiteSpace(_newOperation) ? null : _newOperation.Trim(),
+            Operation: string.IsNullOrWhiteSpace(_newOperation) ? null : _newOperation.Trim(),
             Level: _newLevel,
             ExpiresAt: _newExpiresAt);
 
@@ -550,8 +550,8 @@ public class ConsentRules : ComponentBase
     {
         UiConsentLevel.Allow => "success",
         UiConsentLevel.Ask => "warn",
-        UiConsentLevel.Session => "info",
-        UiConsentLevel.Deny => "danger",
+        UiConsentLevel.AllowOtp => "info",
+        UiConsentLevel.Block => "danger",
         _ => ""
     };
 

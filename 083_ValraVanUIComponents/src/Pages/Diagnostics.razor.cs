@@ -91,9 +91,9 @@ public class Diagnostics : ComponentBase
         _graphAdminError = null;
         try
         {
-            // 50 per page × 1 concurrent input keeps embedding pressure polite;
+            // 50 per page keeps embedding pressure polite;
             // a large corpus may be capped and need continuing from a later page.
-            var result = await GraphAdminService.ReEmbedAllAsync(batchSize: 50, startPage: 0, concurrency: 1);
+            var result = await GraphAdminService.ReEmbedAllAsync(batchSize: 50, startPage: 0);
             // Truncated means the server stopped early. ResumeFromPage feeds the startPage query
             // of the follow-up POST. For example, Processed=500 with Remaining=1200 produces
             // "Re-embedded 500 experiences; 1200 still to go".
@@ -122,7 +122,7 @@ public class Diagnostics : ComponentBase
         try
         {
             // Touches only IsEmbedded=false experiences — the cheap pass before the full reseed.
-            var result = await GraphAdminService.ReEmbedUnembeddedAsync(batchSize: 50, startPage: 0);
+            var result = await GraphAdminService.ReEmbedUnembeddedAsync(batchSize: 50);
             // There is no resume page here: a repeat run starts again at page 0, and the
             // IsEmbedded=false filter skips the items already done.
             _reembedUnembeddedResult = result.Truncated

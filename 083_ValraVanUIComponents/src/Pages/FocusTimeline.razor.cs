@@ -370,8 +370,8 @@ public class FocusTimeline : ComponentBase
         {
             _timeline = await FocusService.GetTimelineAsync(
                 FocusKey,
-                fromUtc: null,
-                toUtc: null,
+                from: null,
+                until: null,
                 limit: _limit,
                 agentId: string.IsNullOrWhiteSpace(_agentFilter) ? null : _agentFilter,
                 excludeInference: _excludeInference);

@@ -582,7 +582,7 @@ public class Inbox : ComponentBase, IAsyncDisposable
                     __builder3.OpenElement(164, "button");
                     __builder3.AddAttribute(165, "class", "btn btn-sm");
                     __builder3.AddAttribute(166, "disabled", _bulkBusy);
-                    __builder3.AddAttribute(167, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => BulkAsync(k => Lifecycle.ResolveAsync(k, ValraVan.UI.Abstractions.Models.UiInboxResolution.Done), "Resolved")));
+                    __builder3.AddAttribute(167, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => BulkAsync(k => Lifecycle.ResolveAsync(k, ValraVan.UI.Abstractions.Models.UiInboxResolution.Completed), "Resolved")));
                     __builder3.OpenComponent<ValraVan.UI.Kit.GfIcon>(168);
                     __builder3.AddComponentParameter(169, "Name", "archive");
                     __builder3.AddComponentParameter(170, "Size", 12);

@@ -950,24 +950,24 @@ public class InboxRuleEditor : ComponentBase
                 Name = _name.Trim(),
                 RuleType = _ruleType,
                 // Only a correlation rule keeps its template.
-                CorrelationTemplate = _ruleType == "Correlation" ? _correlationTemplate : ""
+                CorrelationTemplate = _ruleType == "Correlation" ? _correlationTemplate : "",
+                // A blank category is saved as null rather than "". Fields belonging to other rule
+                // types are cleared, so a rule never carries settings from a type it is not.
+                Category = _ruleType == "CategoryMark" && !string.IsNullOrWhiteSpace(_category)
+                    ? _category.Trim()
+                    : null,
+                ApproverTargets = _ruleType == "ApprovalGate"
+                    ? SplitCsv(_approverTargets)
+                    : Array.Empty<string>(),
+                // Only a view keeps a filter. A view in turn drops the sources, content types and
+                // title pattern.
+                ViewFilter = _ruleType == "View" ? BuildViewFilter() : null,
+                Sources = _ruleType == "View" ? Array.Empty<string>() : SplitCsv(_sources),
+                ContentTypes = _ruleType == "View" ? Array.Empty<string>() : SplitCsv(_contentTypes),
+                TitlePattern = _ruleType == "View" ? "" : _titlePattern,
+                Priority = _priority,
+                Enabled = _enabled
             };
-            // A blank category is saved as null rather than "". Fields belonging to other rule
-            // types are cleared, so a rule never carries settings from a type it is not.
-            saved.Category = _ruleType == "CategoryMark" && !string.IsNullOrWhiteSpace(_category)
-                ? _category.Trim()
-                : null;
-            saved.ApproverTargets = _ruleType == "ApprovalGate"
-                ? SplitCsv(_approverTargets)
-                : Array.Empty<string>();
-            // Only a view keeps a filter. A view in turn drops the sources, content types and
-            // title pattern.
-            saved.ViewFilter = _ruleType == "View" ? BuildViewFilter() : null;
-            saved.Sources = _ruleType == "View" ? Array.Empty<string>() : SplitCsv(_sources);
-            saved.ContentTypes = _ruleType == "View" ? Array.Empty<string>() : SplitCsv(_contentTypes);
-            saved.TitlePattern = _ruleType == "View" ? "" : _titlePattern;
-            saved.Priority = _priority;
-            saved.Enabled = _enabled;
 
             if (IsNew) await RuleService.CreateAsync(saved);
             else

@@ -380,10 +380,10 @@ public class InboxRules : ComponentBase
             builder.CloseElement();
             builder.AddMarkupContent(154, "\n                ");
             builder.OpenElement(155, "span");
-            builder.AddContent(156, usage.Count);
+            builder.AddContent(156, usage.Rows);
             builder.AddContent(157, " item");
             // Pluralises on exactly 1: 0 shows "0 items", 1 shows "1 item", 2 shows "2 items".
-            builder.AddContent(158, usage.Count == 1 ? "" : "s");
+            builder.AddContent(158, usage.Rows == 1 ? "" : "s");
             builder.AddMarkupContent(159, "\n                    ");
             builder.OpenElement(160, "button");
             builder.AddAttribute(161, "class", "btn btn-sm ghost danger");
@@ -408,14 +408,14 @@ public class InboxRules : ComponentBase
     {
         _confirm!.Show(
             $"Clear category '{usage.Category}'",
-            $"Removes it from {usage.Count} inbox item{(usage.Count == 1 ? "" : "s")}. " +
+            $"Removes it from {usage.Rows} inbox item{(usage.Rows == 1 ? "" : "s")}. " +
             $"The items themselves are untouched. This cannot be undone.",
             "Clear", async _ =>
             {
                 try
                 {
                     // The service returns how many items actually lost the category. This can
-                    // differ from usage.Count shown in the prompt if items changed between load
+                    // differ from usage.Rows shown in the prompt if items changed between load
                     // and confirm.
                     var cleared = await RuleService.ClearCategoryAsync(usage.Category);
                     _clearMessage = $"Cleared '{usage.Category}' from {cleared} item(s).";

@@ -900,10 +900,10 @@ public class LifecycleSchemeDesigner : ComponentBase, IAsyncDisposable
 
         if (string.Equals(actionId, "core:set-field", StringComparison.Ordinal))
             return new EffectStep(stepId, "", "", emptyArgs, null,
-                EffectKind.Compensation) with { ActionId = actionId };
+                EffectKind.SetField) with { ActionId = actionId };
         if (string.Equals(actionId, "core:webhook", StringComparison.Ordinal))
             return new EffectStep(stepId, "", "", emptyArgs, null,
-                EffectKind.External) with { ActionId = actionId };
+                EffectKind.Webhook) with { ActionId = actionId };
 
         // For other actions the id is split at its first colon. For example "notify:email" gives
         // operation "notify" and target "email", while "notify" gives operation "notify" and an
@@ -912,7 +912,7 @@ public class LifecycleSchemeDesigner : ComponentBase, IAsyncDisposable
         var operation = colon < 0 ? actionId : actionId[..colon];
         var targetRef = colon >= 0 ? actionId[(colon + 1)..] : "";
         return new EffectStep(stepId, operation, targetRef, emptyArgs, null,
-            EffectKind.Persistence) with { ActionId = actionId };
+            EffectKind.PluginOp) with { ActionId = actionId };
     }
 
     private void FlushSelectedEffects()

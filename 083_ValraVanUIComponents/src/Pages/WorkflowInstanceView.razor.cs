@@ -195,7 +195,7 @@ public class WorkflowInstanceView : ComponentBase
                             builder.AddContent(87, " waiting on a decision");
                             builder.CloseElement();
                         }
-                        else if (token.WaitKind == UiWorkflowWaitKind.ChildCase)
+                        else if (token.WaitKind == UiWorkflowWaitKind.Subprocess)
                         {
                             builder.OpenElement(88, "a");
                             builder.AddAttribute(89, "class", "chip warn");

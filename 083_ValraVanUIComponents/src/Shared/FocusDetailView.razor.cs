@@ -271,7 +271,7 @@ public partial class FocusDetailView : IAsyncDisposable
                 var results = await FocusService.GetRelatedExperiencesAsync(
                     focusKey: FocusKey!,
                     limit: 8,
-                    seedText: _focusText);
+                    queryHint: _focusText);
                 _relatedExperiences = results.ToList();
             }
             catch (Exception ex)

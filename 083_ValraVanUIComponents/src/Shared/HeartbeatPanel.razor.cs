@@ -502,10 +502,10 @@ public class HeartbeatPanel : ComponentBase, IDisposable
             // The three reads run in parallel; the panel renders once all of them have landed.
             var memoryTask = Heartbeat.GetMemoryAsync(25);
             var histTask = Heartbeat.GetHistogramAsync();
-            // take: 10 limits the silent-drift table to the buckets the service returns for that
-            // take. The source filter and the totals row work only within those, not over every
+            // top: 10 limits the silent-drift table to the buckets the service returns for that
+            // top. The source filter and the totals row work only within those, not over every
             // silent event of the 24h window.
-            var silentTask = Heartbeat.GetSilentSummaryAsync(hours: 24, take: 10);
+            var silentTask = Heartbeat.GetSilentSummaryAsync(hours: 24, top: 10);
 
             // All three tasks are started before any is awaited, so they run concurrently. If any
             // one of them faults, WhenAll throws and none of the three fields is updated, leaving

@@ -12,5 +12,11 @@ public enum UiSagaStatus
     Cancelled = 4,
     Compensating = 5,
     Compensated = 6,
-    CompensationFailed = 7
+    CompensationFailed = 7,
+    Pausing = 8,
+
+    /// <summary>Other names: Pending for Created, RolledBack for Compensated, RollbackFailed for CompensationFailed.</summary>
+    Pending = Created,
+    RolledBack = Compensated,
+    RollbackFailed = CompensationFailed
 }

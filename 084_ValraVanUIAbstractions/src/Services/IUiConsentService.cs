@@ -30,8 +30,8 @@ namespace ValraVan.UI.Abstractions.Services
         /// </summary>
         Task<IReadOnlyList<string>> GetPluginNamesAsync(CancellationToken ct = default);
         /// <summary>
-        /// Operations of one plugin, for the second picker.
+        /// Operations of one plugin (of every plugin when null), for the second picker.
         /// </summary>
-        Task<IReadOnlyList<string>> GetOperationsAsync(string pluginName, CancellationToken ct = default);
+        Task<IReadOnlyList<string>> GetOperationsAsync(string? pluginName = null, CancellationToken ct = default);
     }
 }

@@ -23,7 +23,7 @@ public interface IUiInboxLifecycleService
     /// <summary>
     /// Closes with Completed or Rejected; notes are optional.
     /// </summary>
-    Task ResolveAsync(string aggregateKey, UiInboxResolution resolution, string? notes, CancellationToken ct = default);
+    Task ResolveAsync(string aggregateKey, UiInboxResolution resolution, string? notes = null, CancellationToken ct = default);
     /// <summary>
     /// Returns a resolved aggregate to work, with an optional reason.
     /// </summary>

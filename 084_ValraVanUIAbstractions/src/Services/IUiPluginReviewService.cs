@@ -11,6 +11,6 @@ public interface IUiPluginReviewService
     /// the optional note are recorded with the approval or rejection.
     /// </summary>
     Task<IReadOnlyList<UiPluginDraft>> ListAsync(string tenantId, CancellationToken ct = default);
-    Task ApproveAsync(string tenantId, string draftId, string reviewedBy, string? note, CancellationToken ct = default);
-    Task RejectAsync(string tenantId, string draftId, string reviewedBy, string? note, CancellationToken ct = default);
+    Task ApproveAsync(string tenantId, string draftId, string reviewedBy, string? note = null, CancellationToken ct = default);
+    Task RejectAsync(string tenantId, string draftId, string reviewedBy, string? note = null, CancellationToken ct = default);
 }

@@ -12,8 +12,8 @@ public interface IUiReplayService
     /// <summary>Containers for a plugin.</summary>
     Task<IReadOnlyList<UiReplayContainer>> ListContainersAsync(string pluginKey, CancellationToken ct = default);
 
-    /// <summary>Items for a container (idempotency key), cursor-paged.</summary>
-    Task<UiReplayItemsPage> ListItemsAsync(string pluginKey, string containerId, string? cursor, CancellationToken ct = default);
+    /// <summary>Items for a container (idempotency key), cursor-paged; a null cursor reads the first page.</summary>
+    Task<UiReplayItemsPage> ListItemsAsync(string pluginKey, string containerId, string? cursor = null, CancellationToken ct = default);
 
     /// <summary>Re-runs every item of a container.</summary>
     Task<UiReplayContainerResult> ReplayContainerAsync(

@@ -21,7 +21,13 @@ public record UiServerConnection(
     string? ServerName,
     UiConnectionHealthStatus HealthStatus = UiConnectionHealthStatus.Unknown,
     string? HealthDetail = null,
-    DateTime? LastHealthProbeUtc = null);
+    DateTime? LastHealthProbeUtc = null,
+    string? Fingerprint = null,
+    string? RelayBaseUrl = null,
+    DateTime CredentialExpiresAt = default,
+    string? AccountName = null,
+    string? AccountEmail = null,
+    string? AccountId = null);
 
 /// <summary>Outcome of a join attempt; on success the pairing/credentials are already persisted.</summary>
 public record UiJoinResult(
@@ -29,7 +35,14 @@ public record UiJoinResult(
     string? Error = null,
     string? ServerName = null,
     string? PluginKey = null,
-    string? TenantId = null);
+    string? TenantId = null)
+{
+    /// <summary>Why the join was refused; null on success.</summary>
+    public string? Refusal => Success ? null : Error ?? "The server refused the join.";
+
+    /// <summary>The connection the join established; set on success.</summary>
+    public UiServerConnection? Connection { get; init; }
+}
 
 /// <summary>
 /// Pairs this tenant with a plugin server, persists the pairing and credential, and probes

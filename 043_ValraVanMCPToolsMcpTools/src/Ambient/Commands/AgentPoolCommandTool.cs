@@ -156,7 +156,8 @@ public class AgentPoolCommandTool : IAgentPoolCommandHandler
 
         return Result<object>.Success(new AgentPoolReclaimResponse(
             Status: "ok",
-            AgentId: result.AgentId!));
+            AgentId: result.AgentId!,
+            Error: null));
     }
 
     private async Task<Result<object>> HandleCreditsAsync(AgentPoolRequest request, CancellationToken ct)
@@ -201,10 +202,10 @@ public class AgentPoolCommandTool : IAgentPoolCommandHandler
     {
         return Result<object>.Success(new AgentPoolPolicyResponse(
             Status: "ok",
-            DefaultBudget: _options.DefaultBudget,
+            Budget: _options.DefaultBudget,
             WindowSeconds: _options.WindowSeconds,
             MaxConcurrentBorrows: _options.MaxConcurrentBorrows,
             ApiPoolSize: _options.ApiPoolSize,
-            Mappings: _options.Mappings));
+            TierMappings: _options.Mappings));
     }
 }

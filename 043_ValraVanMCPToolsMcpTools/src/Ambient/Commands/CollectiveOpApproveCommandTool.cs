@@ -97,7 +97,7 @@ public sealed class CollectiveOpApproveCommandTool : ICollectiveOpApproveCommand
 
         if (!result.IsSuccess)
         {
-            return Result<CollectiveOpApproveResponse>.Failure(CollectiveOpToolMapping.MapAppError(result.Error));
+            return Result<CollectiveOpApproveResponse>.Failure(CollectiveOpCommandMapping.MapAppError(result.Error));
         }
 
         // The operation counters are reported as zero at acceptance; the client

@@ -127,7 +127,7 @@ public sealed class CollectiveOpLaunchCommandTool : ICollectiveOpLaunchCommandHa
         {
             // Application errors are translated into tool error codes rather than passed through
             // as they are.
-            return Result<CollectiveOpLaunchResponse>.Failure(CollectiveOpToolMapping.MapAppError(result.Error));
+            return Result<CollectiveOpLaunchResponse>.Failure(CollectiveOpCommandMapping.MapAppError(result.Error));
         }
 
         var summary = result.Value;

@@ -127,12 +127,11 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
         }
         catch (Exception ex)
         {
-            // The raw exception goes only to the log. The caller gets the sanitized text with the
-            // development flag forced off.
+            // The raw exception goes only to the log. The caller gets the sanitized text.
             _logger.LogError(ex, "cursor_update ({Op}) failed for {FocusKey}", request.Op, request.FocusKey);
             return Result<CursorUpdateResponse>.Failure(new Error(
                 "update_error",
-                ExceptionSanitizer.Sanitize(ex, isDevelopment: false)));
+                ExceptionSanitizer.Sanitize(ex)));
         }
     }
 
@@ -584,11 +583,11 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
         focus.CompleteCursor(
             request.AgentId,
             "Cancelled",
-            finalSynthesis: null,
+            synthesis: null,
             error: null,
             toolCallCount: cursorData.Driver?.ToolCallCount ?? 0,
             tokensUsed: cursorData.Driver?.TokensUsed ?? 0,
-            findingsCount: 0,
+            findingsProduced: 0,
             durationMs: 0,
             OtelTraceCapture.CurrentTraceId(),
             OtelTraceCapture.CurrentSpanId());
@@ -672,8 +671,8 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
                 // FocusKey, AgentId and TaskId.
                 var taskCursorRequest = new CursorUpdateRequest(
                     request.FocusKey, "complete_task", request.AgentId,
-                    ModelTier: null, Instruction: null, Content: null,
-                    Synthesis: null, CompletionError: null, DriverType: null,
+                    Instruction: null, Content: null,
+                    Synthesis: null, CompletionError: null,
                     TaskId: taskId, FindingId: null,
                     ToolCallCount: null, TokensUsed: null);
 
@@ -719,7 +718,7 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
                 request.CompletionError,
                 toolCallCount: request.ToolCallCount ?? 0,
                 tokensUsed: request.TokensUsed ?? 0,
-                findingsCount: cursorData.Findings?.Count ?? 0,
+                findingsProduced: cursorData.Findings?.Count ?? 0,
                 durationMs: 0,
                 OtelTraceCapture.CurrentTraceId(),
                 OtelTraceCapture.CurrentSpanId());
@@ -788,7 +787,7 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
             // The aggregate gets empty strings for an omitted instruction or provider, while the
             // cursor record keeps the old values.
             focus.ResetCursor(request.AgentId, request.Instruction ?? "", request.ProviderId ?? "",
-                cursorData.ModelTier, task: null, OtelTraceCapture.CurrentTraceId(),
+                cursorData.ModelTier, triggeredBy: null, OtelTraceCapture.CurrentTraceId(),
                 OtelTraceCapture.CurrentSpanId());
             await _focusRepository.SaveAsync(focus, ct).ConfigureAwait(false);
         }
@@ -820,7 +819,7 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
     {
         // Parses TasksJson as a list of task objects and appends them through the aggregate. An
         // empty list or a JSON null is rejected.
-        if (string.IsNullOrWhiteSpace(request.TasksJson))
+        if (string.IsNullOrWhiteSpace(request.Tasks))
         {
             return Result<string>.Failure(new Error("invalid_input", "TasksJson is required for add_tasks op"));
         }
@@ -830,7 +829,7 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
         {
             // The default serializer options apply, so property names must match FocusTaskData's
             // member names with matching case.
-            tasks = System.Text.Json.JsonSerializer.Deserialize<List<FocusTaskData>>(request.TasksJson);
+            tasks = System.Text.Json.JsonSerializer.Deserialize<List<FocusTaskData>>(request.Tasks);
         }
         catch (System.Text.Json.JsonException ex)
         {
@@ -851,7 +850,7 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
         }
 
         // Add tasks to the Focus task list via aggregate method
-        focus.AddGeneratedTasks(request.AgentId, tasks.Select(t => new DomainEvents.FocusTaskSnapshot
+        focus.AddTasks(tasks.Select(t => new DomainEvents.FocusTaskSnapshot
         {
             Id = t.Id,
             Description = t.Description,

@@ -56,9 +56,9 @@ public class EmbedCommandTool : IEmbedCommandHandler
 
             return Result<EmbedResponse>.Success(new EmbedResponse(
                 Processed: result.Processed,
-                Errors: result.Errors,
+                Failed: result.Errors,
                 Remaining: result.Remaining,
-                ElapsedMs: sw.ElapsedMilliseconds));
+                DurationMs: sw.ElapsedMilliseconds));
         }
         catch (Exception ex)
         {

@@ -111,7 +111,7 @@ public class FocusCacheCommandTool : IFocusCacheCommandHandler
 
         return Result<FocusCacheResponse>.Success(new FocusCacheResponse(
             Status: "ok",
-            Items: items,
+            Entries: items,
             Count: items.Count));
     }
 

@@ -124,7 +124,7 @@ public class FocusCommitCommandTool : IFocusCommitCommandHandler
             Message: null,
             CommitResult: null,
             Snapshot: null,
-            CommittedFocuses: snapshots));
+            Committed: snapshots));
     }
 
 }

@@ -171,8 +171,8 @@ public class FocusMemoryCommandTool : IFocusMemoryCommandHandler
             string tenantId = GetCurrentTenantId();
 
             Domain.Aggregates.Focus aggregate = Domain.Aggregates.Focus.Create(
-                focusId: focusKey,
-                name: focusKey,
+                focusKey: focusKey,
+                focusText: focusKey,
                 agentId: agentId,
                 tenantId: tenantId);
 
@@ -216,11 +216,10 @@ public class FocusMemoryCommandTool : IFocusMemoryCommandHandler
             string? clientId = _identityProvider.GetClientId(user);
 
             return ScopeContext.OnBehalfOf(
-                userId: userId,
-                email: email,
+                subjectUserId: userId,
+                subjectEmail: email,
                 tenantId: tenantId,
-                agentId: clientId,
-                actorClientId: clientId);
+                actorId: clientId ?? userId);
         }
 
         throw new InvalidOperationException(

@@ -77,7 +77,7 @@ public partial class FocusStageCommandHandler : IFocusStageCommandHandler
                 }
 
                 // Check if agent is available
-                if (agentCard.Status != AgentStatus.Idle)
+                if (agentCard.Status != AgentStatus.Available)
                 {
                     _logger.LogWarning("Cannot invite agent {AgentId}: status is {Status}",
                         agentId, agentCard.Status);
@@ -97,7 +97,7 @@ public partial class FocusStageCommandHandler : IFocusStageCommandHandler
                 {
                     await _realtimeGateway.RouteAsync(
                         new FocusRealtimeEvent(
-                            UiEventType: "agent_invited",
+                            Type: "agent_invited",
                             FocusKey: focusKey,
                             Payload: new
                             {

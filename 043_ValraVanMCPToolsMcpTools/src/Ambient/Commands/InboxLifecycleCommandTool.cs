@@ -1,6 +1,5 @@
 using System.Globalization;
 using ValraVan.Application.Abstractions.Inbox;
-using ValraVan.Application.Abstractions.Triage;
 using ValraVan.Domain.Inbox;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.SharedKernel;
@@ -215,7 +214,7 @@ public sealed class InboxLifecycleCommandTool(
                 // AlreadyInTargetStatus is always false on the aggregate path, even for a repeated
                 // ack, because the aggregate result carries no such flag.
                 return Result<InboxActResponse>.Success(
-                    new InboxActResponse(rawId, action, targetStatus, AlreadyInTargetStatus: false, DeferredUntilUtc: action == "defer" ? deferredUntil : null));
+                    new InboxActResponse(rawId, action, targetStatus, AlreadyInTargetStatus: false, DeferredUntil: action == "defer" ? deferredUntil : null));
             }
             catch (OperationCanceledException)
             {

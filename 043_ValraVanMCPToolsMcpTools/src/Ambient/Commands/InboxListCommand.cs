@@ -1,5 +1,4 @@
 using ValraVan.Ambient.Abstractions;
-using ValraVan.Kernel.Authorization;
 using ValraVan.Plugin.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Server;

@@ -65,9 +65,8 @@ public sealed class InboxListCommandTool : IInboxListCommandHandler
             Source = request.Source,
         };
 
-        // Offset is always 0, so only the first page is returned; TotalCount can exceed the number
-        // of items.
-        var result = await _inboxService.GetActiveAsync(scope, filter, offset: 0, clampedLimit, cancellationToken)
+        // Always the first page, so TotalCount can exceed the number of items.
+        var result = await _inboxService.GetActiveAsync(scope, filter, page: 1, clampedLimit, cancellationToken)
             .ConfigureAwait(false);
 
         var items = result.Items

@@ -2,7 +2,6 @@ namespace ValraVan.MCP.Tools.McpTools.Ambient.Commands;
 
 using ValraVan.Identity.Abstractions;
 using ValraVan.Application.Abstractions.Inbox;
-using ValraVan.Application.Abstractions.Lifecycle;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.SharedKernel;
 using Microsoft.AspNetCore.Http;

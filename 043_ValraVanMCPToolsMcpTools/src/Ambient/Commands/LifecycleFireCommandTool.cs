@@ -145,9 +145,9 @@ public sealed class LifecycleFireCommandTool : ILifecycleFireCommandHandler
             entityRef,
             actor,
             request.Transition,
-            usingContext: null,
-            formContext,
-            pathParams: null,
+            context: null!,
+            formInput: formContext!,
+            eventContext: null,
             ct).ConfigureAwait(false);
 
         // When the engine gives no code or message, the failure is reported as an illegal

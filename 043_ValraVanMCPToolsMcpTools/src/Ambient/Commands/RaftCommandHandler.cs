@@ -6,7 +6,6 @@ namespace ValraVan.MCP.Tools.McpTools.Ambient.Commands
     using ValraVan.Application.Abstractions;
     using ValraVan.Application.Abstractions.Focus;
     using ValraVan.Application.Abstractions.Handlers;
-    using ValraVan.Application.Abstractions.Mappers;
     using ValraVan.Application.Abstractions.Models;
     using ValraVan.Domain.Repositories;
     using ValraVan.SharedKernel;

@@ -22,8 +22,8 @@ namespace ValraVan.MCP.Tools.McpTools.Ambient.Commands;
 
 /// <summary>
 /// MCP tool wrapper for RememberCommand (via RememberCommandHandler).
-/// v2.0: Routes Focus creation through IExperienceContractService harness
-/// — every write is a ⟨intent,result,goal,environment⟩ contract.
+/// v2.0: every write is a ⟨intent,result,goal,environment⟩ contract — an experience created
+/// through IExperienceCommands, encoded as an item of the Focus.
 /// </summary>
 public class RememberCommandTool : IRememberCommandHandler
 {
@@ -113,7 +113,7 @@ public class RememberCommandTool : IRememberCommandHandler
             // Step 1: Authenticate Actor (Zero Trust)
             var authStart = Stopwatch.GetTimestamp();
             var user = _httpContextAccessor.HttpContext?.User;
-            var isAuthenticated = _identityProvider.IsAuthenticated(user);
+            var isAuthenticated = user?.Identity?.IsAuthenticated == true;
             _logger.LogInformation("AuthN elaborated: Actor authenticated in {ElapsedMs}ms", (Stopwatch.GetTimestamp() - authStart) / (double)Stopwatch.Frequency * 1000);
 
             if (!isAuthenticated)
@@ -135,20 +135,18 @@ public class RememberCommandTool : IRememberCommandHandler
                 focusIdStr = GenerateDeterministicUuid(key);
             }
 
-            var focusId = ValraVan.Domain.ValueObjects.FocusId.From(focusIdStr);
-
             // Step 3 (Concurrency): Acquire distributed lock to prevent Focus timeline divergence
-            var lockResourceKey = $"focus:{tenantId}:{focusId.Value}";
+            var lockResourceKey = $"focus:{tenantId}:{focusIdStr}";
             var lockCheckStarted = Stopwatch.GetTimestamp();
             _logger.LogInformation("Acquiring Focus lock: {ResourceKey}", lockResourceKey);
 
             if (_lockManager != null)
             {
-                var acquiredLock = await _lockManager.TryAcquireLockAsync(
-                        resourceKey: lockResourceKey,
-                        timeToLive: TimeSpan.FromSeconds(30),
-                        retryStrategy: new RetryStrategy(MaxRetries: 10, RetryDelay: TimeSpan.FromMilliseconds(100)),
-                        cancellationToken: cancellationToken)
+                var acquiredLock = await _lockManager.AcquireAsync(
+                        lockResourceKey,
+                        timeout: TimeSpan.FromSeconds(1),
+                        expiry: TimeSpan.FromSeconds(30),
+                        cancellationToken)
                         .ConfigureAwait(false);
                 @lock = acquiredLock;
                 _logger.LogInformation(
@@ -161,70 +159,31 @@ public class RememberCommandTool : IRememberCommandHandler
                 _logger.LogDebug("Focus lock: not configured - skipping lock for {ResourceKey}", lockResourceKey);
             }
 
-            // v2.0 Contract Harness: Route Focus creation through IExperienceContractService
-            // Each Focus write is a ⟨intent,result,goal,environment⟩ contract
-            var metadata = request.Metadata != null
-                ? request.Metadata.ToDictionary(kvp => kvp.Key, kvp => kvp.Value?.ToString() ?? string.Empty)
-                : new Dictionary<string, string>();
-
-            if (!string.IsNullOrWhiteSpace(request.ProjectId))
-            {
-                metadata["projectId"] = request.ProjectId;
-            }
-
-            // v2.0: Resolve adjustment factor from EMA coherence trajectory
-            adjustmentFactor = await _coherenceStore.GetEmaCoherenceAsync(
-                request.UserId,
-                request.ProjectId,
-                cancellationToken).ConfigureAwait(false);
-
-            // Rate limiting is applied by the Dispatch pipeline; a failure is returned when the limit is exceeded.
-            Result<ExperienceDto> contractResult;
-            if (_dispatchSender != null)
-            {
-                // Route ALL writes through the Dispatch pipeline
-                _logger.LogInformation("Routing Focus contract through Dispatch MediatR pipeline (ValraVanRateLimiter.ExecuteAsync).");
-
-                // Create the domain command (implements IContractCommand)
-                var command = new ValraVan.Application.Commands.AddFocusCommand(
-                    ValraVan.Domain.ValueObjects.FocusId.From(focusIdStr),
-                    new ValraVan.Domain.ValueObjects.FocusMetadata(
-                        request.UserId,
-                        request.ProjectId,
-                        DateTime.UtcNow,
-                        request.Source ?? "unknown",
-                        request.Confidence ?? 0.5f),
-                    request.Content,
-                    adjustmentFactor);
-
-                // Execute through Dispatch pipeline (triggers rate limiting middleware if configured)
-                contractResult = await _dispatchSender
-                    .SendAsync<ValraVan.Application.Commands.AddFocusCommand, Result<ExperienceDto>>(command, cancellationToken)
-                    .ConfigureAwait(false);
-            }
-            else
-            {
-                // Fallback: Direct path without Dispatch pipeline (for environments without the pipeline).
-                _logger.LogInformation("No Dispatch pipeline available. Routing Focus contract direct to ExperienceContractService via domain backbone.");
-
-                contractResult = await _experienceService.ApplyExperienceContractAsync(
-                        request.Content,
-                        request.Content,
-                        metadata: metadata,
-                        ct: cancellationToken)
-                    .ConfigureAwait(false);
-            }
+            // Each Focus write is a ⟨intent,result,goal,environment⟩ contract: the experience
+            // carries the content as both its intent (problem) and its result (solution), under
+            // the remember key as title.
+            Result<ExperienceDto> contractResult = await _experienceService.CreateExperienceAsync(
+                    new CreateExperienceRequest
+                    {
+                        Category = request.Category ?? request.Type,
+                        Title = request.Key,
+                        Description = request.Content,
+                        Problem = request.Content,
+                        Solution = request.Content,
+                        Tags = request.Tags?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList() ?? [],
+                        ProjectContext = request.ProjectId,
+                        CreatedBy = request.UserId ?? tenantId,
+                    },
+                    cancellationToken)
+                .ConfigureAwait(false);
 
             _logger.LogInformation(
                 "v2.0 Housekeeping Law: ⟨intent,result,goal,env⟩ Contract → Focus:{FocusId}",
                 focusIdStr);
 
             // Audit action type and description
-            actionType = ValraVan.Domain.Aggregates.Focus.ActionTypes.RememberCommand;
+            actionType = "remember";
             actionDescription = request.Content[..Math.Min(50, request.Content.Length)] + (request.Content.Length > 50 ? "..." : "");
-
-            // Vector Embedding & Storage
-            ValraVan.Domain.Entities.Fact? factEntity = null;
 
             if (contractResult.IsSuccess)
             {
@@ -232,7 +191,7 @@ public class RememberCommandTool : IRememberCommandHandler
                 var fullContentText = request.Content;
                 if (_vectorStore != null || _experienceService != null)
                 {
-                    var embeddingResult = await _embeddingCache.GetOrCreateEmbeddingAsync(fullContentText, cancellationToken).ConfigureAwait(false);
+                    var embeddingResult = await _embeddingCache.GetOrComputeEmbeddingAsync(fullContentText, cancellationToken).ConfigureAwait(false);
                     if (embeddingResult.IsSuccess)
                     {
                         embedding = embeddingResult.Value!;
@@ -240,146 +199,70 @@ public class RememberCommandTool : IRememberCommandHandler
                 }
                 _logger.LogInformation("Vector/Embedding: {ElapsedMs}ms", (Stopwatch.GetTimestamp() - startVectorEmbedCache) / (double)Stopwatch.Frequency * 1000);
 
-                // Step 2: Create Focus contract with embedded anchor already created by ExperienceContractService.
-                // RememberCommand's responsibility: create the Focus encoding (fact-level).
-                var focusResult = ValraVan.Domain.Aggregates.Focus.Create(
-                    focusIdStr,
-                    contractResult.Value!.ExperienceAnchorId,            // ← ExperienceContract anchor (Experience entity)
-                    request.Content,                                      // fact
-                    ValraVan.Domain.ValueObjects.FocusMetadata.Create(
-                        request.UserId,
-                        request.ProjectId,
-                        DateTime.UtcNow,
-                        request.Source ?? "unknown",
-                        request.Confidence ?? 0.5f),
-                    vectorReference: null,
-                    focusIdStr // encodedFocusId = itself (the Focus encodes the Anchor)
-                );
-
-                if (focusResult.IsFailure)
-                {
-                    _logger.LogError("Focus commitment failed: {Error}", focusResult.Error);
-                    return Result<RememberResponse>.Failure($"Focus encoding failed: {focusResult.Error}", ResultErrorCodes.ProcessingFailed);
-                }
-
-                var focus = focusResult.Value!;
-                _logger.LogInformation("Focus created: {FocusId}",
-                    focusIdStr);
-
-                // Associate Focus with Intent
-                focus.AssociateIntent(request.Content);
-
-                // Associate Focus with Goal and set the vector reference
-                focus.AssociateGoal(request.UserId);
-                if (!string.IsNullOrEmpty(request.ProjectId))
-                {
-                    focus.AssociateGoal(request.ProjectId);
-                }
-                focus.IntroduceVectorReference(contractResult.Value.ExperienceAnchorId);
+                // Step 2: the Focus encodes the experience anchor as one of its items; an existing
+                // focus is written into, otherwise it is created with the content as its text.
+                var focus = await _focusRepository.LoadAsync(focusIdStr, cancellationToken).ConfigureAwait(false)
+                    ?? ValraVan.Domain.Aggregates.Focus.Create(focusIdStr, request.Content, request.UserId ?? tenantId, tenantId);
+                focus.AddItem(
+                    request.Key,
+                    Enum.TryParse<ValraVan.Domain.Events.FocusItemType>(request.Type, true, out var itemType) ? itemType : ValraVan.Domain.Events.FocusItemType.Memory,
+                    request.Content,
+                    request.Tags,
+                    request.Category,
+                    parentIds: request.ParentIds?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList());
 
                 // Attach embedding vector if available
                 if (embedding != null)
                 {
-                    focus.AttachEmbedding(embedding);
+                    focus.SetFocusVector(embedding);
                 }
 
-                // Step 3: Persist to PostgreSQL
-                await _focusRepository.AddAsync(focus, cancellationToken).ConfigureAwait(false);
-                _logger.LogDebug("Focus persisted to PostgreSQL: {FocusId}", focusIdStr);
+                // Step 3: Persist
+                await _focusRepository.SaveAsync(focus, cancellationToken).ConfigureAwait(false);
+                _logger.LogDebug("Focus persisted: {FocusId}", focusIdStr);
 
-                // Step 4: Index in Qdrant for semantic search (VECTOR-INDEX contract)
-                if (!string.IsNullOrEmpty(focus.VectorReference) && _vectorStore != null && embedding != null)
+                // Step 4: Index in the vector store for semantic search (VECTOR-INDEX contract)
+                if (_vectorStore != null && embedding != null)
                 {
-                    var doc = new Document
+                    var record = new VectorRecord
                     {
                         Id = focusIdStr,
-                        Text = request.Content,
-                        Embedding = embedding,
+                        Vector = embedding,
                         Metadata = new Dictionary<string, object>
                         {
                             ["focus_id"] = focusIdStr,
                             ["experience_type"] = "memory",
-                            ["user_id"] = request.UserId,
+                            ["user_id"] = request.UserId ?? string.Empty,
                             ["project_id"] = request.ProjectId ?? string.Empty,
                             ["tenant_id"] = tenantId,
                             ["result"] = request.Content,
-                            ["contract_id"] = Guid.NewGuid().ToString(),
+                            ["contract_id"] = contractResult.Value!.Id,
                         }
                     };
 
-                    await _vectorStore.AddDocumentAsync(FocusItemsCollection, doc, cancellationToken).ConfigureAwait(false);
-                    _logger.LogDebug("Focus indexed in Qdrant: {VectorId}, tenant={TenantId}", focus.VectorReference, tenantId);
+                    await _vectorStore.UpsertAsync(FocusItemsCollection, record, cancellationToken).ConfigureAwait(false);
+                    _logger.LogDebug("Focus indexed: {VectorId}, tenant={TenantId}", focusIdStr, tenantId);
                 }
-
-                // Step 5: Invalidate cached coherence
-                await _coherenceStore.InvalidateAsync(request.UserId, request.ProjectId, cancellationToken).ConfigureAwait(false);
-                _logger.LogDebug("Coherence cache invalidated for user {UserId}", request.UserId);
-
-                // Step 6: Set the fact reference (Fact = "what was committed") via the Focus.
-                focus.SetFactReference(contractResult.Value.ExperienceAnchorId);
-
-                // Step 7: Create Fact entity for Time-Travel Querying
-                factEntity = new ValraVan.Domain.Entities.Fact
-                {
-                    Id = string.Empty, // Set after persistence
-                    Text = request.Content,
-                    Session = "current",
-                    Timestamp = DateTime.UtcNow,
-                    Plane = "primary",
-                    Tier = "working",
-                    WorkerId = tenantId,
-                    TenantId = tenantId,
-                    ProjectId = request.ProjectId,
-                    Owner = request.UserId,
-                    Confidence = request.Confidence ?? 0.5f,
-                    ExperienceId = contractResult.Value.ExperienceAnchorId,
-                    AggregateId = focusIdStr,
-                    DomainOwner = ValraVan.Domain.Entities.DomainOwner.Focus
-                };
-
-                await _experienceService.AddEpisodeScriptAsync("local", factEntity, cancellationToken).ConfigureAwait(false);
             }
 
             stopwatch.Stop();
-
-            // Audit span
-            using var auditActivity = ValidationTelemetry.Source.StartActivity("focus.audit", ActivityKind.Internal);
-            auditActivity?.SetTag("focus.content", request.Content.Length > 50 ? request.Content[..50] : request.Content);
-
-            // Emit both audit receipt and telemetry record
-            var telemetryRecord = new FocusTelemetryRecord(
-                DateTime.UtcNow,
-                adjustmentFactor,
-                auditSources.ToArray(),
-                FocusTelemetryActionTypes.Remember,
-                actionDescription);
 
             if (_focusAuditStore != null)
             {
                 try
                 {
-                    var currentUserId = request.UserId;
-                    var currentProjectId = request.ProjectId;
-                    var receipt = new FocusAuditReceipt(
-                        Guid.NewGuid(),
-                        FocusTelemetryActionTypes.Remember,
-                        "focus",
-                        focusIdStr,
-                        actionDescription,
-                        currentUserId,
-                        currentProjectId,
-                        tenantId,
-                        Math.Clamp(adjustmentFactor ?? 0.0, 0.0, 1.0),
-                        null,
-                        Guid.NewGuid(),
-                        DateTime.UtcNow);
-                    await _focusAuditStore.AddReceiptAsync(receipt, cancellationToken).ConfigureAwait(false);
+                    await _focusAuditStore.AppendAsync(focusIdStr, new FocusAuditEntry
+                    {
+                        AgentId = request.UserId ?? tenantId,
+                        Action = actionType,
+                        Details = actionDescription
+                    }, cancellationToken).ConfigureAwait(false);
                 }
             catch (Exception ex)
                 {
                     _logger.LogWarning(
                         ex,
-                        "Failed to persist FocusAuditReceipt for FocusId {FocusId}",
+                        "Failed to persist the focus audit entry for FocusId {FocusId}",
                         focusIdStr);
                 }
             }
@@ -389,40 +272,20 @@ public class RememberCommandTool : IRememberCommandHandler
                 focusIdStr,
                 adjustmentFactor,
                 string.Join(", ", auditSources));
-            auditActivity?.SetTag("focus.audit.ema_coherence", adjustmentFactor);
 
-            var response = new RememberResponse
-            {
-                Success = contractResult.IsSuccess,
-                FocusId = focusIdStr,
-                Message = contractResult.IsSuccess
-                    ? $"Focus committed via Contract: {request.Content[..Math.Min(30, request.Content.Length)]}..."
-                    : $"Failed to commit Contract: {contractResult.Error}",
-                Similar = new List<ValraVan.Application.Abstractions.Models.CoherenceMatch>(),
-                Factors = new ValraVan.Application.Abstractions.Models.CoherenceFactors(
-                    TimeDecay: 0.0f,
-                    FocusRelevance: 0.0f,
-                    VectorSimilarity: 0.0f),
-                MetersLocalTotal = stopwatch.ElapsedMilliseconds,
-                MetersTotal = stopwatch.ElapsedMilliseconds,
-                Degraded = false,
-                ContractExperienceId = contractResult.Value?.ExperienceAnchorId
-            };
+            var response = new RememberResponse(
+                Key: request.Key,
+                Type: request.Type,
+                Focus: focusIdStr,
+                Status: contractResult.IsSuccess ? "committed" : $"failed: {contractResult.Error?.Message}",
+                DatabaseId: contractResult.Value?.Id ?? string.Empty,
+                DurationMs: stopwatch.ElapsedMilliseconds);
 
             _logger.LogInformation(
                 "ValraVan remember completed: FocusId={FocusId}, ContractId={ExperienceId}, Success={Success}",
                 focusIdStr,
-                response.ContractExperienceId,
-                response.Success);
-
-            // Emit telemetry window for long-term trend analysis
-            var emaCoherence = adjustmentFactor ?? contractResult?.Value?.FieldConfirmation ?? 0.5f;
-            SessionTelemetryWindow.Global?.Record(
-                contractResult?.Value?.ExperienceAnchorId.ToString() ?? "anon",
-                actionType ?? ValraVan.Baseline.BaselineEvents.FocusAdded,
-                false, // not degraded (fully processed)
-                typeof(RememberCommandTool).Assembly.GetName().Name ?? "ValraVan.MCP.Tools",
-                emaCoherence);
+                response.DatabaseId,
+                contractResult.IsSuccess);
 
             // Return success result
             return Result<RememberResponse>.Success(response);

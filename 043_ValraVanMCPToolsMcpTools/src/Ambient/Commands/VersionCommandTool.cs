@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using ValraVan.Application.Abstractions.Inbox;
 using ValraVan.Domain.Repositories;
 using ValraVan.SharedKernel;
-using ValraVan.UI.Abstractions.Commands;
 using ValraVan.Identity.Abstractions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
@@ -72,13 +71,13 @@ public sealed class VersionCommandTool : IVersionStatusCommandHandler, IVersionP
         // a status for a line that has not been created still report the lines that do exist.
         var allLines = (await _ledgers.ListLinesAsync(scope.TenantId, request.WorkUnit, cancellationToken).ConfigureAwait(false)).Select(l => l.Line).ToList();
         var ledger = await _ledgers.GetByWorkUnitAsync(scope.TenantId, request.WorkUnit, request.Line, cancellationToken).ConfigureAwait(false);
-        // A missing ledger is a successful answer, not an error. IsCreated is false, every version
+        // A missing ledger is a successful answer, not an error. Exists is false, every version
         // field is null and every pending count is zero.
         if (ledger is null)
             return Result<VersionStatusResponse>.Success(new VersionStatusResponse(
-                request.WorkUnit, request.Line, IsCreated: false, CurrentVersion: null, CoreVersion: null, BoundBranch: null,
-                LastFinalized: null, Stage: null, IsStageless: false, Status: null,
-                PendingMajor: 0, PendingMinor: 0, PendingPatch: 0, HasPendingBumps: false, Lines: allLines));
+                request.WorkUnit, request.Line, Exists: false, WorkingVersion: null, CoreVersion: null, BoundBranch: null,
+                LastRelease: null, Stage: null, IsStageless: false, LineStatus: null,
+                PendingMajor: 0, PendingMinor: 0, PendingPatch: 0, HasPendingBumps: false, AllLines: allLines));
 
         // The current version is formatted by the tenant's resolved scheme when one is
         // available, otherwise derived by the ledger itself. Display only: nothing is changed.
@@ -95,11 +94,11 @@ public sealed class VersionCommandTool : IVersionStatusCommandHandler, IVersionP
             current = scheme.FormatWorking(ledger, DateTimeOffset.UtcNow);
         }
         return Result<VersionStatusResponse>.Success(new VersionStatusResponse(
-            ledger.WorkUnitId, ledger.Line, IsCreated: true, CurrentVersion: current,
+            ledger.WorkUnitId, ledger.Line, Exists: true, WorkingVersion: current,
             CoreVersion: ledger.DeriveCoreVersion(), BoundBranch: ledger.BoundBranch,
-            LastFinalized: ledger.LastFinalized, Stage: ledger.IsStageless ? null : ledger.Stage, IsStageless: ledger.IsStageless, Status: ledger.Status,
+            LastRelease: ledger.LastFinalized, Stage: ledger.IsStageless ? null : ledger.Stage, IsStageless: ledger.IsStageless, LineStatus: ledger.Status,
             PendingMajor: ledger.PendingMajor, PendingMinor: ledger.PendingMinor, PendingPatch: ledger.PendingPatch,
-            HasPendingBumps: ledger.HasPendingBumps, Lines: allLines));
+            HasPendingBumps: ledger.HasPendingBumps, AllLines: allLines));
     }
 
     /// <inheritdoc />
@@ -154,8 +153,8 @@ public sealed class VersionCommandTool : IVersionStatusCommandHandler, IVersionP
             bool stageless = !policy.DefaultStageless;
             var child = ValraVan.Domain.Aggregates.VersionLedger.Create(
                 scope.TenantId, request.WorkUnit, request.NewLine,
-                lastFinalized: parent.LastFinalized, boundBranch: string.IsNullOrWhiteSpace(request.BoundBranch) ? null : request.BoundBranch,
-                parentLine: request.FromLine, isStageless: stageless,
+                seedLastFinalized: parent.LastFinalized, boundBranch: string.IsNullOrWhiteSpace(request.BoundBranch) ? null : request.BoundBranch,
+                spawnedFromLine: request.FromLine, staged: stageless,
                 initialStage: stageless ? "alpha" : "release");
             await _ledgers.SaveAsync(child, cancellationToken).ConfigureAwait(false);
             // A spawn makes no outward attempt, so the outward fields are always false, false and

@@ -1,13 +1,6 @@
 using System.Collections.Concurrent;
-using ValraVan.Coordination.Abstractions;
 using ValraVan.MCP.Infrastructure;
-using ValraVan.Domain.Abstractions;
-using ValraVan.Domain.Aggregates.Room;
 using ValraVan.Workflow.Abstractions;
-using ValraVan.Workflow.Abstractions.Entities;
-using ValraVan.Workflow.Abstractions.Events;
-using ValraVan.Workflow.Abstractions.ValueObjects;
-using ValraVan.AI.Abstractions.Models;
 using ValraVan.UI.Abstractions;
 using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Server;

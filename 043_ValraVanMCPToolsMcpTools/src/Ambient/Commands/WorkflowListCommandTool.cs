@@ -64,12 +64,12 @@ public sealed class WorkflowListCommandTool : IWorkflowListCommandHandler
             TenantId:      tenant,
             DefinitionKey: request.DefinitionKey,
             Status:        statusFilter,
-            PausedAtNode:  request.Node,
+            Node:          request.Node,
             Limit:         request.Limit,
             Offset:        request.Offset);
 
         // The count and the page come from two separate store calls over the same query, so
-        // TotalMatching can disagree with Items if cases change between them.
+        // Total can disagree with Cases if cases change between them.
         int total = await _cases.CountAsync(query, ct).ConfigureAwait(false);
 
         IReadOnlyList<WorkflowSummary> rows = await _cases.ListAsync(query, ct).ConfigureAwait(false);
@@ -78,7 +78,7 @@ public sealed class WorkflowListCommandTool : IWorkflowListCommandHandler
         List<WorkflowListItem> items = new(rows.Count);
         foreach (WorkflowSummary s in rows)
         {
-            // One extra store read per row; a case missing by now yields an empty PausedAtNodes
+            // One extra store read per row; a case missing by now yields an empty Nodes
             // list rather than failing the whole page.
             WorkflowDetail? detail = await _cases.GetAsync(s.WorkflowId, ct).ConfigureAwait(false);
             items.Add(new WorkflowListItem(
@@ -88,7 +88,7 @@ public sealed class WorkflowListCommandTool : IWorkflowListCommandHandler
                 Status:           s.Status.ToString(),
                 TokenCount:       s.TokenCount,
                 SuspendedCount:   s.SuspendedCount,
-                PausedAtNodes:    [.. (detail?.Tokens ?? Array.Empty<WorkflowTokenView>()).Select(t => t.Node).Distinct(StringComparer.Ordinal)],
+                Nodes:            [.. (detail?.Tokens ?? Array.Empty<WorkflowTokenView>()).Select(t => t.Node).Distinct(StringComparer.Ordinal)],
                 StartedAt:        s.StartedAt,
                 LastEventAt:      s.LastEventAt,
                 FailureReason:    s.FailureReason));
@@ -96,8 +96,8 @@ public sealed class WorkflowListCommandTool : IWorkflowListCommandHandler
 
         // Offset is echoed from the request so callers can compute the next page.
         return Result<WorkflowListResponse>.Success(new WorkflowListResponse(
-            TotalMatching: total,
+            Total:         total,
             Offset:        request.Offset,
-            Items:         items));
+            Cases:         items));
     }
 }

@@ -5,6 +5,7 @@ using ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure.Providers;
 using ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure.Providers.A2A;
 using ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure.Providers.Acp;
 using ValraVan.MCP.Tools.McpTools.Ambient.Queries;
+using ValraVan.MCP.Tools.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;

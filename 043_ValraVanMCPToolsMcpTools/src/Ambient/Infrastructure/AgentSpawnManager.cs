@@ -105,6 +105,7 @@ namespace ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure
             var driverMaxToolCalls = cursor.Driver.MaxToolCalls;
             var driverTimeoutMs = cursor.Driver.TimeoutMs;
             var driverToolAllowlist = cursor.Driver.ToolAllowlist;
+            var driverRunId = cursor.Driver.RunId;
 
             // Fire-and-forget: SpawnAgentAsync returns as soon as the task is queued, so callers
             // never see the agent's outcome or exceptions. Every failure inside must be caught and
@@ -122,7 +123,7 @@ namespace ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure
                     {
                         // A registry failure only logs a warning. The agent still runs, even if it
                         // is not recorded as busy.
-                        await _agentRegistry.SetBusyAsync(agentId, focusKey).ConfigureAwait(false);
+                        await _agentRegistry.SetBusyAsync(agentId, focusKey, driverRunId ?? agentId).ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {
@@ -194,13 +195,13 @@ namespace ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure
                     // Update cursor via handler for session-safe SSE broadcast
                     var handler = scope.ServiceProvider.GetRequiredService<ICursorUpdateCommandHandler>();
                     var completeReq = new CursorUpdateRequest(
-                        focusKey: focusKey,
-                        action: "complete_cursor",
-                        agentId: agentId,
-                        synthesis: result.Synthesis,
-                        error: result.Error,
-                        toolCallCount: result.ToolCallCount,
-                        tokensUsed: result.TokensUsed);
+                        FocusKey: focusKey,
+                        Op: "complete_cursor",
+                        AgentId: agentId,
+                        Synthesis: result.Synthesis,
+                        CompletionError: result.Error,
+                        ToolCallCount: result.ToolCallCount,
+                        TokensUsed: result.TokensUsed);
                     // Success and error outcomes both end with "complete_cursor". A
                     // provider-reported error travels in result.Error rather than as an exception.
                     await handler.HandleAsync(completeReq).ConfigureAwait(false);
@@ -301,13 +302,13 @@ namespace ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure
             {
                 var handler = sp.GetRequiredService<ICursorUpdateCommandHandler>();
                 var req = new CursorUpdateRequest(
-                    focusKey: focusKey,
-                    action: "complete_cursor",
-                    agentId: agentId,
-                    synthesis: synthesis,
-                    error: error,
-                    toolCallCount: toolCallCount,
-                    tokensUsed: tokensUsed);
+                    FocusKey: focusKey,
+                    Op: "complete_cursor",
+                    AgentId: agentId,
+                    Synthesis: synthesis,
+                    CompletionError: error,
+                    ToolCallCount: toolCallCount,
+                    TokensUsed: tokensUsed);
                 await handler.HandleAsync(req).ConfigureAwait(false);
             }
             catch

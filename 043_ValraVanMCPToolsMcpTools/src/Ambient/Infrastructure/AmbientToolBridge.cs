@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using ValraVan.Application.Abstractions;
 using ValraVan.Application.Abstractions.Handlers;
-using ValraVan.AI.Chat;
 using ValraVan.Application.Abstractions.Models;
 using ValraVan.MCP.Tools.McpTools.Ambient;
 using ValraVan.SharedKernel;

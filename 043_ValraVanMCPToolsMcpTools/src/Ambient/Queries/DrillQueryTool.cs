@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using ValraVan.Storage.Abstractions;
-using ValraVan.Storage.Abstractions.Filters;
 using ValraVan.Application.Abstractions;
 using ValraVan.Application.Abstractions.Handlers;
 using ValraVan.Application.Abstractions.Models;
@@ -28,6 +27,7 @@ public class DrillQueryTool : IDrillQueryHandler
     private readonly IExperienceGraphService _graphService;
     private readonly IVectorStore? _vectorStore;
     private readonly ILogger<DrillQueryTool> _logger;
+    private const string ContinuumCollection = "continuum";
 
     /// <summary>
     /// Initializes a new instance of the <see cref="DrillQueryTool"/> class.
@@ -182,18 +182,18 @@ public class DrillQueryTool : IDrillQueryHandler
 
                 return Result<DrillResponse>.Success(new DrillResponse(
                     Id: experience.Id,
-                    Type: "experience",
-                    Key: experience.Title,
+                    Source: "experience",
+                    Title: experience.Title,
                     Content: $"Problem:\n{experience.Problem}\n\nSolution:\n{experience.Solution}",
-                    Source: experience.Category,
+                    Category: experience.Category,
                     Tags: string.Join(", ", experience.Tags ?? new List<string>()),
                     ParentIds: experience.ParentId != null ? new[] { experience.ParentId } : null,
                     ChildIds: experience.ChildIds is { Count: > 0 } ? experience.ChildIds : null,
                     CreatedAt: experience.CreatedAt,
                     UpdatedAt: experience.UpdatedAt,
                     DurationMs: sw.ElapsedMilliseconds,
-                    Outgoing: outgoing,
-                    Incoming: incoming,
+                    OutgoingLinks: outgoing,
+                    IncomingLinks: incoming,
                     LinksComputedAt: linksComputedAt,
                     Description: NullIfEmpty(experience.Description),
                     Problem: NullIfEmpty(experience.Problem),
@@ -206,8 +206,8 @@ public class DrillQueryTool : IDrillQueryHandler
                     ConfidenceScore: experience.ConfidenceScore,
                     UsageCount: experience.UsageCount,
                     LastRecalledAt: experience.LastRecalledAt,
-                    PositiveFeedbackCount: experience.PositiveFeedbackCount,
-                    NegativeFeedbackCount: experience.NegativeFeedbackCount,
+                    PositiveFeedback: experience.PositiveFeedbackCount,
+                    NegativeFeedback: experience.NegativeFeedbackCount,
                     ProjectContext: experience.ProjectContext,
                     CreatedBy: experience.CreatedBy,
                     SupersedesId: experience.SupersedesId,
@@ -322,31 +322,31 @@ public class DrillQueryTool : IDrillQueryHandler
         string.IsNullOrWhiteSpace(value) ? null : value;
 
     /// <summary>
-    /// Materializes a vector record by id from the vector store.
+    /// Materializes a record by id from the vector store's continuum collection.
     /// </summary>
     private async Task<DrillResponse?> GetFromContinuumAsync(
         string key,
         CancellationToken cancellationToken)
     {
-        await foreach (var entry in _vectorStore!.QueryAsync(
-            new VectorRecordFilter { RecordIds = new[] { key } },
-            cancellationToken).ConfigureAwait(false))
-        {
-            return new DrillResponse(
-                Id: entry.RecordId,
-                Type: entry.RecordType ?? "vector-store",
-                Key: entry.RecordId,
-                Content: entry.Content,
-                Source: entry.Source,
-                Tags: null,
-                ParentIds: null,
-                ChildIds: null,
-                CreatedAt: entry.CreatedAt,
-                UpdatedAt: entry.UpdatedAt,
-                DurationMs: 0);
-        }
+        if (!await _vectorStore!.CollectionExistsAsync(ContinuumCollection, cancellationToken).ConfigureAwait(false))
+            return null;
+        var entry = await _vectorStore.GetAsync(ContinuumCollection, key, cancellationToken).ConfigureAwait(false);
+        if (entry is null)
+            return null;
 
-        return null;
+        string? Meta(string name) => entry.Metadata.TryGetValue(name, out var v) ? v?.ToString() : null;
+        return new DrillResponse(
+            Id: entry.Id,
+            Source: "continuum",
+            Title: Meta("title") ?? Meta("key") ?? entry.Id,
+            Content: Meta("content") ?? Meta("preview"),
+            Category: Meta("category"),
+            Tags: Meta("tags"),
+            ParentIds: null,
+            ChildIds: null,
+            CreatedAt: default,
+            UpdatedAt: default,
+            DurationMs: 0);
     }
 
     private async Task<DrillResponse?> GetFromFocusAsync(string focusKey, string? itemKey)
@@ -375,10 +375,10 @@ public class DrillQueryTool : IDrillQueryHandler
             // returns the composite id that would find it directly.
             return new DrillResponse(
                 Id: $"{focusKey}/{itemKey}",
-                Type: "focus",
-                Key: item.Key,
+                Source: "focus",
+                Title: item.Key,
                 Content: item.Content,
-                Source: focusKey,
+                Category: focusKey,
                 Tags: item.Tags,
                 ParentIds: item.ParentIds,
                 ChildIds: item.ChildIds,

@@ -89,8 +89,8 @@ public class ExploreQueryTool : IExploreQueryHandler
                 .Select(i => new FocusItemInfo(
                     Key: i.Key,
                     Type: i.Type,
-                    Tags: i.Tags,
-                    Content: Truncate(i.Content, 200),
+                    Tags: i.Tags ?? string.Empty,
+                    Preview: Truncate(i.Content, 200) ?? string.Empty,
                     Distance: i.Distance,
                     UpdatedAt: i.UpdatedAt))
                 .ToList();
@@ -141,15 +141,15 @@ public class ExploreQueryTool : IExploreQueryHandler
                 var memoryFetchLimit = request.Limit ?? 50;
                 var recent = await _memoryStore.GetRecentAsync(
                     request.Focus,
-                    limit: memoryFetchLimit,
-                    cancellationToken: cancellationToken).ConfigureAwait(false);
+                    count: memoryFetchLimit,
+                    ct: cancellationToken).ConfigureAwait(false);
 
                 // Memories is assigned before the count call. If the count then fails, the
                 // memories are returned with MemoryCount 0.
                 memories = recent.Select(m => new ExploreMemoryInfo(
                     Id: m.Id,
-                    Content: Truncate(m.Content, 200),
-                    Category: m.Category,
+                    Preview: Truncate(m.Content, 200) ?? string.Empty,
+                    Category: m.Category ?? string.Empty,
                     ProducedBy: m.ProducedBy,
                     CreatedAt: m.CreatedAt)).ToList();
 
@@ -173,10 +173,10 @@ public class ExploreQueryTool : IExploreQueryHandler
                 Focus: request.Focus,
                 FocusText: focusData.FocusText,
                 Status: focusData.Status,
-                TotalItems: items.Count,
+                ItemCount: items.Count,
                 Items: truncatedItems,
-                StashItems: stashInfos,
-                QueryTimeMs: sw.ElapsedMilliseconds)
+                Stash: stashInfos!,
+                DurationMs: sw.ElapsedMilliseconds)
             {
                 Memories = memories,
                 MemoryCount = memoryCount

@@ -86,11 +86,11 @@ public sealed class FocusAttachmentQueryHandler : IFocusAttachmentQueryHandler
                         CreatedBy: a.CreatedBy,
                         CreatedAtUtc: a.CreatedAtUtc,
                         // Self-contained URL for linking.
-                        Uri: $"/api/focus/{Uri.EscapeDataString(request.FocusKey)}/attachments/{Uri.EscapeDataString(a.Name)}"
+                        DownloadUrl: $"/api/focus/{Uri.EscapeDataString(request.FocusKey)}/attachments/{Uri.EscapeDataString(a.Name)}"
                     )).ToList();
                     sw.Stop();
                     return Ok(new FocusAttachmentQueryResponse("list", request.FocusKey,
-                        List: infos, QueryTimeMs: sw.ElapsedMilliseconds));
+                        Attachments: infos, Name: null, ContentType: null, Content: null, DurationMs: sw.ElapsedMilliseconds));
                 }
 
                 case "get":
@@ -108,11 +108,11 @@ public sealed class FocusAttachmentQueryHandler : IFocusAttachmentQueryHandler
 
                     sw.Stop();
                     return Ok(new FocusAttachmentQueryResponse("get", request.FocusKey,
-                        List: null,
+                        Attachments: null,
                         Name: found.Name,
                         ContentType: found.ContentType,
                         Content: found.Content,
-                        QueryTimeMs: sw.ElapsedMilliseconds));
+                        DurationMs: sw.ElapsedMilliseconds));
                 }
             }
         }

@@ -128,8 +128,8 @@ public class LandscapeQueryTool : ILandscapeQueryHandler
                 Focuses: focuses.Take(request.Limit ?? 10).ToList(),
                 RecentActivity: recentActivity,
                 ContinuumHints: continuumHints,
-                Graph: graphInfo,
-                QueryTimeMs: sw.ElapsedMilliseconds));
+                Graph: graphInfo!,
+                DurationMs: sw.ElapsedMilliseconds));
         }
         catch (Exception ex)
         {
@@ -193,9 +193,9 @@ public class LandscapeQueryTool : ILandscapeQueryHandler
             {
                 recentItems.Add(new RecentItem(
                     FocusKey: fKey,
-                    Key: item.Key,
+                    ItemKey: item.Key,
                     Type: item.Type,
-                    Tags: item.Tags,
+                    Tags: item.Tags ?? string.Empty,
                     UpdatedAt: item.UpdatedAt));
             }
 
@@ -250,9 +250,9 @@ public class LandscapeQueryTool : ILandscapeQueryHandler
             var hints = await _vectorStore.SearchAsync("continuum", focusVec, 3, 0.3, cancellationToken: cancellationToken).ConfigureAwait(false);
             return hints.Select(r => new ContinuumHint(
                 Id: r.Id,
-                Key: r.Metadata?.TryGetValue("key", out var k) == true ? k?.ToString() : r.Id,
-                Tags: r.Metadata?.TryGetValue("tags", out var t) == true ? t?.ToString() : null,
-                Relevance: Math.Round(r.Score, 3))).ToList();
+                Title: (r.Metadata?.TryGetValue("key", out var k) == true ? k?.ToString() : null) ?? r.Id,
+                Category: (r.Metadata?.TryGetValue("category", out var c) == true ? c?.ToString() : null) ?? string.Empty,
+                Score: Math.Round(r.Score, 3))).ToList();
         }
         catch (Exception ex)
         {

@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using ValraVan.Application.Abstractions.Models;
 using ValraVan.Application.Abstractions.Handlers;
 using ValraVan.Storage.Abstractions;
-using ValraVan.Kernel;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Host.Manifest;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using ValraVan.Kernel;
 using ValraVan.Storage.Abstractions;
 using ValraVan.Application.Abstractions.Models;
 using ValraVan.Application.Abstractions.Handlers;

@@ -36,7 +36,7 @@ public class FederationContractProposalDetail : ComponentBase
     /// hidden here, so an empty claimed name never renders as empty quotes.
     /// </summary>
     private static bool IsShown(string value) =>
-        value != InboxContentAccessors.Dash && !string.IsNullOrWhiteSpace(value);
+        value != InboxContentAccessors.Missing && !string.IsNullOrWhiteSpace(value);
 
     /// <summary>
     /// The fields are read once per render, so every branch below agrees on one snapshot of the
@@ -53,7 +53,7 @@ public class FederationContractProposalDetail : ComponentBase
         var permits = Permits();
         // The button appears only when a contract id was read. Without one, AcceptAsync would
         // return at its own guard anyway.
-        bool canAccept = contractId != InboxContentAccessors.Dash;
+        bool canAccept = contractId != InboxContentAccessors.Missing;
 
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "col");
@@ -103,9 +103,9 @@ public class FederationContractProposalDetail : ComponentBase
             }
             builder.CloseElement();
         }
-        // Only the Dash check applies here, unlike IsShown, so a blank but present validUntil
+        // Only the Missing check applies here, unlike IsShown, so a blank but present validUntil
         // still renders as "until " with nothing after it.
-        if (validUntil != InboxContentAccessors.Dash)
+        if (validUntil != InboxContentAccessors.Missing)
         {
             builder.OpenElement(27, "span");
             builder.AddAttribute(28, "style", "font-size:12px;color:var(--text-2)");
@@ -189,7 +189,7 @@ public class FederationContractProposalDetail : ComponentBase
         string id = ContractId;
         // The _busy check stops a second click from sending a second accept while the first is
         // still in flight.
-        if (id == InboxContentAccessors.Dash || _busy) return;
+        if (id == InboxContentAccessors.Missing || _busy) return;
         _busy = true;
         _outcome = null;
         try

@@ -274,7 +274,7 @@ public class FocusPromotionSuggestionDetail : ComponentBase
     {
         var sig = Item is null ? null
             : InboxContentAccessors.ContentField(Item, "signature");
-        if (string.IsNullOrEmpty(sig) || sig == InboxContentAccessors.Dash) return;
+        if (string.IsNullOrEmpty(sig) || sig == InboxContentAccessors.Missing) return;
 
         _lastError = null;
         _busy = true;
@@ -304,7 +304,7 @@ public class FocusPromotionSuggestionDetail : ComponentBase
     {
         var sig = Item is null ? null
             : InboxContentAccessors.ContentField(Item, "signature");
-        if (string.IsNullOrEmpty(sig) || sig == InboxContentAccessors.Dash) return;
+        if (string.IsNullOrEmpty(sig) || sig == InboxContentAccessors.Missing) return;
         // The button is already disabled without a chosen focus. This check also covers a click
         // that arrives before the disabled state has rendered.
         if (string.IsNullOrEmpty(_attachFocusKey)) return;
@@ -340,7 +340,7 @@ public class FocusPromotionSuggestionDetail : ComponentBase
     {
         var sig = Item is null ? null
             : InboxContentAccessors.ContentField(Item, "signature");
-        if (string.IsNullOrEmpty(sig) || sig == InboxContentAccessors.Dash) return;
+        if (string.IsNullOrEmpty(sig) || sig == InboxContentAccessors.Missing) return;
 
         _lastError = null;
         _busy = true;

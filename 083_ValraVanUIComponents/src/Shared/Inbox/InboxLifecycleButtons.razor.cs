@@ -120,12 +120,12 @@ public partial class InboxLifecycleButtons : ComponentBase
     /// </summary>
     private static InboxLocalStatus LocalStatus(UiLocalStatus status) => status switch
     {
-        UiLocalStatus.New => InboxLocalStatus.New,
-        UiLocalStatus.Acknowledged => InboxLocalStatus.Acknowledged,
+        UiLocalStatus.Open => InboxLocalStatus.Open,
+        UiLocalStatus.Acked => InboxLocalStatus.Acked,
         UiLocalStatus.Deferred => InboxLocalStatus.Deferred,
         UiLocalStatus.Escalated => InboxLocalStatus.Escalated,
-        UiLocalStatus.Completed => InboxLocalStatus.Completed,
-        UiLocalStatus.Rejected => InboxLocalStatus.Rejected,
+        UiLocalStatus.Resolved => InboxLocalStatus.Resolved,
+        UiLocalStatus.Reopened => InboxLocalStatus.Reopened,
         _ => throw new ArgumentOutOfRangeException(nameof(status), status, "Unmapped inbox status."),
     };
 

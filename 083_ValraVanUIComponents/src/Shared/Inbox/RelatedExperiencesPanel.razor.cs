@@ -105,7 +105,7 @@ public class RelatedExperiencesPanel : ComponentBase
         StateHasChanged();
         try
         {
-            _drill = await Search.DrillAsync(experienceId, fieldFilter: null);
+            _drill = await Search.DrillAsync(experienceId, itemKey: null);
             // A null response is shown as an error rather than an empty detail.
             if (_drill is null) _drillError = "Could not load the experience.";
         }
@@ -167,7 +167,7 @@ public class RelatedExperiencesPanel : ComponentBase
                 __builder.OpenElement(22, "div");
                 __builder.AddAttribute(23, "class", "card");
                 __builder.AddAttribute(24, "style", "padding:14px");
-                __builder.OpenComponent<ValraVan.UI.Components.Shared.Inbox.DrillPopupDetail>(25);
+                __builder.OpenComponent<ValraVan.UI.Components.Shared.DrillPopupDetail>(25);
                 __builder.AddComponentParameter(26, "Visible", _drillVisible);
                 __builder.AddComponentParameter(27, "Inline", true);
                 __builder.AddComponentParameter(28, "Response", _drill);

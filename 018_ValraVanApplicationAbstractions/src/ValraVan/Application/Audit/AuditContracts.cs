@@ -54,6 +54,10 @@ public enum AuditAction
     RateLimitExceeded = 27,
     UnauthorizedAccess = 28,
     SuspiciousActivity = 29,
+    ImpersonationStarted = 30,
+
+    /// <summary>An action with no member of its own, or a stored name that no longer parses.</summary>
+    Custom = 31,
 }
 
 /// <summary>
@@ -70,6 +74,7 @@ public enum AuditOutcome
     RateLimited = 3,     // Rate limit exceeded
     ValidationFailed = 4, // Input validation failed
     InProgress = 5,      // Async operation started
+    Unknown = 6,
 }
 
 /// <summary>

@@ -39,17 +39,13 @@ public class AcpConnectionPool : IAsyncDisposable
         if (_pool.TryGetValue(key, out var existing))
             return existing.Client;
 
-        var client = new AcpClient();
+        // The process's stderr lines are forwarded to debug logging.
+        var client = CreateClient();
         try
         {
-            var args = new List<string>();
-            if (_settings.AcpArgs.Length > 0)
-                args.AddRange(_settings.AcpArgs);
+            await client.ConnectAsync(ct).ConfigureAwait(false);
 
-            // The process's stderr lines are forwarded to debug logging.
-            await client.StartAsync(_settings.AcpBinary, args, OnLogLine).ConfigureAwait(false);
-
-            var initResult = await client.InitializeAsync(new AcpClientInfo("valravan", "1.0.0"), ct).ConfigureAwait(false);
+            var initResult = await client.InitializeAndIdentifyAsync(ct).ConfigureAwait(false);
             var entry = new AcpPoolEntry(client, initResult);
             // Only a fully started and initialized client enters the pool, so a failed start never
             // leaves a dead entry behind.
@@ -95,6 +91,11 @@ public class AcpConnectionPool : IAsyncDisposable
         _logger.LogDebug("ACP agent stderr: {Line}", line);
     }
 
+    /// <summary>A client over a new stdio process of the configured command and arguments.</summary>
+    private AcpClient CreateClient() => new(
+        new StdioAcpTransport(_settings.Command ?? string.Empty, _settings.Args, _settings.WorkingDirectory, onStandardError: OnLogLine),
+        _logger);
+
     /// <summary>
     /// Probes whether an ACP agent is reachable on the given host and port.
     /// </summary>
@@ -102,37 +103,22 @@ public class AcpConnectionPool : IAsyncDisposable
     {
         var key = $"{host}:{port}";
         var probeCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        // The three-second limit covers both the ping and, for a fresh probe, the ping to the
-        // newly started process.
+        // The three-second limit covers the handshake with a freshly started process.
         probeCts.CancelAfter(TimeSpan.FromSeconds(3));
 
-        // A pooled client is pinged in place and never disposed here, so a failed probe leaves the
-        // entry in the pool.
+        // A pooled client counts as reachable while its process runs; it is never disposed here,
+        // so a failed probe leaves the entry in the pool.
         if (_pool.TryGetValue(key, out var entry))
-        {
-            try
-            {
-                await entry.Client.PingAsync(probeCts.Token).ConfigureAwait(false);
-                return true;
-            }
-            catch
-            {
-                return false;
-            }
-        }
+            return entry.Client.IsConnected;
 
-        // No pooled connection: try to start the binary and get a ping.
-        var client = new AcpClient();
+        // No pooled connection: try to start the binary and get an initialize answer.
+        var client = CreateClient();
         try
         {
-            var args = new List<string>();
-            if (_settings.AcpArgs.Length > 0)
-                args.AddRange(_settings.AcpArgs);
-
             // A probe always starts its own throwaway process, which the finally block disposes
-            // whether the ping succeeds or fails.
-            await client.StartAsync(_settings.AcpBinary, args).ConfigureAwait(false);
-            await client.PingAsync(probeCts.Token).ConfigureAwait(false);
+            // whether the handshake succeeds or fails.
+            await client.ConnectAsync(probeCts.Token).ConfigureAwait(false);
+            await client.InitializeAsync(probeCts.Token).ConfigureAwait(false);
             return true;
         }
         catch

@@ -239,7 +239,7 @@ public static class PluginToolHandlers
 
     /// <summary>
     /// Builds the agent <see cref="ScopeContext"/> from a validated principal,
-    /// carrying the caller's email, OAuth client id and the agent channel.
+    /// carrying the caller's email and the agent channel.
     ///
     /// The email is read from the <c>email</c> claim, falling back to the
     /// standard email-address claim type.
@@ -259,8 +259,6 @@ public static class PluginToolHandlers
             userId:        userId,
             tenantId:      tenantId,
             email:         email,
-            // The OAuth client (`azp`) the caller came through.
-            clientId:      identity.GetClientId(user),
             // The MCP endpoint is an agent channel by definition.
             callerChannel: CallerChannel.Agent);
     }

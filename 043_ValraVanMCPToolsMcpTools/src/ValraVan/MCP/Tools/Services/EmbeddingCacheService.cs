@@ -5,6 +5,7 @@ using ValraVan.AI.Embeddings;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using ValraVan.SharedKernel;
+using ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure;
 
 namespace ValraVan.MCP.Tools.Services;
 

@@ -1,0 +1,101 @@
+using ValraVan.Domain.Aggregates;
+using ValraVan.Domain.Repositories;
+using ValraVan.SharedKernel;
+using ValraVan.Storage.EfCore;
+using Microsoft.EntityFrameworkCore;
+
+namespace ValraVan.Infrastructure.Repositories;
+
+/// <summary>
+/// <see cref="IExperienceRepository"/> over the <c>experiences</c> table; each call uses its own
+/// short-lived context. Soft-deleted rows are not returned.
+/// </summary>
+public class EfCoreExperienceRepository(IDbContextFactory<ValraVanDbContext> factory) : IExperienceRepository
+{
+    public async Task<Experience> SaveAsync(Experience entity, CancellationToken cancellationToken = default)
+    {
+        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var exists = await db.Experiences.AnyAsync(e => e.Id == entity.Id, cancellationToken).ConfigureAwait(false);
+        if (exists) db.Experiences.Update(entity); else db.Experiences.Add(entity);
+        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        return entity;
+    }
+
+    public async Task<Experience> GetByIdAsync(string id, CancellationToken cancellationToken = default)
+    {
+        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        return (await Live(db).FirstOrDefaultAsync(e => e.Id == id, cancellationToken).ConfigureAwait(false))!;
+    }
+
+    public async Task<Experience> UpdateAsync(Experience entity, CancellationToken cancellationToken = default)
+    {
+        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        db.Experiences.Update(entity);
+        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        return entity;
+    }
+
+    public async Task<bool> DeleteAsync(string id, CancellationToken cancellationToken = default)
+    {
+        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        return await db.Experiences.Where(e => e.Id == id).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false) > 0;
+    }
+
+    public async Task<IEnumerable<Experience>> FindByIdsAsync(IEnumerable<string> ids, CancellationToken cancellationToken = default)
+    {
+        var list = ids.ToList();
+        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        return await Live(db).Where(e => list.Contains(e.Id)).ToListAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    public Task<PagedResult<Experience>> GetPagedAsync(int page, int pageSize, CancellationToken cancellationToken = default)
+        => PageAsync(q => q.OrderBy(e => e.CreatedAtUtc), page, pageSize, cancellationToken);
+
+    public Task<PagedResult<Experience>> GetPagedRecentAsync(int page, int pageSize, CancellationToken cancellationToken = default)
+        => PageAsync(q => q.OrderByDescending(e => e.UpdatedAt), page, pageSize, cancellationToken);
+
+    public Task<PagedResult<Experience>> GetPagedByCategoryAsync(string category, int page, int pageSize, CancellationToken cancellationToken = default)
+        => PageAsync(q => q.Where(e => e.Category == category).OrderByDescending(e => e.UpdatedAt), page, pageSize, cancellationToken);
+
+    /// <summary>"positive" or "negative" selects experiences whose feedback leans that way.</summary>
+    public Task<PagedResult<Experience>> GetPagedByFeedbackAsync(string category, int page, int pageSize, CancellationToken cancellationToken = default)
+        => PageAsync(q => (string.Equals(category, "negative", StringComparison.OrdinalIgnoreCase)
+                ? q.Where(e => e.NegativeFeedbackCount > e.PositiveFeedbackCount)
+                : q.Where(e => e.PositiveFeedbackCount > e.NegativeFeedbackCount))
+            .OrderByDescending(e => e.UpdatedAt), page, pageSize, cancellationToken);
+
+    public Task<PagedResult<Experience>> GetPagedUnembeddedAsync(int page, int pageSize, CancellationToken cancellationToken = default)
+        => PageAsync(q => q.Where(e => !e.IsEmbedded).OrderBy(e => e.CreatedAtUtc), page, pageSize, cancellationToken);
+
+    public async Task<long> CountAsync(CancellationToken cancellationToken = default)
+    {
+        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        return await Live(db).LongCountAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task<long> CountUnembeddedAsync(CancellationToken cancellationToken = default)
+    {
+        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        return await Live(db).LongCountAsync(e => !e.IsEmbedded, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task<Experience> FindByEntityKeyAsync(string entityKey, CancellationToken cancellationToken = default)
+    {
+        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        return (await Live(db).FirstOrDefaultAsync(e => e.EntityKey == entityKey, cancellationToken).ConfigureAwait(false))!;
+    }
+
+    private static IQueryable<Experience> Live(ValraVanDbContext db) => db.Experiences.AsNoTracking().Where(e => !e.IsDeleted);
+
+    private async Task<PagedResult<Experience>> PageAsync(
+        Func<IQueryable<Experience>, IQueryable<Experience>> shape, int page, int pageSize, CancellationToken ct)
+    {
+        page = Math.Max(page, 1);
+        pageSize = Math.Max(pageSize, 1);
+        await using var db = await factory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        var query = shape(Live(db));
+        var total = await query.LongCountAsync(ct).ConfigureAwait(false);
+        var items = await query.Skip((page - 1) * pageSize).Take(pageSize).ToListAsync(ct).ConfigureAwait(false);
+        return new PagedResult<Experience> { Items = items, TotalCount = total, Page = page, PageSize = pageSize };
+    }
+}

@@ -1,0 +1,48 @@
+using Microsoft.Extensions.DependencyInjection;
+using ValraVan.Infrastructure.Messaging;
+using ValraVan.Storage.Abstractions;
+
+namespace ValraVan.Tests.Infrastructure.Stores;
+
+public class RedisInboxTests
+{
+    private static IInbox Resolve() => new ServiceCollection().AddLogging().AddSingleton(RedisTestDb.Redis)
+        .AddRedisInbox(o => { o.Database = RedisTestDb.Database; o.KeyPrefix = RedisTestDb.NewId("inbox"); })
+        .BuildServiceProvider().GetRequiredService<IInbox>();
+
+    [Fact]
+    public async Task Duplicates_are_rejected_and_processed_messages_leave_pending_and_are_cleaned_up()
+    {
+        var inbox = Resolve();
+        var first = new InboxMessage { Id = "m1", MessageType = "t" };
+
+        Assert.True(await inbox.AddAsync(first));
+        Assert.False(await inbox.AddAsync(new InboxMessage { Id = "m1" }));
+        Assert.Equal(1, await inbox.AddBatchAsync([new InboxMessage { Id = "m1" }, new InboxMessage { Id = "m2" }]));
+        Assert.Equal(["m1", "m2"], (await inbox.GetPendingAsync()).Select(m => m.Id).Order());
+
+        await inbox.MarkAsProcessedAsync("m1");
+        Assert.Equal(["m2"], (await inbox.GetPendingAsync()).Select(m => m.Id));
+        var stats = await inbox.GetStatisticsAsync();
+        Assert.Equal((1L, 1L), (stats.PendingCount, stats.ProcessedCount));
+
+        Assert.Equal(1, await inbox.CleanupProcessedAsync(TimeSpan.Zero));
+        Assert.False(await inbox.ExistsAsync("m1"));
+    }
+
+    [Fact]
+    public async Task Failures_back_off_and_fail_the_message_at_its_retry_limit()
+    {
+        var inbox = Resolve();
+        await inbox.AddAsync(new InboxMessage { Id = "m", MaxRetries = 2 });
+
+        await inbox.MarkAsFailedAsync("m", "boom");
+        var pending = Assert.Single(await inbox.GetPendingAsync());
+        Assert.Equal((1, "boom"), (pending.RetryCount, pending.LastError));
+        Assert.InRange(pending.RetryAfter!.Value - DateTime.UtcNow, TimeSpan.FromSeconds(8), TimeSpan.FromSeconds(10));
+        Assert.Empty(await inbox.GetRetryableAsync()); // not due yet
+
+        await inbox.MarkAsFailedAsync("m", "boom again");
+        Assert.Empty(await inbox.GetPendingAsync()); // Failed
+    }
+}
