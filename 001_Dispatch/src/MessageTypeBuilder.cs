@@ -28,4 +28,10 @@ public sealed class MessageTypeBuilder
 
     /// <summary>Sets the parallel dispatch threshold. When set, sequential dispatch is used below the threshold.</summary>
     public MessageTypeBuilder ParallelThreshold(int threshold) => this;
+
+    /// <summary>Adds a delivery gateway for the message type; routes run in the order added.</summary>
+    public MessageTypeBuilder Route<TGateway>() where TGateway : class => this;
+
+    /// <summary>Sets the bus topic the message type is published on.</summary>
+    public MessageTypeBuilder Topic(string topic) => this;
 }

@@ -23,7 +23,7 @@ public sealed record ClickHouseEventRow(
     System.DateTime UpdatedAt);
 
 /// <summary>Minimal ClickHouse sink consumed by event projectors.</summary>
-public interface IClickHouseEventWriter
+public partial interface IClickHouseEventWriter
 {
     /// <summary>
     /// Writes one row per call. Callers cannot rely on the row being stored, because the fallback

@@ -159,7 +159,7 @@ public class SessionContextTools
             // Search for relevant recent experiences
             var searchQuery = contextQuery ?? projectPath ?? "recent platform development";
             var experiences = await _experienceService.SearchSimilarAsync(
-                searchQuery, limit: 5, threshold: 0.5).ConfigureAwait(false);
+                searchQuery, limit: 5, scoreThreshold: 0.5).ConfigureAwait(false);
 
             var experienceList = experiences.IsSuccess ? experiences.Value : new List<ExperienceSearchResult>();
             context.RecentExperiences = experienceList.Select(e => new ExperienceSummary
@@ -526,7 +526,7 @@ public class SessionContextTools
             if (scope is null)
                 return null;
 
-            var response = await _pluginHealthService.GetAsync(scope).ConfigureAwait(false);
+            var response = await _pluginHealthService.GetAsync(scope, null, CancellationToken.None).ConfigureAwait(false);
             var byName = new Dictionary<string, ValraVan.Application.Abstractions.Plugins.PluginHealth>(StringComparer.OrdinalIgnoreCase);
             foreach (var h in response.Plugins)
                 byName.TryAdd(h.Name, h);

@@ -1,5 +1,5 @@
-using System.Text.Json;
 using ValraVan.Api.A2A.Models;
+using System.Text.Json;
 
 namespace ValraVan.Api.A2A;
 

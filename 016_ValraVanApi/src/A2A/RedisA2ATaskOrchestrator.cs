@@ -1,5 +1,5 @@
-using System.Text.Json;
 using ValraVan.Api.A2A.Models;
+using System.Text.Json;
 using ValraVan.Application.Abstractions;
 using ValraVan.SharedKernel;
 using StackExchange.Redis;

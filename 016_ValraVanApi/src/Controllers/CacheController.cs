@@ -166,23 +166,10 @@ public class CacheController : ControllerBase
 }
 
 /// <summary>Request to set a cached value.</summary>
-public record SetCacheRequest(
-    string Value,
-    int TtlSeconds,
-    string DataType = "string",
-    string? AgentId = null);
+public partial record SetCacheRequest;
 
 /// <summary>Response containing a cached value.</summary>
-public record CacheValueResponse
-{
-    public string ConversationId { get; init; } = default!;
-    public string Key { get; init; } = default!;
-    public string Value { get; init; } = default!;
-    public bool ExtendedTtl { get; init; }
-}
+public partial record CacheValueResponse;
 
 /// <summary>Response after cleanup operation.</summary>
-public record CleanupResponse
-{
-    public int DeletedCount { get; init; }
-}
+public partial record CleanupResponse;

@@ -3,7 +3,7 @@ namespace ValraVan.Api.Controllers;
 /// <summary>
 /// Fields left out of the request body keep the defaults below.
 /// </summary>
-public record SetCacheRequest
+public partial record SetCacheRequest
 {
     public string AgentId { get; set; } = "default";
     public string Value { get; set; } = string.Empty;
@@ -14,7 +14,7 @@ public record SetCacheRequest
     public string DataType { get; set; } = "context";
 }
 
-public record CacheValueResponse
+public partial record CacheValueResponse
 {
     public string ConversationId { get; init; } = string.Empty;
     public string Key { get; init; } = string.Empty;
@@ -22,7 +22,7 @@ public record CacheValueResponse
     public bool ExtendedTtl { get; init; }
 }
 
-public record CleanupResponse
+public partial record CleanupResponse
 {
     public int DeletedCount { get; init; }
 }

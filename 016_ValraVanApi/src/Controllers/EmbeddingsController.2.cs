@@ -1,4 +1,4 @@
-using ValraVan.AI.Abstractions;
+using ValraVan.AI.Embeddings;
 using Microsoft.AspNetCore.Mvc;
 
 namespace ValraVan.Api.Controllers;
@@ -21,22 +21,9 @@ namespace ValraVan.Api.Controllers;
 /// - Performance: ~5-15ms per text on CPU
 /// - Quality: 56.3 MTEB score (good for semantic search)
 /// </summary>
-[ApiController]
-[Route("[controller]")]
-public class EmbeddingsController : ControllerBase
+public partial class EmbeddingsController
 {
-    private readonly IEmbeddingService _embeddingService;
     private readonly ILogger<EmbeddingsController> _logger;
-
-    public EmbeddingsController(
-        IEmbeddingService embeddingService,
-        ILogger<EmbeddingsController> logger)
-    {
-        // Null guards make a missing service registration fail at construction rather than on the
-        // first call.
-        _embeddingService = embeddingService ?? throw new ArgumentNullException(nameof(embeddingService));
-        _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-    }
 
     /// <summary>
     /// Generates an embedding vector for the provided text.
@@ -54,7 +41,7 @@ public class EmbeddingsController : ControllerBase
     /// - Performance: ~5-15ms on CPU, ~3-8ms on GPU
     /// - Quality: Optimal for semantic search
     /// </remarks>
-    [HttpPost("generate")]
+    [HttpPost("/embeddings/generate")]
     [ProducesResponseType(typeof(EmbeddingResponse), StatusCodes.Status200OK)]
     [ProducesResponseType(typeof(object), StatusCodes.Status400BadRequest)]
     [ProducesResponseType(typeof(object), StatusCodes.Status500InternalServerError)]
@@ -135,7 +122,7 @@ public class EmbeddingsController : ControllerBase
     ///
     /// **Recommended:** Use batches of 50-100 texts per request.
     /// </remarks>
-    [HttpPost("generate-batch")]
+    [HttpPost("/embeddings/generate-batch")]
     [ProducesResponseType(typeof(BatchEmbeddingResponse), StatusCodes.Status200OK)]
     [ProducesResponseType(typeof(object), StatusCodes.Status400BadRequest)]
     [ProducesResponseType(typeof(object), StatusCodes.Status500InternalServerError)]
@@ -190,25 +177,6 @@ public class EmbeddingsController : ControllerBase
             _logger.LogError(ex, "Error generating batch embeddings");
             return StatusCode(StatusCodes.Status500InternalServerError, new { error = "Error generating batch embeddings", details = ex.Message });
         }
-    }
-
-    /// <summary>
-    /// Gets information about the embedding model.
-    /// </summary>
-    /// <returns>Model information including dimension.</returns>
-    [HttpGet("info")]
-    [ProducesResponseType(typeof(ModelInfoResponse), StatusCodes.Status200OK)]
-    public IActionResult GetModelInfo()
-    {
-        _logger.LogInformation("Received request for embedding model info");
-
-        // This reports what the service itself declares, which is not necessarily the fixed model
-        // name used in the generate responses.
-        return Ok(new ModelInfoResponse
-        {
-            ModelName = _embeddingService.ModelName,
-            Dimension = _embeddingService.Dimension
-        });
     }
 }
 

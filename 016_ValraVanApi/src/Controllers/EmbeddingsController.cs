@@ -1,6 +1,4 @@
 using ValraVan.AI.Embeddings;
-using ValraVan.Api.Contracts.Requests;
-using ValraVan.Api.Contracts.Responses;
 using ValraVan.Application.Interfaces;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -13,17 +11,19 @@ namespace ValraVan.Api.Controllers;
 [ApiController]
 [Route("api/[controller]")]
 [Authorize]
-public class EmbeddingsController : ControllerBase
+public partial class EmbeddingsController : ControllerBase
 {
     private readonly IEmbeddingService _embeddingService;
     private readonly IConversationCacheService _cacheService;
 
     public EmbeddingsController(
         IEmbeddingService embeddingService,
-        IConversationCacheService cacheService)
+        IConversationCacheService cacheService,
+        ILogger<EmbeddingsController> logger)
     {
         _embeddingService = embeddingService;
         _cacheService = cacheService;
+        _logger = logger;
     }
 
     /// <summary>
@@ -109,6 +109,7 @@ public class EmbeddingsController : ControllerBase
     /// Get embedding model information
     /// </summary>
     [HttpGet("model")]
+    [HttpGet("/embeddings/info")]
     public ActionResult<ModelInfoResponse> GetModelInfo()
     {
         return Ok(new ModelInfoResponse

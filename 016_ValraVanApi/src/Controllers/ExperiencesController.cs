@@ -167,4 +167,4 @@ public class ExperiencesController : ControllerBase
 /// <summary>
 /// Request body for the feedback endpoint; only the positive or negative flag is sent.
 /// </summary>
-public sealed record FeedbackRequest(bool IsPositive);
+public sealed partial record FeedbackRequest;

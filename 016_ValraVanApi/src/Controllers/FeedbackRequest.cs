@@ -1,6 +1,6 @@
 namespace ValraVan.Api.Controllers;
 
-public record FeedbackRequest
+public partial record FeedbackRequest
 {
     /// <summary>
     /// Bool defaults to false, so a body omitting IsPositive reads as thumbs-down.

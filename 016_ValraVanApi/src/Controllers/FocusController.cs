@@ -60,14 +60,16 @@ public sealed class FocusController : ControllerBase
     [ProducesResponseType(typeof(FocusTimeline), 200)]
     public async System.Threading.Tasks.Task<Microsoft.AspNetCore.Mvc.IActionResult> GetTimeline(string key, [FromQuery] DateTime? from, [FromQuery] DateTime? to, [FromQuery] int limit = 500, [FromQuery] string? agentId = null, [FromQuery] bool excludeInference = false, System.Threading.CancellationToken ct = default)
     {
-        FocusTimelineQuery query = new FocusTimelineQuery();
-        query.From = from;
-        query.To = to;
-        // Limit is clamped to 1..5000, so limit=0 yields 1 entry and limit=10000 yields 5000.
-        query.Limit = Math.Clamp(limit, 1, 5000);
-        // A blank agent id means no agent filter rather than a match on an empty id.
-        query.AgentId = string.IsNullOrWhiteSpace(agentId) ? null : agentId;
-        query.ExcludeInference = excludeInference;
+        FocusTimelineQuery query = new FocusTimelineQuery
+        {
+            From = from,
+            To = to,
+            // Limit is clamped to 1..5000, so limit=0 yields 1 entry and limit=10000 yields 5000.
+            Limit = Math.Clamp(limit, 1, 5000),
+            // A blank agent id means no agent filter rather than a match on an empty id.
+            AgentId = string.IsNullOrWhiteSpace(agentId) ? null : agentId,
+            ExcludeInference = excludeInference
+        };
         FocusTimeline timeline = await _replayReader.GetTimelineAsync(key, query, ct);
         return Ok(timeline);
     }

@@ -19,7 +19,7 @@ public sealed class InboxAdminController(InboxCanonicalTagsBackfillService backf
     /// </summary>
     /// <param name="tenantId">Required tenant id.</param>
     [HttpPost("backfill-canonical-tags")]
-    [Microsoft.AspNetCore.Mvc.ProducesResponseType(typeof(BackfillResult), 200)]
+    [Microsoft.AspNetCore.Mvc.ProducesResponseType(typeof(InboxCanonicalTagsBackfillService.BackfillResult), 200)]
     [Microsoft.AspNetCore.Mvc.ProducesResponseType(400)]
     public async System.Threading.Tasks.Task<Microsoft.AspNetCore.Mvc.IActionResult> BackfillCanonicalTags([FromQuery] string tenantId, System.Threading.CancellationToken ct)
     {
@@ -32,7 +32,7 @@ public sealed class InboxAdminController(InboxCanonicalTagsBackfillService backf
             });
         // The whole backfill runs inside the request, so its result is returned only once every
         // event has been processed.
-        BackfillResult result = await _backfillService.RunAsync(tenantId, ct);
+        InboxCanonicalTagsBackfillService.BackfillResult result = await _backfillService.RunAsync(tenantId, ct);
         return Ok(result);
     }
 }

@@ -1,5 +1,4 @@
 using ValraVan.Ambient.EfCore.Extensions;
-using ValraVan.Ambient.Extensions;
 using ValraVan.Ambient.Qdrant.Extensions;
 using ValraVan.Api.WebSocket;
 using ValraVan.Application.Abstractions;

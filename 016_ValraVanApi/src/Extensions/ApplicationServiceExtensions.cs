@@ -42,8 +42,6 @@ using ValraVan.Lifecycle.Application;
 using ValraVan.Lifecycle.Application.Extensions;
 using ValraVan.Lifecycle.Application.Schemes;
 using ValraVan.Lifecycle.WorkflowBridge;
-using ValraVan.Media.Infrastructure.Postgres;
-using ValraVan.Media.Infrastructure.Postgres.Extensions;
 using ValraVan.Plugin.Abstractions.Inbox;
 using ValraVan.Plugin.Abstractions.Services;
 using ValraVan.Plugin.Abstractions.Validation;

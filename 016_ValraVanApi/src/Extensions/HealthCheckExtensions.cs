@@ -2,7 +2,6 @@ using ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure.Providers;
 
 namespace ValraVan.Api.Extensions;
 
-using ValraVan.Infrastructure.Redis;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Configuration;

@@ -105,7 +105,7 @@ public sealed class ApproverDirectory : IApproverDirectory
                         return ApproverEligibility.Eligible;
                     break;
 
-                case ApproverTargetType.User:
+                case ApproverTargetType.UserId:
                     if (candidates.Any(m => string.Equals(m.Id, target.Value, StringComparison.Ordinal)))
                         return ApproverEligibility.Eligible;
                     break;

@@ -96,9 +96,9 @@ public sealed class InboxApprovalGate : IInboxApprovalGate
         {
             ApproverTargetType.Role  => caller.InRole(t.Value),
             ApproverTargetType.Group => caller.InGroup(t.Value),
-            ApproverTargetType.User  => !string.IsNullOrEmpty(caller.UserId) &&
+            ApproverTargetType.UserId => !string.IsNullOrEmpty(caller.UserId) &&
                                         string.Equals(caller.UserId, t.Value, StringComparison.Ordinal),
-            ApproverTargetType.Owner => !string.IsNullOrEmpty(caller.UserId) &&
+            ApproverTargetType.DocumentOwner => !string.IsNullOrEmpty(caller.UserId) &&
                                         !string.IsNullOrEmpty(ownerUserId) &&
                                         string.Equals(caller.UserId, ownerUserId, StringComparison.Ordinal),
             _ => false,

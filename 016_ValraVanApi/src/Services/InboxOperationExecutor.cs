@@ -3,6 +3,7 @@ using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Abstractions.Dispatch;
 using ValraVan.Plugin.GitHub.Commands;
 using ValraVan.Plugin.Host.Consent;
+using ValraVan.UI.Abstractions.Models;
 using ValraVan.UI.Abstractions.Services;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;

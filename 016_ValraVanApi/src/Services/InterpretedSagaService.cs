@@ -243,7 +243,7 @@ public sealed class InterpretedSagaService(
 
         return new SagaStepPayload
         {
-            Kind = SagaStepKind.PluginAction,
+            Kind = SagaStepKind.PluginOp,
             Plugin = plugin,
             Operation = Canonical(operation),
             Parameters = parameters,
@@ -294,9 +294,9 @@ public sealed class InterpretedSagaService(
             return UiSagaStatus.Cancelled;
 
         // Compensation outcomes outrank step failures: a run that failed and was then rolled back
-        // shows as rolled back or warning, not as failed, because compensation is what it ended
+        // shows as rolled back or rollback-failed, not as failed, because compensation is what it ended
         // with.
-        if (row.Steps.Any(s => s.Status == "CompensationFailed")) return UiSagaStatus.Warning;
+        if (row.Steps.Any(s => s.Status == "CompensationFailed")) return UiSagaStatus.RollbackFailed;
         if (row.Steps.Any(s => s.Status == "Compensated"))
             return row.IsComplete ? UiSagaStatus.RolledBack : UiSagaStatus.Compensating;
 
@@ -324,7 +324,7 @@ public sealed class InterpretedSagaService(
         "Pending" => UiSagaStepStatus.Pending,
         "Running" or "Suspended" => UiSagaStepStatus.Running,
         "Completed" => UiSagaStepStatus.Completed,
-        "Compensated" => UiSagaStepStatus.RolledBack,
+        "Compensated" => UiSagaStepStatus.Skipped,
         "InDoubt" or "Failed" or "CompensationFailed" or "Orphaned" => UiSagaStepStatus.Failed,
         _ => UiSagaStepStatus.Pending,
     };

@@ -83,11 +83,11 @@ public sealed class PluginHealthRegistryAdapter(
             }
 
             snapshots.Add(new LoadedPluginSnapshot(
-                Key: key,
-                Name: display,
+                Name: key,
+                DisplayName: display,
                 Version: version,
-                Status: "loaded",
-                OperationCategories: opCategories,
+                LoadStatus: "loaded",
+                OperationSlugs: opCategories,
                 OperationExamples: examples,
                 Capabilities: capsOut,
                 TrustLevel: manifest?.TrustLevel.ToString().ToLowerInvariant()));

@@ -33,7 +33,7 @@ public sealed class ServerAgentService : IUiAgentService
         => _registry.UpdateFriendlyNameAsync(agentId, friendlyName, ct);
 
     public Task UpdateBorrowableAsync(string agentId, bool borrowable, CancellationToken ct)
-        => _registry.UpdateBorrowableAsync(agentId, borrowable, ct: ct);
+        => _registry.UpdateBorrowableAsync(agentId, borrowable, usageQuota: null!, ct: ct);
 
     /// <summary>
     /// When there is no bridge name the workstation name is shown in its place. Current tasks are
@@ -58,16 +58,15 @@ public sealed class ServerAgentService : IUiAgentService
     };
 
     /// <summary>
-    /// Any status without a UI counterpart shows as Suspended, so a newly added domain status
-    /// appears inactive until it is mapped here.
+    /// Available and Connected agents show as Online; any status without a UI counterpart shows
+    /// as Offline until it is mapped here.
     /// </summary>
     private static UiAgentStatus MapStatus(AgentStatus s) => s switch
     {
-        AgentStatus.Active => UiAgentStatus.Active,
-        AgentStatus.Suspended => UiAgentStatus.Suspended,
-        AgentStatus.Training => UiAgentStatus.Training,
-        AgentStatus.Paused => UiAgentStatus.Paused,
+        AgentStatus.Online or AgentStatus.Available or AgentStatus.Connected => UiAgentStatus.Online,
+        AgentStatus.Busy => UiAgentStatus.Busy,
+        AgentStatus.Degraded => UiAgentStatus.Degraded,
         AgentStatus.Retired => UiAgentStatus.Retired,
-        _ => UiAgentStatus.Suspended
+        _ => UiAgentStatus.Offline
     };
 }

@@ -65,21 +65,20 @@ public sealed class ServerAuditService : IUiAuditService
         e.Operation);
 
     /// <summary>
-    /// UI action names are not the same as the log's names, so each case pairs them explicitly; a
-    /// new UiAuditAction member needs its own case or queries for it throw
-    /// ArgumentOutOfRangeException.
+    /// Each UI action pairs with the log action of the same name; a new UiAuditAction member needs
+    /// its own case or queries for it throw ArgumentOutOfRangeException.
     /// </summary>
     private static AuditAction MapAction(UiAuditAction action) => action switch
     {
-        UiAuditAction.Login => AuditAction.LoginRequested,
-        UiAuditAction.Logout => AuditAction.LogoutRequested,
-        UiAuditAction.CredentialsSet => AuditAction.UserCredentialsSet,
-        UiAuditAction.CredentialsDeleted => AuditAction.UserCredentialsDeleted,
-        UiAuditAction.FlagChanged => AuditAction.FeatureFlagChanged,
-        UiAuditAction.ClusterDefinitionImported => AuditAction.ClusterDefinitionImported,
-        UiAuditAction.ClusterDefinitionDeleted => AuditAction.ClusterDefinitionDeleted,
-        UiAuditAction.ClusterDispatched => AuditAction.ClusterDispatched,
-        UiAuditAction.ClusterCompleted => AuditAction.AuditViewed,
+        UiAuditAction.Login => AuditAction.Login,
+        UiAuditAction.Logout => AuditAction.Logout,
+        UiAuditAction.Create => AuditAction.Create,
+        UiAuditAction.Update => AuditAction.Update,
+        UiAuditAction.Delete => AuditAction.Delete,
+        UiAuditAction.Search => AuditAction.Search,
+        UiAuditAction.ToolInvocation => AuditAction.ToolInvocation,
+        UiAuditAction.PluginExecution => AuditAction.PluginExecution,
+        UiAuditAction.UnauthorizedAccess => AuditAction.UnauthorizedAccess,
         _ => throw new ArgumentOutOfRangeException(nameof(action), action, null)
     };
 }

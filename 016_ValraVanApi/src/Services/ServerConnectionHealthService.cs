@@ -40,10 +40,10 @@ public sealed class ServerConnectionHealthService : IUiConnectionHealthService
         if (scope is null)
         {
             // Without a scope no probe runs and nothing is cached; this answer carries the
-            // Checking status with an authentication message.
+            // Unknown status with an authentication message.
             return new UiConnectionHealth(
                 pluginKey,
-                UiConnectionHealthStatus.Checking,
+                UiConnectionHealthStatus.Unknown,
                 "Authentication required.",
                 DateTime.UtcNow);
         }
@@ -64,13 +64,13 @@ public sealed class ServerConnectionHealthService : IUiConnectionHealthService
 
     private static UiConnectionHealth Map(string pluginKey, UiPluginCredentialTestResult r)
     {
-        // An unsupported test is Skipped whatever Success says; only supported tests are Healthy
-        // or Degraded.
+        // An unsupported test is Unsupported whatever Success says; only supported tests are Healthy
+        // or Unhealthy.
         var status = !r.Supported
-            ? UiConnectionHealthStatus.Skipped
+            ? UiConnectionHealthStatus.Unsupported
             : r.Success
                 ? UiConnectionHealthStatus.Healthy
-                : UiConnectionHealthStatus.Degraded;
+                : UiConnectionHealthStatus.Unhealthy;
 
         // The timestamp is when the result was mapped, which for cached entries is the time of the
         // original probe.

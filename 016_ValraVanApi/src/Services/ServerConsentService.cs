@@ -148,7 +148,7 @@ public sealed class ServerConsentService : IUiConsentService
         string pluginName,
         string capability,
         string? operationDisplay,
-        UiConsentRuleSource source = UiConsentRuleSource.ManifestDefault,
+        UiConsentRuleSource source = UiConsentRuleSource.User,
         CancellationToken ct = default)
     {
         PluginOperation? operation = null;
@@ -236,8 +236,8 @@ public sealed class ServerConsentService : IUiConsentService
         // With a blank plugin name this lists operations across all plugins. Plugin matching
         // ignores case but deduplication is ordinal, so "Read" and "read" both appear.
         List<string> operations = _manifestOps.All()
-            .Where(o => plugin is null || string.Equals(o.PluginName, plugin, StringComparison.OrdinalIgnoreCase))
-            .Select(o => o.OperationName)
+            .Where(o => plugin is null || string.Equals(o.Item1, plugin, StringComparison.OrdinalIgnoreCase))
+            .Select(o => o.Item2)
             .Distinct(StringComparer.Ordinal)
             .OrderBy(s => s, StringComparer.Ordinal)
             .ToList();
@@ -275,7 +275,7 @@ public sealed class ServerConsentService : IUiConsentService
             // null when neither source has one.
             _audit.Log(new AuditEvent
             {
-                Action = AuditAction.PluginOperation,
+                Action = AuditAction.ConfigurationChange,
                 ActorId = scope?.UserId ?? _identity.UserId ?? "unknown",
                 ActorType = ActorType.User,
                 TenantId = scope?.TenantId ?? _identity.TenantId,
@@ -396,49 +396,49 @@ public sealed class ServerConsentService : IUiConsentService
     private static UiConsentRule MapRule(ConsentRule r) => new(
         PluginName: r.PluginName,
         Capability: r.Capability,
-        OperationString: r.OperationString ?? r.Operation?.ToString(),
+        OperationDisplay: r.OperationString ?? r.Operation?.ToString(),
         Level: MapLevel(r.Level),
         Source: MapSource(r.Source),
         ExpiresAt: r.ExpiresAt);
 
     /// <summary>
-    /// Unknown domain levels surface as AllowWrite; MapLevelToDomain uses the same default in
-    /// reverse.
+    /// Unknown domain levels surface as Ask; MapLevelToDomain uses the same default in reverse.
     /// </summary>
     private static UiConsentLevel MapLevel(ConsentLevel level) => level switch
     {
-        ConsentLevel.None => UiConsentLevel.None,
-        ConsentLevel.AllowPreview => UiConsentLevel.AllowPreview,
-        ConsentLevel.AllowWrite => UiConsentLevel.AllowWrite,
-        ConsentLevel.AutoExecute => UiConsentLevel.AutoExecute,
-        _ => UiConsentLevel.AllowWrite
+        ConsentLevel.Allow => UiConsentLevel.Allow,
+        ConsentLevel.AllowOtp => UiConsentLevel.AllowOtp,
+        ConsentLevel.Ask => UiConsentLevel.Ask,
+        ConsentLevel.Block => UiConsentLevel.Block,
+        _ => UiConsentLevel.Ask
     };
 
     private static ConsentLevel MapLevelToDomain(UiConsentLevel level) => level switch
     {
-        UiConsentLevel.None => ConsentLevel.None,
-        UiConsentLevel.AllowPreview => ConsentLevel.AllowPreview,
-        UiConsentLevel.AllowWrite => ConsentLevel.AllowWrite,
-        UiConsentLevel.AutoExecute => ConsentLevel.AutoExecute,
-        _ => ConsentLevel.AllowWrite
+        UiConsentLevel.Allow => ConsentLevel.Allow,
+        UiConsentLevel.AllowOtp => ConsentLevel.AllowOtp,
+        UiConsentLevel.Ask => ConsentLevel.Ask,
+        UiConsentLevel.Block => ConsentLevel.Block,
+        _ => ConsentLevel.Ask
     };
 
     /// <summary>
-    /// Unknown sources map to ManifestDefault, which is also RemoveRuleAsync's default tier.
+    /// The three stored tiers: manifest defaults are System, app config is Admin, rules added here
+    /// (Ephemeral) are User. Unknown sources map to System.
     /// </summary>
     private static UiConsentRuleSource MapSource(ConsentRuleSource source) => source switch
     {
-        ConsentRuleSource.AppConfig => UiConsentRuleSource.AppConfig,
-        ConsentRuleSource.Ephemeral => UiConsentRuleSource.Ephemeral,
-        ConsentRuleSource.ManifestDefault => UiConsentRuleSource.ManifestDefault,
-        _ => UiConsentRuleSource.ManifestDefault
+        ConsentRuleSource.AppConfig => UiConsentRuleSource.Admin,
+        ConsentRuleSource.Ephemeral => UiConsentRuleSource.User,
+        ConsentRuleSource.ManifestDefault => UiConsentRuleSource.System,
+        _ => UiConsentRuleSource.System
     };
 
     private static ConsentRuleSource MapSourceToDomain(UiConsentRuleSource source) => source switch
     {
-        UiConsentRuleSource.AppConfig => ConsentRuleSource.AppConfig,
-        UiConsentRuleSource.Ephemeral => ConsentRuleSource.Ephemeral,
-        UiConsentRuleSource.ManifestDefault => ConsentRuleSource.ManifestDefault,
+        UiConsentRuleSource.Admin => ConsentRuleSource.AppConfig,
+        UiConsentRuleSource.User => ConsentRuleSource.Ephemeral,
+        UiConsentRuleSource.System => ConsentRuleSource.ManifestDefault,
         _ => ConsentRuleSource.ManifestDefault
     };
 }

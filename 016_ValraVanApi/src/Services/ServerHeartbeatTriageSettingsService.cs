@@ -89,7 +89,7 @@ public sealed class ServerHeartbeatTriageSettingsService : IUiHeartbeatTriageSet
         };
     }
 
-    public async Task<(bool Success, string? Error)> SaveAsync(UiTriageSettings settings, CancellationToken ct = default)
+    public async Task<(bool Ok, string Status)> SaveAsync(UiTriageSettings settings, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(settings);
 
@@ -148,16 +148,16 @@ public sealed class ServerHeartbeatTriageSettingsService : IUiHeartbeatTriageSet
             ActiveStatePulseIntervalSeconds = settings.ActiveStatePulseIntervalSeconds,
             ActivityWindowSeconds = settings.ActivityWindowSeconds,
         }, identity.UserId, ct);
-        return (true, null);
+        return (true, string.Empty);
     }
 
-    public async Task<(bool Success, string? Error)> ResetAsync(CancellationToken ct = default)
+    public async Task<(bool Ok, string Status)> ResetAsync(CancellationToken ct = default)
     {
         // Same admin gate as SaveAsync, so a reset needs the same roles as a save.
         if (!identity.IsInRole("admin") && !identity.IsInRole("ValraVan-admin"))
             return (false, "Resetting triage settings requires the admin role.");
         await runtime.ResetAsync(ct);
-        return (true, null);
+        return (true, string.Empty);
     }
 
     private static string? Trimmed(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();

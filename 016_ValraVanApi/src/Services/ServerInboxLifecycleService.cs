@@ -61,7 +61,7 @@ public sealed class ServerInboxLifecycleService : IUiInboxLifecycleService
             {
                 _audit.Log(new AuditEvent
                 {
-                    Action = AuditAction.PolicyViolation,
+                    Action = AuditAction.UnauthorizedAccess,
                     Outcome = AuditOutcome.Failure,
                     ActorId = _identity.Email ?? _identity.UserId ?? "system",
                     ActorType = ActorType.User,

@@ -176,15 +176,15 @@ public sealed class ServerLifecycleActionService : IUiLifecycleActionService
         var batchPolicy = ParsePolicy(policy);
         var actionRef = new LifecycleActionRef(
             SchemeId: scheme.SchemeId,
-            Transition: transition,
+            TransitionName: transition,
             SchemeVersion: scheme.Version);
-        // TargetFraction 1.0 sets the goal at every elected member; no deadline or assertion
+        // CompletionThreshold 1.0 sets the goal at every elected member; no deadline or target
         // predicate is attached.
         var goal = new Goal(
-            AssertionPredicate: null,
-            TargetFraction: 1.0,
+            TargetPredicate: null,
+            CompletionThreshold: 1.0,
             Deadline: null,
-            Description: null);
+            Owner: null);
         var cmd = new LaunchCmd(
             Action: actionRef,
             Goal: goal,
@@ -328,7 +328,7 @@ public sealed class ServerLifecycleActionService : IUiLifecycleActionService
     {
         var (tenantId, userId, _) = ResolveIdentity();
         return new OperationScope(
-            InitiatorId: userId,
+            UserId: userId,
             TenantId: tenantId);
     }
 

@@ -65,7 +65,7 @@ public sealed class ServerMembersService : IUiMembersService
             var roles = admin ? new[] { AdminRole } : Array.Empty<string>();
             var id    = await _admin.CreateMemberAsync(email, temporaryPassword, roles, ct);
 
-            Audit(AuditAction.ResourceCreated, "member", id, $"Invited {email}" + (admin ? " (admin)" : ""));
+            Audit(AuditAction.Create, "member", id, $"Invited {email}" + (admin ? " (admin)" : ""));
             return UiMemberActionResult.Ok($"Invited {email}. They must change the temporary password at first login.");
         }
         catch (Exception ex)
@@ -86,7 +86,7 @@ public sealed class ServerMembersService : IUiMembersService
         try
         {
             await _admin.SetRealmRoleAsync(userId, AdminRole, assign: admin, ct: ct);
-            Audit(AuditAction.ResourceUpdated, "member", userId, admin ? "Granted admin" : "Revoked admin");
+            Audit(AuditAction.Update, "member", userId, admin ? "Granted admin" : "Revoked admin");
             return UiMemberActionResult.Ok(admin ? "Admin granted." : "Admin revoked.");
         }
         catch (Exception ex)
@@ -110,7 +110,7 @@ public sealed class ServerMembersService : IUiMembersService
         try
         {
             await _admin.DeleteMemberAsync(userId, ct);
-            Audit(AuditAction.ResourceDeleted, "member", userId, $"Deleted member {target.Username}");
+            Audit(AuditAction.Delete, "member", userId, $"Deleted member {target.Username}");
             return UiMemberActionResult.Ok($"Deleted {target.Username}.");
         }
         catch (Exception ex)

@@ -200,7 +200,7 @@ public sealed class ServerPluginSettingsWriter : IUiPluginSettingsWriter
             {
                 _audit.Log(new AuditEvent
                 {
-                    Action = AuditAction.PluginPermissionChanged,
+                    Action = AuditAction.ConfigurationChange,
                     ActorId = scope.UserId,
                     ActorType = ActorType.User,
                     TenantId = scope.TenantId,

@@ -6,7 +6,6 @@ using ValraVan.Application.Abstractions.Focus;
 using ValraVan.Application.Abstractions.Handlers;
 using ValraVan.Application.Abstractions.Bridge;
 using ValraVan.Application.Abstractions.Models;
-using ValraVan.Application.Abstractions.Models.Frames;
 using ValraVan.SharedKernel;
 
 namespace ValraVan.Api.WebSocket;

@@ -16,9 +16,9 @@ public interface IFederationPeerStore
    Task<FederationIdentity?> ResolveIdentityAsync(string fingerprint, CancellationToken ct = default);
    Task<IReadOnlyList<FederationPeerSummary>> ListAsync(CancellationToken ct = default);
    /// <summary>
-   /// Returns a string identifying the new trust entry, and an optional label may be set.
+   /// Returns null once trusted, or the reason the identity was refused; an optional label may be set.
    /// </summary>
-   Task<string> TrustAsync(FederationIdentity identity, string? label = null, CancellationToken ct = default);
+   Task<string?> TrustAsync(FederationIdentity identity, string? label = null, CancellationToken ct = default);
    /// <summary>
    /// Returns false when there is nothing to revoke for that fingerprint.
    /// </summary>
@@ -28,9 +28,9 @@ public interface IFederationPeerStore
 public interface IRelayClient
 {
    /// <summary>
-   /// Sends a framed payload to one peer and returns a delivery id string.
+   /// Sends a framed payload to one peer; returns null when the relay took it, else the refusal.
    /// </summary>
-   Task<string> DeliverAsync(string toFingerprint, byte[] framed, CancellationToken ct);
+   Task<string?> DeliverAsync(string toFingerprint, byte[] framed, CancellationToken ct);
    Task<IReadOnlyList<byte[]>> CollectAsync(string forFingerprint, CancellationToken ct);
 }
 

@@ -4,11 +4,12 @@ public interface IFederationNegotiation
 {
    /// <summary>
    /// validFrom and validUntil bound the window in which the contract can become effective.
+   /// Returns null once the offer has left, or the reason it did not.
    /// </summary>
-   Task<string> ProposeAsync(string peerFingerprint, System.Collections.Generic.IReadOnlyList<ContractPermit> permits,
+   Task<string?> ProposeAsync(string peerFingerprint, System.Collections.Generic.IReadOnlyList<ContractPermit> permits,
       DateTimeOffset validFrom, DateTimeOffset validUntil, string? note, CancellationToken ct = default);
    /// <summary>
-   /// Returns a string for the accepted contract, identified by contractId.
+   /// Returns null once contractId is countersigned and sent back, or the reason it was not.
    /// </summary>
-   Task<string> AcceptAsync(string contractId, CancellationToken ct = default);
+   Task<string?> AcceptAsync(string contractId, CancellationToken ct = default);
 }

@@ -717,7 +717,7 @@ public sealed class PostgresInboxStore : IInboxService
                 .Where(e => e.UnitOfWork == null && sources.Contains(e.Source) && e.Id.CompareTo(lastSeenId) > 0)
                 .OrderBy(e => e.Id)
                 .Take(batchSize)
-                .Select(e => new InboxUnitOfWorkBackfillRow(e.Id, e.Source, e.ContentType, e.ContentJson))
+                .Select(e => new InboxUnitOfWorkBackfillRow(e.Id, e.Source, e.AggregateKey!, e.Title))
                 .ToListAsync(ct).ConfigureAwait(false);
             if (batch.Count == 0) yield break;
             lastSeenId = batch[^1].Id;

@@ -370,7 +370,7 @@ public sealed partial class UserIdentityMigration : IHostedService
             command.CommandText =
                 $"update {(entity.GetSchema() is { } schema ? Quote(schema) + "." : "")}{Quote(table)} " +
                 $"set {Quote(user)} = {Parameter(command, "target", target)} where {Quote(user)} in ({names})" +
-                (tenant is null ? "" : $" and {Quote(tenant)} = {Parameter(command, "tenant", _workspace.TenantId)}");
+                (tenant is null ? "" : $" and {Quote(tenant)} = {Parameter(command, "tenant", _workspace.TenantId ?? string.Empty)}");
             moved += await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
 

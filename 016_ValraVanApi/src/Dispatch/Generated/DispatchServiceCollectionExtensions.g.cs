@@ -83,11 +83,11 @@ internal static class DispatchServiceCollectionExtensions
         global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Dispatch.DynamicHandlerRegistry>(services);
         global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Dispatch.IDynamicHandlerRegistry>(services, static sp => sp.GetRequiredService<global::Dispatch.DynamicHandlerRegistry>());
         global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Dispatch.IDynamicDispatcher>(services, static sp => sp.GetRequiredService<global::Dispatch.DynamicHandlerRegistry>());
-        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.Mediator>(services);
-        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.IMediator>(services, static sp => sp.GetRequiredService<global::Dispatch.Mediator>());
-        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.ISender>(services, static sp => sp.GetRequiredService<global::Dispatch.Mediator>());
-        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.IRequester>(services, static sp => sp.GetRequiredService<global::Dispatch.Mediator>());
-        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.IPublisher>(services, static sp => sp.GetRequiredService<global::Dispatch.Mediator>());
+        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.Generated.Mediator>(services);
+        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.IMediator>(services, static sp => sp.GetRequiredService<global::Dispatch.Generated.Mediator>());
+        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.ISender>(services, static sp => sp.GetRequiredService<global::Dispatch.Generated.Mediator>());
+        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.IRequester>(services, static sp => sp.GetRequiredService<global::Dispatch.Generated.Mediator>());
+        global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddScoped<global::Dispatch.IPublisher>(services, static sp => sp.GetRequiredService<global::Dispatch.Generated.Mediator>());
         return services;
     }
 }

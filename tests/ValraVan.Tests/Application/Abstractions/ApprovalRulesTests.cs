@@ -28,23 +28,7 @@ public class ApprovalRulesTests
 
     [Theory]
     [InlineData(ApprovalStatus.Denied, "denied")]
-    [InlineData(ApprovalStatus.Rejected, "denied")]
     [InlineData(ApprovalStatus.Expired, "expired")]
-    [InlineData(ApprovalStatus.TimedOut, "expired")]
     public void Status_names_published_on_ApprovalDecided_stay_canonical(ApprovalStatus status, string published)
         => Assert.Equal(published, status.ToString().ToLowerInvariant());
-
-    [Fact]
-    public void Decision_results_read_the_same_under_the_consumer_names()
-    {
-        Assert.Equal(ApprovalDecisionResult.Decided, ApprovalDecisionResult.Applied);
-        Assert.Equal(ApprovalDecisionResult.Forbidden, ApprovalDecisionResult.WrongTenant);
-        Assert.Equal(ApprovalDecisionResult.NotOwner, ApprovalDecisionResult.NotEligible);
-        Assert.Equal(ApprovalDecisionResult.BadRequest, ApprovalDecisionResult.MissingRequestId);
-        Assert.Equal(ApprovalDecisionResult.AlreadyResolved, ApprovalDecisionResult.AlreadyDecided);
-        Assert.Equal(ApprovalRaiseResult.NoChannelAvailable, ApprovalRaiseResult.AllChannelsFailed);
-        Assert.Equal(ApprovalRaiseResult.UnasssignableApprovers, ApprovalRaiseResult.NoEligibleApprover);
-        Assert.Equal(ApproverEligibility.Nobody, ApproverEligibility.NoEligibleApprover);
-        Assert.Equal(7, Enum.GetValues<ApprovalDecisionResult>().Distinct().Count());
-    }
 }

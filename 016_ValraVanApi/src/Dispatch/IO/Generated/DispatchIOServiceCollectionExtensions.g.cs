@@ -37,8 +37,8 @@ namespace Dispatch.IO.Generated
                             : throw new System.InvalidOperationException("Cannot reconstruct IPublisher: descriptor has no factory, instance, or implementation type.");
                 return new RoutingPublisher(__inner, sp);
             });
-            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Dispatch.IO.IOutboxRouteResolver, global::Dispatch.IO.OutboxRouteResolver>(services);
-            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Dispatch.IO.ITopicResolver, global::Dispatch.IO.TopicResolver>(services);
+            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Dispatch.IO.IOutboxRouteResolver, global::Dispatch.IO.Generated.OutboxRouteResolver>(services);
+            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Dispatch.IO.ITopicResolver, global::Dispatch.IO.Generated.TopicResolver>(services);
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Dispatch.IO.IMessageSerializer, global::Dispatch.IO.JsonMessageSerializer>(services);
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Dispatch.IO.IMessageTypeRegistry>(services, _sp =>
             {

@@ -139,11 +139,11 @@ public sealed class PluginManifestToolPopulator : IHostedService, IDisposable
         // whole refresh.
         var metadataByName = metadata.ToDictionary(m => m.Name, m => m, StringComparer.OrdinalIgnoreCase);
 
-        // 2) Project the catalog onto MCP tools: one McpToolDescriptor per Core catalog row.
+        // 2) Project the catalog onto MCP tools: one McpToolDescriptor per plugin-op catalog row.
         var outTools = new List<McpToolDescriptor>();
         int richCount = 0;
 
-        foreach (var d in _catalog.Query(binding: ActionBinding.Core))
+        foreach (var d in _catalog.Query(binding: ActionBinding.PluginOp))
         {
             // Plugin-prefixed (in-process) IDs only.
             int split = d.Id.IndexOf(':');
