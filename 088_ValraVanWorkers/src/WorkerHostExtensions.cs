@@ -119,6 +119,7 @@ public static class WorkerHostExtensions {
         services.Configure<Application.Heartbeat.Enrichers.WhisperAudioEnricherOptions>(
             configuration.GetSection("Workers:Heartbeat:WhisperAudio"));
         services.AddSingleton<IEventEnricher, WhisperAudioEnricher>();
+        services.TryAddScoped<IHeartbeatPulsePublisher, HeartbeatPulsePublisher>();
         services.AddHostedService<HeartbeatPulseService>();
         services.AddHostedService<HeartbeatChatOrchestrator>();
         services.AddHostedService<HeartbeatSynthesisWriteBackService>();

@@ -70,13 +70,13 @@ public sealed class RedisA2ATaskOrchestrator : IA2ATaskOrchestrator
         };
 
         var agents = string.IsNullOrWhiteSpace(requestedSkill)
-            ? await _agentRegistry.GetAvailableAsync(cancellationToken: ct)
-            : await _agentRegistry.GetAvailableBySkillAsync(requestedSkill, cancellationToken: ct);
+            ? await _agentRegistry.GetAvailableAsync(ct: ct)
+            : await _agentRegistry.GetAvailableBySkillAsync(requestedSkill, ct: ct);
         // A skill with no matching agent falls back to any available agent, not to "no agent".
         // This second lookup only happens when a skill was named.
         if (agents.Count == 0 && !string.IsNullOrWhiteSpace(requestedSkill))
         {
-            agents = await _agentRegistry.GetAvailableAsync(cancellationToken: ct);
+            agents = await _agentRegistry.GetAvailableAsync(ct: ct);
         }
         var agent = agents.Count > 0 ? agents[0] : null;
 

@@ -51,7 +51,7 @@ public static class HeartbeatPinEndpoints
             {
                 agentId,
                 agentName = card?.FriendlyName ?? card?.Name,
-                isLive    = card is { Status: AgentStatus.Healthy },
+                isLive    = card is { Status: AgentStatus.Online },
             });
         });
 

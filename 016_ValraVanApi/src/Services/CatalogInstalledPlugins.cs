@@ -42,7 +42,7 @@ internal static class CatalogPluginOps
         // ordinally.
         return
         [
-            .. catalog.Query(binding: ActionBinding.PluginOp, plugin: pluginName)
+            .. catalog.Query(binding: ActionBinding.PluginOp, source: pluginName)
                 .Select(d => d.Id[(pluginName.Length + 1)..])
                 .OrderBy(c => c, StringComparer.Ordinal),
         ];

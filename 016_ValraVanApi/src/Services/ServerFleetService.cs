@@ -98,7 +98,7 @@ public sealed class ServerFleetService : IUiFleetService
                 HasSigningKey: b.HasSigningKey,
                 Readiness: ComputeBridgeReadiness(b, childAgents.Count),
                 Agents: childAgents,
-                EdgePlugins: edgePlugins));
+                Plugins: edgePlugins));
         }
 
         // The registry holds only the users that own a visible bridge. Orphans are therefore those
@@ -141,16 +141,16 @@ public sealed class ServerFleetService : IUiFleetService
             .Select(p => new UiFleetEdgePlugin(
                 p.Name!,
                 p.Operations.ToList(),
-                EnabledForCurrentTenant: !disabled.Contains(p.Name!)))
+                Enabled: !disabled.Contains(p.Name!)))
             .ToList();
     }
 
     private static UiFleetBridgeReadiness ComputeBridgeReadiness(BridgeSnapshot b, int reportedAgentCount)
     {
         var issues = new List<string>();
-        // Blocked is never downgraded. Later checks raise the status only from Ok to Warning, but
+        // Blocked is never downgraded. Later checks raise the status only from Ready to Warn, but
         // every issue is still listed.
-        var status = UiFleetReadinessStatus.Ok;
+        var status = UiFleetReadinessStatus.Ready;
 
         if (!b.HasSigningKey)
         {
@@ -160,29 +160,29 @@ public sealed class ServerFleetService : IUiFleetService
         if (b.LastHeartbeat is null)
         {
             issues.Add("no heartbeat received yet");
-            if (status == UiFleetReadinessStatus.Ok) status = UiFleetReadinessStatus.Warning;
+            if (status == UiFleetReadinessStatus.Ready) status = UiFleetReadinessStatus.Warn;
         }
         else
         {
             // Treats LastHeartbeat as UTC. A heartbeat exactly 60s old is not stale. At 75s the
-            // message reads "heartbeat 75s old (threshold 60s)" and the status becomes Warning.
+            // message reads "heartbeat 75s old (threshold 60s)" and the status becomes Warn.
             var elapsed = DateTime.UtcNow - b.LastHeartbeat.Value;
             if (elapsed > HeartbeatStaleThreshold)
             {
                 issues.Add($"heartbeat {(int)elapsed.TotalSeconds}s old (threshold {HeartbeatStaleThreshold.TotalSeconds}s)");
-                if (status == UiFleetReadinessStatus.Ok) status = UiFleetReadinessStatus.Warning;
+                if (status == UiFleetReadinessStatus.Ready) status = UiFleetReadinessStatus.Warn;
             }
         }
         if (b.RegisteredAgentIds.Count == 0)
         {
             issues.Add("bridge connected but no agents registered yet");
-            if (status == UiFleetReadinessStatus.Ok) status = UiFleetReadinessStatus.Warning;
+            if (status == UiFleetReadinessStatus.Ready) status = UiFleetReadinessStatus.Warn;
         }
         else if (reportedAgentCount < b.RegisteredAgentIds.Count)
         {
             // Some reported IDs aren't in the registry.
             issues.Add($"bridge claims {b.RegisteredAgentIds.Count} agents, registry has {reportedAgentCount}");
-            if (status == UiFleetReadinessStatus.Ok) status = UiFleetReadinessStatus.Warning;
+            if (status == UiFleetReadinessStatus.Ready) status = UiFleetReadinessStatus.Warn;
         }
         return new UiFleetBridgeReadiness(status, issues);
     }
@@ -199,7 +199,7 @@ public sealed class ServerFleetService : IUiFleetService
         TierWeight: a.TierWeight,
         Borrowable: a.Borrowable,
         BorrowableOverride: a.BorrowableOverride,
-        ActiveTaskCount: a.CurrentTasks?.Count ?? 0,
+        CurrentTaskCount: a.CurrentTasks?.Count ?? 0,
         MaxConcurrency: a.MaxConcurrency,
         LastHeartbeat: a.LastHeartbeat,
         LastActiveAt: a.LastActiveAt,
@@ -222,8 +222,8 @@ public sealed class ServerFleetService : IUiFleetService
         // The label prefers FriendlyName, then Name, and is null when the agent no longer exists.
         return new UiHeartbeatPin(
             AgentId: agentId,
-            AgentLabel: agent?.FriendlyName ?? agent?.Name,
-            AgentAvailable: agent is not null && agent.Status == AgentStatus.Available);
+            Name: agent?.FriendlyName ?? agent?.Name,
+            Online: agent is not null && agent.Status == AgentStatus.Available);
     }
 
     public async Task<UiHeartbeatPinResult> SetPinAsync(string agentId, CancellationToken ct = default)

@@ -1,5 +1,4 @@
 using ValraVan.Api.Models;
-using ValraVan.Api.Workflows;
 using ValraVan.Application.Abstractions;
 using ValraVan.Application.Abstractions.Handlers;
 using ValraVan.Application.Abstractions.Models;
@@ -68,7 +67,7 @@ public sealed class ServerFocusService : IUiFocusService
                 a.ContentType,
                 a.SizeBytes,
                 a.CreatedAtUtc,
-                ResourceHref: $"/api/focus/{Uri.EscapeDataString(focusKey)}/attachments/{Uri.EscapeDataString(a.Name)}"))
+                DownloadUrl: $"/api/focus/{Uri.EscapeDataString(focusKey)}/attachments/{Uri.EscapeDataString(a.Name)}"))
             .ToList();
     }
 
@@ -103,10 +102,10 @@ public sealed class ServerFocusService : IUiFocusService
                 Timestamp = e.Timestamp,
                 Source = e.Source switch
                 {
-                    FocusTimelineSource.Audit     => ValraVan.UI.Abstractions.Models.UiFocusTimelineSource.Audit,
+                    FocusTimelineSource.Event     => ValraVan.UI.Abstractions.Models.UiFocusTimelineSource.Event,
                     FocusTimelineSource.Inference => ValraVan.UI.Abstractions.Models.UiFocusTimelineSource.Inference,
                     FocusTimelineSource.Snapshot  => ValraVan.UI.Abstractions.Models.UiFocusTimelineSource.Snapshot,
-                    _                              => ValraVan.UI.Abstractions.Models.UiFocusTimelineSource.Audit,
+                    _                              => ValraVan.UI.Abstractions.Models.UiFocusTimelineSource.Event,
                 },
                 Type = e.Type,
                 AgentId = e.AgentId,
@@ -138,7 +137,7 @@ public sealed class ServerFocusService : IUiFocusService
         {
             // An unanswerable explore (unknown focus key / no memories yet) is a valid,
             // non-failing response — return an empty explore shape instead of an error.
-            return new UiFocusExploreData(null, Array.Empty<UiFocusItemInfo>(), null, 0);
+            return new UiFocusExploreData(null, Array.Empty<UiFocusItemInfo>(), null, 0, null);
         }
 
         // A null item list becomes an empty list, but null memories and stash stay null, so the UI

@@ -69,13 +69,13 @@ public sealed class ServerInboxLifecycleService : IUiInboxLifecycleService
                     ResourceType = "inbox-aggregate",
                     ResourceId = aggregateKey,
                     Source = "inbox-lifecycle",
-                    Operation = resolution == UiInboxResolution.Done ? "resolved" : "rejected",
+                    Operation = resolution == UiInboxResolution.Completed ? "resolved" : "rejected",
                     ErrorMessage = "Approval gate: caller is not an approver.",
                     Metadata = new Dictionary<string, object?> { ["actorUserId"] = _identity.UserId ?? "" }
                 });
             }
             catch { /* audit never breaks the caller */ }
-            // Both Done and Rejected are blocked alike; the audit operation only records which one
+            // Both Completed and Rejected are blocked alike; the audit operation only records which one
             // was attempted.
             throw new UnauthorizedAccessException(
                 "Approval required: you are not an approver for this item.");
@@ -125,19 +125,19 @@ public sealed class ServerInboxLifecycleService : IUiInboxLifecycleService
     private static UiInboxAggregate Map(InboxAggregate agg, InboxGateDecision gate) => new()
     {
         AggregateKey = agg.AggregateKey,
-        Status = agg.Lifecycle.Status,
+        Status = (UiLocalStatus)agg.Lifecycle.Status,
         EscalationLevel = agg.Lifecycle.EscalationLevel,
         RequiresApproval = gate.RequiresApproval,
         ViewerCanApprove = gate.CallerCanApprove,
     };
 
     /// <summary>
-    /// Any value beyond Done and Rejected throws ArgumentOutOfRangeException instead of falling
+    /// Any value beyond Completed and Rejected throws ArgumentOutOfRangeException instead of falling
     /// back to a default.
     /// </summary>
     private static InboxResolution MapResolution(UiInboxResolution r) => r switch
     {
-        UiInboxResolution.Done => InboxResolution.Done,
+        UiInboxResolution.Completed => InboxResolution.Completed,
         UiInboxResolution.Rejected => InboxResolution.Rejected,
         _ => throw new ArgumentOutOfRangeException(nameof(r), r, "Unknown UI inbox resolution."),
     };

@@ -54,7 +54,7 @@ public sealed class ServerInboxRuleService : IUiInboxRuleService
         {
             var scope = _identity.ToInteractiveScope("system");
             // pageSize 1 is enough because only TotalCount is read. The single row is discarded.
-            var paged = await _inbox.GetActiveAsync(scope, ToFilter(filter), offset: 0, pageSize: 1, ct);
+            var paged = await _inbox.GetActiveAsync(scope, ToFilter(filter), page: 1, pageSize: 1, ct);
             return paged.TotalCount;
         }
         catch (Exception ex)

@@ -1,8 +1,6 @@
 using System.Text.Json;
-using ValraVan.Api.Contracts;
 using ValraVan.Application.Abstractions.Approval;
 using ValraVan.Application.Abstractions.Inbox;
-using ValraVan.Application.Abstractions.Workflow;
 using ValraVan.Application.Inbox;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Abstractions.Dispatch;
@@ -126,11 +124,11 @@ public sealed class ServerInboxService : IUiInboxService
     };
 
     /// <summary>
-    /// Null, unknown or misspelled values fall back to TopLevel; parsing ignores case, so
-    /// "toplevel" and "TopLevel" map to the same value.
+    /// Null, unknown or misspelled values fall back to Aggregates; parsing ignores case, so
+    /// "aggregates" and "Aggregates" map to the same value.
     /// </summary>
     internal static InboxRows ToRows(string? rows) =>
-        Enum.TryParse<InboxRows>(rows, ignoreCase: true, out var r) ? r : InboxRows.TopLevel;
+        Enum.TryParse<InboxRows>(rows, ignoreCase: true, out var r) ? r : InboxRows.Aggregates;
 
     public async Task<UiInboxItem?> GetByIdAsync(string itemId, string userId, string tenantId, CancellationToken ct)
     {

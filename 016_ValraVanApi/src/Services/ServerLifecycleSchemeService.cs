@@ -55,7 +55,7 @@ public sealed class ServerLifecycleSchemeService : IUiLifecycleSchemeService
             scheme.States.Select(s => new UiSchemeStateRow(s.Id, s.Name, s.IsInitial, s.IsTerminal)).ToList(),
             scheme.Transitions.Select(t => new UiSchemeTransitionRow(
                 t.Id, t.Name, t.FromStateId, t.ToStateId,
-                HasForm: t.Form is not null, EffectCount: t.Effects.Count)).ToList(),
+                HasForm: t.Form is not null, Effects: t.Effects.Count)).ToList(),
             JsonSerializer.Serialize(scheme, SafeJson.CamelCase));
     }
 
@@ -87,13 +87,13 @@ public sealed class ServerLifecycleSchemeService : IUiLifecycleSchemeService
         var findings = SchemeLints.Validate(toPublish);
         if (findings.Count > 0)
             return new UiSchemePublishResult(
-                false, latest?.Version ?? 0, findings.Select(f => f.Code + ": " + f.Detail).ToList());
+                false, latest?.Version ?? 0, findings.Select(f => f.Code + ": " + f.Detail).ToList(), null);
 
         await _writable.SaveForTenantAsync(_identity.TenantId, toPublish, ct).ConfigureAwait(false);
         _logger.LogInformation(
             "Published lifecycle scheme {Scheme} v{Version} for tenant {Tenant}",
             toPublish.SchemeId, next, _identity.TenantId);
-        return new UiSchemePublishResult(true, next, []);
+        return new UiSchemePublishResult(true, next, [], null);
     }
 
     /// <summary>

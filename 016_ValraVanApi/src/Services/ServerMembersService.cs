@@ -85,7 +85,7 @@ public sealed class ServerMembersService : IUiMembersService
 
         try
         {
-            await _admin.SetRealmRoleAsync(userId, AdminRole, assign: admin, ct: ct);
+            await _admin.SetRealmRoleAsync(userId, AdminRole, granted: admin, ct: ct);
             Audit(AuditAction.Update, "member", userId, admin ? "Granted admin" : "Revoked admin");
             return UiMemberActionResult.Ok(admin ? "Admin granted." : "Admin revoked.");
         }

@@ -36,7 +36,7 @@ public sealed class ServerPluginConfigService : IUiPluginConfigService
             // this as an authenticated REST caller with no role claims.
             var scope = ScopeContext.FromAuthenticated(
                 userId: user, tenantId: tenant, email: _identity.Email,
-                roles: null, channel: CallerChannel.RestApi);
+                roles: null, callerChannel: CallerChannel.RestApi);
             return await _config.GetAsync(pluginKey, configKey, scope);
         }
         catch

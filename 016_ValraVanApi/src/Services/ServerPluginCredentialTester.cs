@@ -48,7 +48,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
         var scope = await _scope.ResolveAsync();
         if (scope is null)
             return new UiPluginCredentialTestResult(false,
-                "Authentication required.", TokenSaved: true);
+                "Authentication required.", Supported: true);
 
         // The key is lower-cased invariantly, so "GitHub" and "GITHUB" both match. A null key
         // yields null and falls to the default arm. Drive answers to two aliases, but its
@@ -62,7 +62,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
             "linear" => await TestLinearAsync(scope, ct),
             _ => new UiPluginCredentialTestResult(false,
                 "Test not supported for this plugin yet.",
-                TokenSaved: false),
+                Supported: false),
         };
     }
 
@@ -70,14 +70,14 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
         ScopeContext scope, CancellationToken ct)
     {
         var creds = await _credentialResolver.GetAsync<Dictionary<string, object>>(
-            scope, pluginKey: "github", ct);
+            scope, pluginName: "github", ct);
         // A missing dictionary, a missing key or a null value all leave the token null. Any
         // non-string value is turned into text with ToString before the blank check.
         var pat = creds?.TryGetValue("personalAccessToken", out var o) == true
             ? o?.ToString() : null;
         if (string.IsNullOrWhiteSpace(pat))
             return new UiPluginCredentialTestResult(false,
-                "No PAT saved for this user.", TokenSaved: true);
+                "No PAT saved for this user.", Supported: true);
 
         var baseUrl = await _configService.GetAsync("github",
             "Plugins:GitHub:ApiBaseUrl", scope);
@@ -109,7 +109,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                     403 => "PAT lacks the required scope or rate-limited.",
                     _ => $"GitHub returned {code}.",
                 };
-                return new UiPluginCredentialTestResult(false, detail, TokenSaved: true);
+                return new UiPluginCredentialTestResult(false, detail, Supported: true);
             }
             var body = await resp.Content.ReadAsStringAsync(ct);
             using var doc = JsonDocument.Parse(body);
@@ -121,12 +121,12 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                       ? l.GetString() : null;
             return new UiPluginCredentialTestResult(true,
                 string.IsNullOrEmpty(login) ? "Authenticated." : $"Authenticated as @{login}.",
-                TokenSaved: true);
+                Supported: true);
         }
         catch (Exception ex)
         {
             return new UiPluginCredentialTestResult(false,
-                $"Connection failed: {ex.Message}", TokenSaved: true);
+                $"Connection failed: {ex.Message}", Supported: true);
         }
     }
 
@@ -134,12 +134,12 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
         ScopeContext scope, CancellationToken ct)
     {
         var creds = await _credentialResolver.GetAsync<Dictionary<string, object>>(
-            scope, pluginKey: "jira", ct);
+            scope, pluginName: "jira", ct);
         var apiToken = creds?.TryGetValue("apiToken", out var o) == true
             ? o?.ToString() : null;
         if (string.IsNullOrWhiteSpace(apiToken))
             return new UiPluginCredentialTestResult(false,
-                "No Jira API token saved for this user.", TokenSaved: true);
+                "No Jira API token saved for this user.", Supported: true);
 
         var baseUrl = await _configService.GetAsync("jira",
             "Plugins:Jira:BaseUrl", scope);
@@ -148,7 +148,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
         // when either is missing.
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(email))
             return new UiPluginCredentialTestResult(false,
-                "Jira base URL or account email not configured.", TokenSaved: true);
+                "Jira base URL or account email not configured.", Supported: true);
 
         var http = _httpFactory.CreateClient("jira-cred-test");
         http.Timeout = TimeSpan.FromSeconds(10);
@@ -173,7 +173,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                     404 => "Jira base URL looks wrong (404 on /myself).",
                     _ => $"Jira returned {code}.",
                 };
-                return new UiPluginCredentialTestResult(false, detail, TokenSaved: true);
+                return new UiPluginCredentialTestResult(false, detail, Supported: true);
             }
             var body = await resp.Content.ReadAsStringAsync(ct);
             using var doc = JsonDocument.Parse(body);
@@ -182,12 +182,12 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                      ? d.GetString() : null;
             return new UiPluginCredentialTestResult(true,
                 string.IsNullOrEmpty(name) ? "Authenticated." : $"Authenticated as {name}.",
-                TokenSaved: true);
+                Supported: true);
         }
         catch (Exception ex)
         {
             return new UiPluginCredentialTestResult(false,
-                $"Connection failed: {ex.Message}", TokenSaved: true);
+                $"Connection failed: {ex.Message}", Supported: true);
         }
     }
 
@@ -195,12 +195,12 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
         ScopeContext scope, CancellationToken ct)
     {
         var creds = await _credentialResolver.GetAsync<Dictionary<string, object>>(
-            scope, pluginKey: "slack", ct);
+            scope, pluginName: "slack", ct);
         var bot = creds?.TryGetValue("botToken", out var o) == true
             ? o?.ToString() : null;
         if (string.IsNullOrWhiteSpace(bot))
             return new UiPluginCredentialTestResult(false,
-                "No Slack bot token saved for this user.", TokenSaved: true);
+                "No Slack bot token saved for this user.", Supported: true);
 
         // Unlike GitHub and Jira, the Slack base URL comes from the user's own credential entry
         // rather than plugin configuration. A missing, null or blank value falls back to the
@@ -234,19 +234,19 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                     && errEl.ValueKind == JsonValueKind.String
                     ? errEl.GetString() : "unknown";
                 return new UiPluginCredentialTestResult(false,
-                    $"Slack rejected the token: {error}.", TokenSaved: true);
+                    $"Slack rejected the token: {error}.", Supported: true);
             }
             var team = root.TryGetProperty("team", out var tEl)
                      && tEl.ValueKind == JsonValueKind.String
                      ? tEl.GetString() : null;
             return new UiPluginCredentialTestResult(true,
                 string.IsNullOrEmpty(team) ? "Authenticated." : $"Authenticated to {team}.",
-                TokenSaved: true);
+                Supported: true);
         }
         catch (Exception ex)
         {
             return new UiPluginCredentialTestResult(false,
-                $"Connection failed: {ex.Message}", TokenSaved: true);
+                $"Connection failed: {ex.Message}", Supported: true);
         }
     }
 
@@ -254,7 +254,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
         ScopeContext scope, CancellationToken ct)
     {
         var creds = await _credentialResolver.GetAsync<Dictionary<string, object>>(
-            scope, pluginKey: "gdrive", ct);
+            scope, pluginName: "gdrive", ct);
         var access = creds?.TryGetValue("accessToken", out var o) == true
             ? o?.ToString() : null;
         // The refresh token is checked up front so both the no-access-token message and the 401
@@ -269,7 +269,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                 hasRefresh
                     ? "No access token cached — it will be minted from the refresh token on next use."
                     : "Not connected — authorize Google Drive via OAuth.",
-                TokenSaved: true);
+                Supported: true);
 
         var http = _httpFactory.CreateClient("gdrive-cred-test");
         http.Timeout = TimeSpan.FromSeconds(10);
@@ -291,7 +291,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                     403 => "Token lacks the Drive scope (403).",
                     _ => $"Google returned {code}.",
                 };
-                return new UiPluginCredentialTestResult(false, detail, TokenSaved: true);
+                return new UiPluginCredentialTestResult(false, detail, Supported: true);
             }
             var body = await resp.Content.ReadAsStringAsync(ct);
             using var doc = JsonDocument.Parse(body);
@@ -301,12 +301,12 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                       ? e.GetString() : null;
             return new UiPluginCredentialTestResult(true,
                 string.IsNullOrEmpty(email) ? "Authenticated." : $"Authenticated as {email}.",
-                TokenSaved: true);
+                Supported: true);
         }
         catch (Exception ex)
         {
             return new UiPluginCredentialTestResult(false,
-                $"Connection failed: {ex.Message}", TokenSaved: true);
+                $"Connection failed: {ex.Message}", Supported: true);
         }
     }
 
@@ -314,12 +314,12 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
         ScopeContext scope, CancellationToken ct)
     {
         var creds = await _credentialResolver.GetAsync<Dictionary<string, object>>(
-            scope, pluginKey: "linear", ct);
+            scope, pluginName: "linear", ct);
         var key = creds?.TryGetValue("apiKey", out var o) == true
             ? o?.ToString() : null;
         if (string.IsNullOrWhiteSpace(key))
             return new UiPluginCredentialTestResult(false,
-                "No Linear API key saved for this user.", TokenSaved: true);
+                "No Linear API key saved for this user.", Supported: true);
 
         var http = _httpFactory.CreateClient("linear-cred-test");
         http.Timeout = TimeSpan.FromSeconds(10);
@@ -343,7 +343,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
             if (resp.StatusCode is System.Net.HttpStatusCode.Unauthorized
                                  or System.Net.HttpStatusCode.Forbidden)
                 return new UiPluginCredentialTestResult(false,
-                    "Invalid Linear API key (Linear returned 401/403).", TokenSaved: true);
+                    "Invalid Linear API key (Linear returned 401/403).", Supported: true);
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
             if (root.TryGetProperty("data", out var data)
@@ -355,7 +355,7 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                     ? nm.GetString() : null;
                 return new UiPluginCredentialTestResult(true,
                     string.IsNullOrEmpty(name) ? "Authenticated." : $"Authenticated as {name}.",
-                    TokenSaved: true);
+                    Supported: true);
             }
             // A response with neither `data.viewer` nor a usable `errors[0].message` is reported
             // as a rejection with "unknown error". A JSON body that is not an object makes
@@ -367,12 +367,12 @@ public sealed class ServerPluginCredentialTester : IUiPluginCredentialTester
                       && em.ValueKind == JsonValueKind.String
                     ? em.GetString() : "unknown error";
             return new UiPluginCredentialTestResult(false,
-                $"Linear rejected the key: {msg}.", TokenSaved: true);
+                $"Linear rejected the key: {msg}.", Supported: true);
         }
         catch (Exception ex)
         {
             return new UiPluginCredentialTestResult(false,
-                $"Connection failed: {ex.Message}", TokenSaved: true);
+                $"Connection failed: {ex.Message}", Supported: true);
         }
     }
 }

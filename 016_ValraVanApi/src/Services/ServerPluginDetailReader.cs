@@ -142,7 +142,7 @@ public sealed class ServerPluginDetailReader : IUiPluginDetailReader
 
         var redaction = _redactionRegistry.GetRulesForPlugin(pluginKey)
             .Select(r => new UiPluginRedactionRule(r.PropertyPath,
-                r.Kind == RedactionKind.Include ? UiRedactionKind.Include : UiRedactionKind.Exclude,
+                r.Kind == RedactionKind.Must ? UiRedactionKind.Must : UiRedactionKind.Can,
                 r.Category)).ToList();
 
         // Null rather than an empty list when the manifest has no taxonomy entries.
@@ -192,14 +192,14 @@ public sealed class ServerPluginDetailReader : IUiPluginDetailReader
     }
 
     /// <summary>
-    /// Any level not listed here falls back to Permanent.
+    /// Any level not listed here falls back to Ask.
     /// </summary>
     private static UiConsentLevel MapConsentLevel(ConsentLevel level) => level switch
     {
-        ConsentLevel.Prune => UiConsentLevel.Prune,
-        ConsentLevel.Once => UiConsentLevel.Once,
-        ConsentLevel.Permanent => UiConsentLevel.Permanent,
-        ConsentLevel.Never => UiConsentLevel.Never,
-        _ => UiConsentLevel.Permanent,
+        ConsentLevel.Allow => UiConsentLevel.Allow,
+        ConsentLevel.AllowOtp => UiConsentLevel.AllowOtp,
+        ConsentLevel.Ask => UiConsentLevel.Ask,
+        ConsentLevel.Block => UiConsentLevel.Block,
+        _ => UiConsentLevel.Ask,
     };
 }

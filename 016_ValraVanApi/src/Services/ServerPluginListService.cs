@@ -77,7 +77,7 @@ public sealed class ServerPluginListService : IUiPluginListService
                 Type: p.Type,
                 IsEnabled: p.IsEnabled,
                 IsHealthy: p.IsHealthy,
-                Categories: CatalogPluginOps.CategoriesFor(_catalog, p.Name),
+                OperationCategories: CatalogPluginOps.CategoriesFor(_catalog, p.Name),
                 Readiness: readiness));
         }
         return items;

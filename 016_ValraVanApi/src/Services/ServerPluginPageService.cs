@@ -341,7 +341,7 @@ public sealed class ServerPluginPageService : IUiPluginPageService
 
     private static UiPageVisibility MapVisibility(PageVisibility v)
     {
-        return new UiPageVisibility(v.State, v.Reason, v.ActionLabel, v.ActionRoute);
+        return new UiPageVisibility((UiPageState)v.State, v.Reason, v.ActionLabel, v.ActionRoute);
     }
 
     /// <summary>

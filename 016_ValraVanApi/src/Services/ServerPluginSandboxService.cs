@@ -64,21 +64,21 @@ public sealed class ServerPluginSandboxService : IUiPluginSandboxService
 
     /// <summary>
     /// Plugins without sandbox capabilities still get a row, with zero counts, no forbidden calls
-    /// and IsSandboxResource false.
+    /// and IsSandboxed false.
     /// </summary>
     private static UiPluginSandboxRow Project(PluginHealth p) => new(
-        Key: p.Name,
+        Name: p.Name,
         DisplayName: p.DisplayName,
         Version: p.Version,
-        IsSandboxResource: p.Capabilities is not null,
+        IsSandboxed: p.Capabilities is not null,
         ConfigNamespace: p.Capabilities?.ConfigNamespace,
-        HasCredentialResolver: p.Capabilities?.HasUserCredentialResolver ?? false,
+        HasUserCredentialResolver: p.Capabilities?.HasUserCredentialResolver ?? false,
         HasConfigurationStore: p.Capabilities?.HasConfigurationStore ?? false,
-        ForbiddenCalls: p.Capabilities?.ForbiddenTypes ?? [],
-        CallCount: p.Capabilities?.Activity?.RecentCallCount ?? 0,
-        ErrorCount: p.Capabilities?.Activity?.RecentFailureCount ?? 0,
-        LastCallAt: p.Capabilities?.Activity?.LastCallAtUtc,
+        ForbiddenTypes: p.Capabilities?.ForbiddenTypes ?? [],
+        RecentCallCount: p.Capabilities?.Activity?.RecentCallCount ?? 0,
+        RecentFailureCount: p.Capabilities?.Activity?.RecentFailureCount ?? 0,
+        LastCallAtUtc: p.Capabilities?.Activity?.LastCallAtUtc,
         RateLimitPerMinute: p.Capabilities?.RateLimitPerMinute ?? 0,
-        RateLimitWindowLoad: p.Capabilities?.RateLimitWindowUsed ?? 0,
+        RateLimitWindowUsed: p.Capabilities?.RateLimitWindowUsed ?? 0,
         TrustLevel: p.TrustLevel);
 }

@@ -1,6 +1,5 @@
 using ValraVan.Application.Audit;
 using ValraVan.Plugin.Abstractions;
-using ValraVan.Plugin.Abstractions.Capabilities;
 using ValraVan.Plugin.Abstractions.Consent;
 using ValraVan.Plugin.Abstractions.Manifest;
 using ValraVan.Plugin.Host;
@@ -229,7 +228,7 @@ public sealed class ServerPluginSettingsWriter : IUiPluginSettingsWriter
                 {
                     await _ruleEvents.RecordAsync(
                         ConsentRuleEvent.FromRule(rule, scope.TenantId,
-                            changeKind: "granted", actor: scope.UserId, source: "plugin-settings-ui"),
+                            eventType: "granted", actor: scope.UserId, surface: "plugin-settings-ui"),
                         ct);
                 }
                 catch { /* bus failures must not surface to the UI */ }
@@ -251,14 +250,14 @@ public sealed class ServerPluginSettingsWriter : IUiPluginSettingsWriter
     }
 
     /// <summary>
-    /// Unmapped UI levels fall back to Normal.
+    /// Unmapped UI levels fall back to Ask.
     /// </summary>
     private static ValraVan.Plugin.Abstractions.Consent.ConsentLevel MapConsentLevelToDomain(UiConsentLevel level) => level switch
     {
-        UiConsentLevel.Prohibited => Plugin.Abstractions.Consent.ConsentLevel.Prohibited,
-        UiConsentLevel.Minimum => Plugin.Abstractions.Consent.ConsentLevel.Minimum,
-        UiConsentLevel.Normal => Plugin.Abstractions.Consent.ConsentLevel.Normal,
-        UiConsentLevel.Elevated => Plugin.Abstractions.Consent.ConsentLevel.Elevated,
-        _ => Plugin.Abstractions.Consent.ConsentLevel.Normal
+        UiConsentLevel.Allow => Plugin.Abstractions.Consent.ConsentLevel.Allow,
+        UiConsentLevel.AllowOtp => Plugin.Abstractions.Consent.ConsentLevel.AllowOtp,
+        UiConsentLevel.Ask => Plugin.Abstractions.Consent.ConsentLevel.Ask,
+        UiConsentLevel.Block => Plugin.Abstractions.Consent.ConsentLevel.Block,
+        _ => Plugin.Abstractions.Consent.ConsentLevel.Ask
     };
 }

@@ -129,7 +129,7 @@ public sealed class ServerReplayService : IUiReplayService
                         // counts exist when the plugin raises the event.
                         progress?.Report(new UiReplayStatus(
                             Stage: rp.Stage,
-                            Processed: imported + failed + skipped,
+                            Done: imported + failed + skipped,
                             Total: total,
                             CurrentItem: item.Title,
                             Message: rp.Message));

@@ -68,7 +68,7 @@ public sealed class BridgeAgentProvider : IAgentProvider
             };
         }
 
-        var agents = await _registry.GetAvailableAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
+        var agents = await _registry.GetAvailableAsync(ct: cancellationToken).ConfigureAwait(false);
         // Falls back to the first available agent when the requested id is absent or unmatched, so
         // a stale or empty AgentId still gets an answer from some connected agent.
         var agent = agents.FirstOrDefault(a => string.Equals(a.AgentId, request.AgentId, StringComparison.OrdinalIgnoreCase))
@@ -106,11 +106,10 @@ public sealed class BridgeAgentProvider : IAgentProvider
         {
             await _gateway.SendPromptAsync(
                 agentId: agent.AgentId,
-                text: instruction,
-                sessionId: FocusPrefix + request.FocusKey,
-                correlationId: correlationId,
-                activity: null,
-                cancellationToken: cancellationToken).ConfigureAwait(false);
+                prompt: instruction,
+                focusKey: FocusPrefix + request.FocusKey,
+                requestId: correlationId,
+                ct: cancellationToken).ConfigureAwait(false);
 
             // WaitAsync throws TimeoutException after TimeoutMs, handled below; cancellation
             // propagates as OperationCanceledException and is not turned into a result.
@@ -155,7 +154,7 @@ public sealed class BridgeAgentProvider : IAgentProvider
     {
         try
         {
-            var agents = await _registry.GetAvailableAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
+            var agents = await _registry.GetAvailableAsync(ct: cancellationToken).ConfigureAwait(false);
             return agents.Count > 0;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -116,11 +116,9 @@ internal sealed class BridgeFocusHandler
         var request = new FocusJoinRequest(
             FocusKey: focusKey,
             AgentId: agentId,
-            Model: "Sonnet",
-            Provider: null,
-            Status: null,
-            DriverConfigJson: JsonSerializer.Serialize(cursorConfig, SafeJson.CamelCase),
-            UserId: connection.UserId
+            ModelTier: "Sonnet",
+            Driver: JsonSerializer.Serialize(cursorConfig, SafeJson.CamelCase),
+            RequesterUserId: connection.UserId
         );
 
         var result = await handler.HandleAsync(request);
@@ -292,17 +290,10 @@ internal sealed class BridgeFocusHandler
                 // becomes "Unknown error" so the failed state still carries a message.
                 var request = new CursorUpdateRequest(
                     FocusKey: focusKey,
-                    Action: "complete_cursor",
+                    Op: "complete_cursor",
                     AgentId: cursorAgentId,
-                    IntentId: null,
-                    Reason: null,
-                    Task: null,
-                    Strategy: null,
-                    Priority: null,
-                    DependsOn: null,
-                    Subtask: null,
                     Synthesis: synthesis,
-                    Error: status == "completed" ? null : (error ?? "Unknown error"),
+                    CompletionError: status == "completed" ? null : (error ?? "Unknown error"),
                     ToolCallCount: toolCallCount);
 
                 await handler.HandleAsync(request);
@@ -380,12 +371,9 @@ internal sealed class BridgeFocusHandler
 
                     var request = new CursorUpdateRequest(
                         FocusKey: focusKey,
-                        Action: "complete_cursor",
+                        Op: "complete_cursor",
                         AgentId: agentId,
-                        IntentId: null, Reason: null, Task: null,
-                        Strategy: null, Priority: null, DependsOn: null, Subtask: null,
-                        Synthesis: findingsSummary,
-                        Error: null, ToolCallCount: null);
+                        Synthesis: findingsSummary);
 
                     await handler.HandleAsync(request);
                     _logger.LogInformation(

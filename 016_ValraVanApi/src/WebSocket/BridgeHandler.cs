@@ -289,8 +289,8 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         {
             var nowEpoch = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             await registry.UpsertAsync(new BridgeRegistryEntry(
-                derivedBridgeId, tenantId, userId, clientId, Version: null,
-                ConnectedAt: nowEpoch, LastSeen: nowEpoch), context.RequestAborted);
+                derivedBridgeId, tenantId, userId, clientId, DisplayName: null,
+                EnrolledAtUnix: nowEpoch, LastSeenUnix: nowEpoch), context.RequestAborted);
         }
 
         _logger.LogInformation(

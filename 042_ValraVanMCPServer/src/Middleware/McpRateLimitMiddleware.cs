@@ -57,7 +57,7 @@ public class McpRateLimitMiddleware
         // Each request costs 1 against its partition within the configured window; aborting the
         // request cancels the check.
         var result = await _rateLimiter.ConsumeAsync(
-            resourceKey: partitionKey,
+            key: partitionKey,
             limit: limit,
             window: window,
             cost: 1,

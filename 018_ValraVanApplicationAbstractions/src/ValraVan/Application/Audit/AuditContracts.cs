@@ -58,6 +58,9 @@ public enum AuditAction
 
     /// <summary>An action with no member of its own, or a stored name that no longer parses.</summary>
     Custom = 31,
+
+    // MCP
+    McpToolInvoked = 32,
 }
 
 /// <summary>
