@@ -105,9 +105,10 @@ public class RedisConfigurationStoreTests
         await db.KeyDeleteAsync($"{_prefix}:feed:x");
 
         for (var i = 0; i < 50 && seen.Count < 2; i++) await Task.Delay(50);
+        // Pub/sub callbacks may run concurrently, so arrival order is not asserted.
         lock (seen)
             Assert.Equal(
                 [("feed:x", ConfigurationChangeType.Created), ("feed:x", ConfigurationChangeType.Deleted)],
-                seen.Select(e => (e.Key, e.ChangeType)));
+                seen.Select(e => (e.Key, e.ChangeType)).OrderBy(e => e.ChangeType));
     }
 }
