@@ -17,6 +17,8 @@ public partial class Program
     public static void Main(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        // The framework's and the UI libraries' web assets, from the build output in any environment.
+        builder.WebHost.UseStaticWebAssets();
         builder.ConfigureKestrelHttps();
         ApiHostComposition.ConfigureServices(builder);
 
@@ -36,13 +38,16 @@ public partial class Program
         app.MapHeartbeatPin();
         app.MapTenantInfo();
         app.MapAgentCard();
+        app.MapEventStream();
         app.MapSyncWebSocket();
         app.MapBridgeWebSocket();
         app.MapMcpDistributed(
             loopbackGuard: SecurityPosture.McpLoopbackGuardFor(app.Configuration),
             mapOAuthEndpoints: !IdentityDriver.IsSinglePrincipal(app.Configuration));
         app.MapRazorComponents<ValraVan.Api.Components.App>()
-            .AddInteractiveServerRenderMode();
+            .AddInteractiveServerRenderMode()
+            .AddAdditionalAssemblies([typeof(ValraVan.UI.Components.Routes).Assembly,
+                .. app.Services.GetRequiredService<ValraVan.UI.Services.PluginUiAssemblyCatalog>().Assemblies]);
 
         app.Run();
     }

@@ -145,7 +145,7 @@ public sealed class RedisA2ATaskOrchestrator : IA2ATaskOrchestrator
 
                 // Runs inside the background job with CancellationToken.None, so an aborted HTTP
                 // request cannot stop marking the agent busy or the execution that follows.
-                await _agentRegistry.SetBusyAsync(agent.AgentId, taskId: taskId, ct: CancellationToken.None);
+                await _agentRegistry.SetBusyAsync(agent.AgentId, focusKey: null!, taskId: taskId, ct: CancellationToken.None);
 
                 var request = new AgentExecutionRequest
                 {

@@ -81,7 +81,7 @@ public class DataController : ControllerBase
         // ApiController.GetActor with id set to response.Id. That id must be one GetActor accepts.
         return CreatedAtAction(
             nameof(ApiController.GetActor),
-            typeof(ApiController).FullName,
+            "Api",
             new { id = response.Id },
             response);
     }
@@ -123,7 +123,7 @@ public class DataController : ControllerBase
         // The Location is built the same way as for the CSV upload.
         return CreatedAtAction(
             nameof(ApiController.GetActor),
-            typeof(ApiController).FullName,
+            "Api",
             new { id = response.Id },
             response);
     }

@@ -1,4 +1,5 @@
 using ValraVan.Ambient.EfCore.Extensions;
+using ValraVan.Ambient.Extensions;
 using ValraVan.Ambient.Qdrant.Extensions;
 using ValraVan.Api.WebSocket;
 using ValraVan.Application.Abstractions;

@@ -42,6 +42,8 @@ using ValraVan.Lifecycle.Application;
 using ValraVan.Lifecycle.Application.Extensions;
 using ValraVan.Lifecycle.Application.Schemes;
 using ValraVan.Lifecycle.WorkflowBridge;
+using ValraVan.Media.Infrastructure.Postgres;
+using ValraVan.Media.Infrastructure.Postgres.Extensions;
 using ValraVan.Plugin.Abstractions.Inbox;
 using ValraVan.Plugin.Abstractions.Services;
 using ValraVan.Plugin.Abstractions.Validation;
@@ -430,9 +432,9 @@ public static class ApplicationServiceExtensions
             ? sqliteConnStr
             : builder.Configuration.GetConnectionString("Postgres")
               ?? throw new InvalidOperationException("ConnectionStrings:Postgres must be configured");
-        // separateDbContext is the inverse of useSqlite. The SQLite column-type options are passed
-        // only on SQLite and are null on Postgres.
-        builder.Services.AddCollectiveOpsPostgres(copsConnStr, separateDbContext: !useSqlite, sqliteCopsOptions);
+        // The CollectiveOps migrations run on either provider. The SQLite column-type options are
+        // passed only on SQLite and are null on Postgres.
+        builder.Services.AddCollectiveOpsPostgres(copsConnStr, autoMigrate: true, sqliteCopsOptions);
 
         // Same connection rule as CollectiveOps: one SQLite file for everything, or the Postgres
         // connection string, required.
@@ -515,6 +517,8 @@ public static class ApplicationServiceExtensions
         RegisterInboxScheme(JiraIssueScheme.Build());
         RegisterInboxScheme(GithubItemScheme.BuildIssue());
         RegisterInboxScheme(GithubItemScheme.BuildPr());
+        // The workflow effect executor looks status adapters up by key through this registry.
+        builder.Services.TryAddScoped<IEntityStatusAdapterRegistry, EntityStatusAdapterRegistry>();
         // F246 S1: alt-text enrichment sweep — IMAGE assets stuck in
         // pending/failed (e.g. AI runtime down at ingest) get re-queued here.
         builder.Services.Configure<MediaAltTextEnricherOptions>(o =>

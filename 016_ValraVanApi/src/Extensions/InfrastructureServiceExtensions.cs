@@ -102,6 +102,8 @@ public static class InfrastructureServiceExtensions
         // Agent endpoint registry (A2A integration Phase 1) — MCP agents auto-
         // register on Initialize, TTL 180s, renewed on activity.
         builder.Services.AddAgentRegistryServices(builder.Configuration);
+        builder.Services.Configure<AgentRegistryOptions>(builder.Configuration.GetSection(AgentRegistryOptions.SectionName));
+        builder.Services.AddSingleton<ValraVan.Application.Abstractions.IAgentRegistry, RedisAgentRegistry>();
 
         // Tenant resolution — ASP.NET middleware → AsyncLocal TenantContext.
         // Tenancy is always on; TenantHostingOptions.ResolutionMode only controls
@@ -361,6 +363,8 @@ public static class InfrastructureServiceExtensions
         builder.Services.AddScoped<ISilentEventReadStore, EfCoreSilentEventReadStore>();
         // Scoped like the other UI data services, so heartbeat reads follow the caller's tenant.
         builder.Services.AddScoped<IUiHeartbeatService, ServerHeartbeatService>();
+        // The system-state snapshot the heartbeat triage reads; it caches, so one per process.
+        builder.Services.AddSingleton<ValraVan.Application.Heartbeat.ISystemStateAggregator, SystemStateAggregator>();
         // Inbox rule + EventType admin data services.
         builder.Services.AddScoped<IInboxRuleAdminStore, EfCoreInboxRuleAdminStore>();
         // The UI rule service relies on the scoped admin store registered just above. Both share

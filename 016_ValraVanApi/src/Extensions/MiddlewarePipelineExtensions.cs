@@ -223,6 +223,14 @@ public static class MiddlewarePipelineExtensions
         if (SecurityPosture.LocalAccessGateFor(app.Configuration))
         {
             app.UseMiddleware<StandaloneLocalAccessMiddleware>();
+            // The browser's way in: the gate turns ?token= into its session cookie.
+            app.Lifetime.ApplicationStarted.Register(() =>
+            {
+                var tokenPath = app.Services.GetRequiredService<ValraVan.MCP.Server.Standalone.StandaloneMcpLoopbackAuthenticator>().TokenPath;
+                var url = app.Urls.FirstOrDefault() ?? "http://127.0.0.1";
+                Log.Information("Standalone: open {Url}/?token={Token} in a browser", url.TrimEnd('/'),
+                    Uri.EscapeDataString(File.ReadAllText(tokenPath).Trim()));
+            });
         }
 
         // Serve static files

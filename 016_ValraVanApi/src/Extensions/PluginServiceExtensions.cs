@@ -16,6 +16,7 @@ using ValraVan.Plugin.GoogleDrive;
 using ValraVan.Plugin.GoogleDrive.Handlers;
 using ValraVan.Plugin.Telegram.Commands;
 using ValraVan.RegionPacks;
+using ValraVan.Redaction.Hosting;
 using Serilog;
 
 namespace ValraVan.Api.Extensions;

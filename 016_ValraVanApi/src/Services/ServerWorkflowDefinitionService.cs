@@ -29,45 +29,41 @@ public sealed class ServerWorkflowDefinitionService : IUiWorkflowDefinitionServi
 
     /// <summary>
     /// The tenant's active definitions, then the platform's whose key the tenant has not
-    /// published; a tenant row overriding a platform key is marked as shadowing it.
+    /// published (<see cref="WorkflowDefinitionVisibility.ListVisibleAsync"/>).
     /// </summary>
     public async Task<IReadOnlyList<UiWorkflowDefinitionRow>> ListAsync(CancellationToken ct = default)
     {
         var tenantId = _identity.TenantId;
         if (string.IsNullOrEmpty(tenantId)) return [];
-        var tenant = await _store.GetActiveAsync(tenantId, ct).ConfigureAwait(false);
-        var platform = await _store.GetActiveAsync(WorkflowScope.Platform, ct).ConfigureAwait(false);
-        var platformKeys = platform.Select(p => p.Definition.Key).ToHashSet(StringComparer.Ordinal);
-        var tenantKeys = tenant.Select(t => t.Definition.Key).ToHashSet(StringComparer.Ordinal);
-
-        return tenant.Select(t => Row(t, isPlatform: false, shadowed: platformKeys.Contains(t.Definition.Key)))
-            .Concat(platform.Where(p => !tenantKeys.Contains(p.Definition.Key)).Select(p => Row(p, isPlatform: true, shadowed: false)))
+        var visible = await _store.ListVisibleAsync(tenantId, ct).ConfigureAwait(false);
+        return visible.Select(v => new UiWorkflowDefinitionRow(
+                v.Version.Definition.Key, v.Version.Version, v.Version.Definition.Nodes.Count,
+                v.Version.Definition.Transitions.Count, v.Version.Definition.Nodes.Count(n => n.IsGateway),
+                v.IsPlatform, v.ShadowedByTenantVersion))
             .OrderBy(r => r.Key, StringComparer.Ordinal)
             .ToList();
     }
 
-    /// <summary>The tenant's live version of the key, else the platform's; null when neither has one.</summary>
+    /// <summary>The tenant's version of the key, else the platform's; null when neither has one.</summary>
     public async Task<UiWorkflowDefinitionDetail?> GetAsync(string key, CancellationToken ct = default)
     {
         var tenantId = _identity.TenantId;
-        if (string.IsNullOrEmpty(tenantId) || string.IsNullOrWhiteSpace(key)) return null;
-        var own = Live(await _store.GetLatestAsync(tenantId, key, ct).ConfigureAwait(false));
-        var platform = Live(await _store.GetLatestAsync(WorkflowScope.Platform, key, ct).ConfigureAwait(false));
-        var shown = own ?? platform;
+        if (string.IsNullOrEmpty(tenantId)) return null;
+        var shown = await _store.GetVisibleAsync(tenantId, key, ct).ConfigureAwait(false);
         if (shown is null) return null;
 
-        var def = shown.Definition;
+        var def = shown.Version.Definition;
         return new UiWorkflowDefinitionDetail(
             def.Key,
-            shown.Version,
+            shown.Version.Version,
             def.Nodes.Select(n => new UiWorkflowNodeRow(
                 n.Id, n.Kind.ToString(), n.MapsToStatus ?? "", n.Terminal, n.Gateway?.Type.ToString() ?? "")).ToList(),
             def.Transitions.Select(t => new UiWorkflowTransitionRow(
                 t.Id, t.Name, t.FromNodeId, t.ToNodeId, !string.IsNullOrWhiteSpace(t.Guard), t.Effects.Count)).ToList(),
             JsonSerializer.Serialize(def, WorkflowSerialization.Options),
             def.InitialNodeId,
-            IsPlatform: own is null,
-            ShadowedByTenantVersion: own is not null && platform is not null);
+            shown.IsPlatform,
+            shown.ShadowedByTenantVersion);
     }
 
     /// <inheritdoc />
@@ -102,14 +98,9 @@ public sealed class ServerWorkflowDefinitionService : IUiWorkflowDefinitionServi
         }
         if (def is null) return new UiWorkflowPublishResult(false, 0, [], "Definition JSON did not parse.");
 
-        var result = await _authoring.PublishAsync(tenantId, def, statusVocabulary, ct).ConfigureAwait(false);
+        // No vocabulary lints against an empty one, so only a definition mapping no status passes.
+        var result = await _authoring.PublishAsync(tenantId, def, statusVocabulary ?? [], ct).ConfigureAwait(false);
         return new UiWorkflowPublishResult(result.Published, result.Version,
             result.Findings.Select(f => $"{f.Severity}:{f.Code}:{f.Message}").ToList(), null);
     }
-
-    private static WorkflowDefinitionVersion? Live(WorkflowDefinitionVersion? v) => v is { Retired: false } ? v : null;
-
-    private static UiWorkflowDefinitionRow Row(WorkflowDefinitionVersion v, bool isPlatform, bool shadowed) => new(
-        v.Definition.Key, v.Version, v.Definition.Nodes.Count, v.Definition.Transitions.Count,
-        v.Definition.Nodes.Count(n => n.IsGateway), isPlatform, shadowed);
 }

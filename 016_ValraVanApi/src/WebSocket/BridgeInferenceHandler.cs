@@ -51,8 +51,9 @@ internal sealed class BridgeInferenceHandler
         => RecordAsync(connection, root, resolveCursor: false);
 
     /// <summary>
-    /// A <c>prompt_result</c> or <c>task_result</c>: wakes the waiting prompt, publishes
-    /// <see cref="PromptCompleted"/>, completes a driven run's cursor, and frees the agent after a task.
+    /// A <c>prompt_result</c> or <c>task_result</c>: publishes <see cref="PromptCompleted"/> (which
+    /// wakes the waiting prompt through <see cref="BridgePromptCompletionListener"/>), completes a
+    /// driven run's cursor, and frees the agent after a task.
     /// </summary>
     public async Task HandlePromptResultAsync(BridgeConnection connection, JsonElement root)
     {
@@ -68,9 +69,6 @@ internal sealed class BridgeInferenceHandler
         var error = Text(root, "error");
         var requestId = Text(root, "requestId");
         var focusKey = Text(root, "focusKey");
-
-        if (requestId is not null)
-            _serviceProvider.GetService<BridgePromptCorrelator>()?.TryComplete(requestId, new BridgePromptCompletion(status, text, error));
 
         await _publisher.PublishAsync(new PromptCompleted
         {

@@ -123,6 +123,16 @@ namespace ValraVan.Application.Extensions
                     sp.GetRequiredService<
                         ILogger<ApplicationResiliencePolicy>>()));
 
+            // ---------------------------------------------------------
+            // Datasource actors (the data upload endpoints)
+            // ---------------------------------------------------------
+            services.TryAddSingleton<ValraVan.Application.Abstractions.UseCases.IActorStore,
+                ValraVan.Application.UseCases.InMemoryActorStore>();
+            services.AddScoped<ValraVan.Application.UseCases.CreateActor.CreateActorUseCase>();
+            services.AddScoped<ValraVan.Application.UseCases.UpdateActor.UpdateActorUseCase>();
+            services.AddScoped<ValraVan.Application.UseCases.RenameActor.RenameActorUseCase>();
+            services.AddScoped<ValraVan.Application.UseCases.DeleteActor.DeleteActorUseCase>();
+
             // Returns the same collection so registrations can be chained.
             return services;
         }

@@ -29,7 +29,10 @@ using ValraVan.UI.Services;
 using ValraVan.Workflow.Application.Definitions;
 using ValraVan.Workflow.Automation;
 using ValraVan.Workflow.Infrastructure.Postgres;
+using ValraVan.AI.Audio;
 using ValraVan.AI.Embeddings;
+using ValraVan.AI.Ocr;
+using ValraVan.AI.Vision;
 using ValraVan.AI.Onnx;
 using ValraVan.Configuration;
 using ValraVan.Configuration.Redis.Extensions;
@@ -66,6 +69,11 @@ public static class ApiHostComposition
 {
     public static void ConfigureServices(WebApplicationBuilder builder)
     {
+        // Serilog is the host's logger: the static Log used below and the pipeline's request logging.
+        builder.Services.AddSerilog(lc => lc.ReadFrom.Configuration(builder.Configuration)
+            .Enrich.FromLogContext()
+            .WriteTo.Console());
+
         // The standalone profile must be known first: the driver selections below key off it.
         var isStandalone = IdentityDriver.IsStandaloneProfile(builder.Configuration);
         // Stays null outside the standalone profile; only the standalone branch reads it.
@@ -87,7 +95,7 @@ public static class ApiHostComposition
             var federationSource = new JoinedServerConfigurationSource(new LocalSecretProvider(standaloneSecrets));
             // The same source instance is registered as a singleton, so later code in the process
             // shares one object with the configuration pipeline.
-            builder.Configuration.Add(federationSource);
+            ((IConfigurationBuilder)builder.Configuration).Add(federationSource);
             builder.Services.AddSingleton(federationSource);
 
             // Without a configured connection string the standalone database lives under the standalone home.
@@ -215,12 +223,14 @@ public static class ApiHostComposition
                 ?? throw new InvalidOperationException("ConnectionStrings:Postgres must be configured"),
                 npgsql => npgsql.MigrationsAssembly(
                     typeof(WorkflowDbContext).Assembly.GetName().Name));
-        // Both the context and its options are scoped, which lets the singleton factory below be
-        // registered alongside it for the same context type.
+        // The context is scoped and its options singleton, so the singleton factory below can
+        // share the options with it.
         builder.Services.AddDbContext<WorkflowDbContext>(
-            storageConfigure, ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+            storageConfigure, ServiceLifetime.Scoped, ServiceLifetime.Singleton);
         // Singleton consumers (queue handlers, deferral dispatch) create contexts through the factory.
         builder.Services.AddDbContextFactory<WorkflowDbContext>(storageConfigure, ServiceLifetime.Singleton);
+        // The workflow migrations are PostgreSQL's; on SQLite the workflow tables come from the model.
+        if (useSqlite) builder.Services.AddHostedService<WorkflowSqliteSchema>();
         builder.Services.AddProcessCore();
 
         // Installed plugins feed the system workflow definitions the seeder reconciles at startup.
@@ -726,7 +736,7 @@ public static class ApiHostComposition
 
         // Telemetry and Metrics Configuration
         builder.AddValraVanOpenTelemetry("api",
-            tracing: t => t.AddAspNetCoreInstrumentation(),
-            metrics: m => m.AddAspNetCoreInstrumentation());
+            configureTracing: t => t.AddAspNetCoreInstrumentation(),
+            configureMetrics: m => m.AddAspNetCoreInstrumentation());
     }
 }

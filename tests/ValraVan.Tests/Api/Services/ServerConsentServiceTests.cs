@@ -1,0 +1,45 @@
+using System.Security.Claims;
+using Microsoft.AspNetCore.Components.Authorization;
+using ValraVan.Api.Services;
+using ValraVan.Application.Abstractions.Actions;
+using ValraVan.Application.Audit;
+using ValraVan.Plugin.Abstractions;
+using ValraVan.Plugin.Host.Consent;
+using ValraVan.UI.Abstractions.Models;
+using ValraVan.UI.Abstractions.Services;
+
+namespace ValraVan.Tests.Api.Services;
+
+/// <summary>The consent-rules page over the file consent store: levels and tiers survive the round trip.</summary>
+public sealed class ServerConsentServiceTests : IDisposable
+{
+    private readonly string _file = Path.Combine(Path.GetTempPath(), $"valravan-consent-{Guid.NewGuid():N}.json");
+
+    [Fact]
+    public async Task A_rule_added_here_lists_as_a_user_rule_with_its_level_and_removes_by_default()
+    {
+        using var store = new FileConsentStore(_file);
+        IUiConsentService service = new ServerConsentService(store, Fake<IPluginRegistry>.Create().Object,
+            Fake<IPluginManifestOps>.Create().Object, new TestIdentity("u1", "t1"), new Anonymous(),
+            Fake<IAuditLogger>.Create().Object);
+
+        await Assert.ThrowsAsync<ArgumentException>(() => service.AddRuleAsync(
+            new UiAddConsentRuleRequest("shop", "sync-orders", UiConsentLevel.Allow, DateTime.UtcNow.AddMinutes(-1))));
+        await service.AddRuleAsync(new UiAddConsentRuleRequest("shop", "sync-orders", UiConsentLevel.AllowOtp, null));
+
+        var rule = Assert.Single(await service.ListAllAsync());
+        Assert.Equal(("shop", "sync-orders", UiConsentLevel.AllowOtp, UiConsentRuleSource.User),
+            (rule.PluginName, rule.OperationDisplay, rule.Level, rule.Source));
+
+        await service.RemoveRuleAsync(rule.PluginName, rule.Capability, rule.OperationDisplay);
+        Assert.Empty(await service.ListAllAsync());
+    }
+
+    public void Dispose() => File.Delete(_file);
+
+    private sealed class Anonymous : AuthenticationStateProvider
+    {
+        public override Task<AuthenticationState> GetAuthenticationStateAsync()
+            => Task.FromResult(new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity())));
+    }
+}
