@@ -423,6 +423,9 @@ public static class ApplicationServiceExtensions
         // modules' migrations apply to one file. Null on Postgres (native idioms).
         Action<Microsoft.EntityFrameworkCore.DbContextOptionsBuilder>? sqliteCopsOptions = useSqlite
             ? options => options.UseSqlite(sqliteConnStr).UseSqliteColumnTypeTranslation()
+                // The modules' migrations were made on PostgreSQL, so a SQLite model never matches
+                // their snapshot; without this EF refuses to apply them.
+                .ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning))
             : null;
 
         // On SQLite, CollectiveOps shares the host file and uses no separate context. On Postgres

@@ -363,8 +363,10 @@ public static class InfrastructureServiceExtensions
         builder.Services.AddScoped<ISilentEventReadStore, EfCoreSilentEventReadStore>();
         // Scoped like the other UI data services, so heartbeat reads follow the caller's tenant.
         builder.Services.AddScoped<IUiHeartbeatService, ServerHeartbeatService>();
-        // The system-state snapshot the heartbeat triage reads; it caches, so one per process.
+        // The system-state snapshot and the action executor the heartbeat triage handler takes;
+        // both are process-wide (the executor opens a scope per action).
         builder.Services.AddSingleton<ValraVan.Application.Heartbeat.ISystemStateAggregator, SystemStateAggregator>();
+        builder.Services.AddSingleton<ValraVan.Application.Heartbeat.ITriageActionExecutor, TriageActionExecutor>();
         // Inbox rule + EventType admin data services.
         builder.Services.AddScoped<IInboxRuleAdminStore, EfCoreInboxRuleAdminStore>();
         // The UI rule service relies on the scoped admin store registered just above. Both share

@@ -77,6 +77,9 @@ public sealed class StandaloneHostTests
             RedirectStandardError = true,
         };
         start.Environment["VALRAVAN_HOME"] = home;
+        // The local secret store does not follow VALRAVAN_HOME; keep it in the temp home too.
+        start.Environment["Standalone__Secrets__FilePath"] = Path.Combine(home, "secrets.enc");
+        start.Environment["Standalone__Secrets__KeyPath"] = Path.Combine(home, "secret.key");
         start.Environment["Https__HttpPort"] = port.ToString();
         start.Environment["ASPNETCORE_ENVIRONMENT"] = "Production";
         var process = new Process { StartInfo = start };
