@@ -14,8 +14,15 @@ public static class SafeJson
     /// <summary>Document options for <see cref="JsonDocument"/> / <c>JsonNode</c> parsing.</summary>
     public static readonly JsonDocumentOptions SafeDocumentOptions = new() { MaxDepth = MaxDepth };
 
-    /// <summary>Serializer options with default (as-declared) property names.</summary>
-    public static readonly JsonSerializerOptions SafeSerializerOptions = new() { MaxDepth = MaxDepth };
+    /// <summary>
+    /// Serializer options that write the declared property names and read names
+    /// case-insensitively, so camelCase payloads (e.g. a webhook's <c>eventId</c>) bind.
+    /// </summary>
+    public static readonly JsonSerializerOptions SafeSerializerOptions = new()
+    {
+        MaxDepth = MaxDepth,
+        PropertyNameCaseInsensitive = true,
+    };
 
     /// <summary>Serializer options with camelCase property names; reads match names case-insensitively.</summary>
     public static readonly JsonSerializerOptions CamelCase = new()
