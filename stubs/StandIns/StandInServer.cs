@@ -1,0 +1,29 @@
+// Stand-ins for the outside servers the plugins, drivers and model providers call. Not the real
+// servers: each route group holds only the calls the project's own code makes (see
+// ../shared/stand-ins.md and README.md), stores what it is sent and answers from what it holds.
+// One ASP.NET app, a route group per server under its own prefix; point a base-URL setting at
+// http://127.0.0.1:{port}/{prefix}. Run: dotnet run --project stubs/StandIns -- --urls http://127.0.0.1:9100
+namespace ValraVan.StandIns;
+
+public static class StandInServer
+{
+    public static void Main(string[] args) => Build(args).Run();
+
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var app = builder.Build();
+        app.MapGet("/", () => "ValraVan stand-ins");
+        return app;
+    }
+
+    /// <summary>Starts the stand-ins on a free 127.0.0.1 port (tests); returns the app and its base URL.</summary>
+    public static async Task<(WebApplication App, string BaseUrl)> StartAsync()
+    {
+        var app = Build(["--urls", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        var url = app.Urls.First();
+        return (app, url);
+    }
+}
