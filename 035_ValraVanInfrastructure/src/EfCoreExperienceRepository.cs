@@ -57,12 +57,10 @@ public class EfCoreExperienceRepository(IDbContextFactory<ValraVanDbContext> fac
     public Task<PagedResult<Experience>> GetPagedByCategoryAsync(string category, int page, int pageSize, CancellationToken cancellationToken = default)
         => PageAsync(q => q.Where(e => e.Category == category).OrderByDescending(e => e.UpdatedAt), page, pageSize, cancellationToken);
 
-    /// <summary>"positive" or "negative" selects experiences whose feedback leans that way.</summary>
+    /// <summary>Experiences of the category (all when it is empty), best net feedback first.</summary>
     public Task<PagedResult<Experience>> GetPagedByFeedbackAsync(string category, int page, int pageSize, CancellationToken cancellationToken = default)
-        => PageAsync(q => (string.Equals(category, "negative", StringComparison.OrdinalIgnoreCase)
-                ? q.Where(e => e.NegativeFeedbackCount > e.PositiveFeedbackCount)
-                : q.Where(e => e.PositiveFeedbackCount > e.NegativeFeedbackCount))
-            .OrderByDescending(e => e.UpdatedAt), page, pageSize, cancellationToken);
+        => PageAsync(q => (string.IsNullOrEmpty(category) ? q : q.Where(e => e.Category == category))
+            .OrderByDescending(e => e.PositiveFeedbackCount - e.NegativeFeedbackCount).ThenByDescending(e => e.UpdatedAt), page, pageSize, cancellationToken);
 
     public Task<PagedResult<Experience>> GetPagedUnembeddedAsync(int page, int pageSize, CancellationToken cancellationToken = default)
         => PageAsync(q => q.Where(e => !e.IsEmbedded).OrderBy(e => e.CreatedAtUtc), page, pageSize, cancellationToken);

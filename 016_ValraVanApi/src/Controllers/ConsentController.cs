@@ -1,3 +1,4 @@
+using ValraVan.Api.Services;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Abstractions.Consent;
 using ValraVan.UI.Abstractions.Models;
@@ -17,15 +18,17 @@ public sealed class ConsentController : ControllerBase
 {
     private readonly IUiConsentService _consentService;
     private readonly IConsentRuleMerger _ruleMerger;
+    private readonly PluginDetailScopeResolver _scope;
 
     /// <summary>
-    /// Both services come from dependency injection. Rule listing and removal go through the UI
-    /// service, while effective rules come from the merger.
+    /// All come from dependency injection. Rule listing and removal go through the UI service,
+    /// while effective rules come from the merger, for the caller's user and tenant.
     /// </summary>
-    public ConsentController(IUiConsentService consentService, IConsentRuleMerger ruleMerger)
+    public ConsentController(IUiConsentService consentService, IConsentRuleMerger ruleMerger, PluginDetailScopeResolver scope)
     {
         _consentService = consentService;
         _ruleMerger = ruleMerger;
+        _scope = scope;
     }
 
     [HttpGet("rules")]
@@ -43,7 +46,11 @@ public sealed class ConsentController : ControllerBase
     [Authorize(Policy = "AdminOnly")]
     public async Task<IActionResult> GetEffectiveRules(string pluginName, CancellationToken ct)
     {
-        var rules = await _ruleMerger.GetEffectiveRulesAsync(pluginName, ct);
+        // The rules POST saved for the caller's user and tenant; without a scope, the global slot.
+        var scope = await _scope.ResolveAsync();
+        var rules = scope is not null
+            ? await _ruleMerger.GetEffectiveRulesAsync(pluginName, scope.UserId, scope.TenantId, ct)
+            : await _ruleMerger.GetEffectiveRulesAsync(pluginName, ct);
         return Ok(rules.Select(r => new
         {
             r.PluginName,
@@ -79,13 +86,13 @@ public sealed class ConsentController : ControllerBase
     [Authorize(Policy = "AdminOnly")]
     public async Task<IActionResult> RemoveRule(
         [FromQuery] string pluginName,
-        [FromQuery] string capability,
-        [FromQuery] string operation,
+        [FromQuery] string? capability,
+        [FromQuery] string? operation,
         CancellationToken ct)
     {
-        // Removes only the rule with Admin source. A rule from another source with the same
-        // plugin, capability and operation is left in place.
-        await _consentService.RemoveRuleAsync(pluginName, capability, operation, UiConsentRuleSource.Admin, ct);
+        // Removes only the rule of the tier POST adds to (User). A rule from another source with
+        // the same plugin, capability and operation is left in place.
+        await _consentService.RemoveRuleAsync(pluginName, capability!, operation, UiConsentRuleSource.User, ct);
         return Ok(new { ok = true });
     }
 

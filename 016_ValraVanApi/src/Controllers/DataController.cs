@@ -8,6 +8,7 @@ using ValraVan.Application.UseCases.UploadTxtDatasource;
 using ValraVan.Application.UseCases.UploadCsvDatasource;
 using ValraVan.Application.UseCases.CreateActor;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
 
 namespace ValraVan.Api.Controllers;
 
@@ -17,8 +18,21 @@ namespace ValraVan.Api.Controllers;
 /// </summary>
 [ApiController]
 [Route("[controller]")]
+[DataController.UseCaseErrors]
 public class DataController : ControllerBase
 {
+    /// <summary>Answers the use cases' errors with the declared statuses: an unknown actor 404, bad input 400.</summary>
+    private sealed class UseCaseErrorsAttribute : ExceptionFilterAttribute
+    {
+        public override void OnException(ExceptionContext context)
+        {
+            int? status = context.Exception switch { KeyNotFoundException => 404, ArgumentException => 400, _ => null };
+            if (status is null) return;
+            context.Result = new ObjectResult(new ProblemDetails { Status = status, Detail = context.Exception.Message }) { StatusCode = status };
+            context.ExceptionHandled = true;
+        }
+    }
+
     /// <summary>
     /// Only use cases are held here. The controller does no parsing or storage of its own and
     /// passes file contents on only as a stream.

@@ -29,7 +29,6 @@ public sealed class FocusController : ControllerBase
     }
 
     [HttpGet("{key}/attachments")]
-    [Authorize(AuthenticationSchemes = "Cookies,Bearer")]
     public async System.Threading.Tasks.Task<Microsoft.AspNetCore.Mvc.IActionResult> ListAttachments(string key, System.Threading.CancellationToken ct)
     {
         // Attachments are scoped by tenant; a caller without a tenant gets 401 instead of an empty
@@ -42,7 +41,6 @@ public sealed class FocusController : ControllerBase
     }
 
     [HttpGet("{key}/attachments/{name}")]
-    [Authorize(AuthenticationSchemes = "Cookies,Bearer")]
     public async System.Threading.Tasks.Task<Microsoft.AspNetCore.Mvc.IActionResult> GetAttachment(string key, string name, System.Threading.CancellationToken ct)
     {
         string tenantId = _identity.TenantId;

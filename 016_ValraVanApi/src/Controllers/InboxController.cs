@@ -53,7 +53,7 @@ public sealed class InboxController : ControllerBase
         string? status,
         string? priority,
         string? category,
-        int page = 0,
+        int page = 1,
         int pageSize = 20,
         CancellationToken ct = default)
     {

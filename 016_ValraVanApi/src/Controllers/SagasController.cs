@@ -34,24 +34,35 @@ public sealed class SagasController : ControllerBase
     {
         // A missing user or tenant is sent as an empty string rather than rejected; Email is
         // passed through as is.
-        var id = await _sagaService.CreateAsync(
-            request.Name, request.Description, request.StepsJson,
-            _identity.UserId ?? "", _identity.TenantId ?? "", _identity.Email, ct);
-        return Ok(new { id });
+        try
+        {
+            var id = await _sagaService.CreateAsync(
+                request.Name, request.Description, request.StepsJson,
+                _identity.UserId ?? "", _identity.TenantId ?? "", _identity.Email, ct);
+            return Ok(new { id });
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or System.Text.Json.JsonException)
+        {
+            // An empty, malformed or unsupported plan (such as a 'tool' step) is the caller's mistake.
+            return BadRequest(new { error = ex is System.Text.Json.JsonException ? ValraVan.SharedKernel.ExceptionSanitizer.SanitizeJsonError(ex) : ex.Message });
+        }
     }
 
     [HttpPost("{id}/execute")]
-    public async Task<IActionResult> Execute(string id, CancellationToken ct)
-    {
+    public Task<IActionResult> Execute(string id, CancellationToken ct) =>
         // Returns 200 after the service call completes, with no result body.
-        await _sagaService.ExecuteAsync(id, ct);
-        return Ok();
-    }
+        OnExistingAsync(id, () => _sagaService.ExecuteAsync(id, ct), ct);
 
     [HttpPost("{id}/cancel")]
-    public async Task<IActionResult> Cancel(string id, CancellationToken ct)
+    public Task<IActionResult> Cancel(string id, CancellationToken ct) =>
+        OnExistingAsync(id, () => _sagaService.CancelAsync(id, ct), ct);
+
+    /// <summary>404 for an unknown id; 400 when the saga can't take the action (no plan of its own).</summary>
+    private async Task<IActionResult> OnExistingAsync(string id, Func<Task> action, CancellationToken ct)
     {
-        await _sagaService.CancelAsync(id, ct);
+        if (await _sagaService.GetAsync(id, ct) is null) return NotFound();
+        try { await action(); }
+        catch (InvalidOperationException ex) { return BadRequest(new { error = ex.Message }); }
         return Ok();
     }
 }

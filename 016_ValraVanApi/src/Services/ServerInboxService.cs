@@ -101,11 +101,12 @@ public sealed class ServerInboxService : IUiInboxService
         int page, int pageSize, CancellationToken ct)
     {
         var scope = MakeScope(userId, tenantId);
-        var result = await _inboxService.GetActiveAsync(scope, ToDomainFilter(filter), page, pageSize, ct);
+        // The UI counts pages from 0, the store from 1.
+        var result = await _inboxService.GetActiveAsync(scope, ToDomainFilter(filter), page + 1, pageSize, ct);
         return new UiInboxPagedResult
         {
             Items = result.Items.Select(Present).ToList(),
-            TotalCount = result.TotalCount, Page = result.Page, PageSize = result.PageSize
+            TotalCount = result.TotalCount, Page = result.Page - 1, PageSize = result.PageSize
         };
     }
 
@@ -115,7 +116,8 @@ public sealed class ServerInboxService : IUiInboxService
     /// </summary>
     private static InboxFilter? ToDomainFilter(UiInboxFilter? filter) => filter is null ? null : new InboxFilter
     {
-        Status = filter.Status, Priority = filter.Priority, ContentType = filter.ContentType,
+        // The UI's "_active" chip asks for every status.
+        Status = filter.Status == "_active" ? null : filter.Status, Priority = filter.Priority, ContentType = filter.ContentType,
         Source = filter.Source, Kind = filter.Kind, CanonicalTag = filter.CanonicalTag,
         Query = filter.Query, Rows = ToRows(filter.Rows),
         LatestPerThread = filter.LatestPerThread,

@@ -6,6 +6,7 @@ namespace ValraVan.Application.Abstractions.Models;
 public sealed class FocusData
 {
     public string FocusKey { get; set; } = "";
+    public string? TenantId { get; set; }
     public string FocusText { get; set; } = "";
     public float[]? FocusVector { get; set; }
     public string Status { get; set; } = "active";

@@ -162,7 +162,7 @@ public class Focus : AggregateRoot
         DateTime? committedAt, string? committedBy,
         string? snapshotId, string? digestSummary,
         float[]? focusVector, long snapshotVersion,
-        List<FocusMemory>? memories = null, int memoryCount = 0)
+        List<FocusMemory>? memories = null, int memoryCount = 0, string? tenantId = null)
     {
         var focus = new Focus
         {
@@ -174,6 +174,7 @@ public class Focus : AggregateRoot
         focus._memories = memories ?? new List<FocusMemory>();
         focus.MemoryCount = memoryCount;
         focus.FocusText = focusText ?? string.Empty;
+        focus.TenantId = tenantId;
         focus.Status = status;
         focus.Mode = mode;
         focus.SceneSetterId = sceneSetterId;

@@ -52,7 +52,7 @@ namespace ValraVan.Domain.Repositories
         Task<PagedResult<Experience>> GetPagedByCategoryAsync(string category, int page, int pageSize, CancellationToken cancellationToken = default);
 
         /// <summary>
-        /// Gets paginated experiences filtered by feedback category.
+        /// Gets paginated experiences of a category (all when empty), ordered by feedback.
         /// </summary>
         Task<PagedResult<Experience>> GetPagedByFeedbackAsync(string category, int page, int pageSize, CancellationToken cancellationToken = default);
 

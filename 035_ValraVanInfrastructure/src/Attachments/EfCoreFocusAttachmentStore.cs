@@ -55,6 +55,7 @@ public sealed class EfCoreFocusAttachmentStore(IDbContextFactory<ValraVan.Storag
         return await db.FocusAttachments
             .AsNoTracking()
             .Where(a => a.TenantId == tenantId && a.FocusKey == focusKey)
+            .OrderBy(a => a.Name)
             .Select(a => new FocusAttachmentMetadata(
                 a.Name,
                 a.ContentType,
@@ -62,7 +63,6 @@ public sealed class EfCoreFocusAttachmentStore(IDbContextFactory<ValraVan.Storag
                 a.CreatedBy ?? string.Empty,
                 a.CreatedAtUtc,
                 a.UpdatedAtUtc))
-            .OrderBy(a => a.Name)
             .ToListAsync(ct)
             .ConfigureAwait(false);
     }

@@ -148,7 +148,11 @@ public sealed class PostgresInboxStore : IInboxService
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
+        page = Math.Max(page, 1);
         var activeSet = Visible(db, scope).Where(NonTerminal);
+        if (filter.Status != null) activeSet = activeSet.Where(e => e.Status == filter.Status);
+        if (filter.Priority != null) activeSet = activeSet.Where(e => e.Priority.ToLower() == filter.Priority.ToLower());
+        if (filter.Category != null) activeSet = activeSet.Where(e => e.Category == filter.Category);
         if (filter.ContentType != null) activeSet = activeSet.Where(e => e.ContentType == filter.ContentType);
         if (filter.Source != null) activeSet = activeSet.Where(e => e.Source == filter.Source);
 

@@ -20,7 +20,7 @@ namespace ValraVan.Infrastructure.Replay;
 public sealed class FocusReplayReader : IFocusReplayReader
 {
     /// <summary>
-    /// Used both as the per-agent fetch size and as the overall entry limit after merging.
+    /// The per-agent fetch size and the entry limit when no query gives one.
     /// </summary>
     private const int Cap = 500;
 
@@ -117,28 +117,18 @@ public sealed class FocusReplayReader : IFocusReplayReader
             _logger.LogWarning(ex, "Failed querying snapshot for {FocusKey}", focusKey);
         }
 
-        // 4) Merge — sort by Timestamp ascending and cap at 500.
+        // 4) Merge — filter by [From,To], agent and source, sort by Timestamp ascending, keep the
+        //    first Limit entries; Truncated tells that more followed.
+        var limit = query?.Limit ?? Cap;
         var sorted = entries
+            .Where(e => (query?.From == null || e.Timestamp >= query.From)
+                && (query?.To == null || e.Timestamp <= query.To)
+                && (query?.AgentId == null || e.AgentId == query.AgentId)
+                && !(query?.ExcludeInference == true && e.Source == FocusTimelineSource.Inference))
             .OrderBy(e => e.Timestamp)
-            .Take(Cap)
             .ToList();
 
-        // 5) Apply From/To filter if provided.
-        if (query?.From != null || query?.To != null)
-        {
-            // The cap is applied before this filter, so an out-of-range early entry can use up a
-            // slot; 600 entries with 150 outside the range can leave 350 rather than 500.
-            sorted = sorted.Where(e =>
-            {
-                // Event entries are never range-filtered at fetch time, so this is where they get
-                // bounded.
-                if (query.From != null && e.Timestamp < query.From) return false;
-                if (query.To != null && e.Timestamp > query.To) return false;
-                return true;
-            }).ToList();
-        }
-
-        return new FocusTimeline { FocusKey = focusKey, Entries = sorted, Snapshot = snapshot };
+        return new FocusTimeline { FocusKey = focusKey, Entries = sorted.Take(limit).ToList(), Snapshot = snapshot, Truncated = sorted.Count > limit };
     }
 
     /// <summary>

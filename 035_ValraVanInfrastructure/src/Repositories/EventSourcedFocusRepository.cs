@@ -193,6 +193,7 @@ public class EventSourcedFocusRepository : IFocusRepository
         return new FocusData
         {
             FocusKey = focus.FocusKey,
+            TenantId = focus.TenantId,
             FocusText = focus.FocusText,
             FocusVector = focus.FocusVector,
             Status = focus.Status.ToString().ToLowerInvariant(),
@@ -381,7 +382,8 @@ public class EventSourcedFocusRepository : IFocusRepository
                     CreatedAt = m.CreatedAt,
                     Metadata = m.Metadata
                 }).ToList(),
-                memoryCount: data.MemoryCount);
+                memoryCount: data.MemoryCount,
+                tenantId: data.TenantId);
 
             // Apply delta events after snapshot version (snapshot.Version = next stream position)
             if (focus.Version > 0)

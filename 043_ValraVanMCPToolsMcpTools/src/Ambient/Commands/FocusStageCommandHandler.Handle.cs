@@ -39,7 +39,8 @@ public partial class FocusStageCommandHandler
                 : await _lockManager.TryAcquireAsync($"focus:{request.FocusKey}", TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false);
 
             var focus = await _focusRepository.LoadAsync(request.FocusKey, cancellationToken).ConfigureAwait(false)
-                ?? Domain.Aggregates.Focus.Create(request.FocusKey, request.FocusText, request.AgentId);
+                ?? Domain.Aggregates.Focus.Create(request.FocusKey, request.FocusText, request.AgentId,
+                    _http?.HttpContext?.User is { } user ? _identity?.GetTenantId(user) : null);
             focus.Stage(request.FocusText, request.AgentId, tasks);
             await _focusRepository.SaveAsync(focus, cancellationToken).ConfigureAwait(false);
 

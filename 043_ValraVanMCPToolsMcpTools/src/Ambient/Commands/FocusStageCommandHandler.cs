@@ -22,6 +22,8 @@ public partial class FocusStageCommandHandler : IFocusStageCommandHandler
     private readonly IDistributedLockManager? _lockManager;
     private readonly IAgentRegistry? _agentRegistry;
     private readonly IBridgeGateway? _bridgeGateway;
+    private readonly ValraVan.Identity.Abstractions.IIdentityProvider? _identity;
+    private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor? _http;
 
     public FocusStageCommandHandler(
         IFocusRepository focusRepository,
@@ -30,7 +32,9 @@ public partial class FocusStageCommandHandler : IFocusStageCommandHandler
         IGateway<FocusRealtimeEvent>? realtimeGateway = null,
         IDistributedLockManager? lockManager = null,
         IAgentRegistry? agentRegistry = null,
-        IBridgeGateway? bridgeGateway = null)
+        IBridgeGateway? bridgeGateway = null,
+        ValraVan.Identity.Abstractions.IIdentityProvider? identity = null,
+        Microsoft.AspNetCore.Http.IHttpContextAccessor? http = null)
     {
         _focusRepository = focusRepository ?? throw new ArgumentNullException(nameof(focusRepository));
         _auditStore = auditStore ?? throw new ArgumentNullException(nameof(auditStore));
@@ -39,6 +43,8 @@ public partial class FocusStageCommandHandler : IFocusStageCommandHandler
         _lockManager = lockManager;
         _agentRegistry = agentRegistry;
         _bridgeGateway = bridgeGateway;
+        _identity = identity;
+        _http = http;
     }
 
     /// <summary>
