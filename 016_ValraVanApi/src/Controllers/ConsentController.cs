@@ -85,14 +85,14 @@ public sealed class ConsentController : ControllerBase
     [HttpDelete("rules")]
     [Authorize(Policy = "AdminOnly")]
     public async Task<IActionResult> RemoveRule(
-        [FromQuery] string pluginName,
+        [FromQuery] string? pluginName,
         [FromQuery] string? capability,
         [FromQuery] string? operation,
         CancellationToken ct)
     {
-        // Removes only the rule of the tier POST adds to (User). A rule from another source with
-        // the same plugin, capability and operation is left in place.
-        await _consentService.RemoveRuleAsync(pluginName, capability!, operation, UiConsentRuleSource.User, ct);
+        // Removes only the rule of the tier POST adds to (User); no plugin, capability or operation
+        // addresses the wildcard, as in POST. A rule from another source is left in place.
+        await _consentService.RemoveRuleAsync(pluginName!, capability!, operation, UiConsentRuleSource.User, ct);
         return Ok(new { ok = true });
     }
 

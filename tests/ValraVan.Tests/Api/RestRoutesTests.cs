@@ -1,0 +1,208 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using StackExchange.Redis;
+using ValraVan.Application.Abstractions;
+using ValraVan.Application.Abstractions.Inbox;
+using ValraVan.Application.Inbox;
+using ValraVan.Infrastructure.Inbox;
+using ValraVan.Plugin.Abstractions;
+using ValraVan.Storage.Abstractions;
+using ValraVan.Storage.EfCore;
+using ValraVan.Storage.EfCore.Sqlite;
+
+namespace ValraVan.Tests.Api;
+
+/// <summary>
+/// REST routes of the Standalone host, each with a few items of its input and a harmless mistake:
+/// experiences top, focus timeline and attachments, data, inbox, consent, agents, sagas and the
+/// landscape archive.
+/// </summary>
+public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFixture>
+{
+    private HttpClient Http => fixture.Host.Http;
+
+    private static string Key(string what) => $"i16-{what}-{Guid.NewGuid():N}";
+
+    private async Task<JsonElement> GetJson(string url) => await Http.GetFromJsonAsync<JsonElement>(url);
+
+    private async Task<HttpStatusCode> Status(HttpMethod method, string url, HttpContent? body = null)
+    {
+        using var response = await Http.SendAsync(new HttpRequestMessage(method, url) { Content = body });
+        return response.StatusCode;
+    }
+
+    private static string[] Strings(JsonElement array, string property) =>
+        [.. array.EnumerateArray().Select(e => e.GetProperty(property).GetString()!)];
+
+    [Fact]
+    public async Task Top_experiences_keep_to_the_category_best_feedback_first()
+    {
+        string category = Key("cat"), other = Key("cat");
+        async Task<string> Create(string cat, string title, params bool[] feedback)
+        {
+            using var created = await Http.PostAsJsonAsync("/api/experiences", new
+            {
+                category = cat, title, description = "d", problem = "p", solution = "s", outcome = "o", createdBy = "t",
+            });
+            var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+            foreach (var positive in feedback)
+                (await Http.PostAsJsonAsync($"/api/experiences/{id}/feedback", new { isPositive = positive })).EnsureSuccessStatusCode();
+            return id;
+        }
+        await Create(category, "disliked", false);
+        await Create(category, "liked", true, true);
+        await Create(other, "elsewhere", true);
+
+        Assert.Equal(["liked", "disliked"], Strings(await GetJson($"/api/experiences/top?category={category}"), "title"));
+        Assert.Equal(["elsewhere"], Strings(await GetJson($"/api/search/recent?category={other}"), "title"));
+        Assert.Empty((await GetJson($"/api/experiences/top?category={Key("none")}")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Focus_timeline_applies_limit_agent_and_inference_filters()
+    {
+        var focus = Key("tl");
+        await fixture.Host.CallToolAsync("focus_stage", new { focusKey = focus, focusText = "t", agentId = "scene", tasks = "[]" });
+        // One inference event of the scene-setter, as the agent bridge records it.
+        await using var redis = await ConnectionMultiplexer.ConnectAsync("127.0.0.1:6379");
+        await redis.GetDatabase().SortedSetAddAsync(FocusKeys.Inference(focus, "scene"),
+            JsonSerializer.Serialize(new { timestamp = DateTime.UtcNow.AddMinutes(1), agentId = "scene", eventType = "tool_call" }),
+            DateTimeOffset.UtcNow.AddMinutes(1).ToUnixTimeMilliseconds());
+
+        async Task<(string[] Types, bool Truncated)> Timeline(string query)
+        {
+            var t = await GetJson($"/api/focus/{focus}/timeline?{query}");
+            return (Strings(t.GetProperty("entries"), "type"), t.GetProperty("truncated").GetBoolean());
+        }
+        var all = await Timeline("");
+        Assert.Equal("tool_call", all.Types[^1]);
+        Assert.False(all.Truncated);
+        var first = await Timeline("limit=1");
+        Assert.Equal(all.Types[..1], first.Types);
+        Assert.True(first.Truncated);
+        Assert.Equal(["FocusCreatedEvent", "tool_call"], (await Timeline("agentId=scene")).Types);
+        Assert.DoesNotContain("tool_call", (await Timeline("excludeInference=true")).Types);
+    }
+
+    [Fact]
+    public async Task Focus_attachments_are_listed_by_name_and_downloaded()
+    {
+        var focus = Key("att");
+        await fixture.Host.CallToolAsync("focus_attach", new { focusKey = focus, name = "b.md", content = "# B" });
+        await fixture.Host.CallToolAsync("focus_attach", new { focusKey = focus, name = "a.csv", content = "x,y", contentType = "text/csv" });
+
+        Assert.Equal(["a.csv", "b.md"], Strings(await GetJson($"/api/focus/{focus}/attachments"), "name"));
+        using var file = await Http.GetAsync($"/api/focus/{focus}/attachments/a.csv");
+        Assert.Equal(("text/csv", "x,y"), (file.Content.Headers.ContentType!.MediaType, await file.Content.ReadAsStringAsync()));
+        Assert.Equal(HttpStatusCode.NotFound, await Status(HttpMethod.Get, $"/api/focus/{focus}/attachments/none.txt"));
+    }
+
+    [Fact]
+    public async Task Data_routes_answer_404_for_an_unknown_actor_and_400_for_a_bad_file()
+    {
+        static MultipartFormDataContent Form(string text, params (string Name, string Value)[] fields)
+        {
+            var form = new MultipartFormDataContent { { new StringContent(text), "File", "data.csv" } };
+            foreach (var (name, value) in fields) form.Add(new StringContent(value), name);
+            return form;
+        }
+        using var created = await Http.PostAsync("/Data/upload-csv", Form("name,age\nann,3\n"));
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+
+        Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Patch, $"/Data/{id}/rename", Form("", ("Name", "people"))));
+        Assert.Equal(HttpStatusCode.BadRequest, await Status(HttpMethod.Post, "/Data/upload-csv", Form("")));
+        Assert.Equal(HttpStatusCode.BadRequest, await Status(HttpMethod.Post, "/Data/upload-txt", Form("a", ("Format", "bogus"))));
+        Assert.Equal(HttpStatusCode.NotFound, await Status(HttpMethod.Post, "/Data/update-csv", Form("a\n1", ("ActorId", "none"))));
+        Assert.Equal(HttpStatusCode.NotFound, await Status(HttpMethod.Patch, "/Data/none/rename", Form("", ("Name", "x"))));
+        Assert.Equal(HttpStatusCode.NotFound, await Status(HttpMethod.Delete, "/Data/none/delete"));
+        Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Delete, $"/Data/{id}/delete"));
+    }
+
+    private sealed class NoRules : IInboxRuleEngine
+    {
+        public InboxItemDraft Apply(InboxItemDraft draft, string tenantId) => draft;
+    }
+
+    [Fact]
+    public async Task Inbox_list_filters_on_priority_category_and_status_and_pages_from_one()
+    {
+        // Items come from producers (plugins, webhooks); here one writes straight into the host's database.
+        var services = new ServiceCollection().AddLogging();
+        new StorageBuilder(services, new ConfigurationBuilder().Build())
+            .UseSqlite($"Data Source={Path.Combine(fixture.Host.Home, "valravan.db")};Pooling=False");
+        await using var provider = services.BuildServiceProvider();
+        var factory = provider.GetRequiredService<IDbContextFactory<ValraVanDbContext>>();
+        string tenant;
+        await using (var db = await factory.CreateDbContextAsync())
+            tenant = (await db.Tenants.SingleAsync()).TenantId;
+        var producer = new PostgresInboxProducer(factory, new NoRules(), NullLogger<PostgresInboxProducer>.Instance);
+        var owner = ScopeContext.FromAuthenticated("local-user", tenant);
+        await producer.EmitAsync(owner, new InboxItemDraft { Title = "one", Priority = "high", Category = "Alert" });
+        await producer.EmitAsync(owner, new InboxItemDraft { Title = "two", Priority = "low", Category = "Approval" });
+        var three = await producer.EmitAsync(owner, new InboxItemDraft { Title = "three", Priority = "high", Category = "Approval" });
+        (await Http.PostAsync($"/api/inbox/{three}/acknowledge", null)).EnsureSuccessStatusCode();
+
+        async Task<string[]> Titles(string query) => Strings((await GetJson($"/api/inbox?{query}")).GetProperty("items"), "title");
+        Assert.Equal(["three", "two", "one"], await Titles(""));
+        Assert.Equal(["three", "one"], await Titles("priority=High"));
+        Assert.Equal(["three", "two"], await Titles("category=Approval"));
+        Assert.Equal(["three"], await Titles("status=acknowledged"));
+        Assert.Equal(["one"], await Titles("page=2&pageSize=2"));
+    }
+
+    [Fact]
+    public async Task Consent_rule_added_shows_in_the_effective_rules_and_is_deleted_without_a_capability()
+    {
+        var plugin = Key("plug");
+        (await Http.PostAsJsonAsync("/api/consent/rules", new { pluginName = plugin, operation = "Read", level = 3 })).EnsureSuccessStatusCode();
+        (await Http.PostAsJsonAsync("/api/consent/rules", new { pluginName = plugin, operation = "custom_op", level = 0 })).EnsureSuccessStatusCode();
+        async Task<string[]> Effective() =>
+            [.. (await GetJson($"/api/consent/rules/effective/{plugin}")).EnumerateArray()
+                .Where(r => r.GetProperty("pluginName").GetString() == plugin)
+                .Select(r => $"{r.GetProperty("operation").GetString() ?? r.GetProperty("operationString").GetString()}:{r.GetProperty("level").GetString()}")];
+        Assert.Equal(["Read:Block", "custom_op:Allow"], await Effective());
+
+        Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Delete, $"/api/consent/rules?pluginName={plugin}&operation=Read"));
+        Assert.Equal(["custom_op:Allow"], await Effective());
+        Assert.Equal(["custom_op"], (await GetJson("/api/consent/rules")).EnumerateArray()
+            .Where(r => r.GetProperty("pluginName").GetString() == plugin).Select(r => r.GetProperty("operationDisplay").GetString()));
+    }
+
+    [Fact]
+    public async Task Agents_list_without_a_user_id_takes_the_caller()
+    {
+        Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Get, "/api/agents"));
+        Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Get, "/api/agents/available"));
+    }
+
+    [Fact]
+    public async Task Sagas_refuse_a_bad_plan_with_400_and_an_unknown_id_with_404()
+    {
+        Task<HttpStatusCode> Create(string steps) =>
+            Status(HttpMethod.Post, "/api/sagas", JsonContent.Create(new { name = "s", description = "d", stepsJson = steps }));
+        Assert.Equal(HttpStatusCode.BadRequest, await Create("[]"));
+        Assert.Equal(HttpStatusCode.BadRequest, await Create("""[{"tool":"x"}]"""));
+        Assert.Equal(HttpStatusCode.BadRequest, await Create("[{"));
+        Assert.Equal(HttpStatusCode.OK, await Create("""[{"plugin":"p","operation":"Read"}]"""));
+        Assert.Equal(HttpStatusCode.NotFound, await Status(HttpMethod.Post, "/api/sagas/none/execute"));
+        Assert.Equal(HttpStatusCode.NotFound, await Status(HttpMethod.Post, "/api/sagas/none/cancel"));
+    }
+
+    [Fact]
+    public async Task Decided_focus_shows_in_the_landscape_archive()
+    {
+        var focus = Key("arch");
+        await fixture.Host.CallToolAsync("focus_stage", new { focusKey = focus, focusText = "archive me", agentId = "scene", tasks = "[]" });
+        Assert.DoesNotContain(focus, Strings(await GetJson("/api/ui/landscape/archive"), "key"));
+        await fixture.Host.CallToolAsync("focus_decide", new { focusKey = focus, agentId = "scene", synthesis = "done" });
+
+        var archived = (await GetJson("/api/ui/landscape/archive")).EnumerateArray().Single(a => a.GetProperty("key").GetString() == focus);
+        Assert.Equal("archive me", archived.GetProperty("title").GetString());
+    }
+}
