@@ -129,6 +129,7 @@ Returns: Tool definition ID")]
                 // "timeline: Show history. ".
                 var textToEmbed = $"{name}: {description}. {example}";
                 var embedding = await embeddingService.GenerateEmbeddingAsync(textToEmbed).ConfigureAwait(false);
+                await EnsureToolCollectionAsync(vectorStore, embedding.Length).ConfigureAwait(false);
 
                 await vectorStore.UpsertAsync("tool_embeddings", new VectorRecord
                 {
@@ -250,6 +251,7 @@ Returns: List of available tools with descriptions")]
             {
                 // Semantic discovery
                 var intentEmbedding = await embeddingService.GenerateEmbeddingAsync(intent).ConfigureAwait(false);
+                await EnsureToolCollectionAsync(vectorStore, intentEmbedding.Length).ConfigureAwait(false);
 
                 var results = await vectorStore.SearchAsync(
                     "tool_embeddings",
@@ -488,6 +490,13 @@ Returns: List of available tools with descriptions")]
 
     private static object? GetValue(IDictionary<string, object>? dict, string key) =>
         dict == null ? null : dict.TryGetValue(key, out var val) ? val : null;
+
+    /// <summary>Creates the tool_embeddings collection on first use, sized to the embedding model.</summary>
+    private static async Task EnsureToolCollectionAsync(IVectorStore vectorStore, int dimension)
+    {
+        if (!await vectorStore.CollectionExistsAsync("tool_embeddings").ConfigureAwait(false))
+            await vectorStore.CreateCollectionAsync("tool_embeddings", dimension).ConfigureAwait(false);
+    }
 
     private static string Ok(object data) => JsonSerializer.Serialize(new { success = true, data }, SafeJson.CamelCase);
     private static string Error(string msg) => JsonSerializer.Serialize(new { success = false, error = msg }, SafeJson.CamelCase);

@@ -123,7 +123,13 @@ public sealed class EfCoreUnitOfWork : IUnitOfWork
             var exists = await _context.Set<T>().AsNoTracking()
                 .AnyAsync(e => EF.Property<string>(e, "Id") == aggregate.Id, cancellationToken).ConfigureAwait(false);
             if (exists)
+            {
+                // A copy read elsewhere replaces the instance an earlier save of this scope still tracks.
+                var stale = _context.ChangeTracker.Entries<T>().FirstOrDefault(e => e.Entity.Id == aggregate.Id);
+                if (stale is not null)
+                    stale.State = EntityState.Detached;
                 _context.Set<T>().Update(aggregate);
+            }
             else
                 _context.Set<T>().Add(aggregate);
         }

@@ -119,6 +119,8 @@ public static class WorkerHostExtensions {
         services.Configure<Application.Heartbeat.Enrichers.WhisperAudioEnricherOptions>(
             configuration.GetSection("Workers:Heartbeat:WhisperAudio"));
         services.AddSingleton<IEventEnricher, WhisperAudioEnricher>();
+        // The memory window writer: the triage handler hands each triaged event to it.
+        services.AddSingleton<IEventEnricher, ValraVan.Infrastructure.Heartbeat.RedisEventMemoryWriter>();
         services.TryAddScoped<IHeartbeatPulsePublisher, HeartbeatPulsePublisher>();
         services.AddHostedService<HeartbeatPulseService>();
         services.AddHostedService<HeartbeatChatOrchestrator>();

@@ -87,7 +87,14 @@ public partial class EmbeddingsController : ControllerBase
         string key,
         CancellationToken cancellationToken)
     {
-        var cacheResult = await _cacheService.GetAsync(conversationId, key, false, cancellationToken);
+        // Scoped to the caller as CacheController stores it: "{userId}:{conversationId}".
+        var userId = User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? User.FindFirst("sub")?.Value;
+        if (string.IsNullOrEmpty(userId))
+        {
+            return Problem(title: "Missing identity claim", statusCode: 401);
+        }
+
+        var cacheResult = await _cacheService.GetAsync($"{userId}:{conversationId}", key, false, cancellationToken);
         if (cacheResult.IsFailure)
         {
             return Problem(title: "Cache entry not found or expired", statusCode: 404);

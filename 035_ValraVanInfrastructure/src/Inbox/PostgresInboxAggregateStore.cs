@@ -88,7 +88,8 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         {
             Id = aggregate.Id,
             TenantId = tenantId,
-            UserId = aggregate.Remote.UserId ?? "unknown",
+            // A head no user owns is tenant-wide, like the child events attached to it.
+            UserId = aggregate.Remote.UserId ?? IInboxProducer.TenantBroadcastUserId,
             Source = snap.Source,
             AggregateKey = aggregateKey,
             ParentItemId = null,

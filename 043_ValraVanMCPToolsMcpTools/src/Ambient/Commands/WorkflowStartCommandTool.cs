@@ -1,3 +1,4 @@
+using ValraVan.Workflow.Abstractions;
 using ValraVan.Workflow.Application;
 using ValraVan.Identity.Abstractions;
 using ValraVan.SharedKernel;
@@ -25,15 +26,18 @@ namespace ValraVan.MCP.Tools.McpTools.Ambient.Commands;
 public sealed class WorkflowStartCommandTool : IWorkflowStartCommandHandler
 {
     private readonly IWorkflowStarter _starter;
+    private readonly IWorkflowDefinitionStore _definitions;
     private readonly IIdentityProvider _identity;
     private readonly IHttpContextAccessor _http;
 
     public WorkflowStartCommandTool(
         IWorkflowStarter starter,
+        IWorkflowDefinitionStore definitions,
         IIdentityProvider identity,
         IHttpContextAccessor http)
     {
         _starter = starter;
+        _definitions = definitions;
         _identity = identity;
         _http = http;
     }
@@ -88,6 +92,9 @@ public sealed class WorkflowStartCommandTool : IWorkflowStartCommandHandler
             inputs["reason"] = request.Reason!;
         }
 
+        // The definition is looked up as list/get see it: the tenant's own, else the platform's.
+        var visible = await _definitions.GetVisibleAsync(tenantId, request.DefinitionKey, ct).ConfigureAwait(false);
+
         try
         {
             var result = await _starter.StartCaseAsync(new WorkflowStartRequest(
@@ -99,7 +106,7 @@ public sealed class WorkflowStartCommandTool : IWorkflowStartCommandHandler
                 null,
                 runKey,
                 null,
-                null), ct).ConfigureAwait(false);
+                visible?.IsPlatform == true ? WorkflowScope.Platform : null), ct).ConfigureAwait(false);
 
             return Result<WorkflowStartResponse>.Success(new WorkflowStartResponse(
                 result.WorkflowId, result.DefinitionVersion, result.AlreadyExisted));

@@ -44,7 +44,7 @@ public class WorkflowCommandTests(McpWorkflowDatabase database) : IClassFixture<
     {
         await using var h = new WorkflowHarness();
         await h.Definitions.AppendVersionAsync("t1", Triage);
-        var start = new WorkflowStartCommandTool(h.Starter, McpCaller.Identity, McpCaller.Http());
+        var start = new WorkflowStartCommandTool(h.Starter, h.Definitions, McpCaller.Identity, McpCaller.Http());
 
         var first = (await start.HandleAsync(new WorkflowStartRequestDto("triage", "GH-7", "dup"))).Value!;
         var again = (await start.HandleAsync(new WorkflowStartRequestDto("triage", "GH-7", null))).Value!;
@@ -76,7 +76,7 @@ public class WorkflowCommandTests(McpWorkflowDatabase database) : IClassFixture<
         await using var h = new WorkflowHarness();
         await h.Definitions.AppendVersionAsync("t1", Triage);
 
-        var result = await new WorkflowStartCommandTool(h.Starter, McpCaller.Identity, McpCaller.Http())
+        var result = await new WorkflowStartCommandTool(h.Starter, h.Definitions, McpCaller.Identity, McpCaller.Http())
             .HandleAsync(new WorkflowStartRequestDto(key, subject, null));
 
         Assert.Equal("invalid_input", result.Error!.Code);
