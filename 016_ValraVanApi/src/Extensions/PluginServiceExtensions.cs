@@ -28,6 +28,9 @@ public static class PluginServiceExtensions
         builder.Services.Configure<Plugin.Host.Pipeline.ResultSpillOptions>(
             builder.Configuration.GetSection("ResultSpill"));
         builder.Services.AddSingleton<IEdgeConnectionActivity, ValraVan.Infrastructure.Plugins.RedisEdgeConnectionActivity>();
+        // Ahead of AddPluginHost, so the host's IPluginRegistry is the inner registry it resolves
+        // (see its comment); PluginStartup runs it at start.
+        builder.Services.ConfigurePluginRegistry();
         builder.Services.AddPluginHost();
         // The match is case-insensitive: any casing of "Sqlite" selects the SQLite store. Any
         // other value, including a missing key, selects the default relational store.
@@ -86,6 +89,7 @@ public static class PluginServiceExtensions
         builder.Services.Decorate<IPluginRegistry, Application.Plugins.CachingPluginRegistryDecorator>();
 
         builder.Services.AddSingleton<IPluginAdminService, Api.Services.PluginAdminService>();
+        builder.Services.AddHostedService<Api.Services.PluginStartup>();
 
         // GitHub replay source (scoped: per-request tenant scope).
         builder.Services.AddScoped<ValraVan.Plugin.Abstractions.IPluginReplaySource,

@@ -235,9 +235,6 @@ public static class ApiHostComposition
 
         // Installed plugins feed the system workflow definitions the seeder reconciles at startup.
         builder.Services.AddSingleton<IInstalledPlugins, CatalogInstalledPlugins>();
-        // The seeder reads the installed-plugins registration above, so both are registered
-        // together.
-        builder.Services.AddHostedService<SystemWorkflowSeeder>();
 
         // Embedding selection is `Embeddings:Provider`.
         CapabilityGroup.AddCapabilityGroup(builder.Services, builder.Configuration,
@@ -619,6 +616,9 @@ public static class ApiHostComposition
         Log.Information("Messaging configured: RedisInbox (consumer idempotency)");
 
         builder.AddApplicationServices();
+        // The seeder reads the installed-plugins registration above; it starts after the plugin
+        // services (added just now), so the plugins have joined the host and the catalog by then.
+        builder.Services.AddHostedService<SystemWorkflowSeeder>();
         builder.AddValraVanHealthChecks();
 
         // Configure MCP (Model Context Protocol) support
