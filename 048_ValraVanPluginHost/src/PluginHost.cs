@@ -1238,6 +1238,9 @@ public sealed class PluginHost : IPluginHost, IPluginRegistry
         if (_manualPlugins.TryAdd(plugin.Name, plugin))
         {
             _logger.LogInformation("Registered plugin {Plugin} v{Version}", plugin.Name, plugin.Version);
+            // Its manifest is found now, not at its first dispatch, so listings and the action
+            // catalog see the operations it declares.
+            if (_loader.GetManifest(plugin.Name) is null) ResolveManifestFallback(plugin);
             _loader.NotifyPluginsChanged(PluginLoaderChangeType.Loaded, plugin.Name);
         }
         else

@@ -54,10 +54,19 @@ public sealed class PluginOAuthController : ControllerBase
             ?? string.Empty;
 
         // An empty scope array is passed as null so the service applies its own default scopes.
-        var start = await _credentialService.StartAuthorizationAsync(
-            provider, pluginName, userId, tenantId,
-            scope is { Length: > 0 } ? scope : null,
-            ct, userEmail);
+        OAuthStartResult start;
+        try
+        {
+            start = await _credentialService.StartAuthorizationAsync(
+                provider, pluginName, userId, tenantId,
+                scope is { Length: > 0 } ? scope : null,
+                ct, userEmail);
+        }
+        catch (ArgumentException ex)
+        {
+            // An unknown or unconfigured provider, as /authorize answers it.
+            return BadRequest(new { error = ex.Message });
+        }
 
         // The cookie must be set before redirecting, or the callback will arrive without the nonce
         // it checks.

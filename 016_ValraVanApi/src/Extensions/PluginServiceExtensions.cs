@@ -89,6 +89,11 @@ public static class PluginServiceExtensions
         builder.Services.Decorate<IPluginRegistry, Application.Plugins.CachingPluginRegistryDecorator>();
 
         builder.Services.AddSingleton<IPluginAdminService, Api.Services.PluginAdminService>();
+        // Third-party plugins: Plugins:PluginsDirectory names the folder scanned at start for plugins
+        // with a plugin.json (Plugins:EnableHotReload keeps watching it). Scanned before PluginStartup
+        // runs, so the persisted on/off state covers them too.
+        var loading = builder.Configuration.GetSection("Plugins").Get<PluginLoadingOptions>() ?? new();
+        builder.Services.AddPluginDiscovery(loading.PluginsDirectory ?? string.Empty, loading.EnableHotReload);
         builder.Services.AddHostedService<Api.Services.PluginStartup>();
 
         // GitHub replay source (scoped: per-request tenant scope).

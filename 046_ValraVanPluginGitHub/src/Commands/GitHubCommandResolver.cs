@@ -205,21 +205,21 @@ public sealed class GitHubCommandResolver : IPluginCommandResolver
                 Text = parameters.GetProperty("body").GetString()!,
                 Context = context
             },
-            "addlabels" when TryGetIntFlex(parameters, "number") is { } alNumber => new GitHubAddLabelsCommand
+            "addlabels" or "issue_add_labels" when TryGetIntFlex(parameters, "number") is { } alNumber => new GitHubAddLabelsCommand
             {
                 Repo = parameters.GetProperty("repo").GetString()!,
                 Number = alNumber,
                 Labels = ParseLabelsFlex(parameters, "labels") ?? Array.Empty<string>(),
                 Context = context
             },
-            "setissuestate" when TryGetIntFlex(parameters, "number") is { } isNumber => new GitHubSetIssueStateCommand
+            "setissuestate" or "issue_set_state" when TryGetIntFlex(parameters, "number") is { } isNumber => new GitHubSetIssueStateCommand
             {
                 Repo = parameters.GetProperty("repo").GetString()!,
                 Number = isNumber,
                 State = parameters.GetProperty("state").GetString()!,
                 Context = context
             },
-            "setpullrequeststate" when TryGetIntFlex(parameters, "number") is { } prNumber => new GitHubSetPullRequestStateCommand
+            "setpullrequeststate" or "pr_set_state" when TryGetIntFlex(parameters, "number") is { } prNumber => new GitHubSetPullRequestStateCommand
             {
                 Repo = parameters.GetProperty("repo").GetString()!,
                 Number = prNumber,

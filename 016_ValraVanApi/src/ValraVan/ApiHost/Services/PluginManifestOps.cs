@@ -4,16 +4,16 @@ using ValraVan.Plugin.Host;
 namespace ValraVan.Api.Services;
 
 /// <summary>
-/// The operations the loaded plugins' manifests declare: one (plugin, operation) pair per entry
-/// of each manifest's <c>OperationCategories</c>.
+/// The operations the manifests of the plugins the host runs (loaded or registered) declare: one
+/// (plugin, operation) pair per entry of each manifest's <c>OperationCategories</c>.
 /// </summary>
-public sealed class PluginManifestOps(IPluginLoader loader) : IPluginManifestOps
+public sealed class PluginManifestOps(IPluginHost host) : IPluginManifestOps
 {
     public IEnumerable<(string, string)> All()
     {
-        foreach (var plugin in loader.GetLoadedPlugins())
+        foreach (var plugin in host.GetPlugins())
         {
-            var operations = loader.GetManifest(plugin.Name)?.OperationCategories;
+            var operations = host.Loader.GetManifest(plugin.Name)?.OperationCategories;
             if (operations is null) continue;
             foreach (var operation in operations.Where(o => !string.IsNullOrWhiteSpace(o)))
                 yield return (plugin.Name, operation);
