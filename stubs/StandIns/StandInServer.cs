@@ -7,7 +7,11 @@ namespace ValraVan.StandIns;
 
 public static class StandInServer
 {
-    public static void Main(string[] args) => Build(args).Run();
+    public static void Main(string[] args)
+    {
+        if (args is ["acp", ..]) AcpAgentStandIn.Run(args[1..]);
+        else Build(args).Run();
+    }
 
     public static WebApplication Build(string[] args)
     {
@@ -15,6 +19,8 @@ public static class StandInServer
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.MapGet("/", () => "ValraVan stand-ins");
+        app.MapAnthropic();
+        app.MapOpenAIChat();
         return app;
     }
 

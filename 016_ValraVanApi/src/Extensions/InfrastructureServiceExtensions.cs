@@ -361,6 +361,8 @@ public static class InfrastructureServiceExtensions
         // OPEN events; discard/clear close a row via the SAME canonical transition
         // its manual close path executes (never a direct DB write).
         builder.Services.AddScoped<ISilentEventReadStore, EfCoreSilentEventReadStore>();
+        // ISilentEventLog — the write side: the triage executor records each "silent" decision here.
+        builder.Services.AddScoped<ISilentEventLog, EfCoreSilentEventLog>();
         // Scoped like the other UI data services, so heartbeat reads follow the caller's tenant.
         builder.Services.AddScoped<IUiHeartbeatService, ServerHeartbeatService>();
         // The system-state snapshot and the action executor the heartbeat triage handler takes;

@@ -1,6 +1,7 @@
 using ValraVan.Application.Abstractions;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure.Providers;
 
@@ -11,13 +12,27 @@ namespace ValraVan.MCP.Tools.McpTools.Ambient.Infrastructure.Providers;
 public class AgentProviderHealthCheck : IHealthCheck
 {
     private readonly IEnumerable<IAgentProvider> _providers;
+    private readonly AgentProviderOptions _options;
     private readonly ILogger<AgentProviderHealthCheck> _logger;
 
-    public AgentProviderHealthCheck(IEnumerable<IAgentProvider> providers, ILogger<AgentProviderHealthCheck> logger)
+    public AgentProviderHealthCheck(IEnumerable<IAgentProvider> providers, IOptions<AgentProviderOptions> options, ILogger<AgentProviderHealthCheck> logger)
     {
         _providers = providers;
+        _options = options.Value;
         _logger = logger;
     }
+
+    /// <summary>
+    /// Whether the provider is turned on in its settings; a provider without a settings section
+    /// counts as enabled when it is available.
+    /// </summary>
+    private bool? IsEnabled(string providerId) => providerId switch
+    {
+        "claude" => _options.Claude.Enabled,
+        "acp" => _options.Acp.Enabled,
+        "a2a" => _options.A2a.Enabled,
+        _ => null,
+    };
 
     /// <summary>
     /// This check never reports Unhealthy. The worst result is Degraded.
@@ -33,6 +48,8 @@ public class AgentProviderHealthCheck : IHealthCheck
         // Providers are probed one after another, so the check takes the sum of all probe times.
         foreach (var provider in _providers)
         {
+            var enabled = IsEnabled(provider.ProviderId);
+            if (enabled == true) enabledCount++;
             try
             {
                 var available = await provider.IsAvailableAsync(cancellationToken).ConfigureAwait(false);
@@ -42,8 +59,8 @@ public class AgentProviderHealthCheck : IHealthCheck
 
                 if (available)
                 {
-                    // Both counters advance only here, for providers that report available.
-                    enabledCount++;
+                    // A provider without settings counts as enabled only when it is available.
+                    if (enabled is null) enabledCount++;
                     availableCount++;
                 }
             }

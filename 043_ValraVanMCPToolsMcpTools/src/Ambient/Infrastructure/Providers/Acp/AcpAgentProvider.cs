@@ -122,9 +122,9 @@ public class AcpAgentProvider : IAgentProvider
                 prompt,
                 update =>
                 {
-                    // Counts only tool_call_start updates, so a tool call counts once however many
-                    // updates it produces.
-                    if (update.Type == "tool_call_start")
+                    // Counts only tool_start updates (the client's name for an agent's tool_call), so
+                    // a tool call counts once however many updates it produces.
+                    if (update.Type == "tool_start")
                         toolCallCount++;
                     _logger.LogDebug("ACP update: {Type} ({ToolName})", update.Type, update.ToolName);
                     return Task.CompletedTask;
@@ -137,7 +137,9 @@ public class AcpAgentProvider : IAgentProvider
             {
                 Status = promptResult.Completed ? "Completed" : "Failed",
                 ToolCallCount = toolCallCount,
-                Synthesis = promptResult.Text,
+                TokensUsed = promptResult.InputTokens + promptResult.OutputTokens,
+                // A failed turn carries no synthesis, so callers that read Synthesis ?? Error see the error.
+                Synthesis = promptResult.Completed ? promptResult.Text : null!,
                 Error = promptResult.Error,
                 Duration = sw.Elapsed
             };

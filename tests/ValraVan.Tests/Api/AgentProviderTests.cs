@@ -1,0 +1,240 @@
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
+using ValraVan.StandIns;
+
+namespace ValraVan.Tests.Api;
+
+/// <summary>
+/// The host with the Claude provider on the Anthropic stand-in, the ACP provider starting the ACP
+/// stand-in over stdio, the runner worker and heartbeat triage on the chat stand-in. Agents are
+/// registered as a bridge registers them: over <c>/ws/bridge</c>.
+/// </summary>
+public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : IClassFixture<AgentProviderTests.Fixture>
+{
+    private RunningHost Host => fixture.Host;
+
+    [Fact]
+    public async Task A2a_task_completes_with_the_claude_answer()
+    {
+        await using var bridge = await Bridge.RegisterAsync(Host, new { name = "claude", uid = "tests-a2a-claude", kind = "claude", skills = new[] { "tests-a2a-claude" } });
+
+        var task = await A2aAsync("tests-a2a-claude", "What is two plus two?");
+
+        Assert.Equal("completed", task.GetProperty("state").GetString());
+        Assert.Contains("read 5 words: What is two plus two?", AnswerText(task));
+    }
+
+    [Fact]
+    public async Task Focus_join_with_claude_runs_a_tool_turn_through_the_host()
+    {
+        var focus = await StageAsync();
+        await Host.CallToolAsync("focus_join", new
+        {
+            focusKey = focus, agentId = "claude-explorer",
+            driver = JsonSerializer.Serialize(new { providerId = "claude", instruction = "Check focus_status and report" }),
+        });
+
+        var driver = await FinishedDriverAsync(focus, "claude-explorer");
+        Assert.Equal(1, driver.GetProperty("toolCallCount").GetInt32());
+        // The answer carries what the host's focus_status tool returned for this focus.
+        var synthesis = driver.GetProperty("synthesis").GetString()!;
+        Assert.StartsWith("focus_status returned:", synthesis);
+        Assert.Contains(focus, synthesis);
+    }
+
+    [Fact]
+    public async Task Acp_agent_tool_calls_and_tokens_are_counted_and_its_error_reaches_the_a2a_caller()
+    {
+        var focus = await StageAsync();
+        await Host.CallToolAsync("focus_join", new
+        {
+            focusKey = focus, agentId = "acp-explorer",
+            driver = JsonSerializer.Serialize(new { providerId = "acp", instruction = "Look with tool:grep and tool:read" }),
+        });
+        var driver = await FinishedDriverAsync(focus, "acp-explorer");
+        Assert.Equal(2, driver.GetProperty("toolCallCount").GetInt32());
+        Assert.True(driver.GetProperty("tokensUsed").GetInt32() > 0);
+        Assert.Contains("Look with tool:grep and tool:read", driver.GetProperty("synthesis").GetString());
+
+        await using var bridge = await Bridge.RegisterAsync(Host, new { name = "acp", uid = "tests-a2a-acp", kind = "acp", skills = new[] { "tests-a2a-acp" } });
+        var task = await A2aAsync("tests-a2a-acp", "Build it, then fail: the build broke on step 3");
+        Assert.Equal("failed", task.GetProperty("state").GetString());
+        Assert.Equal("the build broke on step 3", AnswerText(task));
+    }
+
+    [Fact]
+    public async Task Runner_worker_completes_a_cursor_through_a_tcp_acp_agent()
+    {
+        var acp = AcpAgentStandIn.StartTcp(0);
+        try
+        {
+            var port = ((System.Net.IPEndPoint)acp.LocalEndpoint).Port;
+            await using var bridge = await Bridge.RegisterAsync(Host, new { name = "runner", uid = "tests-runner-acp", kind = "acp", acpHost = "127.0.0.1", acpPort = port });
+            var focus = await StageAsync();
+            // No provider here is called "remote", so the cursor is left to the runner worker.
+            await Host.CallToolAsync("focus_join", new
+            {
+                focusKey = focus, agentId = "tests-runner-acp",
+                driver = JsonSerializer.Serialize(new { providerId = "remote", instruction = "Sum up with tool:search" }),
+            });
+
+            var driver = await FinishedDriverAsync(focus, "tests-runner-acp");
+            Assert.Equal(1, driver.GetProperty("toolCallCount").GetInt32());
+            Assert.True(driver.GetProperty("tokensUsed").GetInt32() > 0);
+            Assert.EndsWith("called search: Sum up with tool:search", driver.GetProperty("synthesis").GetString());
+        }
+        finally
+        {
+            acp.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task Triage_takes_each_tier_from_the_model_and_lists_the_silent_one()
+    {
+        foreach (var summary in new[] { "Outage: the billing database is down", "PR 42 merged into main", "Health check passed on api-7" })
+        {
+            using var sent = await Host.Http.PostAsJsonAsync("/api/admin/heartbeat/simulate",
+                new { summary, source = "tests", entityKey = $"tests:{Guid.NewGuid():N}" });
+            sent.EnsureSuccessStatusCode();
+        }
+
+        // Without the model, keyed events at normal priority would all be notes of low urgency.
+        await Host.WaitForLogAsync("Triage: escalate | Outage: the billing database is down | high");
+        await Host.WaitForLogAsync("Triage: note | PR 42 merged into main | medium");
+        await Host.WaitForLogAsync("Triage: silent | Health check passed on api-7 | low");
+
+        await using var db = new SqliteConnection($"Data Source={Path.Combine(Host.Home, "valravan.db")};Mode=ReadOnly");
+        await db.OpenAsync();
+        await using var query = db.CreateCommand();
+        query.CommandText = "SELECT Reason FROM silent_events WHERE Summary = 'Health check passed on api-7'";
+        Assert.Equal("the event says \"health\"", await query.ExecuteScalarAsync());
+    }
+
+    [Fact]
+    public async Task Health_check_is_degraded_with_one_provider_down()
+    {
+        await using var host = await RunningHost.StartAsync(new Dictionary<string, string?>
+        {
+            ["AgentProviders:Claude:Enabled"] = "true",
+            ["AgentProviders:Claude:ApiKey"] = "stand-in",
+            ["AgentProviders:Claude:Endpoint"] = $"{fixture.StandIns}/anthropic",
+            ["AgentProviders:Acp:Enabled"] = "true",
+            ["AgentProviders:Acp:Command"] = Path.Combine(Path.GetTempPath(), "no-such-acp-agent"),
+        });
+
+        var health = await host.Http.GetFromJsonAsync<JsonElement>("/health");
+        var check = health.GetProperty("checks").EnumerateArray().Single(c => c.GetProperty("name").GetString() == "agent-providers");
+        Assert.Equal("Degraded", check.GetProperty("status").GetString());
+    }
+
+    private async Task<string> StageAsync()
+    {
+        var focus = $"tests-agents-{Guid.NewGuid():N}";
+        await Host.CallToolAsync("focus_stage", new { focusKey = focus, focusText = "Agent provider checks", agentId = "setter", tasks = """[{"description":"look"}]""" });
+        return focus;
+    }
+
+    /// <summary>Polls focus_status until the agent's cursor holds a synthesis or an error.</summary>
+    private async Task<JsonElement> FinishedDriverAsync(string focus, string agentId)
+    {
+        for (var i = 0; i < 120; i++)
+        {
+            var status = await Host.CallToolAsync("focus_status", new { focusKey = focus });
+            var driver = status.GetProperty("data").GetProperty("cursors").EnumerateArray()
+                .Single(c => c.GetProperty("agentId").GetString() == agentId).GetProperty("driver");
+            if (driver.GetProperty("error").ValueKind == JsonValueKind.String)
+                Assert.Fail($"{agentId}: {driver.GetProperty("error")}");
+            if (driver.GetProperty("synthesis").ValueKind == JsonValueKind.String) return driver;
+            await Task.Delay(500);
+        }
+        throw new TimeoutException($"{agentId} never finished on {focus}:\n{Host.Log}");
+    }
+
+    /// <summary>Sends message/send for the skill and polls tasks/get until the task leaves "working".</summary>
+    private async Task<JsonElement> A2aAsync(string skill, string text)
+    {
+        using var sent = await Host.Http.PostAsJsonAsync("/a2a", new
+        {
+            jsonrpc = "2.0", id = 1, method = "message/send",
+            @params = new { skillId = skill, message = new { role = "user", parts = new[] { new { type = "text", text } } } },
+        });
+        var id = (await sent.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("id").GetString();
+        for (var i = 0; i < 120; i++)
+        {
+            using var got = await Host.Http.PostAsJsonAsync("/a2a", new { jsonrpc = "2.0", id = 2, method = "tasks/get", @params = new { id } });
+            var status = (await got.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("status");
+            if (status.GetProperty("state").GetString() != "working") return status;
+            await Task.Delay(500);
+        }
+        throw new TimeoutException($"A2A task {id} never finished:\n{Host.Log}");
+    }
+
+    private static string? AnswerText(JsonElement status) =>
+        status.GetProperty("message").GetProperty("parts")[0].GetProperty("text").GetString();
+
+    /// <summary>A bridge connection on /ws/bridge holding one registered agent until disposed.</summary>
+    private sealed class Bridge(ClientWebSocket socket) : IAsyncDisposable
+    {
+        public static async Task<Bridge> RegisterAsync(RunningHost host, object agent)
+        {
+            var socket = new ClientWebSocket();
+            socket.Options.SetRequestHeader("Authorization", $"Bearer {RunningHost.Token}");
+            await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{host.Port}/ws/bridge"), default);
+            var since = DateTime.UtcNow;
+            var message = JsonSerializer.SerializeToUtf8Bytes(new { type = "register_agents", agents = new[] { agent } });
+            await socket.SendAsync(message, WebSocketMessageType.Text, true, default);
+            // Registered when the user's agent list shows it with a heartbeat from this connection.
+            var uid = JsonSerializer.SerializeToElement(agent).GetProperty("uid").GetString();
+            for (var i = 0; i < 60; i++)
+            {
+                var agents = await host.Http.GetFromJsonAsync<JsonElement>("/a2a/agents");
+                if (agents.GetProperty("agents").EnumerateArray().Any(a =>
+                        a.GetProperty("agentId").GetString() == uid && a.GetProperty("lastHeartbeat").GetDateTime() >= since))
+                    return new Bridge(socket);
+                await Task.Delay(250);
+            }
+            throw new TimeoutException($"agent {uid} was not registered:\n{host.Log}");
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            try { await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", default); }
+            catch (WebSocketException) { }
+            socket.Dispose();
+        }
+    }
+
+    public sealed class Fixture : IAsyncLifetime
+    {
+        private WebApplication _standIns = null!;
+        public string StandIns { get; private set; } = "";
+        public RunningHost Host { get; private set; } = null!;
+
+        public async Task InitializeAsync()
+        {
+            (_standIns, StandIns) = await StandInServer.StartAsync();
+            Host = await RunningHost.StartAsync(new Dictionary<string, string?>
+            {
+                ["AgentProviders:Claude:Enabled"] = "true",
+                ["AgentProviders:Claude:ApiKey"] = "stand-in",
+                ["AgentProviders:Claude:Endpoint"] = $"{StandIns}/anthropic",
+                ["AgentProviders:Acp:Enabled"] = "true",
+                ["AgentProviders:Acp:Command"] = "dotnet",
+                ["AgentProviders:Acp:Args:0"] = typeof(StandInServer).Assembly.Location,
+                ["AgentProviders:Acp:Args:1"] = "acp",
+                ["Workers:Heartbeat:Triage:Endpoint"] = $"{StandIns}/openai",
+                ["Workers:AgentRunner:IntervalSeconds"] = "1",
+            });
+        }
+
+        public async Task DisposeAsync()
+        {
+            await Host.DisposeAsync();
+            await _standIns.DisposeAsync();
+        }
+    }
+}
