@@ -107,11 +107,14 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
         await Host.WaitForLogAsync("Triage: note | PR 42 merged into main | medium");
         await Host.WaitForLogAsync("Triage: silent | Health check passed on api-7 | low");
 
+        // The decision is logged before it is acted on: wait for the silent row.
         await using var db = new SqliteConnection($"Data Source={Path.Combine(Host.Home, "valravan.db")};Mode=ReadOnly");
         await db.OpenAsync();
         await using var query = db.CreateCommand();
         query.CommandText = "SELECT Reason FROM silent_events WHERE Summary = 'Health check passed on api-7'";
-        Assert.Equal("the event says \"health\"", await query.ExecuteScalarAsync());
+        object? reason = null;
+        for (var i = 0; i < 20 && reason is null; i++, await Task.Delay(250)) reason = await query.ExecuteScalarAsync();
+        Assert.Equal("the event says \"health\"", reason);
     }
 
     [Fact]
@@ -129,6 +132,9 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
         var health = await host.Http.GetFromJsonAsync<JsonElement>("/health");
         var check = health.GetProperty("checks").EnumerateArray().Single(c => c.GetProperty("name").GetString() == "agent-providers");
         Assert.Equal("Degraded", check.GetProperty("status").GetString());
+        // "available/enabled agent providers available": the ACP provider is enabled and not available.
+        var counts = check.GetProperty("description").GetString()!.Split(' ')[0].Split('/').Select(int.Parse).ToArray();
+        Assert.True(counts[0] < counts[1], check.ToString());
     }
 
     private async Task<string> StageAsync()
