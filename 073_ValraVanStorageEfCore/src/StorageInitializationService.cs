@@ -55,7 +55,7 @@ public class StorageInitializationService : IHostedService
 
     /// <summary>
     /// Relational storage. On SQLite the migrations are applied; PostgreSQL keeps its
-    /// first-start creation path.
+    /// first-start creation path, then applies its migrations.
     /// </summary>
     private async Task InitializeRelationalAsync(IServiceProvider services, CancellationToken cancellationToken)
     {
@@ -178,6 +178,13 @@ CREATE INDEX IF NOT EXISTS idx_focus_snapshots_chain ON focus_snapshots(parent_s
                 {
                     await dbContext.Database.ExecuteSqlRawAsync(inboxPostgresColumns, cancellationToken).ConfigureAwait(false);
                 }
+            }
+
+            // The PostgreSQL migrations (the event sequence, legacy table drops) run on top of the
+            // created schema; each is idempotent SQL, so a schema made by EnsureCreated takes them.
+            if (dbContext.Database.ProviderName == NpgsqlProvider)
+            {
+                await dbContext.Database.MigrateAsync(cancellationToken).ConfigureAwait(false);
             }
 
             // The SQLite branch returns before this line, so it makes its own call above.

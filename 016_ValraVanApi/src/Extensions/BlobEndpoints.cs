@@ -19,6 +19,10 @@ public static class BlobEndpoints
     {
         // Mapping fails at startup rather than on the first request.
         ArgumentNullException.ThrowIfNull(app);
+        // Only the filesystem blob driver registers the store these endpoints serve; under any
+        // other driver (GFS3 hands out its own presigned URLs) there is nothing to map.
+        if (!app.ServiceProvider.GetRequiredService<IServiceProviderIsService>().IsService(typeof(FileSystemBlobStore)))
+            return;
 
         // GET — verified download. AllowAnonymous: the signature IS the authorisation, exactly
         // like S3 presigned URLs (no bearer to attach, and none is forwarded here).

@@ -84,7 +84,10 @@ public static class ApiHostComposition
 
             var secretProvider = new LocalSecretProvider(standaloneSecrets);
             StandaloneRedisPassword.Apply(builder.Configuration, secretProvider);
-            StandalonePostgresPassword.Apply(builder.Configuration, secretProvider);
+            // The per-install password belongs to the bundled server this host starts and owns;
+            // an outside PostgreSQL keeps the password its connection string names.
+            if (builder.Configuration.GetValue("Standalone:Postgres:Managed", false))
+                StandalonePostgresPassword.Apply(builder.Configuration, secretProvider);
             // Runs before the configuration sources and in-memory overrides below are added, so
             // these secrets land in configuration before any later code reads Redis, Postgres or
             // webhook settings.
@@ -229,8 +232,8 @@ public static class ApiHostComposition
             storageConfigure, ServiceLifetime.Scoped, ServiceLifetime.Singleton);
         // Singleton consumers (queue handlers, deferral dispatch) create contexts through the factory.
         builder.Services.AddDbContextFactory<WorkflowDbContext>(storageConfigure, ServiceLifetime.Singleton);
-        // The workflow migrations are PostgreSQL's; on SQLite the workflow tables come from the model.
-        if (useSqlite) builder.Services.AddHostedService<WorkflowSqliteSchema>();
+        // On PostgreSQL the workflow migrations are applied; on SQLite the workflow tables come from the model.
+        builder.Services.AddHostedService<WorkflowSchema>();
         builder.Services.AddProcessCore();
 
         // Installed plugins feed the system workflow definitions the seeder reconciles at startup.
@@ -484,15 +487,16 @@ public static class ApiHostComposition
                 unavailableReason: RateLimitDriver.WhyUnavailable(config.Configuration));
         });
 
+        // The loopback bearer the MCP host and the local access gate trust before resolving a
+        // tenant. Resolved only where one of those guards is on (SecurityPosture), in any profile.
+        builder.Services.AddSingleton<StandaloneMcpLoopbackAuthenticator>();
+
         if (isStandalone)
         {
             // Standalone tenant bootstrap: migrations first, then the seeder.
             builder.Services.AddHostedService<WorkspaceTenantMigration>();
             builder.Services.AddHostedService<UserIdentityMigration>();
             builder.Services.AddHostedService<StandaloneTenantSeeder>();
-
-            // The loopback bearer the MCP host trusts before resolving a tenant.
-            builder.Services.AddSingleton<StandaloneMcpLoopbackAuthenticator>();
 
             builder.Services.AddSingleton<StandalonePostgresSupervisor>();
             builder.Services.AddSingleton<StandaloneRedisSupervisor>();

@@ -8,17 +8,21 @@ using ValraVan.Workflow.Infrastructure.Postgres;
 namespace ValraVan.ApiHost;
 
 /// <summary>
-/// Creates the workflow tables in the SQLite database of the standalone profile. The workflow
-/// store's migrations are written for PostgreSQL, so on SQLite its schema comes from its model:
-/// each table the model has and the file lacks is created, with its indexes; existing tables are
-/// left as they are.
+/// Brings the workflow tables to the current model at start. On PostgreSQL the workflow store's
+/// migrations (093, from <c>InitialWorkflowSchema</c> on) are applied. They are written for
+/// PostgreSQL, so on SQLite the schema comes from the model: each table the model has and the
+/// file lacks is created, with its indexes; existing tables are left as they are.
 /// </summary>
-public sealed class WorkflowSqliteSchema(IDbContextFactory<WorkflowDbContext> contexts, ILogger<WorkflowSqliteSchema> logger) : IHostedService
+public sealed class WorkflowSchema(IDbContextFactory<WorkflowDbContext> contexts, ILogger<WorkflowSchema> logger) : IHostedService
 {
     public async Task StartAsync(CancellationToken cancellationToken)
     {
         await using var db = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        if (!db.Database.IsSqlite()) return;
+        if (!db.Database.IsSqlite())
+        {
+            await db.Database.MigrateAsync(cancellationToken).ConfigureAwait(false);
+            return;
+        }
 
         var existing = await db.Database
             .SqlQuery<string>($"SELECT name AS Value FROM sqlite_master WHERE type = 'table'")

@@ -1,0 +1,180 @@
+// Stand-in for Keycloak, the sign-in service 032 (ValraVan.Identity.Keycloak) and the host's JWT
+// bearer handler talk to. A plain stand-in that lets the code run, not the real server: realms and
+// users live in memory; each start makes a new RSA key, so its tokens outlive neither it nor a restart.
+// - GET  /realms/{realm}/.well-known/openid-configuration  → issuer, jwks_uri, token_endpoint
+// - GET  /realms/{realm}/protocol/openid-connect/certs     → the RSA signing key as a JWK set
+// - POST /realms/{realm}/protocol/openid-connect/token     → password grant: an RS256 access token with
+//   iss, sub, aud (client_id and StandIns:Keycloak:Audience, default valravan-api), exp, iat, azp,
+//   preferred_username, email, tenant_id (the user's tenant_id attribute) and realm_access.roles
+// - Admin API, with a bearer token of the master realm:
+//   POST /admin/realms/{realm}/users {username, email, enabled, attributes, credentials:[{value}], realmRoles}
+//   GET  /admin/realms/{realm}/users?username=&exact=, GET /admin/realms/{realm}/users/{id}
+//   GET  /admin/realms/{realm}/users/{id}/role-mappings/realm/composite → [{"name":…}]
+// The master realm starts with one user, StandIns:Keycloak:AdminUser / AdminPassword (admin / admin).
+// Settings: Identity:Provider=keycloak, Keycloak:Authority=http://127.0.0.1:{port}/keycloak/realms/{realm},
+// Keycloak:Audience=valravan-api, Keycloak:AllowHttpMetadata=true, Keycloak:AdminUser / AdminPassword.
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace ValraVan.StandIns;
+
+public static class KeycloakStandIn
+{
+    private const int Lifetime = 300;
+
+    private sealed record User(string Id, string Username, string? Email, string? Password, bool Enabled,
+        JsonObject Attributes, string[] Roles);
+
+    public static void MapKeycloak(this WebApplication app)
+    {
+        var rsa = RSA.Create(2048);
+        var kid = Guid.NewGuid().ToString("N");
+        var audience = app.Configuration["StandIns:Keycloak:Audience"] ?? "valravan-api";
+        var realms = new ConcurrentDictionary<string, ConcurrentDictionary<string, User>>();
+        ConcurrentDictionary<string, User> Users(string realm) => realms.GetOrAdd(realm, _ => new());
+        var admin = new User(Guid.NewGuid().ToString(), app.Configuration["StandIns:Keycloak:AdminUser"] ?? "admin", null,
+            app.Configuration["StandIns:Keycloak:AdminPassword"] ?? "admin", true, [], ["admin"]);
+        Users("master")[admin.Id] = admin;
+
+        var group = app.MapGroup("/keycloak");
+        string Issuer(HttpRequest request, string realm) =>
+            $"{request.Scheme}://{request.Host}{request.PathBase}/keycloak/realms/{realm}";
+
+        group.MapGet("/realms/{realm}/.well-known/openid-configuration", (string realm, HttpRequest request) =>
+        {
+            var issuer = Issuer(request, realm);
+            return Results.Json(new Dictionary<string, object>
+            {
+                ["issuer"] = issuer,
+                ["authorization_endpoint"] = $"{issuer}/protocol/openid-connect/auth",
+                ["token_endpoint"] = $"{issuer}/protocol/openid-connect/token",
+                ["jwks_uri"] = $"{issuer}/protocol/openid-connect/certs",
+                ["grant_types_supported"] = new[] { "password" },
+                ["response_types_supported"] = new[] { "code" },
+                ["subject_types_supported"] = new[] { "public" },
+                ["id_token_signing_alg_values_supported"] = new[] { "RS256" },
+            });
+        });
+
+        group.MapGet("/realms/{realm}/protocol/openid-connect/certs", () =>
+        {
+            var key = rsa.ExportParameters(false);
+            return Results.Json(new
+            {
+                keys = new[] { new { kid, kty = "RSA", alg = "RS256", use = "sig", n = B64(key.Modulus!), e = B64(key.Exponent!) } },
+            });
+        });
+
+        group.MapPost("/realms/{realm}/protocol/openid-connect/token", async (string realm, HttpRequest request) =>
+        {
+            var form = await request.ReadFormAsync();
+            if (form["grant_type"] != "password")
+                return Results.Json(new { error = "unsupported_grant_type" }, statusCode: 400);
+            var user = Users(realm).Values.FirstOrDefault(u =>
+                string.Equals(u.Username, form["username"], StringComparison.OrdinalIgnoreCase));
+            if (user is null || !user.Enabled || user.Password is null || user.Password != form["password"])
+                return Results.Json(new { error = "invalid_grant", error_description = "Invalid user credentials" }, statusCode: 401);
+
+            var clientId = (string?)form["client_id"] ?? "";
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var claims = new JsonObject
+            {
+                ["iss"] = Issuer(request, realm),
+                ["sub"] = user.Id,
+                ["aud"] = new JsonArray(new[] { clientId, audience }.Where(a => a.Length > 0).Distinct().Select(a => (JsonNode)a!).ToArray()),
+                ["exp"] = now + Lifetime,
+                ["iat"] = now,
+                ["azp"] = clientId,
+                ["preferred_username"] = user.Username,
+                ["realm_access"] = new JsonObject { ["roles"] = new JsonArray(user.Roles.Select(r => (JsonNode)r!).ToArray()) },
+            };
+            if (user.Email is not null) claims["email"] = user.Email;
+            if (user.Attributes["tenant_id"] is JsonArray { Count: > 0 } tenant) claims["tenant_id"] = tenant[0]!.DeepClone();
+            return Results.Json(new { access_token = Sign(rsa, kid, claims), expires_in = Lifetime, token_type = "Bearer" });
+        });
+
+        var adminApi = group.MapGroup("/admin/realms/{realm}").AddEndpointFilter(async (context, next) =>
+        {
+            var request = context.HttpContext.Request;
+            var header = request.Headers.Authorization.ToString();
+            var claims = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? Verify(rsa, header[7..]) : null;
+            return claims is not null && (string?)claims["iss"] == Issuer(request, "master")
+                ? await next(context)
+                : Results.Json(new { error = "HTTP 401 Unauthorized" }, statusCode: 401);
+        });
+
+        adminApi.MapPost("/users", async (string realm, HttpRequest request) =>
+        {
+            if (await JsonNode.ParseAsync(request.Body) is not JsonObject body || (string?)body["username"] is not { Length: > 0 } username)
+                return Results.Json(new { errorMessage = "username is required" }, statusCode: 400);
+            var users = Users(realm);
+            if (users.Values.Any(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase)))
+                return Results.Json(new { errorMessage = "User exists with same username" }, statusCode: 409);
+            var user = new User(Guid.NewGuid().ToString(), username.ToLowerInvariant(), (string?)body["email"],
+                body["credentials"] is JsonArray { Count: > 0 } credentials ? (string?)credentials[0]!["value"] : null,
+                (bool?)body["enabled"] ?? false,
+                body["attributes"] is JsonObject attributes ? (JsonObject)attributes.DeepClone() : [],
+                body["realmRoles"] is JsonArray roles ? roles.Select(r => (string)r!).ToArray() : []);
+            users[user.Id] = user;
+            return Results.Created($"{request.Scheme}://{request.Host}{request.PathBase}{request.Path}/{user.Id}", null);
+        });
+
+        adminApi.MapGet("/users", (string realm, string? username, bool? exact, int? max) =>
+            Results.Json(Users(realm).Values
+                .Where(u => username is null || (exact == true
+                    ? string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase)
+                    : u.Username.Contains(username, StringComparison.OrdinalIgnoreCase)))
+                .Take(max ?? 100).Select(Representation)));
+
+        adminApi.MapGet("/users/{id}", (string realm, string id) =>
+            Users(realm).TryGetValue(id, out var user) ? Results.Json(Representation(user)) : UserNotFound());
+
+        adminApi.MapGet("/users/{id}/role-mappings/realm/composite", (string realm, string id) =>
+            Users(realm).TryGetValue(id, out var user)
+                ? Results.Json(user.Roles.Select(r => new { name = r, composite = false, clientRole = false }))
+                : UserNotFound());
+    }
+
+    private static IResult UserNotFound() => Results.Json(new { error = "User not found" }, statusCode: 404);
+
+    private static JsonObject Representation(User user) => new()
+    {
+        ["id"] = user.Id,
+        ["username"] = user.Username,
+        ["email"] = user.Email,
+        ["enabled"] = user.Enabled,
+        ["attributes"] = user.Attributes.DeepClone(),
+    };
+
+    private static string B64(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    private static byte[] FromB64(string text) =>
+        Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/').PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
+
+    private static string Sign(RSA rsa, string kid, JsonObject claims)
+    {
+        var input = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "RS256", typ = "JWT", kid })) + "."
+                    + B64(Encoding.UTF8.GetBytes(claims.ToJsonString()));
+        var signature = rsa.SignData(Encoding.ASCII.GetBytes(input), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        return input + "." + B64(signature);
+    }
+
+    /// <summary>The claims of a token this stand-in signed and that has not expired, else null.</summary>
+    private static JsonObject? Verify(RSA rsa, string token)
+    {
+        var parts = token.Split('.');
+        try
+        {
+            if (parts.Length != 3 || !rsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), FromB64(parts[2]),
+                    HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                return null;
+            var claims = JsonNode.Parse(FromB64(parts[1])) as JsonObject;
+            return (long?)claims?["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? claims : null;
+        }
+        catch (FormatException) { return null; }
+        catch (JsonException) { return null; }
+    }
+}
