@@ -1,0 +1,204 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Npgsql;
+using ValraVan.StandIns;
+
+namespace ValraVan.Tests.Api;
+
+/// <summary>A PostgreSQL database of its own for one host, dropped afterwards.</summary>
+public sealed class HostDatabase : IAsyncDisposable
+{
+    private static readonly string Server =
+        Environment.GetEnvironmentVariable("VALRAVAN_TEST_POSTGRES")
+        ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres";
+
+    private HostDatabase(string name) =>
+        ConnectionString = new NpgsqlConnectionStringBuilder(Server) { Database = name, Pooling = false }.ConnectionString;
+
+    public string ConnectionString { get; }
+
+    public static async Task<HostDatabase> CreateAsync()
+    {
+        var db = new HostDatabase($"i19a_host_{Guid.NewGuid():N}");
+        await AdminAsync($"CREATE DATABASE \"{new NpgsqlConnectionStringBuilder(db.ConnectionString).Database}\"");
+        return db;
+    }
+
+    public async Task<long> CountAsync(string sql, params object[] values)
+    {
+        await using var connection = new NpgsqlConnection(ConnectionString);
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand(sql, connection);
+        foreach (var value in values) command.Parameters.Add(new NpgsqlParameter { Value = value });
+        return Convert.ToInt64(await command.ExecuteScalarAsync());
+    }
+
+    public async ValueTask DisposeAsync() =>
+        await AdminAsync($"DROP DATABASE IF EXISTS \"{new NpgsqlConnectionStringBuilder(ConnectionString).Database}\" WITH (FORCE)");
+
+    private static async Task AdminAsync(string sql)
+    {
+        await using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(Server) { Database = "postgres" }.ConnectionString);
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand(sql, connection);
+        await command.ExecuteNonQueryAsync();
+    }
+}
+
+/// <summary>
+/// The host on its other storage and profile: PostgreSQL storage in the Standalone profile, and the
+/// Server profile (PostgreSQL, the Vault stand-in for secrets, the default GFS3 blob driver) with the
+/// Keycloak stand-in or a single principal.
+/// </summary>
+public sealed class ProfileHostTests
+{
+    [Fact]
+    public async Task Standalone_host_on_PostgreSQL_round_trips_an_experience_appends_events_and_seeds_the_workflow_tables()
+    {
+        await using var db = await HostDatabase.CreateAsync();
+        await using var host = await RunningHost.StartAsync(new Dictionary<string, string?>
+        {
+            ["Storage:Provider"] = "Postgres",
+            ["ConnectionStrings:Postgres"] = db.ConnectionString,
+            ["Vectors:Driver"] = "sqlite",
+        });
+
+        Assert.Equal("PostgreSQL round trip", await ExperienceRoundTripAsync(host.Http, "PostgreSQL round trip"));
+
+        // Staging a focus appends its events, numbered by the Events_Sequence_seq of the 074 migrations.
+        var staged = await host.CallToolAsync("focus_stage", new
+        {
+            focusKey = "pg-focus", focusText = "events on PostgreSQL", agentId = "agent-1", tasks = """[{"description":"t1"}]""",
+        });
+        Assert.True(staged.GetProperty("success").GetBoolean(), staged.ToString());
+        Assert.True(await db.CountAsync("""SELECT count(*) FROM "Events" WHERE "AggregateId" = $1""", "pg-focus") >= 1);
+
+        // The 093 workflow migrations ran: the seeder wrote the system workflow definitions.
+        Assert.True(await db.CountAsync("SELECT count(*) FROM process_definition") > 0);
+        Assert.Equal(0, await db.CountAsync("SELECT count(*) FROM workflow_instance"));
+    }
+
+    [Fact]
+    public async Task Server_profile_with_Keycloak_takes_a_stand_in_token_and_refuses_none_or_a_tampered_one()
+    {
+        var (standIns, url) = await StandInServer.StartAsync();
+        await using var _ = standIns;
+        await using var db = await HostDatabase.CreateAsync();
+        var token = await KeycloakUserTokenAsync(url);
+        var home = Directory.CreateTempSubdirectory("valravan-host-").FullName;
+        var settings = ServerSettings(home, url, db);
+        settings["Identity:Provider"] = "keycloak";
+        settings["Keycloak:Authority"] = $"{url}/keycloak/realms/valravan";
+        settings["Keycloak:Audience"] = "valravan-api";
+        settings["Keycloak:AllowHttpMetadata"] = "true";
+        settings["Keycloak:AdminUser"] = "admin";
+        settings["Keycloak:AdminPassword"] = "admin";
+        await using var host = await RunningHost.StartAsync(home, settings);
+        using var http = new HttpClient { BaseAddress = new Uri(host.BaseUrl) };
+
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        Assert.Equal("Keycloak round trip", await ExperienceRoundTripAsync(http, "Keycloak round trip"));
+
+        http.DefaultRequestHeaders.Authorization = null;
+        using (var none = await http.GetAsync("/api/experiences/any"))
+            Assert.Equal(HttpStatusCode.Unauthorized, none.StatusCode);
+
+        // The same token with another tenant written into its payload no longer matches its signature.
+        var parts = token.Split('.');
+        var payload = Encoding.UTF8.GetString(Base64Url(parts[1])).Replace("\"acme\"", "\"other\"");
+        parts[1] = Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", string.Join('.', parts));
+        using (var tampered = await http.GetAsync("/api/experiences/any"))
+            Assert.Equal(HttpStatusCode.Unauthorized, tampered.StatusCode);
+    }
+
+    [Fact]
+    public async Task Server_profile_with_a_single_principal_starts_and_serves_the_loopback_token()
+    {
+        var (standIns, url) = await StandInServer.StartAsync();
+        await using var _ = standIns;
+        await using var db = await HostDatabase.CreateAsync();
+        var home = Directory.CreateTempSubdirectory("valravan-host-").FullName;
+        var settings = ServerSettings(home, url, db);
+        settings["Identity:Provider"] = "singleprincipal";
+        await using var host = await RunningHost.StartAsync(home, settings);
+
+        Assert.Equal("Single principal", await ExperienceRoundTripAsync(host.Http, "Single principal"));
+        using (var anonymous = new HttpClient { BaseAddress = new Uri(host.BaseUrl) })
+        using (var refused = await anonymous.GetAsync("/api/experiences/any"))
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+        var tools = await host.McpAsync("tools/list");
+        Assert.Contains(tools.GetProperty("tools").EnumerateArray(), t => t.GetProperty("name").GetString() == "help");
+    }
+
+    /// <summary>
+    /// The Server profile on PostgreSQL with secrets in the Vault stand-in. Blobs stay on the profile's
+    /// GFS3 default, pointed at the stand-ins' address: nothing calls it while these tests run.
+    /// </summary>
+    private static Dictionary<string, string?> ServerSettings(string home, string standIns, HostDatabase db) => new()
+    {
+        ["Hosting:Profile"] = "Server",
+        ["Security:Bind"] = "loopback",
+        ["Storage:Provider"] = "Postgres",
+        ["ConnectionStrings:Postgres"] = db.ConnectionString,
+        ["Vault:Address"] = standIns,
+        ["Vault:Token"] = "test-root-token",
+        ["Vault:RequireHttps"] = "false",
+        ["Workers:RunInProcess"] = "true",
+        ["Messaging:Transport"] = "inprocess",
+        ["DistributedLocks:Driver"] = "inprocess",
+        ["RateLimiting:Driver"] = "inprocess",
+        ["Vectors:Driver"] = "sqlite",
+        ["ConnectionStrings:Sqlite"] = $"Data Source={Path.Combine(home, "vectors.db")}",
+        ["GFS3:Endpoint"] = new Uri(standIns).Authority,
+        ["GFS3:UseSSL"] = "false",
+    };
+
+    /// <summary>Creates user alice (tenant acme) through the stand-in's admin API and signs her in.</summary>
+    private static async Task<string> KeycloakUserTokenAsync(string standIns)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(standIns) };
+        async Task<string> TokenAsync(string realm, string client, string user, string password)
+        {
+            using var response = await http.PostAsync($"/keycloak/realms/{realm}/protocol/openid-connect/token",
+                new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["grant_type"] = "password", ["client_id"] = client, ["username"] = user, ["password"] = password,
+                }));
+            response.EnsureSuccessStatusCode();
+            return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("access_token").GetString()!;
+        }
+
+        using var create = new HttpRequestMessage(HttpMethod.Post, "/keycloak/admin/realms/valravan/users")
+        {
+            Content = JsonContent.Create(new
+            {
+                username = "alice", email = "alice@example.org", enabled = true,
+                attributes = new { tenant_id = new[] { "acme" } },
+                credentials = new[] { new { type = "password", value = "alice-pw" } },
+                realmRoles = new[] { "user" },
+            }),
+        };
+        create.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await TokenAsync("master", "admin-cli", "admin", "admin"));
+        using (var created = await http.SendAsync(create))
+            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        return await TokenAsync("valravan", "valravan-web", "alice", "alice-pw");
+    }
+
+    private static async Task<string?> ExperienceRoundTripAsync(HttpClient http, string title)
+    {
+        using var created = await http.PostAsJsonAsync("/api/experiences", new
+        {
+            category = "testing", title, description = "d", problem = "p", solution = "s", outcome = "o", createdBy = "api-test",
+        });
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+        return (await http.GetFromJsonAsync<JsonElement>($"/api/experiences/{id}")).GetProperty("title").GetString();
+    }
+
+    private static byte[] Base64Url(string text) =>
+        Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/').PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
+}
