@@ -21,6 +21,8 @@ public static class StandInServer
         app.MapGet("/", () => "ValraVan stand-ins");
         app.MapAnthropic();
         app.MapOpenAIChat();
+        app.MapVault();
+        app.MapKeycloak();
         return app;
     }
 
