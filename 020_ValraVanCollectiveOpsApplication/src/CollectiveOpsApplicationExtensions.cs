@@ -12,8 +12,9 @@ public static class CollectiveOpsApplicationExtensions
 {
     public static IServiceCollection AddCollectiveOps(this IServiceCollection services)
     {
-        // Always added, so calling this twice registers the driver registry twice.
-        services.AddSingleton<ICollectiveActionDriverRegistry, CollectiveActionDriverRegistry>();
+        // Always added, so calling this twice registers the driver registry twice. Scoped, like the
+        // drivers it holds (the lifecycle driver reads the scoped scheme store).
+        services.AddScoped<ICollectiveActionDriverRegistry, CollectiveActionDriverRegistry>();
 
         // Read-side projection — in-memory for now (tests / minimal host); swap a DB-backed
         // ICollectiveOpReadStore when added.

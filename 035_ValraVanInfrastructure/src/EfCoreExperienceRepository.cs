@@ -1,3 +1,4 @@
+using Dispatch;
 using ValraVan.Domain.Aggregates;
 using ValraVan.Domain.Repositories;
 using ValraVan.SharedKernel;
@@ -8,18 +9,19 @@ namespace ValraVan.Infrastructure.Repositories;
 
 /// <summary>
 /// <see cref="IExperienceRepository"/> over the <c>experiences</c> table; each call uses its own
-/// short-lived context. Soft-deleted rows are not returned.
+/// short-lived context. Soft-deleted rows are not returned. With a publisher, a write goes through
+/// the request's scoped context instead, together with the outbox rows of the aggregate's events.
 /// </summary>
-public class EfCoreExperienceRepository(IDbContextFactory<ValraVanDbContext> factory) : IExperienceRepository
+public class EfCoreExperienceRepository(
+    IDbContextFactory<ValraVanDbContext> factory, IPublisher? publisher = null, ValraVanDbContext? scopedContext = null)
+    : IExperienceRepository
 {
-    public async Task<Experience> SaveAsync(Experience entity, CancellationToken cancellationToken = default)
-    {
-        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        var exists = await db.Experiences.AnyAsync(e => e.Id == entity.Id, cancellationToken).ConfigureAwait(false);
-        if (exists) db.Experiences.Update(entity); else db.Experiences.Add(entity);
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-        return entity;
-    }
+    public Task<Experience> SaveAsync(Experience entity, CancellationToken cancellationToken = default)
+        => WriteAsync(entity, async db =>
+        {
+            var exists = await db.Experiences.AnyAsync(e => e.Id == entity.Id, cancellationToken).ConfigureAwait(false);
+            if (exists) db.Experiences.Update(entity); else db.Experiences.Add(entity);
+        }, cancellationToken);
 
     public async Task<Experience> GetByIdAsync(string id, CancellationToken cancellationToken = default)
     {
@@ -27,11 +29,31 @@ public class EfCoreExperienceRepository(IDbContextFactory<ValraVanDbContext> fac
         return (await Live(db).FirstOrDefaultAsync(e => e.Id == id, cancellationToken).ConfigureAwait(false))!;
     }
 
-    public async Task<Experience> UpdateAsync(Experience entity, CancellationToken cancellationToken = default)
+    public Task<Experience> UpdateAsync(Experience entity, CancellationToken cancellationToken = default)
+        => WriteAsync(entity, db =>
+        {
+            db.Experiences.Update(entity);
+            return Task.CompletedTask;
+        }, cancellationToken);
+
+    /// <summary>
+    /// Stages the row, publishes the aggregate's uncommitted events (the outbox gateway stages their
+    /// rows on the scoped context, as <see cref="EventSourcedFocusRepository"/> does) and saves both
+    /// in one <c>SaveChanges</c>; the row is detached afterwards, so the request can load it again.
+    /// </summary>
+    private async Task<Experience> WriteAsync(Experience entity, Func<ValraVanDbContext, Task> stage, CancellationToken ct)
     {
-        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        db.Experiences.Update(entity);
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        var staging = publisher is not null && scopedContext is not null;
+        await using var owned = staging ? null : await factory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        var db = owned ?? scopedContext!;
+        await stage(db).ConfigureAwait(false);
+        if (staging)
+            foreach (var evt in entity.GetUncommittedEvents().ToList())
+                // dynamic binds the publish to the event's runtime type, which the routing keys on.
+                await publisher!.PublishAsync((dynamic)evt, ct);
+        await db.SaveChangesAsync(ct).ConfigureAwait(false);
+        if (staging) db.Entry(entity).State = EntityState.Detached;
+        entity.ClearUncommittedEvents();
         return entity;
     }
 

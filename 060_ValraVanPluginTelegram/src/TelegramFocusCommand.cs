@@ -3,6 +3,7 @@ using ValraVan.Application.Abstractions;
 using ValraVan.Application.Abstractions.Focus;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.SharedKernel;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace ValraVan.Plugin.Telegram;
@@ -26,7 +27,9 @@ public sealed class TelegramFocusCommand
     private readonly IChannelFocusPin _pin;
     private readonly IFocusRegistry _registry;
     private readonly IFocusCursorStore _cursors;
-    private readonly IFocusCommitCoordinator _commits;
+    // The coordinator works on the request's database context, so each commit resolves it in a
+    // scope of its own; this command is a singleton, like the webhook handler that holds it.
+    private readonly IServiceScopeFactory _scopes;
     private readonly ILogger<TelegramFocusCommand> _log;
 
     private const string Verb = "/focus";
@@ -40,13 +43,13 @@ public sealed class TelegramFocusCommand
         IChannelFocusPin pin,
         IFocusRegistry registry,
         IFocusCursorStore cursors,
-        IFocusCommitCoordinator commits,
+        IServiceScopeFactory scopes,
         ILogger<TelegramFocusCommand> logger)
     {
         _pin = pin;
         _registry = registry;
         _cursors = cursors;
-        _commits = commits;
+        _scopes = scopes;
         _log = logger;
     }
 
@@ -190,7 +193,8 @@ public sealed class TelegramFocusCommand
         try
         {
             // With no user id, the request is attributed to "telegram".
-            result = await _commits.CommitAsync(
+            await using var commitScope = _scopes.CreateAsyncScope();
+            result = await commitScope.ServiceProvider.GetRequiredService<IFocusCommitCoordinator>().CommitAsync(
                 slug, new FocusCommitRequest(scope.UserId ?? "telegram"), ct)
                 .ConfigureAwait(false);
         }

@@ -5,6 +5,7 @@ using ValraVan.Application.Abstractions.Heartbeat;
 using ValraVan.Application.Abstractions.Inbox;
 using ValraVan.Plugin.Abstractions;
 using StackExchange.Redis;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace ValraVan.Plugin.Telegram;
@@ -30,7 +31,9 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
     private readonly ITelegramRuntimeConfig _runtime;
     private readonly ITelegramClient _client;
     private readonly IBridgeGateway _bridge;
-    private readonly IInboxService _inbox;
+    // The inbox service is scoped (it publishes through the scoped publisher), and this channel is a
+    // singleton, so each use of it runs in a scope of its own.
+    private readonly IServiceScopeFactory _scopes;
     private readonly IUserBridgePinStore _pinStore;
     private readonly IAgentRegistry _agents;
     private readonly IDatabase _redis;
@@ -38,17 +41,23 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
     private readonly ILogger<TelegramHeartbeatChannel> _logger;
 
     public TelegramHeartbeatChannel(ITelegramBindingStore bindings, ITelegramRuntimeConfig runtime,
-        ITelegramClient client, IBridgeGateway bridge, IInboxService inbox,
+        ITelegramClient client, IBridgeGateway bridge, IServiceScopeFactory scopes,
         IUserBridgePinStore pinStore, IAgentRegistry agents,
         IConnectionMultiplexer redis,
         IChannelFocusResolver channelFocus, ILogger<TelegramHeartbeatChannel> logger)
     {
         _bindings = bindings; _runtime = runtime; _client = client;
-        _bridge = bridge; _inbox = inbox;
+        _bridge = bridge; _scopes = scopes;
         _pinStore = pinStore; _agents = agents;
         _redis = redis.GetDatabase();
         _channelFocus = channelFocus;
         _logger = logger;
+    }
+
+    private async Task<T> Inbox<T>(Func<IInboxService, Task<T>> use)
+    {
+        await using var scope = _scopes.CreateAsyncScope();
+        return await use(scope.ServiceProvider.GetRequiredService<IInboxService>());
     }
 
     /// <summary>
@@ -145,7 +154,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
         // Scope comes from the binding, not the callback, so a tapped id only resolves against the
         // binding's own user and tenant.
         var scope = new ScopeContext { TenantId = binding.TenantId, UserId = binding.UserId };
-        var item = await _inbox.GetByIdAsync(scope, itemId, ct);
+        var item = await Inbox(i => i.GetByIdAsync(scope, itemId, ct));
         // A stale button (item already resolved or deferred out of view) lands here rather than
         // failing.
         if (item is null)
@@ -182,8 +191,8 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
         TelegramBinding binding, long chatId, CancellationToken ct)
     {
         // item.Id is a string here; Guid.Parse throws if it is not a Guid.
-        var result = await _inbox.ResolveAsync(scope, Guid.Parse(item.Id),
-            new ResolveRequest { Resolution = "completed", Notes = "Completed from Telegram" }, ct);
+        var result = await Inbox(i => i.ResolveAsync(scope, Guid.Parse(item.Id),
+            new ResolveRequest { Resolution = "completed", Notes = "Completed from Telegram" }, ct));
         var reply = result.Success ? "✅ Marked complete." : $"Couldn't complete: {result.Error}";
         await SendPlainAsync(binding, chatId, reply, ct);
     }
@@ -229,8 +238,8 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
             // A user-confirmed run counts as actioned; resolving here removes the item from the active list.
             try
             {
-                await _inbox.ResolveAsync(scope, Guid.Parse(item.Id),
-                    new ResolveRequest { Resolution = "completed", Notes = "Auto-completed via Telegram Run → " + pinned.Name }, ct);
+                await Inbox(i => i.ResolveAsync(scope, Guid.Parse(item.Id),
+                    new ResolveRequest { Resolution = "completed", Notes = "Auto-completed via Telegram Run → " + pinned.Name }, ct));
             }
             catch (Exception ex)
             {
@@ -247,7 +256,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
     private async Task HandleDeferAsync(InboxItem item, ScopeContext scope,
         TelegramBinding binding, long chatId, CancellationToken ct)
     {
-        var result = await _inbox.DeferAsync(scope, Guid.Parse(item.Id), "Deferred from Telegram", ct);
+        var result = await Inbox(i => i.DeferAsync(scope, Guid.Parse(item.Id), "Deferred from Telegram", ct));
         var reply = result.Success ? "⏸ Deferred — hidden from your active list." : $"Couldn't defer: {result.Error}";
         await SendPlainAsync(binding, chatId, reply, ct);
     }
@@ -348,7 +357,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
     {
         var scope = new ScopeContext { TenantId = binding.TenantId, UserId = binding.UserId };
         // Only deferred items; the outstanding snapshot passes a null filter instead.
-        var items = await _inbox.ListAsync(scope, new InboxFilter { Status = "deferred" }, ct);
+        var items = await Inbox(i => i.ListAsync(scope, new InboxFilter { Status = "deferred" }, ct));
         var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, email: "", ct);
         if (!cfg.IsConfigured) return;
         if (items.Count == 0)
@@ -392,7 +401,7 @@ public sealed class TelegramHeartbeatChannel : IUserActionPrompter, IUserAgentDi
     public async Task SendOutstandingSnapshotAsync(TelegramBinding binding, long chatId, CancellationToken ct)
     {
         var scope = new ScopeContext { TenantId = binding.TenantId, UserId = binding.UserId };
-        var items = await _inbox.ListAsync(scope, null, ct);
+        var items = await Inbox(i => i.ListAsync(scope, null, ct));
         var cfg = await _runtime.GetForUserAsync(binding.UserId, binding.TenantId, email: "", ct);
         if (!cfg.IsConfigured) return;
         if (items.Count == 0)

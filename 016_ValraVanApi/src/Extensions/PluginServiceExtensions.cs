@@ -177,6 +177,9 @@ public static class PluginServiceExtensions
 
         // Google Drive plugin — conditional on feature flag.
         var gdriveEnabled = builder.Configuration.GetValue<bool>("Plugins:GoogleDrive:Enabled");
+        // The mediator registers the plugin's command handlers whether or not it is on, so the client
+        // factory they take is registered always (scope validation builds every handler).
+        builder.Services.AddTransient<GDriveClientFactory>();
         // GetValue<bool> yields false when the key is missing, so Google Drive is opt-in.
         if (gdriveEnabled)
         {
@@ -195,7 +198,6 @@ public static class PluginServiceExtensions
                 return pluginSp.GetRequiredService<GoogleDrivePlugin>();
             });
 
-            builder.Services.AddTransient<GDriveClientFactory>();
             Log.Information("Google Drive plugin registered");
         }
 
@@ -214,6 +216,8 @@ public static class PluginServiceExtensions
         var mailEnabled = builder.Configuration.GetValue<bool>("Plugins:Mail:Enabled");
         // When the flag is off, none of the mail services are registered: the plugin, inbox
         // fetcher, poller, OAuth projector and approval notifier.
+        // As for Google Drive, the handlers' client factory is registered whether or not mail is on.
+        builder.Services.AddTransient<Plugin.Mail.Handlers.MailClientFactory>();
         if (mailEnabled)
         {
             builder.Services.Configure<MailPluginOptions>(
@@ -225,7 +229,6 @@ public static class PluginServiceExtensions
                 var logger = sp.GetRequiredService<ILogger<MailPlugin>>();
                 return new MailPlugin(http, options, logger);
             });
-            builder.Services.AddTransient<Plugin.Mail.Handlers.MailClientFactory>();
             builder.Services.AddSingleton<ValraVan.Plugin.Abstractions.OAuth.IPluginOAuthCredentialProjector,
                 Plugin.Mail.OAuth.MailOAuthCredentialProjector>();
             // Mail inbox source.

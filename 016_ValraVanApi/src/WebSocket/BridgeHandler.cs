@@ -84,7 +84,6 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         IGateway<FocusRealtimeEvent> realtimeGateway,
         IInferenceEventBatcher inferenceEventBatcher,
         IBridgeFocusMappingStore mappingStore,
-        IPublisher publisher,
         IAgentCreditLedger? creditLedger = null)
     {
         _logger = logger;
@@ -94,7 +93,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         _agentHandler = new BridgeAgentHandler(agentRegistry, creditLedger, logger);
         _focusHandler = new BridgeFocusHandler(serviceProvider, agentRegistry, mappingStore, logger);
         _inferenceHandler = new BridgeInferenceHandler(
-            serviceProvider, realtimeGateway, inferenceEventBatcher, _focusHandler, _agentHandler, publisher, logger);
+            serviceProvider, realtimeGateway, inferenceEventBatcher, _focusHandler, _agentHandler, logger);
         _provisioner = new BridgeProvisioner(logger, serviceProvider);
 
         // Periodically evict bridges that have stopped sending heartbeats.

@@ -18,7 +18,6 @@ internal sealed class BridgeInferenceHandler
     private readonly IInferenceEventBatcher _batcher;
     private readonly BridgeFocusHandler _focusHandler;
     private readonly BridgeAgentHandler _agentHandler;
-    private readonly IPublisher _publisher;
     private readonly ILogger _logger;
 
     public BridgeInferenceHandler(
@@ -27,7 +26,6 @@ internal sealed class BridgeInferenceHandler
         IInferenceEventBatcher batcher,
         BridgeFocusHandler focusHandler,
         BridgeAgentHandler agentHandler,
-        IPublisher publisher,
         ILogger logger)
     {
         _serviceProvider = serviceProvider;
@@ -35,7 +33,6 @@ internal sealed class BridgeInferenceHandler
         _batcher = batcher;
         _focusHandler = focusHandler;
         _agentHandler = agentHandler;
-        _publisher = publisher;
         _logger = logger;
     }
 
@@ -70,16 +67,20 @@ internal sealed class BridgeInferenceHandler
         var requestId = Text(root, "requestId");
         var focusKey = Text(root, "focusKey");
 
-        await _publisher.PublishAsync(new PromptCompleted
+        // The publisher is scoped (its routes resolve per scope), so each result gets a scope.
+        await using (var publishScope = _serviceProvider.CreateAsyncScope())
         {
-            AgentId = agentId,
-            FocusKey = focusKey,
-            ReplyTo = Text(root, "replyTo"),
-            RequestId = requestId,
-            Text = text,
-            Status = status,
-            Error = error,
-        });
+            await publishScope.ServiceProvider.GetRequiredService<IPublisher>().PublishAsync(new PromptCompleted
+            {
+                AgentId = agentId,
+                FocusKey = focusKey,
+                ReplyTo = Text(root, "replyTo"),
+                RequestId = requestId,
+                Text = text,
+                Status = status,
+                Error = error,
+            });
+        }
 
         // A driven run ("driver-{runId}") ends its cursor with the agent's synthesis or error.
         var taskId = Text(root, "taskId");

@@ -211,15 +211,28 @@ public sealed class WorkspaceTenantMigration(
         DbConnection connection = context.Database.GetDbConnection();
         await OpenAsync(connection, ct).ConfigureAwait(false);
 
+        // SQLite (the Standalone profile) has no pg_catalog or information_schema: its own catalogue
+        // lists the tables and their columns, in the one schema a database file has.
+        if (IsSqlite(connection))
+        {
+            return (await QueryPairsAsync(
+                connection,
+                $"""
+                select m.name, c.name from sqlite_master m join pragma_table_info(m.name) c
+                where m.type = 'table' and c.name = 'tenant_id' and m.name <> '{TenantTable}'
+                  and exists (select 1 from pragma_table_info(m.name) t where t.name = 'tenant_name')
+                """,
+                ct).ConfigureAwait(false)).Distinct().ToList();
+        }
+
         // ValraVan.Storage.EfCore does not commit to where it keeps its tenants table,
         // so each schema that holds one is asked in turn.
         List<string> schemas = [];
 
         await using (DbCommand command = connection.CreateCommand())
         {
-            // This reads PostgreSQL's system catalogue, so discovery assumes a PostgreSQL
-            // database. The tenants table can exist in more than one schema, and each schema found
-            // is scanned.
+            // This reads PostgreSQL's system catalogue, the other provider this runs on. The
+            // tenants table can exist in more than one schema, and each schema found is scanned.
             command.CommandText =
                 $"""
                 select n.nspname from pg_catalog.pg_class c
@@ -556,8 +569,9 @@ public sealed class WorkspaceTenantMigration(
     {
         await using DbCommand command = connection.CreateCommand();
         command.Transaction = transaction;
-        command.CommandText =
-            """
+        command.CommandText = IsSqlite(connection)
+            ? "select name from pragma_table_info(@t)"
+            : """
             select column_name from information_schema.columns
             where table_schema = current_schema() and table_name = @t
             """;
@@ -684,6 +698,9 @@ public sealed class WorkspaceTenantMigration(
 
     private static string Parameters(DbCommand command, List<string> values) =>
         string.Join(", ", values.Select((value, index) => Parameter(command, string.Create(CultureInfo.InvariantCulture, $"@t{index}"), value)));
+
+    private static bool IsSqlite(DbConnection connection) =>
+        connection.GetType().Namespace == "Microsoft.Data.Sqlite";
 
     private static async Task OpenAsync(DbConnection connection, CancellationToken ct)
     {

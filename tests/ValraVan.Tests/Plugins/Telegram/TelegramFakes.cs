@@ -147,11 +147,11 @@ internal sealed class WebhookRig
         var (bridge, bridgeCalls) = Recorder.Of<IBridgeGateway>();
         Bridge = bridgeCalls;
         var agents = Recorder.Of<IAgentRegistry>().Proxy;
-        var heartbeat = new TelegramHeartbeatChannel(Bindings, runtime, client, bridge, Recorder.Of<IInboxService>().Proxy,
+        var heartbeat = new TelegramHeartbeatChannel(Bindings, runtime, client, bridge, Recorder.Of<Microsoft.Extensions.DependencyInjection.IServiceScopeFactory>().Proxy,
             Recorder.Of<IUserBridgePinStore>().Proxy, agents, Recorder.Of<IConnectionMultiplexer>().Proxy,
             Recorder.Of<IChannelFocusResolver>().Proxy, NullLogger<TelegramHeartbeatChannel>.Instance);
         var focus = new TelegramFocusCommand(Recorder.Of<IChannelFocusPin>().Proxy, Recorder.Of<IFocusRegistry>().Proxy,
-            Recorder.Of<IFocusCursorStore>().Proxy, Recorder.Of<IFocusCommitCoordinator>().Proxy,
+            Recorder.Of<IFocusCursorStore>().Proxy, Recorder.Of<Microsoft.Extensions.DependencyInjection.IServiceScopeFactory>().Proxy,
             NullLogger<TelegramFocusCommand>.Instance);
         Handler = new TelegramWebhookHandler(options, Codes, Bindings, client, runtime, bridge,
             Recorder.Of<IKeycloakAdminClient>().Proxy, Decisions, agents, Options.Create(new TenantHostingOptions()),
