@@ -39,6 +39,8 @@ public partial class Program
         app.MapTenantInfo();
         app.MapAgentCard();
         app.MapEventStream();
+        // The Dispatch hub (007) for SignalR clients, behind the host's sign-in like every route.
+        app.MapHub<Dispatch.IO.SignalR.DispatchHub>("/hubs/dispatch");
         app.MapSyncWebSocket();
         app.MapBridgeWebSocket();
         app.MapMcpDistributed(

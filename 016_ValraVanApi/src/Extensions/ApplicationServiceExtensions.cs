@@ -520,6 +520,8 @@ public static class ApplicationServiceExtensions
         RegisterInboxScheme(JiraIssueScheme.Build());
         RegisterInboxScheme(GithubItemScheme.BuildIssue());
         RegisterInboxScheme(GithubItemScheme.BuildPr());
+        // Collective lifecycle operations elect their members among the same status rows.
+        builder.Services.AddScoped<ILifecycleCandidateSource, InboxLifecycleCandidateSource>();
         // The workflow effect executor looks status adapters up by key through this registry.
         builder.Services.TryAddScoped<IEntityStatusAdapterRegistry, EntityStatusAdapterRegistry>();
         // F246 S1: alt-text enrichment sweep — IMAGE assets stuck in

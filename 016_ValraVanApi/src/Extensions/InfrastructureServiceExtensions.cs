@@ -316,6 +316,9 @@ public static class InfrastructureServiceExtensions
             o.AllowUnmapped = false;
             o.DefaultPolicy = "Authenticated";
         });
+        // The policy the hub's default names: any signed-in caller.
+        builder.Services.AddAuthorizationBuilder()
+            .AddPolicy("Authenticated", policy => policy.RequireAuthenticatedUser());
 
         // Optional Redis backplane for cross-node realtime fan-out.
         var backplaneConn = builder.Configuration.GetConnectionString("RedisPubSub");
