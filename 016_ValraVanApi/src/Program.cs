@@ -29,7 +29,9 @@ public partial class Program
         app.MapValraVanHealthChecks();
         app.MapControllers();
         app.MapAuthEndpoints();
-        app.MapLocalBlobs();
+        // The signed local blob URLs exist only for the filesystem blob driver.
+        if (app.Services.GetService<IServiceProviderIsService>()?.IsService(typeof(ValraVan.Storage.FileSystem.FileSystemBlobStore)) == true)
+            app.MapLocalBlobs();
         app.MapBridgeBootstrap();
         app.MapBridgeReleases();
         app.MapFederation();

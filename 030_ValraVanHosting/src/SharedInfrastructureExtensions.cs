@@ -57,6 +57,10 @@ public static class SharedInfrastructureExtensions
             o.EventExchange = "integration-events";
             configuration.GetSection("RabbitMQ").Bind(o);
         });
+        services.Configure<RabbitMqRetryOptions>(configuration.GetSection("RabbitMQ:Retry"));
+        // As with the in-process transport, the bus interface forwards to the transport singleton.
+        services.AddSingleton<IEventBusTransport, RabbitMqEventBusTransport>();
+        services.AddSingleton<IEventBus>(sp => sp.GetRequiredService<IEventBusTransport>());
 
         return services;
     }

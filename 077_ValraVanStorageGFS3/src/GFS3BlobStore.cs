@@ -78,8 +78,9 @@ public class GFS3BlobStore : BlobStoreBase
         {
             var response = await _client.ListBucketsAsync(cancellationToken).ConfigureAwait(false);
             // Existence means the bucket appears in this account's bucket list, compared with
-            // case-sensitive equality; a bucket owned by another account reports false.
-            return response.Buckets.Any(b => b.BucketName == bucketName);
+            // case-sensitive equality; a bucket owned by another account reports false. The SDK
+            // leaves the list null when there are no buckets.
+            return response.Buckets?.Any(b => b.BucketName == bucketName) == true;
         }
         catch (Exception ex)
         {
@@ -94,7 +95,7 @@ public class GFS3BlobStore : BlobStoreBase
             var response = await _client.ListBucketsAsync(cancellationToken).ConfigureAwait(false);
             // The projection is deferred, but it reads only the response already received, so
             // enumerating it later makes no further call.
-            return response.Buckets.Select(b => b.BucketName);
+            return response.Buckets?.Select(b => b.BucketName) ?? [];
         }
         catch (Exception ex)
         {
@@ -269,9 +270,11 @@ public class GFS3BlobStore : BlobStoreBase
 
         try
         {
+            // The SDK leaves a request's lists null until set.
             var request = new DeleteObjectsRequest
             {
-                BucketName = bucketName
+                BucketName = bucketName,
+                Objects = []
             };
 
             foreach (var name in names)
@@ -354,7 +357,7 @@ public class GFS3BlobStore : BlobStoreBase
             {
                 response = await _client.ListObjectsV2Async(request, cancellationToken).ConfigureAwait(false);
 
-                foreach (var obj in response.S3Objects)
+                foreach (var obj in response.S3Objects ?? [])
                 {
                     results.Add(new BlobInfo
                     {
@@ -442,7 +445,10 @@ public class GFS3BlobStore : BlobStoreBase
                 BucketName = bucketName,
                 Key = objectName,
                 Expires = DateTime.UtcNow.Add(expiresIn),
-                Verb = urlType == PresignedUrlType.Get ? HttpVerb.GET : HttpVerb.PUT
+                Verb = urlType == PresignedUrlType.Get ? HttpVerb.GET : HttpVerb.PUT,
+                // The request signs for HTTPS unless told otherwise; a store reached over plain
+                // HTTP (UseSSL=false) needs its links on HTTP too.
+                Protocol = _client.Config.UseHttp ? Protocol.HTTP : Protocol.HTTPS
             };
 
             var url = _client.GetPreSignedURL(request);

@@ -15,6 +15,8 @@ public static class StandInServer
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.MapGet("/", () => "ValraVan stand-ins");
+        app.MapClickHouse();
+        app.MapS3();
         return app;
     }
 

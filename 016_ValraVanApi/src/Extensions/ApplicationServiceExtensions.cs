@@ -368,6 +368,8 @@ public static class ApplicationServiceExtensions
         // Hosted services are singletons, so this consumer has to open scopes to reach the scoped
         // FetchAggregateCommand handler registered above.
         builder.Services.AddHostedService<PluginInboxConsumerHost>();
+        // Hands the inbox events to every registered IInboxEventConsumer (ClickHouse projection…).
+        builder.Services.AddHostedService<InboxEventConsumerHost>();
 
         // Default-focus hygiene agent (#210 Slice 1) — host worker that drops
         // OpenQuestions and cadence-phased NextMilestone from default focus.
