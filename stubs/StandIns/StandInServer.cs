@@ -23,6 +23,8 @@ public static class StandInServer
         app.MapOpenAIChat();
         app.MapVault();
         app.MapKeycloak();
+        app.MapClickHouse();
+        app.MapS3();
         return app;
     }
 
