@@ -32,8 +32,8 @@ public sealed class ServerJoinUiService : IUiServerJoinService
     /// <inheritdoc />
     public bool IsAvailable => _join is not null;
 
-    /// <summary>Not connected when no record is stored or the stored one does not read.</summary>
-    public async Task<UiServerConnection> GetConnectionAsync(CancellationToken ct = default)
+    /// <summary>Null (not connected) when no record is stored or the stored one does not read.</summary>
+    public async Task<UiServerConnection?> GetConnectionAsync(CancellationToken ct = default)
     {
         var json = await _secrets.GetSecretAsync<string>(ServerJoinService.RecordPath, ct).ConfigureAwait(false);
         JoinedServerRecord? record = null;
@@ -42,7 +42,7 @@ public sealed class ServerJoinUiService : IUiServerJoinService
             try { record = JsonSerializer.Deserialize<JoinedServerRecord>(json, JoinedServerRecord.Json); }
             catch (JsonException) { record = null; }
         }
-        if (record is null) return new UiServerConnection(false, null, null, null);
+        if (record is null) return null;
 
         return new UiServerConnection(
             IsConnected: true,

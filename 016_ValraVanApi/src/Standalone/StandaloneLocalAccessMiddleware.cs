@@ -51,11 +51,13 @@ public sealed class StandaloneLocalAccessMiddleware
     {
         var path = context.Request.Path;
 
-        // Liveness/readiness stay reachable for orchestration probes, and the
-        // MCP surface carries its own fail-closed no-principal gate.
+        // Liveness/readiness stay reachable for orchestration probes, the
+        // MCP surface carries its own fail-closed no-principal gate, and the
+        // anonymous tenant info (ids and public URLs only) is read before sign-in.
         if (path.StartsWithSegments("/health/live")
             || path.StartsWithSegments("/health/ready")
-            || path.StartsWithSegments("/mcp"))
+            || path.StartsWithSegments("/mcp")
+            || path.StartsWithSegments("/api/tenant/info"))
         {
             await _next(context);
             return;

@@ -53,9 +53,9 @@ public sealed class EfCoreInboxEventTypeOverrideStore : IInboxEventTypeOverrideS
             .AsNoTracking()
             .Where(p => p.TenantId == tenantId)
             .GroupBy(p => p.ContentType)
+            .OrderByDescending(g => g.Count())
+            .ThenBy(g => g.Key)
             .Select(g => new EventContentTypeCount(g.Key, g.Count()))
-            .OrderByDescending(t => t.Count)
-            .ThenBy(t => t.ContentType)
             .ToListAsync(ct).ConfigureAwait(false);
         // Sorted by count descending, then content type, so types with equal counts come back in
         // a stable order between calls. An empty list means no rows exist for this tenant.

@@ -36,14 +36,18 @@ public sealed class EfCoreLanguagePreferences : ILanguagePreferences
     public async Task SetUserLanguageAsync(string tenantId, string userId, string lang, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
-        // Blank or whitespace input stores the default locale instead of null; other input is
-        // trimmed and lowercased, so " EN-us " becomes "en-us".
-        var code = Normalize(lang) ?? I18nDefaults.Locale;
+        // Blank or whitespace input removes the user's choice, so the tenant default applies
+        // again; other input is trimmed and lowercased, so " EN-us " becomes "en-us".
+        var code = Normalize(lang);
         var row = await db.UserLanguages
             .SingleOrDefaultAsync(l => l.TenantId == tenantId && l.UserId == userId, ct);
         // Read-then-insert is not atomic: two concurrent first writes for the same user can both
         // try to add a row.
-        if (row is null)
+        if (code is null)
+        {
+            if (row is not null) db.UserLanguages.Remove(row);
+        }
+        else if (row is null)
         {
             db.UserLanguages.Add(new UserLanguageEntity
             {
@@ -71,10 +75,15 @@ public sealed class EfCoreLanguagePreferences : ILanguagePreferences
     public async Task SetTenantDefaultAsync(string tenantId, string lang, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
-        // Same normalization as the user setting, so tenant and user codes compare in one form.
-        var code = Normalize(lang) ?? I18nDefaults.Locale;
+        // Same normalization as the user setting, so tenant and user codes compare in one form;
+        // blank removes the tenant default, so the platform floor applies.
+        var code = Normalize(lang);
         var row = await db.TenantLanguages.SingleOrDefaultAsync(t => t.TenantId == tenantId, ct);
-        if (row is null)
+        if (code is null)
+        {
+            if (row is not null) db.TenantLanguages.Remove(row);
+        }
+        else if (row is null)
         {
             db.TenantLanguages.Add(new TenantLanguageEntity
             {

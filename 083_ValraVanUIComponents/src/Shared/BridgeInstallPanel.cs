@@ -51,9 +51,9 @@ public class BridgeInstallPanel : ComponentBase
     // /api/tenant/info response projection.
     private sealed class TenantInfoDto
     {
-        [JsonPropertyName("primaryHostname")] public string? PrimaryHostname { get; set; }
-        [JsonPropertyName("publicBaseUrl")] public string? PublicBaseUrl { get; set; }
-        [JsonPropertyName("websocketUrl")] public string? WebsocketUrl { get; set; }
+        [JsonPropertyName("hostname")] public string? PrimaryHostname { get; set; }
+        [JsonPropertyName("publicUrl")] public string? PublicBaseUrl { get; set; }
+        [JsonPropertyName("wsUrl")] public string? WebsocketUrl { get; set; }
     }
 
     // /api/bridge/releases response projection.

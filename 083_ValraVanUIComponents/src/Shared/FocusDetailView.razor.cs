@@ -124,10 +124,8 @@ public partial class FocusDetailView : IAsyncDisposable
                 if (_debounceTimer == null)
                     _debounceTimer = new System.Threading.Timer(_ => _ = DebouncedRefreshAsync(), null, Timeout.Infinite, Timeout.Infinite);
 
-                // Connect SSE for real-time updates
-                _dotNetRef = DotNetObjectReference.Create(this);
-                await JS.InvokeVoidAsync("DispatchSse.connect",
-                    "focus-sse", "/api/events/stream", "FocusRealtimeEvent", FocusKey, _dotNetRef, nameof(OnSseEvent));
+                // Connect SSE for real-time updates once rendered: no JS interop during prerender.
+                _connectSse = true;
             }
             else if (!DefaultFocusDisplay.IsDefault(FocusKey))
             {
@@ -162,6 +160,24 @@ public partial class FocusDetailView : IAsyncDisposable
             // items land, so the query can use them as context. Fire-and-
             // forget — drills should still be instant while skeleton renders.
             _ = LoadRelatedExperiences();
+        }
+    }
+
+    private bool _connectSse;
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (!_connectSse || FocusKey is null) return;
+        _connectSse = false;
+        _dotNetRef = DotNetObjectReference.Create(this);
+        try
+        {
+            await JS.InvokeVoidAsync("DispatchSse.connect",
+                "focus-sse", "/api/events/stream", "FocusRealtimeEvent", FocusKey, _dotNetRef, nameof(OnSseEvent));
+        }
+        catch (Exception ex) when (ex is JSException or JSDisconnectedException)
+        {
+            Logger.LogWarning(ex, "Real-time updates unavailable for focus {FocusKey}", FocusKey);
         }
     }
 

@@ -56,7 +56,7 @@ public interface IUiServerJoinService
     /// The connection is per process and carries no tenant identity; health comes from the last
     /// persisted heartbeat.
     /// </summary>
-    Task<UiServerConnection> GetConnectionAsync(CancellationToken ct = default);
+    Task<UiServerConnection?> GetConnectionAsync(CancellationToken ct = default);
     /// <summary>
     /// The join code is consumed once and never persisted; on success the pairing and credential
     /// are already saved before this returns.

@@ -729,7 +729,10 @@ public static class ApiHostComposition
                 // A disconnected circuit's state is kept for 3 minutes so the browser can
                 // reconnect to it.
                 options.DisconnectedCircuitRetentionPeriod = TimeSpan.FromMinutes(3);
-            });
+            })
+            // The definition editor sends the whole definition on each keystroke; the 32 KB
+            // default would drop the circuit for a large one.
+            .AddHubOptions(options => options.MaximumReceiveMessageSize = 1024 * 1024);
         builder.Services.AddCascadingAuthenticationState();
         builder.Services.AddScoped<GfToastService>();
         Log.Information("Blazor Server UI configured");
