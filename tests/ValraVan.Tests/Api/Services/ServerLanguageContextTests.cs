@@ -1,5 +1,7 @@
 using ValraVan.Api.Services;
 using ValraVan.Application.Abstractions.Localization;
+using ValraVan.Infrastructure.Localization;
+using ValraVan.Tests.Infrastructure.Inbox;
 using ValraVan.UI.Abstractions.Localization;
 
 namespace ValraVan.Tests.Api.Services;
@@ -23,5 +25,19 @@ public sealed class ServerLanguageContextTests
         var selection = await new ServerLanguageContext(prefs, new TestIdentity("u1", "t1")).GetAsync();
 
         Assert.Equal((tag, source), (selection.Lang, selection.Source));
+    }
+
+    [Fact]
+    public async Task Following_the_default_again_removes_the_stored_choice()
+    {
+        await using var db = await MigratedSqlite.CreateAsync();
+        var languages = new ServerLanguageContext(new EfCoreLanguagePreferences(db.Factory), new TestIdentity("u1", "t1"));
+        await languages.SetTenantDefaultAsync("sr-latn");
+        await languages.SetUserLanguageAsync("en");
+
+        await languages.SetUserLanguageAsync(null);
+        Assert.Equal(LanguageSource.Tenant, (await languages.GetAsync()).Source);
+        await languages.SetTenantDefaultAsync(null);
+        Assert.Equal((LanguageSource.PlatformFloor, (string?)null), ((await languages.GetAsync()).Source, await languages.GetTenantDefaultAsync()));
     }
 }
