@@ -66,14 +66,14 @@ public sealed class BlazorUiTests(UiHostFixture fixture) : IClassFixture<UiHostF
             var insert = db.CreateCommand();
             insert.CommandText = """
                 INSERT INTO inbox_event_type_overrides (id, behavior, content_type, created_at, tenant_id)
-                SELECT $id, 'Ignore', 'linear.comment', $now, tenant_id FROM tenants
+                SELECT $id, 'Ignore', 'ci.nightly', $now, tenant_id FROM tenants
                 """;
             insert.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
             insert.Parameters.AddWithValue("$now", DateTime.UtcNow);
             Assert.Equal(1, await insert.ExecuteNonQueryAsync());
         }
 
-        Assert.Contains("linear.comment", await PageAsync("/admin/event-types"));
+        Assert.Contains("ci.nightly", await PageAsync("/admin/event-types"));
     }
 
     [Fact]
