@@ -227,6 +227,7 @@ public sealed class PluginHost : IPluginHost, IPluginRegistry
         // downstream step of this dispatch (edge route, typed gate, consent middleware) reads the
         // caller's token rather than one left by a previous call on the same flow.
         Abstractions.Consent.ConsentTokenScope.Current = request.ConsentToken;
+        Abstractions.PluginCallScope.Current = (pluginName, request.Context);
 
         var sw = Stopwatch.StartNew();
         // Resolved once up front and never rethrown from, so the audit entry, outcome record and

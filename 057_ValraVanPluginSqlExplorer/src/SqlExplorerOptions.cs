@@ -1,3 +1,5 @@
+using ValraVan.Bridge;
+
 namespace ValraVan.Plugin.SqlExplorer;
 
 /// <summary>
@@ -15,6 +17,12 @@ public sealed class SqlExplorerOptions
 
     /// <summary>Most rows any query or catalog listing returns; 0 or less means no cap.</summary>
     public int DefaultRowLimit { get; set; } = 1000;
+
+    /// <summary>
+    /// The guard on server connection hosts (section <c>Plugins:SqlExplorer:Ssrf</c>): loopback,
+    /// link-local and metadata hosts are refused unless the operator allows them here.
+    /// </summary>
+    public BridgeSsrfOptions Ssrf { get; set; } = new();
 }
 
 /// <summary>

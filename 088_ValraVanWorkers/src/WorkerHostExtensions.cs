@@ -136,6 +136,8 @@ public static class WorkerHostExtensions {
 
         // Registered after AddWorkspaceTenant, which the router's per-tenant factories depend on.
         services.AddSingleton<WebhookEventRouter>();
+        // The router's inbox write: each event goes to its plugin's IPluginWebhookHandler.
+        services.AddScoped<ValraVan.Application.Heartbeat.Events.IInboxItemService, ValraVan.Application.Heartbeat.Events.PluginWebhookInboxItemService>();
         services.AddHostedService<WebhookSubscriptionService>();
 
         // WebhookHubSignalRConsumer resolves the

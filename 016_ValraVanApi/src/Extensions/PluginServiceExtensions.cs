@@ -3,6 +3,7 @@ using ValraVan.Application.Plugins.Extensions;
 using ValraVan.Application.Plugins.Services;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Abstractions.Dispatch;
+using ValraVan.Plugin.Abstractions.Webhooks;
 using ValraVan.Plugin.GitHub;
 using ValraVan.Plugin.GitHub.Handlers;
 using ValraVan.Plugin.HumanInLoop;
@@ -108,6 +109,8 @@ public static class PluginServiceExtensions
         // SQL Explorer.
         builder.Services.Configure<SqlExplorerOptions>(
             builder.Configuration.GetSection("Plugins:SqlExplorer"));
+        // The shared knowledge store (SQL Explorer's bag), kept in the program's vector store.
+        builder.Services.AddSingleton<ValraVan.Plugin.SDK.IPluginKnowledgeStore, Services.VectorPluginKnowledgeStore>();
         // One host-level ConnectionManager, shared into the plugin's own container.
         builder.Services.AddSingleton<ConnectionManager>();
         // Several IPlugin singletons are registered. Resolving IEnumerable<IPlugin> returns them
@@ -180,8 +183,7 @@ public static class PluginServiceExtensions
             ValraVan.Plugin.GitHub.Inbox.GitHubInboxActionProvider>();
 
         // GitHub webhook.
-        builder.Services.AddScoped<ValraVan.Plugin.Abstractions.Webhooks.IPluginWebhookHandler,
-            ValraVan.Plugin.GitHub.Webhooks.GitHubWebhookHandler>();
+        builder.Services.AddPluginWebhookHandlers(typeof(GitHubPlugin).Assembly);
         Log.Information("GitHub plugin registered");
 
         // Google Drive plugin — conditional on feature flag.
@@ -215,8 +217,7 @@ public static class PluginServiceExtensions
         // not passed in.
         builder.Services.AddSingleton<IPlugin>(_ => new ValraVan.Plugin.Linear.LinearPlugin());
         // Webhooks.
-        builder.Services.AddScoped<ValraVan.Plugin.Abstractions.Webhooks.IPluginWebhookHandler,
-            ValraVan.Plugin.Linear.Webhooks.LinearWebhookHandler>();
+        builder.Services.AddPluginWebhookHandlers(typeof(ValraVan.Plugin.Linear.LinearPlugin).Assembly);
         Log.Information("Linear plugin registered");
 
         // Mail plugin — conditional on feature flag.

@@ -129,7 +129,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
     /// </summary>
     public sealed class SqlUpdateConnectionHandler : ISendHandler<SqlUpdateConnectionCommand>
     {
-        private static readonly BridgeSsrfGuard ServerSsrfGuard = new(new BridgeSsrfOptions());
+        private readonly BridgeSsrfGuard _serverSsrfGuard;
         private readonly ConnectionManager _connectionManager;
         private readonly SqlExplorerOptions _options;
         private readonly IUserCredentialResolver _credentialResolver;
@@ -139,6 +139,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
         {
             _connectionManager = connectionManager;
             _options = options.Value;
+            _serverSsrfGuard = new BridgeSsrfGuard(_options.Ssrf);
             _credentialResolver = credentialResolver;
         }
 
@@ -151,7 +152,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
 
             if (!string.Equals(entry.Reachability, "edge", StringComparison.OrdinalIgnoreCase))
             {
-                var verdict = await ServerSsrfGuard.ValidateHostAsync(SqlConnectionHost.Extract(message.ConnectionString) ?? "", ct);
+                var verdict = await _serverSsrfGuard.ValidateHostAsync(SqlConnectionHost.Extract(message.ConnectionString) ?? "", ct);
                 if (!verdict.Allowed)
                     throw new PluginException($"Connection host not permitted: {verdict.Reason}.", "SSRF_BLOCKED");
             }

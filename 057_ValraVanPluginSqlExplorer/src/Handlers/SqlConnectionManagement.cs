@@ -50,9 +50,10 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
     public sealed class SqlConnectHandler : ISendHandler<SqlConnectCommand>
     {
         /// <summary>
-        /// One guard instance with default options is shared by every request of this handler.
+        /// The guard on the connection host, built from the operator's SSRF settings
+        /// (<see cref="SqlExplorerOptions.Ssrf"/>).
         /// </summary>
-        private static readonly BridgeSsrfGuard ServerSsrfGuard = new(new BridgeSsrfOptions());
+        private readonly BridgeSsrfGuard _serverSsrfGuard;
         private readonly ConnectionManager _connectionManager;
         private readonly SqlExplorerOptions _options;
         private readonly IUserCredentialResolver _credentialResolver;
@@ -66,6 +67,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
         {
             _connectionManager = connectionManager;
             _options = options.Value;
+            _serverSsrfGuard = new BridgeSsrfGuard(_options.Ssrf);
             _credentialResolver = credentialResolver;
             _logger = logger;
         }
@@ -121,7 +123,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             var host = SqlConnectionHost.Extract(connectionString);
             // The host is checked on every connect, not only when the connection is added, because
             // the command may carry a new connection string.
-            var verdict = await ServerSsrfGuard.ValidateHostAsync(host, ct);
+            var verdict = await _serverSsrfGuard.ValidateHostAsync(host, ct);
             if (!verdict.Allowed)
                 throw new PluginException(
                     $"Connection host not permitted: {verdict.Reason}.",
@@ -156,7 +158,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
     /// </summary>
     public sealed class SqlAddConnectionHandler : ISendHandler<SqlAddConnectionCommand>
     {
-        private static readonly BridgeSsrfGuard ServerSsrfGuard = new(new BridgeSsrfOptions());
+        private readonly BridgeSsrfGuard _serverSsrfGuard;
         private readonly ConnectionManager _connectionManager;
         private readonly SqlExplorerOptions _options;
         private readonly IUserCredentialResolver _credentialResolver;
@@ -170,6 +172,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
         {
             _connectionManager = connectionManager;
             _options = options.Value;
+            _serverSsrfGuard = new BridgeSsrfGuard(_options.Ssrf);
             _credentialResolver = credentialResolver;
             _logger = logger;
         }
@@ -242,7 +245,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             var host = SqlConnectionHost.Extract(message.ConnectionString);
             // The host is checked before the definition is registered, so a refused host leaves no
             // trace in options or credentials.
-            var verdict = await ServerSsrfGuard.ValidateHostAsync(host, ct);
+            var verdict = await _serverSsrfGuard.ValidateHostAsync(host, ct);
             if (!verdict.Allowed)
                 throw new PluginException(
                     $"Connection host not permitted: {verdict.Reason}.",

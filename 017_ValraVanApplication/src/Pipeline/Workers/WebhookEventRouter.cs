@@ -76,17 +76,19 @@ public sealed class WebhookEventRouter
         // Each event gets its own scope, so the scoped services are created and disposed per
         // delivery rather than shared across concurrent deliveries.
         using var scope = _scopeFactory.CreateScope();
-        var commandSpace = scope.ServiceProvider.GetRequiredService<ICommandSpaceService>();
+        // The inbox write hands the event to its plugin's handler; the command space and the
+        // inbox dispatch take part only where a host registers them.
+        var commandSpace = scope.ServiceProvider.GetService<ICommandSpaceService>();
         var inboxItems = scope.ServiceProvider.GetRequiredService<IInboxItemService>();
-        var inbox = scope.ServiceProvider.GetRequiredService<IInboxDispatchService>();
+        var inbox = scope.ServiceProvider.GetService<IInboxDispatchService>();
 
         // The event is stored under this workspace's tenant.
         evt = InWorkspace(evt);
         // Order matters: the event is ingested before the command space processes it and before
         // the drain, and a throw at any step stops the rest and leaves the event unmarked.
         await inboxItems.IngestAsync(evt, handlerCt).ConfigureAwait(false);
-        await commandSpace.ProcessWebhookAsync(evt, handlerCt).ConfigureAwait(false);
-        await inbox.DrainAsync(handlerCt).ConfigureAwait(false);
+        if (commandSpace is not null) await commandSpace.ProcessWebhookAsync(evt, handlerCt).ConfigureAwait(false);
+        if (inbox is not null) await inbox.DrainAsync(handlerCt).ConfigureAwait(false);
 
         // Marked seen only after all three steps succeed; a redelivery within 15 minutes is then
         // acknowledged without work, and one after that is processed again.

@@ -1,0 +1,135 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace ValraVan.Tests.Api;
+
+/// <summary>
+/// Plugin jobs through the running host: SQL Explorer against this machine's PostgreSQL (loopback
+/// allowed by the operator setting) with its knowledge bag, and signed GitHub and Linear webhooks
+/// delivered to their plugins' handlers and on into the inbox.
+/// </summary>
+public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorerTests.Fixture fixture)
+    : IClassFixture<PluginWebhookAndSqlExplorerTests.Fixture>
+{
+    private readonly RunningHost _host = fixture.Host;
+
+    [Fact]
+    public async Task Sql_explorer_adds_the_local_postgres_queries_it_describes_a_table_and_keeps_a_bag_entry()
+    {
+        var added = await _host.CallToolAsync("sql-explorer_db_add_connection", new
+        {
+            connection = "local", provider = "postgres",
+            connectionString = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres",
+        });
+        Assert.True(added.GetProperty("success").GetBoolean(), added.ToString());
+
+        var row = (await _host.CallToolAsync("sql-explorer_db_query", new
+        {
+            connection = "local", sql = "SELECT 42 AS n, 'bolt'::text AS s, true AS b, 1.5::numeric AS d",
+        })).GetProperty("items").EnumerateArray().Single();
+        Assert.Equal((42, "bolt", true, 1.5m), (row.GetProperty("n").GetInt32(), row.GetProperty("s").GetString(),
+            row.GetProperty("b").GetBoolean(), row.GetProperty("d").GetDecimal()));
+        var delete = await _host.CallToolAsync("sql-explorer_db_query", new { connection = "local", sql = "DELETE FROM pg_namespace" });
+        Assert.Equal("VALIDATION_FAILED", delete.GetProperty("errorCode").GetString());
+
+        var described = await _host.CallToolAsync("sql-explorer_db_describe", new { connection = "local", schema = "pg_catalog", table = "pg_namespace" });
+        Assert.Contains("nspname", described.GetProperty("item").GetProperty("columns").EnumerateArray()
+            .Select(c => c.GetProperty("column_name").GetString()));
+
+        var saved = await _host.CallToolAsync("sql-explorer_knowledge_bag_save", new
+        {
+            name = "schemas", purpose = "list the schemas of a database", sql = "SELECT nspname FROM pg_namespace", connection = "local",
+        });
+        var id = saved.GetProperty("item").GetProperty("savedId").GetString();
+        var listed = await _host.CallToolAsync("sql-explorer_knowledge_bag_list", new { query = "which schemas exist" });
+        var entry = listed.GetProperty("items").EnumerateArray().Single();
+        Assert.Equal((id, "SELECT nspname FROM pg_namespace"), (entry.GetProperty("id").GetString(), entry.GetProperty("sql").GetString()));
+    }
+
+    [Fact]
+    public async Task A_signed_github_issue_event_reaches_the_github_handler_and_shows_in_the_inbox()
+    {
+        await RegisterAsync("gh-acme", "github", "X-Hub-Signature-256", "X-GitHub-Delivery");
+        var body = """{"action":"opened","issue":{"number":7,"title":"Login page crashes"},"repository":{"full_name":"acme/web"},"sender":{"login":"ann"}}""";
+
+        using var response = await DeliverAsync("gh-acme", body, ("X-Hub-Signature-256", "sha256=" + Sign(body)),
+            ("X-GitHub-Event", "issues"), ("X-GitHub-Delivery", Guid.NewGuid().ToString()));
+
+        Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
+        await _host.WaitForLogAsync("GitHub webhook issues → github:repo:acme/web");
+        Assert.Contains("[acme/web] Issue #7 opened: Login page crashes", await InboxTitlesAsync());
+    }
+
+    [Fact]
+    public async Task A_signed_linear_issue_event_reaches_the_linear_handler_and_shows_in_the_inbox()
+    {
+        await RegisterAsync("linear", "linear", "Linear-Signature", "Linear-Delivery");
+        var body = """{"action":"create","type":"Issue","data":{"identifier":"ENG-42","title":"Checkout is slow","state":{"name":"Todo"},"team":{"key":"ENG"}}}""";
+
+        using var response = await DeliverAsync("linear", body, ("Linear-Signature", Sign(body)), ("Linear-Delivery", Guid.NewGuid().ToString()));
+
+        Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
+        await _host.WaitForLogAsync("Linear webhook Issue/create → aggregate linear:issue:ENG-42");
+        Assert.Contains("[Linear] ENG-42 created: Checkout is slow", await InboxTitlesAsync());
+    }
+
+    [Fact]
+    public async Task A_delivery_with_a_wrong_signature_or_to_an_unknown_source_is_refused()
+    {
+        await RegisterAsync("gh-refuse", "github", "X-Hub-Signature-256", "X-GitHub-Delivery");
+
+        using var forged = await DeliverAsync("gh-refuse", "{}", ("X-Hub-Signature-256", "sha256=" + Sign("{ }")));
+        using var unsigned = await DeliverAsync("gh-refuse", "{}");
+        using var unknown = await DeliverAsync("nowhere", "{}", ("X-Hub-Signature-256", "sha256=" + Sign("{}")));
+
+        Assert.Equal((HttpStatusCode.Unauthorized, HttpStatusCode.Unauthorized, HttpStatusCode.NotFound),
+            (forged.StatusCode, unsigned.StatusCode, unknown.StatusCode));
+    }
+
+    private const string Secret = "webhook-secret";
+
+    private static string Sign(string body) =>
+        Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(Secret), Encoding.UTF8.GetBytes(body)));
+
+    private async Task RegisterAsync(string sourceId, string plugin, string signatureHeader, string deliveryIdHeader)
+    {
+        using var created = await _host.Http.PostAsJsonAsync("/api/webhooks/registrations", new
+        {
+            sourceId, displayName = sourceId, pluginKey = plugin, tenantId = "acme", secret = Secret,
+            algorithm = "hmac-sha256", signatureHeader, deliveryIdHeader, isActive = true,
+        });
+        created.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>Posts as the provider does: no bearer token, only the source's own signature headers.</summary>
+    private async Task<HttpResponseMessage> DeliverAsync(string sourceId, string body, params (string Name, string Value)[] headers)
+    {
+        await _host.WaitForLogAsync("Subscribed to WebhookEvent");
+        using var http = new HttpClient { BaseAddress = new Uri(_host.BaseUrl) };
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/webhook/" + sourceId)
+        {
+            Content = new StringContent(body, Encoding.UTF8, "application/json"),
+        };
+        foreach (var (name, value) in headers) request.Headers.Add(name, value);
+        return await http.SendAsync(request);
+    }
+
+    private async Task<List<string?>> InboxTitlesAsync() =>
+        (await _host.Http.GetFromJsonAsync<JsonElement>("/api/inbox?pageSize=100")).GetProperty("items").EnumerateArray()
+            .Select(i => i.GetProperty("title").GetString()).ToList();
+
+    public sealed class Fixture : IAsyncLifetime
+    {
+        public RunningHost Host { get; private set; } = null!;
+
+        public async Task InitializeAsync() => Host = await RunningHost.StartAsync(new Dictionary<string, string?>
+        {
+            ["Plugins:SqlExplorer:Ssrf:AllowLoopback"] = "true",
+        });
+
+        public async Task DisposeAsync() => await Host.DisposeAsync();
+    }
+}
