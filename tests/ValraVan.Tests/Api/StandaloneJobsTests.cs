@@ -15,6 +15,7 @@ namespace ValraVan.Tests.Api;
 public sealed class StandaloneJobsTests(HostFixture fixture) : IClassFixture<HostFixture>
 {
     private RunningHost Host => fixture.Host;
+    private static readonly string Category = "jobs-" + Guid.NewGuid().ToString("N")[..8];
 
     [Fact]
     public async Task A_text_embeds_to_384_dimensions_and_similar_texts_score_above_unrelated_ones()
@@ -39,13 +40,15 @@ public sealed class StandaloneJobsTests(HostFixture fixture) : IClassFixture<Hos
         var embedded = await Host.CallToolAsync("embed");
         Assert.True(embedded.GetProperty("data").GetProperty("processed").GetInt32() >= 2, embedded.ToString());
 
-        var search = await Host.Http.GetFromJsonAsync<JsonElement>("/api/search?query=database%20connection%20timeouts&limit=5");
+        // Search results are cached in the shared Redis for 30 s by query and category: a category of
+        // this run's own keeps another host's answer out.
+        var search = await Host.Http.GetFromJsonAsync<JsonElement>($"/api/search?query=database%20connection%20timeouts&limit=5&category={Category}");
         Assert.Equal(pool, search.GetProperty("results")[0].GetProperty("key").GetString());
 
-        var similar = await Host.CallToolAsync("similar", new { query = "waiting for a database connection" });
+        var similar = await Host.CallToolAsync("similar", new { query = "waiting for a database connection", category = Category });
         Assert.Equal(pool, similar.GetProperty("data").GetProperty("results")[0].GetProperty("key").GetString());
 
-        var session = await Host.CallToolAsync("session_init", new { contextQuery = "postgres pool timeout" });
+        var session = await Host.CallToolAsync("session_init", new { contextQuery = $"postgres pool timeout ({Category})" });
         Assert.Equal(pool, session.GetProperty("recentExperiences")[0].GetProperty("id").GetString());
     }
 
@@ -167,7 +170,7 @@ public sealed class StandaloneJobsTests(HostFixture fixture) : IClassFixture<Hos
     {
         using var created = await Host.Http.PostAsJsonAsync("/api/experiences", new
         {
-            category = "testing", title, description = problem, problem, solution, outcome = "fixed", createdBy = "api-test",
+            category = Category, title, description = problem, problem, solution, outcome = "fixed", createdBy = "api-test",
         });
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         return (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
