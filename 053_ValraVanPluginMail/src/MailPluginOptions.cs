@@ -15,6 +15,12 @@ public sealed class MailPluginOptions
     /// <summary>Maximum body length for mail messages.</summary>
     public int MaxBodyLength { get; set; } = 10000;
 
+    /// <summary>Microsoft Graph API base URL; mailboxes are <c>/me</c> or <c>/users/{mailbox}</c> under it.</summary>
+    public string GraphBaseUrl { get; set; } = "https://graph.microsoft.com/v1.0";
+
+    /// <summary>Gmail API base URL; the signed-in mailbox is <c>/users/me</c> under it.</summary>
+    public string GmailBaseUrl { get; set; } = "https://www.googleapis.com/gmail/v1";
+
     /// <summary>HTTP request timeout in seconds.</summary>
     public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
 }

@@ -15,6 +15,15 @@ public static class StandInServer
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.MapGet("/", () => "ValraVan stand-ins");
+        app.MapGitHub();
+        app.MapGoogleDrive();
+        app.MapGraphMail();
+        app.MapGmail();
+        app.MapTelegram();
+        app.MapTei();
+        app.MapVlm();
+        app.MapWhisper();
+        app.MapTesseract();
         return app;
     }
 

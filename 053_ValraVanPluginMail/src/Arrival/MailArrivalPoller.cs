@@ -74,7 +74,7 @@ public sealed class MailArrivalPoller : BackgroundService
         var target = await clients.CreateAsync(context, ct: ct).ConfigureAwait(false);
         var messages = target.IsMicrosoft
             ? await GraphLatestAsync(target, ct).ConfigureAwait(false)
-            : await GmailLatestAsync(target, ct).ConfigureAwait(false);
+            : await GmailLatestAsync(target, clients.GmailMe, ct).ConfigureAwait(false);
 
         var seen = _seen.GetOrAdd((tenantId, userId), _ => []);
         var emitted = 0;
@@ -119,10 +119,10 @@ public sealed class MailArrivalPoller : BackgroundService
             : [];
     }
 
-    private async Task<List<MailInboxPayload>> GmailLatestAsync(MailClientFactory.MailTarget target, CancellationToken ct)
+    private async Task<List<MailInboxPayload>> GmailLatestAsync(MailClientFactory.MailTarget target, string gmail, CancellationToken ct)
     {
         using var list = await target.Client.GetAsync(
-            $"https://www.googleapis.com/gmail/v1/users/me/messages?labelIds=INBOX&maxResults={_options.MaxPerPoll}", ct).ConfigureAwait(false);
+            $"{gmail}/messages?labelIds=INBOX&maxResults={_options.MaxPerPoll}", ct).ConfigureAwait(false);
         await MailPlugin.EnsureSuccess(list, ct).ConfigureAwait(false);
         using var ids = JsonDocument.Parse(await list.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
         var result = new List<MailInboxPayload>();
@@ -130,7 +130,7 @@ public sealed class MailArrivalPoller : BackgroundService
         foreach (var id in refs.EnumerateArray().Select(r => r.GetProperty("id").GetString()).OfType<string>())
         {
             using var one = await target.Client.GetAsync(
-                $"https://www.googleapis.com/gmail/v1/users/me/messages/{Uri.EscapeDataString(id)}?format=full", ct).ConfigureAwait(false);
+                $"{gmail}/messages/{Uri.EscapeDataString(id)}?format=full", ct).ConfigureAwait(false);
             await MailPlugin.EnsureSuccess(one, ct).ConfigureAwait(false);
             using var doc = JsonDocument.Parse(await one.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
             result.Add(MailInboxPayload.FromGmail(doc.RootElement, id, "me"));

@@ -125,7 +125,7 @@ public sealed class MailAddSharedMailboxHandler : ISendHandler<MailAddSharedMail
             throw new PluginException("Shared mailboxes are a Microsoft 365 feature; this account is not a Microsoft one.", "NOT_SUPPORTED");
         }
 
-        var response = await http.GetAsync($"{MailClientFactory.RootFor(address)}/mailFolders/inbox", ct);
+        var response = await http.GetAsync($"{_clients.RootFor(address)}/mailFolders/inbox", ct);
 
         if (response.IsSuccessStatusCode)
         {

@@ -22,7 +22,11 @@ public sealed class MailClientFactory
     private readonly IPluginOAuthFlowService? _oauth;
 
     public sealed record MailTarget(HttpClient Client, bool IsMicrosoft, string Root);
-    public const string GraphMe = "https://graph.microsoft.com/v1.0/me";
+    /// <summary>The caller's own Graph mailbox, under <see cref="MailPluginOptions.GraphBaseUrl"/>.</summary>
+    public string GraphMe => $"{_options.GraphBaseUrl}/me";
+
+    /// <summary>The signed-in Gmail mailbox, under <see cref="MailPluginOptions.GmailBaseUrl"/>.</summary>
+    public string GmailMe => $"{_options.GmailBaseUrl}/users/me";
 
     public MailClientFactory(IHttpClientFactory httpClientFactory, IUserCredentialResolver credentialResolver, IOptions<MailPluginOptions> options, ILogger<MailClientFactory> logger, IPluginOAuthFlowService? oauth = null)
     {
@@ -132,10 +136,10 @@ public sealed class MailClientFactory
     /// is addressed through its owner (<c>/users/{mailbox}</c>), which is what Microsoft 365 calls
     /// reading a shared mailbox with delegated access.
     /// </remarks>
-    public static string RootFor(string? mailbox)
+    public string RootFor(string? mailbox)
         // Escaped, since the mailbox is interpolated into a URL. '@' is the part that would otherwise break —
         // Graph expects it as %40 in the path.
-        => string.IsNullOrWhiteSpace(mailbox) ? GraphMe : $"https://graph.microsoft.com/v1.0/users/{Uri.EscapeDataString(mailbox)}";
+        => string.IsNullOrWhiteSpace(mailbox) ? GraphMe : $"{_options.GraphBaseUrl}/users/{Uri.EscapeDataString(mailbox)}";
 
     /// <summary>
     /// The caller's mail document, upgraded to the shape that can hold more than one account.

@@ -40,7 +40,7 @@ public sealed class MailDraftHandler : ISendHandler<MailDraftCommand>
             // Gmail is always addressed as users/me, since root is a Graph path and is not used on
             // this branch.
             var response = await client.PostAsJsonAsync(
-                "https://www.googleapis.com/gmail/v1/users/me/drafts",
+                $"{_clients.GmailMe}/drafts",
                 new { message = new { raw } }, ct);
             await MailPlugin.EnsureSuccess(response, ct);
             message.Response = SafeJson.Parse(await response.Content.ReadAsStringAsync(ct));

@@ -39,7 +39,7 @@ public sealed class MailFoldersHandler : ISendHandler<MailFoldersCommand>
         else
         {
             // The labels endpoint returns all labels in one response, so no paging is needed here.
-            var response = await client.GetAsync("https://www.googleapis.com/gmail/v1/users/me/labels", ct);
+            var response = await client.GetAsync($"{_clients.GmailMe}/labels", ct);
             await MailPlugin.EnsureSuccess(response, ct);
 
             var content = await response.Content.ReadAsStringAsync(ct);

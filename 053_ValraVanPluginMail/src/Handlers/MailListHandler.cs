@@ -37,7 +37,7 @@ public sealed class MailListHandler : Dispatch.ISendHandler<Commands.MailListCom
         }
         else
         {
-            var resp = await http.GetAsync($"https://www.googleapis.com/gmail/v1/users/me/messages?labelIds={message.Label}&maxResults={message.Top}", ct);
+            var resp = await http.GetAsync($"{_clients.GmailMe}/messages?labelIds={message.Label}&maxResults={message.Top}", ct);
             await MailPlugin.EnsureSuccess(resp, ct);
             var doc = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
             // Gmail's list returns only id and threadId per message, so these items carry no

@@ -28,7 +28,7 @@ public sealed class MailReadHandler : Dispatch.ISendHandler<Commands.MailReadCom
         {
             // format=full returns the whole payload including headers and body parts, not just
             // metadata.
-            var resp = await http.GetAsync($"https://www.googleapis.com/gmail/v1/users/me/messages/{message.Id}?format=full", ct);
+            var resp = await http.GetAsync($"{_clients.GmailMe}/messages/{message.Id}?format=full", ct);
             await MailPlugin.EnsureSuccess(resp, ct);
             message.Response = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
         }

@@ -52,14 +52,14 @@ public sealed class MailReplyHandler : Dispatch.ISendHandler<Commands.MailReplyC
     // body that passes through an LLM is there to be paraphrased, and a reference
     // quietly rewritten is a reply nobody can prove was theirs.
 
-    private static async Task ReplyThroughGmailAsync(
+    private async Task ReplyThroughGmailAsync(
         HttpClient client,
         Commands.MailReplyCommand message,
         CancellationToken ct)
     {
         // Only the headers needed for addressing and threading are requested, keeping the fetch to
         // metadata rather than the full message.
-        var getUrl = $"https://www.googleapis.com/gmail/v1/users/me/messages/{Uri.EscapeDataString(message.Id)}"
+        var getUrl = $"{_clients.GmailMe}/messages/{Uri.EscapeDataString(message.Id)}"
             + "?format=metadata&metadataHeaders=Message-ID&metadataHeaders=Subject&metadataHeaders=From"
             + "&metadataHeaders=Reply-To&metadataHeaders=References";
         var metadata = await client.GetAsync(getUrl, ct).ConfigureAwait(false);
@@ -85,7 +85,7 @@ public sealed class MailReplyHandler : Dispatch.ISendHandler<Commands.MailReplyC
 
         // ReplyAll has no effect on this path; the reply goes to the original sender only.
         var send = await client.PostAsJsonAsync(
-            "https://www.googleapis.com/gmail/v1/users/me/messages/send",
+            $"{_clients.GmailMe}/messages/send",
             new { raw, threadId },
             ct).ConfigureAwait(false);
         await MailPlugin.EnsureSuccess(send, ct).ConfigureAwait(false);

@@ -33,7 +33,7 @@ public sealed class MailSearchHandler : Dispatch.ISendHandler<Commands.MailSearc
         else
         {
             // Gmail's q parameter accepts the same search syntax as its web search box.
-            var resp = await client.GetAsync($"https://www.googleapis.com/gmail/v1/users/me/messages?q={Uri.EscapeDataString(message.Query)}&maxResults={message.Top}", ct);
+            var resp = await client.GetAsync($"{_clients.GmailMe}/messages?q={Uri.EscapeDataString(message.Query)}&maxResults={message.Top}", ct);
             await MailPlugin.EnsureSuccess(resp, ct);
             var doc = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
             var ids = new List<System.Text.Json.JsonDocument>();
@@ -44,7 +44,7 @@ public sealed class MailSearchHandler : Dispatch.ISendHandler<Commands.MailSearc
                 foreach (var m in ml.EnumerateArray().Take(message.Top))
                 {
                     var gid = m.GetProperty("id").GetString()!;
-                    var item = await client.GetAsync($"https://www.googleapis.com/gmail/v1/users/me/messages/{gid}?format=metadata&metadataHeaders=Subject&metadataHeaders=From&metadataHeaders=Date", ct);
+                    var item = await client.GetAsync($"{_clients.GmailMe}/messages/{gid}?format=metadata&metadataHeaders=Subject&metadataHeaders=From&metadataHeaders=Date", ct);
                     // A message that fails to load, for example one deleted between listing and
                     // fetching, is skipped instead of failing the whole search, so TotalCount can
                     // be below the number of ids listed.

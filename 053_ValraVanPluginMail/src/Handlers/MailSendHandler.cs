@@ -33,7 +33,7 @@ public sealed class MailSendHandler : Dispatch.ISendHandler<Commands.MailSendCom
             var raw = ValraVan.Plugin.Mail.Internal.GmailMime.ToBase64Url(
                 ValraVan.Plugin.Mail.Internal.GmailMime.Build(message.To, message.Subject, message.Body, null, null));
 
-            var resp = await http.PostAsJsonAsync("https://www.googleapis.com/gmail/v1/users/me/messages/send", new { raw }, ct);
+            var resp = await http.PostAsJsonAsync($"{_clients.GmailMe}/messages/send", new { raw }, ct);
             await MailPlugin.EnsureSuccess(resp, ct);
             message.Success = true;
         }
