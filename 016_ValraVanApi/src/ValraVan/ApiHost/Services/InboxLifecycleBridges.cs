@@ -1,8 +1,10 @@
+using System.Globalization;
 using Dispatch.IO;
 using ValraVan.Domain.Inbox;
 using ValraVan.Entities.Abstractions;
 using ValraVan.Lifecycle.Abstractions;
 using ValraVan.Lifecycle.Application.Schemes;
+using ValraVan.Plugin.Abstractions.Inbox;
 using InboxLifecycleEnvelope = ValraVan.Plugin.Abstractions.Inbox.InboxLifecycleEvent;
 
 namespace ValraVan.Api.Services;
@@ -62,6 +64,12 @@ public abstract class InboxLifecycleBridge(
         try
         {
             await using var scope = scopes.CreateAsyncScope();
+            // The tracker values behind the key (a GitHub issue's repo and number) fill the
+            // scheme's {{repo}}/{{number}} effect parameters.
+            foreach (var enricher in scope.ServiceProvider.GetServices<IAggregateKeyEnricher>()
+                         .Where(e => string.Equals(e.Source, envelope.Source, StringComparison.OrdinalIgnoreCase)))
+                foreach (var (key, value) in enricher.Enrich(envelope.AggregateKey) ?? new Dictionary<string, object>())
+                    context.TryAdd(key, Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty);
             var result = await scope.ServiceProvider.GetRequiredService<ILifecycleEnginePort>().FireAsync(
                 scheme,
                 new EntityRef(scheme.AdapterKey, scheme.SchemeId, entityId, tenant),
