@@ -43,7 +43,7 @@ public static class GoogleDriveStandIn
         drive.MapGet("/drive/v3/files", (string? q, int? pageSize, string? pageToken) =>
         {
             var clauses = Regex.Split(q ?? "", @"\s+and\s+", RegexOptions.IgnoreCase).Where(c => c.Length > 0).ToList();
-            var hits = files.Values.Where(f => clauses.All(c => Matches(f, c))).OrderBy(f => f.MimeType != "application/vnd.google-apps.folder").ThenBy(f => f.Name).ToList();
+            var hits = files.Values.Where(f => clauses.All(c => Matches(f, c))).OrderBy(f => f.MimeType != "application/vnd.google-apps.folder").ThenBy(f => f.Name, StringComparer.OrdinalIgnoreCase).ToList();
             var skip = int.TryParse(pageToken, out var s) ? s : 0;
             var size = Math.Clamp(pageSize ?? 100, 1, 1000);
             var page = new JsonObject { ["files"] = new JsonArray(hits.Skip(skip).Take(size).Select(f => (JsonNode)Metadata(f)).ToArray()) };
