@@ -25,6 +25,15 @@ public static class StandInServer
         app.MapKeycloak();
         app.MapClickHouse();
         app.MapS3();
+        app.MapGitHub();
+        app.MapGoogleDrive();
+        app.MapGraphMail();
+        app.MapGmail();
+        app.MapTelegram();
+        app.MapTei();
+        app.MapVlm();
+        app.MapWhisper();
+        app.MapTesseract();
         return app;
     }
 
