@@ -391,7 +391,8 @@ public class QueryWorkbench : ComponentBase
         _busy = true;
         try
         {
-            var args = new Dictionary<string, string?> { ["sql"] = _sql, ["context"] = _bagContext, ["connection"] = _conn };
+            // The context the user types is also the entry's name and purpose, which the plugin requires.
+            var args = new Dictionary<string, string?> { ["name"] = _bagContext, ["purpose"] = _bagContext, ["sql"] = _sql, ["context"] = _bagContext, ["connection"] = _conn };
             // Tags are only sent when non-blank, so an empty field sends no "tags" key at all.
             if (!string.IsNullOrWhiteSpace(_bagTags)) args["tags"] = _bagTags;
             var r = await DataService.ExecuteAsync("sql-explorer", "bag_save", _scope, args);

@@ -151,9 +151,14 @@ public sealed class PostgresInboxStore : IInboxService
         page = Math.Max(page, 1);
         var activeSet = Visible(db, scope).Where(NonTerminal);
         if (filter.Status != null) activeSet = activeSet.Where(e => e.Status == filter.Status);
-        if (filter.Priority != null) activeSet = activeSet.Where(e => e.Priority.ToLower() == filter.Priority.ToLower());
+        // The inbox page's chips send markers: "_danger" for the danger priorities, "_approval" for
+        // items at an approval gate or of an approval content type.
+        if (filter.Priority == InboxPriorities.DangerSentinel) activeSet = activeSet.Where(e => InboxPriorities.Danger.Contains(e.Priority.ToLower()));
+        else if (filter.Priority != null) activeSet = activeSet.Where(e => e.Priority.ToLower() == filter.Priority.ToLower());
         if (filter.Category != null) activeSet = activeSet.Where(e => e.Category == filter.Category);
-        if (filter.ContentType != null) activeSet = activeSet.Where(e => e.ContentType == filter.ContentType);
+        if (filter.ContentType == InboxApprovals.Sentinel)
+            activeSet = activeSet.Where(e => e.Status == InboxApprovals.PendingStatus || e.ContentType.Contains(InboxApprovals.ContentTypeFragment));
+        else if (filter.ContentType != null) activeSet = activeSet.Where(e => e.ContentType == filter.ContentType);
         if (filter.Source != null) activeSet = activeSet.Where(e => e.Source == filter.Source);
 
         var total = await activeSet.CountAsync(ct).ConfigureAwait(false);

@@ -111,7 +111,10 @@ public sealed class SqlCommandResolver : IPluginCommandResolver
                 Purpose = parameters.GetProperty("purpose").GetString()!,
                 Sql = parameters.TryGetProperty("sql", out var bs) ? bs.GetString() : null,
                 Context_ = parameters.TryGetProperty("context", out var bc) ? bc.GetString() : null,
-                Tags = parameters.TryGetProperty("tags", out var bt) ? JsonSerializer.Deserialize<string[]>(bt) : null,
+                // Tags come as an array, or (from the workbench's field) as one comma-separated text.
+                Tags = parameters.TryGetProperty("tags", out var bt)
+                    ? bt.ValueKind == JsonValueKind.String ? bt.GetString()!.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : JsonSerializer.Deserialize<string[]>(bt)
+                    : null,
                 Connection = parameters.TryGetProperty("connection", out var bcn) ? bcn.GetString() : null,
                 Params = parameters.TryGetProperty("params", out var bp) ? bp.GetString() : null,
                 Related = parameters.TryGetProperty("related", out var br) ? JsonSerializer.Deserialize<string[]>(br) : null,

@@ -46,6 +46,27 @@ public sealed class BlazorUiTests(UiHostFixture fixture) : IClassFixture<UiHostF
         Assert.Contains("All sources", await PageAsync("/inbox"));
 
     [Fact]
+    public async Task The_inbox_pages_critical_and_approval_markers_select_the_danger_priorities_and_the_approval_items()
+    {
+        await using var inbox = await InboxDb.OpenAsync(Host);
+        var run = "chip-" + Guid.NewGuid().ToString("N")[..8];
+        Task<Guid> Emit(string title, string priority, string contentType = "generic") =>
+            inbox.Producer.EmitAsync(inbox.Owner, new() { Title = $"{run} {title}", Priority = priority, ContentType = contentType });
+        await Emit("critical", "critical");
+        await Emit("urgent", "Urgent");
+        await Emit("low", "low");
+        await Emit("approval card", "high", "approval");
+        await inbox.Store.BindWorkflowAsync(inbox.Owner, await Emit("gated", "medium"), Guid.NewGuid(), Guid.NewGuid());
+
+        // The page's Critical and Approval chips reach the store as these markers, as inbox_list's do.
+        async Task<string[]> Titles(object filter) =>
+            [.. (await Host.CallToolAsync("inbox_list", filter)).GetProperty("data").GetProperty("items").EnumerateArray()
+                .Select(i => i.GetProperty("title").GetString()!).Where(t => t.StartsWith(run)).Select(t => t[(run.Length + 1)..]).Order()];
+        Assert.Equal(["critical", "urgent"], await Titles(new { priority = "_danger", limit = 200 }));
+        Assert.Equal(["approval card", "gated"], await Titles(new { contentType = "_approval", limit = 200 }));
+    }
+
+    [Fact]
     public async Task The_focus_page_paints_its_tabs_without_an_interop_exception()
     {
         var key = "ui-focus-" + Guid.NewGuid().ToString("N")[..8];

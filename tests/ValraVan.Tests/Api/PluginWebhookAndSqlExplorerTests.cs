@@ -3,6 +3,15 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using ValraVan.Plugin.SqlExplorer.UI;
+using ValraVan.Tests.Api.Services;
+using ValraVan.UI.Abstractions;
+using ValraVan.UI.Abstractions.Localization;
+using ValraVan.UI.Abstractions.Models;
+using ValraVan.UI.Abstractions.Services;
+using ValraVan.UI.Services;
 
 namespace ValraVan.Tests.Api;
 
@@ -47,6 +56,62 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
         var listed = await _host.CallToolAsync("sql-explorer_knowledge_bag_list", new { query = "which schemas exist" });
         var entry = listed.GetProperty("items").EnumerateArray().Single();
         Assert.Equal((id, "SELECT nspname FROM pg_namespace"), (entry.GetProperty("id").GetString(), entry.GetProperty("sql").GetString()));
+    }
+
+    [Fact]
+    public async Task The_query_workbenchs_save_to_knowledge_keeps_an_entry_the_bag_lists()
+    {
+        var connection = "ui-" + Guid.NewGuid().ToString("N")[..8];
+        await _host.CallToolAsync("sql-explorer_db_add_connection", new
+        {
+            connection, provider = "postgres", connectionString = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres",
+        });
+        using var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.AddAuthorization();
+        ui.Services.AddSingleton(new GfToastService());
+        ui.Services.AddSingleton(Fake<IAppConfiguration>.Create().Object);
+        ui.Services.AddSingleton(Fake<IUiConsentTokenService>.Create().Object);
+        ui.Services.AddSingleton(new GfLocalizer(Fake<ILanguageContext>.Create().Object));
+        ui.Services.AddSingleton<IIdentityContext>(new TestIdentity("local-user", "local"));
+        ui.Services.AddSingleton<IPluginPageDataService>(new HostPluginData(_host));
+
+        var page = ui.Render<QueryWorkbench>();
+        page.Find("select").Change(connection);
+        page.Find("textarea").Input("SELECT nspname FROM pg_namespace");
+        page.FindAll("button").Single(b => b.TextContent.Contains("Save to knowledge")).Click();
+        page.Find("input[placeholder^='What does this query answer']").Change("Which schemas " + connection + " has");
+        page.Find("input[placeholder^='tags']").Change("catalog, schemas");
+        page.FindAll("button").Single(b => b.TextContent == "Save").Click();
+
+        Assert.Contains(page.FindAll("tbody tr"), r =>
+            r.TextContent.Contains("Which schemas " + connection + " has") && r.TextContent.Contains("""["catalog","schemas"]"""));
+    }
+
+    /// <summary>
+    /// The pages' data service answered by the running host: an operation is the plugin's MCP tool,
+    /// its text parameters sent as they are, and the item (else the items) is the page's data. Each
+    /// call is answered before it returns, so every step of the page has finished loading.
+    /// </summary>
+    private sealed class HostPluginData(RunningHost host) : IPluginPageDataService
+    {
+        public Task<JsonDocument?> FetchAsync(string pluginName, string operationName, UiScopeContext scope,
+            Dictionary<string, string>? parameters = null, CancellationToken ct = default) =>
+            Task.FromResult(Execute(pluginName, operationName, parameters).Data);
+
+        public Task<PluginPageResult> ExecuteAsync(string pluginName, string operationName, UiScopeContext scope,
+            Dictionary<string, string>? parameters = null, string? consentToken = null, string? correlationId = null, CancellationToken ct = default) =>
+            Task.FromResult(Execute(pluginName, operationName, parameters));
+
+        private PluginPageResult Execute(string plugin, string operation, Dictionary<string, string>? parameters)
+        {
+            var kind = operation.StartsWith("bag_", StringComparison.Ordinal) ? "knowledge" : "db";
+            var result = Task.Run(() => host.CallToolAsync($"{plugin}_{kind}_{operation}", parameters ?? [])).GetAwaiter().GetResult();
+            if (!result.GetProperty("success").GetBoolean())
+                return PluginPageResult.Fail(result.GetProperty("error").GetString()!, result.GetProperty("errorCode").GetString());
+            var data = result.GetProperty("item").ValueKind == JsonValueKind.Null ? result.GetProperty("items") : result.GetProperty("item");
+            return PluginPageResult.Ok(JsonDocument.Parse(data.GetRawText()));
+        }
     }
 
     [Fact]

@@ -124,25 +124,11 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
         Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Delete, $"/Data/{id}/delete"));
     }
 
-    private sealed class NoRules : IInboxRuleEngine
-    {
-        public InboxItemDraft Apply(InboxItemDraft draft, string tenantId) => draft;
-    }
-
     [Fact]
     public async Task Inbox_list_filters_on_priority_category_and_status_and_pages_from_one()
     {
-        // Items come from producers (plugins, webhooks); here one writes straight into the host's database.
-        var services = new ServiceCollection().AddLogging();
-        new StorageBuilder(services, new ConfigurationBuilder().Build())
-            .UseSqlite($"Data Source={Path.Combine(fixture.Host.Home, "valravan.db")};Pooling=False");
-        await using var provider = services.BuildServiceProvider();
-        var factory = provider.GetRequiredService<IDbContextFactory<ValraVanDbContext>>();
-        string tenant;
-        await using (var db = await factory.CreateDbContextAsync())
-            tenant = (await db.Tenants.SingleAsync()).TenantId;
-        var producer = new PostgresInboxProducer(factory, new NoRules(), NullLogger<PostgresInboxProducer>.Instance);
-        var owner = ScopeContext.FromAuthenticated("local-user", tenant);
+        await using var inbox = await InboxDb.OpenAsync(fixture.Host);
+        var (producer, owner) = (inbox.Producer, inbox.Owner);
         await producer.EmitAsync(owner, new InboxItemDraft { Title = "one", Priority = "high", Category = "Alert" });
         await producer.EmitAsync(owner, new InboxItemDraft { Title = "two", Priority = "low", Category = "Approval" });
         var three = await producer.EmitAsync(owner, new InboxItemDraft { Title = "three", Priority = "high", Category = "Approval" });
@@ -204,5 +190,34 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
 
         var archived = (await GetJson("/api/ui/landscape/archive")).EnumerateArray().Single(a => a.GetProperty("key").GetString() == focus);
         Assert.Equal("archive me", archived.GetProperty("title").GetString());
+    }
+}
+
+/// <summary>
+/// A host's database with the workspace's user: items come from producers (plugins, webhooks); here
+/// one writes straight in.
+/// </summary>
+internal sealed record InboxDb(ServiceProvider Services, PostgresInboxProducer Producer, PostgresInboxStore Store, ScopeContext Owner)
+    : IAsyncDisposable
+{
+    public static async Task<InboxDb> OpenAsync(RunningHost host)
+    {
+        var services = new ServiceCollection().AddLogging();
+        new StorageBuilder(services, new ConfigurationBuilder().Build())
+            .UseSqlite($"Data Source={Path.Combine(host.Home, "valravan.db")};Pooling=False");
+        var provider = services.BuildServiceProvider();
+        var factory = provider.GetRequiredService<IDbContextFactory<ValraVanDbContext>>();
+        string tenant;
+        await using (var db = await factory.CreateDbContextAsync())
+            tenant = (await db.Tenants.SingleAsync()).TenantId;
+        return new(provider, new PostgresInboxProducer(factory, new NoRules(), NullLogger<PostgresInboxProducer>.Instance),
+            new PostgresInboxStore(factory), ScopeContext.FromAuthenticated("local-user", tenant));
+    }
+
+    public ValueTask DisposeAsync() => Services.DisposeAsync();
+
+    private sealed class NoRules : IInboxRuleEngine
+    {
+        public InboxItemDraft Apply(InboxItemDraft draft, string tenantId) => draft;
     }
 }
