@@ -150,7 +150,10 @@ public sealed class PostgresInboxStore : IInboxService
 
         page = Math.Max(page, 1);
         var activeSet = Visible(db, scope).Where(NonTerminal);
-        if (filter.Status != null) activeSet = activeSet.Where(e => e.Status == filter.Status);
+        // "_active" (every non-terminal item) and "escalated" (escalated and still active) are the
+        // list's synthetic status tokens; any other status is matched as written.
+        if (filter.Status == "escalated") activeSet = activeSet.Where(e => e.EscalationLevel > 0);
+        else if (filter.Status is not null and not "_active") activeSet = activeSet.Where(e => e.Status == filter.Status);
         // The inbox page's chips send markers: "_danger" for the danger priorities, "_approval" for
         // items at an approval gate or of an approval content type.
         if (filter.Priority == InboxPriorities.DangerSentinel) activeSet = activeSet.Where(e => InboxPriorities.Danger.Contains(e.Priority.ToLower()));

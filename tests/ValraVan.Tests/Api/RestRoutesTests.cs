@@ -140,6 +140,9 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
         Assert.Equal(["three", "two"], await Titles("category=Approval"));
         Assert.Equal(["three"], await Titles("status=acknowledged"));
         Assert.Equal(["one"], await Titles("page=2&pageSize=2"));
+        // The MCP list takes the synthetic "_active" status: every non-terminal item.
+        var listed = await fixture.Host.CallToolAsync("inbox_list", new { status = "_active" });
+        Assert.Equal(3, listed.GetProperty("data").GetProperty("items").GetArrayLength());
     }
 
     [Fact]
