@@ -15,8 +15,9 @@ internal sealed record GitHubWebhookActivity(string AggregateKey, RemoteSnapshot
 
 /// <summary>
 /// Maps a GitHub webhook payload onto inbox shapes. Releases get their own
-/// <c>github:release:&lt;owner/repo&gt;:&lt;tag&gt;</c> aggregate; every other event is a child of
-/// the repository's <c>github:repo:&lt;owner/repo&gt;</c> unit of work. Pure: no I/O.
+/// <c>github:release:&lt;owner/repo&gt;:&lt;tag&gt;</c> aggregate and issue events their issue's
+/// <c>github:issue:&lt;owner/repo&gt;#&lt;n&gt;</c>; every other event is a child of the
+/// repository's <c>github:repo:&lt;owner/repo&gt;</c> unit of work. Pure: no I/O.
 /// </summary>
 internal static class GitHubWebhookTranslator
 {
@@ -82,7 +83,19 @@ internal static class GitHubWebhookTranslator
                     CorrelationId = GitHubThreadMarker.Extract(Str(issue, "body")) ?? $"github:issue:{repo}#{n}",
                     Tags = [repo!, $"issue#{n}", verb],
                 };
-                break;
+                // An issue's own events file under the issue's thread, the one the github-issue
+                // lifecycle scheme moves (035's GitHubChildAggregateMigrationService later hangs it
+                // under its repository, as it does any github:issue: head).
+                return new GitHubWebhookActivity($"github:issue:{repo}#{n}", new RemoteSnapshot
+                {
+                    Source = "github",
+                    Title = $"{repo}#{n} — {Str(issue, "title") ?? "(no title)"}",
+                    Summary = Trunc(Str(issue, "body"), 500),
+                    ContentJson = JsonDocument.Parse(issue.GetRawText()),
+                    Tags = [repo!, $"issue#{n}"],
+                    UnitOfWork = repo!,
+                    SourceUrl = Str(issue, "html_url") ?? "",
+                }, draft);
             }
 
             case "issue_comment" or "pull_request_review_comment" or "pull_request_review":

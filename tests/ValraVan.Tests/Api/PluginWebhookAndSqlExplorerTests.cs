@@ -59,8 +59,8 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
             ("X-GitHub-Event", "issues"), ("X-GitHub-Delivery", Guid.NewGuid().ToString()));
 
         Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
-        await _host.WaitForLogAsync("GitHub webhook issues → github:repo:acme/web");
-        Assert.Contains("[acme/web] Issue #7 opened: Login page crashes", await InboxTitlesAsync());
+        await _host.WaitForLogAsync("GitHub webhook issues → github:issue:acme/web#7");
+        Assert.Contains(("[acme/web] Issue #7 opened: Login page crashes", "github:issue:acme/web#7"), await InboxAsync());
     }
 
     [Fact]
@@ -73,7 +73,7 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
 
         Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
         await _host.WaitForLogAsync("Linear webhook Issue/create → aggregate linear:issue:ENG-42");
-        Assert.Contains("[Linear] ENG-42 created: Checkout is slow", await InboxTitlesAsync());
+        Assert.Contains(("[Linear] ENG-42 created: Checkout is slow", "linear:issue:ENG-42"), await InboxAsync());
     }
 
     [Fact]
@@ -117,9 +117,10 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
         return await http.SendAsync(request);
     }
 
-    private async Task<List<string?>> InboxTitlesAsync() =>
+    /// <summary>Title and thread (the aggregate key the inbox page acts on) of each listed item.</summary>
+    private async Task<List<(string?, string?)>> InboxAsync() =>
         (await _host.Http.GetFromJsonAsync<JsonElement>("/api/inbox?pageSize=100")).GetProperty("items").EnumerateArray()
-            .Select(i => i.GetProperty("title").GetString()).ToList();
+            .Select(i => (i.GetProperty("title").GetString(), i.GetProperty("aggregateKey").GetString())).ToList();
 
     public sealed class Fixture : IAsyncLifetime
     {
