@@ -67,7 +67,7 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
 
         // "/me" targets the mailbox of whoever owns the Bearer token, so each user reaches only
         // their own or delegated mail.
-        var graphRoot = $"{_options.GraphBaseUrl}/me";
+        var graphRoot = _options.GraphMe;
 
         // Each "when isMicrosoft" arm must stay above its plain counterpart. Otherwise Microsoft
         // users would be routed to the Gmail handler.
@@ -207,7 +207,7 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
         var q = Require<string>(request, "q");
         var max = Get(request, "maxResults", _options.DefaultPageSize);
 
-        var url = $"{_options.GmailBaseUrl}/users/me/messages?q={Uri.EscapeDataString(q)}&maxResults={max}";
+        var url = $"{_options.GmailMe}/messages?q={Uri.EscapeDataString(q)}&maxResults={max}";
         var resp = await client.GetAsync(url, ct);
         await EnsureSuccess(resp, ct);
         var list = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
@@ -224,7 +224,7 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
                 var id = m.GetProperty("id").GetString()!;
                 // Only metadata and the Subject, From and Date headers are requested, which keeps
                 // each per-message fetch small.
-                var dUrl = $"{_options.GmailBaseUrl}/users/me/messages/{Uri.EscapeDataString(id)}?format=metadata&metadataHeaders=Subject&metadataHeaders=From&metadataHeaders=Date";
+                var dUrl = $"{_options.GmailMe}/messages/{Uri.EscapeDataString(id)}?format=metadata&metadataHeaders=Subject&metadataHeaders=From&metadataHeaders=Date";
                 var dResp = await client.GetAsync(dUrl, ct);
                 if (dResp.IsSuccessStatusCode)
                     items.Add(SafeJson.Parse(await dResp.Content.ReadAsStringAsync(ct)));
@@ -239,7 +239,7 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
     private async Task<PluginResult> GmailGetAsync(HttpClient client, PluginRequest request, CancellationToken ct)
     {
         var id = Require<string>(request, "id");
-        var url = $"{_options.GmailBaseUrl}/users/me/messages/{Uri.EscapeDataString(id)}?format=full";
+        var url = $"{_options.GmailMe}/messages/{Uri.EscapeDataString(id)}?format=full";
         var resp = await client.GetAsync(url, ct);
         await EnsureSuccess(resp, ct);
         var json = await resp.Content.ReadAsStringAsync(ct);
@@ -251,7 +251,7 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
         var label = Get(request, "label", "INBOX");
         var max = Get(request, "maxResults", _options.DefaultPageSize);
 
-        var url = $"{_options.GmailBaseUrl}/users/me/messages?labelIds={Uri.EscapeDataString(label)}&maxResults={max}";
+        var url = $"{_options.GmailMe}/messages?labelIds={Uri.EscapeDataString(label)}&maxResults={max}";
         var resp = await client.GetAsync(url, ct);
         await EnsureSuccess(resp, ct);
         var json = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
@@ -278,7 +278,7 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
 
     private async Task<PluginResult> GmailLabelsAsync(HttpClient client, CancellationToken ct)
     {
-        var resp = await client.GetAsync($"{_options.GmailBaseUrl}/users/me/labels", ct);
+        var resp = await client.GetAsync($"{_options.GmailMe}/labels", ct);
         await EnsureSuccess(resp, ct);
         var json = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
 

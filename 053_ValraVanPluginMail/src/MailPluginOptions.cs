@@ -21,6 +21,12 @@ public sealed class MailPluginOptions
     /// <summary>Gmail API base URL; the signed-in mailbox is <c>/users/me</c> under it.</summary>
     public string GmailBaseUrl { get; set; } = "https://www.googleapis.com/gmail/v1";
 
+    /// <summary>The caller's own Graph mailbox.</summary>
+    public string GraphMe => $"{GraphBaseUrl}/me";
+
+    /// <summary>The signed-in Gmail mailbox.</summary>
+    public string GmailMe => $"{GmailBaseUrl}/users/me";
+
     /// <summary>HTTP request timeout in seconds.</summary>
     public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
 }

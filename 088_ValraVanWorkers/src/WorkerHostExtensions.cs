@@ -106,8 +106,8 @@ public static class WorkerHostExtensions {
         services.Configure<Application.Heartbeat.Enrichers.TesseractOcrEnricherOptions>(
             configuration.GetSection("Workers:Heartbeat:Ocr"));
         // Enrichers are added with AddSingleton rather than TryAdd, so each one is registered
-        // alongside the others and consumers resolving IEnumerable<IEventEnricher> see all three,
-        // in this order: OCR, VLM image, Whisper audio.
+        // alongside the others and consumers resolving IEnumerable<IEventEnricher> see them all,
+        // in this order: OCR, VLM image, Whisper audio, then the memory window writer.
         services.AddSingleton<IEventEnricher, TesseractOcrEnricher>();
         services.Configure<Application.Heartbeat.Enrichers.AttachmentOcrTextExtractorOptions>(
             configuration.GetSection("Workers:Heartbeat:OcrContinuum"));

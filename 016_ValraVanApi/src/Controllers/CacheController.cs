@@ -29,10 +29,7 @@ public class CacheController : ControllerBase
     /// </summary>
     private (string? scoped, IActionResult? error) ScopedConversationId(string conversationId)
     {
-        var userId = User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value
-                  ?? User.FindFirst("sub")?.Value;
-
-        if (string.IsNullOrEmpty(userId))
+        if (ScopedKey(User, conversationId) is not { } scoped)
         {
             return (null, Unauthorized(new ProblemDetails
             {
@@ -42,7 +39,15 @@ public class CacheController : ControllerBase
             }));
         }
 
-        return ($"{userId}:{conversationId}", null);
+        return (scoped, null);
+    }
+
+    /// <summary>"{userId}:{conversationId}" for the caller, or null when it has no identity claim.</summary>
+    internal static string? ScopedKey(System.Security.Claims.ClaimsPrincipal user, string conversationId)
+    {
+        var userId = user.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value
+                  ?? user.FindFirst("sub")?.Value;
+        return string.IsNullOrEmpty(userId) ? null : $"{userId}:{conversationId}";
     }
 
     /// <summary>Set a value in the conversation cache.</summary>

@@ -87,14 +87,13 @@ public partial class EmbeddingsController : ControllerBase
         string key,
         CancellationToken cancellationToken)
     {
-        // Scoped to the caller as CacheController stores it: "{userId}:{conversationId}".
-        var userId = User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? User.FindFirst("sub")?.Value;
-        if (string.IsNullOrEmpty(userId))
+        // Scoped to the caller as CacheController stores it.
+        if (CacheController.ScopedKey(User, conversationId) is not { } scoped)
         {
             return Problem(title: "Missing identity claim", statusCode: 401);
         }
 
-        var cacheResult = await _cacheService.GetAsync($"{userId}:{conversationId}", key, false, cancellationToken);
+        var cacheResult = await _cacheService.GetAsync(scoped, key, false, cancellationToken);
         if (cacheResult.IsFailure)
         {
             return Problem(title: "Cache entry not found or expired", statusCode: 404);

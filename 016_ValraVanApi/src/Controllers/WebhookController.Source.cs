@@ -81,9 +81,7 @@ public partial class WebhookController
 
         var hex = signature.Trim();
         if (hex.StartsWith("sha256=", StringComparison.OrdinalIgnoreCase)) hex = hex["sha256=".Length..];
-        var expected = HMACSHA256.HashData(Encoding.UTF8.GetBytes(registration.Secret), body);
-        Span<byte> provided = stackalloc byte[expected.Length];
-        return TryParseHex(hex, provided) && CryptographicOperations.FixedTimeEquals(expected, provided);
+        return VerifySignature(body, hex, registration.Secret);
     }
 
     private string? Header(string? name) =>

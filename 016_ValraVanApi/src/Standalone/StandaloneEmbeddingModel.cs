@@ -17,7 +17,7 @@ public static class StandaloneEmbeddingModel
     public static void Apply(IConfigurationManager configuration)
     {
         ArgumentNullException.ThrowIfNull(configuration);
-        var provider = configuration[EmbeddingDriver.Key] ?? EmbeddingDriver.Onnx;
+        var provider = configuration[EmbeddingDriver.Key] ?? EmbeddingDriver.DefaultFor(isStandalone: true);
         if (!string.Equals(provider, EmbeddingDriver.Onnx, StringComparison.OrdinalIgnoreCase)
             || !string.IsNullOrWhiteSpace(configuration["Embeddings:Onnx:ModelPath"])
             || !string.IsNullOrWhiteSpace(configuration["Embeddings:Onnx:VocabPath"]))

@@ -68,25 +68,22 @@ internal sealed class BridgeInferenceHandler
         var focusKey = Text(root, "focusKey");
 
         // The publisher is scoped (its routes resolve per scope), so each result gets a scope.
-        await using (var publishScope = _serviceProvider.CreateAsyncScope())
+        using var scope = _serviceProvider.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<IPublisher>().PublishAsync(new PromptCompleted
         {
-            await publishScope.ServiceProvider.GetRequiredService<IPublisher>().PublishAsync(new PromptCompleted
-            {
-                AgentId = agentId,
-                FocusKey = focusKey,
-                ReplyTo = Text(root, "replyTo"),
-                RequestId = requestId,
-                Text = text,
-                Status = status,
-                Error = error,
-            });
-        }
+            AgentId = agentId,
+            FocusKey = focusKey,
+            ReplyTo = Text(root, "replyTo"),
+            RequestId = requestId,
+            Text = text,
+            Status = status,
+            Error = error,
+        });
 
         // A driven run ("driver-{runId}") ends its cursor with the agent's synthesis or error.
         var taskId = Text(root, "taskId");
         if (focusKey is not null && taskId is not null && taskId.StartsWith("driver-", StringComparison.Ordinal))
         {
-            using var scope = _serviceProvider.CreateScope();
             var toolCalls = root.TryGetProperty("toolCallCount", out var tc) && tc.ValueKind == JsonValueKind.Number ? tc.GetInt32() : 0;
             await _focusHandler.CompleteAutoAgentCursorAsync(
                 scope.ServiceProvider, focusKey, taskId["driver-".Length..], status.ToLowerInvariant(), text, error, toolCalls);

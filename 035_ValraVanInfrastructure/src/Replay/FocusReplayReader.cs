@@ -65,8 +65,8 @@ public sealed class FocusReplayReader : IFocusReplayReader
         }
 
         // b) Recent inference events of this focus per tracked agent; [From,To] is applied below.
-        //    If no agents have been seen, the stage is omitted.
-        foreach (var agentId in agentIds)
+        //    If no agents have been seen, or inference is excluded, the stage is omitted.
+        foreach (var agentId in query?.ExcludeInference == true ? [] : agentIds)
         {
             var inferenceEntries = await _inference.GetRecentAsync(
                 focusKey, agentId, Cap, ct).ConfigureAwait(false);
@@ -117,14 +117,13 @@ public sealed class FocusReplayReader : IFocusReplayReader
             _logger.LogWarning(ex, "Failed querying snapshot for {FocusKey}", focusKey);
         }
 
-        // 4) Merge — filter by [From,To], agent and source, sort by Timestamp ascending, keep the
+        // 4) Merge — filter by [From,To] and agent, sort by Timestamp ascending, keep the
         //    first Limit entries; Truncated tells that more followed.
         var limit = query?.Limit ?? Cap;
         var sorted = entries
             .Where(e => (query?.From == null || e.Timestamp >= query.From)
                 && (query?.To == null || e.Timestamp <= query.To)
-                && (query?.AgentId == null || e.AgentId == query.AgentId)
-                && !(query?.ExcludeInference == true && e.Source == FocusTimelineSource.Inference))
+                && (query?.AgentId == null || e.AgentId == query.AgentId))
             .OrderBy(e => e.Timestamp)
             .ToList();
 

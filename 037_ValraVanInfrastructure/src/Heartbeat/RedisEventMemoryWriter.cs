@@ -13,8 +13,8 @@ namespace ValraVan.Infrastructure.Heartbeat;
 /// </summary>
 public sealed class RedisEventMemoryWriter : IEventEnricher, IEventMemoryWriter
 {
-    public const string MemoryKey = "heartbeat:memory:window";
-    public const int WindowSize = 200;
+    private const string MemoryKey = "heartbeat:memory:window";
+    private const int WindowSize = 200;
 
     private readonly IConnectionMultiplexer _redis;
 

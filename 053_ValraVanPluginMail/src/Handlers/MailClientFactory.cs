@@ -22,11 +22,8 @@ public sealed class MailClientFactory
     private readonly IPluginOAuthFlowService? _oauth;
 
     public sealed record MailTarget(HttpClient Client, bool IsMicrosoft, string Root);
-    /// <summary>The caller's own Graph mailbox, under <see cref="MailPluginOptions.GraphBaseUrl"/>.</summary>
-    public string GraphMe => $"{_options.GraphBaseUrl}/me";
-
-    /// <summary>The signed-in Gmail mailbox, under <see cref="MailPluginOptions.GmailBaseUrl"/>.</summary>
-    public string GmailMe => $"{_options.GmailBaseUrl}/users/me";
+    public string GraphMe => _options.GraphMe;
+    public string GmailMe => _options.GmailMe;
 
     public MailClientFactory(IHttpClientFactory httpClientFactory, IUserCredentialResolver credentialResolver, IOptions<MailPluginOptions> options, ILogger<MailClientFactory> logger, IPluginOAuthFlowService? oauth = null)
     {

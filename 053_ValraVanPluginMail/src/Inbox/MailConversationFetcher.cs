@@ -29,7 +29,7 @@ public sealed class MailConversationFetcher(MailClientFactory clients) : IInboxA
         var target = await clients.CreateAsync(scope, ct: ct).ConfigureAwait(false);
         var messages = target.IsMicrosoft
             ? await GraphThreadAsync(target, conversationId, ct).ConfigureAwait(false)
-            : await GmailThreadAsync(target, clients.GmailMe, conversationId, ct).ConfigureAwait(false);
+            : await GmailThreadAsync(target, conversationId, ct).ConfigureAwait(false);
         if (messages.Count == 0) return null;
 
         var ordered = messages.OrderBy(m => m.ReceivedAt, StringComparer.Ordinal).ToList();
@@ -73,10 +73,10 @@ public sealed class MailConversationFetcher(MailClientFactory clients) : IInboxA
             : [];
     }
 
-    private static async Task<List<MailInboxPayload>> GmailThreadAsync(MailClientFactory.MailTarget target, string gmail, string threadId, CancellationToken ct)
+    private async Task<List<MailInboxPayload>> GmailThreadAsync(MailClientFactory.MailTarget target, string threadId, CancellationToken ct)
     {
         using var response = await target.Client.GetAsync(
-            $"{gmail}/threads/{Uri.EscapeDataString(threadId)}?format=full", ct).ConfigureAwait(false);
+            $"{clients.GmailMe}/threads/{Uri.EscapeDataString(threadId)}?format=full", ct).ConfigureAwait(false);
         await MailPlugin.EnsureSuccess(response, ct).ConfigureAwait(false);
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
         return doc.RootElement.TryGetProperty("messages", out var items)

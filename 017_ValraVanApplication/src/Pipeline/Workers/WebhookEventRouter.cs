@@ -90,7 +90,7 @@ public sealed class WebhookEventRouter
         if (commandSpace is not null) await commandSpace.ProcessWebhookAsync(evt, handlerCt).ConfigureAwait(false);
         if (inbox is not null) await inbox.DrainAsync(handlerCt).ConfigureAwait(false);
 
-        // Marked seen only after all three steps succeed; a redelivery within 15 minutes is then
+        // Marked seen only after the steps succeed; a redelivery within 15 minutes is then
         // acknowledged without work, and one after that is processed again.
         _dedup.Set(dedupKey, true, DedupTtl);
 
