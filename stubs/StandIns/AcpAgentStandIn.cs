@@ -17,6 +17,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using static ValraVan.StandIns.StandInServer;
 
 namespace ValraVan.StandIns;
 
@@ -64,7 +65,7 @@ public static class AcpAgentStandIn
     /// <summary>Answers requests line by line until the client closes its end.</summary>
     public static async Task ServeAsync(TextReader input, TextWriter output)
     {
-        var sessions = new Dictionary<string, string>();
+        var sessions = new HashSet<string>();
         while (await input.ReadLineAsync() is { } line)
         {
             if (string.IsNullOrWhiteSpace(line) || JsonNode.Parse(line) is not JsonObject message) continue;
@@ -83,7 +84,7 @@ public static class AcpAgentStandIn
                     break;
                 case "session/new":
                     var sessionId = $"sess_{Guid.NewGuid():N}";
-                    sessions[sessionId] = (string?)p["cwd"] ?? "";
+                    sessions.Add(sessionId);
                     await SendAsync(output, new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id.DeepClone(), ["result"] = new JsonObject { ["sessionId"] = sessionId } });
                     break;
                 case "session/prompt":
@@ -96,10 +97,10 @@ public static class AcpAgentStandIn
         }
     }
 
-    private static async Task PromptAsync(TextWriter output, Dictionary<string, string> sessions, JsonNode id, JsonObject p)
+    private static async Task PromptAsync(TextWriter output, HashSet<string> sessions, JsonNode id, JsonObject p)
     {
         var sessionId = (string?)p["sessionId"] ?? "";
-        if (!sessions.ContainsKey(sessionId))
+        if (!sessions.Contains(sessionId))
         {
             await ErrorAsync(output, id, -32602, $"Unknown session '{sessionId}'");
             return;
@@ -135,6 +136,4 @@ public static class AcpAgentStandIn
         SendAsync(output, new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id.DeepClone(), ["error"] = new JsonObject { ["code"] = code, ["message"] = message } });
 
     private static Task SendAsync(TextWriter output, JsonObject message) => output.WriteLineAsync(message.ToJsonString());
-
-    private static int Words(string text) => text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
 }

@@ -10,6 +10,7 @@
 // Setting: AgentProviders:Claude:Endpoint=http://127.0.0.1:{port}/anthropic (any ApiKey).
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using static ValraVan.StandIns.StandInServer;
 
 namespace ValraVan.StandIns;
 
@@ -90,8 +91,6 @@ public static class AnthropicStandIn
         JsonArray blocks => string.Join("\n", blocks.OfType<JsonNode>().Select(Text)),
         _ => (string?)node["text"] ?? "",
     };
-
-    private static int Words(string text) => text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
 
     private static string Shorten(string text) => text.Length <= 400 ? text : text[..400] + "…";
 

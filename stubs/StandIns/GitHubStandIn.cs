@@ -9,7 +9,7 @@
 // - POST /repos/{o}/{r}/issues {title,body,labels}, …/pulls {title,head,base,body}
 // - POST …/issues/{n}/comments {body}, …/issues/{n}/labels {labels}; GET …/issues/{n}/comments
 // - PATCH …/issues/{n}, …/pulls/{n} {state,title,body}
-// - GET /search/issues|repositories?q= (words, repo:, state:, is:issue|pr, label:)
+// - GET /search/issues|repositories?q= (words, repo:, user:, state:, is:issue|pr, label:)
 // Settings: Plugins:GitHub:ApiBaseUrl=http://127.0.0.1:{port}; the PAT is the plugin credential
 // personalAccessToken (PUT /api/plugins/github/credentials).
 using System.Collections.Concurrent;
@@ -35,13 +35,11 @@ public static class GitHubStandIn
         var repos = new ConcurrentDictionary<string, Repo>(StringComparer.OrdinalIgnoreCase);
         var ids = 0;
         var calls = 0;
-        var gh = app.MapGroup("").AddEndpointFilter(async (context, next) =>
+        var gh = app.MapGroup("").AddEndpointFilter((context, next) =>
         {
             Interlocked.Increment(ref calls);
-            return context.HttpContext.Request.Headers.Authorization.ToString().StartsWith("Bearer ", StringComparison.Ordinal)
-                ? await next(context)
-                : Results.Json(new { message = "Requires authentication" }, statusCode: 401);
-        });
+            return next(context);
+        }).RequireBearer(Results.Json(new { message = "Requires authentication" }, statusCode: 401));
 
         Repo? Find(string o, string r) => repos.TryGetValue($"{o}/{r}", out var repo) ? repo : null;
         Repo Ensure(string o, string r) => repos.GetOrAdd($"{o}/{r}", _ => new Repo(o, r, Interlocked.Increment(ref ids)));
@@ -200,12 +198,11 @@ public static class GitHubStandIn
                     .ToList(),
                 _ => [],
             };
-            var size = Math.Clamp(per_page ?? 30, 1, 100);
             return Results.Json(new JsonObject
             {
                 ["total_count"] = hits.Count,
                 ["incomplete_results"] = false,
-                ["items"] = new JsonArray(hits.Skip((Math.Max(page ?? 1, 1) - 1) * size).Take(size).ToArray()),
+                ["items"] = PageItems(hits, per_page, page),
             });
         });
     }
@@ -223,9 +220,12 @@ public static class GitHubStandIn
         ["updated_at"] = repo.Updated.ToString("O"),
     };
 
-    private static IResult Page(IEnumerable<JsonNode> items, int? perPage, int? page)
+    private static IResult Page(IEnumerable<JsonNode> items, int? perPage, int? page) => Results.Json(PageItems(items, perPage, page));
+
+    /// <summary>Page <paramref name="page"/> (from 1) of <paramref name="perPage"/> items (default 30, at most 100).</summary>
+    private static JsonArray PageItems(IEnumerable<JsonNode> items, int? perPage, int? page)
     {
         var size = Math.Clamp(perPage ?? 30, 1, 100);
-        return Results.Json(new JsonArray(items.Skip((Math.Max(page ?? 1, 1) - 1) * size).Take(size).ToArray()));
+        return new JsonArray(items.Skip((Math.Max(page ?? 1, 1) - 1) * size).Take(size).ToArray());
     }
 }

@@ -8,10 +8,12 @@
 // - POST /users/me/messages/send {raw,threadId}; POST /users/me/drafts {message:{raw}}
 // Settings: Plugins:Mail:Enabled=true, Plugins:Mail:GmailBaseUrl=http://127.0.0.1:{port}/gmail; the
 // account is added with the mail_add_connection tool (provider google, any accessToken).
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
 using MimeKit;
+using static ValraVan.StandIns.StandInServer;
 
 namespace ValraVan.StandIns;
 
@@ -22,12 +24,9 @@ public static class GmailStandIn
     public static void MapGmail(this WebApplication app)
     {
         var mailboxes = new ConcurrentDictionary<string, List<Mail>>();
-        var gmail = app.MapGroup("/gmail/users/me").AddEndpointFilter(async (context, next) =>
-            context.HttpContext.Request.Headers.Authorization.ToString().StartsWith("Bearer ", StringComparison.Ordinal)
-                ? await next(context)
-                : Error(401, "Request is missing required authentication credential."));
+        var gmail = app.MapGroup("/gmail/users/me").RequireBearer(GoogleError(401, "Request is missing required authentication credential."));
 
-        List<Mail> Mailbox(HttpRequest request) => mailboxes.GetOrAdd(request.Headers.Authorization.ToString()[7..], _ => []);
+        List<Mail> Mailbox(HttpRequest request) => mailboxes.GetOrAdd(Bearer(request)!, _ => []);
 
         gmail.MapGet("/messages", (HttpRequest request, string? q, string? labelIds, int? maxResults) =>
         {
@@ -51,7 +50,7 @@ public static class GmailStandIn
             lock (mailbox)
                 return mailbox.FirstOrDefault(m => m.Id == id) is { } mail
                     ? Results.Json(Json(mail, format != "metadata", request.Query["metadataHeaders"].ToArray()))
-                    : Error(404, "Requested entity was not found.");
+                    : GoogleError(404, "Requested entity was not found.");
         });
 
         gmail.MapGet("/threads/{id}", (HttpRequest request, string id) =>
@@ -61,7 +60,7 @@ public static class GmailStandIn
             {
                 var thread = mailbox.Where(m => m.ThreadId == id).ToList();
                 return thread.Count == 0
-                    ? Error(404, "Requested entity was not found.")
+                    ? GoogleError(404, "Requested entity was not found.")
                     : Results.Json(new JsonObject { ["id"] = id, ["messages"] = new JsonArray(thread.Select(m => (JsonNode)Json(m, true, [])).ToArray()) });
             }
         });
@@ -80,8 +79,7 @@ public static class GmailStandIn
         Mail? Store(HttpRequest request, string? raw, string? threadId, string label)
         {
             if (string.IsNullOrEmpty(raw)) return null;
-            var base64 = raw.Replace('-', '+').Replace('_', '/');
-            var message = MimeMessage.Load(new MemoryStream(Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='))));
+            var message = MimeMessage.Load(new MemoryStream(Base64Url.DecodeFromChars(raw)));
             var id = Guid.NewGuid().ToString("N")[..16];
             var mail = new Mail(id, threadId ?? id, [label], message, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             var mailbox = Mailbox(request);
@@ -94,7 +92,7 @@ public static class GmailStandIn
             var body = await JsonNode.ParseAsync(request.Body);
             return Store(request, (string?)body?["raw"], (string?)body?["threadId"], "SENT") is { } mail
                 ? Results.Json(new JsonObject { ["id"] = mail.Id, ["threadId"] = mail.ThreadId, ["labelIds"] = new JsonArray("SENT") })
-                : Error(400, "Invalid value for ByteString: raw is required.");
+                : GoogleError(400, "Invalid value for ByteString: raw is required.");
         });
 
         gmail.MapPost("/drafts", async (HttpRequest request) =>
@@ -106,7 +104,7 @@ public static class GmailStandIn
                     ["id"] = "r-" + mail.Id,
                     ["message"] = new JsonObject { ["id"] = mail.Id, ["threadId"] = mail.ThreadId, ["labelIds"] = new JsonArray("DRAFT") },
                 })
-                : Error(400, "Invalid value for ByteString: message.raw is required.");
+                : GoogleError(400, "Invalid value for ByteString: message.raw is required.");
         });
     }
 
@@ -119,8 +117,7 @@ public static class GmailStandIn
         var payload = new JsonObject { ["mimeType"] = mail.Message.Body?.ContentType.MimeType ?? "text/plain", ["headers"] = new JsonArray(headers) };
         if (full)
         {
-            var data = Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            payload["body"] = new JsonObject { ["size"] = Encoding.UTF8.GetByteCount(text), ["data"] = data };
+            payload["body"] = new JsonObject { ["size"] = Encoding.UTF8.GetByteCount(text), ["data"] = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(text)) };
         }
         return new JsonObject
         {
@@ -132,7 +129,4 @@ public static class GmailStandIn
             ["payload"] = payload,
         };
     }
-
-    private static IResult Error(int code, string message) =>
-        Results.Json(new { error = new { code, message } }, statusCode: code);
 }

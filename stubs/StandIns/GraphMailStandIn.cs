@@ -22,13 +22,11 @@ public static class GraphMailStandIn
     public static void MapGraphMail(this WebApplication app)
     {
         var mailboxes = new ConcurrentDictionary<string, List<JsonObject>>(StringComparer.OrdinalIgnoreCase);
-        var graph = app.MapGroup("/graph").AddEndpointFilter(async (context, next) =>
-            context.HttpContext.Request.Headers.Authorization.ToString().StartsWith("Bearer ", StringComparison.Ordinal)
-                ? await next(context)
-                : Results.Json(new { error = new { code = "InvalidAuthenticationToken", message = "Access token is empty." } }, statusCode: 401));
+        var graph = app.MapGroup("/graph").RequireBearer(
+            Results.Json(new { error = new { code = "InvalidAuthenticationToken", message = "Access token is empty." } }, statusCode: 401));
 
         List<JsonObject> Mailbox(HttpContext http) => mailboxes.GetOrAdd(
-            http.Request.RouteValues["address"] is string address ? address : "token:" + http.Request.Headers.Authorization.ToString()[7..], _ => []);
+            http.Request.RouteValues["address"] is string address ? address : "token:" + StandInServer.Bearer(http.Request), _ => []);
 
         foreach (var box in new[] { graph.MapGroup("/me"), graph.MapGroup("/users/{address}") })
         {

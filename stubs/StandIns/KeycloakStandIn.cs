@@ -4,15 +4,16 @@
 // - GET  /realms/{realm}/.well-known/openid-configuration  → issuer, jwks_uri, token_endpoint
 // - GET  /realms/{realm}/protocol/openid-connect/certs     → the RSA signing key as a JWK set
 // - POST /realms/{realm}/protocol/openid-connect/token     → password grant: an RS256 access token with
-//   iss, sub, aud (client_id and StandIns:Keycloak:Audience, default valravan-api), exp, iat, azp,
+//   iss, sub, aud (client_id and valravan-api), exp, iat, azp,
 //   preferred_username, email, tenant_id (the user's tenant_id attribute) and realm_access.roles
 // - Admin API, with a bearer token of the master realm:
 //   POST /admin/realms/{realm}/users {username, email, enabled, attributes, credentials:[{value}], realmRoles}
-//   GET  /admin/realms/{realm}/users?username=&exact=, GET /admin/realms/{realm}/users/{id}
+//   GET  /admin/realms/{realm}/users?username=&exact= or ?q=key:value (an attribute), GET /admin/realms/{realm}/users/{id}
 //   GET  /admin/realms/{realm}/users/{id}/role-mappings/realm/composite → [{"name":…}]
-// The master realm starts with one user, StandIns:Keycloak:AdminUser / AdminPassword (admin / admin).
+// The master realm starts with one user, admin / admin.
 // Settings: Identity:Provider=keycloak, Keycloak:Authority=http://127.0.0.1:{port}/keycloak/realms/{realm},
 // Keycloak:Audience=valravan-api, Keycloak:AllowHttpMetadata=true, Keycloak:AdminUser / AdminPassword.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -24,6 +25,7 @@ namespace ValraVan.StandIns;
 public static class KeycloakStandIn
 {
     private const int Lifetime = 300;
+    private const string Audience = "valravan-api", AdminUser = "admin", AdminPassword = "admin";
 
     private sealed record User(string Id, string Username, string? Email, string? Password, bool Enabled,
         JsonObject Attributes, string[] Roles);
@@ -32,11 +34,9 @@ public static class KeycloakStandIn
     {
         var rsa = RSA.Create(2048);
         var kid = Guid.NewGuid().ToString("N");
-        var audience = app.Configuration["StandIns:Keycloak:Audience"] ?? "valravan-api";
         var realms = new ConcurrentDictionary<string, ConcurrentDictionary<string, User>>();
         ConcurrentDictionary<string, User> Users(string realm) => realms.GetOrAdd(realm, _ => new());
-        var admin = new User(Guid.NewGuid().ToString(), app.Configuration["StandIns:Keycloak:AdminUser"] ?? "admin", null,
-            app.Configuration["StandIns:Keycloak:AdminPassword"] ?? "admin", true, [], ["admin"]);
+        var admin = new User(Guid.NewGuid().ToString(), AdminUser, null, AdminPassword, true, [], ["admin"]);
         Users("master")[admin.Id] = admin;
 
         var group = app.MapGroup("/keycloak");
@@ -64,7 +64,7 @@ public static class KeycloakStandIn
             var key = rsa.ExportParameters(false);
             return Results.Json(new
             {
-                keys = new[] { new { kid, kty = "RSA", alg = "RS256", use = "sig", n = B64(key.Modulus!), e = B64(key.Exponent!) } },
+                keys = new[] { new { kid, kty = "RSA", alg = "RS256", use = "sig", n = Base64Url.EncodeToString(key.Modulus!), e = Base64Url.EncodeToString(key.Exponent!) } },
             });
         });
 
@@ -84,7 +84,7 @@ public static class KeycloakStandIn
             {
                 ["iss"] = Issuer(request, realm),
                 ["sub"] = user.Id,
-                ["aud"] = new JsonArray(new[] { clientId, audience }.Where(a => a.Length > 0).Distinct().Select(a => (JsonNode)a!).ToArray()),
+                ["aud"] = new JsonArray(new[] { clientId, Audience }.Where(a => a.Length > 0).Distinct().Select(a => (JsonNode)a!).ToArray()),
                 ["exp"] = now + Lifetime,
                 ["iat"] = now,
                 ["azp"] = clientId,
@@ -122,11 +122,13 @@ public static class KeycloakStandIn
             return Results.Created($"{request.Scheme}://{request.Host}{request.PathBase}{request.Path}/{user.Id}", null);
         });
 
-        adminApi.MapGet("/users", (string realm, string? username, bool? exact, int? max) =>
+        adminApi.MapGet("/users", (string realm, string? username, bool? exact, string? q, int? max) =>
             Results.Json(Users(realm).Values
                 .Where(u => username is null || (exact == true
                     ? string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase)
                     : u.Username.Contains(username, StringComparison.OrdinalIgnoreCase)))
+                .Where(u => q?.Split(':', 2) is not [var key, var value]
+                    || u.Attributes[key] is JsonArray values && values.Any(v => v?.ToString() == value))
                 .Take(max ?? 100).Select(Representation)));
 
         adminApi.MapGet("/users/{id}", (string realm, string id) =>
@@ -149,17 +151,12 @@ public static class KeycloakStandIn
         ["attributes"] = user.Attributes.DeepClone(),
     };
 
-    private static string B64(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private static byte[] FromB64(string text) =>
-        Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/').PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
-
     private static string Sign(RSA rsa, string kid, JsonObject claims)
     {
-        var input = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "RS256", typ = "JWT", kid })) + "."
-                    + B64(Encoding.UTF8.GetBytes(claims.ToJsonString()));
+        var input = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { alg = "RS256", typ = "JWT", kid })) + "."
+                    + Base64Url.EncodeToString(Encoding.UTF8.GetBytes(claims.ToJsonString()));
         var signature = rsa.SignData(Encoding.ASCII.GetBytes(input), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return input + "." + B64(signature);
+        return input + "." + Base64Url.EncodeToString(signature);
     }
 
     /// <summary>The claims of a token this stand-in signed and that has not expired, else null.</summary>
@@ -168,10 +165,10 @@ public static class KeycloakStandIn
         var parts = token.Split('.');
         try
         {
-            if (parts.Length != 3 || !rsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), FromB64(parts[2]),
+            if (parts.Length != 3 || !rsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), Base64Url.DecodeFromChars(parts[2]),
                     HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                 return null;
-            var claims = JsonNode.Parse(FromB64(parts[1])) as JsonObject;
+            var claims = JsonNode.Parse(Base64Url.DecodeFromChars(parts[1])) as JsonObject;
             return (long?)claims?["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? claims : null;
         }
         catch (FormatException) { return null; }

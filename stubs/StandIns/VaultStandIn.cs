@@ -4,7 +4,7 @@
 // without one gets 403. VaultSharp calls absolute /v1/... paths whatever path its address has, so
 // this group sits at the root: /v1/{mount}/data/{path}.
 // - GET    /v1/{mount}/data/{path} → {"data":{"data":{…},"metadata":{"version":n,…}}}, or 404
-// - POST   /v1/{mount}/data/{path} {"data":{…}} (PUT too) → {"data":{"version":n,…}}
+// - POST   /v1/{mount}/data/{path} {"data":{…}} → {"data":{"version":n,…}}
 // - DELETE /v1/{mount}/data/{path} → 204; later reads answer 404
 // Settings: Vault:Address=http://127.0.0.1:{port}, Vault:Token=<any>, Vault:MountPoint=<mount>,
 // Vault:RequireHttps=false.
@@ -50,7 +50,6 @@ public static class VaultStandIn
         }
 
         group.MapPost("/{**path}", Write);
-        group.MapPut("/{**path}", Write);
         group.MapDelete("/{**path}", (string mount, string path) =>
         {
             secrets.TryRemove($"{mount}/{path}", out _);

@@ -1,17 +1,15 @@
 // Stand-in for an OpenAI-compatible vision-language model server as 062 (VLMVisionService, VLMPlugin)
 // calls it. Not a model: no vision model can be had here, so it answers from what it is sent. Each
 // image (a data: URL image_url part) is described by what its bytes say: format, width × height and
-// size. A request without images is answered with the text it read (with response_format
-// json_object, as {"tier":"silent","summary":…}, the shape heartbeat triage asks for when it falls
-// back to Plugins:VLM:Endpoint). The plugin calls absolute /v1/… paths, so this group sits at the root.
+// size. A request without images (heartbeat triage falling back to Plugins:VLM:Endpoint) is answered as
+// OpenAIChatStandIn answers it. The plugin calls absolute /v1/… paths, so this group sits at the root.
 // - POST /v1/chat/completions {model,messages[{role,content: string | [{type:text,text}|{type:image_url,image_url:{url}}]}]}
 //   → {model,choices:[{message:{role,content}}],usage}
 // - GET /v1/models
 // Settings: Plugins:VLM:Endpoint=http://127.0.0.1:{port}, Plugins:VLM:DefaultModel (any).
 using System.Buffers.Binary;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
+using static ValraVan.StandIns.StandInServer;
 
 namespace ValraVan.StandIns;
 
@@ -24,28 +22,12 @@ public static class VlmStandIn
         app.MapPost("/v1/chat/completions", async (HttpRequest request) =>
         {
             var body = await JsonNode.ParseAsync(request.Body) as JsonObject;
-            if (body?["messages"] is not JsonArray { Count: > 0 } messages)
-                return Results.Json(new { error = new { message = "messages is required", type = "invalid_request_error" } }, statusCode: 400);
-            var parts = messages.Where(m => (string?)m?["role"] == "user")
-                .SelectMany(m => m!["content"] is JsonArray list ? list.OfType<JsonObject>() : [new JsonObject { ["type"] = "text", ["text"] = m["content"]?.ToString() }])
-                .ToList();
+            var parts = (body?["messages"] as JsonArray ?? []).Where(m => (string?)m?["role"] == "user")
+                .SelectMany(m => m!["content"] is JsonArray list ? list.OfType<JsonObject>() : []).ToList();
             var images = parts.Where(p => (string?)p["type"] == "image_url").Select(p => (string?)p["image_url"]?["url"] ?? "").ToList();
-            var text = Regex.Replace(string.Join(" ", parts.Where(p => (string?)p["type"] == "text").Select(p => (string?)p["text"])), "\\s+", " ").Trim();
-            var reply = images.Count > 0
-                ? string.Join(" ", images.Select(Describe))
-                : (string?)body["response_format"]?["type"] == "json_object"
-                    ? JsonSerializer.Serialize(new { tier = "silent", urgency = "low", category = "stand-in", summary = text, reason = "read by the VLM stand-in" })
-                    : text;
-            var promptTokens = text.Split(' ').Length + images.Count;
-            var completionTokens = reply.Split(' ').Length;
-            return Results.Json(new
-            {
-                id = $"chatcmpl-{Guid.NewGuid():N}",
-                @object = "chat.completion",
-                model = (string?)body["model"] ?? "stand-in-vlm",
-                choices = new[] { new { index = 0, message = new { role = "assistant", content = reply }, finish_reason = "stop" } },
-                usage = new { prompt_tokens = promptTokens, completion_tokens = completionTokens, total_tokens = promptTokens + completionTokens },
-            });
+            if (images.Count == 0) return OpenAIChatStandIn.Complete(body);
+            var text = string.Join(" ", parts.Where(p => (string?)p["type"] == "text").Select(p => (string?)p["text"]));
+            return OpenAIChatStandIn.Reply(body!, string.Join(" ", images.Select(Describe)), Words(text) + images.Count);
         });
     }
 
