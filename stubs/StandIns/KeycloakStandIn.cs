@@ -9,6 +9,7 @@
 // - Admin API, with a bearer token of the master realm:
 //   POST /admin/realms/{realm}/users {username, email, enabled, attributes, credentials:[{value}], realmRoles}
 //   GET  /admin/realms/{realm}/users?username=&exact= or ?q=key:value (an attribute), GET /admin/realms/{realm}/users/{id}
+//   PUT  /admin/realms/{realm}/users/{id} {…, attributes} (the attributes are kept)
 //   GET  /admin/realms/{realm}/users/{id}/role-mappings/realm/composite → [{"name":…}]
 // The master realm starts with one user, admin / admin.
 // Settings: Identity:Provider=keycloak, Keycloak:Authority=http://127.0.0.1:{port}/keycloak/realms/{realm},
@@ -133,6 +134,15 @@ public static class KeycloakStandIn
 
         adminApi.MapGet("/users/{id}", (string realm, string id) =>
             Users(realm).TryGetValue(id, out var user) ? Results.Json(Representation(user)) : UserNotFound());
+
+        // The admin client writes a user back whole; the stand-in keeps the attributes it sends.
+        adminApi.MapPut("/users/{id}", async (string realm, string id, HttpRequest request) =>
+        {
+            if (!Users(realm).TryGetValue(id, out var user)) return UserNotFound();
+            if (await JsonNode.ParseAsync(request.Body) is JsonObject { } body && body["attributes"] is JsonObject attributes)
+                Users(realm)[id] = user with { Attributes = (JsonObject)attributes.DeepClone() };
+            return Results.NoContent();
+        });
 
         adminApi.MapGet("/users/{id}/role-mappings/realm/composite", (string realm, string id) =>
             Users(realm).TryGetValue(id, out var user)
