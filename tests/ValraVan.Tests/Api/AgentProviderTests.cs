@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text.Json;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Data.Sqlite;
 using ValraVan.StandIns;
 
 namespace ValraVan.Tests.Api;
@@ -96,11 +94,7 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
     public async Task Triage_takes_each_tier_from_the_model_and_lists_the_silent_one()
     {
         foreach (var summary in new[] { "Outage: the billing database is down", "PR 42 merged into main", "Health check passed on api-7" })
-        {
-            using var sent = await Host.Http.PostAsJsonAsync("/api/admin/heartbeat/simulate",
-                new { summary, source = "tests", entityKey = $"tests:{Guid.NewGuid():N}" });
-            sent.EnsureSuccessStatusCode();
-        }
+            await Host.SimulateHeartbeatAsync(new { summary, source = "tests", entityKey = $"tests:{Guid.NewGuid():N}" });
 
         // Without the model, keyed events at normal priority would all be notes of low urgency.
         await Host.WaitForLogAsync("Triage: escalate | Outage: the billing database is down | high");
@@ -108,13 +102,10 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
         await Host.WaitForLogAsync("Triage: silent | Health check passed on api-7 | low");
 
         // The decision is logged before it is acted on: wait for the silent row.
-        await using var db = new SqliteConnection($"Data Source={Path.Combine(Host.Home, "valravan.db")};Mode=ReadOnly");
-        await db.OpenAsync();
+        await using var db = Host.OpenDb();
         await using var query = db.CreateCommand();
         query.CommandText = "SELECT Reason FROM silent_events WHERE Summary = 'Health check passed on api-7'";
-        object? reason = null;
-        for (var i = 0; i < 20 && reason is null; i++, await Task.Delay(250)) reason = await query.ExecuteScalarAsync();
-        Assert.Equal("the event says \"health\"", reason);
+        Assert.Equal("the event says \"health\"", await Host.UntilAsync("the silent row", () => query.ExecuteScalarAsync()));
     }
 
     [Fact]
@@ -124,7 +115,7 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
         {
             ["AgentProviders:Claude:Enabled"] = "true",
             ["AgentProviders:Claude:ApiKey"] = "stand-in",
-            ["AgentProviders:Claude:Endpoint"] = $"{fixture.StandIns}/anthropic",
+            ["AgentProviders:Claude:Endpoint"] = $"{fixture.StandInsUrl}/anthropic",
             ["AgentProviders:Acp:Enabled"] = "true",
             ["AgentProviders:Acp:Command"] = Path.Combine(Path.GetTempPath(), "no-such-acp-agent"),
         });
@@ -145,20 +136,16 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
     }
 
     /// <summary>Polls focus_status until the agent's cursor holds a synthesis or an error.</summary>
-    private async Task<JsonElement> FinishedDriverAsync(string focus, string agentId)
-    {
-        for (var i = 0; i < 120; i++)
+    private async Task<JsonElement> FinishedDriverAsync(string focus, string agentId) =>
+        (await Host.UntilAsync($"{agentId} to finish on {focus}", async () =>
         {
             var status = await Host.CallToolAsync("focus_status", new { focusKey = focus });
             var driver = status.GetProperty("data").GetProperty("cursors").EnumerateArray()
                 .Single(c => c.GetProperty("agentId").GetString() == agentId).GetProperty("driver");
             if (driver.GetProperty("error").ValueKind == JsonValueKind.String)
                 Assert.Fail($"{agentId}: {driver.GetProperty("error")}");
-            if (driver.GetProperty("synthesis").ValueKind == JsonValueKind.String) return driver;
-            await Task.Delay(500);
-        }
-        throw new TimeoutException($"{agentId} never finished on {focus}:\n{Host.Log}");
-    }
+            return driver.GetProperty("synthesis").ValueKind == JsonValueKind.String ? driver : (JsonElement?)null;
+        }, 60));
 
     /// <summary>Sends message/send for the skill and polls tasks/get until the task leaves "working".</summary>
     private async Task<JsonElement> A2aAsync(string skill, string text)
@@ -169,14 +156,12 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
             @params = new { skillId = skill, message = new { role = "user", parts = new[] { new { type = "text", text } } } },
         });
         var id = (await sent.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("id").GetString();
-        for (var i = 0; i < 120; i++)
+        return (await Host.UntilAsync($"A2A task {id} to finish", async () =>
         {
             using var got = await Host.Http.PostAsJsonAsync("/a2a", new { jsonrpc = "2.0", id = 2, method = "tasks/get", @params = new { id } });
             var status = (await got.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("status");
-            if (status.GetProperty("state").GetString() != "working") return status;
-            await Task.Delay(500);
-        }
-        throw new TimeoutException($"A2A task {id} never finished:\n{Host.Log}");
+            return status.GetProperty("state").GetString() != "working" ? status : (JsonElement?)null;
+        }, 60));
     }
 
     private static string? AnswerText(JsonElement status) =>
@@ -187,23 +172,16 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
     {
         public static async Task<Bridge> RegisterAsync(RunningHost host, object agent)
         {
-            var socket = new ClientWebSocket();
-            socket.Options.SetRequestHeader("Authorization", $"Bearer {RunningHost.Token}");
-            await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{host.Port}/ws/bridge"), default);
+            var socket = await host.ConnectWebSocketAsync("/ws/bridge");
             var since = DateTime.UtcNow;
             var message = JsonSerializer.SerializeToUtf8Bytes(new { type = "register_agents", agents = new[] { agent } });
             await socket.SendAsync(message, WebSocketMessageType.Text, true, default);
             // Registered when the user's agent list shows it with a heartbeat from this connection.
             var uid = JsonSerializer.SerializeToElement(agent).GetProperty("uid").GetString();
-            for (var i = 0; i < 60; i++)
-            {
-                var agents = await host.Http.GetFromJsonAsync<JsonElement>("/a2a/agents");
-                if (agents.GetProperty("agents").EnumerateArray().Any(a =>
-                        a.GetProperty("agentId").GetString() == uid && a.GetProperty("lastHeartbeat").GetDateTime() >= since))
-                    return new Bridge(socket);
-                await Task.Delay(250);
-            }
-            throw new TimeoutException($"agent {uid} was not registered:\n{host.Log}");
+            await host.UntilAsync($"agent {uid} to be registered", async () =>
+                (await host.Http.GetFromJsonAsync<JsonElement>("/a2a/agents")).GetProperty("agents").EnumerateArray().Any(a =>
+                    a.GetProperty("agentId").GetString() == uid && a.GetProperty("lastHeartbeat").GetDateTime() >= since) ? "registered" : null, 15);
+            return new Bridge(socket);
         }
 
         public async ValueTask DisposeAsync()
@@ -214,33 +192,21 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
         }
     }
 
-    public sealed class Fixture : IAsyncLifetime
+    /// <summary>The stand-ins, then a host on a Redis database of its own: the agent uids above are fixed.</summary>
+    public sealed class Fixture : StandInsHostFixture
     {
-        private WebApplication _standIns = null!;
-        public string StandIns { get; private set; } = "";
-        public RunningHost Host { get; private set; } = null!;
-
-        public async Task InitializeAsync()
+        protected override Dictionary<string, string?> Settings => new()
         {
-            (_standIns, StandIns) = await StandInServer.StartAsync();
-            Host = await RunningHost.StartAsync(new Dictionary<string, string?>
-            {
-                ["AgentProviders:Claude:Enabled"] = "true",
-                ["AgentProviders:Claude:ApiKey"] = "stand-in",
-                ["AgentProviders:Claude:Endpoint"] = $"{StandIns}/anthropic",
-                ["AgentProviders:Acp:Enabled"] = "true",
-                ["AgentProviders:Acp:Command"] = "dotnet",
-                ["AgentProviders:Acp:Args:0"] = typeof(StandInServer).Assembly.Location,
-                ["AgentProviders:Acp:Args:1"] = "acp",
-                ["Workers:Heartbeat:Triage:Endpoint"] = $"{StandIns}/openai",
-                ["Workers:AgentRunner:IntervalSeconds"] = "1",
-            });
-        }
-
-        public async Task DisposeAsync()
-        {
-            await Host.DisposeAsync();
-            await _standIns.DisposeAsync();
-        }
+            ["ConnectionStrings:Redis"] = HostRedis.On(HostRedis.AgentProviders),
+            ["AgentProviders:Claude:Enabled"] = "true",
+            ["AgentProviders:Claude:ApiKey"] = "stand-in",
+            ["AgentProviders:Claude:Endpoint"] = $"{StandInsUrl}/anthropic",
+            ["AgentProviders:Acp:Enabled"] = "true",
+            ["AgentProviders:Acp:Command"] = "dotnet",
+            ["AgentProviders:Acp:Args:0"] = typeof(StandInServer).Assembly.Location,
+            ["AgentProviders:Acp:Args:1"] = "acp",
+            ["Workers:Heartbeat:Triage:Endpoint"] = $"{StandInsUrl}/openai",
+            ["Workers:AgentRunner:IntervalSeconds"] = "1",
+        };
     }
 }

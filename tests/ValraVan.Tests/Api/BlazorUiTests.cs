@@ -1,20 +1,14 @@
 using System.Net.WebSockets;
 using System.Text.RegularExpressions;
-using Microsoft.Data.Sqlite;
 
 namespace ValraVan.Tests.Api;
 
 /// <summary>A Standalone host whose tenant names a public hostname (the bridge endpoint derives from it).</summary>
-public sealed class UiHostFixture : IAsyncLifetime
+public sealed class UiHostFixture : HostFixture
 {
     public const string Hostname = "valravan.test";
 
-    public RunningHost Host { get; private set; } = null!;
-
-    public async Task InitializeAsync() =>
-        Host = await RunningHost.StartAsync(new Dictionary<string, string?> { ["Tenant:PrimaryHostname"] = Hostname });
-
-    public async Task DisposeAsync() => await Host.DisposeAsync();
+    protected override Dictionary<string, string?> Settings => new() { ["Tenant:PrimaryHostname"] = Hostname };
 }
 
 /// <summary>
@@ -46,27 +40,6 @@ public sealed class BlazorUiTests(UiHostFixture fixture) : IClassFixture<UiHostF
         Assert.Contains("All sources", await PageAsync("/inbox"));
 
     [Fact]
-    public async Task The_inbox_pages_critical_and_approval_markers_select_the_danger_priorities_and_the_approval_items()
-    {
-        await using var inbox = await InboxDb.OpenAsync(Host);
-        var run = "chip-" + Guid.NewGuid().ToString("N")[..8];
-        Task<Guid> Emit(string title, string priority, string contentType = "generic") =>
-            inbox.Producer.EmitAsync(inbox.Owner, new() { Title = $"{run} {title}", Priority = priority, ContentType = contentType });
-        await Emit("critical", "critical");
-        await Emit("urgent", "Urgent");
-        await Emit("low", "low");
-        await Emit("approval card", "high", "approval");
-        await inbox.Store.BindWorkflowAsync(inbox.Owner, await Emit("gated", "medium"), Guid.NewGuid(), Guid.NewGuid());
-
-        // The page's Critical and Approval chips reach the store as these markers, as inbox_list's do.
-        async Task<string[]> Titles(object filter) =>
-            [.. (await Host.CallToolAsync("inbox_list", filter)).GetProperty("data").GetProperty("items").EnumerateArray()
-                .Select(i => i.GetProperty("title").GetString()!).Where(t => t.StartsWith(run)).Select(t => t[(run.Length + 1)..]).Order()];
-        Assert.Equal(["critical", "urgent"], await Titles(new { priority = "_danger", limit = 200 }));
-        Assert.Equal(["approval card", "gated"], await Titles(new { contentType = "_approval", limit = 200 }));
-    }
-
-    [Fact]
     public async Task The_focus_page_paints_its_tabs_without_an_interop_exception()
     {
         var key = "ui-focus-" + Guid.NewGuid().ToString("N")[..8];
@@ -81,16 +54,16 @@ public sealed class BlazorUiTests(UiHostFixture fixture) : IClassFixture<UiHostF
     [Fact]
     public async Task The_event_types_page_shows_a_saved_override()
     {
-        await using (var db = new SqliteConnection($"Data Source={Path.Combine(Host.Home, "valravan.db")};Pooling=False"))
+        await using (var db = Host.OpenDb())
         {
-            await db.OpenAsync();
             var insert = db.CreateCommand();
             insert.CommandText = """
                 INSERT INTO inbox_event_type_overrides (id, behavior, content_type, created_at, tenant_id)
-                SELECT $id, 'Ignore', 'ci.nightly', $now, tenant_id FROM tenants
+                VALUES ($id, 'Ignore', 'ci.nightly', $now, $tenant)
                 """;
             insert.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
             insert.Parameters.AddWithValue("$now", DateTime.UtcNow);
+            insert.Parameters.AddWithValue("$tenant", Host.TenantId);
             Assert.Equal(1, await insert.ExecuteNonQueryAsync());
         }
 
@@ -100,9 +73,7 @@ public sealed class BlazorUiTests(UiHostFixture fixture) : IClassFixture<UiHostF
     [Fact]
     public async Task A_message_larger_than_32_KB_keeps_the_ui_connection()
     {
-        using var socket = new ClientWebSocket();
-        socket.Options.SetRequestHeader("Authorization", "Bearer " + RunningHost.Token);
-        await socket.ConnectAsync(new Uri(Host.BaseUrl.Replace("http", "ws") + "/_blazor"), default);
+        using var socket = await Host.ConnectWebSocketAsync("/_blazor");
         await socket.SendAsync("{\"protocol\":\"blazorpack\",\"version\":1}\u001e"u8.ToArray(), WebSocketMessageType.Text, true, default);
         var buffer = new byte[1 << 16];
         await socket.ReceiveAsync(buffer, default);

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using ValraVan.StandIns;
 
@@ -27,28 +26,21 @@ public class ClickHouseHostTests
         await host.WaitForLogAsync("Inbox event consumer clickhouse-projection subscribed");
 
         // A heartbeat note files an inbox row, whose InboxItemEmitted goes out on the bus.
-        var simulated = await host.Http.PostAsJsonAsync("/api/admin/heartbeat/simulate", new
+        await host.SimulateHeartbeatAsync(new
         {
             summary = "disk full on build agent 7", entityKey = "host:agent-7", source = "ci",
             metadata = new Dictionary<string, string> { ["tenantId"] = "tenant-ch" },
         });
-        Assert.Equal(202, (int)simulated.StatusCode);
 
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        JsonElement? row = null;
-        while (row is null && DateTime.UtcNow < deadline)
+        var row = await host.UntilAsync("the inbox row in ClickHouse", async () =>
         {
-            await Task.Delay(500);
             var rows = await clickHouse.GetStringAsync("/clickhouse?query=" + Uri.EscapeDataString("SELECT * FROM valravan.gf_events FORMAT JSONEachRow"));
-            row = rows.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonDocument.Parse(l).RootElement)
-                .Cast<JsonElement?>()
+            return rows.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonDocument.Parse(l).RootElement).Cast<JsonElement?>()
                 .FirstOrDefault(r => r!.Value.GetProperty("event_type").GetString() == "inbox.item.emitted"
                                      && r.Value.GetProperty("summary").GetString()!.Contains("disk full on build agent 7"));
-        }
-
-        Assert.True(row is not null, "No inbox row reached ClickHouse:\n" + host.Log);
-        Assert.Equal("tenant-ch", row!.Value.GetProperty("tenant_id").GetString());
-        Assert.Equal("heartbeat", row.Value.GetProperty("source").GetString());
+        });
+        Assert.Equal("tenant-ch", row.GetProperty("tenant_id").GetString());
+        Assert.Equal("heartbeat", row.GetProperty("source").GetString());
     }
 
     internal static string RepoRoot()

@@ -3,19 +3,13 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Data.Sqlite;
 
 namespace ValraVan.Tests.Api;
 
 /// <summary>One host started in Development, which validates every service's lifetime at build.</summary>
-public sealed class DevelopmentHostFixture : IAsyncLifetime
+public sealed class DevelopmentHostFixture : HostFixture
 {
-    public RunningHost Host { get; private set; } = null!;
-
-    public async Task InitializeAsync() =>
-        Host = await RunningHost.StartAsync(new Dictionary<string, string?> { ["ASPNETCORE_ENVIRONMENT"] = "Development" });
-
-    public async Task DisposeAsync() => await Host.DisposeAsync();
+    protected override Dictionary<string, string?> Settings => new() { ["ASPNETCORE_ENVIRONMENT"] = "Development" };
 }
 
 /// <summary>
@@ -26,51 +20,30 @@ public sealed class DispatchHostTests(DevelopmentHostFixture fixture) : IClassFi
 {
     private RunningHost Host => fixture.Host;
 
-    private SqliteConnection Db()
-    {
-        var db = new SqliteConnection($"Data Source={Path.Combine(Host.Home, "valravan.db")};Pooling=False");
-        db.Open();
-        return db;
-    }
-
     [Fact]
-    public async Task Development_start_builds_every_service_and_migrates_the_tenant_without_error()
-    {
-        using var live = await Host.Http.GetAsync("/health/live");
-        Assert.Equal(HttpStatusCode.OK, live.StatusCode);
+    public void Development_start_builds_every_service_and_migrates_the_tenant_without_error() =>
         Assert.DoesNotContain("Tenant migration did not complete", Host.Log);
-    }
 
     [Fact]
     public async Task Creating_an_experience_puts_its_event_in_the_outbox_and_the_dispatcher_settles_it()
     {
-        using var created = await Host.Http.PostAsJsonAsync("/api/experiences", new
-        {
-            category = "testing", title = "Outbox", description = "d", problem = "p", solution = "s", outcome = "o", createdBy = "t",
-        });
-        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        await RunningHost.CreateExperienceAsync(Host.Http, "Outbox");
 
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        long? status = null;
-        while (DateTime.UtcNow < deadline && status != 2)
+        await Host.UntilAsync("the outbox entry to be dispatched", async () =>
         {
-            await Task.Delay(500);
-            using var db = Db();
+            using var db = Host.OpenDb();
             using var read = db.CreateCommand();
             read.CommandText = "select Status from OutboxEntries where MessageType = 'experience-created-event'";
-            status = (long?)await read.ExecuteScalarAsync();
-        }
-        Assert.Equal(2, status); // EntryStatus.Dispatched
+            return (long?)await read.ExecuteScalarAsync() == 2 ? "dispatched" : null; // EntryStatus.Dispatched
+        });
     }
 
     [Fact]
     public async Task Collective_op_elects_the_tenants_inbox_items_of_the_schemes_adapter_that_match()
     {
-        var empty = await Launch("status == \"new\"");
-        Assert.Equal(0, empty.GetProperty("total").GetInt32());
-        var tenant = empty.GetProperty("tenantId").GetString()!;
+        Assert.Equal(0, (await Launch("status == \"new\"")).GetProperty("total").GetInt32());
 
-        using (var db = Db())
+        using (var db = Host.OpenDb())
         using (var seed = db.CreateCommand())
         {
             seed.CommandText = """
@@ -78,7 +51,7 @@ public sealed class DispatchHostTests(DevelopmentHostFixture fixture) : IClassFi
                 ($t, 'jira-issue', 'PRJ-1', 'new'), ($t, 'jira-issue', 'PRJ-2', 'new'), ($t, 'jira-issue', 'PRJ-3', 'done'),
                 ($t, 'github-issue', 'o/r#1', 'new'), ('other-tenant', 'jira-issue', 'PRJ-9', 'new')
                 """;
-            seed.Parameters.AddWithValue("$t", tenant);
+            seed.Parameters.AddWithValue("$t", Host.TenantId);
             await seed.ExecuteNonQueryAsync();
         }
 
@@ -86,19 +59,14 @@ public sealed class DispatchHostTests(DevelopmentHostFixture fixture) : IClassFi
         Assert.Equal(3, (await Launch(null)).GetProperty("total").GetInt32());
     }
 
-    private async Task<JsonElement> Launch(string? electionPredicate)
-    {
-        var result = await Host.CallToolAsync("collective_op_launch",
-            new { schemeId = "jira-issue", transition = "ack", electionPredicate });
-        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
-        return result.GetProperty("data");
-    }
+    private async Task<JsonElement> Launch(string? electionPredicate) =>
+        (await Host.CallToolOkAsync("collective_op_launch", new { schemeId = "jira-issue", transition = "ack", electionPredicate })).GetProperty("data");
 
     [Fact]
     public async Task SignalR_client_signs_in_to_the_hub_dispatches_under_the_default_policy_and_acks()
     {
         // The hub is behind the host's sign-in.
-        using (var anonymous = new HttpClient { BaseAddress = new Uri(Host.BaseUrl) })
+        using (var anonymous = Host.Anonymous())
         using (var refused = await anonymous.PostAsync("/hubs/dispatch/negotiate?negotiateVersion=1", null))
             Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
 

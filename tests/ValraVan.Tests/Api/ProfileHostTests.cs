@@ -11,7 +11,8 @@ namespace ValraVan.Tests.Api;
 /// <summary>A PostgreSQL database of its own for one host, dropped afterwards.</summary>
 public sealed class HostDatabase : IAsyncDisposable
 {
-    private static readonly string Server =
+    /// <summary>The server VALRAVAN_TEST_POSTGRES names, else this machine's.</summary>
+    internal static readonly string Server =
         Environment.GetEnvironmentVariable("VALRAVAN_TEST_POSTGRES")
         ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres";
 
@@ -66,14 +67,13 @@ public sealed class ProfileHostTests
             ["Vectors:Driver"] = "sqlite",
         });
 
-        Assert.Equal("PostgreSQL round trip", await ExperienceRoundTripAsync(host.Http, "PostgreSQL round trip"));
+        Assert.Equal("PostgreSQL round trip", await RunningHost.ExperienceRoundTripAsync(host.Http, "PostgreSQL round trip"));
 
         // Staging a focus appends its events, numbered by the Events_Sequence_seq of the 074 migrations.
-        var staged = await host.CallToolAsync("focus_stage", new
+        await host.CallToolOkAsync("focus_stage", new
         {
             focusKey = "pg-focus", focusText = "events on PostgreSQL", agentId = "agent-1", tasks = """[{"description":"t1"}]""",
         });
-        Assert.True(staged.GetProperty("success").GetBoolean(), staged.ToString());
         Assert.True(await db.CountAsync("""SELECT count(*) FROM "Events" WHERE "AggregateId" = $1""", "pg-focus") >= 1);
 
         // The 093 workflow migrations ran: the seeder wrote the system workflow definitions.
@@ -97,10 +97,10 @@ public sealed class ProfileHostTests
         settings["Keycloak:AdminUser"] = "admin";
         settings["Keycloak:AdminPassword"] = "admin";
         await using var host = await RunningHost.StartAsync(home, settings);
-        using var http = new HttpClient { BaseAddress = new Uri(host.BaseUrl) };
+        using var http = host.Anonymous();
 
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        Assert.Equal("Keycloak round trip", await ExperienceRoundTripAsync(http, "Keycloak round trip"));
+        Assert.Equal("Keycloak round trip", await RunningHost.ExperienceRoundTripAsync(http, "Keycloak round trip"));
 
         http.DefaultRequestHeaders.Authorization = null;
         using (var none = await http.GetAsync("/api/experiences/any"))
@@ -126,8 +126,8 @@ public sealed class ProfileHostTests
         settings["Identity:Provider"] = "singleprincipal";
         await using var host = await RunningHost.StartAsync(home, settings);
 
-        Assert.Equal("Single principal", await ExperienceRoundTripAsync(host.Http, "Single principal"));
-        using (var anonymous = new HttpClient { BaseAddress = new Uri(host.BaseUrl) })
+        Assert.Equal("Single principal", await RunningHost.ExperienceRoundTripAsync(host.Http, "Single principal"));
+        using (var anonymous = host.Anonymous())
         using (var refused = await anonymous.GetAsync("/api/experiences/any"))
             Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
         var tools = await host.McpAsync("tools/list");
@@ -186,17 +186,6 @@ public sealed class ProfileHostTests
         using (var created = await http.SendAsync(create))
             Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         return await TokenAsync("valravan", "valravan-web", "alice", "alice-pw");
-    }
-
-    private static async Task<string?> ExperienceRoundTripAsync(HttpClient http, string title)
-    {
-        using var created = await http.PostAsJsonAsync("/api/experiences", new
-        {
-            category = "testing", title, description = "d", problem = "p", solution = "s", outcome = "o", createdBy = "api-test",
-        });
-        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
-        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
-        return (await http.GetFromJsonAsync<JsonElement>($"/api/experiences/{id}")).GetProperty("title").GetString();
     }
 
     private static byte[] Base64Url(string text) =>

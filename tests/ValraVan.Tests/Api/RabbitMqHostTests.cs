@@ -34,25 +34,17 @@ public class RabbitMqHostTests
             transitions = new[] { new { id = "t1", name = "finish", fromNodeId = "Open", toNodeId = "Done", guard = (string?)null, effects = Array.Empty<object>() } },
             initialNodeId = "Open",
         });
-        Assert.True((await host.CallToolAsync("process_definition_publish", new { definitionJson = definition })).GetProperty("success").GetBoolean());
+        await host.CallToolOkAsync("process_definition_publish", new { definitionJson = definition });
         var started = await host.CallToolAsync("workflow_start", new { definitionKey = key, subject = "doc-1" });
         var caseId = started.GetProperty("data").GetProperty("workflowId").GetString();
 
         // Only the projection, fed by WorkflowStarted off the bus, writes the list's rows.
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (DateTime.UtcNow < deadline)
+        var cases = await host.UntilAsync("the case in the read model", async () =>
         {
-            var cases = (await host.CallToolAsync("workflow_list", new { definitionKey = key })).GetProperty("data").GetProperty("cases");
-            if (cases.GetArrayLength() == 1)
-            {
-                Assert.Equal(caseId, cases[0].GetProperty("workflowId").GetString());
-                Assert.Contains("RabbitMQ topology initialized: i19b-commands, i19b-events", host.Log);
-                return;
-            }
-
-            await Task.Delay(500);
-        }
-
-        Assert.Fail("The case never reached the read model:\n" + host.Log);
+            var listed = (await host.CallToolAsync("workflow_list", new { definitionKey = key })).GetProperty("data").GetProperty("cases");
+            return listed.GetArrayLength() == 1 ? listed : (JsonElement?)null;
+        });
+        Assert.Equal(caseId, cases[0].GetProperty("workflowId").GetString());
+        Assert.Contains("RabbitMQ topology initialized: i19b-commands, i19b-events", host.Log);
     }
 }

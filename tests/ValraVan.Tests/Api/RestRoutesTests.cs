@@ -1,19 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using StackExchange.Redis;
 using ValraVan.Application.Abstractions;
 using ValraVan.Application.Abstractions.Inbox;
-using ValraVan.Application.Inbox;
-using ValraVan.Infrastructure.Inbox;
-using ValraVan.Plugin.Abstractions;
-using ValraVan.Storage.Abstractions;
-using ValraVan.Storage.EfCore;
-using ValraVan.Storage.EfCore.Sqlite;
 
 namespace ValraVan.Tests.Api;
 
@@ -45,11 +35,7 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
         string category = Key("cat"), other = Key("cat");
         async Task<string> Create(string cat, string title, params bool[] feedback)
         {
-            using var created = await Http.PostAsJsonAsync("/api/experiences", new
-            {
-                category = cat, title, description = "d", problem = "p", solution = "s", outcome = "o", createdBy = "t",
-            });
-            var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+            var id = await RunningHost.CreateExperienceAsync(Http, title, cat);
             foreach (var positive in feedback)
                 (await Http.PostAsJsonAsync($"/api/experiences/{id}/feedback", new { isPositive = positive })).EnsureSuccessStatusCode();
             return id;
@@ -127,22 +113,48 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
     [Fact]
     public async Task Inbox_list_filters_on_priority_category_and_status_and_pages_from_one()
     {
-        await using var inbox = await InboxDb.OpenAsync(fixture.Host);
-        var (producer, owner) = (inbox.Producer, inbox.Owner);
-        await producer.EmitAsync(owner, new InboxItemDraft { Title = "one", Priority = "high", Category = "Alert" });
-        await producer.EmitAsync(owner, new InboxItemDraft { Title = "two", Priority = "low", Category = "Approval" });
-        var three = await producer.EmitAsync(owner, new InboxItemDraft { Title = "three", Priority = "high", Category = "Approval" });
+        // Other tests here file items too: the filters are read on this test's own items, the
+        // paging against the whole list.
+        await using var inbox = InboxDb.Open(fixture.Host);
+        var run = Key("list");
+        Task<Guid> Emit(string title, string priority, string category) =>
+            inbox.Producer.EmitAsync(inbox.Owner, new InboxItemDraft { Title = $"{run} {title}", Priority = priority, Category = category });
+        await Emit("one", "high", "Alert");
+        await Emit("two", "low", "Approval");
+        var three = await Emit("three", "high", "Approval");
         (await Http.PostAsync($"/api/inbox/{three}/acknowledge", null)).EnsureSuccessStatusCode();
 
-        async Task<string[]> Titles(string query) => Strings((await GetJson($"/api/inbox?{query}")).GetProperty("items"), "title");
+        async Task<string[]> All(string query) => Strings((await GetJson($"/api/inbox?{query}")).GetProperty("items"), "title");
+        async Task<string[]> Titles(string query) =>
+            [.. (await All("pageSize=200&" + query)).Where(t => t.StartsWith(run)).Select(t => t[(run.Length + 1)..])];
         Assert.Equal(["three", "two", "one"], await Titles(""));
         Assert.Equal(["three", "one"], await Titles("priority=High"));
         Assert.Equal(["three", "two"], await Titles("category=Approval"));
         Assert.Equal(["three"], await Titles("status=acknowledged"));
-        Assert.Equal(["one"], await Titles("page=2&pageSize=2"));
-        // The MCP list takes the synthetic "_active" status: every non-terminal item.
-        var listed = await fixture.Host.CallToolAsync("inbox_list", new { status = "_active" });
-        Assert.Equal(3, listed.GetProperty("data").GetProperty("items").GetArrayLength());
+        Assert.Equal((await All("pageSize=200")).Skip(2).Take(2), await All("page=2&pageSize=2"));
+    }
+
+    [Fact]
+    public async Task Inbox_list_takes_the_synthetic_status_and_priority_markers()
+    {
+        await using var inbox = InboxDb.Open(fixture.Host);
+        var run = Key("markers");
+        Task<Guid> Emit(string title, string priority, string contentType = "generic") =>
+            inbox.Producer.EmitAsync(inbox.Owner, new() { Title = $"{run} {title}", Priority = priority, ContentType = contentType });
+        await Emit("critical", "critical");
+        await Emit("urgent", "Urgent");
+        (await Http.PostAsync($"/api/inbox/{await Emit("low", "low")}/acknowledge", null)).EnsureSuccessStatusCode();
+        await Emit("approval card", "high", "approval");
+        await inbox.Store.BindWorkflowAsync(inbox.Owner, await Emit("gated", "medium"), Guid.NewGuid(), Guid.NewGuid());
+
+        // The inbox page's Critical and Approval chips reach the store as these markers, as inbox_list's do;
+        // "_active" is every non-terminal item.
+        async Task<string[]> Titles(object filter) =>
+            [.. (await fixture.Host.CallToolAsync("inbox_list", filter)).GetProperty("data").GetProperty("items").EnumerateArray()
+                .Select(i => i.GetProperty("title").GetString()!).Where(t => t.StartsWith(run)).Select(t => t[(run.Length + 1)..]).Order()];
+        Assert.Equal(["critical", "urgent"], await Titles(new { priority = "_danger", limit = 200 }));
+        Assert.Equal(["approval card", "gated"], await Titles(new { contentType = "_approval", limit = 200 }));
+        Assert.Equal(["approval card", "critical", "gated", "low", "urgent"], await Titles(new { status = "_active", limit = 200 }));
     }
 
     [Fact]
@@ -193,34 +205,5 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
 
         var archived = (await GetJson("/api/ui/landscape/archive")).EnumerateArray().Single(a => a.GetProperty("key").GetString() == focus);
         Assert.Equal("archive me", archived.GetProperty("title").GetString());
-    }
-}
-
-/// <summary>
-/// A host's database with the workspace's user: items come from producers (plugins, webhooks); here
-/// one writes straight in.
-/// </summary>
-internal sealed record InboxDb(ServiceProvider Services, PostgresInboxProducer Producer, PostgresInboxStore Store, ScopeContext Owner)
-    : IAsyncDisposable
-{
-    public static async Task<InboxDb> OpenAsync(RunningHost host)
-    {
-        var services = new ServiceCollection().AddLogging();
-        new StorageBuilder(services, new ConfigurationBuilder().Build())
-            .UseSqlite($"Data Source={Path.Combine(host.Home, "valravan.db")};Pooling=False");
-        var provider = services.BuildServiceProvider();
-        var factory = provider.GetRequiredService<IDbContextFactory<ValraVanDbContext>>();
-        string tenant;
-        await using (var db = await factory.CreateDbContextAsync())
-            tenant = (await db.Tenants.SingleAsync()).TenantId;
-        return new(provider, new PostgresInboxProducer(factory, new NoRules(), NullLogger<PostgresInboxProducer>.Instance),
-            new PostgresInboxStore(factory), ScopeContext.FromAuthenticated("local-user", tenant));
-    }
-
-    public ValueTask DisposeAsync() => Services.DisposeAsync();
-
-    private sealed class NoRules : IInboxRuleEngine
-    {
-        public InboxItemDraft Apply(InboxItemDraft draft, string tenantId) => draft;
     }
 }

@@ -3,8 +3,24 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using ValraVan.Application.Abstractions.Inbox;
+using ValraVan.Application.Inbox;
+using ValraVan.Infrastructure.Inbox;
+using ValraVan.Plugin.Abstractions;
+using ValraVan.StandIns;
+using ValraVan.Storage.Abstractions;
+using ValraVan.Storage.EfCore;
+using ValraVan.Storage.EfCore.Sqlite;
 
 namespace ValraVan.Tests.Api;
 
@@ -38,6 +54,83 @@ public sealed class RunningHost : IAsyncDisposable
 
     /// <summary>Everything the host wrote to stdout/stderr so far.</summary>
     public string Log { get { lock (_log) return _log.ToString(); } }
+
+    /// <summary>The Standalone profile's SQLite database under the home.</summary>
+    public string DbPath => Path.Combine(Home, "valravan.db");
+
+    /// <summary>The workspace's tenant id, as the host logged it at start.</summary>
+    public string TenantId
+    {
+        get
+        {
+            var logged = Regex.Match(Log, "workspace's own id '([^']+)'");
+            Assert.True(logged.Success, "The host never logged its workspace id:\n" + Log);
+            return logged.Groups[1].Value;
+        }
+    }
+
+    /// <summary>An open, unpooled connection to the host's database (the file is not held after disposal).</summary>
+    public SqliteConnection OpenDb()
+    {
+        var db = new SqliteConnection($"Data Source={DbPath};Pooling=False");
+        db.Open();
+        return db;
+    }
+
+    /// <summary>A client on the host without the token.</summary>
+    public HttpClient Anonymous() => new() { BaseAddress = new Uri(BaseUrl) };
+
+    /// <summary>A WebSocket on <paramref name="path"/>, signed in with the token.</summary>
+    public async Task<ClientWebSocket> ConnectWebSocketAsync(string path)
+    {
+        var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("Authorization", "Bearer " + Token);
+        await socket.ConnectAsync(new Uri(BaseUrl.Replace("http", "ws") + path), default);
+        return socket;
+    }
+
+    /// <summary>Posts a heartbeat event to the simulate route; it must be accepted.</summary>
+    public async Task SimulateHeartbeatAsync(object body)
+    {
+        using var response = await Http.PostAsJsonAsync("/api/admin/heartbeat/simulate", body);
+        Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
+    }
+
+    /// <summary>Creates an experience (it must be created) and returns its id.</summary>
+    public static async Task<string> CreateExperienceAsync(HttpClient http, string title, string category = "testing",
+        string problem = "p", string solution = "s")
+    {
+        using var created = await http.PostAsJsonAsync("/api/experiences", new
+        {
+            category, title, description = problem, problem, solution, outcome = "o", createdBy = "api-test",
+        });
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        return (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+    }
+
+    /// <summary>Creates an experience and returns the title read back by its id.</summary>
+    public static async Task<string?> ExperienceRoundTripAsync(HttpClient http, string title) =>
+        (await http.GetFromJsonAsync<JsonElement>($"/api/experiences/{await CreateExperienceAsync(http, title)}"))
+            .GetProperty("title").GetString();
+
+    /// <summary>
+    /// Polls <paramref name="probe"/> until it returns a value (not null) and returns it; fails with
+    /// the host's log after the timeout.
+    /// </summary>
+    public async Task<T> UntilAsync<T>(string what, Func<Task<T?>> probe, int seconds = 30) where T : class
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            if (await probe() is { } value) return value;
+            if (DateTime.UtcNow > deadline) Assert.Fail($"Timed out waiting for {what}:\n" + Log);
+            await Task.Delay(250);
+        }
+    }
+
+    /// <summary>As above, for a value the probe returns as a nullable struct.</summary>
+    public async Task<T> UntilAsync<T>(string what, Func<Task<T?>> probe, int seconds = 30) where T : struct =>
+        (T)await UntilAsync<object>(what, async () => await probe(), seconds);
 
     /// <summary>Starts a host in a new temp home and waits until <c>/health/live</c> answers.</summary>
     public static Task<RunningHost> StartAsync(IDictionary<string, string?>? settings = null) =>
@@ -119,6 +212,14 @@ public sealed class RunningHost : IAsyncDisposable
         return await McpRequestAsync(_mcpSession, method, parameters);
     }
 
+    /// <summary>Calls one MCP tool whose result must report success, and returns that result.</summary>
+    public async Task<JsonElement> CallToolOkAsync(string tool, object? arguments = null)
+    {
+        var result = await CallToolAsync(tool, arguments);
+        Assert.True(result.GetProperty("success").GetBoolean(), $"{tool}: {result}");
+        return result;
+    }
+
     /// <summary>Calls one MCP tool and returns its text content parsed as JSON where it is JSON.</summary>
     public async Task<JsonElement> CallToolAsync(string tool, object? arguments = null)
     {
@@ -193,12 +294,76 @@ public sealed class RunningHost : IAsyncDisposable
     }
 }
 
-/// <summary>One Standalone host shared by the tests of a class (<c>IClassFixture&lt;HostFixture&gt;</c>).</summary>
-public sealed class HostFixture : IAsyncLifetime
+/// <summary>
+/// Redis databases of their own for hosts whose state lives under fixed keys (the default, 0, is
+/// shared by every other host; 14 is RedisTestDb's).
+/// </summary>
+public static class HostRedis
+{
+    public const int PluginOnOff = 9;
+    public const int AgentProviders = 10;
+    public const int PluginServers = 12;
+
+    /// <summary>The <c>ConnectionStrings:Redis</c> value for database <paramref name="db"/>.</summary>
+    public static string On(int db) => $"127.0.0.1:6379,abortConnect=false,defaultDatabase={db}";
+}
+
+/// <summary>
+/// One Standalone host shared by the tests of a class (<c>IClassFixture&lt;HostFixture&gt;</c>); a
+/// subclass adds its settings.
+/// </summary>
+public class HostFixture : IAsyncLifetime
 {
     public RunningHost Host { get; private set; } = null!;
 
-    public async Task InitializeAsync() => Host = await RunningHost.StartAsync();
+    protected virtual Dictionary<string, string?> Settings => [];
 
-    public async Task DisposeAsync() => await Host.DisposeAsync();
+    public virtual async Task InitializeAsync() => Host = await RunningHost.StartAsync(Settings);
+
+    public virtual async Task DisposeAsync() => await Host.DisposeAsync();
+}
+
+/// <summary>The stand-ins app started first, then a host whose settings point at it.</summary>
+public abstract class StandInsHostFixture : HostFixture
+{
+    private WebApplication _standIns = null!;
+
+    public string StandInsUrl { get; private set; } = "";
+
+    public override async Task InitializeAsync()
+    {
+        (_standIns, StandInsUrl) = await StandInServer.StartAsync();
+        await base.InitializeAsync();
+    }
+
+    public override async Task DisposeAsync()
+    {
+        await base.DisposeAsync();
+        await _standIns.DisposeAsync();
+    }
+}
+
+/// <summary>
+/// A host's database with the workspace's user: items come from producers (plugins, webhooks); here
+/// one writes straight in.
+/// </summary>
+internal sealed record InboxDb(ServiceProvider Services, PostgresInboxProducer Producer, PostgresInboxStore Store, ScopeContext Owner)
+    : IAsyncDisposable
+{
+    public static InboxDb Open(RunningHost host)
+    {
+        var services = new ServiceCollection().AddLogging();
+        new StorageBuilder(services, new ConfigurationBuilder().Build()).UseSqlite($"Data Source={host.DbPath};Pooling=False");
+        var provider = services.BuildServiceProvider();
+        var factory = provider.GetRequiredService<IDbContextFactory<ValraVanDbContext>>();
+        return new(provider, new PostgresInboxProducer(factory, new NoRules(), NullLogger<PostgresInboxProducer>.Instance),
+            new PostgresInboxStore(factory), ScopeContext.FromAuthenticated("local-user", host.TenantId));
+    }
+
+    public ValueTask DisposeAsync() => Services.DisposeAsync();
+
+    private sealed class NoRules : IInboxRuleEngine
+    {
+        public InboxItemDraft Apply(InboxItemDraft draft, string tenantId) => draft;
+    }
 }

@@ -23,7 +23,7 @@ public sealed class StandaloneHostTests
         Assert.Equal("Healthy", sqlite.GetProperty("status").GetString());
 
         // The local access gate turns away callers without the token.
-        using (var anonymous = new HttpClient { BaseAddress = new Uri(host.BaseUrl) })
+        using (var anonymous = host.Anonymous())
         using (var refused = await anonymous.GetAsync("/"))
             Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
 
@@ -33,17 +33,8 @@ public sealed class StandaloneHostTests
         Assert.Contains("_framework/blazor.web.js", html);
         Assert.Contains("<title>Landscape</title>", html);
 
-        using var created = await http.PostAsJsonAsync("/api/experiences", new
-        {
-            category = "testing", title = "Host round trip", description = "d",
-            problem = "p", solution = "s", outcome = "o", createdBy = "api-test",
-        });
-        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
-        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
-
-        var read = await http.GetFromJsonAsync<JsonElement>($"/api/experiences/{id}");
-        Assert.Equal("Host round trip", read.GetProperty("title").GetString());
-        Assert.True(File.Exists(Path.Combine(host.Home, "valravan.db")));
+        Assert.Equal("Host round trip", await RunningHost.ExperienceRoundTripAsync(http, "Host round trip"));
+        Assert.True(File.Exists(host.DbPath));
 
         // The MCP endpoint answers a tool listing with the same token.
         var tools = await host.McpAsync("tools/list");

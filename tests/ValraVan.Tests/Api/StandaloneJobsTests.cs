@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace ValraVan.Tests.Api;
 
@@ -34,8 +33,9 @@ public sealed class StandaloneJobsTests(HostFixture fixture) : IClassFixture<Hos
     [Fact]
     public async Task Semantic_search_and_the_similar_and_session_init_tools_rank_the_matching_experience_first()
     {
-        var pool = await CreateExperienceAsync("Connection pool exhausted", "Npgsql timed out waiting for a pooled database connection", "Raised Max Pool Size");
-        await CreateExperienceAsync("Sourdough crumb", "The bread loaf came out dense", "Longer bulk fermentation");
+        var pool = await RunningHost.CreateExperienceAsync(Host.Http, "Connection pool exhausted", Category,
+            "Npgsql timed out waiting for a pooled database connection", "Raised Max Pool Size");
+        await RunningHost.CreateExperienceAsync(Host.Http, "Sourdough crumb", Category, "The bread loaf came out dense", "Longer bulk fermentation");
 
         var embedded = await Host.CallToolAsync("embed");
         Assert.True(embedded.GetProperty("data").GetProperty("processed").GetInt32() >= 2, embedded.ToString());
@@ -55,12 +55,11 @@ public sealed class StandaloneJobsTests(HostFixture fixture) : IClassFixture<Hos
     [Fact]
     public async Task A_defined_tool_is_discovered_by_intent()
     {
-        var defined = await Host.CallToolAsync("tool_define", new
+        await Host.CallToolOkAsync("tool_define", new
         {
             name = "timeline", description = "Show chronological history of a topic",
             pipeline = """[{"op":"search","source":"experiences"}]""",
         });
-        Assert.True(defined.GetProperty("success").GetBoolean(), defined.ToString());
 
         var found = await Host.CallToolAsync("tool_discover", new { intent = "history of a topic over time" });
         var tools = found.GetProperty("data").GetProperty("tools").EnumerateArray().ToList();
@@ -70,28 +69,28 @@ public sealed class StandaloneJobsTests(HostFixture fixture) : IClassFixture<Hos
     [Fact]
     public async Task Workflow_start_starts_the_platform_github_issue_definition()
     {
-        var started = await Host.CallToolAsync("workflow_start", new { definitionKey = "github-issue", subject = "GH-1" });
+        var started = await Host.CallToolOkAsync("workflow_start", new { definitionKey = "github-issue", subject = "GH-1" });
 
-        Assert.True(started.GetProperty("success").GetBoolean(), started.ToString());
         Assert.Contains(":github-issue:GH-1", started.GetProperty("data").GetProperty("workflowId").GetString());
     }
 
     [Fact]
     public async Task Inbox_ack_on_a_heartbeat_aggregate_is_read_back_acknowledged()
     {
-        var tenant = Regex.Match(Host.Log, "workspace's own id '([^']+)'").Groups[1].Value;
-        await SimulateAsync("Build 42 failed on main", new { entityKey = "ci:build:42", metadata = new { tenantId = tenant } });
-
-        var head = await WaitForAsync(async () =>
+        var tenant = Host.TenantId;
+        await Host.SimulateHeartbeatAsync(new
         {
-            var list = await Host.CallToolAsync("inbox_list");
-            return list.GetProperty("data").GetProperty("items").EnumerateArray()
-                .FirstOrDefault(i => i.GetProperty("aggregateChildCount").GetInt32() > 0);
-        }, i => i.ValueKind == JsonValueKind.Object);
+            summary = "Build 42 failed on main", source = "ci", entityKey = "ci:build:42", metadata = new { tenantId = tenant },
+        });
+
+        // The tenant's heartbeat thread heads the note.
+        var head = await Host.UntilAsync("the tenant's heartbeat aggregate head", async () =>
+            (await Host.CallToolAsync("inbox_list")).GetProperty("data").GetProperty("items").EnumerateArray().Cast<JsonElement?>()
+                .FirstOrDefault(i => i!.Value.GetProperty("aggregateKey").GetString() == $"heartbeat:health:{tenant}"
+                                     && i.Value.GetProperty("aggregateChildCount").GetInt32() > 0));
         var id = head.GetProperty("id").GetString();
 
-        var acked = await Host.CallToolAsync("inbox_ack", new { id });
-        Assert.True(acked.GetProperty("success").GetBoolean(), acked.ToString());
+        await Host.CallToolOkAsync("inbox_ack", new { id });
 
         var read = await Host.CallToolAsync("inbox_get", new { id });
         Assert.Equal("acknowledged", read.GetProperty("data").GetProperty("status").GetString());
@@ -101,21 +100,18 @@ public sealed class StandaloneJobsTests(HostFixture fixture) : IClassFixture<Hos
     public async Task Heartbeat_memory_shows_the_simulated_events()
     {
         var summary = $"Disk almost full {Guid.NewGuid():N}";
-        await SimulateAsync(summary, new { });
+        await Host.SimulateHeartbeatAsync(new { summary, source = "ci" });
 
-        var memory = await WaitForAsync(
-            () => Host.Http.GetFromJsonAsync<JsonElement>("/api/admin/heartbeat/memory?limit=200"),
-            m => m.GetProperty("entries").EnumerateArray().Any(e => e.GetProperty("summary").GetString() == summary));
-        var entry = memory.GetProperty("entries").EnumerateArray().First(e => e.GetProperty("summary").GetString() == summary);
+        var entry = await Host.UntilAsync("the event in the heartbeat memory", async () =>
+            (await Host.Http.GetFromJsonAsync<JsonElement>("/api/admin/heartbeat/memory?limit=200")).GetProperty("entries").EnumerateArray()
+                .Cast<JsonElement?>().FirstOrDefault(e => e!.Value.GetProperty("summary").GetString() == summary));
         Assert.Equal("silent", entry.GetProperty("tier").GetString());
     }
 
     [Fact]
     public async Task Three_captures_sent_over_the_sync_socket_are_all_stored()
     {
-        using var socket = new ClientWebSocket();
-        socket.Options.SetRequestHeader("Authorization", $"Bearer {RunningHost.Token}");
-        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Host.Port}/ws/sync"), CancellationToken.None);
+        using var socket = await Host.ConnectWebSocketAsync("/ws/sync");
         var session = Guid.NewGuid().ToString("N");
         var message = JsonSerializer.SerializeToUtf8Bytes(new
         {
@@ -165,34 +161,4 @@ public sealed class StandaloneJobsTests(HostFixture fixture) : IClassFixture<Hos
 
     private static double Cosine(float[] a, float[] b) =>
         a.Zip(b, (x, y) => (double)x * y).Sum() / Math.Sqrt(a.Sum(x => (double)x * x) * b.Sum(y => (double)y * y));
-
-    private async Task<string> CreateExperienceAsync(string title, string problem, string solution)
-    {
-        using var created = await Host.Http.PostAsJsonAsync("/api/experiences", new
-        {
-            category = Category, title, description = problem, problem, solution, outcome = "fixed", createdBy = "api-test",
-        });
-        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
-        return (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
-    }
-
-    private async Task SimulateAsync(string summary, object extra)
-    {
-        var body = JsonSerializer.SerializeToNode(extra)!.AsObject();
-        body["summary"] = summary;
-        body["source"] = "ci";
-        using var response = await Host.Http.PostAsJsonAsync("/api/admin/heartbeat/simulate", body);
-        Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
-    }
-
-    private static async Task<T> WaitForAsync<T>(Func<Task<T>> read, Func<T, bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (true)
-        {
-            var value = await read();
-            if (done(value) || DateTime.UtcNow > deadline) return value;
-            await Task.Delay(250);
-        }
-    }
 }

@@ -37,7 +37,7 @@ public class WebhookControllerTests
         };
     }
 
-    private static string Sign(string body, string secret) =>
+    internal static string Sign(string body, string secret) =>
         Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(body)));
 
     private static int? Status(IActionResult result) => result switch

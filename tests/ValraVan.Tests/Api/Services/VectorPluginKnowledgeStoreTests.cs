@@ -8,13 +8,17 @@ using ValraVan.Tests.Application;
 namespace ValraVan.Tests.Api.Services;
 
 /// <summary>The shared knowledge store keeps each user's findings to that user.</summary>
-public sealed class VectorPluginKnowledgeStoreTests
+public sealed class VectorPluginKnowledgeStoreTests : IDisposable
 {
+    private readonly string _db = Path.Combine(Path.GetTempPath(), $"knowledge-{Guid.NewGuid():N}.db");
+
+    public void Dispose() => File.Delete(_db);
+
     [Fact]
     public async Task A_finding_is_recalled_read_and_forgotten_only_by_the_user_who_saved_it()
     {
         var store = new VectorPluginKnowledgeStore(
-            new SqliteVectorStore($"Data Source={Path.Combine(Path.GetTempPath(), $"knowledge-{Guid.NewGuid():N}.db")}"),
+            new SqliteVectorStore($"Data Source={_db}"),
             PortFake.Of<IEmbeddingService>(new ExperienceServiceTests.WordHashEmbeddings()));
 
         As("ann");

@@ -37,25 +37,26 @@ public class RabbitMqEventBusTransportTests
         await bus.SubscribeAsync<Ping>((_, _) => throw new InvalidOperationException("ping refused"), shared);
         await bus.SubscribeAsync<Pong>((p, ct) => pongs.Writer.WriteAsync(p, ct).AsTask(), shared);
 
+        // The unrouted Pong goes out first: had it been routed, it would come before this run's Pong.
         var id = Guid.NewGuid().ToString("N");
+        await bus.PublishAsync(new Pong("unrouted"), new PublishOptions { RoutingKey = "other.pong" });
         await bus.PublishAsync(new Ping(id), new PublishOptions { RoutingKey = "game.ping" });
         await bus.PublishAsync(new Pong(id), new PublishOptions { RoutingKey = "game.pong" });
-        await bus.PublishAsync(new Pong("unrouted"), new PublishOptions { RoutingKey = "other.pong" });
 
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        // The queues are durable: a message an earlier run left unread may come first.
-        while ((await pongs.Reader.ReadAsync(timeout.Token)).Id != id) { }
+        // The queues are durable: a message an earlier (aborted) run left unread may come first.
+        for (var got = ""; got != id; got = (await pongs.Reader.ReadAsync(timeout.Token)).Id)
+            Assert.NotEqual("unrouted", got);
 
         await using var check = await connections.CreateChannelAsync();
-        BasicGetResult? dead = null;
-        while (dead is null && !timeout.IsCancellationRequested)
+        while (true)
         {
-            dead = await check.BasicGetAsync("i19b-t-dead-letters", autoAck: true);
+            timeout.Token.ThrowIfCancellationRequested();
+            var dead = await check.BasicGetAsync("i19b-t-dead-letters", autoAck: true);
             if (dead is null) await Task.Delay(100);
+            else if (System.Text.Encoding.UTF8.GetString(dead.Body.Span).Contains(id)) break;
         }
 
-        Assert.Contains(id, System.Text.Encoding.UTF8.GetString(dead!.Body.Span));
-        await Task.Delay(300);
-        Assert.False(pongs.Reader.TryRead(out _));
+        Assert.False(pongs.Reader.TryRead(out var stray), $"delivered after this run's Pong: {stray}");
     }
 }

@@ -11,8 +11,12 @@ using ValraVan.Storage.EfCore;
 namespace ValraVan.Tests.Infrastructure.MultiTenant;
 
 /// <summary>The workspace's re-homing of its placeholder rows, on the Standalone profile's SQLite.</summary>
-public sealed class WorkspaceTenantMigrationTests
+public sealed class WorkspaceTenantMigrationTests : IDisposable
 {
+    private readonly string _secrets = Path.Combine(Path.GetTempPath(), $"vv-twm-{Guid.NewGuid():N}.json");
+
+    public void Dispose() => File.Delete(_secrets);
+
     private sealed class Workspace : IWorkspaceTenant
     {
         public string? TenantId => "acme";
@@ -37,7 +41,7 @@ public sealed class WorkspaceTenantMigrationTests
         }
 
         var secrets = new LocalSecretProvider(new LocalSecretStore(
-            new LocalSecretOptions { FilePath = Path.Combine(Path.GetTempPath(), $"vv-twm-{Guid.NewGuid():N}.json") },
+            new LocalSecretOptions { FilePath = _secrets },
             new AesGcmSecretProtector(new byte[32])));
         var migration = new WorkspaceTenantMigration(services.GetRequiredService<IServiceScopeFactory>(), new Workspace(),
             secrets, new ConfigurationBuilder().Build(), NullLogger<WorkspaceTenantMigration>.Instance);

@@ -112,7 +112,7 @@ public sealed class PluginServerTests(PluginServerTests.Fixture fixture) : IClas
         using var voice = new ByteArrayContent(wav) { Headers = { ContentType = new MediaTypeHeaderValue("audio/wav") } };
         (await fixture.StandIns.PostAsync($"/telegram/bot{fixture.BotToken}/chats/{chat}", voice)).EnsureSuccessStatusCode();
 
-        var heard = await Until(async () => (await fixture.ChatAsync(chat)).Select(m => m.GetProperty("text").GetString())
+        var heard = await _host.UntilAsync("the bot to echo the voice note", async () => (await fixture.ChatAsync(chat)).Select(m => m.GetProperty("text").GetString())
             .FirstOrDefault(t => t!.StartsWith("🔊 Heard:", StringComparison.Ordinal)));
         Assert.StartsWith("🔊 Heard: 3 seconds of audio", heard);
     }
@@ -130,25 +130,28 @@ public sealed class PluginServerTests(PluginServerTests.Fixture fixture) : IClas
         Assert.Contains(inbox.GetProperty("items").EnumerateArray(), i => i.GetProperty("correlationId").GetString() == "approval:" + requestId);
         Assert.Equal("pending", Item(await Tool("human-in-loop_human_check_approval", new { requestId })).GetProperty("status").GetString());
 
-        var prompt = await Until(async () => (await fixture.ChatAsync(chat)).Cast<JsonElement?>()
+        var prompt = await _host.UntilAsync("the approval prompt in the chat", async () => (await fixture.ChatAsync(chat)).Cast<JsonElement?>()
             .FirstOrDefault(m => m!.Value.ToString().Contains("approve:" + requestId, StringComparison.Ordinal)));
         using var tap = await fixture.StandIns.PostAsJsonAsync($"/telegram/bot{fixture.BotToken}/chats/{chat}/taps",
-            new { message_id = prompt!.Value.GetProperty("message_id").GetInt64(), text = "✅ Approve" });
+            new { message_id = prompt.GetProperty("message_id").GetInt64(), text = "✅ Approve" });
         tap.EnsureSuccessStatusCode();
 
-        Assert.Equal("approved", await Until(async () =>
+        Assert.Equal("approved", await _host.UntilAsync("the tapped decision", async () =>
             Item(await Tool("human-in-loop_human_check_approval", new { requestId })).GetProperty("status").GetString() is "approved" ? "approved" : null));
     }
 
     [Fact]
     public async Task Tei_embeds_a_batch_and_similar_reranks_the_matching_memory_first()
     {
-        await Tool("remember", new { key = "billing", content = "The billing page times out when the invoice list is long", type = "experience" });
-        await Tool("remember", new { key = "mobile", content = "Mobile app login uses biometric unlock", type = "experience" });
+        // "similar" answers are cached in Redis (this fixture's database, which outlives the run) by
+        // query: a token of this run's in the texts and the query keeps an earlier run's answer out.
+        var run = Guid.NewGuid().ToString("N")[..8];
+        await Tool("remember", new { key = "billing", content = $"The billing page times out when the invoice list is long ({run})", type = "experience" });
+        await Tool("remember", new { key = "mobile", content = $"Mobile app login uses biometric unlock ({run})", type = "experience" });
 
         var embedded = await Tool("embed");
         Assert.Equal(2, embedded.GetProperty("data").GetProperty("processed").GetInt32());
-        var results = (await Tool("similar", new { query = "invoice billing login" })).GetProperty("data").GetProperty("results")
+        var results = (await Tool("similar", new { query = $"invoice billing login {run}" })).GetProperty("data").GetProperty("results")
             .EnumerateArray().Select(r => r.GetProperty("title").GetString()).ToList();
         Assert.Equal(new[] { "billing", "mobile" }, results);
         Assert.DoesNotContain("Reranker failed", _host.Log);
@@ -160,13 +163,13 @@ public sealed class PluginServerTests(PluginServerTests.Fixture fixture) : IClas
         // Nothing in the host ingests media from outside yet; the asset goes in through the host's
         // own store, on the host's database and blob folder, and the host's sweep describes it.
         var db = new PooledDbContextFactory<MediaDbContext>(new DbContextOptionsBuilder<MediaDbContext>()
-            .UseSqlite($"Data Source={Path.Combine(_host.Home, "valravan.db")}").Options);
+            .UseSqlite($"Data Source={_host.DbPath}").Options);
         var blobs = new FileSystemBlobStore(Options.Create(new FileSystemBlobOptions { RootPath = Path.Combine(_host.Home, "blobs") }));
         var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
         var asset = await new MediaAssetStore(db, blobs, http, NullLogger<MediaAssetStore>.Instance)
             .IngestAsync(new MemoryStream(InvoicePng), InvoicePng.Length, "image/png", "test", "t1", default);
 
-        var alt = await Until(async () =>
+        var alt = await _host.UntilAsync("the alt text", async () =>
         {
             await using var context = await db.CreateDbContextAsync();
             var row = await context.Assets.AsNoTracking().SingleAsync(a => a.Id == asset.AssetId);
@@ -193,79 +196,57 @@ public sealed class PluginServerTests(PluginServerTests.Fixture fixture) : IClas
             }
         });
 
-        using var simulated = await _host.Http.PostAsJsonAsync("/api/admin/heartbeat/simulate", new
+        await _host.SimulateHeartbeatAsync(new
         {
             summary = "Scanned invoice arrived", entityKey = "doc:invoice-4711", attachmentUrl = $"http://127.0.0.1:{port}/invoice.png",
         });
-        Assert.Equal(HttpStatusCode.Accepted, simulated.StatusCode);
         // Triage falls back to the VLM endpoint for its model; that stand-in answers with what it read.
         await _host.WaitForLogAsync("Extracted text from images: - simulated attachment: INVOICE 4711");
     }
 
-    private async Task<JsonElement> Tool(string name, object? arguments = null)
-    {
-        var result = await _host.CallToolAsync(name, arguments);
-        Assert.True(result.GetProperty("success").GetBoolean(), $"{name}: {result}");
-        return result;
-    }
+    private Task<JsonElement> Tool(string name, object? arguments = null) => _host.CallToolOkAsync(name, arguments);
 
     private static JsonElement Item(JsonElement result) => result.GetProperty("item");
 
     private static List<JsonElement> Items(JsonElement result) => result.GetProperty("items").EnumerateArray().ToList();
 
-    private static async Task<T> Until<T>(Func<Task<T?>> probe, int seconds = 40)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            if (await probe() is { } value) return value;
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting");
-            await Task.Delay(300);
-        }
-    }
-
     /// <summary>One host for the class, with every plugin server pointed at one stand-ins app.</summary>
-    public sealed class Fixture : IAsyncLifetime
+    public sealed class Fixture : StandInsHostFixture
     {
-        private WebApplication _standIns = null!;
         private Task<long>? _bound;
+        private HttpClient? _client;
 
-        public RunningHost Host { get; private set; } = null!;
-        public HttpClient StandIns { get; private set; } = null!;
+        public HttpClient StandIns => _client ??= new HttpClient { BaseAddress = new Uri(StandInsUrl) };
         public string BotToken { get; } = $"{Random.Shared.Next(100000, 999999)}:stand-in";
 
-        public async Task InitializeAsync()
-        {
-            (_standIns, var url) = await StandInServer.StartAsync();
-            StandIns = new HttpClient { BaseAddress = new Uri(url) };
-            Host = await RunningHost.StartAsync(new Dictionary<string, string?>
-            {
-                ["Plugins:GitHub:ApiBaseUrl"] = url,
-                ["Plugins:GoogleDrive:Enabled"] = "true",
-                ["Plugins:GoogleDrive:ApiBaseUrl"] = url,
-                ["Plugins:Mail:Enabled"] = "true",
-                ["Plugins:Mail:GraphBaseUrl"] = url + "/graph",
-                ["Plugins:Mail:GmailBaseUrl"] = url + "/gmail",
-                ["Plugins:Telegram:ApiBaseUrl"] = url + "/telegram",
-                ["Plugins:Telegram:Transport"] = "Polling",
-                ["Plugins:Telegram:BotUsername"] = "valravan_test_bot",
-                ["ConnectionStrings:Redis"] = "127.0.0.1:6379,abortConnect=false,defaultDatabase=12",
-                ["Embeddings:Provider"] = "tei",
-                ["Plugins:TEI:Endpoint"] = url + "/",
-                ["Plugins:TEI:RerankEndpoint"] = url,
-                ["Plugins:VLM:Endpoint"] = url,
-                ["Plugins:Whisper:Endpoint"] = url + "/whisper",
-                ["Plugins:Tesseract:Endpoint"] = url + "/tesseract",
-                ["Workers:MediaAltText:StartupDelaySeconds"] = "0",
-                ["Workers:MediaAltText:IntervalSeconds"] = "1",
-            });
-        }
+        protected override Dictionary<string, string?> Settings => SettingsOn(StandInsUrl);
 
-        public async Task DisposeAsync()
+        private static Dictionary<string, string?> SettingsOn(string url) => new()
         {
-            await Host.DisposeAsync();
-            await _standIns.DisposeAsync();
-            StandIns.Dispose();
+            ["Plugins:GitHub:ApiBaseUrl"] = url,
+            ["Plugins:GoogleDrive:Enabled"] = "true",
+            ["Plugins:GoogleDrive:ApiBaseUrl"] = url,
+            ["Plugins:Mail:Enabled"] = "true",
+            ["Plugins:Mail:GraphBaseUrl"] = url + "/graph",
+            ["Plugins:Mail:GmailBaseUrl"] = url + "/gmail",
+            ["Plugins:Telegram:ApiBaseUrl"] = url + "/telegram",
+            ["Plugins:Telegram:Transport"] = "Polling",
+            ["Plugins:Telegram:BotUsername"] = "valravan_test_bot",
+            ["ConnectionStrings:Redis"] = HostRedis.On(HostRedis.PluginServers),
+            ["Embeddings:Provider"] = "tei",
+            ["Plugins:TEI:Endpoint"] = url + "/",
+            ["Plugins:TEI:RerankEndpoint"] = url,
+            ["Plugins:VLM:Endpoint"] = url,
+            ["Plugins:Whisper:Endpoint"] = url + "/whisper",
+            ["Plugins:Tesseract:Endpoint"] = url + "/tesseract",
+            ["Workers:MediaAltText:StartupDelaySeconds"] = "0",
+            ["Workers:MediaAltText:IntervalSeconds"] = "1",
+        };
+
+        public override async Task DisposeAsync()
+        {
+            await base.DisposeAsync();
+            _client?.Dispose();
         }
 
         public async Task PutAsync(string path, object body)
@@ -302,7 +283,7 @@ public sealed class PluginServerTests(PluginServerTests.Fixture fixture) : IClas
             var code = bind.GetProperty("item").GetProperty("bindCode").GetString();
             var chat = Random.Shared.NextInt64(1_000_000, 9_000_000);
             (await StandIns.PostAsJsonAsync($"/telegram/bot{BotToken}/chats/{chat}?username=ana", new { text = "/start " + code })).EnsureSuccessStatusCode();
-            await Until(async () => (await ChatAsync(chat)).Count > 0 ? "" : null);
+            await Host.UntilAsync("the bot to confirm the bind", async () => (await ChatAsync(chat)).Count > 0 ? "" : null);
             return chat;
         }
     }

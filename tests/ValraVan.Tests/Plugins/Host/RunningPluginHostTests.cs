@@ -35,7 +35,7 @@ public sealed class RunningPluginHostTests(RunningPluginHostTests.Fixture fixtur
         using var detail = await _host.Http.GetAsync("/api/plugins/github");
         Assert.Equal(HttpStatusCode.OK, detail.StatusCode);
         var page = await _host.Http.GetStringAsync("/admin/plugins");
-        Assert.Contains("6 installed", page);
+        Assert.Contains($"{categories.Count} installed", page);
     }
 
     [Fact]
@@ -132,13 +132,20 @@ public sealed class PluginOnOffTests
     public async Task A_disabled_plugin_stays_disabled_after_a_restart_and_enabling_brings_it_back()
     {
         // The on/off state lives in Redis under a fixed key; a database of its own keeps other hosts
-        // out of it.
-        var settings = new Dictionary<string, string?> { ["ConnectionStrings:Redis"] = "127.0.0.1:6379,abortConnect=false,defaultDatabase=9" };
+        // out of it, and enabling first undoes what an aborted earlier run may have left there.
+        var settings = new Dictionary<string, string?> { ["ConnectionStrings:Redis"] = HostRedis.On(HostRedis.PluginOnOff) };
         var home = Directory.CreateTempSubdirectory("valravan-host-").FullName;
         var first = await RunningHost.StartAsync(home, settings);
-        Assert.True(await IsEnabledAsync(first, "telegram"));
-        (await first.Http.PostAsync("/api/plugins/telegram/disable", null)).EnsureSuccessStatusCode();
-        await first.StopAsync();
+        try
+        {
+            (await first.Http.PostAsync("/api/plugins/telegram/enable", null)).EnsureSuccessStatusCode();
+            Assert.True(await IsEnabledAsync(first, "telegram"));
+            (await first.Http.PostAsync("/api/plugins/telegram/disable", null)).EnsureSuccessStatusCode();
+        }
+        finally
+        {
+            await first.StopAsync();
+        }
 
         await using var host = await RunningHost.StartAsync(home, settings);
         Assert.False(await IsEnabledAsync(host, "telegram"));
