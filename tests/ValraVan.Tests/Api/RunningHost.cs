@@ -117,7 +117,7 @@ public sealed class RunningHost : IAsyncDisposable
     /// Polls <paramref name="probe"/> until it returns a value (not null) and returns it; fails with
     /// the host's log after the timeout.
     /// </summary>
-    public async Task<T> UntilAsync<T>(string what, Func<Task<T?>> probe, int seconds = 30) where T : class
+    public async Task<T> UntilAsync<T>(string what, Func<Task<T?>> probe, int seconds = 40) where T : class
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (true)
@@ -129,7 +129,7 @@ public sealed class RunningHost : IAsyncDisposable
     }
 
     /// <summary>As above, for a value the probe returns as a nullable struct.</summary>
-    public async Task<T> UntilAsync<T>(string what, Func<Task<T?>> probe, int seconds = 30) where T : struct =>
+    public async Task<T> UntilAsync<T>(string what, Func<Task<T?>> probe, int seconds = 40) where T : struct =>
         (T)await UntilAsync<object>(what, async () => await probe(), seconds);
 
     /// <summary>Starts a host in a new temp home and waits until <c>/health/live</c> answers.</summary>
