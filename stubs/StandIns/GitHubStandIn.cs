@@ -5,7 +5,7 @@
 // calls absolute paths (/repos/…) whatever path its base URL has, so this group sits at the root.
 // - GET /rate_limit
 // - GET /user/repos, /users/{owner}/repos; GET /repos/{o}/{r}
-// - GET /repos/{o}/{r}/issues|pulls (state, per_page, page), …/issues|pulls/{n}, …/commits (none held)
+// - GET /repos/{o}/{r}/issues|pulls (state, per_page, page), …/issues|pulls/{n}
 // - POST /repos/{o}/{r}/issues {title,body,labels}, …/pulls {title,head,base,body}
 // - POST …/issues/{n}/comments {body}, …/issues/{n}/labels {labels}; GET …/issues/{n}/comments
 // - PATCH …/issues/{n}, …/pulls/{n} {state,title,body}
@@ -55,7 +55,6 @@ public static class GitHubStandIn
         gh.MapGet("/users/{owner}/repos", (string owner, int? per_page, int? page) =>
             Page(repos.Values.Where(r => r.Owner.Equals(owner, StringComparison.OrdinalIgnoreCase)).OrderByDescending(r => r.Updated).Select(RepoJson), per_page, page));
         gh.MapGet("/repos/{o}/{r}", (string o, string r) => Find(o, r) is { } repo ? Results.Json(RepoJson(repo)) : NotFound());
-        gh.MapGet("/repos/{o}/{r}/commits", (string o, string r) => Find(o, r) is null ? NotFound() : Results.Json(new JsonArray()));
 
         IResult List(string o, string r, bool pullsOnly, string? state, int? perPage, int? page)
         {

@@ -31,9 +31,7 @@ public sealed class RedisEventMemoryWriter : IEventEnricher, IEventMemoryWriter
     {
         ArgumentNullException.ThrowIfNull(evt);
         // The same summary the rules triage falls back to: Summary, then EntityTitle, then source and type.
-        var summary = !string.IsNullOrWhiteSpace(evt.Summary) ? evt.Summary
-            : !string.IsNullOrWhiteSpace(evt.EntityTitle) ? evt.EntityTitle
-            : $"{evt.Source} {evt.EventType}";
+        var summary = RulesTriage.Classify(evt).Summary;
         var entry = JsonSerializer.Serialize(new { S = summary, T = tier, At = evt.Timestamp.UtcDateTime });
 
         var db = _redis.GetDatabase();

@@ -104,7 +104,8 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
         // The decision is logged before it is acted on: wait for the silent row.
         await using var db = Host.OpenDb();
         await using var query = db.CreateCommand();
-        query.CommandText = "SELECT Reason FROM silent_events WHERE Summary = 'Health check passed on api-7'";
+        query.CommandText = "SELECT Reason FROM silent_events WHERE Summary = $summary";
+        query.Parameters.AddWithValue("$summary", "Health check passed on api-7");
         Assert.Equal("the event says \"health\"", await Host.UntilAsync("the silent row", () => query.ExecuteScalarAsync()));
     }
 

@@ -33,7 +33,8 @@ public sealed class DispatchHostTests(DevelopmentHostFixture fixture) : IClassFi
         {
             using var db = Host.OpenDb();
             using var read = db.CreateCommand();
-            read.CommandText = "select Status from OutboxEntries where MessageType = 'experience-created-event'";
+            read.CommandText = "select Status from OutboxEntries where MessageType = $type";
+            read.Parameters.AddWithValue("$type", "experience-created-event");
             return (long?)await read.ExecuteScalarAsync() == 2 ? "dispatched" : null; // EntryStatus.Dispatched
         });
     }
@@ -46,13 +47,20 @@ public sealed class DispatchHostTests(DevelopmentHostFixture fixture) : IClassFi
         using (var db = Host.OpenDb())
         using (var seed = db.CreateCommand())
         {
-            seed.CommandText = """
-                insert into inbox_lifecycle_status (tenant_id, adapter_key, entity_id, status_id) values
-                ($t, 'jira-issue', 'PRJ-1', 'new'), ($t, 'jira-issue', 'PRJ-2', 'new'), ($t, 'jira-issue', 'PRJ-3', 'done'),
-                ($t, 'github-issue', 'o/r#1', 'new'), ('other-tenant', 'jira-issue', 'PRJ-9', 'new')
-                """;
-            seed.Parameters.AddWithValue("$t", Host.TenantId);
-            await seed.ExecuteNonQueryAsync();
+            seed.CommandText = "insert into inbox_lifecycle_status (tenant_id, adapter_key, entity_id, status_id) values ($t, $a, $e, $s)";
+            foreach (var (tenant, adapter, entity, status) in new[]
+            {
+                (Host.TenantId, "jira-issue", "PRJ-1", "new"), (Host.TenantId, "jira-issue", "PRJ-2", "new"), (Host.TenantId, "jira-issue", "PRJ-3", "done"),
+                (Host.TenantId, "github-issue", "o/r#1", "new"), ("other-tenant", "jira-issue", "PRJ-9", "new"),
+            })
+            {
+                seed.Parameters.Clear();
+                seed.Parameters.AddWithValue("$t", tenant);
+                seed.Parameters.AddWithValue("$a", adapter);
+                seed.Parameters.AddWithValue("$e", entity);
+                seed.Parameters.AddWithValue("$s", status);
+                await seed.ExecuteNonQueryAsync();
+            }
         }
 
         Assert.Equal(2, (await Launch("status == \"new\"")).GetProperty("total").GetInt32());

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -108,8 +109,8 @@ public sealed class ProfileHostTests
 
         // The same token with another tenant written into its payload no longer matches its signature.
         var parts = token.Split('.');
-        var payload = Encoding.UTF8.GetString(Base64Url(parts[1])).Replace("\"acme\"", "\"other\"");
-        parts[1] = Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var payload = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(parts[1])).Replace("\"acme\"", "\"other\"");
+        parts[1] = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload));
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", string.Join('.', parts));
         using (var tampered = await http.GetAsync("/api/experiences/any"))
             Assert.Equal(HttpStatusCode.Unauthorized, tampered.StatusCode);
@@ -187,7 +188,4 @@ public sealed class ProfileHostTests
             Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         return await TokenAsync("valravan", "valravan-web", "alice", "alice-pw");
     }
-
-    private static byte[] Base64Url(string text) =>
-        Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/').PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
 }

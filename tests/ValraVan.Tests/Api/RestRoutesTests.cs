@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.WebSockets;
 using System.Text.Json;
 using StackExchange.Redis;
 using ValraVan.Application.Abstractions;
@@ -178,7 +179,16 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
     [Fact]
     public async Task Agents_list_without_a_user_id_takes_the_caller()
     {
-        Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Get, "/api/agents"));
+        var uid = Key("agent");
+        using var bridge = await fixture.Host.ConnectWebSocketAsync("/ws/bridge");
+        await bridge.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            type = "register_agents", agents = new[] { new { name = "mine", uid, kind = "claude", skills = new[] { "chat" } } },
+        }), WebSocketMessageType.Text, true, default);
+
+        await fixture.Host.UntilAsync("the caller's agent to be listed", async () =>
+            Strings(await GetJson("/api/agents"), "agentId").Contains(uid) ? "listed" : null, 15);
+        Assert.DoesNotContain(uid, Strings(await GetJson("/api/agents?userId=someone-else"), "agentId"));
         Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Get, "/api/agents/available"));
     }
 

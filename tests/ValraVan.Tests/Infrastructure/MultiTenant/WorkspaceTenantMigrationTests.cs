@@ -34,10 +34,9 @@ public sealed class WorkspaceTenantMigrationTests : IDisposable
         {
             var db = scope.ServiceProvider.GetRequiredService<ValraVanDbContext>();
             db.Database.EnsureCreated();
-            await db.Database.ExecuteSqlRawAsync("""
-                create table plugin_notes ("Id" text primary key, tenant_id text, tenant_name text);
-                insert into plugin_notes values ('1', 'local', 'x'), ('2', 'other', 'y');
-                """);
+            await db.Database.ExecuteSqlRawAsync("""create table plugin_notes ("Id" text primary key, tenant_id text, tenant_name text)""");
+            foreach (var (id, tenant, name) in new[] { ("1", "local", "x"), ("2", "other", "y") })
+                await db.Database.ExecuteSqlAsync($"insert into plugin_notes values ({id}, {tenant}, {name})");
         }
 
         var secrets = new LocalSecretProvider(new LocalSecretStore(
@@ -51,7 +50,8 @@ public sealed class WorkspaceTenantMigrationTests : IDisposable
         read.CommandText = "select group_concat(\"Id\" || '=' || tenant_id, ',') from (select * from plugin_notes order by \"Id\")";
         Assert.Equal("1=acme,2=other", await read.ExecuteScalarAsync());
         using var aliases = connection.CreateCommand();
-        aliases.CommandText = "select tenant_id from tenant_aliases where alias = 'local'";
+        aliases.CommandText = "select tenant_id from tenant_aliases where alias = $alias";
+        aliases.Parameters.AddWithValue("$alias", "local");
         Assert.Equal("acme", await aliases.ExecuteScalarAsync());
     }
 }
