@@ -179,11 +179,12 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
     [Fact]
     public async Task Agents_list_without_a_user_id_takes_the_caller()
     {
-        var uid = Key("agent");
+        // One fixed uid: a later run registers the same agent again instead of adding one to the shared Redis.
+        const string uid = "tests-rest-routes-agent";
         using var bridge = await fixture.Host.ConnectWebSocketAsync("/ws/bridge");
         await bridge.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new
         {
-            type = "register_agents", agents = new[] { new { name = "mine", uid, kind = "claude", skills = new[] { "chat" } } },
+            type = "register_agents", agents = new[] { new { name = "mine", uid, kind = "claude", skills = Array.Empty<string>() } },
         }), WebSocketMessageType.Text, true, default);
 
         await fixture.Host.UntilAsync("the caller's agent to be listed", async () =>
