@@ -3,7 +3,8 @@
 // memory. A repository comes into being with its first issue or pull request (the project never
 // creates one). Every call but /rate_limit needs a bearer token; any token is accepted. The plugin
 // calls absolute paths (/repos/…) whatever path its base URL has, so this group sits at the root.
-// - GET /rate_limit
+// - GET /rate_limit; GET /user (the login tied to the token, `token` or `Bearer` scheme; a token first
+//   seen gets the next login, user1, user2, …)
 // - GET /user/repos, /users/{owner}/repos; GET /repos/{o}/{r}
 // - GET /repos/{o}/{r}/issues|pulls (state, per_page, page), …/issues|pulls/{n}, …/commits (none held)
 // - POST /repos/{o}/{r}/issues {title,body,labels}, …/pulls {title,head,base,body}
@@ -49,6 +50,15 @@ public static class GitHubStandIn
         {
             var core = new JsonObject { ["limit"] = 5000, ["used"] = calls, ["remaining"] = 5000 - calls, ["reset"] = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() };
             return Results.Json(new JsonObject { ["resources"] = new JsonObject { ["core"] = core }, ["rate"] = core.DeepClone() });
+        });
+        var logins = new Dictionary<string, string>();
+        app.MapGet("/user", (HttpRequest request) =>
+        {
+            var header = request.Headers.Authorization.ToString();
+            var token = header.StartsWith("token ", StringComparison.Ordinal) ? header[6..] : StandInServer.Bearer(request);
+            if (string.IsNullOrEmpty(token)) return Results.Json(new { message = "Requires authentication" }, statusCode: 401);
+            lock (logins)
+                return Results.Json(new { login = logins.TryGetValue(token, out var login) ? login : logins[token] = $"user{logins.Count + 1}" });
         });
 
         gh.MapGet("/user/repos", (int? per_page, int? page) => Page(repos.Values.OrderByDescending(r => r.Updated).Select(RepoJson), per_page, page));

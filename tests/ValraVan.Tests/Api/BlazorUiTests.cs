@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text.RegularExpressions;
 
@@ -33,6 +35,21 @@ public sealed class BlazorUiTests(UiHostFixture fixture) : IClassFixture<UiHostF
 
         Assert.Contains("Not connected", html);
         Assert.Contains("Join code", html);
+    }
+
+    [Fact]
+    public async Task The_github_settings_tab_refuses_an_empty_token_and_shows_the_saved_api_base_url()
+    {
+        using var empty = await Host.Http.PutAsJsonAsync("/api/plugins/github/credentials", new { pluginKey = "github", values = new { personalAccessToken = "" } });
+        Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
+        (await Host.Http.PutAsJsonAsync("/api/plugins/github/credentials", new { pluginKey = "github", values = new { personalAccessToken = "ghp_ui" } })).EnsureSuccessStatusCode();
+        (await Host.Http.PutAsJsonAsync("/api/plugins/github/config", new { pluginKey = "github", configScope = "user",
+            values = new Dictionary<string, string> { ["Plugins:GitHub:ApiBaseUrl"] = "http://127.0.0.1:9/github" } })).EnsureSuccessStatusCode();
+
+        var html = await PageAsync("/admin/plugins/github");
+
+        Assert.Contains("Test connection", html);
+        Assert.Contains("value=\"http://127.0.0.1:9/github\"", html);
     }
 
     [Fact]

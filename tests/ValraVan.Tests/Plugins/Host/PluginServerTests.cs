@@ -93,6 +93,17 @@ public sealed class PluginServerTests(PluginServerTests.Fixture fixture) : IClas
     }
 
     [Fact]
+    public async Task My_connections_shows_the_bound_telegram_panel_and_the_mail_accounts_panel()
+    {
+        await fixture.BoundChatAsync();
+
+        var html = await _host.Http.GetStringAsync("/me/connections");
+
+        Assert.Contains("Bound (recipient ana).", html);
+        Assert.Contains("Mail Accounts", html);
+    }
+
+    [Fact]
     public async Task Whisper_transcribes_a_voice_note_and_the_bot_echoes_what_it_heard()
     {
         var chat = await fixture.BoundChatAsync();
