@@ -301,10 +301,11 @@ public partial class Explorer : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Wraps a name in square brackets and doubles any closing bracket inside it, so "a]b" becomes
-    /// "[a]]b]" and cannot end the identifier early.
+    /// Wraps a name in ANSI double quotes, which PostgreSQL, SQL Server and ClickHouse all accept,
+    /// and doubles any double quote inside it, so a"b becomes "a""b" and cannot end the identifier
+    /// early.
     /// </summary>
-    internal static string Ident(string s) => "[" + s.Replace("]", "]]") + "]";
+    internal static string Ident(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
 
     private string? _loadedFor; // last selected (conn|type|db|schema|name) whose tab data was loaded
 }
