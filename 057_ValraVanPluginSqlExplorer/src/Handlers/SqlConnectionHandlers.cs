@@ -25,7 +25,8 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
 
     /// <summary>
     /// Lists the connections the user can use, configured ones first, then the user's own, one per
-    /// name ignoring case: <c>{"items":[{name, provider, reachability, bridgeId, connected}]}</c>.
+    /// name ignoring case, as one array (the rows a page's grid lists):
+    /// <c>[{name, provider, reachability, bridgeId, status}]</c>, status "Connected" or "Disconnected".
     /// </summary>
     public sealed class SqlConnectionsListHandler : ISendHandler<SqlConnectionsListCommand>
     {
@@ -62,11 +63,11 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
                     provider,
                     reachability = cred?.Reachability ?? "server",
                     bridgeId = cred?.BridgeId,
-                    connected = open.Contains(name),
+                    status = open.Contains(name) ? "Connected" : "Disconnected",
                 };
             }).ToList();
 
-            message.Response = JsonSerializer.SerializeToDocument(new { items }, SafeJson.CamelCase);
+            message.Response = JsonSerializer.SerializeToDocument(items, SafeJson.CamelCase);
         }
     }
 
