@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Abstractions.Dispatch;
+using ValraVan.Plugin.Abstractions.UI;
 using ValraVan.Plugin.SDK;
 using ValraVan.Plugin.SqlExplorer.Commands;
 using ValraVan.Plugin.SqlExplorer.Handlers;
@@ -16,9 +17,10 @@ namespace ValraVan.Plugin.SqlExplorer;
 /// The SQL explorer plugin: read-only queries, catalog introspection, connection management and
 /// saved queries (the "bag") over user databases. A request is parsed by
 /// <see cref="SqlCommandResolver"/> into a typed command and run by that command's handler; the
-/// command's outcome becomes the result. Also holds the ADO.NET helpers the handlers share.
+/// command's outcome becomes the result. Also holds the ADO.NET helpers the handlers share, and
+/// describes the user's connections page.
 /// </summary>
-public sealed class SqlExplorerPlugin : PluginBase
+public sealed class SqlExplorerPlugin : PluginBase, IPluginPageProvider
 {
     private static readonly SqlCommandResolver s_resolver = new();
     private static readonly JsonElement s_emptyObject = JsonDocument.Parse("{}").RootElement;
@@ -45,6 +47,83 @@ public sealed class SqlExplorerPlugin : PluginBase
 
     public override IReadOnlyList<PluginOperation> SupportedOperations =>
         [PluginOperation.Query, PluginOperation.Read, PluginOperation.List, PluginOperation.Execute, PluginOperation.Custom];
+
+    /// <summary>
+    /// The connections page (placed on /me/connections): the user's connections from
+    /// <c>connections_list</c>, each one's connect, disconnect and remove, and a dialog that runs
+    /// <c>add_connection</c> with the fields it takes.
+    /// </summary>
+    public IReadOnlyList<PluginPageDefinition> GetPages() =>
+    [
+        new PluginPageDefinition
+        {
+            Key = "connections",
+            Title = "SQL connections",
+            Icon = "Database",
+            Components =
+            [
+                new GridComponent
+                {
+                    DataSource = "connections_list",
+                    Columns =
+                    [
+                        new() { Field = "status", Display = "status-dot" },
+                        new() { Field = "name", Title = "Connection" },
+                        new() { Field = "provider", Title = "Provider" },
+                        new() { Field = "reachability", Title = "Reachability" },
+                    ],
+                    Actions = [new ActionDefinition { Label = "Add connection", Icon = "add", Dialog = "sql-add-connection" }],
+                    Children =
+                    [
+                        new DetailComponent
+                        {
+                            Key = "connection-detail",
+                            DataSourceParam = "name",
+                            Sections =
+                            [
+                                new DetailSection
+                                {
+                                    Title = "Connection",
+                                    Display = "key-value",
+                                    Fields = ["name", "provider", "reachability", "bridgeId", "status"],
+                                },
+                            ],
+                            Actions =
+                            [
+                                new ActionDefinition { Label = "Connect", Operation = "connect", Param = "name", ParamKey = "connection", ShowWhen = "status=Disconnected" },
+                                new ActionDefinition { Label = "Disconnect", Operation = "disconnect", Param = "name", ParamKey = "connection", ShowWhen = "status=Connected" },
+                                new ActionDefinition { Label = "Remove", Icon = "delete", Operation = "remove_connection", Param = "name", ParamKey = "connection", Color = "error" },
+                            ],
+                        },
+                    ],
+                },
+                new DialogComponent
+                {
+                    Key = "sql-add-connection",
+                    Title = "Add a SQL connection",
+                    Steps =
+                    [
+                        new DialogStep
+                        {
+                            Message = "A server connection is opened from the ValraVan server, which checks its host first; " +
+                                "an edge connection is reached through one of your bridges.",
+                            Operation = "add_connection",
+                            SubmitLabel = "Add connection",
+                            Fields =
+                            [
+                                new FormField { Key = "connection", Label = "Name", Required = true },
+                                new FormField { Key = "provider", Label = "Provider", Type = "select", Required = true, Options = ["postgres", "sqlserver", "clickhouse"] },
+                                new FormField { Key = "connectionString", Label = "Connection string", Type = "password", Required = true },
+                                new FormField { Key = "reachability", Label = "Reachability", Type = "select", Options = ["server", "edge"] },
+                                new FormField { Key = "bridge", Label = "Location", Type = "select", OptionsSource = "locations" },
+                                new FormField { Key = "allowLoopback", Label = "Edge: allow a loopback host", Type = "select", Options = ["false", "true"] },
+                            ],
+                        },
+                    ],
+                },
+            ],
+        },
+    ];
 
     protected override async Task<PluginResult> OnExecuteAsync(PluginRequest request, CancellationToken ct)
     {
