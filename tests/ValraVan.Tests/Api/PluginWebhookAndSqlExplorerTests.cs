@@ -3,13 +3,24 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using ValraVan.Api.Services;
+using ValraVan.Plugin.Abstractions;
+using ValraVan.Plugin.Host;
+using ValraVan.Plugin.Host.Manifest;
+using ValraVan.Plugin.Host.UI;
+using ValraVan.Plugin.SqlExplorer;
 using ValraVan.Plugin.SqlExplorer.UI;
 using ValraVan.Tests.Api.Services;
 using ValraVan.UI.Abstractions;
 using ValraVan.UI.Abstractions.Localization;
 using ValraVan.UI.Abstractions.Models;
 using ValraVan.UI.Abstractions.Services;
+using ValraVan.UI.Components.PluginPages;
+using ValraVan.UI.Components.PluginPages.Renderers;
 using ValraVan.UI.Services;
 
 namespace ValraVan.Tests.Api;
@@ -55,15 +66,7 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
     {
         var connection = "ui-" + Guid.NewGuid().ToString("N")[..8];
         await _host.CallToolOkAsync("sql-explorer_db_add_connection", new { connection, provider = "postgres", connectionString = HostDatabase.Server });
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.AddAuthorization();
-        ui.Services.AddSingleton(new GfToastService());
-        ui.Services.AddSingleton(Fake<IAppConfiguration>.Create().Object);
-        ui.Services.AddSingleton(Fake<IUiConsentTokenService>.Create().Object);
-        ui.Services.AddSingleton(new GfLocalizer(Fake<ILanguageContext>.Create().Object));
-        ui.Services.AddSingleton<IIdentityContext>(new TestIdentity("local-user", "local"));
-        ui.Services.AddSingleton<IPluginPageDataService>(new HostPluginData(_host));
+        using var ui = Ui();
 
         var page = ui.Render<QueryWorkbench>();
         page.Find("select").Change(connection);
@@ -75,6 +78,78 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
 
         Assert.Contains(page.FindAll("tbody tr"), r =>
             r.TextContent.Contains("Which schemas " + connection + " has") && r.TextContent.Contains("""["catalog","schemas"]"""));
+    }
+
+    [Fact]
+    public async Task The_layout_links_sql_explorers_pages()
+    {
+        var html = await _host.Http.GetStringAsync("/apps/sql-explorer");
+
+        Assert.Contains("href=\"/apps/sql-explorer/browse\"", html);
+        Assert.Contains("href=\"/apps/sql-explorer/query\"", html);
+    }
+
+    [Fact]
+    public async Task A_connection_added_from_the_connections_page_shows_connected_in_the_sidebar()
+    {
+        Assert.Contains("SQL connections", await _host.Http.GetStringAsync("/me/connections"));
+        var connection = "page-" + Guid.NewGuid().ToString("N")[..8];
+        using var ui = Ui();
+        var options = Options.Create(new SqlExplorerOptions());
+        IPlugin plugin = new SqlExplorerPlugin(new ConnectionManager(options), options);
+        ManifestLoader.TryLoadFromAssembly(plugin.GetType().Assembly, out var manifest);
+        var (data, _) = await new ServerPluginPageService(Fake<IPluginRegistry>.Create((_, _) => plugin).Object,
+            Fake<IPluginLoader>.Create((_, _) => manifest).Object, new TestIdentity("local-user", "local"),
+            ui.Services.GetRequiredService<AuthenticationStateProvider>(), new PluginPageVisibilityResolver(), ui.Services)
+            .LoadPageAsync("sql-explorer", "connections", default);
+
+        var page = ui.Render<PluginPageRenderer>(p => p.Add(r => r.Components, data!.PageDefinition.Components)
+            .Add(r => r.PluginName, "sql-explorer").Add(r => r.Scope, new UiScopeContext { UserId = "local-user", TenantId = "local" }));
+        page.FindAll("button").First(b => b.TextContent.EndsWith("Add connection")).Click();
+        page.FindAll("input")[0].Change(connection);
+        page.FindAll("select")[0].Change("postgres");
+        page.Find("input[type=password]").Change(HostDatabase.Server);
+        page.FindAll("button").Last(b => b.TextContent == "Add connection").Click();
+
+        var sidebar = ui.Render<SqlExplorerSidebarNav>();
+        Assert.Contains("online", sidebar.FindAll(".sqlx-tree-btn").Single(b => b.TextContent.Contains(connection)).QuerySelector(".status-dot")!.ClassName);
+    }
+
+    [Fact]
+    public async Task The_preview_tab_shows_a_postgres_tables_rows()
+    {
+        await using var db = await HostDatabase.CreateAsync();
+        await db.CountAsync("CREATE TABLE tools (name text); INSERT INTO tools VALUES ('anvil'), ('chisel')");
+        var connection = "preview-" + Guid.NewGuid().ToString("N")[..8];
+        await _host.CallToolOkAsync("sql-explorer_db_add_connection", new { connection, provider = "postgres", connectionString = db.ConnectionString });
+        using var ui = Ui();
+        ui.Services.GetRequiredService<NavigationManager>().NavigateTo($"/apps/sql-explorer/browse?conn={connection}&type=tables&schema=public&name=tools");
+
+        var page = ui.Render<Explorer>();
+        page.FindAll("button.tab").Single(b => b.TextContent == "Preview").Click();
+
+        Assert.Equal(["anvil", "chisel"], page.FindAll("tbody td").Select(td => td.TextContent.Trim()));
+    }
+
+    /// <summary>The plugin pages' services, their data answered by the running host.</summary>
+    private BunitContext Ui()
+    {
+        var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.AddAuthorization();
+        ui.Services.AddSingleton(new GfToastService());
+        ui.Services.AddSingleton(Fake<IAppConfiguration>.Create().Object);
+        ui.Services.AddSingleton(Fake<IUiConsentTokenService>.Create().Object);
+        ui.Services.AddSingleton(Fake<IUiEdgeLocationService>.Create().Object);
+        ui.Services.AddSingleton(new GfLocalizer(Fake<ILanguageContext>.Create().Object));
+        ui.Services.AddSingleton<IIdentityContext>(new TestIdentity("local-user", "local"));
+        ui.Services.AddSingleton<IPluginPageDataService>(new HostPluginData(_host));
+        var renderers = new PluginComponentRegistry();
+        renderers.Register(typeof(UiGridComponent), typeof(GridRenderer));
+        renderers.Register(typeof(UiDetailComponent), typeof(DetailRenderer));
+        renderers.Register(typeof(UiDialogComponent), typeof(DialogRenderer));
+        ui.Services.AddSingleton<IPluginComponentRegistry>(renderers);
+        return ui;
     }
 
     /// <summary>
