@@ -17,7 +17,8 @@ namespace ValraVan.Tests.Api;
 /// <summary>
 /// Plugin jobs through the running host: SQL Explorer against this machine's PostgreSQL (loopback
 /// allowed by the operator setting) with its knowledge bag, and signed GitHub and Linear webhooks
-/// delivered to their plugins' handlers and on into the inbox.
+/// delivered to their plugins' handlers and on into the inbox, a GitHub issue's thread moving the
+/// issue on the GitHub stand-in.
 /// </summary>
 public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorerTests.Fixture fixture)
     : IClassFixture<PluginWebhookAndSqlExplorerTests.Fixture>
@@ -123,6 +124,38 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
     }
 
     [Fact]
+    public async Task Each_move_of_a_github_issue_thread_in_the_inbox_comments_on_the_issue()
+    {
+        using var github = new HttpClient { BaseAddress = new Uri(fixture.StandInsUrl) };
+        github.DefaultRequestHeaders.Authorization = new("Bearer", "ghp_test");
+        (await _host.Http.PutAsJsonAsync("/api/plugins/github/credentials", new { pluginKey = "github", values = new { personalAccessToken = "ghp_test" } })).EnsureSuccessStatusCode();
+        var number = (await (await github.PostAsJsonAsync("/repos/acme/ops/issues", new { title = "Disk full" })).Content
+            .ReadFromJsonAsync<JsonElement>()).GetProperty("number").GetInt32();
+        await RegisterAsync("gh-ops", "github", "X-Hub-Signature-256", "X-GitHub-Delivery");
+        var body = $$$"""{"action":"opened","issue":{"number":{{{number}}},"title":"Disk full"},"repository":{"full_name":"acme/ops"},"sender":{"login":"ann"}}""";
+        using (await DeliverAsync("gh-ops", body, ("X-Hub-Signature-256", "sha256=" + Sign(body)),
+            ("X-GitHub-Event", "issues"), ("X-GitHub-Delivery", Guid.NewGuid().ToString()))) { }
+        var id = await _host.UntilAsync("the issue's inbox item", async () => (await _host.Http.GetFromJsonAsync<JsonElement>("/api/inbox?pageSize=100"))
+            .GetProperty("items").EnumerateArray().Where(i => i.GetProperty("aggregateKey").GetString() == $"github:issue:acme/ops#{number}")
+            .Select(i => i.GetProperty("id").GetString()).FirstOrDefault());
+
+        // Each move fires the issue scheme's transition, whose comment effect posts on the issue.
+        var comments = new List<string>();
+        foreach (var (tool, arguments) in new (string, object)[]
+                 { ("inbox_ack", new { id }), ("inbox_defer", new { id, untilUtc = DateTime.UtcNow.AddDays(1).ToString("O") }), ("inbox_resolve", new { id }) })
+        {
+            await _host.CallToolOkAsync(tool, arguments);
+            comments = await _host.UntilAsync($"the comment of {tool}", async () =>
+            {
+                var posted = (await github.GetFromJsonAsync<JsonElement>($"/repos/acme/ops/issues/{number}/comments")).EnumerateArray()
+                    .Select(c => c.GetProperty("body").GetString()!).ToList();
+                return posted.Count > comments.Count ? posted : null;
+            });
+        }
+        Assert.Equal(["Acknowledged by", "Deferred until", "Resolved by"], comments.Select(c => string.Join(' ', c.Split(' ')[..2])));
+    }
+
+    [Fact]
     public async Task A_signed_linear_issue_event_reaches_the_linear_handler_and_shows_in_the_inbox()
     {
         await RegisterAsync("linear", "linear", "Linear-Signature", "Linear-Delivery");
@@ -180,8 +213,13 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
         (await _host.Http.GetFromJsonAsync<JsonElement>("/api/inbox?pageSize=100")).GetProperty("items").EnumerateArray()
             .Select(i => (i.GetProperty("title").GetString(), i.GetProperty("aggregateKey").GetString())).ToList();
 
-    public sealed class Fixture : HostFixture
+    public sealed class Fixture : StandInsHostFixture
     {
-        protected override Dictionary<string, string?> Settings => new() { ["Plugins:SqlExplorer:Ssrf:AllowLoopback"] = "true" };
+        protected override Dictionary<string, string?> Settings => new()
+        {
+            ["Plugins:SqlExplorer:Ssrf:AllowLoopback"] = "true",
+            ["Plugins:GitHub:ApiBaseUrl"] = StandInsUrl,
+            ["Inbox:GithubLifecycleBridge:Enabled"] = "true",
+        };
     }
 }

@@ -8,6 +8,7 @@ using ValraVan.Lifecycle.Abstractions;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Abstractions.Inbox;
 using ValraVan.Plugin.GitHub.Inbox;
+using ValraVan.Tests.Infrastructure.Inbox;
 using ValraVan.Workflow.Application;
 
 namespace ValraVan.Tests.Api.Services;
@@ -31,8 +32,10 @@ public sealed class InboxLifecycleBridgeTests
     public async Task A_comment_on_a_github_issue_thread_binds_the_schemes_comment_effect_to_that_issue()
     {
         var engine = new Engine();
+        await using var db = await MigratedSqlite.CreateAsync();
         var services = new ServiceCollection()
             .AddSingleton<ILifecycleEnginePort>(engine)
+            .AddSingleton(db.Factory)
             .AddSingleton<IAggregateKeyEnricher, GitHubAggregateKeyEnricher>()
             .BuildServiceProvider();
         var bridge = new InboxGithubLifecycleBridge(null!, services.GetRequiredService<IServiceScopeFactory>(),

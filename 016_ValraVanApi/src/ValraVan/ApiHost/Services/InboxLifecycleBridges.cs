@@ -5,6 +5,9 @@ using ValraVan.Entities.Abstractions;
 using ValraVan.Lifecycle.Abstractions;
 using ValraVan.Lifecycle.Application.Schemes;
 using ValraVan.Plugin.Abstractions.Inbox;
+using ValraVan.Storage.EfCore;
+using ValraVan.Storage.EfCore.Entities;
+using Microsoft.EntityFrameworkCore;
 using InboxLifecycleEnvelope = ValraVan.Plugin.Abstractions.Inbox.InboxLifecycleEvent;
 
 namespace ValraVan.Api.Services;
@@ -70,6 +73,7 @@ public abstract class InboxLifecycleBridge(
                          .Where(e => string.Equals(e.Source, envelope.Source, StringComparison.OrdinalIgnoreCase)))
                 foreach (var (key, value) in enricher.Enrich(envelope.AggregateKey) ?? new Dictionary<string, object>())
                     context.TryAdd(key, Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty);
+            await EnsureMirrorAsync(scope.ServiceProvider, scheme, tenant, entityId, ct).ConfigureAwait(false);
             var result = await scope.ServiceProvider.GetRequiredService<ILifecycleEnginePort>().FireAsync(
                 scheme,
                 new EntityRef(scheme.AdapterKey, scheme.SchemeId, entityId, tenant),
@@ -88,6 +92,22 @@ public abstract class InboxLifecycleBridge(
             logger.LogWarning(ex, "{Section}: {Transition} on {Key} failed", Section, transition, envelope.AggregateKey);
             return false;
         }
+    }
+
+    /// <summary>
+    /// The plugin side owns the <c>inbox_lifecycle_status</c> mirror the scheme's status adapter
+    /// reads and moves: the first time the bridge meets an entity its row is written at the
+    /// scheme's initial state.
+    /// </summary>
+    private static async Task EnsureMirrorAsync(IServiceProvider services, LifecycleScheme scheme, string tenant, string entityId, CancellationToken ct)
+    {
+        await using var db = await services.GetRequiredService<IDbContextFactory<ValraVanDbContext>>().CreateDbContextAsync(ct).ConfigureAwait(false);
+        if (await db.InboxLifecycleStatuses.AnyAsync(
+                x => x.TenantId == tenant && x.AdapterKey == scheme.AdapterKey && x.EntityId == entityId, ct).ConfigureAwait(false))
+            return;
+        db.InboxLifecycleStatuses.Add(new InboxLifecycleStatusEntity
+            { TenantId = tenant, AdapterKey = scheme.AdapterKey, EntityId = entityId, StatusId = scheme.InitialStateId });
+        await db.SaveChangesAsync(ct).ConfigureAwait(false);
     }
 
     /// <summary>The scheme transition name an inbox lifecycle action maps to; null for actions with none.</summary>
