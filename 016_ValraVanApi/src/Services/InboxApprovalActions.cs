@@ -56,6 +56,8 @@ internal sealed class InboxApprovalActions
             case ApprovalDecisionResult.NotOwner:
                 return Fail("You are not one of this approval's approvers.");
             case ApprovalDecisionResult.AlreadyResolved:
+                // Decided elsewhere (a Telegram tap): its rows close too, as the standing decision.
+                await CloseRowsAsync(requestId, _makeScope(userId, tenantId), outcome.PriorStatus?.ToString() ?? "Decided", ct);
                 return Fail($"This approval was already {outcome.PriorStatus?.ToString().ToLowerInvariant() ?? "decided"}.");
             case ApprovalDecisionResult.Expired:
                 return Fail("This approval request has expired.");

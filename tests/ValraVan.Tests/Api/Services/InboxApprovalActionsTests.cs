@@ -39,16 +39,25 @@ public sealed class InboxApprovalActionsTests
         Assert.Equal("Approved", inbox.Calls.Single(c => c.Name == nameof(IInboxService.CloseApprovalRowAsync)).Args[2]);
     }
 
-    [Theory]
-    [InlineData(ApprovalDecisionResult.NotOwner, "You are not one of this approval's approvers.")]
-    [InlineData(ApprovalDecisionResult.AlreadyResolved, "This approval was already denied.")]
-    public async Task A_refused_decision_reports_why_and_leaves_the_row(ApprovalDecisionResult outcome, string error)
+    [Fact]
+    public async Task A_refused_decision_reports_why_and_leaves_the_row()
     {
-        var (service, inbox, _) = Build(outcome);
+        var (service, inbox, _) = Build(ApprovalDecisionResult.NotOwner);
 
         var result = await service.DenyApprovalAsync("r1");
 
-        Assert.Equal((false, error), (result.Success, result.Error));
+        Assert.Equal((false, "You are not one of this approval's approvers."), (result.Success, result.Error));
         Assert.DoesNotContain(inbox.Calls, c => c.Name == nameof(IInboxService.CloseApprovalRowAsync));
+    }
+
+    [Fact]
+    public async Task A_decision_taken_elsewhere_is_reported_and_closes_the_row_as_that_decision()
+    {
+        var (service, inbox, _) = Build(ApprovalDecisionResult.AlreadyResolved);
+
+        var result = await service.ApproveApprovalAsync("r1");
+
+        Assert.Equal((false, "This approval was already denied."), (result.Success, result.Error));
+        Assert.Equal("Denied", inbox.Calls.Single(c => c.Name == nameof(IInboxService.CloseApprovalRowAsync)).Args[2]);
     }
 }
