@@ -179,14 +179,14 @@ public sealed class ServerPluginSettingsWriter : IUiPluginSettingsWriter
         }
 
         // The operation string fills both Capability and OperationString; a null expiry means the
-        // rule never expires.
+        // rule never expires. Its source is the user tier the consent page lists and removes.
         var rule = new ConsentRule
         {
             PluginName = request.PluginKey,
             Capability = request.OperationString,
             OperationString = request.OperationString,
             Level = MapConsentLevelToDomain(request.Level),
-            Source = ConsentRuleSource.User,
+            Source = ConsentRuleSource.Ephemeral,
             ExpiresAt = normalisedExpiry,
         };
 

@@ -4,6 +4,7 @@ using System.Text.Json;
 using StackExchange.Redis;
 using ValraVan.Application.Abstractions;
 using ValraVan.Application.Abstractions.Inbox;
+using ValraVan.UI.Abstractions.Models;
 
 namespace ValraVan.Tests.Api;
 
@@ -173,6 +174,19 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
         Assert.Equal(["custom_op:Allow"], await Effective());
         Assert.Equal(["custom_op"], (await GetJson("/api/consent/rules")).EnumerateArray()
             .Where(r => r.GetProperty("pluginName").GetString() == plugin).Select(r => r.GetProperty("operationDisplay").GetString()));
+    }
+
+    [Fact]
+    public async Task A_plugin_page_consent_rule_is_listed_as_a_user_rule_and_deleted_as_one()
+    {
+        var plugin = Key("page");
+        (await Http.PutAsJsonAsync($"/api/plugins/{plugin}/consent", new { pluginKey = plugin, operationString = "x:run", level = 0 })).EnsureSuccessStatusCode();
+        async Task<string[]> Listed() => [.. (await GetJson("/api/consent/rules")).EnumerateArray()
+            .Where(r => r.GetProperty("pluginName").GetString() == plugin).Select(r => r.GetProperty("source").ToString())];
+        Assert.Equal([((int)UiConsentRuleSource.User).ToString()], await Listed());
+
+        Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Delete, $"/api/consent/rules?pluginName={plugin}&capability=x:run&operation=x:run"));
+        Assert.Empty(await Listed());
     }
 
     [Fact]
