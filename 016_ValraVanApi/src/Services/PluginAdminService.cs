@@ -234,16 +234,16 @@ public class PluginAdminService : IPluginAdminService
     {
         try
         {
-            // The file extension alone picks the loader: ".lua" in any case loads as a script, and
-            // anything else loads natively.
-            if (info.SourcePath!.EndsWith(".lua", StringComparison.OrdinalIgnoreCase))
-            {
-                await _pluginHost.Loader.LoadScriptedPluginAsync(info.SourcePath, ct);
-            }
-            else
-            {
-                await _pluginHost.Loader.LoadNativePluginAsync(info.SourcePath, ct);
-            }
+            // Loaded as the start's discovery loads it: from the plugin.json nearest its
+            // entrypoint, through the hash, signature, approval and config gates, so an edited
+            // script is refused. The loaded plugin's operations then go back into the catalog.
+            var manifestDir = Path.GetDirectoryName(info.SourcePath!);
+            while (manifestDir is not null && !File.Exists(Path.Combine(manifestDir, "plugin.json")))
+                manifestDir = Path.GetDirectoryName(manifestDir);
+            if (manifestDir is not null)
+                await _pluginHost.Loader.DiscoverPluginsAsync(manifestDir, ct);
+            if (!_pluginHost.Loader.HasPlugin(info.Name)) return false;
+            _pluginHost.Loader.NotifyPluginsChanged(PluginLoaderChangeType.Loaded, info.Name);
             return true;
         }
         catch (Exception ex)

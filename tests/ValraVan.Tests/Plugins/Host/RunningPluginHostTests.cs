@@ -60,6 +60,36 @@ public sealed class RunningPluginHostTests(RunningPluginHostTests.Fixture fixtur
     }
 
     [Fact]
+    public async Task The_third_party_plugin_turned_off_and_on_has_its_tools_again_unless_its_script_changed_meanwhile()
+    {
+        async Task<string?> Tool() => (await _host.McpAsync("tools/list")).GetProperty("tools").EnumerateArray()
+            .Select(t => t.GetProperty("name").GetString()).FirstOrDefault(n => n == "echo_echo_say");
+        async Task<HttpStatusCode> Turn(string onOff)
+        {
+            using var response = await _host.Http.PostAsync($"/api/plugins/echo/{onOff}", null);
+            return response.StatusCode;
+        }
+        var original = await File.ReadAllTextAsync(fixture.Script);
+        try
+        {
+            Assert.Equal(HttpStatusCode.OK, await Turn("disable"));
+            await _host.UntilAsync("the tool to go", async () => await Tool() is null ? "" : null);
+            Assert.Equal(HttpStatusCode.OK, await Turn("enable"));
+            await _host.UntilAsync("the tool to come back", Tool);
+
+            Assert.Equal(HttpStatusCode.OK, await Turn("disable"));
+            await File.WriteAllTextAsync(fixture.Script, original.Replace("success = true", "success = false"));
+            Assert.Equal(HttpStatusCode.NotFound, await Turn("enable"));
+            Assert.Contains("Plugin echo: hash mismatch", _host.Log);
+        }
+        finally
+        {
+            await File.WriteAllTextAsync(fixture.Script, original);
+            await Turn("enable");
+        }
+    }
+
+    [Fact]
     public async Task OAuth_start_for_an_unknown_provider_is_a_bad_request()
     {
         using var response = await _host.Http.GetAsync("/api/plugins/oauth/start?provider=nowhere&pluginName=github");
@@ -79,11 +109,13 @@ public sealed class RunningPluginHostTests(RunningPluginHostTests.Fixture fixtur
 
         public RunningHost Host { get; private set; } = null!;
 
+        public string Script => Path.Combine(_root, "plugins", "echo", "echo.plugin.lua");
+
         public async Task InitializeAsync()
         {
             using var publisher = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             var dir = Directory.CreateDirectory(Path.Combine(_root, "plugins", "echo")).FullName;
-            var script = Path.Combine(dir, "echo.plugin.lua");
+            var script = Script;
             await File.WriteAllTextAsync(script, """
                 return { name = "echo", version = "1.0.0", operations = { "execute" },
                   execute = function(op, ctx, params) return { success = true } end }
