@@ -26,6 +26,17 @@ public static class SqliteBuilderExtensions
         builder.Services.TryAddSingleton<IProviderErrorDetector, DefaultProviderErrorDetector>();
         builder.Services.AddEfCoreResilience();
 
+        // Write-ahead logging, as the plugin stores have it (054 PluginDbContextOptions): SQLite keeps
+        // the mode in the database file, so switching it once covers every later connection, and
+        // readers no longer hold off a writer ("database is locked").
+        using (var connection = new Microsoft.Data.Sqlite.SqliteConnection(connectionString))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "PRAGMA journal_mode=WAL";
+            command.ExecuteScalar();
+        }
+
         builder.UseEfCore<ValraVanDbContext>(ef => ef
             .UseSqlite(connectionString, sqlite =>
             {

@@ -146,7 +146,8 @@ public static class WorkerHostExtensions {
         // no connection string or workspace literal — those come per-tenant
         // from the resolved scope, so one consumer instance serves every
         // workspace via a delegating handler.
-        services.AddHttpClient("WebhookHubSignalRConsumer");
+        // "General", the client the consumer pushes registrations with, is based at the gateway (Webhooks:PublicBaseUrl).
+        services.AddHttpClient("General", c => { if (configuration[WebhookHubSignalRConsumer.RegistrationsUrlKey] is { Length: > 0 } url) c.BaseAddress = new Uri(url.TrimEnd('/') + "/"); });
         services.AddHostedService<WebhookHubSignalRConsumer>();
 
         // The experience embedding subscriber (Graph/T07): embeds each

@@ -17,6 +17,8 @@ public static class StandInServer
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        // The webhook gateway's hub and what it holds.
+        builder.Services.AddSignalR().Services.AddSingleton<WebhookGatewayStandIn.Gateway>();
         var app = builder.Build();
         app.MapGet("/", () => "ValraVan stand-ins");
         app.MapAnthropic();
@@ -34,13 +36,17 @@ public static class StandInServer
         app.MapVlm();
         app.MapWhisper();
         app.MapTesseract();
+        app.MapWebhookGateway();
         return app;
     }
 
-    /// <summary>Starts the stand-ins on a free 127.0.0.1 port (tests); returns the app and its base URL.</summary>
-    public static async Task<(WebApplication App, string BaseUrl)> StartAsync()
+    /// <summary>
+    /// Starts the stand-ins on a free 127.0.0.1 port (tests), with any <paramref name="settings"/>
+    /// (<c>--Key=value</c>); returns the app and its base URL.
+    /// </summary>
+    public static async Task<(WebApplication App, string BaseUrl)> StartAsync(params string[] settings)
     {
-        var app = Build(["--urls", "http://127.0.0.1:0"]);
+        var app = Build(["--urls", "http://127.0.0.1:0", .. settings]);
         await app.StartAsync();
         var url = app.Urls.First();
         return (app, url);

@@ -9,9 +9,9 @@ public partial class WebhookController
     /// True when <paramref name="providedHex"/> is the hex HMAC-SHA256 of <paramref name="body"/>
     /// under <paramref name="secret"/>; compared in constant time.
     /// </summary>
-    private static bool VerifySignature(byte[] body, string providedHex, string secret)
+    private static bool VerifySignature(string body, string providedHex, string secret)
     {
-        var expected = HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), body);
+        var expected = HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(body));
         Span<byte> provided = stackalloc byte[expected.Length];
         return TryParseHex(providedHex.Trim(), provided)
             && CryptographicOperations.FixedTimeEquals(expected, provided);

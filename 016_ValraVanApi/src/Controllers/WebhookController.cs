@@ -69,7 +69,7 @@ public partial class WebhookController : ControllerBase
 
         // HMAC-SHA256 verify the X-Webhook-Signature header over the raw body.
         var providedSig = Request.Headers["X-Webhook-Signature"].FirstOrDefault();
-        if (string.IsNullOrEmpty(providedSig) || !VerifySignature(Encoding.UTF8.GetBytes(rawBody), providedSig, _sharedSecret))
+        if (string.IsNullOrEmpty(providedSig) || !VerifySignature(rawBody, providedSig, _sharedSecret))
         {
             _logger.LogWarning("WebhookController: rejected request from {Ip} (signature mismatch)", HttpContext.Connection.RemoteIpAddress);
             return Unauthorized();

@@ -537,6 +537,8 @@ public static class InfrastructureServiceExtensions
         // The store is scoped for each request, while the change signal above is a singleton
         // shared across requests.
         builder.Services.AddScoped<IWebhookRegistrationStore, EfCoreWebhookRegistrationStore>();
+        // What the webhook hub consumer pushes to the gateway on each connect and change.
+        builder.Services.AddScoped<IWebhookCatalogService, EfCoreWebhookRegistrationStore>();
         // Scoped, and built on the per-request webhook store.
         builder.Services.AddScoped<IUiPluginWebhooks, ServerPluginWebhookService>();
         // The detail service is registered after the reader, writer and webhook services it

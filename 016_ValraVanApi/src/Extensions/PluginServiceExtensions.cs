@@ -3,7 +3,6 @@ using ValraVan.Application.Plugins.Extensions;
 using ValraVan.Application.Plugins.Services;
 using ValraVan.Plugin.Abstractions;
 using ValraVan.Plugin.Abstractions.Dispatch;
-using ValraVan.Plugin.Abstractions.Webhooks;
 using ValraVan.Plugin.GitHub;
 using ValraVan.Plugin.GitHub.Handlers;
 using ValraVan.Plugin.HumanInLoop;
@@ -183,7 +182,8 @@ public static class PluginServiceExtensions
             ValraVan.Plugin.GitHub.Inbox.GitHubInboxActionProvider>();
 
         // GitHub webhook.
-        builder.Services.AddPluginWebhookHandlers(typeof(GitHubPlugin).Assembly);
+        builder.Services.AddScoped<ValraVan.Plugin.Abstractions.Webhooks.IPluginWebhookHandler,
+            ValraVan.Plugin.GitHub.Webhooks.GitHubWebhookHandler>();
         Log.Information("GitHub plugin registered");
 
         // Google Drive plugin — conditional on feature flag.
@@ -219,7 +219,8 @@ public static class PluginServiceExtensions
         // not passed in.
         builder.Services.AddSingleton<IPlugin>(_ => new ValraVan.Plugin.Linear.LinearPlugin());
         // Webhooks.
-        builder.Services.AddPluginWebhookHandlers(typeof(ValraVan.Plugin.Linear.LinearPlugin).Assembly);
+        builder.Services.AddScoped<ValraVan.Plugin.Abstractions.Webhooks.IPluginWebhookHandler,
+            ValraVan.Plugin.Linear.Webhooks.LinearWebhookHandler>();
         Log.Information("Linear plugin registered");
 
         // Mail plugin — conditional on feature flag.

@@ -83,10 +83,10 @@ public sealed class ServerPluginWebhookService : IUiPluginWebhooks
         var entry    = manifest?.Webhooks?.FirstOrDefault();
         var schemeRaw = entry?.SignatureScheme?.ToLowerInvariant();
         // API-key inbound webhooks (Tally.so and friends) store the
-        // shared secret in ApiKey rather than Secret. The receive route
-        // (WebhookController.IsAuthentic) compares it byte-for-byte
+        // shared secret in ApiKey rather than Secret. The plugin's
+        // IWebhookHandler.TryAuthenticateAsync compares it byte-for-byte
         // against a configurable named header
-        // (e.g. "Tally-Signature"). The HMAC check is
+        // (e.g. "Tally-Signature"). The dispatcher's HMAC pipeline is
         // bypassed for these registrations.
         var hasApiKeyAuth = schemeRaw == "api-key";
         var algorithm = NormaliseAlgorithm(schemeRaw);
@@ -225,12 +225,13 @@ public sealed class ServerPluginWebhookService : IUiPluginWebhooks
     /// <summary>
     /// Maps the manifest's signature-scheme strings (which describe the wire
     /// shape) onto <c>WebhookRegistration.Algorithm</c>, the storage value the
-    /// receive route (<c>WebhookController.IsAuthentic</c>) keys off.
+    /// dispatcher's verifiers actually key off.
     /// <list type="bullet">
     ///   <item>hmac-sha256 / github-hmac-sha256 → "hmac-sha256"</item>
     ///   <item>slack-hmac-sha256 → "slack-hmac-sha256"</item>
-    ///   <item>api-key → "api-key" (Tally.so and similar; the receive route
-    ///   validates the shared key against a named HTTP header)</item>
+    ///   <item>api-key → "api-key" (Tally.so and similar; the plugin's own
+    ///   <see cref="IWebhookHandler.TryAuthenticateAsync"/> validates the
+    ///   shared key against a named HTTP header)</item>
     ///   <item>null or empty → "hmac-sha256"</item>
     ///   <item>anything else → passed through unchanged</item>
     /// </list>

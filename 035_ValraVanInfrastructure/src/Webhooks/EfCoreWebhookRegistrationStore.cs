@@ -7,7 +7,7 @@ namespace ValraVan.Infrastructure.Webhooks;
 
 /// <summary>EF-Core webhook registration store, looked up by source id. All mutations are
 /// followed by signalling <see cref="IWebhookRegistrationSignal"/>.</summary>
-public sealed class EfCoreWebhookRegistrationStore : IWebhookRegistrationStore
+public sealed class EfCoreWebhookRegistrationStore : IWebhookRegistrationStore, IWebhookCatalogService
 {
     private readonly IDbContextFactory<ValraVanDbContext> _dbFactory;
     private readonly IWebhookRegistrationSignal _signal;
@@ -35,6 +35,9 @@ public sealed class EfCoreWebhookRegistrationStore : IWebhookRegistrationStore
         await using var ctx = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         return await ctx.WebhookRegistrations.ToListAsync(ct).ConfigureAwait(false);
     }
+
+    /// <summary>The catalog pushed to the gateway: every registration, which checks each delivery against its own.</summary>
+    public Task<IReadOnlyList<WebhookRegistration>> BuildRegistrationsAsync(CancellationToken ct) => ListAllAsync(ct);
 
     public async Task<WebhookRegistration?> GetBySourceIdAsync(string sourceId, CancellationToken ct = default)
     {

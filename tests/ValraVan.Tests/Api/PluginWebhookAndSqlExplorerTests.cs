@@ -17,7 +17,8 @@ namespace ValraVan.Tests.Api;
 /// <summary>
 /// Plugin jobs through the running host: SQL Explorer against this machine's PostgreSQL (loopback
 /// allowed by the operator setting) with its knowledge bag, and signed GitHub and Linear webhooks
-/// delivered to their plugins' handlers and on into the inbox.
+/// posted to the webhook gateway (stand-in), handed to the host over its hub and on through their
+/// plugins' handlers into the inbox.
 /// </summary>
 public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorerTests.Fixture fixture)
     : IClassFixture<PluginWebhookAndSqlExplorerTests.Fixture>
@@ -111,13 +112,9 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
     [Fact]
     public async Task A_signed_github_issue_event_reaches_the_github_handler_and_shows_in_the_inbox()
     {
-        await RegisterAsync("gh-acme", "github", "X-Hub-Signature-256", "X-GitHub-Delivery");
         var body = """{"action":"opened","issue":{"number":7,"title":"Login page crashes"},"repository":{"full_name":"acme/web"},"sender":{"login":"ann"}}""";
 
-        using var response = await DeliverAsync("gh-acme", body, ("X-Hub-Signature-256", "sha256=" + Sign(body)),
-            ("X-GitHub-Event", "issues"), ("X-GitHub-Delivery", Guid.NewGuid().ToString()));
-
-        Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, await GitHubIssueAsync(body));
         await _host.WaitForLogAsync("GitHub webhook issues → github:issue:acme/web#7");
         Assert.Contains(("[acme/web] Issue #7 opened: Login page crashes", "github:issue:acme/web#7"), await InboxAsync());
     }
@@ -125,7 +122,6 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
     [Fact]
     public async Task A_signed_linear_issue_event_reaches_the_linear_handler_and_shows_in_the_inbox()
     {
-        await RegisterAsync("linear", "linear", "Linear-Signature", "Linear-Delivery");
         var body = """{"action":"create","type":"Issue","data":{"identifier":"ENG-42","title":"Checkout is slow","state":{"name":"Todo"},"team":{"key":"ENG"}}}""";
 
         using var response = await DeliverAsync("linear", body, ("Linear-Signature", Sign(body)), ("Linear-Delivery", Guid.NewGuid().ToString()));
@@ -136,38 +132,54 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
     }
 
     [Fact]
-    public async Task A_delivery_with_a_wrong_signature_or_to_an_unknown_source_is_refused()
+    public async Task The_gateway_refuses_a_delivery_with_a_wrong_signature_or_to_an_unknown_source()
     {
-        await RegisterAsync("gh-refuse", "github", "X-Hub-Signature-256", "X-GitHub-Delivery");
-
-        using var forged = await DeliverAsync("gh-refuse", "{}", ("X-Hub-Signature-256", "sha256=" + Sign("{ }")));
-        using var unsigned = await DeliverAsync("gh-refuse", "{}");
+        using var forged = await DeliverAsync("gh-acme", "{}", ("X-Hub-Signature-256", "sha256=" + Sign("{ }")));
+        using var unsigned = await DeliverAsync("gh-acme", "{}");
         using var unknown = await DeliverAsync("nowhere", "{}", ("X-Hub-Signature-256", "sha256=" + Sign("{}")));
 
         Assert.Equal((HttpStatusCode.Unauthorized, HttpStatusCode.Unauthorized, HttpStatusCode.NotFound),
             (forged.StatusCode, unsigned.StatusCode, unknown.StatusCode));
     }
 
+    [Fact]
+    public async Task Twenty_deliveries_sent_while_the_inbox_is_read_all_arrive()
+    {
+        var repo = "acme/load-" + Guid.NewGuid().ToString("N")[..6];
+        using var reading = new CancellationTokenSource();
+        var reader = Task.Run(async () =>
+        {
+            while (!reading.IsCancellationRequested)
+                await Task.WhenAll(Enumerable.Range(0, 3).Select(_ => _host.Http.GetStringAsync("/api/inbox?pageSize=100")));
+        });
+
+        var sent = await Task.WhenAll(Enumerable.Range(1, 20).Select(n => GitHubIssueAsync(
+            $$$"""{"action":"opened","issue":{"number":{{{n}}},"title":"Load {{{n}}}"},"repository":{"full_name":"{{{repo}}}"},"sender":{"login":"ann"}}""")));
+        await _host.UntilAsync("twenty inbox items", async () =>
+            (await InboxAsync()).Count(i => i.Item2?.StartsWith($"github:issue:{repo}#") == true) == 20 ? "all" : null);
+        reading.Cancel();
+        await reader;
+
+        Assert.All(sent, status => Assert.Equal(HttpStatusCode.Accepted, status));
+    }
+
     private const string Secret = "webhook-secret";
 
     private static string Sign(string body) => WebhookControllerTests.Sign(body, Secret).ToLowerInvariant();
 
-    private async Task RegisterAsync(string sourceId, string plugin, string signatureHeader, string deliveryIdHeader)
+    private async Task<HttpStatusCode> GitHubIssueAsync(string body)
     {
-        using var created = await _host.Http.PostAsJsonAsync("/api/webhooks/registrations", new
-        {
-            sourceId, displayName = sourceId, pluginKey = plugin, tenantId = "acme", secret = Secret,
-            algorithm = "hmac-sha256", signatureHeader, deliveryIdHeader, isActive = true,
-        });
-        created.EnsureSuccessStatusCode();
+        using var response = await DeliverAsync("gh-acme", body, ("X-Hub-Signature-256", "sha256=" + Sign(body)),
+            ("X-GitHub-Event", "issues"), ("X-GitHub-Delivery", Guid.NewGuid().ToString()));
+        return response.StatusCode;
     }
 
-    /// <summary>Posts as the provider does: no bearer token, only the source's own signature headers.</summary>
+    /// <summary>Posts as the provider does, to the source's address on the gateway: only the source's own headers.</summary>
     private async Task<HttpResponseMessage> DeliverAsync(string sourceId, string body, params (string Name, string Value)[] headers)
     {
-        await _host.WaitForLogAsync("Subscribed to WebhookEvent");
-        using var http = _host.Anonymous();
-        var request = new HttpRequestMessage(HttpMethod.Post, "/api/webhook/" + sourceId)
+        await _host.WaitForLogAsync("Pushed 2 webhook registration(s) to the gateway");
+        using var http = new HttpClient();
+        var request = new HttpRequestMessage(HttpMethod.Post, $"{fixture.StandInsUrl}/webhooks/{sourceId}")
         {
             Content = new StringContent(body, Encoding.UTF8, "application/json"),
         };
@@ -180,8 +192,42 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
         (await _host.Http.GetFromJsonAsync<JsonElement>("/api/inbox?pageSize=100")).GetProperty("items").EnumerateArray()
             .Select(i => (i.GetProperty("title").GetString(), i.GetProperty("aggregateKey").GetString())).ToList();
 
-    public sealed class Fixture : HostFixture
+    /// <summary>
+    /// A host joined to the webhook gateway stand-in, with a GitHub and a Linear source. Sources made
+    /// over REST reach the gateway when the host connects, so the host is started again after them.
+    /// </summary>
+    public sealed class Fixture : StandInsHostFixture
     {
-        protected override Dictionary<string, string?> Settings => new() { ["Plugins:SqlExplorer:Ssrf:AllowLoopback"] = "true" };
+        private const string HubToken = "gateway-hub-token";
+
+        protected override string[] StandInSettings => ["--Gateway:Hub:Token=" + HubToken];
+
+        protected override Dictionary<string, string?> Settings => new()
+        {
+            ["Plugins:SqlExplorer:Ssrf:AllowLoopback"] = "true",
+            ["Webhooks:PublicBaseUrl"] = StandInsUrl + "/webhooks",
+            ["Gateway:SignalRHub:Url"] = StandInsUrl + "/webhooks/hub",
+            ["Gateway:Hub:Token"] = HubToken,
+        };
+
+        public override async Task InitializeAsync()
+        {
+            await base.InitializeAsync();
+            foreach (var (sourceId, plugin, signatureHeader, deliveryIdHeader) in new[]
+                     {
+                         ("gh-acme", "github", "X-Hub-Signature-256", "X-GitHub-Delivery"),
+                         ("linear", "linear", "Linear-Signature", "Linear-Delivery"),
+                     })
+            {
+                using var created = await Host.Http.PostAsJsonAsync("/api/webhooks/registrations", new
+                {
+                    sourceId, displayName = sourceId, pluginKey = plugin, tenantId = "acme", secret = Secret,
+                    algorithm = "hmac-sha256", signatureHeader, deliveryIdHeader, isActive = true,
+                });
+                created.EnsureSuccessStatusCode();
+            }
+            await Host.StopAsync();
+            Host = await RunningHost.StartAsync(Host.Home, Settings);
+        }
     }
 }

@@ -314,7 +314,7 @@ public static class HostRedis
 /// </summary>
 public class HostFixture : IAsyncLifetime
 {
-    public RunningHost Host { get; private set; } = null!;
+    public RunningHost Host { get; protected set; } = null!;
 
     protected virtual Dictionary<string, string?> Settings => [];
 
@@ -330,9 +330,12 @@ public abstract class StandInsHostFixture : HostFixture
 
     public string StandInsUrl { get; private set; } = "";
 
+    /// <summary>The stand-ins' own settings (<c>--Key=value</c>).</summary>
+    protected virtual string[] StandInSettings => [];
+
     public override async Task InitializeAsync()
     {
-        (_standIns, StandInsUrl) = await StandInServer.StartAsync();
+        (_standIns, StandInsUrl) = await StandInServer.StartAsync(StandInSettings);
         await base.InitializeAsync();
     }
 
