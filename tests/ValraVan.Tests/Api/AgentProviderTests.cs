@@ -44,6 +44,29 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
     }
 
     [Fact]
+    public async Task Six_agents_finishing_on_one_focus_all_keep_their_answers()
+    {
+        var focus = await StageAsync();
+        // The stand-in answers at once, so their completions race for the same focus version.
+        foreach (var i in Enumerable.Range(1, 6))
+            await Host.CallToolOkAsync("focus_join", new
+            {
+                focusKey = focus, agentId = $"claude-{i}",
+                driver = JsonSerializer.Serialize(new { providerId = "claude", instruction = $"Answer number {i}" }),
+            });
+
+        foreach (var i in Enumerable.Range(1, 6))
+            Assert.Contains($"Answer number {i}", (await FinishedDriverAsync(focus, $"claude-{i}")).GetProperty("synthesis").GetString());
+
+        // The focus as stored (its event stream, which later reads replay) holds every completion.
+        await using var db = Host.OpenDb();
+        await using var query = db.CreateCommand();
+        query.CommandText = "SELECT COUNT(DISTINCT json_extract(EventData, '$.AgentId')) FROM Events WHERE AggregateId = $focus AND EventType = 'AgentRunCompletedEvent'";
+        query.Parameters.AddWithValue("$focus", focus);
+        await Host.UntilAsync("six stored completions", async () => (long)(await query.ExecuteScalarAsync())! == 6 ? "six" : null, 10);
+    }
+
+    [Fact]
     public async Task Acp_agent_tool_calls_and_tokens_are_counted_and_its_error_reaches_the_a2a_caller()
     {
         var focus = await StageAsync();

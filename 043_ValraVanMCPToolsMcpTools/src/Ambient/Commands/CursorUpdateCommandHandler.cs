@@ -3,6 +3,7 @@ using ValraVan.Coordination;
 using ValraVan.Application.Abstractions;
 using ValraVan.Application.Abstractions.Handlers;
 using ValraVan.Application.Abstractions.Models;
+using ValraVan.Application.Resilience;
 using ValraVan.Domain.Aggregates;
 using ValraVan.Domain.Repositories;
 using Dispatch.IO;
@@ -685,12 +686,10 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
             }
         }
 
-        // Load the Focus aggregate once, promote synthesis via AddFinding and
-        // record cursor.completed on the same aggregate, then save once.
-        // This avoids the ES version conflict of loading and saving the Focus
-        // twice in the same scope.
-        var focus = await _focusRepository.LoadAsync(request.FocusKey, ct).ConfigureAwait(false);
-        if (focus is not null)
+        // Load the Focus aggregate, promote synthesis via AddFinding and record
+        // cursor.completed on the same aggregate, then save once. A save that loses
+        // the race to another writer of this focus is re-applied to a fresh load.
+        bool ApplyCompletion(Focus focus)
         {
             // Promote synthesis as a real finding so scope_exhausted check
             // treats it as a real finding and the agent's summary is preserved.
@@ -722,8 +721,23 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
                 durationMs: 0,
                 OtelTraceCapture.CurrentTraceId(),
                 OtelTraceCapture.CurrentSpanId());
+            return true;
+        }
 
-            await _focusRepository.SaveAsync(focus, ct).ConfigureAwait(false);
+        var loaded = await _focusRepository.LoadAsync(request.FocusKey, ct).ConfigureAwait(false);
+        if (loaded is not null && ApplyCompletion(loaded))
+        {
+            await ConcurrencyRetry.ExecuteAsync(
+                loaded,
+                c => _focusRepository.LoadAsync(request.FocusKey, c),
+                ApplyCompletion,
+                (f, c) => _focusRepository.SaveAsync(f, c),
+                ct,
+                // Each lost round is another writer's win; every agent on the focus may finish in
+                // the same moment, so there is a round for each of them.
+                maxAttempts: Math.Max(ConcurrencyRetry.DefaultMaxAttempts, loaded.Cursors.Count + 1),
+                logger: _logger,
+                subject: $"Focus {request.FocusKey} completion of {request.AgentId}").ConfigureAwait(false);
         }
 
         if (_realtimeGateway is not null)
