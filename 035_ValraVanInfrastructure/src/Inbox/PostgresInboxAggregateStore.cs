@@ -6,6 +6,7 @@ using ValraVan.Domain.Inbox.Events;
 using ValraVan.Inbox.Contracts;
 using ValraVan.Storage.EfCore;
 using ValraVan.Storage.EfCore.Entities;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
@@ -114,13 +115,13 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
             SourceUrl = snap.SourceUrl,
         });
 
-        // 23505 is the PostgreSQL unique-violation code. The insert can lose a race when two
-        // callers both miss the first read for the same key.
+        // 23505 is the PostgreSQL unique-violation code, 19 SQLite's constraint error. The insert
+        // can lose a race when two callers both miss the first read for the same key.
         try
         {
             await db.SaveChangesAsync(ct).ConfigureAwait(false);
         }
-        catch (DbUpdateException ex) when (ex.InnerException is DbException { SqlState: "23505" })
+        catch (DbUpdateException ex) when (ex.InnerException is DbException { SqlState: "23505" } or SqliteException { SqliteErrorCode: 19 })
         {
             // Lost the race against a concurrent writer — read the winner.
             var winner = await ReadAggregateAsync(tenantId, aggregateKey, ct).ConfigureAwait(false);

@@ -56,6 +56,22 @@ public sealed class InboxStoresTests
     }
 
     [Fact]
+    public async Task Eight_first_events_of_a_tenant_racing_for_its_head_all_get_the_one_head()
+    {
+        await using var db = await MigratedSqlite.CreateAsync();
+        var store = new PostgresInboxAggregateStore(db.Factory, Producer(db), NullLogger<PostgresInboxAggregateStore>.Instance);
+        const string key = "heartbeat:health:t1";
+
+        // As the heartbeat triage files each event, on threads of their own (SQLite's calls complete
+        // synchronously): the losers of the insert race read the winner's head.
+        var heads = await Task.WhenAll(Enumerable.Range(1, 8).Select(_ => Task.Run(() =>
+            store.GetOrCreateAsync("t1", key, _ => Task.FromResult(new RemoteSnapshot { Source = "heartbeat", Title = "System pulse" })))));
+
+        await using var ctx = await db.Factory.CreateDbContextAsync();
+        Assert.Equal((await ctx.InboxItems.SingleAsync(e => e.AggregateKey == key)).Id, Assert.Single(heads.Select(h => h.Id).Distinct()));
+    }
+
+    [Fact]
     public async Task Aggregate_head_takes_children_and_rejects_a_stale_lifecycle_save()
     {
         await using var db = await MigratedSqlite.CreateAsync();
