@@ -174,6 +174,7 @@ public sealed class SqlExplorerPlugin : PluginBase
             case float f when float.IsFinite(f): writer.WriteNumberValue(f); break;
             case DateTime dt: writer.WriteStringValue(dt.ToString("O", CultureInfo.InvariantCulture)); break;
             case DateTimeOffset dto: writer.WriteStringValue(dto.ToString("O", CultureInfo.InvariantCulture)); break;
+            case DateOnly day: writer.WriteStringValue(day.ToString("O", CultureInfo.InvariantCulture)); break;
             case byte[] bytes: writer.WriteBase64StringValue(bytes); break;
             case Array array: JsonSerializer.Serialize(writer, array, array.GetType()); break;
             default: writer.WriteStringValue(Convert.ToString(value, CultureInfo.InvariantCulture)); break;

@@ -34,10 +34,10 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
 
         var row = (await _host.CallToolAsync("sql-explorer_db_query", new
         {
-            connection = "local", sql = "SELECT 42 AS n, 'bolt'::text AS s, true AS b, 1.5::numeric AS d",
+            connection = "local", sql = "SELECT 42 AS n, 'bolt'::text AS s, true AS b, 1.5::numeric AS d, DATE '2024-09-01' AS day",
         })).GetProperty("items").EnumerateArray().Single();
-        Assert.Equal((42, "bolt", true, 1.5m), (row.GetProperty("n").GetInt32(), row.GetProperty("s").GetString(),
-            row.GetProperty("b").GetBoolean(), row.GetProperty("d").GetDecimal()));
+        Assert.Equal((42, "bolt", true, 1.5m, "2024-09-01"), (row.GetProperty("n").GetInt32(), row.GetProperty("s").GetString(),
+            row.GetProperty("b").GetBoolean(), row.GetProperty("d").GetDecimal(), row.GetProperty("day").GetString()));
 
         var saved = await _host.CallToolAsync("sql-explorer_knowledge_bag_save", new
         {
