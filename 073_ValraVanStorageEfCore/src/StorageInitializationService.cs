@@ -184,6 +184,9 @@ CREATE INDEX IF NOT EXISTS idx_focus_snapshots_chain ON focus_snapshots(parent_s
             // created schema; each is idempotent SQL, so a schema made by EnsureCreated takes them.
             if (dbContext.Database.ProviderName == NpgsqlProvider)
             {
+                // The history table comes first: the migrator reads it before it creates it, and on
+                // a fresh database that read fails and is logged as an error.
+                await dbContext.GetService<IHistoryRepository>().CreateIfNotExistsAsync(cancellationToken).ConfigureAwait(false);
                 await dbContext.Database.MigrateAsync(cancellationToken).ConfigureAwait(false);
             }
 
