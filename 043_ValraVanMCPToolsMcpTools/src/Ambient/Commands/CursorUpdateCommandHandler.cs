@@ -725,8 +725,9 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
         }
 
         var loaded = await _focusRepository.LoadAsync(request.FocusKey, ct).ConfigureAwait(false);
-        if (loaded is not null && ApplyCompletion(loaded))
+        if (loaded is not null)
         {
+            ApplyCompletion(loaded);
             await ConcurrencyRetry.ExecuteAsync(
                 loaded,
                 c => _focusRepository.LoadAsync(request.FocusKey, c),
