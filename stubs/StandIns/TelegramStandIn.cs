@@ -37,8 +37,10 @@ public static class TelegramStandIn
     {
         var bots = new ConcurrentDictionary<string, Bot>();
         var tg = app.MapGroup("/telegram");
+        // {token} is the whole segment "bot<token>" (the bot's key): a pattern bot{token} would miss
+        // a token that itself holds "bot", such as h1bot-token-123.
 
-        tg.MapPost("/bot{token}/{method}", async (string token, string method, HttpRequest request, CancellationToken ct) =>
+        tg.MapPost("/{token:regex(^bot)}/{method}", async (string token, string method, HttpRequest request, CancellationToken ct) =>
         {
             var bot = bots.GetOrAdd(token, _ => new Bot());
             var body = request.ContentLength == 0 ? [] : await JsonNode.ParseAsync(request.Body, cancellationToken: ct) as JsonObject ?? [];
@@ -101,7 +103,7 @@ public static class TelegramStandIn
             }
         });
 
-        tg.MapGet("/file/bot{token}/voice/{name}", (string token, string name) =>
+        tg.MapGet("/file/{token:regex(^bot)}/voice/{name}", (string token, string name) =>
         {
             var bot = bots.GetOrAdd(token, _ => new Bot());
             lock (bot)
@@ -110,7 +112,7 @@ public static class TelegramStandIn
                     : Results.NotFound();
         });
 
-        tg.MapPost("/bot{token}/chats/{chatId:long}", async (string token, long chatId, string? username, int? duration, HttpRequest request) =>
+        tg.MapPost("/{token:regex(^bot)}/chats/{chatId:long}", async (string token, long chatId, string? username, int? duration, HttpRequest request) =>
         {
             var bot = bots.GetOrAdd(token, _ => new Bot());
             var message = new JsonObject
@@ -152,7 +154,7 @@ public static class TelegramStandIn
             }
         });
 
-        tg.MapPost("/bot{token}/chats/{chatId:long}/taps", async (string token, long chatId, HttpRequest request) =>
+        tg.MapPost("/{token:regex(^bot)}/chats/{chatId:long}/taps", async (string token, long chatId, HttpRequest request) =>
         {
             var bot = bots.GetOrAdd(token, _ => new Bot());
             var tap = await JsonNode.ParseAsync(request.Body) as JsonObject;
@@ -178,7 +180,7 @@ public static class TelegramStandIn
             }
         });
 
-        tg.MapGet("/bot{token}/chats/{chatId:long}", (string token, long chatId) =>
+        tg.MapGet("/{token:regex(^bot)}/chats/{chatId:long}", (string token, long chatId) =>
         {
             var bot = bots.GetOrAdd(token, _ => new Bot());
             lock (bot)
