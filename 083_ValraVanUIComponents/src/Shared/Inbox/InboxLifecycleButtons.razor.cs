@@ -194,8 +194,9 @@ public partial class InboxLifecycleButtons : ComponentBase
                 : await Inbox.DenyApprovalAsync(reqId);
             if (!r.Success)
             {
-                // Throwing turns a failed result into _lastError through Run, and it also keeps
-                // OnChanged from firing.
+                // The request may have been decided elsewhere (e.g. in Telegram): the card reloads
+                // to show the row as it now stands, and throwing turns the result into _lastError.
+                await OnChanged.InvokeAsync();
                 throw new InvalidOperationException(r.Error ?? "Approval action failed.");
             }
         });
