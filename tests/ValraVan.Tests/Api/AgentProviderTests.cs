@@ -61,8 +61,9 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
         // The focus as stored (its event stream, which later reads replay) holds every completion.
         await using var db = Host.OpenDb();
         await using var query = db.CreateCommand();
-        query.CommandText = "SELECT COUNT(DISTINCT json_extract(EventData, '$.AgentId')) FROM Events WHERE AggregateId = $focus AND EventType = 'AgentRunCompletedEvent'";
+        query.CommandText = "SELECT COUNT(DISTINCT json_extract(EventData, '$.AgentId')) FROM Events WHERE AggregateId = $focus AND EventType = $type";
         query.Parameters.AddWithValue("$focus", focus);
+        query.Parameters.AddWithValue("$type", "AgentRunCompletedEvent");
         await Host.UntilAsync("six stored completions", async () => (long)(await query.ExecuteScalarAsync())! == 6 ? "six" : null, 10);
     }
 

@@ -76,9 +76,11 @@ public sealed class BlazorUiTests(UiHostFixture fixture) : IClassFixture<UiHostF
             var insert = db.CreateCommand();
             insert.CommandText = """
                 INSERT INTO inbox_event_type_overrides (id, behavior, content_type, created_at, tenant_id)
-                VALUES ($id, 'Ignore', 'ci.nightly', $now, $tenant)
+                VALUES ($id, $behavior, $type, $now, $tenant)
                 """;
             insert.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
+            insert.Parameters.AddWithValue("$behavior", "Ignore");
+            insert.Parameters.AddWithValue("$type", "ci.nightly");
             insert.Parameters.AddWithValue("$now", DateTime.UtcNow);
             insert.Parameters.AddWithValue("$tenant", Host.TenantId);
             Assert.Equal(1, await insert.ExecuteNonQueryAsync());

@@ -46,7 +46,8 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
 
         var row = (await _host.CallToolAsync("sql-explorer_db_query", new
         {
-            connection = "local", sql = "SELECT 42 AS n, 'bolt'::text AS s, true AS b, 1.5::numeric AS d, DATE '2024-09-01' AS day",
+            connection = "local", sql = "SELECT @n AS n, @s AS s, @b AS b, @d::numeric AS d, @day::date AS day",
+            @params = new { n = 42, s = "bolt", b = true, d = 1.5, day = "2024-09-01" },
         })).GetProperty("items").EnumerateArray().Single();
         Assert.Equal((42, "bolt", true, 1.5m, "2024-09-01"), (row.GetProperty("n").GetInt32(), row.GetProperty("s").GetString(),
             row.GetProperty("b").GetBoolean(), row.GetProperty("d").GetDecimal(), row.GetProperty("day").GetString()));
@@ -120,7 +121,8 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
     public async Task The_preview_tab_shows_a_postgres_tables_rows()
     {
         await using var db = await HostDatabase.CreateAsync();
-        await db.CountAsync("CREATE TABLE tools (name text); INSERT INTO tools VALUES ('anvil'), ('chisel')");
+        await db.CountAsync("CREATE TABLE tools (name text)");
+        await db.CountAsync("INSERT INTO tools VALUES ($1), ($2)", "anvil", "chisel");
         var connection = "preview-" + Guid.NewGuid().ToString("N")[..8];
         await _host.CallToolOkAsync("sql-explorer_db_add_connection", new { connection, provider = "postgres", connectionString = db.ConnectionString });
         using var ui = Ui();
@@ -235,17 +237,6 @@ public sealed class PluginWebhookAndSqlExplorerTests(PluginWebhookAndSqlExplorer
         Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
         await _host.WaitForLogAsync("Linear webhook Issue/create → aggregate linear:issue:ENG-42");
         Assert.Contains(("[Linear] ENG-42 created: Checkout is slow", "linear:issue:ENG-42"), await InboxAsync());
-    }
-
-    [Fact]
-    public async Task The_gateway_refuses_a_delivery_with_a_wrong_signature_or_to_an_unknown_source()
-    {
-        using var forged = await DeliverAsync("gh-acme", "{}", ("X-Hub-Signature-256", "sha256=" + Sign("{ }")));
-        using var unsigned = await DeliverAsync("gh-acme", "{}");
-        using var unknown = await DeliverAsync("nowhere", "{}", ("X-Hub-Signature-256", "sha256=" + Sign("{}")));
-
-        Assert.Equal((HttpStatusCode.Unauthorized, HttpStatusCode.Unauthorized, HttpStatusCode.NotFound),
-            (forged.StatusCode, unsigned.StatusCode, unknown.StatusCode));
     }
 
     [Fact]

@@ -34,17 +34,17 @@ public sealed class PluginRelationalStoreTests : IDisposable
             .BuildServiceProvider().GetRequiredService<IPluginRelationalStoreFactory>();
 
         await Exec(NewFactory().Create("Notes.Plugin", "tenant-1"),
-            "CREATE TABLE notes (body TEXT); INSERT INTO notes VALUES ('hello');");
+            "CREATE TABLE notes (body TEXT); INSERT INTO notes VALUES (@body);", ("@body", "hello"));
 
         // A fresh host finds the row again; another tenant's database has no such table.
         Assert.Equal("hello", await Scalar(NewFactory().Create("Notes.Plugin", "tenant-1"), "SELECT body FROM notes"));
         Assert.Equal(0L, await Scalar(NewFactory().Create("Notes.Plugin", "tenant-2"),
-            "SELECT count(*) FROM sqlite_master WHERE name = 'notes'"));
+            "SELECT count(*) FROM sqlite_master WHERE name = @name", ("@name", "notes")));
         Assert.True(File.Exists(Path.Combine(_root, "plugins", "tenant_1.notes_plugin.db")));
 
         // A plugin connection may not attach any other database file.
         await Assert.ThrowsAsync<SqliteException>(() => Exec(NewFactory().Create("Notes.Plugin", "tenant-1"),
-            $"ATTACH DATABASE '{Path.Combine(_root, "host.db")}' AS host"));
+            "ATTACH DATABASE @file AS host", ("@file", Path.Combine(_root, "host.db"))));
     }
 
     [Fact]
@@ -73,7 +73,7 @@ public sealed class PluginRelationalStoreTests : IDisposable
             var store = sp.GetRequiredService<IPluginRelationalStoreFactory>().Create(key, "t1");
 
             Assert.Equal("plugin_" + key, store.SchemaName);
-            await Exec(store, "INSERT INTO notes (body) VALUES ('hello')");
+            await Exec(store, "INSERT INTO notes (body) VALUES (@body)", ("@body", "hello"));
             Assert.Equal("hello", await Scalar(store, "SELECT body FROM notes"));
             Assert.Equal("gf_plugin_" + key, await Scalar(store, "SELECT current_user"));
             // Data rights only: the plugin role can neither create tables nor reach public.
@@ -104,22 +104,34 @@ public sealed class PluginRelationalStoreTests : IDisposable
     private static IConfiguration Config(params (string Key, string Value)[] values) =>
         new ConfigurationBuilder().AddInMemoryCollection(values.Select(v => KeyValuePair.Create(v.Key, (string?)v.Value))).Build();
 
-    private static async Task Exec(IPluginRelationalStore store, string sql)
+    private static async Task Exec(IPluginRelationalStore store, string sql, params (string Name, object Value)[] values)
     {
         await using var conn = store.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
-        cmd.CommandText = sql;
+        await using var cmd = Command(conn, sql, values);
         await cmd.ExecuteNonQueryAsync();
     }
 
-    private static async Task<object?> Scalar(IPluginRelationalStore store, string sql)
+    private static async Task<object?> Scalar(IPluginRelationalStore store, string sql, params (string Name, object Value)[] values)
     {
         await using var conn = store.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
-        cmd.CommandText = sql;
+        await using var cmd = Command(conn, sql, values);
         return await cmd.ExecuteScalarAsync();
+    }
+
+    private static DbCommand Command(DbConnection conn, string sql, (string Name, object Value)[] values)
+    {
+        var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (name, value) in values)
+        {
+            var parameter = cmd.CreateParameter();
+            parameter.ParameterName = name;
+            parameter.Value = value;
+            cmd.Parameters.Add(parameter);
+        }
+        return cmd;
     }
 
     private static async Task AdminAsync(NpgsqlConnectionStringBuilder admin, string sql)

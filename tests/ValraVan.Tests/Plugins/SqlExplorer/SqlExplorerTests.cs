@@ -44,8 +44,8 @@ public sealed class SqlExplorerTests : IAsyncLifetime
             CREATE SCHEMA {_schema};
             CREATE TABLE {_schema}.items (id int PRIMARY KEY, name text, price numeric(6,2));
             CREATE TABLE {_schema}.item_tags (item_id int REFERENCES {_schema}.items(id), tag text);
-            INSERT INTO {_schema}.items VALUES (1, 'bolt', 0.25), (2, 'nut', 0.10), (3, 'gear', 4.50);
-            """);
+            INSERT INTO {_schema}.items SELECT * FROM unnest(@ids, @names, @prices);
+            """, ("ids", new[] { 1, 2, 3 }), ("names", new[] { "bolt", "nut", "gear" }), ("prices", new[] { 0.25m, 0.10m, 4.50m }));
     }
 
     public async Task DisposeAsync()
@@ -180,10 +180,11 @@ public sealed class SqlExplorerTests : IAsyncLifetime
         Context = _user,
     });
 
-    private static async Task Exec(ActiveConnection active, string sql)
+    private static async Task Exec(ActiveConnection active, string sql, params (string Name, object Value)[] values)
     {
-        await using var cmd = active.Connection.CreateCommand();
+        await using var cmd = (NpgsqlCommand)active.Connection.CreateCommand();
         cmd.CommandText = sql;
+        foreach (var (name, value) in values) cmd.Parameters.AddWithValue(name, value);
         await cmd.ExecuteNonQueryAsync();
     }
 }

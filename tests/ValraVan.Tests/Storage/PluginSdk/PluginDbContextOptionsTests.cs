@@ -72,7 +72,7 @@ public sealed class PluginDbContextOptionsTests : IDisposable
         theirs.Body = "theirs";
         await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => second.SaveChangesAsync());
 
-        var columns = await first.Database.SqlQuery<string>($"SELECT type AS Value FROM pragma_table_info('Notes') ORDER BY cid").ToListAsync();
+        var columns = await first.Database.SqlQuery<string>($"SELECT type AS Value FROM pragma_table_info({"Notes"}) ORDER BY cid").ToListAsync();
         Assert.Equal(new[] { "INTEGER", "TEXT", "TEXT", "TEXT", "INTEGER" }, columns);
     }
 
