@@ -49,7 +49,14 @@ public partial class Program
         app.MapRazorComponents<ValraVan.Api.Components.App>()
             .AddInteractiveServerRenderMode()
             .AddAdditionalAssemblies([typeof(ValraVan.UI.Components.Routes).Assembly,
-                .. app.Services.GetRequiredService<ValraVan.UI.Services.PluginUiAssemblyCatalog>().Assemblies]);
+                .. app.Services.GetRequiredService<ValraVan.UI.Services.PluginUiAssemblyCatalog>().Assemblies])
+            // The circuit's hub (/_blazor) lets a signed-out browser in, as the sign-in page's own
+            // controls run on it; every page keeps its own authorization.
+            .Add(endpoint =>
+            {
+                if ((endpoint as RouteEndpointBuilder)?.RoutePattern.RawText?.StartsWith("/_blazor") == true)
+                    endpoint.Metadata.Add(new Microsoft.AspNetCore.Authorization.AllowAnonymousAttribute());
+            });
 
         app.Run();
     }

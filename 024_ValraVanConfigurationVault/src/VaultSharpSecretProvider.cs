@@ -55,21 +55,23 @@ public sealed class VaultSharpSecretProvider : ISecretProvider, IDatabaseCredent
 
             if (typeof(T) == typeof(string) && secretKey is not null)
             {
-                var kvSecret = await _vaultClient.V1.Secrets.KeyValue.V2.ReadSecretAsync(
-                    vaultPath,
-                    mountPoint: _options.MountPoint).ConfigureAwait(false);
-
-                if (kvSecret?.Data?.Data is null)
+                try
                 {
-                    return null;
+                    var kvSecret = await _vaultClient.V1.Secrets.KeyValue.V2.ReadSecretAsync(
+                        vaultPath,
+                        mountPoint: _options.MountPoint).ConfigureAwait(false);
+
+                    if (kvSecret?.Data?.Data is { } data && data.TryGetValue(secretKey, out var plainValue))
+                    {
+                        return plainValue?.ToString() as T;
+                    }
+                }
+                catch (VaultSharp.Core.VaultApiException ex) when (ex.HttpStatusCode == HttpStatusCode.NotFound)
+                {
                 }
 
-                if (kvSecret.Data.Data.TryGetValue(secretKey, out var plainValue))
-                {
-                    return plainValue?.ToString() as T;
-                }
-
-                return null;
+                // No such key: a string that SetSecretAsync wrote is kept whole under the path, as
+                // "value", and read below.
             }
 
             var normalizedPath = path.TrimStart('/');

@@ -1,11 +1,17 @@
 // Stand-in for Keycloak, the sign-in service 032 (ValraVan.Identity.Keycloak) and the host's JWT
 // bearer handler talk to. A plain stand-in that lets the code run, not the real server: realms and
 // users live in memory; each start makes a new RSA key, so its tokens outlive neither it nor a restart.
-// - GET  /realms/{realm}/.well-known/openid-configuration  → issuer, jwks_uri, token_endpoint
+// - GET  /realms/{realm}/.well-known/openid-configuration  → issuer and the endpoints below
 // - GET  /realms/{realm}/protocol/openid-connect/certs     → the RSA signing key as a JWK set
 // - POST /realms/{realm}/protocol/openid-connect/token     → password grant: an RS256 access token with
 //   iss, sub, aud (client_id and valravan-api), exp, iat, azp,
-//   preferred_username, email, tenant_id (the user's tenant_id attribute) and realm_access.roles
+//   preferred_username, email, tenant_id (the user's tenant_id attribute) and realm_access.roles;
+//   authorization_code grant (the code flow with PKCE): that access token and an id_token (the same
+//   user claims, aud = client_id, nonce)
+// - GET  /realms/{realm}/protocol/openid-connect/auth      → a sign-in form for the realm's users; its POST
+//   with a right password answers redirect_uri with code and state (no sign-in session is kept)
+// - GET  /realms/{realm}/protocol/openid-connect/userinfo  → the user claims, with an access token
+// - GET  /realms/{realm}/protocol/openid-connect/logout    → back to post_logout_redirect_uri (with state)
 // - Admin API, with a bearer token of the master realm:
 //   POST /admin/realms/{realm}/users {username, email, enabled, attributes, credentials:[{value}], realmRoles}
 //   GET  /admin/realms/{realm}/users?username=&exact= or ?q=key:value (an attribute), GET /admin/realms/{realm}/users/{id}
@@ -13,13 +19,16 @@
 //   GET  /admin/realms/{realm}/users/{id}/role-mappings/realm/composite → [{"name":…}]
 // The master realm starts with one user, admin / admin.
 // Settings: Identity:Provider=keycloak, Keycloak:Authority=http://127.0.0.1:{port}/keycloak/realms/{realm},
-// Keycloak:Audience=valravan-api, Keycloak:AllowHttpMetadata=true, Keycloak:AdminUser / AdminPassword.
+// Keycloak:Audience=valravan-api, Keycloak:AllowHttpMetadata=true, Keycloak:AdminUser / AdminPassword,
+// Keycloak:OidcClientId for the browser sign-in.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.WebUtilities;
 
 namespace ValraVan.StandIns;
 
@@ -31,12 +40,17 @@ public static class KeycloakStandIn
     private sealed record User(string Id, string Username, string? Email, string? Password, bool Enabled,
         JsonObject Attributes, string[] Roles);
 
+    /// <summary>An authorization code, good once within the token lifetime.</summary>
+    private sealed record Grant(string Realm, string UserId, string ClientId, string RedirectUri, string? Nonce,
+        string? Challenge, string? Method, long Expires);
+
     public static void MapKeycloak(this WebApplication app)
     {
         var rsa = RSA.Create(2048);
         var kid = Guid.NewGuid().ToString("N");
         var realms = new ConcurrentDictionary<string, ConcurrentDictionary<string, User>>();
         ConcurrentDictionary<string, User> Users(string realm) => realms.GetOrAdd(realm, _ => new());
+        var grants = new ConcurrentDictionary<string, Grant>();
         var admin = new User(Guid.NewGuid().ToString(), AdminUser, null, AdminPassword, true, [], ["admin"]);
         Users("master")[admin.Id] = admin;
 
@@ -53,7 +67,9 @@ public static class KeycloakStandIn
                 ["authorization_endpoint"] = $"{issuer}/protocol/openid-connect/auth",
                 ["token_endpoint"] = $"{issuer}/protocol/openid-connect/token",
                 ["jwks_uri"] = $"{issuer}/protocol/openid-connect/certs",
-                ["grant_types_supported"] = new[] { "password" },
+                ["userinfo_endpoint"] = $"{issuer}/protocol/openid-connect/userinfo",
+                ["end_session_endpoint"] = $"{issuer}/protocol/openid-connect/logout",
+                ["grant_types_supported"] = new[] { "password", "authorization_code" },
                 ["response_types_supported"] = new[] { "code" },
                 ["subject_types_supported"] = new[] { "public" },
                 ["id_token_signing_alg_values_supported"] = new[] { "RS256" },
@@ -69,33 +85,94 @@ public static class KeycloakStandIn
             });
         });
 
+        User? SignIn(string realm, string? username, string? password) =>
+            Users(realm).Values.FirstOrDefault(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase))
+                is { Enabled: true, Password: { } known } user && known == password ? user : null;
+
+        // The form posts back to its own address, so the request's parameters stay in the query.
+        group.MapMethods("/realms/{realm}/protocol/openid-connect/auth", ["GET", "POST"], async (string realm, HttpRequest request) =>
+        {
+            var query = request.Query;
+            if (query["response_type"] != "code" || (string?)query["redirect_uri"] is not { Length: > 0 } redirectUri)
+                return Results.Json(new { error = "invalid_request" }, statusCode: 400);
+            string? username = query["login_hint"], failed = null;
+            if (HttpMethods.IsPost(request.Method))
+            {
+                var form = await request.ReadFormAsync();
+                username = form["username"];
+                if (SignIn(realm, username, form["password"]) is { } user)
+                {
+                    var code = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+                    grants[code] = new Grant(realm, user.Id, (string?)query["client_id"] ?? "", redirectUri, query["nonce"],
+                        query["code_challenge"], query["code_challenge_method"], DateTimeOffset.UtcNow.ToUnixTimeSeconds() + Lifetime);
+                    return Results.Redirect(QueryHelpers.AddQueryString(redirectUri,
+                        new Dictionary<string, string?> { ["code"] = code, ["state"] = query["state"] }));
+                }
+                failed = "<p>Invalid username or password.</p>";
+            }
+            return Results.Content($"""
+                <!DOCTYPE html><html><body><h1>Sign in to {WebUtility.HtmlEncode(realm)}</h1>{failed}
+                <form method="post"><label>Username <input name="username" value="{WebUtility.HtmlEncode(username)}"></label>
+                <label>Password <input name="password" type="password"></label> <button type="submit">Sign in</button></form></body></html>
+                """, "text/html");
+        });
+
         group.MapPost("/realms/{realm}/protocol/openid-connect/token", async (string realm, HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();
-            if (form["grant_type"] != "password")
-                return Results.Json(new { error = "unsupported_grant_type" }, statusCode: 400);
-            var user = Users(realm).Values.FirstOrDefault(u =>
-                string.Equals(u.Username, form["username"], StringComparison.OrdinalIgnoreCase));
-            if (user is null || !user.Enabled || user.Password is null || user.Password != form["password"])
-                return Results.Json(new { error = "invalid_grant", error_description = "Invalid user credentials" }, statusCode: 401);
-
             var clientId = (string?)form["client_id"] ?? "";
-            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var claims = new JsonObject
+            User? user;
+            string? nonce = null;
+            if (form["grant_type"] == "password")
             {
-                ["iss"] = Issuer(request, realm),
-                ["sub"] = user.Id,
-                ["aud"] = new JsonArray(new[] { clientId, Audience }.Where(a => a.Length > 0).Distinct().Select(a => (JsonNode)a!).ToArray()),
-                ["exp"] = now + Lifetime,
-                ["iat"] = now,
-                ["azp"] = clientId,
-                ["preferred_username"] = user.Username,
-                ["realm_access"] = new JsonObject { ["roles"] = new JsonArray(user.Roles.Select(r => (JsonNode)r!).ToArray()) },
-            };
-            if (user.Email is not null) claims["email"] = user.Email;
-            if (user.Attributes["tenant_id"] is JsonArray { Count: > 0 } tenant) claims["tenant_id"] = tenant[0]!.DeepClone();
-            return Results.Json(new { access_token = Sign(rsa, kid, claims), expires_in = Lifetime, token_type = "Bearer" });
+                if ((user = SignIn(realm, form["username"], form["password"])) is null)
+                    return Results.Json(new { error = "invalid_grant", error_description = "Invalid user credentials" }, statusCode: 401);
+            }
+            else if (form["grant_type"] == "authorization_code")
+            {
+                // A code is good once, for the client and redirect_uri it was issued to, with the PKCE
+                // verifier of its challenge.
+                if (!grants.TryRemove((string?)form["code"] ?? "", out var grant) || grant.Realm != realm || grant.ClientId != clientId
+                    || grant.RedirectUri != form["redirect_uri"] || grant.Expires < DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                    || grant.Challenge is not null && grant.Challenge != (grant.Method == "S256"
+                        ? Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes((string?)form["code_verifier"] ?? "")))
+                        : form["code_verifier"])
+                    || !Users(realm).TryGetValue(grant.UserId, out user))
+                    return Results.Json(new { error = "invalid_grant", error_description = "Code not valid" }, statusCode: 400);
+                nonce = grant.Nonce;
+            }
+            else
+                return Results.Json(new { error = "unsupported_grant_type" }, statusCode: 400);
+
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            JsonObject Claims(JsonNode audience)
+            {
+                var claims = UserClaims(user);
+                claims["iss"] = Issuer(request, realm);
+                claims["aud"] = audience;
+                claims["exp"] = now + Lifetime;
+                claims["iat"] = now;
+                claims["azp"] = clientId;
+                return claims;
+            }
+            var access = Sign(rsa, kid, Claims(new JsonArray(new[] { clientId, Audience }.Where(a => a.Length > 0).Distinct().Select(a => (JsonNode)a!).ToArray())));
+            if (form["grant_type"] == "password")
+                return Results.Json(new { access_token = access, expires_in = Lifetime, token_type = "Bearer" });
+            var idToken = Claims(clientId);
+            if (nonce is not null) idToken["nonce"] = nonce;
+            return Results.Json(new { access_token = access, id_token = Sign(rsa, kid, idToken), expires_in = Lifetime, token_type = "Bearer" });
         });
+
+        group.MapGet("/realms/{realm}/protocol/openid-connect/userinfo", (string realm, HttpRequest request) =>
+            StandInServer.Bearer(request) is { } token && Verify(rsa, token) is { } claims && (string?)claims["iss"] == Issuer(request, realm)
+            && Users(realm).TryGetValue((string?)claims["sub"] ?? "", out var user)
+                ? Results.Json(UserClaims(user))
+                : Results.Json(new { error = "invalid_token" }, statusCode: 401));
+
+        group.MapGet("/realms/{realm}/protocol/openid-connect/logout", (string? post_logout_redirect_uri, string? state) =>
+            post_logout_redirect_uri is not { Length: > 0 } back
+                ? Results.Content("<!DOCTYPE html><html><body><p>You are signed out.</p></body></html>", "text/html")
+                : Results.Redirect(state is null ? back : QueryHelpers.AddQueryString(back, "state", state)));
 
         var adminApi = group.MapGroup("/admin/realms/{realm}").AddEndpointFilter(async (context, next) =>
         {
@@ -148,6 +225,20 @@ public static class KeycloakStandIn
             Users(realm).TryGetValue(id, out var user)
                 ? Results.Json(user.Roles.Select(r => new { name = r, composite = false, clientRole = false }))
                 : UserNotFound());
+    }
+
+    /// <summary>The user's claims, in the tokens and from userinfo.</summary>
+    private static JsonObject UserClaims(User user)
+    {
+        var claims = new JsonObject
+        {
+            ["sub"] = user.Id,
+            ["preferred_username"] = user.Username,
+            ["realm_access"] = new JsonObject { ["roles"] = new JsonArray(user.Roles.Select(r => (JsonNode)r!).ToArray()) },
+        };
+        if (user.Email is not null) claims["email"] = user.Email;
+        if (user.Attributes["tenant_id"] is JsonArray { Count: > 0 } tenant) claims["tenant_id"] = tenant[0]!.DeepClone();
+        return claims;
     }
 
     private static IResult UserNotFound() => Results.Json(new { error = "User not found" }, statusCode: 404);

@@ -90,14 +90,7 @@ public sealed class ProfileHostTests
         await using var db = await HostDatabase.CreateAsync();
         var token = await KeycloakUserTokenAsync(url);
         var home = Directory.CreateTempSubdirectory("valravan-host-").FullName;
-        var settings = ServerSettings(home, url, db);
-        settings["Identity:Provider"] = "keycloak";
-        settings["Keycloak:Authority"] = $"{url}/keycloak/realms/valravan";
-        settings["Keycloak:Audience"] = "valravan-api";
-        settings["Keycloak:AllowHttpMetadata"] = "true";
-        settings["Keycloak:AdminUser"] = "admin";
-        settings["Keycloak:AdminPassword"] = "admin";
-        await using var host = await RunningHost.StartAsync(home, settings);
+        await using var host = await RunningHost.StartAsync(home, KeycloakSettings(home, url, db));
         using var http = host.Anonymous();
 
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -114,6 +107,50 @@ public sealed class ProfileHostTests
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", string.Join('.', parts));
         using (var tampered = await http.GetAsync("/api/experiences/any"))
             Assert.Equal(HttpStatusCode.Unauthorized, tampered.StatusCode);
+    }
+
+    [Fact]
+    public async Task Server_profile_with_Keycloak_signs_a_browser_in_through_the_stand_in_and_out_again()
+    {
+        var (standIns, url) = await StandInServer.StartAsync();
+        await using var _ = standIns;
+        await using var db = await HostDatabase.CreateAsync();
+        await KeycloakUserTokenAsync(url);
+        var home = Directory.CreateTempSubdirectory("valravan-host-").FullName;
+        var settings = KeycloakSettings(home, url, db);
+        settings["Keycloak:OidcClientId"] = "valravan-web";
+        await using var host = await RunningHost.StartAsync(home, settings);
+
+        // A browser that follows no redirect and keeps cookies by hand: the sign-in's correlation
+        // cookies are Secure, which a CookieContainer sends on https alone.
+        var cookies = new Dictionary<string, string>();
+        using var browser = new HttpClient(new HttpClientHandler { UseCookies = false, AllowAutoRedirect = false });
+        async Task<HttpResponseMessage> Go(string to, HttpContent? form = null)
+        {
+            using var request = new HttpRequestMessage(form is null ? HttpMethod.Get : HttpMethod.Post, new Uri(new Uri(host.BaseUrl), to)) { Content = form };
+            request.Headers.TryAddWithoutValidation("Cookie", string.Join("; ", cookies.Select(c => $"{c.Key}={c.Value}")));
+            var response = await browser.SendAsync(request);
+            foreach (var set in response.Headers.TryGetValues("Set-Cookie", out var values) ? values : [])
+                if (set.Split(';')[0].Split('=', 2) is [var name, var value]) cookies[name] = value;
+            return response;
+        }
+
+        // The sign-in page's Continue runs on the circuit's hub, open to a signed-out browser.
+        Assert.Equal(HttpStatusCode.OK, (await Go("/_blazor/negotiate?negotiateVersion=1", new StringContent(""))).StatusCode);
+        var signInForm = (await Go("/auth/login?returnUrl=/")).Headers.Location!.ToString();
+        Assert.StartsWith($"{url}/keycloak/realms/valravan/protocol/openid-connect/auth?", signInForm);
+        var callback = (await Go(signInForm, new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["username"] = "alice", ["password"] = "alice-pw",
+        }))).Headers.Location!.ToString();
+        Assert.Equal("/", (await Go(callback)).Headers.Location?.OriginalString);
+        using (var signedIn = await Go("/"))
+            Assert.Contains("alice@example.org", await signedIn.Content.ReadAsStringAsync());
+
+        // Sign-out goes through Keycloak's end-session endpoint and back; "/" then asks for a sign-in.
+        var endSession = (await Go("/auth/logout")).Headers.Location!.ToString();
+        await Go((await Go(endSession)).Headers.Location!.ToString());
+        Assert.Equal($"{host.BaseUrl}/auth/login", (await Go("/")).Headers.Location?.GetLeftPart(UriPartial.Path));
     }
 
     [Fact]
@@ -157,6 +194,19 @@ public sealed class ProfileHostTests
         ["GFS3:Endpoint"] = new Uri(standIns).Authority,
         ["GFS3:UseSSL"] = "false",
     };
+
+    /// <summary>The Server profile signing in with the Keycloak stand-in's realm valravan.</summary>
+    private static Dictionary<string, string?> KeycloakSettings(string home, string standIns, HostDatabase db)
+    {
+        var settings = ServerSettings(home, standIns, db);
+        settings["Identity:Provider"] = "keycloak";
+        settings["Keycloak:Authority"] = $"{standIns}/keycloak/realms/valravan";
+        settings["Keycloak:Audience"] = "valravan-api";
+        settings["Keycloak:AllowHttpMetadata"] = "true";
+        settings["Keycloak:AdminUser"] = "admin";
+        settings["Keycloak:AdminPassword"] = "admin";
+        return settings;
+    }
 
     /// <summary>Creates user alice (tenant acme) through the stand-in's admin API and signs her in.</summary>
     private static async Task<string> KeycloakUserTokenAsync(string standIns)

@@ -1,9 +1,13 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using ValraVan.Application.Abstractions.MultiTenant;
+using Microsoft.Extensions.Options;
 using ValraVan.Configuration.Abstractions;
+using ValraVan.Configuration.Vault;
+using ValraVan.Infrastructure.MultiTenant;
 using ValraVan.Infrastructure.Secrets;
 using ValraVan.Secrets.Local;
+using ValraVan.StandIns;
 
 namespace ValraVan.Tests.Infrastructure.Secrets;
 
@@ -41,6 +45,19 @@ public sealed class VaultStoresTests
         vault.Down = true;
         Assert.Equal("tok-1", await store.ReadAsync("tenants/t1/users/u1/github"));
         Assert.Null(await store.ReadAsync("tenants/t1/users/u1/never-read"));
+    }
+
+    [Fact]
+    public async Task The_workspace_id_minted_into_Vault_is_read_back_at_the_next_start()
+    {
+        var (standIns, url) = await StandInServer.StartAsync();
+        await using var _ = standIns;
+        var options = new VaultOptions { Address = url, Token = "root", RequireHttps = false };
+        string Start() => new JoinedWorkspaceTenant(
+            new VaultSharpSecretProvider(VaultClientFactory.Create(options), Options.Create(options), NullLogger<VaultSharpSecretProvider>.Instance),
+            new ConfigurationBuilder().Build(), NullLogger<JoinedWorkspaceTenant>.Instance).TenantId;
+
+        Assert.Equal(Start(), Start());
     }
 
     [Fact]
