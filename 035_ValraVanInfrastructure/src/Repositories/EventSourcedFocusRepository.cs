@@ -161,14 +161,8 @@ public class EventSourcedFocusRepository : IFocusRepository
 
     private async Task ProjectToRedisAsync(Focus focus, CancellationToken ct)
     {
-        // Focus snapshot
-        var focusData = MapToFocusData(focus);
-        // Both the snapshot and the cursor entries use the same camel-case options as the read
-        // path, so the property names match on load.
-        var json = JsonSerializer.Serialize(focusData, SafeJson.CamelCase);
-        await _coherenceStore.SetFocusJsonAsync(focus.FocusKey, json, ct);
-
-        // Cursor snapshots
+        // Cursor snapshots, before the focus record: a load that finds the new version must also
+        // find the cursors as they stand at it, or it saves on top of the old ones.
         foreach (var (agentId, cursor) in focus.Cursors)
         {
             var cursorData = MapToCursorData(cursor);
@@ -177,6 +171,13 @@ public class EventSourcedFocusRepository : IFocusRepository
             // rewrites every cursor it currently holds.
             await _cursorStore.SetCursorJsonAsync(focus.FocusKey, agentId, cursorJson, ct);
         }
+
+        // Focus snapshot
+        var focusData = MapToFocusData(focus);
+        // Both the snapshot and the cursor entries use the same camel-case options as the read
+        // path, so the property names match on load.
+        var json = JsonSerializer.Serialize(focusData, SafeJson.CamelCase);
+        await _coherenceStore.SetFocusJsonAsync(focus.FocusKey, json, ct);
     }
 
     // =========================================================================
@@ -532,7 +533,9 @@ public class EventSourcedFocusRepository : IFocusRepository
             }).ToList() ?? [],
             CreatedAt = data.CreatedAt,
             LastHeartbeat = data.LastHeartbeat,
-            Status = Enum.TryParse<CursorStatus>(data.Status, true, out var cs) ? cs : CursorStatus.Active,
+            // complete_cursor writes "Completed" or "Error" on the entry of a cursor it has finished.
+            Status = Enum.TryParse<CursorStatus>(data.Status, true, out var cs) ? cs
+                : data.Status is "Completed" or "Error" ? CursorStatus.Archived : CursorStatus.Active,
             DriverType = data.DriverType ?? "manual",
             ProviderId = data.Driver?.ProviderId,
             Instruction = data.Driver?.Instruction,

@@ -44,16 +44,16 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
     }
 
     [Fact]
-    public async Task Six_agents_finishing_on_one_focus_all_keep_their_answers()
+    public async Task Six_agents_joining_at_once_on_one_focus_all_join_and_keep_their_answers()
     {
         var focus = await StageAsync();
-        // The stand-in answers at once, so their completions race for the same focus version.
-        foreach (var i in Enumerable.Range(1, 6))
-            await Host.CallToolOkAsync("focus_join", new
-            {
-                focusKey = focus, agentId = $"claude-{i}",
-                driver = JsonSerializer.Serialize(new { providerId = "claude", instruction = $"Answer number {i}" }),
-            });
+        // The stand-in answers at once, so the joins race the first agents' writes, and their
+        // completions race for the same focus version.
+        await Task.WhenAll(Enumerable.Range(1, 6).Select(i => Host.CallToolOkAsync("focus_join", new
+        {
+            focusKey = focus, agentId = $"claude-{i}",
+            driver = JsonSerializer.Serialize(new { providerId = "claude", instruction = $"Answer number {i}" }),
+        })));
 
         foreach (var i in Enumerable.Range(1, 6))
             Assert.Contains($"Answer number {i}", (await FinishedDriverAsync(focus, $"claude-{i}")).GetProperty("synthesis").GetString());
@@ -64,6 +64,42 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
         query.CommandText = "SELECT COUNT(DISTINCT json_extract(EventData, '$.AgentId')) FROM Events WHERE AggregateId = $focus AND EventType = 'AgentRunCompletedEvent'";
         query.Parameters.AddWithValue("$focus", focus);
         await Host.UntilAsync("six stored completions", async () => (long)(await query.ExecuteScalarAsync())! == 6 ? "six" : null, 10);
+    }
+
+    [Fact]
+    public async Task Six_manual_agents_finishing_together_are_all_read_back_archived()
+    {
+        // Most focuses read a finished agent back Active, not all: four focuses finish at once.
+        var focuses = new List<string>();
+        foreach (var _ in Enumerable.Range(1, 4))
+        {
+            focuses.Add(await StageAsync());
+            foreach (var i in Enumerable.Range(1, 6))
+                await Host.CallToolOkAsync("focus_join", new { focusKey = focuses[^1], agentId = $"manual-{i}" });
+        }
+        await Task.WhenAll(focuses.SelectMany(focus => Enumerable.Range(1, 6).Select(i =>
+            Host.CallToolOkAsync("cursor_update", new { focusKey = focus, op = "complete_cursor", agentId = $"manual-{i}" }))));
+
+        foreach (var focus in focuses)
+        {
+            var cursors = (await Host.CallToolAsync("focus_status", new { focusKey = focus })).GetProperty("data").GetProperty("cursors");
+            Assert.All(cursors.EnumerateArray(), c => Assert.Equal("Archived", c.GetProperty("status").GetString()));
+        }
+    }
+
+    [Fact]
+    public async Task A_second_complete_cursor_stores_no_second_completion()
+    {
+        var focus = await StageAsync();
+        await Host.CallToolOkAsync("focus_join", new { focusKey = focus, agentId = "manual" });
+        foreach (var _ in Enumerable.Range(1, 2))
+            await Host.CallToolOkAsync("cursor_update", new { focusKey = focus, op = "complete_cursor", agentId = "manual" });
+
+        await using var db = Host.OpenDb();
+        await using var query = db.CreateCommand();
+        query.CommandText = "SELECT COUNT(*) FROM Events WHERE AggregateId = $focus AND EventType = 'AgentRunCompletedEvent'";
+        query.Parameters.AddWithValue("$focus", focus);
+        Assert.Equal(1L, await query.ExecuteScalarAsync());
     }
 
     [Fact]

@@ -617,7 +617,8 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
             return Result<string>.Failure(new Error("not_found", $"Cursor not found for agent '{request.AgentId}'"));
         }
 
-        if (cursorData.Status is "Completed" or "Error")
+        // Once the focus is saved, its projection rewrites the entry as "Archived".
+        if (cursorData.Status is "Completed" or "Error" or "Archived")
         {
             return Result<string>.Success($"Cursor already {cursorData.Status}");
         }
@@ -693,8 +694,8 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
         {
             // Promote synthesis as a real finding so scope_exhausted check
             // treats it as a real finding and the agent's summary is preserved.
-            // Done on the same Focus aggregate BEFORE save so both events are
-            // in a single version — no second load/save needed.
+            // Done on the same Focus aggregate BEFORE save so both events go in
+            // one save; a lost race applies both again to the fresh load.
             if (isSuccess && !string.IsNullOrWhiteSpace(request.Synthesis))
             {
                 // The synthesis id matches the one in PromoteSynthesisToFinding, with "/" in the

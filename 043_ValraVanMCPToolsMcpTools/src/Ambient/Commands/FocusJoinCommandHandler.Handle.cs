@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using ValraVan.Application.Abstractions;
 using ValraVan.Application.Abstractions.Models;
+using ValraVan.Application.Resilience;
 using ValraVan.Domain.Aggregates;
 using ValraVan.SharedKernel;
 using Microsoft.Extensions.Logging;
@@ -48,25 +49,43 @@ public partial class FocusJoinCommandHandler
                 return Result<FocusJoinResponse>.Failure(new Error("invalid_state", $"Focus '{request.FocusKey}' is {focus.Mode}, not Exploring"));
 
             var tier = Enum.TryParse<ModelTier>(request.ModelTier, true, out var t) ? t : ModelTier.Sonnet;
-            focus.JoinCursor(request.AgentId, tier, request.Expertise,
-                driverType: driver is null ? "manual" : "agent",
-                providerId: driver?.ProviderId, instruction: driver?.Instruction,
-                maxToolCalls: driver?.MaxToolCalls ?? 50, timeoutMs: driver?.TimeoutMs ?? 300_000,
-                toolAllowlist: driver?.ToolAllowlist, triggeredBy: driver?.TriggeredBy ?? request.RequesterUserId);
-
-            if (!string.IsNullOrWhiteSpace(request.TaskId))
+            // The join and its claim are applied again to a fresh load when another writer wins the
+            // race for the focus: another join, or an agent on it. Each lost round is such a win, so,
+            // as for complete_cursor, the rounds are bounded by the agents on the freshest load: two
+            // for each (its join and its completion). The instance saved last is the one read below.
+            var rounds = 0;
+            bool ApplyJoin(Focus joined)
             {
-                try
-                {
-                    focus.ClaimTask(request.TaskId, request.AgentId);
-                }
-                catch (InvalidOperationException ex)
-                {
-                    return Result<FocusJoinResponse>.Failure(new Error("conflict", ex.Message));
-                }
+                joined.JoinCursor(request.AgentId, tier, request.Expertise,
+                    driverType: driver is null ? "manual" : "agent",
+                    providerId: driver?.ProviderId, instruction: driver?.Instruction,
+                    maxToolCalls: driver?.MaxToolCalls ?? 50, timeoutMs: driver?.TimeoutMs ?? 300_000,
+                    toolAllowlist: driver?.ToolAllowlist, triggeredBy: driver?.TriggeredBy ?? request.RequesterUserId);
+                if (!string.IsNullOrWhiteSpace(request.TaskId))
+                    joined.ClaimTask(request.TaskId, request.AgentId);
+                focus = joined;
+                return ++rounds <= ConcurrencyRetry.DefaultMaxAttempts + 2 * joined.Cursors.Count;
             }
 
-            await _focusRepository.SaveAsync(focus, cancellationToken).ConfigureAwait(false);
+            try
+            {
+                ApplyJoin(focus);
+            }
+            catch (InvalidOperationException ex)
+            {
+                return Result<FocusJoinResponse>.Failure(new Error("conflict", ex.Message));
+            }
+
+            if (!await ConcurrencyRetry.ExecuteAsync(
+                    focus,
+                    c => _focusRepository.LoadAsync(request.FocusKey, c),
+                    ApplyJoin,
+                    (f, c) => _focusRepository.SaveAsync(f, c),
+                    cancellationToken,
+                    maxAttempts: int.MaxValue,
+                    logger: _logger,
+                    subject: $"Focus {request.FocusKey} join of {request.AgentId}").ConfigureAwait(false))
+                return Result<FocusJoinResponse>.Failure(new Error("join_error", $"Focus '{request.FocusKey}' is gone or kept changing"));
 
             var cursor = MapToCursorDto(focus.Cursors[request.AgentId]);
             await _cursorStore.SetCursorJsonAsync(request.FocusKey, request.AgentId,
