@@ -70,7 +70,7 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
     [Fact]
     public async Task Six_manual_agents_finishing_together_are_all_read_back_archived()
     {
-        // Most focuses read a finished agent back Active, not all: four focuses finish at once.
+        // Most focuses read a finished agent back Active, not all: four focuses, each finishing at once.
         var focuses = new List<string>();
         foreach (var _ in Enumerable.Range(1, 4))
         {
@@ -78,8 +78,10 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
             foreach (var i in Enumerable.Range(1, 6))
                 await Host.CallToolOkAsync("focus_join", new { focusKey = focuses[^1], agentId = $"manual-{i}" });
         }
-        await Task.WhenAll(focuses.SelectMany(focus => Enumerable.Range(1, 6).Select(i =>
-            Host.CallToolOkAsync("cursor_update", new { focusKey = focus, op = "complete_cursor", agentId = $"manual-{i}" }))));
+        // Six at a time: more would overrun the host's queue for a caller past its rate limit.
+        foreach (var focus in focuses)
+            await Task.WhenAll(Enumerable.Range(1, 6).Select(i =>
+                Host.CallToolOkAsync("cursor_update", new { focusKey = focus, op = "complete_cursor", agentId = $"manual-{i}" })));
 
         foreach (var focus in focuses)
         {
@@ -98,8 +100,9 @@ public sealed class AgentProviderTests(AgentProviderTests.Fixture fixture) : ICl
 
         await using var db = Host.OpenDb();
         await using var query = db.CreateCommand();
-        query.CommandText = "SELECT COUNT(*) FROM Events WHERE AggregateId = $focus AND EventType = 'AgentRunCompletedEvent'";
+        query.CommandText = "SELECT COUNT(*) FROM Events WHERE AggregateId = $focus AND EventType = $type";
         query.Parameters.AddWithValue("$focus", focus);
+        query.Parameters.AddWithValue("$type", "AgentRunCompletedEvent");
         Assert.Equal(1L, await query.ExecuteScalarAsync());
     }
 

@@ -689,7 +689,10 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
 
         // Load the Focus aggregate, promote synthesis via AddFinding and record
         // cursor.completed on the same aggregate, then save once. A save that loses
-        // the race to another writer of this focus is re-applied to a fresh load.
+        // the race to another writer of this focus is re-applied to a fresh load. Each lost round
+        // is another writer's win: as for focus_join, the rounds are bounded by the agents on the
+        // freshest load, two for each (its join and its completion).
+        var rounds = 0;
         bool ApplyCompletion(Focus focus)
         {
             // Promote synthesis as a real finding so scope_exhausted check
@@ -722,24 +725,23 @@ public class CursorUpdateCommandHandler : ICursorUpdateCommandHandler
                 durationMs: 0,
                 OtelTraceCapture.CurrentTraceId(),
                 OtelTraceCapture.CurrentSpanId());
-            return true;
+            return ++rounds <= ConcurrencyRetry.DefaultMaxAttempts + 2 * focus.Cursors.Count;
         }
 
         var loaded = await _focusRepository.LoadAsync(request.FocusKey, ct).ConfigureAwait(false);
         if (loaded is not null)
         {
             ApplyCompletion(loaded);
-            await ConcurrencyRetry.ExecuteAsync(
-                loaded,
-                c => _focusRepository.LoadAsync(request.FocusKey, c),
-                ApplyCompletion,
-                (f, c) => _focusRepository.SaveAsync(f, c),
-                ct,
-                // Each lost round is another writer's win; every agent on the focus may finish in
-                // the same moment, so there is a round for each of them.
-                maxAttempts: Math.Max(ConcurrencyRetry.DefaultMaxAttempts, loaded.Cursors.Count + 1),
-                logger: _logger,
-                subject: $"Focus {request.FocusKey} completion of {request.AgentId}").ConfigureAwait(false);
+            if (!await ConcurrencyRetry.ExecuteAsync(
+                    loaded,
+                    c => _focusRepository.LoadAsync(request.FocusKey, c),
+                    ApplyCompletion,
+                    (f, c) => _focusRepository.SaveAsync(f, c),
+                    ct,
+                    maxAttempts: int.MaxValue,
+                    logger: _logger,
+                    subject: $"Focus {request.FocusKey} completion of {request.AgentId}").ConfigureAwait(false))
+                return Result<string>.Failure(new Error("complete_error", $"Focus '{request.FocusKey}' is gone or kept changing"));
         }
 
         if (_realtimeGateway is not null)
