@@ -26,6 +26,7 @@ public static class KeycloakBuilderExtensions
 {
     private const string WebSocketPath = "/ws";
     private const string AccessTokenQueryKey = "access_token";
+    private const string EventStreamPath = "/api/events/stream";
 
     public static IdentityBuilder UseKeycloak(this IdentityBuilder builder, Action<KeycloakOptions> configure)
     {
@@ -98,10 +99,18 @@ public static class KeycloakBuilderExtensions
                         return "Bearer";
                     }
 
-                    // Check for access_token query parameter (WebSocket/SSE fallback)
+                    // Check for access_token query parameter (WebSocket fallback)
                     if (IsWebSocketWithQueryToken(context.Request))
                     {
                         return "Bearer";
+                    }
+
+                    // The UI's event stream is opened by the browser's EventSource, which can send
+                    // only the sign-in cookie, so a request carrying it is read as a cookie sign-in.
+                    if (context.Request.Path.StartsWithSegments(EventStreamPath) &&
+                        context.Request.Cookies.ContainsKey(CookieAuthenticationDefaults.CookiePrefix + "Cookies"))
+                    {
+                        return "Cookies";
                     }
 
                     // For API paths that don't have a Bearer token, forward to Bearer anyway.

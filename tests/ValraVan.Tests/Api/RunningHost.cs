@@ -172,6 +172,8 @@ public sealed class RunningHost : IAsyncDisposable
         catch
         {
             await host.StopAsync();
+            // Another process of the run can take the port between FreePort and the host's bind.
+            if (host.Log.Contains("address already in use")) return await StartAsync(home, settings);
             throw;
         }
         return host;
@@ -185,7 +187,8 @@ public sealed class RunningHost : IAsyncDisposable
             try
             {
                 using var live = await Http.GetAsync("/health/live");
-                if (live.StatusCode == HttpStatusCode.OK) return;
+                // Only once it has bound the port: before that, another host on it could answer.
+                if (live.StatusCode == HttpStatusCode.OK && Log.Contains("Now listening on")) return;
             }
             catch (HttpRequestException) { }
             await Task.Delay(300);
