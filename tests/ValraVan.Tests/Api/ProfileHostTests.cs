@@ -115,7 +115,7 @@ public sealed class ProfileHostTests
         var (standIns, url) = await StandInServer.StartAsync();
         await using var _ = standIns;
         await using var db = await HostDatabase.CreateAsync();
-        await KeycloakUserTokenAsync(url);
+        var token = await KeycloakUserTokenAsync(url);
         var home = Directory.CreateTempSubdirectory("valravan-host-").FullName;
         var settings = KeycloakSettings(home, url, db);
         settings["Keycloak:OidcClientId"] = "valravan-web";
@@ -146,6 +146,29 @@ public sealed class ProfileHostTests
         Assert.Equal("/", (await Go(callback)).Headers.Location?.OriginalString);
         using (var signedIn = await Go("/"))
             Assert.Contains("alice@example.org", await signedIn.Content.ReadAsStringAsync());
+
+        // The UI's EventSource sends the cookie alone: a heartbeat for her tenant reaches its stream.
+        // Every other /api path stays Bearer-only.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Go("/api/experiences/any")).StatusCode);
+        using var stream = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(host.BaseUrl), "/api/events/stream"));
+        stream.Headers.TryAddWithoutValidation("Cookie", string.Join("; ", cookies.Select(c => $"{c.Key}={c.Value}")));
+        using var events = await browser.SendAsync(stream, HttpCompletionOption.ResponseHeadersRead);
+        Assert.Equal(HttpStatusCode.OK, events.StatusCode);
+        using var reader = new StreamReader(await events.Content.ReadAsStreamAsync());
+        Assert.Equal(": connected", await reader.ReadLineAsync());
+        using (var api = host.Anonymous())
+        {
+            api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            using var simulated = await api.PostAsJsonAsync("/api/admin/heartbeat/simulate", new
+            {
+                summary = "Database down", priority = "critical", metadata = new { tenantId = "acme" },
+            });
+            Assert.Equal(HttpStatusCode.Accepted, simulated.StatusCode);
+        }
+        using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var line = "";
+        while (line is not null && line != "event: InboxItemEmitted") line = await reader.ReadLineAsync(wait.Token);
+        Assert.NotNull(line);
 
         // Sign-out goes through Keycloak's end-session endpoint and back; "/" then asks for a sign-in.
         var endSession = (await Go("/auth/logout")).Headers.Location!.ToString();
@@ -230,7 +253,7 @@ public sealed class ProfileHostTests
                 username = "alice", email = "alice@example.org", enabled = true,
                 attributes = new { tenant_id = new[] { "acme" } },
                 credentials = new[] { new { type = "password", value = "alice-pw" } },
-                realmRoles = new[] { "user" },
+                realmRoles = new[] { "user", "admin" },
             }),
         };
         create.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await TokenAsync("master", "admin-cli", "admin", "admin"));
