@@ -899,6 +899,12 @@ public class MainLayout : LayoutComponentBase, IDisposable
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
+        // Subscribe to SSE pushes so the inbox badge updates instantly.
+        // Reference disposed in Dispose(). Made before the first await: when the awaits below
+        // yield, the first render (the only one that opens the stream) comes before they finish.
+        _sseRef      = DotNetObjectReference.Create(this);
+        _sseConnected = false;
+
         await L.EnsureResolvedAsync();
 
         // Use the synchronous Identity context rather than GetAuthenticationStateAsync().
@@ -927,11 +933,6 @@ public class MainLayout : LayoutComponentBase, IDisposable
             await MarkInboxSeenAndRefreshAsync();
         else
             await RefreshLayoutDataAsync();
-
-        // Subscribe to SSE pushes so the inbox badge updates instantly.
-        // Reference disposed in Dispose().
-        _sseRef      = DotNetObjectReference.Create(this);
-        _sseConnected = false;
 
         // Periodic refresh, used as fallback alongside SSE.
         _badgeRefreshTimer = new System.Threading.Timer(
