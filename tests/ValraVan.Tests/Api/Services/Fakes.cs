@@ -28,6 +28,7 @@ public class Fake<T> : DispatchProxy where T : class
         var type = method.ReturnType;
         if (type == typeof(void)) return null;
         if (type == typeof(Task)) return answer as Task ?? Task.CompletedTask;
+        if (type.IsInstanceOfType(answer)) return answer;
         if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
         {
             var inner = type.GetGenericArguments()[0];
