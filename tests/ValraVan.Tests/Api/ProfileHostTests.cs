@@ -125,11 +125,11 @@ public sealed class ProfileHostTests
         // cookies are Secure, which a CookieContainer sends on https alone.
         var cookies = new Dictionary<string, string>();
         using var browser = new HttpClient(new HttpClientHandler { UseCookies = false, AllowAutoRedirect = false });
-        async Task<HttpResponseMessage> Go(string to, HttpContent? form = null)
+        async Task<HttpResponseMessage> Go(string to, HttpContent? form = null, HttpCompletionOption read = HttpCompletionOption.ResponseContentRead)
         {
             using var request = new HttpRequestMessage(form is null ? HttpMethod.Get : HttpMethod.Post, new Uri(new Uri(host.BaseUrl), to)) { Content = form };
             request.Headers.TryAddWithoutValidation("Cookie", string.Join("; ", cookies.Select(c => $"{c.Key}={c.Value}")));
-            var response = await browser.SendAsync(request);
+            var response = await browser.SendAsync(request, read);
             foreach (var set in response.Headers.TryGetValues("Set-Cookie", out var values) ? values : [])
                 if (set.Split(';')[0].Split('=', 2) is [var name, var value]) cookies[name] = value;
             return response;
@@ -150,9 +150,7 @@ public sealed class ProfileHostTests
         // The UI's EventSource sends the cookie alone: a heartbeat for her tenant reaches its stream.
         // Every other /api path stays Bearer-only.
         Assert.Equal(HttpStatusCode.Unauthorized, (await Go("/api/experiences/any")).StatusCode);
-        using var stream = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(host.BaseUrl), "/api/events/stream"));
-        stream.Headers.TryAddWithoutValidation("Cookie", string.Join("; ", cookies.Select(c => $"{c.Key}={c.Value}")));
-        using var events = await browser.SendAsync(stream, HttpCompletionOption.ResponseHeadersRead);
+        using var events = await Go("/api/events/stream", read: HttpCompletionOption.ResponseHeadersRead);
         Assert.Equal(HttpStatusCode.OK, events.StatusCode);
         using var reader = new StreamReader(await events.Content.ReadAsStreamAsync());
         Assert.Equal(": connected", await reader.ReadLineAsync());
