@@ -33,6 +33,12 @@ public sealed partial class DispatchBackgroundService : BackgroundService
     /// </summary>
     private readonly SemaphoreSlim _semaphore = new(Environment.ProcessorCount, Environment.ProcessorCount);
 
+    /// <summary>
+    /// Token for main-loop batch dispatch; cancelled one grace period after the host stops,
+    /// so drained and in-flight groups get the same window as queued messages.
+    /// </summary>
+    private readonly CancellationTokenSource _dispatchCts = new();
+
     // Telemetry drain: non-blocking CAS - if contended, skip this cycle
     private int _telemetryDrainFlag;
 
@@ -77,6 +83,7 @@ public sealed partial class DispatchBackgroundService : BackgroundService
         // Dedicate one task per channel — each task blocks on the pool's
         // per-channel signal semaphore instead of busy-waiting across every channel.
         var channelCount = _pool.ChannelCount;
+        using var dispatchStop = stoppingToken.Register(() => _dispatchCts.CancelAfter(_drainGracePeriod));
         // The last task serves the MPSC channel, matching the pool's index layout.
         var tasks = new Task[channelCount];
         for (int i = 0; i < channelCount; i++)
@@ -168,8 +175,8 @@ public sealed partial class DispatchBackgroundService : BackgroundService
                 // cleanly. The grace-period drain below still flushes any
                 // messages that landed before the cancellation edge.
                 partitions.Clear();
-                // The cycle may have partitioned messages not yet started; clearing drops them, so
-                // they are lost, not requeued.
+                // If the grace window closed before every group started, clearing drops the
+                // unstarted messages, so they are lost, not requeued.
                 break;
             }
             catch (Exception ex)
@@ -241,7 +248,7 @@ public sealed partial class DispatchBackgroundService : BackgroundService
             return;
         }
 
-        await ProcessBatchAsync(count, batch, partitions, ct).ConfigureAwait(false);
+        await ProcessBatchAsync(count, batch, partitions, _dispatchCts.Token).ConfigureAwait(false);
         partitions.Clear();
 
         // Non-blocking telemetry drain: at most one worker wins per cycle via CAS.
