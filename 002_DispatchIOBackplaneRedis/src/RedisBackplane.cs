@@ -129,6 +129,10 @@ public sealed partial class RedisBackplane : IBackplane
 				{
 					// pipe.Writer.WriteAsync observed cancellation during shutdown
 				}
+				catch (ChannelClosedException)
+				{
+					// the pipe was completed because the consumer stopped reading
+				}
 				finally
 				{
 					// Completing the pipe ends the consumer's await foreach when the relay is
@@ -177,6 +181,7 @@ public sealed partial class RedisBackplane : IBackplane
 				// Completing the relay lets the forwarding task finish; awaiting it means no write
 				// into the pipe outlives this enumeration.
 				relay.Writer.TryComplete();
+				pipe.Writer.TryComplete();
 				if (relayTask is not null)
 				{
 					await relayTask.ConfigureAwait(false);
