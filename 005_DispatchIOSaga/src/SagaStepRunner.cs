@@ -492,14 +492,17 @@ internal sealed class SagaStepRunner<TState, TContext> : ISagaStepRunner<TState,
                 {
                     var result = await InvokeAsync(state, entry, context, isCompensation: true, ct);
 
-                    if (result is null || result.Outcome == SagaStepOutcome.Failed)
+                    if (result is null || result.Outcome != SagaStepOutcome.Completed)
                     {
                         // A failed unwind must stay visible. Recording `Compensated` here would be a lie, and the
                         // saga would look like it finished clean with nothing left to tell anyone it half-refunded.
                         entry.Status = SagaStepStatus.CompensationFailed;
-                        entry.CompensationErrorCode = result?.ErrorCode ?? "saga.step.compensation-unresolved";
-                        entry.CompensationErrorMessage = result?.ErrorMessage ??
-                            $"No action is registered for compensation '{entry.CompensationRef}'.";
+                        entry.CompensationErrorCode = result is null
+                            ? "saga.step.compensation-unresolved"
+                            : result.ErrorCode ?? "saga.step.compensation-faulted";
+                        entry.CompensationErrorMessage = result is null
+                            ? $"No action is registered for compensation '{entry.CompensationRef}'."
+                            : result.ErrorMessage ?? $"Compensation '{entry.CompensationRef}' did not complete.";
                         SagaStepLog.CompensationFailed(_logger, state.CorrelationId, entry.StepId, entry.CompensationErrorCode);
                     }
                     else
