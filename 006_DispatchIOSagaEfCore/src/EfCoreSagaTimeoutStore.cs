@@ -86,9 +86,15 @@ public sealed class EfCoreSagaTimeoutStore<TContext> : ISagaTimeoutStore
             // first.
             if (deleted == 1)
             {
-                // A claimed row is already deleted, so a Rehydrate failure here throws and the
-                // timeout is lost along with any later candidates.
-                claimed.Add(Rehydrate(candidate));
+                try
+                {
+                    claimed.Add(Rehydrate(candidate));
+                }
+                catch (Exception)
+                {
+                    // A claimed row that cannot be read is dropped, so the rest of the batch is
+                    // still handed out.
+                }
             }
         }
 
