@@ -23,26 +23,35 @@ public sealed class HubConnectionRegistry
     /// </summary>
     private int _next;
 
+    /// <summary>Serialises Add and Remove so an emptied set is never dropped while a connection joins it.</summary>
+    private readonly object _gate = new();
+
     public void Add(string userId, string connectionId)
     {
         if (string.IsNullOrWhiteSpace(userId) || string.IsNullOrWhiteSpace(connectionId)) return;
 
-        // GetOrAdd and a concurrent Remove that drops an empty set can race, leaving a connection
-        // in a detached set that PickOne no longer sees.
-        var connections = _byUser.GetOrAdd(userId, _ => new ConcurrentDictionary<string, byte>(StringComparer.Ordinal));
-        connections.TryAdd(connectionId, 0);
+        // Held under the same gate as Remove, so a set being dropped as empty cannot receive a
+        // connection that PickOne would then no longer see.
+        lock (_gate)
+        {
+            var connections = _byUser.GetOrAdd(userId, _ => new ConcurrentDictionary<string, byte>(StringComparer.Ordinal));
+            connections.TryAdd(connectionId, 0);
+        }
     }
 
     public void Remove(string userId, string connectionId)
     {
         if (string.IsNullOrWhiteSpace(userId) || string.IsNullOrWhiteSpace(connectionId)) return;
-        if (!_byUser.TryGetValue(userId, out var connections)) return;
+        lock (_gate)
+        {
+            if (!_byUser.TryGetValue(userId, out var connections)) return;
 
-        // byte values are unused; the inner dictionary acts as a concurrent set.
-        connections.TryRemove(connectionId, out _);
+            // byte values are unused; the inner dictionary acts as a concurrent set.
+            connections.TryRemove(connectionId, out _);
 
-        // Drop the empty dictionary as well, or this registry leaks one entry per user ever seen.
-        if (connections.IsEmpty) _byUser.TryRemove(userId, out _);
+            // Drop the empty dictionary as well, or this registry leaks one entry per user ever seen.
+            if (connections.IsEmpty) _byUser.TryRemove(userId, out _);
+        }
     }
 
     /// <summary>How many live connections a user has on this instance.</summary>
