@@ -82,7 +82,14 @@ internal sealed class ModuleBus : IModuleBus
         {
             // All handlers start before any is awaited; one handler that throws faults the
             // aggregate but does not stop the others.
-            pending.Add(s.Handler(message, ct));
+            try
+            {
+                pending.Add(s.Handler(message, ct));
+            }
+            catch (Exception ex)
+            {
+                pending.Add(Task.FromException(ex));
+            }
         }
 
         await Task.WhenAll(pending).ConfigureAwait(false);
