@@ -130,7 +130,7 @@ public class RedisCacheBackend : ICacheStorageBackend
     /// <summary>
     /// The pattern is prefixed like a key, so wildcards only match inside this instance's
     /// namespace. For example, "user:*" becomes "ambient:user:*". Keys are listed per primary
-    /// endpoint and deleted through the database, one delete per endpoint.
+    /// endpoint and deleted through the database, one delete per hash slot.
     /// </summary>
     public async ValueTask RemoveByPatternAsync(string pattern, CancellationToken cancellationToken = default)
     {
@@ -155,12 +155,15 @@ public class RedisCacheBackend : ICacheStorageBackend
                 
                 var keys = server.Keys(_options.Database, fullPattern, pageSize: 1000);
                 // All matching keys from this server are gathered in memory before one multi-key
-                // delete. A large match means a large array and a single large command.
-                var keyArray = keys.ToArray();
-                if (keyArray.Length > 0)
+                // delete per hash slot. A large match means large arrays and large commands.
+                foreach (var slotGroup in keys.GroupBy(k => _redis.HashSlot(k)))
                 {
-                    await _redis.GetDatabase(_options.Database).KeyDeleteAsync(keyArray).ConfigureAwait(false);
-                    deletedCount += keyArray.Length;
+                    var keyArray = slotGroup.ToArray();
+                    if (keyArray.Length > 0)
+                    {
+                        await _redis.GetDatabase(_options.Database).KeyDeleteAsync(keyArray).ConfigureAwait(false);
+                        deletedCount += keyArray.Length;
+                    }
                 }
             }
 
