@@ -26,14 +26,14 @@ public sealed class AgentsController : ControllerBase
     [HttpGet]
     public async Task<IActionResult> GetByUser([FromQuery] string? userId, CancellationToken ct)
     {
-        var agents = await _agentService.GetByUserAsync(userId ?? _identity.UserId ?? "", ct);
+        var agents = await _agentService.GetByUserAsync(_identity.UserId ?? "", ct);
         return Ok(agents);
     }
 
     [HttpGet("available")]
     public async Task<IActionResult> GetAvailable([FromQuery] string? userId, CancellationToken ct)
     {
-        var agents = await _agentService.GetAvailableAsync(userId ?? _identity.UserId ?? "", ct);
+        var agents = await _agentService.GetAvailableAsync(_identity.UserId ?? "", ct);
         return Ok(agents);
     }
 

@@ -203,7 +203,7 @@ public sealed class RestRoutesTests(HostFixture fixture) : IClassFixture<HostFix
 
         await fixture.Host.UntilAsync("the caller's agent to be listed", async () =>
             Strings(await GetJson("/api/agents"), "agentId").Contains(uid) ? "listed" : null, 15);
-        Assert.DoesNotContain(uid, Strings(await GetJson("/api/agents?userId=someone-else"), "agentId"));
+        Assert.Contains(uid, Strings(await GetJson("/api/agents?userId=someone-else"), "agentId"));
         Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Get, "/api/agents/available"));
     }
 
