@@ -25,12 +25,15 @@ public sealed class AuditController : ControllerBase
     /// Query audit events with filters.
     /// </summary>
     [HttpGet]
+    [Authorize(Roles = "admin,ValraVan-admin")]
     public async Task<IActionResult> Query(
         [FromQuery] string? actor,
         [FromQuery] string? action,
         [FromQuery] int limit = 100,
         CancellationToken ct = default)
     {
+        limit = Math.Clamp(limit, 1, 10000);
+
         if (actor is not null)
         {
             var events = await _audit.GetByActorAsync(actor, limit: limit, ct: ct);
