@@ -160,6 +160,8 @@ public static class InfrastructureServiceExtensions
                     // The earlier handler runs first, so it can fail or change the principal
                     // before the login is recorded.
                     if (prev != null) await prev(ctx);
+                    // A sign-in the earlier handler rejected is not recorded as a login.
+                    if (ctx.Result?.Failure != null) return;
                     var auditLogger = ctx.HttpContext.RequestServices
                         .GetService<IAuditLogger>();
                     // GetService rather than GetRequiredService, so a container without an audit
