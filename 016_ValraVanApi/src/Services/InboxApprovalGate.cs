@@ -129,11 +129,11 @@ public sealed class InboxApprovalGate : IInboxApprovalGate
         try
         {
             // The 50 ms timeout bounds tenant-supplied patterns; a timeout or an invalid pattern
-            // counts as no match, so that rule is skipped.
+            // counts as a match, so that rule still gates the item.
             return Regex.IsMatch(haystack, pattern,
                 RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50));
         }
-        catch { return false; }
+        catch { return true; }
     }
 
     /// <summary>
