@@ -136,9 +136,29 @@ public sealed class PluginDeploymentService : IPluginDeploymentService
             var csprojContent = await System.IO.File.ReadAllTextAsync(csproj, ct);
             var forbidden = new[]
             {
-                "<Exec ", "<Exec\n", "<UsingTask", "<PreBuildEvent", "<PostBuildEvent",
-                "<Target ", "<Import ", "<Import\n", "<CallTarget", "GeneratePathProperty"
+                "<Exec ", "<Exec\n", "<Exec\t", "<Exec\r", "<UsingTask", "<PreBuildEvent", "<PostBuildEvent",
+                "<Target ", "<Target\n", "<Target\t", "<Target\r",
+                "<Import ", "<Import\n", "<Import\t", "<Import\r", "<CallTarget", "GeneratePathProperty"
             };
+            // MSBuild also picks up these files from the project directory
+            // without any reference in the csproj.
+            var autoImported = new[]
+            {
+                "Directory.Build.props", "Directory.Build.targets", "Directory.Build.rsp",
+                "Directory.Packages.props", $"{dirName}.csproj.user"
+            };
+            foreach (var name in autoImported)
+            {
+                if (System.IO.File.Exists(System.IO.Path.Combine(sourceDir, name)))
+                {
+                    _logger.LogWarning(
+                        "deploy draftId={DraftId} key={Key} REJECTED — auto-imported build file '{File}' present",
+                        draftId, draft.Key, name);
+                    return new PluginDeploymentResult(false, null, null,
+                        $"plugin source contains auto-imported build file '{name}' — not permitted in plugin projects.",
+                        sw.ElapsedMilliseconds);
+                }
+            }
             foreach (var marker in forbidden)
             {
                 if (csprojContent.Contains(marker, StringComparison.OrdinalIgnoreCase))
