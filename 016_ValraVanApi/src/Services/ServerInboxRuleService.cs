@@ -194,9 +194,12 @@ public sealed class ServerInboxRuleService : IUiInboxRuleService
 
             if (doomed is not null
                 && string.Equals(doomed.RuleType, InboxRuleType.CategoryMark.ToString(), StringComparison.Ordinal)
-                && !string.IsNullOrWhiteSpace(doomed.Category))
+                && !string.IsNullOrWhiteSpace(doomed.Category)
+                && !existing.Any(r => r.Id != id
+                    && string.Equals(r.RuleType, InboxRuleType.CategoryMark.ToString(), StringComparison.Ordinal)
+                    && string.Equals(r.Category, doomed.Category, StringComparison.Ordinal)))
             {
-                // Runs only after a successful delete of a CategoryMark rule with a non-blank
+                // Runs only after a successful delete of the last CategoryMark rule with that non-blank
                 // Category. It strips that category from every row of the tenant that carries it,
                 // and the count is logged only when it is above zero.
                 var cleared = await _store.ClearCategoryAsync(tenantId, doomed.Category, ct);
@@ -262,7 +265,15 @@ public sealed class ServerInboxRuleService : IUiInboxRuleService
         // trailing space from a null or empty summary is trimmed: "Build failed" plus null gives
         // "Build failed".
         var haystack = (sampleTitle + " " + (sampleSummary ?? "")).Trim();
-        var match = regex.Match(haystack);
+        System.Text.RegularExpressions.Match match;
+        try
+        {
+            match = regex.Match(haystack);
+        }
+        catch (System.Text.RegularExpressions.RegexMatchTimeoutException)
+        {
+            return new UiInboxRuleTestResult(false, null, "Regex match timed out on the sample.");
+        }
         if (!match.Success)
             return new UiInboxRuleTestResult(false, null, null);
 
