@@ -234,11 +234,10 @@ public sealed class ServerLifecycleActionService : IUiLifecycleActionService
             // Members that are neither achieved, diverged nor failed are still open; e.g. Total
             // 10, Achieved 4, Diverged 1, Failed 2 gives 3.
             var notTerminal = statusSummary.Total - statusSummary.Achieved - statusSummary.Diverged - statusSummary.Failed;
-            // TotalPending carries the op's full Total and Approved carries the open count, so the
-            // field names do not match their contents.
+            // TotalPending carries the open count and nothing is reported as approved.
             return new UiCollectiveOpApproveResult(
-                TotalPending: statusSummary.Total,
-                Approved: notTerminal,
+                TotalPending: notTerminal,
+                Approved: 0,
                 Achieved: statusSummary.Achieved,
                 Failed: statusSummary.Failed,
                 Drifted: Array.Empty<UiDriftedMember>());
@@ -266,8 +265,8 @@ public sealed class ServerLifecycleActionService : IUiLifecycleActionService
             .Select(sk => new UiDriftedMember(sk.MemberId, sk.Reason))
             .ToList();
         return new UiCollectiveOpApproveResult(
-            TotalPending: summary.Total,
-            Approved: totalPending,
+            TotalPending: totalPending,
+            Approved: memberIds.Distinct(StringComparer.Ordinal).Count() - drifted.Count,
             Achieved: summary.Achieved,
             Failed: summary.Failed,
             Drifted: drifted);
