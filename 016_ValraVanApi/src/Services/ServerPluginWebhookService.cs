@@ -99,6 +99,8 @@ public sealed class ServerPluginWebhookService : IUiPluginWebhooks
         try
         {
             var existing = await _store.GetBySourceIdAsync(sourceId, ct);
+            if (existing is not null && existing.TenantId != scope.TenantId)
+                return new UiWebhookGenerateResult(false, "Webhook source is registered to another tenant.");
             WebhookRegistration next;
             bool wasUpdate;
             if (hasApiKeyAuth)
