@@ -126,6 +126,7 @@ public sealed class ServerValidationRulesService : IUiValidationRulesService
     public async Task<UiRulePublishResult> PublishAsync(UiValidationRuleDraft draft, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(draft);
+        RequireAdmin();
         var (rule, invalid) = ToRule(draft);
         if (rule is null)
         {

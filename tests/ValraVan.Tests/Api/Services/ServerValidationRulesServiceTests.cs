@@ -27,11 +27,13 @@ public sealed class ServerValidationRulesServiceTests
         ServerValidationRulesService For(TestIdentity who) => new(authoring, store, evaluator, contributors, who,
             Fake<IAuditLogger>.Create().Object, NullLogger<ServerValidationRulesService>.Instance);
         var author = For(new TestIdentity("u1", "t1"));
+        var admin = For(new TestIdentity("a1", "t1", "admin"));
 
-        var bad = await author.PublishAsync(Draft("mandatory"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => author.PublishAsync(Draft("required", "editor")));
+        var bad = await admin.PublishAsync(Draft("mandatory"));
         Assert.Equal((false, "invalid_kind: 'mandatory'"), (bad.Published, Assert.Single(bad.Findings)));
 
-        var published = await author.PublishAsync(Draft("required", "editor"));
+        var published = await admin.PublishAsync(Draft("required", "editor"));
         Assert.Equal((true, 1), (published.Published, published.Version));
         var row = Assert.Single(await author.ListAsync("shop"));
         Assert.Equal(("qty-required", "Field", "Required", "Warn", "Editor"),
@@ -39,7 +41,7 @@ public sealed class ServerValidationRulesServiceTests
         Assert.Empty(await For(new TestIdentity("u9", "t9")).ListAsync("shop"));
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => author.RetireAsync("shop", "qty-required"));
-        Assert.True((await For(new TestIdentity("a1", "t1", "admin")).RetireAsync("shop", "qty-required")).Published);
+        Assert.True((await admin.RetireAsync("shop", "qty-required")).Published);
         Assert.Empty(await author.ListAsync("shop"));
     }
 
