@@ -283,6 +283,8 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         // runs BEFORE this, so a SIBLING-winning connect returns early and never reaches
         // the Upsert below. Only the proven winner persists its presence, so the row's
         // ConnectedAt is exactly this socket's registration time.
+        try
+        {
         var registry = context.RequestServices?.GetService<IBridgeRegistry>();
         if (registry is not null)
         {
@@ -327,8 +329,6 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         await _provisioner.SendTrustAnchorAsync(connection, tenantId, context.RequestServices);
         await _provisioner.SendDeliveredPluginsAsync(connection, tenantId, context.RequestServices);
 
-        try
-        {
             await ReceiveMessagesAsync(connection, context.RequestAborted);
         }
         catch (WebSocketException ex) when (ex.WebSocketErrorCode == WebSocketError.ConnectionClosedPrematurely)
@@ -615,9 +615,9 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
     /// </summary>
     public async Task NotifyTrustAnchorChangedAsync(string tenantId, CancellationToken ct = default)
     {
-        // Every live connection is targeted whatever its user or tenant. Each send failure is
+        // Every live connection of this tenant is targeted whatever its user. Each send failure is
         // logged and the loop moves on to the next bridge.
-        foreach (var bridge in _bridges.Values.ToList())
+        foreach (var bridge in _bridges.Values.Where(b => b.TenantId == tenantId).ToList())
         {
             try { await _provisioner.SendTrustAnchorAsync(bridge, tenantId, _serviceProvider); }
             catch (Exception ex)
