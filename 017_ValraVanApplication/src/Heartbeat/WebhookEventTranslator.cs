@@ -198,7 +198,7 @@ public sealed class WebhookEventTranslator : IWebhookEventTranslator
                 var pr = root?.TryGetProperty("pull_request", out var prEl) == true ? prEl : default;
                 var title = TryString(pr, "title");
                 var body = TryString(pr, "body");
-                var merged = pr.TryGetProperty("merged", out var mergedEl) && mergedEl.ValueKind == JsonValueKind.True;
+                var merged = pr.ValueKind == JsonValueKind.Object && pr.TryGetProperty("merged", out var mergedEl) && mergedEl.ValueKind == JsonValueKind.True;
                 var state = TryString(pr, "state");
                 var outcome = merged ? "merged" : state;
                 // A merged PR reports "state: merged" even though GitHub's state for it is
@@ -326,6 +326,7 @@ public sealed class WebhookEventTranslator : IWebhookEventTranslator
         var number = TryNumber(pr, "number");
         var suffix = number.HasValue ? $"#{number}" : string.Empty;
         var hint = action == "closed"
+            && pr.ValueKind == JsonValueKind.Object
             && pr.TryGetProperty("merged", out var mergedEl)
             && mergedEl.GetBoolean() ? EventPriorityHint.Normal : EventPriorityHint.Normal;
         var entityTitle = string.IsNullOrEmpty(repo) ? title : $"{repo}{suffix}: {title}";
@@ -474,12 +475,12 @@ public sealed class WebhookEventTranslator : IWebhookEventTranslator
         var jiraEvent = TryString(root, "webhookEvent") ?? webhook.EventType ?? "unknown";
         var issue = root?.TryGetProperty("issue", out var issueEl) == true ? issueEl : default;
         var key = TryString(issue, "key");
-        var fields = issue.TryGetProperty("fields", out var fieldsEl) ? fieldsEl : default;
+        var fields = issue.ValueKind == JsonValueKind.Object && issue.TryGetProperty("fields", out var fieldsEl) ? fieldsEl : default;
         var summary = TryString(fields, "summary") ?? "(no summary)";
         var description = TryString(fields, "description");
-        var status = fields.TryGetProperty("status", out var statusEl) ? statusEl : default;
+        var status = fields.ValueKind == JsonValueKind.Object && fields.TryGetProperty("status", out var statusEl) ? statusEl : default;
         var statusName = TryString(status, "name");
-        var priority = fields.TryGetProperty("priority", out var priEl) ? priEl : default;
+        var priority = fields.ValueKind == JsonValueKind.Object && fields.TryGetProperty("priority", out var priEl) ? priEl : default;
         var priorityName = TryString(priority, "name");
         // Priority names are compared lowercased, so "Blocker" and "BLOCKER" both map to Critical.
         // A missing priority gives Normal.
