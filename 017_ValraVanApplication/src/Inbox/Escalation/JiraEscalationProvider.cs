@@ -182,8 +182,21 @@ public sealed class JiraEscalationProvider : IEscalationDestinationProvider
                 .ExecuteAsync("jira", request, ct)
                 .ConfigureAwait(false);
 
-            // Only the Items list is read here. A result that sets just Item is treated as empty,
-            // unlike the cross-channel providers, which unwrap it.
+            // A result that sets just Item is unwrapped from its items array, as the
+            // cross-channel providers do.
+            if (result.Success && result.Items is null && result.Item is not null
+                && result.Item.RootElement.TryGetProperty("items", out JsonElement wrapped)
+                && wrapped.ValueKind == JsonValueKind.Array)
+            {
+                List<JsonDocument> unwrapped = new();
+                foreach (JsonElement el in wrapped.EnumerateArray())
+                {
+                    unwrapped.Add(JsonDocument.Parse(el.GetRawText()));
+                }
+
+                return unwrapped;
+            }
+
             if (!result.Success || result.Items is null)
             {
                 return Array.Empty<JsonDocument>();
