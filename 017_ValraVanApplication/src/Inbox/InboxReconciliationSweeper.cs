@@ -202,7 +202,7 @@ public sealed class InboxReconciliationSweeper : BackgroundService
             snapshot = await dispatcher.RequestAsync<FetchAggregateCommand, RemoteSnapshot>(request, ct)
                 .ConfigureAwait(false);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) when (IsCredentialsNotConfigured(ex))
         {
             // The service user has no credentials for this source yet. No silent fallback to the
