@@ -156,6 +156,11 @@ public sealed class InboxUnitOfWorkBackfillService : BackgroundService
                 }
             }
         }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // A failed batch fetch ends the run; rows already handled keep their counts.
+            _logger.LogError(ex, "InboxUnitOfWorkBackfill: failed to fetch a batch, skipping the rest of this run");
+        }
         finally
         {
             // The enumerator is disposed on every exit path, including the cap break and
