@@ -114,13 +114,16 @@ public class ScopeExpansionService : IScopeExpansionService
         // are merged.
         if (_auditLog.TryGetValue(userId, out var auditList))
         {
-            // Reads the list without taking the lock that RecordAuditInternal holds, so a
-            // concurrent append can interfere with this enumeration.
-            return Task.FromResult(
-                auditList
-                    .OrderByDescending(a => a.Timestamp)
-                    .Take(limit)
-                    .ToList());
+            // Reads the list under the lock that RecordAuditInternal holds, so a
+            // concurrent append cannot interfere with this enumeration.
+            lock (auditList)
+            {
+                return Task.FromResult(
+                    auditList
+                        .OrderByDescending(a => a.Timestamp)
+                        .Take(limit)
+                        .ToList());
+            }
         }
         return Task.FromResult(new List<ScopeExpansionAudit>());
     }
