@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Polly;
 using Polly.CircuitBreaker;
 using Polly.Retry;
+using Polly.Timeout;
 
 namespace ValraVan.Application.Resilience;
 
@@ -32,6 +33,7 @@ public class ApplicationResiliencePolicy : IApplicationResiliencePolicy
                 ShouldHandle = args => args.Outcome.Exception is not null
                     ? ValueTask.FromResult(args.Outcome.Exception is HttpRequestException
                                          or TimeoutException
+                                         or TimeoutRejectedException
                                          or TaskCanceledException)
                     : ValueTask.FromResult(false),
                 OnRetry = args =>
