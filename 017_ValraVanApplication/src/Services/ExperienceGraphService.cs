@@ -57,6 +57,9 @@ public partial class ExperienceGraphService : IExperienceGraphService
 
     // Static counter for rotating fallback page selection (thread-safe)
     private static int _recomputationFallbackPage = 0;
+
+    // Static counter for rotating tag-extraction page selection (thread-safe)
+    private static int _tagExtractionPage = 0;
     
     // Well-known tag values
     private const string TagWorkerCreatedBy = "tag-worker";
@@ -792,9 +795,17 @@ public partial class ExperienceGraphService : IExperienceGraphService
         int batchSize = 50,
         CancellationToken cancellationToken = default)
     {
-        // Always reads page 1, so repeated runs reprocess the same first batchSize experiences.
-        var experiences = await _experienceRepository.GetPagedAsync(1, batchSize, cancellationToken)
+        // Advances a shared page on each call so repeated runs cover later experiences,
+        // wrapping back to page 1 after the last page.
+        var page = Interlocked.Increment(ref _tagExtractionPage);
+        var experiences = await _experienceRepository.GetPagedAsync(page, batchSize, cancellationToken)
             .ConfigureAwait(false);
+        if (!experiences.Items.Any() && page > 1)
+        {
+            Interlocked.Exchange(ref _tagExtractionPage, 1);
+            experiences = await _experienceRepository.GetPagedAsync(1, batchSize, cancellationToken)
+                .ConfigureAwait(false);
+        }
         
         int processed = 0;
 
