@@ -6,7 +6,7 @@ namespace ValraVan.Application.Abstractions.Models;
 /// <summary>
 /// Validates FocusKey strings to ensure they are safe for use in compound key construction.
 /// Uses regex with a fixed pattern (no timeout needed) per project conventions:
-/// - ^[a-zA-Z0-9\-_.:]{1,128}$
+/// - ^[a-zA-Z0-9\-_.:]{1,128}\z
 /// Allowed: letters, digits, dashes, underscores, dots, colons ONLY.
 /// Rejects: NUL bytes, whitespace, control chars, newlines, tabs, encoded variants, leading/trailing whitespace.
 /// </summary>
@@ -20,12 +20,12 @@ public static partial class FocusKeyValidator
     /// <summary>
     /// Regex pattern: valid characters and length constraint (1-128).
     /// </summary>
-    [GeneratedRegex(@"^[a-zA-Z0-9\-_.:]{1,128}$")]
+    [GeneratedRegex(@"^[a-zA-Z0-9\-_.:]{1,128}\z")]
     private static partial Regex ValidPattern();
 
     /// <summary>
     /// Validates a raw FocusKey string against the allowed pattern.
-    /// Returns true ONLY if the entire string matches ^[a-zA-Z0-9\-_.:]{1,128}$
+    /// Returns true ONLY if the entire string matches ^[a-zA-Z0-9\-_.:]{1,128}\z
     /// </summary>
     /// <param name="focusKey">The FocusKey string to validate (may be null).</param>
     /// <returns>
