@@ -67,7 +67,7 @@ public sealed partial class CollectiveOperation
 
         // Comparing with the status before this call keeps GoalReached from being raised again
         // while the status stays GoalReached.
-        if (!wasGoalReached && GoalIsReached)
+        if (!wasGoalReached && Status != CollectiveOpStatus.Closed && GoalIsReached)
             RaiseEvent(new GoalReached(GoalMath.AchievedFraction(AchievedCount, _members.Count)));
     }
 
@@ -104,7 +104,7 @@ public sealed partial class CollectiveOperation
         var newlyDiverged = divergedAfter.Except(divergedBefore).ToList();
         if (newlyDiverged.Count > 0) RaiseEvent(new MembersDiverged(newlyDiverged));
 
-        if (!wasGoalReached && GoalIsReached)
+        if (!wasGoalReached && Status != CollectiveOpStatus.Closed && GoalIsReached)
             RaiseEvent(new GoalReached(GoalMath.AchievedFraction(AchievedCount, _members.Count)));
     }
 
