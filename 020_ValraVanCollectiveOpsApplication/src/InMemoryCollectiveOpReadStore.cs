@@ -23,11 +23,11 @@ public sealed class InMemoryCollectiveOpReadStore : ICollectiveOpReadStore
         // Grouping by aggregate id lets one batch carry events for several operations.
         foreach (var group in events.GroupBy(e => e.AggregateId))
         {
-            // The update delegate mutates the existing list in place; AddRange on a List is not
-            // itself thread-safe.
+            // The update delegate builds a new list rather than mutating the existing one, so a
+            // retried delegate or a concurrent reader never sees a partially appended history.
             _streams.AddOrUpdate(group.Key,
                 _ => group.ToList(),
-                (_, existing) => { existing.AddRange(group); return existing; });
+                (_, existing) => existing.Concat(group).ToList());
         }
 
         return Task.CompletedTask;
