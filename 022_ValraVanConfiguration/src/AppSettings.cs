@@ -78,8 +78,14 @@ public class DatabaseConfiguration
         if (this.ConnectionString is not null)
         {
             // An explicit connection string wins outright: Host, Port, Database, Username and
-            // Password are ignored and no secret provider is consulted on this path.
-            return await this.ConnectionString.Reveal<Task<string>>(cs => Task.FromResult(cs)).ConfigureAwait(false);
+            // Password are ignored and only the connection string itself is resolved.
+            string? explicitConnStr = null;
+            await this.ConnectionString.RevealAsync(async cs =>
+            {
+                explicitConnStr = cs;
+                await Task.CompletedTask.ConfigureAwait(false);
+            }, secretProvider).ConfigureAwait(false);
+            return explicitConnStr!;
         }
 
         string? connStr = null;
