@@ -146,7 +146,7 @@ public static class RedisConfigurationExtensions
         // credentials, is dropped. "localhost:6379" gives "localhost:6379" with database 0.
         var options = new RedisOptions
         {
-            ConnectionString = $"{uri.Host}:{uri.Port}",
+            ConnectionString = uri.Port == -1 ? uri.Host : $"{uri.Host}:{uri.Port}",
             Database = 0
         };
 
