@@ -1,6 +1,7 @@
 using ValraVan.Configuration.Abstractions;
 using Microsoft.Extensions.Configuration;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 namespace ValraVan.Configuration.Redis.Extensions;
@@ -40,7 +41,7 @@ public class RedisConfigurationProvider : ConfigurationProvider, IDisposable
     {
         // For feature flags, we don't load all values upfront
         // Instead, we load on-demand when requested
-        Data = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+        Data = new ConcurrentDictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>
