@@ -22,6 +22,8 @@ public class RedisConfigurationStore : IConfigurationStore
     private readonly ConfigurationSubscriptionRegistry _registry;
     private readonly RedisConfigurationOperations _operations;
     private readonly bool _ownsConnection;
+    private Action<RedisChannel, RedisValue>? _changeHandler;
+    private RedisChannel _notificationChannel;
     private bool _disposed;
 
     /// <summary>
@@ -84,8 +86,8 @@ public class RedisConfigurationStore : IConfigurationStore
         // only publishes these events when keyspace notifications are enabled in its own settings.
         var notificationKey = $"__keyspace@{_options.Database}__:{_keyHelper.BuildKey("*")}";
 
-        subscriber.Subscribe(
-            RedisChannel.Pattern(notificationKey),
+        _notificationChannel = RedisChannel.Pattern(notificationKey);
+        _changeHandler =
             (channel, value) =>
             {
                 var channelStr = channel.ToString();
@@ -107,7 +109,8 @@ public class RedisConfigurationStore : IConfigurationStore
                 // The new value is not included in the keyspace message, so subscribers get null
                 // and must read the key again to see it.
                 _registry.Notify(key, null, changeType);
-            });
+            };
+        subscriber.Subscribe(_notificationChannel, _changeHandler);
     }
 
     #region IConfigurationReader
@@ -161,6 +164,12 @@ public class RedisConfigurationStore : IConfigurationStore
         if (_disposed)
         {
             return;
+        }
+
+        if (_changeHandler != null)
+        {
+            _redis.GetSubscriber().Unsubscribe(_notificationChannel, _changeHandler, CommandFlags.FireAndForget);
+            _changeHandler = null;
         }
 
         // Subscriptions are cleared before the connection closes, so callbacks running during
