@@ -52,15 +52,16 @@ namespace ValraVan.Configuration.Redis
                         (channel, value) =>
                         {
                             // Handle keyspace notifications
-                            var keyParts = channel.ToString().Split(':');
-                            // Only the last colon-separated segment is kept, so for a flag key
-                            // that itself contains colons the rebuilt key differs from the one
-                            // subscribers registered under.
-                            var flagKey = keyParts.Last();
-                            // Subscribers registered with the bare flag key do not match this
-                            // prefixed key.
-                            var fullKey = _options.KeyPrefix + ":" + flagKey;
-                            NotifySubscribers(fullKey, null);
+                            var channelName = channel.ToString();
+                            // The whole remainder after the keyspace and key prefix is kept, so a
+                            // flag key that itself contains colons stays intact.
+                            var channelPrefix = $"__keyspace@{_options.Database}__:{_options.KeyPrefix}:";
+                            if (channelName.StartsWith(channelPrefix, StringComparison.Ordinal))
+                            {
+                                // Subscribers are registered with the bare flag key.
+                                var flagKey = channelName.Substring(channelPrefix.Length);
+                                NotifySubscribers(flagKey, null);
+                            }
                         });
                 }
                 catch
