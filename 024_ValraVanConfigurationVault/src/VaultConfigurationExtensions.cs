@@ -63,10 +63,12 @@ public static class VaultConfigurationExtensions
         vaultConfig.Bind(options);
 
         // Only add Vault provider if we have valid configuration
-        if (string.IsNullOrEmpty(options.Address) || string.IsNullOrEmpty(options.Token))
+        if (string.IsNullOrEmpty(options.Address) ||
+            (string.IsNullOrEmpty(options.Token) &&
+             (string.IsNullOrEmpty(options.RoleId) || string.IsNullOrEmpty(options.SecretId))))
         {
-            // Only token settings enable the provider here; a section holding just RoleId and
-            // SecretId is skipped without error.
+            // Either a token or both RoleId and SecretId enable the provider here; a section
+            // lacking both is skipped without error.
             return builder;
         }
 
@@ -77,8 +79,7 @@ public static class VaultConfigurationExtensions
         return builder.AddVault(opt =>
         {
             // Each option is copied by hand, so a new VaultOptions property must be added to this
-            // list or it is silently dropped. CaCertificatePath, ValidateCertificate and
-            // TenantAuthMappings are not in it.
+            // list or it is silently dropped.
             opt.Address = options.Address;
             opt.Token = options.Token;
             opt.MountPoint = options.MountPoint;
@@ -93,6 +94,9 @@ public static class VaultConfigurationExtensions
             opt.Namespace = options.Namespace;
             opt.Timeout = options.Timeout;
             opt.RequireHttps = options.RequireHttps;
+            opt.CaCertificatePath = options.CaCertificatePath;
+            opt.ValidateCertificate = options.ValidateCertificate;
+            opt.TenantAuthMappings = options.TenantAuthMappings;
         });
     }
 
