@@ -109,10 +109,10 @@ public class VaultConfigurationProvider : ConfigurationProvider, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to resolve Vault reference for key '{Key}': $nhv:{VaultPath}", key, vaultPath);
-            // On failure the key reports as missing, so the configuration falls back to an earlier
-            // provider, which may return the raw $nhv: string.
+            // On failure the key is claimed with a null value, so the configuration does not fall
+            // back to an earlier provider that would return the raw $nhv: string.
             value = null;
-            return false;
+            return true;
         }
     }
 
