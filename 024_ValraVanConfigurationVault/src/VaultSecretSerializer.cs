@@ -33,12 +33,12 @@ internal static class VaultSecretSerializer
     /// </summary>
     public static T FromDataMap<T>(IDictionary<string, object> data) where T : class
     {
-        var stringData = new Dictionary<string, string>();
+        var stringData = new Dictionary<string, object>();
         foreach (var kvp in data)
         {
-            // Every value is flattened to a string, so nested objects and numbers reach
-            // Deserialize as strings.
-            stringData[kvp.Key] = kvp.Value?.ToString();
+            // Every value is kept as-is, so nested objects and numbers reach
+            // Deserialize with their JSON types.
+            stringData[kvp.Key] = kvp.Value;
         }
         var json = JsonSerializer.Serialize(stringData, s_jsonOptions);
 
