@@ -425,7 +425,8 @@ public class Focus : AggregateRoot
         var phaseTasks = TaskList.Tasks.Where(t => t.Phase.GetValueOrDefault(1) == taskPhase).ToList();
 
         // All tasks at this phase are now completed
-        if (phaseTasks.All(t => t.Id == taskId || t.Status == FocusTaskStatus.Completed))
+        if (task.Status != FocusTaskStatus.Completed
+            && phaseTasks.All(t => t.Id == taskId || t.Status == FocusTaskStatus.Completed))
         {
             // This sums findings across all cursors, not just those working on this phase.
             var findingsCount = Cursors.Values.Sum(c => c.Findings.Count);
