@@ -44,7 +44,7 @@ public record FocusTask
             Description = description,
             Expertise = expertise,
             Phase = phase,
-            DependsOn = dependsOn!
+            DependsOn = dependsOn ?? new()
         };
     }
 }
