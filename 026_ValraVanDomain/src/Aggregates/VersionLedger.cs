@@ -484,7 +484,7 @@ public class VersionLedger : AggregateRoot
                 Staged = e.Staged;
                 // A stageless ledger always replays at release, whatever initial stage the event
                 // carries, so DeriveWorkingVersion never appends a suffix for it.
-                Stage = e.Staged ? e.InitialStage : VersionStages.Release;
+                Stage = e.Staged && e.InitialStage != VersionStages.LegacyStable ? e.InitialStage : VersionStages.Release;
                 break;
             case VersionBumpRecordedEvent e:
                 // An unrecognized level adds nothing here; RecordBump only raises the event for a
