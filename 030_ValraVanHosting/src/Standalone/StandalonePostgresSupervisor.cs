@@ -349,7 +349,10 @@ public sealed class StandalonePostgresSupervisor : IDisposable
             var csb = new NpgsqlConnectionStringBuilder(_conn.ConnectionString)
             {
                 Database = "postgres",
-                Timeout = 5
+                Timeout = 5,
+                // The bundled cluster requires SCRAM on TCP (see InitCluster), so any other method
+                // the server asks for is refused before the password leaves this process.
+                RequireAuth = "ScramSHA256"
             };
             using var conn = new NpgsqlConnection(csb.ConnectionString);
             conn.Open();
@@ -380,7 +383,9 @@ public sealed class StandalonePostgresSupervisor : IDisposable
             var csb = new NpgsqlConnectionStringBuilder(_conn.ConnectionString)
             {
                 Database = "postgres",
-                Timeout = 2
+                Timeout = 2,
+                // The probe runs before the identity check, so it too refuses any method but SCRAM.
+                RequireAuth = "ScramSHA256"
             };
             using var conn = new NpgsqlConnection(csb.ConnectionString);
             conn.Open();
