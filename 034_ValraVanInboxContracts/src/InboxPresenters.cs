@@ -463,7 +463,7 @@ public static class InboxPresenters
     private static string Date(string raw) => DateTimeOffset.TryParse(
         raw,
         System.Globalization.CultureInfo.InvariantCulture,
-        System.Globalization.DateTimeStyles.AdjustToUniversal,
+        System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
         out var when)
         ? when.UtcDateTime.ToString("yyyy-MM-dd HH:mm 'UTC'", System.Globalization.CultureInfo.InvariantCulture)
         : raw;
