@@ -94,7 +94,10 @@ public sealed partial class HttpRelayClient : IRelayClient
         ArgumentException.ThrowIfNullOrWhiteSpace(forFingerprint);
 
         using HttpResponseMessage response = await _client
-            .GetAsync($"inbox/{Uri.EscapeDataString(forFingerprint)}", ct)
+            .GetAsync(
+                $"inbox/{Uri.EscapeDataString(forFingerprint)}",
+                HttpCompletionOption.ResponseHeadersRead,
+                ct)
             .ConfigureAwait(false);
 
         // 204 is itself a success code, so it is answered here as an empty inbox, before the
@@ -122,8 +125,7 @@ public sealed partial class HttpRelayClient : IRelayClient
             return [];
         }
 
-        byte[] bytes = await response.Content
-            .ReadAsByteArrayAsync(ct)
+        byte[] bytes = await ReadBoundedAsync(response.Content, ct)
             .ConfigureAwait(false);
 
         // The length can be absent or wrong, so the measured read is the real test.
@@ -136,6 +138,28 @@ public sealed partial class HttpRelayClient : IRelayClient
         }
 
         return Split(bytes);
+    }
+
+    private static async Task<byte[]> ReadBoundedAsync(
+        HttpContent content,
+        CancellationToken ct)
+    {
+        await using Stream stream = await content
+            .ReadAsStreamAsync(ct)
+            .ConfigureAwait(false);
+        using MemoryStream buffer = new();
+        byte[] chunk = new byte[81920];
+        int read;
+        while ((read = await stream.ReadAsync(chunk.AsMemory(), ct).ConfigureAwait(false)) > 0)
+        {
+            buffer.Write(chunk, 0, read);
+            if (buffer.Length > MaximumCollectionBytes)
+            {
+                break;
+            }
+        }
+
+        return buffer.ToArray();
     }
 
     /// <summary>
