@@ -70,8 +70,8 @@ public sealed class SystemStateAggregator : ISystemStateAggregator, IDisposable
         var fleetTask = CollectFleetSummaryAsync(ct);
         var focusTask = CollectFocusSummaryAsync(ct);
 
-        // All three collectors catch their own exceptions, so awaiting them together only waits;
-        // the awaits below just read the results.
+        // All three collectors catch their own exceptions except a caller cancellation, which
+        // propagates here; otherwise the awaits below just read the results.
         await Task.WhenAll(servicesTask, fleetTask, focusTask).ConfigureAwait(false);
 
         var services = await servicesTask.ConfigureAwait(false);
@@ -95,8 +95,8 @@ public sealed class SystemStateAggregator : ISystemStateAggregator, IDisposable
         try
         {
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            // The 10-second limit is linked to the caller's token; a cancel from either source
-            // lands in the OperationCanceledException handler and reports "timeout".
+            // The 10-second limit is linked to the caller's token; the limit lands in the
+            // OperationCanceledException handler and reports "timeout", a caller cancel propagates.
             cts.CancelAfter(TimeSpan.FromSeconds(10));
 
             var report = await _healthChecks.CheckHealthAsync(cts.Token).ConfigureAwait(false);
@@ -122,6 +122,10 @@ public sealed class SystemStateAggregator : ISystemStateAggregator, IDisposable
             }
 
             return services;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (OperationCanceledException)
         {
@@ -152,6 +156,10 @@ public sealed class SystemStateAggregator : ISystemStateAggregator, IDisposable
                 OnlineAgents = agents.Count - busyCount,
                 BusyAgents = busyCount
             };
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (Exception ex)
         {
@@ -207,6 +215,10 @@ public sealed class SystemStateAggregator : ISystemStateAggregator, IDisposable
                 ExploringCount = exploringCount,
                 ActiveFocusKeys = activeKeys
             };
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (Exception ex)
         {
