@@ -114,12 +114,12 @@ public sealed partial class PostgresInboxProducer : IInboxProducer
         entity.CorrelationId = draft.CorrelationId;
 
         // ApproverTargets ride in the ContentJson envelope.
-        if (approverTargets is not null && draft.ContentJson is not null)
+        if (approverTargets is not null)
         {
             // Parse throws if ContentJson is not valid JSON, and EnumerateObject throws if the
             // root is not an object. Either one aborts the emit before anything is written. A null
-            // ContentJson skips embedding entirely.
-            using var doc = System.Text.Json.JsonDocument.Parse(draft.ContentJson);
+            // ContentJson is treated as an empty object.
+            using var doc = System.Text.Json.JsonDocument.Parse(draft.ContentJson ?? "{}");
             using var ms = new System.IO.MemoryStream();
             using (var w = new System.Text.Json.Utf8JsonWriter(ms))
             {
