@@ -238,9 +238,11 @@ public sealed partial class UserIdentityMigration : IHostedService
             if (raw.Length != 0 || string.Equals(next, key, StringComparison.Ordinal))
             {
                 // Whichever entry reaches a key first wins, unless it is empty, in which case a
-                // later non-empty value replaces it. So with two sources, the order of the map
-                // decides which non-empty value survives.
-                if (!rewritten.TryGetValue(next, out var existing) || existing.Length == 0)
+                // later non-empty value replaces it, or a non-empty value under its own key follows,
+                // which always replaces it. So with two sources, the order of the map decides which
+                // renamed non-empty value survives.
+                if (!rewritten.TryGetValue(next, out var existing) || existing.Length == 0
+                    || (raw.Length != 0 && string.Equals(next, key, StringComparison.Ordinal)))
                 {
                     rewritten[next] = raw;
                 }
@@ -293,7 +295,7 @@ public sealed partial class UserIdentityMigration : IHostedService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Could not read the previously adopted user id.");
-            return null;
+            throw;
         }
     }
 
