@@ -496,10 +496,13 @@ public sealed class WorkspaceTenantMigration(
 
             try
             {
+                await ExecuteAsync(connection, transaction, "savepoint valravan_tenant_move", ct).ConfigureAwait(false);
                 moved += await update.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+                await ExecuteAsync(connection, transaction, "release savepoint valravan_tenant_move", ct).ConfigureAwait(false);
             }
             catch (DbException exception) when (rowKey is "CaseId" && exception.SqlState == "23505")
             {
+                await ExecuteAsync(connection, transaction, "rollback to savepoint valravan_tenant_move", ct).ConfigureAwait(false);
                 // 23505 only reaches this clause from tables that carry a unique constraint
                 // over tenant_id -- here dispatches, whose tenants carry one naming it as
                 // their holder. The guard row a private process wrote after it connected is
@@ -540,7 +543,7 @@ public sealed class WorkspaceTenantMigration(
         {
             await using DbCommand retry = connection.CreateCommand();
             retry.Transaction = transaction;
-            retry.CommandText = $"update \"{table.Replace("\"", "\"\"")}\" set \"TenantId\" = {Parameter(retry, "@target", target)} where \"{rowKey}\" = @id";
+            retry.CommandText = $"update \"{table.Replace("\"", "\"\"")}\" set \"tenant_id\" = {Parameter(retry, "@target", target)} where \"{rowKey}\" = @id";
             Parameter(retry, "@id", id);
             await retry.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
@@ -701,6 +704,14 @@ public sealed class WorkspaceTenantMigration(
 
     private static bool IsSqlite(DbConnection connection) =>
         connection.GetType().Namespace == "Microsoft.Data.Sqlite";
+
+    private static async Task ExecuteAsync(DbConnection connection, DbTransaction transaction, string sql, CancellationToken ct)
+    {
+        await using DbCommand command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = sql;
+        await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+    }
 
     private static async Task OpenAsync(DbConnection connection, CancellationToken ct)
     {
