@@ -115,7 +115,7 @@ public sealed class VaultConfigurationStore : IConfigurationStore
             var bag = await ReadBagAsync(path, cancellationToken).ConfigureAwait(false);
             // A string is stored as-is, so "red" is kept as red, not "red" in quotes. Any other
             // value is stored as its JSON text, so 5 becomes "5" and true becomes "true".
-            bag[configKey] = value is string s ? s : JsonSerializer.Serialize(value, s_json);
+            bag[configKey] = value is null ? null! : value is string s ? s : JsonSerializer.Serialize(value, s_json);
             await _store.WriteAsync(path, JsonSerializer.Serialize(bag, s_json), cancellationToken).ConfigureAwait(false);
         }
         finally
