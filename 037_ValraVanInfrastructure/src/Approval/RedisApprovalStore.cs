@@ -46,9 +46,11 @@ public sealed class RedisApprovalStore : IApprovalRequestStore
         : batch.SortedSetRemoveAsync(UserKey(request.UserId, request.TenantId),
                                      request.RequestId);
 
-    // Each save resets the whole index's expiry, so the set lives as long as its most recently
-    // saved request.
-    var t3 = batch.KeyExpireAsync(UserKey(request.UserId, request.TenantId), ttl);
+    // Each save may only lengthen the index's expiry, so the set lives as long as its
+    // longest-lived saved request.
+    var currentIndexTtl = await _db.KeyTimeToLiveAsync(UserKey(request.UserId, request.TenantId));
+    var indexTtl = currentIndexTtl is { } current && current > ttl ? current : ttl;
+    var t3 = batch.KeyExpireAsync(UserKey(request.UserId, request.TenantId), indexTtl);
 
     batch.Execute();
     await Task.WhenAll(t1, t2, t3);
