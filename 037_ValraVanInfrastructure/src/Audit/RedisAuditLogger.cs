@@ -421,37 +421,37 @@ public class RedisAuditLogger : IAuditLogger, IAsyncDisposable, IDisposable
                 var prefix = $"{_options.KeyPrefix}:actor:*";
                 // KeysAsync iterates the keyspace in steps; each matching index loses the members
                 // scored at or before the cutoff.
-                await foreach (var key in server.KeysAsync(pattern: prefix))
+                await foreach (var key in server.KeysAsync(database: db.Database, pattern: prefix))
                 {
                     await db.SortedSetRemoveRangeByScoreAsync(key, double.NegativeInfinity, cutoffScore);
                 }
 
                 prefix = $"{_options.KeyPrefix}:resource-type:*";
-                await foreach (var key in server.KeysAsync(pattern: prefix))
+                await foreach (var key in server.KeysAsync(database: db.Database, pattern: prefix))
                 {
                     await db.SortedSetRemoveRangeByScoreAsync(key, double.NegativeInfinity, cutoffScore);
                 }
 
                 prefix = $"{_options.KeyPrefix}:resource:*";
-                await foreach (var key in server.KeysAsync(pattern: prefix))
+                await foreach (var key in server.KeysAsync(database: db.Database, pattern: prefix))
                 {
                     await db.SortedSetRemoveRangeByScoreAsync(key, double.NegativeInfinity, cutoffScore);
                 }
 
                 prefix = $"{_options.KeyPrefix}:action:*";
-                await foreach (var key in server.KeysAsync(pattern: prefix))
+                await foreach (var key in server.KeysAsync(database: db.Database, pattern: prefix))
                 {
                     await db.SortedSetRemoveRangeByScoreAsync(key, double.NegativeInfinity, cutoffScore);
                 }
 
                 prefix = $"{_options.KeyPrefix}:tenant:*";
-                await foreach (var key in server.KeysAsync(pattern: prefix))
+                await foreach (var key in server.KeysAsync(database: db.Database, pattern: prefix))
                 {
                     await db.SortedSetRemoveRangeByScoreAsync(key, double.NegativeInfinity, cutoffScore);
                 }
 
                 prefix = $"{_options.KeyPrefix}:outcome:*";
-                await foreach (var key in server.KeysAsync(pattern: prefix))
+                await foreach (var key in server.KeysAsync(database: db.Database, pattern: prefix))
                 {
                     await db.SortedSetRemoveRangeByScoreAsync(key, double.NegativeInfinity, cutoffScore);
                 }
