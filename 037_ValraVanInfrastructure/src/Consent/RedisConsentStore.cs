@@ -121,20 +121,24 @@ public sealed class RedisConsentStore : IConsentStore
         var db = _redis.GetDatabase();
         var result = new List<ConsentRule>();
 
-        // The null-forgiving operator hides a null plugin name. Escape is Uri.EscapeDataString,
-        // which throws on null, so a null pluginName fails here instead of reading the wildcard
-        // slot.
-        var tenantKey = TenantKey(pluginName!, tenantId);
-        var tenantCeiling = await ReadRulesAsync(db, tenantKey);
-        result.AddRange(tenantCeiling);
+        // A null plugin name has no named slot of its own, so only the wildcard slots are read.
+        if (pluginName is not null)
+        {
+            var tenantKey = TenantKey(pluginName, tenantId);
+            var tenantCeiling = await ReadRulesAsync(db, tenantKey);
+            result.AddRange(tenantCeiling);
+        }
 
         var wildcardTenantKey = TenantKey(WildcardPlugin, tenantId);
         var wildcardTenantRules = await ReadRulesAsync(db, wildcardTenantKey);
         result.AddRange(wildcardTenantRules);
 
-        var userKey = UserKey(pluginName!, userId, tenantId);
-        var userRules = await ReadRulesAsync(db, userKey);
-        result.AddRange(userRules);
+        if (pluginName is not null)
+        {
+            var userKey = UserKey(pluginName, userId, tenantId);
+            var userRules = await ReadRulesAsync(db, userKey);
+            result.AddRange(userRules);
+        }
 
         var wildcardUserKey = UserKey(WildcardPlugin, userId, tenantId);
         var wildcardUserRules = await ReadRulesAsync(db, wildcardUserKey);
