@@ -136,10 +136,11 @@ public class RedisInbox : IInbox
         var messageIds = await _db.SetMembersAsync(GetPendingSetKey());
         var messages = new List<InboxMessage>();
 
-        // Take only up to limit message IDs
-        var idsToFetch = messageIds.Take(limit).ToArray();
+        // Fetch every ID, since some may be expired or failed; the limit applies to results
+        var idsToFetch = messageIds;
         if (idsToFetch.Length == 0)
             return messages;
+        var now = DateTime.UtcNow;
 
         // Batch fetch all message details
         var keys = idsToFetch.Select(id => (RedisKey)GetKey(id.ToString())).ToArray();
@@ -150,9 +151,13 @@ public class RedisInbox : IInbox
             if (!values[i].IsNullOrEmpty)
             {
                 var message = JsonSerializer.Deserialize<InboxMessage>(values[i].ToString(), SafeJson.CamelCase);
-                if (message != null && message.Status == InboxStatus.Pending)
+                if (message != null && message.Status == InboxStatus.Pending &&
+                    (message.RetryAfter == null || message.RetryAfter <= now))
                 {
                     messages.Add(message);
+
+                    if (messages.Count >= limit)
+                        break;
                 }
             }
         }
@@ -268,8 +273,8 @@ public class RedisInbox : IInbox
         var messages = new List<InboxMessage>();
         var now = DateTime.UtcNow;
 
-        // Batch fetch to reduce round trips
-        var idsToFetch = messageIds.Take(limit * 2).ToArray(); // Fetch extra to account for filtering
+        // Batch fetch to reduce round trips; every ID, since some may be expired or failed
+        var idsToFetch = messageIds;
         if (idsToFetch.Length == 0)
             return messages;
 

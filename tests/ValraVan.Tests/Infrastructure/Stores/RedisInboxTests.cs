@@ -1,14 +1,19 @@
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using ValraVan.Infrastructure.Messaging;
+using ValraVan.SharedKernel;
 using ValraVan.Storage.Abstractions;
 
 namespace ValraVan.Tests.Infrastructure.Stores;
 
 public class RedisInboxTests
 {
-    private static IInbox Resolve() => new ServiceCollection().AddLogging().AddSingleton(RedisTestDb.Redis)
-        .AddRedisInbox(o => { o.Database = RedisTestDb.Database; o.KeyPrefix = RedisTestDb.NewId("inbox"); })
+    private static IInbox Resolve(string? prefix = null) => new ServiceCollection().AddLogging().AddSingleton(RedisTestDb.Redis)
+        .AddRedisInbox(o => { o.Database = RedisTestDb.Database; o.KeyPrefix = prefix ?? RedisTestDb.NewId("inbox"); })
         .BuildServiceProvider().GetRequiredService<IInbox>();
+
+    private static async Task<InboxMessage> Stored(string prefix, string id) => JsonSerializer.Deserialize<InboxMessage>(
+        (string)(await RedisTestDb.Redis.GetDatabase().StringGetAsync($"{prefix}:{id}"))!, SafeJson.CamelCase)!;
 
     [Fact]
     public async Task Duplicates_are_rejected_and_processed_messages_leave_pending_and_are_cleaned_up()
@@ -33,16 +38,19 @@ public class RedisInboxTests
     [Fact]
     public async Task Failures_back_off_and_fail_the_message_at_its_retry_limit()
     {
-        var inbox = Resolve();
+        var prefix = RedisTestDb.NewId("inbox");
+        var inbox = Resolve(prefix);
         await inbox.AddAsync(new InboxMessage { Id = "m", MaxRetries = 2 });
 
         await inbox.MarkAsFailedAsync("m", "boom");
-        var pending = Assert.Single(await inbox.GetPendingAsync());
-        Assert.Equal((1, "boom"), (pending.RetryCount, pending.LastError));
-        Assert.InRange(pending.RetryAfter!.Value - DateTime.UtcNow, TimeSpan.FromSeconds(8), TimeSpan.FromSeconds(10));
+        var stored = await Stored(prefix, "m");
+        Assert.Equal((1, "boom"), (stored.RetryCount, stored.LastError));
+        Assert.InRange(stored.RetryAfter!.Value - DateTime.UtcNow, TimeSpan.FromSeconds(8), TimeSpan.FromSeconds(10));
+        Assert.Empty(await inbox.GetPendingAsync()); // backing off
         Assert.Empty(await inbox.GetRetryableAsync()); // not due yet
 
         await inbox.MarkAsFailedAsync("m", "boom again");
-        Assert.Empty(await inbox.GetPendingAsync()); // Failed
+        Assert.Equal(InboxStatus.Failed, (await Stored(prefix, "m")).Status);
     }
+
 }
