@@ -54,6 +54,11 @@ public class RedisAgentCreditLedger : IAgentCreditLedger
         end
 
         -- Check max concurrent borrows
+        for _, id in ipairs(redis.call('SMEMBERS', KEYS[3])) do
+            if redis.call('EXISTS', 'agent:lease:' .. id) == 0 then
+                redis.call('SREM', KEYS[3], id)
+            end
+        end
         local active = redis.call('SCARD', KEYS[3])
         local maxBorrows = tonumber(ARGV[5])
         if active >= maxBorrows then
@@ -217,7 +222,7 @@ public class RedisAgentCreditLedger : IAgentCreditLedger
             case var okResult when okResult.StartsWith("ok:", StringComparison.Ordinal):
             {
                 var remainingStr = okResult[3..]; // skip "ok:"
-                var remaining = decimal.Parse(remainingStr, CultureInfo.InvariantCulture);
+                var remaining = decimal.Parse(remainingStr, NumberStyles.Float, CultureInfo.InvariantCulture);
 
                 _logger.LogInformation(
                     "Lease {LeaseId} issued: {UserId} -> {AgentId} (weight={Weight}, remaining={Remaining})",
@@ -230,7 +235,7 @@ public class RedisAgentCreditLedger : IAgentCreditLedger
             // already exceeds the budget.
             case var insufficient when insufficient.StartsWith("insufficient_credits:", StringComparison.Ordinal):
                 return new LeaseResult(false, null, null, 0m, 0m,
-                    $"Insufficient credits ({decimal.Parse(insufficient[(insufficient.IndexOf(':') + 1)..], CultureInfo.InvariantCulture):F2} remaining, need {tierWeight:F2})");
+                    $"Insufficient credits ({decimal.Parse(insufficient[(insufficient.IndexOf(':') + 1)..], NumberStyles.Float, CultureInfo.InvariantCulture):F2} remaining, need {tierWeight:F2})");
 
             case "max_borrows_reached":
                 return new LeaseResult(
