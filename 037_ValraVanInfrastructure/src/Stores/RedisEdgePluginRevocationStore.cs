@@ -51,8 +51,7 @@ public sealed class RedisEdgePluginRevocationStore : IEdgePluginRevocationStore
 
         try
         {
-            // A read failure reports nothing revoked, so during an outage revoked plugins look
-            // allowed.
+            // A read failure is rethrown, so an unread set is never taken as nothing revoked.
             var members = await _db.SetMembersAsync(Key(tenantId)).ConfigureAwait(false);
             return members
                 .Select(m => m.ToString())
@@ -61,8 +60,8 @@ public sealed class RedisEdgePluginRevocationStore : IEdgePluginRevocationStore
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Edge-plugin revoked-set read failed for {Tenant} — treating as none revoked", tenantId);
-            return new HashSet<string>();
+            _logger.LogWarning(ex, "Edge-plugin revoked-set read failed for {Tenant}", tenantId);
+            throw;
         }
     }
 }
