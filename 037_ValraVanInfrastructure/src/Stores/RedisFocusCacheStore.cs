@@ -47,8 +47,8 @@ public class RedisFocusCacheStore : IFocusCacheStore
         Task? ttlSetTask = null;
         Task? ttlExpireTask = null;
 
-        // Without a ttl, no score is written, yet an older score for the same object stays in the
-        // sorted set and still expires the new value.
+        // Without a ttl, no score is written and any older score for the same object is removed
+        // from the sorted set, so it cannot expire the new value.
         if (ttl.HasValue)
         {
             // The expiry is stored as an absolute Unix-millisecond score, e.g. a 90-second ttl set
@@ -57,6 +57,10 @@ public class RedisFocusCacheStore : IFocusCacheStore
             var expiresAtMs = DateTimeOffset.UtcNow.Add(ttl.Value).ToUnixTimeMilliseconds();
             ttlSetTask = batch.SortedSetAddAsync(ttlKey, objectKey, expiresAtMs);
             ttlExpireTask = batch.KeyExpireAsync(ttlKey, CacheTtl);
+        }
+        else
+        {
+            ttlSetTask = batch.SortedSetRemoveAsync(ttlKey, objectKey);
         }
 
         // Execute all commands in the batch
