@@ -146,9 +146,9 @@ return 1";
             }
         }
 
-        // Dictionary order follows first insertion, so the result stays oldest-first; these are
-        // the oldest runs, not the newest.
-        return byRunId.Values.Take(count).ToList();
+        // Dictionary order follows first insertion, so the result stays oldest-first; the last
+        // `count` entries are the newest runs.
+        return byRunId.Values.TakeLast(count).ToList();
     }
 
     private async Task<IReadOnlyList<T>> ReadSortedSetAsync<T>(string key, int count, string agentId, string focusKey)
@@ -157,7 +157,7 @@ return 1";
         try
         {
             // ZRANGE: ascending by score = chronological order.
-            entries = await _db.SortedSetRangeByRankAsync(key, 0, count - 1, Order.Ascending);
+            entries = await _db.SortedSetRangeByRankAsync(key, -count, -1, Order.Ascending);
         }
         catch (RedisServerException ex) when (ex.Message.Contains("WRONGTYPE"))
         {
