@@ -10,8 +10,7 @@ namespace ValraVan.Infrastructure.Stores;
 /// revocations with standard Redis tooling and so an incident response can
 /// flush a tenant's revocation list with a single <c>DEL</c>.
 ///
-/// Reads are intentionally fail-soft: a transient Redis blip yields the empty
-/// set rather than aborting the whole caller's query.
+/// A failed read is rethrown, so an unread list is never taken as nothing revoked.
 /// </summary>
 public sealed class RedisPublisherKeyRevocationStore : IPublisherKeyRevocationStore
 {
@@ -71,8 +70,8 @@ public sealed class RedisPublisherKeyRevocationStore : IPublisherKeyRevocationSt
         catch (Exception ex)
         {
             _logger.LogWarning(ex,
-                "Publisher-key revocation read failed for {Tenant} — treating as none revoked", tenantId);
-            return new HashSet<string>();
+                "Publisher-key revocation read failed for {Tenant}", tenantId);
+            throw;
         }
     }
 }
