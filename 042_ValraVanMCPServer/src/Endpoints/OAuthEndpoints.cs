@@ -88,6 +88,18 @@ public static class OAuthEndpoints
         {
             logger.LogInformation("Registering OAuth client for tenant {TenantId}", tenantId);
 
+            // An anonymous caller gets no existing client's credentials; a signed-in tenant can read them anyway.
+            if (currentTenant is null
+                && await clientManager.GetClientAsync(tenantId, cancellationToken).ConfigureAwait(false) is not null)
+            {
+                logger.LogWarning("DCR request for tenant {TenantId} rejected - client already registered", tenantId);
+                return Results.Conflict(new
+                {
+                    error = "client_already_registered",
+                    error_description = "An OAuth client is already registered for this tenant. Use the authenticated client endpoint to retrieve it."
+                });
+            }
+
             var client = await clientManager.EnsureClientRegisteredAsync(
                 tenantId,
                 request.RedirectUris ?? Array.Empty<string>(),
