@@ -200,6 +200,7 @@ public class McpAuditMiddleware
         string? toolName = null;
         string? requestId = null;
         JsonElement? arguments = null;
+        var forwarded = false;
         try
         {
             using var reader = new StreamReader(context.Request.Body, leaveOpen: true);
@@ -222,6 +223,7 @@ public class McpAuditMiddleware
             // Non tool calls pass straight through with no response capture and no audit event.
             if (method != "tools/call")
             {
+                forwarded = true;
                 await _next(context).ConfigureAwait(false);
                 return;
             }
@@ -240,7 +242,7 @@ public class McpAuditMiddleware
                 }
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!forwarded)
         {
             // An unparseable body is still handed on unaudited, leaving rejection to the MCP
             // handler.
