@@ -130,7 +130,8 @@ public class McpToolAuthenticationMiddleware
                 string? method = null;
 
                 // Extract method from JSON-RPC request
-                if (jsonDoc.RootElement.TryGetProperty("method", out var methodElement))
+                if (jsonDoc.RootElement.ValueKind == JsonValueKind.Object
+                    && jsonDoc.RootElement.TryGetProperty("method", out var methodElement))
                 {
                     method = methodElement.GetString();
                 }
@@ -154,7 +155,8 @@ public class McpToolAuthenticationMiddleware
                     context.Response.ContentType = "application/json";
 
                     object? id = null;
-                    if (jsonDoc.RootElement.TryGetProperty("id", out var idElement))
+                    if (jsonDoc.RootElement.ValueKind == JsonValueKind.Object
+                        && jsonDoc.RootElement.TryGetProperty("id", out var idElement))
                     {
                         // The id is echoed back only as an integer or a string. Any other kind
                         // falls through to GetString.
