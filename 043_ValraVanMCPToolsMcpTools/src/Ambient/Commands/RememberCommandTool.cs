@@ -130,8 +130,8 @@ public class RememberCommandTool : IRememberCommandHandler
             {
                 // Generate deterministic UUID from content key for idempotent writes
                 var key = string.IsNullOrWhiteSpace(request.UserId)
-                    ? $"focus-{DateTime.UtcNow:yyyyMMddHHmmss}-{request.Content[..Math.Min(32, request.Content.Length)]}"
-                    : $"focus-{request.UserId}-{request.Content[..Math.Min(32, request.Content.Length)]}";
+                    ? $"focus-{tenantId}-{DateTime.UtcNow:yyyyMMddHHmmss}-{request.Content}"
+                    : $"focus-{tenantId}-{request.UserId}-{request.Content}";
                 focusIdStr = GenerateDeterministicUuid(key);
             }
 
@@ -148,6 +148,11 @@ public class RememberCommandTool : IRememberCommandHandler
                         expiry: TimeSpan.FromSeconds(30),
                         cancellationToken)
                         .ConfigureAwait(false);
+                if (acquiredLock == null)
+                {
+                    _logger.LogWarning("Focus lock not acquired - ResourceKey={ResourceKey}", lockResourceKey);
+                    return Result<RememberResponse>.Failure($"Focus is busy, could not acquire lock for {focusIdStr}.", ResultErrorCodes.ProcessingFailed);
+                }
                 @lock = acquiredLock;
                 _logger.LogInformation(
                     "Focus lock acquired ({ElapsedMs}ms) - ResourceKey={ResourceKey}",
