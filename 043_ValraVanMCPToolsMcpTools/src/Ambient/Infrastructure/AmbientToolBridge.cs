@@ -272,10 +272,13 @@ public class AmbientToolBridge : IAgentToolBridge
             if (cursor.Driver != null)
             {
                 // Counted only after a successful dispatch; a tool that throws does not use up
-                // budget. The count is persisted from the copy read before dispatch, so a cursor
-                // change written by the tool itself, such as through cursor_update, is overwritten
-                // by this copy.
-                cursor.Driver.ToolCallCount++;
+                // budget. The cursor is read again after dispatch, so a change written by the tool
+                // itself, such as through cursor_update, is kept when the count is persisted.
+                var freshCursorJson = await _cursorStore.GetCursorJsonAsync(_focusKey, _agentId, cancellationToken).ConfigureAwait(false);
+                var freshCursor = freshCursorJson == null ? null : JsonSerializer.Deserialize<FocusCursorData>(freshCursorJson, ValraVan.SharedKernel.SafeJson.CamelCase);
+                if (freshCursor?.Driver != null)
+                    cursor = freshCursor;
+                cursor.Driver!.ToolCallCount++;
                 var updatedCursorJson = JsonSerializer.Serialize(cursor, ValraVan.SharedKernel.SafeJson.CamelCase);
                 await _cursorStore.SetCursorJsonAsync(_focusKey, _agentId, updatedCursorJson, cancellationToken).ConfigureAwait(false);
             }
