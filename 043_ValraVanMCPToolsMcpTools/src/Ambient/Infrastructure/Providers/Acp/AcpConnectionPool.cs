@@ -37,7 +37,16 @@ public class AcpConnectionPool : IAsyncDisposable
         // Check-then-create is not locked, so concurrent callers may each start a process; TryAdd
         // below keeps exactly one.
         if (_pool.TryGetValue(key, out var existing))
-            return existing.Client;
+        {
+            if (existing.Client.IsConnected)
+                return existing.Client;
+
+            // The pooled process has exited; drop it so a new one is started below.
+            if (_pool.TryRemove(new KeyValuePair<string, AcpPoolEntry>(key, existing)))
+            {
+                try { await existing.Client.DisposeAsync().ConfigureAwait(false); } catch { /* ignore */ }
+            }
+        }
 
         // The process's stderr lines are forwarded to debug logging.
         var client = CreateClient();
