@@ -283,7 +283,7 @@ public class SimilarQueryTool : ISimilarQueryHandler
                 var original = results[r.Index];
                 var combined = blend ? (w * r.Score) + ((1.0 - w) * original.Score) : r.Score;
                 return original with { Score = combined };
-            }).ToList();
+            }).OrderByDescending(r => r.Score).ToList();
         }
         catch (Exception ex)
         {
