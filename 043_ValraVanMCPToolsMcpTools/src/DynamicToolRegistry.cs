@@ -388,7 +388,9 @@ Returns: List of available tools with descriptions")]
 
         var field = step.Field ?? "score";
         var op = step.Operator ?? ">=";
-        var value = step.Value ?? 0.0;
+        var value = step.Value is JsonElement je
+            ? (je.ValueKind == JsonValueKind.String ? (object)je.GetString()! : je.GetDouble())
+            : step.Value ?? 0.0;
 
         return items.Where(item =>
         {
