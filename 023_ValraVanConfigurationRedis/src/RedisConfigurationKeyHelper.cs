@@ -13,7 +13,7 @@ internal sealed partial class RedisConfigurationKeyHelper
     /// Allows letters, digits, underscore, hyphen, colon and dot; '*', '?' and '[' are excluded, so
     /// a key cannot act as a KEYS glob pattern.
     /// </summary>
-    [GeneratedRegex(@"^[a-zA-Z0-9_\-:\.]+$", RegexOptions.Compiled)]
+    [GeneratedRegex(@"^[a-zA-Z0-9_\-:\.]+\z", RegexOptions.Compiled)]
     private static partial Regex SafeKeyPattern();
 
     public RedisConfigurationKeyHelper(RedisConfigurationStoreOptions options)

@@ -6,10 +6,10 @@ namespace ValraVan.Storage.Pgvector;
 
 internal static partial class PgVectorNaming
 {
-    [GeneratedRegex("^[a-zA-Z][a-zA-Z0-9_-]{0,127}$")]
+    [GeneratedRegex("^[a-zA-Z][a-zA-Z0-9_-]{0,127}\\z")]
     private static partial Regex CollectionNameRegex();
 
-    [GeneratedRegex("^[a-zA-Z_][a-zA-Z0-9_\\.]{0,255}$")]
+    [GeneratedRegex("^[a-zA-Z_][a-zA-Z0-9_\\.]{0,255}\\z")]
     private static partial Regex FieldNameRegex();
 
     private const int MaxFilterDepth = 10;

@@ -11,6 +11,6 @@ public static partial class TenantIdRules
     /// <summary>True when <paramref name="id"/> is safe to use as a storage key.</summary>
     public static bool IsValid(string? id) => id is not null && Shape().IsMatch(id);
 
-    [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9._@-]{0,127}$")]
+    [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9._@-]{0,127}\\z")]
     private static partial Regex Shape();
 }

@@ -51,7 +51,7 @@ public sealed class VaultConfigurationStore : IConfigurationStore
 
     // Path segments (tenant / plugin / user ids) are interpolated into secret paths. Anything
     // outside a conservative charset is hex-encoded to keep the path well-formed.
-    private static readonly Regex s_safeSegment = new("^[a-zA-Z0-9._-]+$", RegexOptions.Compiled);
+    private static readonly Regex s_safeSegment = new("^[a-zA-Z0-9._-]+\\z", RegexOptions.Compiled);
 
     // Per-path write lock so the read-modify-write bag mutation cannot lose concurrent fields.
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> s_pathLocks = new();

@@ -24,7 +24,7 @@ namespace ValraVan.Infrastructure.Stores;
 public class RedisAgentRegistry : IAgentRegistry
 {
     // Validated identifiers: alphanumeric, hyphens, underscores, dots — max 256 chars
-    private static readonly Regex s_safeIdentifier = new(@"^[a-zA-Z0-9\-_.]{1,256}$", RegexOptions.Compiled);
+    private static readonly Regex s_safeIdentifier = new(@"^[a-zA-Z0-9\-_.]{1,256}\z", RegexOptions.Compiled);
 
     /// <summary>
     /// Each registry instance takes one database and one subscriber from the shared multiplexer, so

@@ -18,7 +18,7 @@ public partial class McpSessionMiddleware
     /// Matches valid session IDs: alphanumeric, hyphens, and underscores, 1-128 chars.
     /// Per MCP spec, session IDs must be visible ASCII (0x21-0x7E).
     /// </summary>
-    [GeneratedRegex(@"^[a-zA-Z0-9\-_]{1,128}$")]
+    [GeneratedRegex(@"^[a-zA-Z0-9\-_]{1,128}\z")]
     private static partial Regex ValidSessionIdPattern();
 
     public McpSessionMiddleware(RequestDelegate next, ILogger<McpSessionMiddleware> logger)

@@ -16,7 +16,7 @@ internal static partial class GitHubRepoSpec
     /// Both halves share one character class and the 100-char cap, so owners outside GitHub's
     /// stricter rules still pass.
     /// </summary>
-    [GeneratedRegex(@"^[A-Za-z0-9._\-]{1,100}/[A-Za-z0-9._\-]{1,100}$")]
+    [GeneratedRegex(@"^[A-Za-z0-9._\-]{1,100}/[A-Za-z0-9._\-]{1,100}\z")]
     private static partial Regex OwnerRepoPattern();
 
     public static bool IsValid(string? ownerRepo) =>

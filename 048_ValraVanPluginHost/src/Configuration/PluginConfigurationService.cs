@@ -142,5 +142,5 @@ public sealed class PluginConfigurationService : IPluginConfigurationService
 		return Convert.ToHexString(Encoding.UTF8.GetBytes(scopeId)).ToLowerInvariant();
 	}
 
-	private static readonly Regex s_safeKey = new("^[a-zA-Z0-9][a-zA-Z0-9._:-]*$", RegexOptions.Compiled);
+	private static readonly Regex s_safeKey = new("^[a-zA-Z0-9][a-zA-Z0-9._:-]*\\z", RegexOptions.Compiled);
 }

@@ -60,7 +60,7 @@ public sealed class ResultSpillFilter
     // Plugin keys are user-declared (manifest.Key) but feed straight into a
     // filesystem path below. Validate them up front so a crafted value like
     // "../../etc" can't escape the spill root via Path.Combine + Directory.Create.
-    private static readonly Regex s_safeKeyPattern = new("^[a-zA-Z0-9][a-zA-Z0-9._-]*$", RegexOptions.Compiled);
+    private static readonly Regex s_safeKeyPattern = new("^[a-zA-Z0-9][a-zA-Z0-9._-]*\\z", RegexOptions.Compiled);
 
     public ResultSpillFilter(IOptions<ResultSpillOptions> options, ILogger<ResultSpillFilter> logger)
     {

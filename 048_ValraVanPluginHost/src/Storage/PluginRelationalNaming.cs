@@ -33,7 +33,7 @@ public static partial class PluginRelationalNaming
     [GeneratedRegex("[^a-z0-9_]", RegexOptions.CultureInvariant)]
     private static partial Regex IllegalChars();
 
-    [GeneratedRegex(@"^[a-z0-9_]{1,53}$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^[a-z0-9_]{1,53}\z", RegexOptions.CultureInvariant)]
     public static partial Regex NormalizedKeyPattern();
 
     /// <summary>Postgres schema name for the plugin's owned data.</summary>

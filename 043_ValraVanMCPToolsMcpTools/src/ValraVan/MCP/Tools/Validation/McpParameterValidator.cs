@@ -42,7 +42,7 @@ public static partial class McpParameterValidator
     // Allows: alphanumeric, underscore, hyphen, colon, dot
     // Regex Source Generator: the Regex is emitted at compile time instead of
     // interpreted at runtime, which is both AOT-friendly and faster on first invocation.
-    [GeneratedRegex(@"^[a-zA-Z0-9_\-:\.]+$", RegexOptions.Compiled)]
+    [GeneratedRegex(@"^[a-zA-Z0-9_\-:\.]+\z", RegexOptions.Compiled)]
     private static partial Regex SafeKeyPattern();
 
     // Maximum length of an absolute HTTP/HTTPS URL.
