@@ -68,7 +68,7 @@ public sealed class GitHubIssueCreateCommand : IPluginCommand
 [Action(
     binding: ActionBinding.Tool,
     intent: ActionIntent.Read,
-    Operations = ["repo:list", "pr:list", "commit:list"],
+    Operations = ["repo:list", "issue:list", "pr:list", "commit:list"],
     Title = "List Issues / PRs")]
 public sealed class GitHubListCommand : IPluginCommand
 {
