@@ -119,6 +119,7 @@ public sealed class GitHubPlugin : PluginBase
             PluginOperation.Read => "read",
             PluginOperation.List => "list",
             PluginOperation.Create => Get<int>(request, "number", 0) > 0 ? "update" : "create",
+            PluginOperation.Update => "update",
             _ => "default"
         };
     }
