@@ -162,8 +162,8 @@ public sealed class GitHubPlugin : PluginBase
     private async Task<PluginResult> GetByIdAsync(HttpClient client, string owner, PluginRequest request, CancellationToken ct)
     {
         var resource = Require<string>(request, "resource");
-        var repoOwner = Get<string>(request, "owner", owner);
-        var repo = Require<string>(request, "repo");
+        var repoOwner = PathSegment(Get<string>(request, "owner", owner));
+        var repo = PathSegment(Require<string>(request, "repo"));
 
         var kind = resource.ToLowerInvariant();
         var url = kind switch
@@ -171,7 +171,7 @@ public sealed class GitHubPlugin : PluginBase
             "issue" => $"/repos/{repoOwner}/{repo}/issues/{Require<int>(request, "number")}",
             "pr" => $"/repos/{repoOwner}/{repo}/pulls/{Require<int>(request, "number")}",
             "repo" => $"/repos/{repoOwner}/{repo}",
-            "commit" => $"/repos/{repoOwner}/{repo}/commits/{Require<string>(request, "sha")}",
+            "commit" => $"/repos/{repoOwner}/{repo}/commits/{PathSegment(Require<string>(request, "sha"))}",
             _ => throw new PluginException($"Unknown resource: {kind}", "INVALID_RESOURCE")
         };
 
@@ -184,10 +184,10 @@ public sealed class GitHubPlugin : PluginBase
     private async Task<PluginResult> ListAsync(HttpClient client, string owner, PluginRequest request, CancellationToken ct)
     {
         var resource = Require<string>(request, "resource");
-        var repoOwner = Get<string>(request, "owner", owner);
+        var repoOwner = PathSegment(Get<string>(request, "owner", owner));
         // repo is optional because only "repos" can work without it; the other kinds would put an
         // empty segment in the path.
-        var repo = Get<string>(request, "repo", null);
+        var repo = PathSegment(Get<string>(request, "repo", null));
         var perPage = Get<int>(request, "perPage", _options.DefaultPerPage);
         var page = Get<int>(request, "page", 1);
         // state applies only to issues and PRs and defaults to open ones; repos and commits ignore
@@ -220,8 +220,8 @@ public sealed class GitHubPlugin : PluginBase
     private async Task<PluginResult> UpsertAsync(HttpClient client, string owner, PluginRequest request, CancellationToken ct)
     {
         var resource = Require<string>(request, "resource");
-        var repoOwner = Get<string>(request, "owner", owner);
-        var repo = Require<string>(request, "repo");
+        var repoOwner = PathSegment(Get<string>(request, "owner", owner));
+        var repo = PathSegment(Require<string>(request, "repo"));
         // body is sent as given, so its fields must already match what the issue or pull endpoint
         // expects.
         var body = Require<JsonElement>(request, "body");
@@ -259,8 +259,8 @@ public sealed class GitHubPlugin : PluginBase
 
     private async Task<PluginResult> PostCommentAsync(HttpClient client, string owner, PluginRequest request, CancellationToken ct)
     {
-        var repoOwner = Get<string>(request, "owner", owner);
-        var repo = Require<string>(request, "repo");
+        var repoOwner = PathSegment(Get<string>(request, "owner", owner));
+        var repo = PathSegment(Require<string>(request, "repo"));
         var number = Require<int>(request, "number");
         var body = Require<string>(request, "body");
 
@@ -273,8 +273,8 @@ public sealed class GitHubPlugin : PluginBase
 
     private async Task<PluginResult> PrCreateAsync(HttpClient client, string owner, PluginRequest request, CancellationToken ct)
     {
-        var repoOwner = Get<string>(request, "owner", owner);
-        var repo = Require<string>(request, "repo");
+        var repoOwner = PathSegment(Get<string>(request, "owner", owner));
+        var repo = PathSegment(Require<string>(request, "repo"));
         var title = Require<string>(request, "title");
         var head = Require<string>(request, "head");
         var baseBranch = Require<string>(request, "base");
@@ -289,8 +289,8 @@ public sealed class GitHubPlugin : PluginBase
 
     private async Task<PluginResult> IssueCreateAsync(HttpClient client, string owner, PluginRequest request, CancellationToken ct)
     {
-        var repoOwner = Get<string>(request, "owner", owner);
-        var repo = Require<string>(request, "repo");
+        var repoOwner = PathSegment(Get<string>(request, "owner", owner));
+        var repo = PathSegment(Require<string>(request, "repo"));
         var title = Require<string>(request, "title");
         var body = Get<string>(request, "body", "");
         var labels = Get<string[]>(request, "labels", null);
@@ -308,6 +308,13 @@ public sealed class GitHubPlugin : PluginBase
         await EnsureSuccessAsync(resp, ct);
         var json = await resp.Content.ReadAsStringAsync(ct);
         return Ok(SafeJson.Parse(json));
+    }
+
+    private static string PathSegment(string? value)
+    {
+        if (value is "." or "..")
+            throw new PluginException($"Invalid path segment: {value}", "INVALID_RESOURCE");
+        return Uri.EscapeDataString(value ?? string.Empty);
     }
 
     private (HttpClient Client, string Owner) GetConfiguredClient(PluginRequest request)

@@ -20,14 +20,22 @@ public sealed class GitHubCommentHandler : ISendHandler<GitHubCommentCommand>
         (System.Net.Http.HttpClient http, string defaultOwner) =
             await _clients.CreateAsync(message.Context, ct);
 
-        string owner = message.Owner ?? defaultOwner;
+        string owner = PathSegment(message.Owner ?? defaultOwner);
+        string repo = PathSegment(message.Repo);
         var body = new { body = message.Body };
 
         var resp = await http.PostAsJsonAsync(
-            $"/repos/{owner}/{message.Repo}/issues/{message.Number}/comments",
+            $"/repos/{owner}/{repo}/issues/{message.Number}/comments",
             body, ct);
 
         await GitHubPlugin.EnsureSuccessAsync(resp, ct);
         message.Response = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
+    }
+
+    private static string PathSegment(string? value)
+    {
+        if (value is "." or "..")
+            throw new System.ArgumentException($"Invalid path segment: {value}", nameof(value));
+        return System.Uri.EscapeDataString(value ?? string.Empty);
     }
 }

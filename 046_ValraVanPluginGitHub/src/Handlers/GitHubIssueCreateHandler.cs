@@ -17,7 +17,8 @@ public sealed class GitHubIssueCreateHandler : ISendHandler<GitHubIssueCreateCom
         (System.Net.Http.HttpClient http, string defaultOwner) =
             await _clients.CreateAsync(message.Context, ct);
 
-        string owner = message.Owner ?? defaultOwner;
+        string owner = PathSegment(message.Owner ?? defaultOwner);
+        string repo = PathSegment(message.Repo);
 
         // Title and body are always sent as given.
         var body = new Dictionary<string, object>
@@ -31,9 +32,16 @@ public sealed class GitHubIssueCreateHandler : ISendHandler<GitHubIssueCreateCom
             body["labels"] = message.Labels;
 
         var response = await http.PostAsJsonAsync(
-            $"/repos/{owner}/{message.Repo}/issues", body, ct);
+            $"/repos/{owner}/{repo}/issues", body, ct);
 
         await GitHubPlugin.EnsureSuccessAsync(response, ct);
         message.Response = SafeJson.Parse(await response.Content.ReadAsStringAsync(ct));
+    }
+
+    private static string PathSegment(string? value)
+    {
+        if (value is "." or "..")
+            throw new System.ArgumentException($"Invalid path segment: {value}", nameof(value));
+        return System.Uri.EscapeDataString(value ?? string.Empty);
     }
 }
