@@ -19,15 +19,16 @@ public sealed class GitHubGetByIdHandler : ISendHandler<GitHubGetByIdCommand>
         (System.Net.Http.HttpClient http, string defaultOwner) =
             await _clients.CreateAsync(message.Context, ct);
 
-        string owner = message.Owner ?? defaultOwner;
+        string owner = Segment(message.Owner ?? defaultOwner);
+        string repo = Segment(message.Repo);
         // Only issue, pr, repo and commit are accepted; anything else throws INVALID_RESOURCE
         // before any request.
         string url = message.Resource.ToLowerInvariant() switch
         {
-            "issue" => $"/repos/{owner}/{message.Repo}/issues/{message.Number}",
-            "pr" => $"/repos/{owner}/{message.Repo}/pulls/{message.Number}",
-            "repo" => $"/repos/{owner}/{message.Repo}",
-            "commit" => $"/repos/{owner}/{message.Repo}/commits/{message.Sha}",
+            "issue" => $"/repos/{owner}/{repo}/issues/{message.Number}",
+            "pr" => $"/repos/{owner}/{repo}/pulls/{message.Number}",
+            "repo" => $"/repos/{owner}/{repo}",
+            "commit" => $"/repos/{owner}/{repo}/commits/{Segment(message.Sha)}",
             _ => throw new PluginException(
                 $"Unknown resource: {message.Resource.ToLowerInvariant()}", "INVALID_RESOURCE")
         };
@@ -35,5 +36,12 @@ public sealed class GitHubGetByIdHandler : ISendHandler<GitHubGetByIdCommand>
         var resp = await http.GetAsync(url, ct);
         await GitHubPlugin.EnsureSuccessAsync(resp, ct);
         message.Response = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
+    }
+
+    private static string Segment(string? value)
+    {
+        if (value is "." or "..")
+            throw new PluginException($"Invalid path segment: {value}", "INVALID_RESOURCE");
+        return Uri.EscapeDataString(value ?? string.Empty);
     }
 }
