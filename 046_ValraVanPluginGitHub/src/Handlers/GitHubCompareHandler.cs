@@ -23,8 +23,17 @@ public sealed class GitHubCompareHandler : ISendHandler<GitHubCompareCommand>
 
         (HttpClient http, _) = await _clients.CreateAsync(message.Context, ct);
         HttpResponseMessage resp = await http.GetAsync(
-            $"/repos/{message.Repo}/compare/{message.Base.Trim()}...{message.Head.Trim()}", ct);
+            $"/repos/{message.Repo}/compare/{RefPath(message.Base.Trim())}...{RefPath(message.Head.Trim())}", ct);
         await GitHubPlugin.EnsureSuccessAsync(resp, ct);
         message.Response = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
+    }
+
+    /// <summary>Each segment of a ref is encoded on its own, so "feature/x" keeps its slash.</summary>
+    private static string RefPath(string reference)
+    {
+        string[] segments = reference.Split('/');
+        if (Array.Exists(segments, s => s is "." or ".."))
+            throw new ArgumentException("Ref must not contain '.' or '..' segments.", nameof(reference));
+        return string.Join('/', Array.ConvertAll(segments, Uri.EscapeDataString));
     }
 }
