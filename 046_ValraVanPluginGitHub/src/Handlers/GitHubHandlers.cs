@@ -181,7 +181,9 @@ public sealed class GitHubRepoContentsHandler : ISendHandler<GitHubRepoContentsC
         var encodedPath = string.Join('/', message.Path
             .TrimStart('/')
             .Split('/', StringSplitOptions.None)
-            .Select(Uri.EscapeDataString));
+            .Select(s => s is "." or ".."
+                ? throw new ArgumentException($"Invalid path segment: {s}", nameof(message))
+                : Uri.EscapeDataString(s)));
 
         var url = "/repos/" + message.Repo + "/contents/" + encodedPath;
         if (!string.IsNullOrWhiteSpace(message.Ref))
