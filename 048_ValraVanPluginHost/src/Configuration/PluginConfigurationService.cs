@@ -135,12 +135,12 @@ public sealed class PluginConfigurationService : IPluginConfigurationService
 	// Keep scope IDs key-safe: anything outside the safe pattern is hex-encoded.
 	private static string SafeScopeId(string scopeId)
 	{
-		// Ids that start with a letter or digit and contain only letters, digits, '.', '_', ':' or
+		// Ids that start with a letter or digit and contain only letters, digits, '.', '_' or
 		// '-' are kept as is; others become lower-case hex of their UTF-8 bytes, e.g. "a b"
 		// becomes "612062".
 		if (s_safeKey.IsMatch(scopeId)) return scopeId;
 		return Convert.ToHexString(Encoding.UTF8.GetBytes(scopeId)).ToLowerInvariant();
 	}
 
-	private static readonly Regex s_safeKey = new("^[a-zA-Z0-9][a-zA-Z0-9._:-]*\\z", RegexOptions.Compiled);
+	private static readonly Regex s_safeKey = new("^[a-zA-Z0-9][a-zA-Z0-9._-]*\\z", RegexOptions.Compiled);
 }
