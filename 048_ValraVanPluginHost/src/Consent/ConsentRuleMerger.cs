@@ -23,6 +23,7 @@ public sealed class ConsentRuleMerger : IConsentRuleMerger, IDisposable
     private readonly ILogger _logger;
     private readonly ConcurrentDictionary<string, IReadOnlyList<ConsentRule>> _cache
         = new(StringComparer.OrdinalIgnoreCase);
+    private int _cacheVersion;
 
     public ConsentRuleMerger(
         IConsentStore store,
@@ -55,8 +56,10 @@ public sealed class ConsentRuleMerger : IConsentRuleMerger, IDisposable
         if (_cache.TryGetValue(pluginName, out var cached))
             return cached;
 
+        var version = Volatile.Read(ref _cacheVersion);
         var merged = await MergeRulesAsync(pluginName, ct).ConfigureAwait(false);
-        _cache.TryAdd(pluginName, merged);
+        if (_cache.TryAdd(pluginName, merged) && Volatile.Read(ref _cacheVersion) != version)
+            _cache.TryRemove(pluginName, out _);
         return merged;
     }
 
@@ -68,8 +71,10 @@ public sealed class ConsentRuleMerger : IConsentRuleMerger, IDisposable
         if (_cache.TryGetValue(cacheKey, out var cached))
             return cached;
 
+        var version = Volatile.Read(ref _cacheVersion);
         var merged = await MergeRulesAsync(pluginName, userId, tenantId, ct).ConfigureAwait(false);
-        _cache.TryAdd(cacheKey, merged);
+        if (_cache.TryAdd(cacheKey, merged) && Volatile.Read(ref _cacheVersion) != version)
+            _cache.TryRemove(cacheKey, out _);
         return merged;
     }
 
@@ -280,6 +285,7 @@ public sealed class ConsentRuleMerger : IConsentRuleMerger, IDisposable
 
     private void OnRulesChanged(string? pluginName)
     {
+        Interlocked.Increment(ref _cacheVersion);
         if (pluginName is null)
         {
             _cache.Clear();
