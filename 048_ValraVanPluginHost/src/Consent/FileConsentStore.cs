@@ -80,6 +80,7 @@ public sealed class FileConsentStore : IConsentStore, IDisposable
                 string.Equals(r.PluginName, rule.PluginName, StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(r.Capability, rule.Capability, StringComparison.OrdinalIgnoreCase) &&
                 r.Operation == rule.Operation &&
+                string.Equals(r.OperationString, rule.OperationString, StringComparison.OrdinalIgnoreCase) &&
                 r.Source == rule.Source);
             _rules.Add(rule);
             await SaveToDiskAsync(ct).ConfigureAwait(false);
