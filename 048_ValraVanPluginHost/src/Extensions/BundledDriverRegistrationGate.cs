@@ -21,6 +21,7 @@ internal sealed class BundledDriverRegistrationGate
 {
     // Simple Interlocked flag. Thread-safe.
     private int _registered;
+    private readonly object _registrationLock = new();
 
     /// <summary>
     /// Called internally before resolving driver-grouped services. Idempotent (flag +
@@ -28,33 +29,36 @@ internal sealed class BundledDriverRegistrationGate
     /// </summary>
     public void EnsureRegistered(IServiceProvider sp, DriverServiceRegistry registry)
     {
-        // Atomic "first caller wins", everyone else sees 1 and returns.
-        if (Interlocked.CompareExchange(ref _registered, 1, 0) != 0)
-            return;
-
-        // Initializers are enumerated in container registration order, so registry.Register sees
-        // plugins in the order the Add calls were made.
-        var initializers = sp.GetServices<DriverServiceBridgeExtensions.BundledDriverPluginInitializer>();
-        var logger = sp.GetService<ILogger<BundledDriverRegistrationGate>>();
-
-        foreach (var init in initializers)
+        // "First caller wins"; other callers wait for the lock, then see 1 and return.
+        lock (_registrationLock)
         {
-            // The flag is already set, so a failed initializer is never retried. Its service stays
-            // unresolvable until the process restarts.
-            try
+            if (Interlocked.CompareExchange(ref _registered, 1, 0) != 0)
+                return;
+
+            // Initializers are enumerated in container registration order, so registry.Register sees
+            // plugins in the order the Add calls were made.
+            var initializers = sp.GetServices<DriverServiceBridgeExtensions.BundledDriverPluginInitializer>();
+            var logger = sp.GetService<ILogger<BundledDriverRegistrationGate>>();
+
+            foreach (var init in initializers)
             {
-                var impl = init.ImplementationFactory(sp);
-                // Resolving the implementation here is the moment TImpl is first constructed, so
-                // constructor failures land in the catch below.
-                registry.Register(init.PluginName, init.Provision, impl, BuildHealthProbe(init, sp, logger));
-            }
-            catch (Exception ex)
-            {
-                // One bad initializer does not prevent other services or plugins from registering.
-                // Resolution will surface a clear failure later for a missing driver service.
-                logger?.LogError(ex,
-                    "BundledDriverRegistrationGate: initializer for plugin {Plugin} service {Service} threw — skipping; bridge resolution for this service will fail until restart",
-                    init.PluginName, init.Provision.Service);
+                // The flag is already set, so a failed initializer is never retried. Its service stays
+                // unresolvable until the process restarts.
+                try
+                {
+                    var impl = init.ImplementationFactory(sp);
+                    // Resolving the implementation here is the moment TImpl is first constructed, so
+                    // constructor failures land in the catch below.
+                    registry.Register(init.PluginName, init.Provision, impl, BuildHealthProbe(init, sp, logger));
+                }
+                catch (Exception ex)
+                {
+                    // One bad initializer does not prevent other services or plugins from registering.
+                    // Resolution will surface a clear failure later for a missing driver service.
+                    logger?.LogError(ex,
+                        "BundledDriverRegistrationGate: initializer for plugin {Plugin} service {Service} threw — skipping; bridge resolution for this service will fail until restart",
+                        init.PluginName, init.Provision.Service);
+                }
             }
         }
     }
