@@ -108,8 +108,8 @@ internal static class CapabilityServiceMap
 
     private static bool IsOptionsSectionMatch(Type serviceType, string capabilityRaw, string prefix)
     {
-        // For "options:Smtp" the section is "Smtp". The check admits SmtpOptions, Smtp, and any
-        // type name that starts with Smtp, for example SmtpRelaySettings.
+        // For "options:Smtp" the section is "Smtp". The check admits only the type names
+        // SmtpOptions and Smtp.
         var sectionName = capabilityRaw[prefix.Length..];
         if (string.IsNullOrEmpty(sectionName))
         {
@@ -130,12 +130,11 @@ internal static class CapabilityServiceMap
             return true;
         }
 
-        // Match the section name to the options type name: the type name starts with the
-        // section name, equals it, or equals it with an "Options" suffix.
+        // Match the section name to the options type name: the type name equals the
+        // section name, or equals it with an "Options" suffix.
         var typeName = optionsType.Name;
 
-        return typeName.StartsWith(sectionName, StringComparison.OrdinalIgnoreCase) ||
-               typeName.Equals(sectionName, StringComparison.OrdinalIgnoreCase) ||
+        return typeName.Equals(sectionName, StringComparison.OrdinalIgnoreCase) ||
                typeName.Equals(sectionName + "Options", StringComparison.OrdinalIgnoreCase);
     }
 
