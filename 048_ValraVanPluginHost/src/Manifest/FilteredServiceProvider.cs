@@ -211,8 +211,15 @@ internal sealed class FilteredServiceProvider : IServiceProvider, IDisposable
 
             // IHttpClientFactory returns the host-scoped, capability-gated factory
             // (plugin-scoped from the start), NOT the shared host-core factory.
-            if (serviceType == typeof(IHttpClientFactory) && _httpClientFactory.Value is not null)
+            if (serviceType == typeof(IHttpClientFactory))
             {
+                if (_httpClientFactory.Value is null)
+                {
+                    _ = _auditLog.LogAsync(new PluginAuditEvent(PluginName: _pluginName, EventType: "service_denied",
+                        Details: "Denied IHttpClientFactory — no http:outbound hosts declared"));
+                    return null;
+                }
+
                 _ = _auditLog.LogAsync(new PluginAuditEvent(
                     PluginName: _pluginName,
                     EventType: "service_granted",
