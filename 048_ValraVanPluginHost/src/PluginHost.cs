@@ -1124,13 +1124,14 @@ public sealed class PluginHost : IPluginHost, IPluginRegistry
             var manifestKey = _loader.GetManifest(pluginName)?.Key ?? pluginName;
             return await _redactionFilter.ApplyAsync(result, manifestKey, ct);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            // Guards an unexpected throw so a host-filter bug can't fail a plugin call the plugin handled.
+            // A filter failure fails the call, so an unredacted result never reaches the caller.
             _logger.LogWarning(ex,
-                "Redaction filter failed for plugin {Plugin}. Returning unredacted result.", pluginName);
-            // On a filter failure the unredacted result is returned.
-            return result;
+                "Redaction filter failed for plugin {Plugin}. Failing the call.", pluginName);
+            // On a filter failure the result is withheld and a failure result is returned.
+            return PluginResult.Fail($"Response redaction failed for plugin '{pluginName}'.", "EXECUTION_ERROR",
+                pluginName, result.Operation, result.Duration);
         }
     }
 
