@@ -772,6 +772,14 @@ public sealed class PluginLoader : IPluginLoader, IDisposable
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Plugin {Name}: failed to load native entrypoint", manifest.Name);
+            foreach (var kvp in _plugins.Where(p => p.Value.NativeContext?.TryGetTarget(out var c) == true && ReferenceEquals(c, loadContext)).ToList())
+            {
+                // What this load registered under the effective key goes with the map entry.
+                if (!_plugins.TryRemove(kvp)) continue;
+                _operationRegistry?.Unregister(manifest.EffectiveKey);
+                _redactionRegistry?.ClearPlugin(manifest.EffectiveKey);
+                _taxonomyRegistry?.Clear(manifest.EffectiveKey);
+            }
             loadContext.Unload();
             return false;
         }
