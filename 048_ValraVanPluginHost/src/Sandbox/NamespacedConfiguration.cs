@@ -151,7 +151,6 @@ public sealed class NamespacedConfiguration : IConfiguration
             // Top-level host-global key, only expose it if it matches an explicit
             // whitelist entry.
             if (_allowedGlobalKeys.Any(k =>
-                k.StartsWith(child.Key + ":", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(k, child.Key, StringComparison.OrdinalIgnoreCase)))
             {
                 yield return child;
