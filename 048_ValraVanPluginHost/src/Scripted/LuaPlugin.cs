@@ -626,11 +626,13 @@ public sealed class LuaPlugin : IPlugin, IDisposable
                     : null!,
                 Name, operation, duration),
             "collection" => PluginResult.Collection(
-                (resultTable.Get("items").Table?.Values
+                (resultTable.Get("items").Table?.Pairs.OrderBy(p => p.Key.Number).Select(p => p.Value)
                     .Where(v => v.Type == DataType.Table)
                     .Select(v => JsonDocument.Parse(SerializeCapped(TableToObject(v.Table))))
                     .ToList()) ?? [],
-                totalCount: (int?)resultTable.Get("totalCount").Number,
+                totalCount: resultTable.Get("totalCount") is { Type: DataType.Number } totalCountValue
+                    ? (int?)totalCountValue.Number
+                    : null,
                 page: (int)resultTable.Get("page").Number,
                 pageSize: (int)resultTable.Get("pageSize").Number,
                 nextPageToken: resultTable.Get("nextPageToken").String,
@@ -782,9 +784,9 @@ public sealed class LuaPlugin : IPlugin, IDisposable
             // list.
             if (nums.SequenceEqual(Enumerable.Range(1, table.Length)))
             {
-                // Builds the list in the order of table.Values, not in the sorted key order
-                // checked above.
-                return table.Values.Select(v => (object?)DynValueToObject(v, depth + 1)).ToList();
+                // Builds the list in ascending key order, matching the sequence checked above.
+                return table.Pairs.OrderBy(p => p.Key.Number)
+                    .Select(p => (object?)DynValueToObject(p.Value, depth + 1)).ToList();
             }
         }
 
