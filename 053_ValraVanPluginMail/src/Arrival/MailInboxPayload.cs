@@ -322,10 +322,31 @@ public sealed record MailInboxPayload
         // Entries that are empty after trimming, or whose address part is empty, are dropped.
         return
         [
-            .. value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .. SplitOutsideQuotes(value)
                 .Select(StripDisplayName)
                 .Where(a => a.Length > 0),
         ];
+    }
+
+    /// <summary>Splits a header value on commas that are not inside a quoted string, trimming and dropping empty entries.</summary>
+    private static IEnumerable<string> SplitOutsideQuotes(string value)
+    {
+        var parts = new List<string>();
+        var start = 0;
+        var inQuotes = false;
+        for (var i = 0; i < value.Length; i++)
+        {
+            if (value[i] == '\\' && inQuotes) i++;
+            else if (value[i] == '"') inQuotes = !inQuotes;
+            else if (value[i] == ',' && !inQuotes)
+            {
+                parts.Add(value[start..i].Trim());
+                start = i + 1;
+            }
+        }
+
+        parts.Add(value[start..].Trim());
+        return parts.Where(p => p.Length > 0);
     }
 
     /// <summary>A string property of a JSON object, or the empty string when it is absent or not a string.</summary>
