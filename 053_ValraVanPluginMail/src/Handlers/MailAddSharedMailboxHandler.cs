@@ -115,10 +115,10 @@ public sealed class MailAddSharedMailboxHandler : ISendHandler<MailAddSharedMail
     /// </summary>
     private async Task EnsureReachableAsync(MailAddSharedMailboxCommand message, string address, CancellationToken ct)
     {
-        // This passes message.Account, not the resolved account. When Account is blank,
-        // CreateAsync takes Values.First(), which may differ from accounts[0] if a shared mailbox
-        // comes first.
-        var (http, microsoft, _) = await _clients.CreateAsync(message.Context, message.Account, ct);
+        // This passes the resolved account, the same one saved as TokenSource, so the read is made
+        // with the token the saved connection will borrow.
+        var document = await _clients.GetConnectionCredentialsAsync(message.Context, ct);
+        var (http, microsoft, _) = await _clients.CreateAsync(message.Context, ResolveAccount(document, message.Account), ct);
 
         if (!microsoft)
         {
