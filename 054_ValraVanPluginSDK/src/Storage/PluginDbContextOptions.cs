@@ -212,20 +212,29 @@ public static partial class PluginDbContextOptions
 
                 // The DDL below goes through the unparameterised ExecuteSqlRaw overload, because
                 // DDL cannot be parameterised. The names come from the plugin's own compiled
-                // model, and each part must pass the allow-list before it is concatenated, so
-                // anything unexpected stops startup here rather than reaching the database.
+                // model, and each name and type must pass the allow-list before it is concatenated,
+                // so anything unexpected stops startup here rather than reaching the database. A
+                // default goes in as the model's SQL or as the type mapping's own literal.
                 Identifier(tableName);
                 Identifier(columnName);
                 // The type passes the same check, so a type such as "NUMERIC(18, 2)" is accepted.
                 Identifier(declaredType);
 
+                var defaultSql = property.GetDefaultValueSql();
+                var defaultClause = defaultSql is not null
+                    ? $" DEFAULT ({defaultSql})"
+                    : property.GetDefaultValue() is { } defaultValue
+                        ? $" DEFAULT {property.GetRelationalTypeMapping().GenerateSqlLiteral(defaultValue)}"
+                        : "";
+
                 // For example: ALTER TABLE "Notes" ADD COLUMN "Tag" TEXT NULL.
-                var addition = $"ALTER TABLE \"{tableName}\" ADD COLUMN \"{columnName}\" {declaredType} {nullability}";
+                var addition = $"ALTER TABLE \"{tableName}\" ADD COLUMN \"{columnName}\" {declaredType} {nullability}{defaultClause}";
 #pragma warning disable EF1002
                 // Each column is its own statement with no enclosing transaction, so columns added
                 // before a failure stay added.
                 context.Database.ExecuteSqlRaw(addition);
 #pragma warning restore EF1002
+                columns.Add(columnName);
             }
         }
 
