@@ -1,6 +1,7 @@
 using global::System;
 using global::System.Collections.Generic;
 using global::System.Data.Common;
+using global::System.Text.RegularExpressions;
 
 namespace ValraVan.Plugin.SqlExplorer.Dialects;
 
@@ -58,8 +59,8 @@ public sealed class ClickHouseDialect : DialectBase
 
     public override string ApplyRowLimit(string sql, int limit)
     {
-        // Any occurrence of LIMIT, even in a column name or string, suppresses the added limit.
-        if (sql.Contains("LIMIT", StringComparison.OrdinalIgnoreCase))
+        // Only a LIMIT clause (the keyword followed by a count or parameter) suppresses the added limit.
+        if (Regex.IsMatch(sql, @"\bLIMIT\s+[\d{(]", RegexOptions.IgnoreCase))
             return sql;
         // A trailing semicolon is stripped so the LIMIT lands inside the statement, e.g. "SELECT
         // 1;" with 100 becomes "SELECT 1 LIMIT 100".

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using Npgsql;
 
 namespace ValraVan.Plugin.SqlExplorer.Dialects;
@@ -81,7 +82,7 @@ public sealed class PostgresDialect : DialectBase
     public override string ApplyRowLimit(string sql, int limit)
     {
         // Only append LIMIT if the query doesn't already have one.
-        if (sql.Contains("LIMIT", StringComparison.OrdinalIgnoreCase))
+        if (Regex.IsMatch(sql, @"\bLIMIT\s+(ALL\b|[\d@$(:])", RegexOptions.IgnoreCase))
             return sql;
 
         // Any trailing semicolon is trimmed first, so that LIMIT lands inside the statement and
@@ -218,7 +219,7 @@ public sealed class PostgresDialect : DialectBase
                $"ccu.table_name AS foreign_table_name, ccu.column_name AS foreign_column_name " +
                $"FROM information_schema.table_constraints tc " +
                $"JOIN information_schema.key_column_usage kcu ON tc.constraint_name = kcu.constraint_name AND tc.table_schema = kcu.table_schema " +
-               $"JOIN information_schema.constraint_column_usage ccu ON ccu.constraint_name = tc.constraint_name AND ccu.table_schema = tc.table_schema " +
+               $"JOIN information_schema.constraint_column_usage ccu ON ccu.constraint_name = tc.constraint_name AND ccu.constraint_schema = tc.constraint_schema " +
                $"WHERE tc.constraint_type = 'FOREIGN KEY' AND tc.table_name = @tableName{schemaClause} " +
                $"ORDER BY tc.constraint_name";
     }
