@@ -75,7 +75,7 @@ public sealed class SqlServerDialect : DialectBase
     {
         // Insert TOP right after the first "SELECT" keyword (and after a following DISTINCT),
         // unless the caller already specified one.
-        if (sql.Contains("TOP", StringComparison.OrdinalIgnoreCase))
+        if (Regex.IsMatch(sql, @"\bTOP\b", RegexOptions.IgnoreCase))
             return sql;
 
         // Only the first SELECT gets TOP, so for a query that opens with a CTE or a subquery, TOP
@@ -246,8 +246,9 @@ public sealed class SqlServerDialect : DialectBase
         // appears twice.
         return $"SELECT tr.name AS trigger_name, te.type_desc AS event_type, " +
                $"CASE WHEN tr.is_instead_of_trigger = 1 THEN 'INSTEAD OF' ELSE 'AFTER' END AS action_timing, " +
-               $"OBJECT_DEFINITION(tr.object_id) AS definition " +
+               $"sm.definition AS definition " +
                $"FROM sys.triggers tr " +
+               $"LEFT JOIN sys.sql_modules sm ON sm.object_id = tr.object_id " +
                $"JOIN sys.trigger_events te ON tr.object_id = te.object_id " +
                $"JOIN sys.tables t ON tr.parent_id = t.object_id " +
                $"JOIN sys.schemas s ON t.schema_id = s.schema_id " +
