@@ -28,9 +28,12 @@ public sealed class ConnectionManager : IAsyncDisposable
     public async Task<ActiveConnection> ConnectAsync(string userId, string connectionName, ISqlDialect dialect,
         string connectionString, int queryTimeoutSeconds, int maxRows, CancellationToken ct = default)
     {
-        var definition = _options.Connections.FirstOrDefault(c =>
-                             string.Equals(c.Name, connectionName, StringComparison.OrdinalIgnoreCase))
-                         ?? throw new PluginException($"Connection '{connectionName}' not defined.", "CONNECTION_NOT_FOUND");
+        ConnectionDefinition? definition;
+        lock (_options.Connections)
+            definition = _options.Connections.FirstOrDefault(c =>
+                string.Equals(c.Name, connectionName, StringComparison.OrdinalIgnoreCase));
+        if (definition is null)
+            throw new PluginException($"Connection '{connectionName}' not defined.", "CONNECTION_NOT_FOUND");
 
         var connection = dialect.CreateConnection(connectionString);
         try

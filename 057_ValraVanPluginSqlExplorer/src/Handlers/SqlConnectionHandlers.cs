@@ -49,13 +49,16 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             var open = _connectionManager.ListForUser(message.Context.UserId)
                 .Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-            var names = _options.Connections.Select(c => c.Name)
+            ConnectionDefinition[] defined;
+            lock (_options.Connections)
+                defined = _options.Connections.ToArray();
+            var names = defined.Select(c => c.Name)
                 .Concat(creds?.Connections.Keys ?? Enumerable.Empty<string>())
                 .Distinct(StringComparer.OrdinalIgnoreCase);
             var items = names.Select(name =>
             {
                 var cred = creds?.ResolveKey(name) is { } key ? creds.Connections[key] : null;
-                var provider = _options.Connections.FirstOrDefault(c =>
+                var provider = defined.FirstOrDefault(c =>
                     string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))?.Provider ?? cred?.Provider;
                 return new
                 {
@@ -162,9 +165,10 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             if (!string.IsNullOrWhiteSpace(message.Provider))
             {
                 entry.Provider = message.Provider;
-                foreach (var definition in _options.Connections.Where(c =>
-                             string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)))
-                    definition.Provider = message.Provider;
+                lock (_options.Connections)
+                    foreach (var definition in _options.Connections.Where(c =>
+                                 string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)))
+                        definition.Provider = message.Provider;
             }
             if (message.AllowLoopback is { } allowLoopback)
                 entry.AllowLoopback = allowLoopback;

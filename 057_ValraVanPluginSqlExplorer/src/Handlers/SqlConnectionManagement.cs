@@ -81,8 +81,10 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             var userCredential = userCredentials?.Connections.GetValueOrDefault(message.Connection);
 
             // Provider: configured in plugin or provided by user credentials
-            var existingDefinition = _options.Connections.FirstOrDefault(c =>
-                string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase));
+            ConnectionDefinition? existingDefinition;
+            lock (_options.Connections)
+                existingDefinition = _options.Connections.FirstOrDefault(c =>
+                    string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase));
 
             // A provider configured in the plugin always wins over the one stored with the user's
             // credential; a blank user provider counts as missing.
@@ -92,7 +94,10 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             {
                 // The error lists every name the user could connect to, configured or personal,
                 // with case-insensitive duplicates removed.
-                var available = _options.Connections.Select(c => c.Name)
+                string[] configuredNames;
+                lock (_options.Connections)
+                    configuredNames = _options.Connections.Select(c => c.Name).ToArray();
+                var available = configuredNames
                     .Concat(userCredentials?.Connections.Keys ?? Enumerable.Empty<string>())
                     .Distinct(StringComparer.OrdinalIgnoreCase);
                 throw new PluginException(
@@ -116,7 +121,12 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             {
                 // The definition is added to the shared options before the host check, so it stays
                 // registered even if the host is refused or the connection fails.
-                _options.Connections.Add(new ConnectionDefinition { Name = message.Connection, Provider = provider });
+                lock (_options.Connections)
+                {
+                    if (!_options.Connections.Any(c =>
+                            string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)))
+                        _options.Connections.Add(new ConnectionDefinition { Name = message.Connection, Provider = provider });
+                }
             }
 
             // SSRF guard on the connection host
@@ -185,7 +195,9 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             // The only way to change a connection's type or connection string
             // is to remove it first. A repeated add must not silently diverge
             // the provider/connectionString for an existing name.
-            var nameTaken = current?.ResolveKey(message.Connection) != null
+            bool nameTaken;
+            lock (_options.Connections)
+                nameTaken = current?.ResolveKey(message.Connection) != null
                          || _options.Connections.Any(c =>
                                 string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase));
             // The name is taken if it exists in the user's credentials under any casing or in the
@@ -214,7 +226,8 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
 
                 // Edge connections are registered in the shared options with the requested
                 // provider before the credential is saved.
-                _options.Connections.Add(new ConnectionDefinition { Name = message.Connection, Provider = message.Provider });
+                lock (_options.Connections)
+                    _options.Connections.Add(new ConnectionDefinition { Name = message.Connection, Provider = message.Provider });
                 var credEdge = current ?? new SqlConnectionCredentials();
                 credEdge.Connections[message.Connection] = new SingleConnectionCredential
                 {
@@ -253,11 +266,12 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
 
             // The definition must exist in options before ConnectAsync, since the connection
             // manager looks connections up by name there.
-            _options.Connections.Add(new ConnectionDefinition
-            {
-                Name = message.Connection,
-                Provider = message.Provider
-            });
+            lock (_options.Connections)
+                _options.Connections.Add(new ConnectionDefinition
+                {
+                    Name = message.Connection,
+                    Provider = message.Provider
+                });
 
             var dialect = DialectFactory.Create(message.Provider);
 
@@ -272,8 +286,9 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             }
             catch (Exception ex)
             {
-                _options.Connections.RemoveAll(c =>
-                    string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase));
+                lock (_options.Connections)
+                    _options.Connections.RemoveAll(c =>
+                        string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase));
                 throw new PluginException(
                     $"Connection failed: {ex.Message}", "CONNECTION_FAILED");
             }
@@ -321,8 +336,10 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
 
             // Removal from options is case-insensitive and also drops a plugin-configured
             // definition of the same name from memory.
-            var removedFromMemory = _options.Connections.RemoveAll(c =>
-                string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)) > 0;
+            bool removedFromMemory;
+            lock (_options.Connections)
+                removedFromMemory = _options.Connections.RemoveAll(c =>
+                    string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)) > 0;
 
             var current = await _credentialResolver.GetAsync<SqlConnectionCredentials>(
                 message.Context, "sql-explorer", ct);
