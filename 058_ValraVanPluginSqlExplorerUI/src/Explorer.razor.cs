@@ -223,9 +223,12 @@ public partial class Explorer : ComponentBase, IDisposable
 
     private async Task SelectTabAsync(string tab) { _tab = tab; await LoadTabAsync(); }
 
+    private int _tabGeneration;
     private async Task LoadTabAsync()
     {
         if (_conn is null || _objName is null) return;
+        // Only the latest tab load may write results or clear the loading flag.
+        var generation = ++_tabGeneration;
         _tabLoading = true; _tabError = null; _tabRows = System.Array.Empty<Dictionary<string, string>>(); StateHasChanged();
         try
         {
@@ -250,6 +253,7 @@ public partial class Explorer : ComponentBase, IDisposable
                     {
                         p["table"] = _objName;
                         var r = await DataService.ExecuteAsync("sql-explorer", "describe", _scope!, p);
+                        if (generation != _tabGeneration) return; // superseded by a newer request
                         if (!r.Success) { _tabError = r.Error ?? "Load failed."; return; }
                         _describeDoc = r.Data;
                         _describeFor = describeKey;
@@ -269,6 +273,7 @@ public partial class Explorer : ComponentBase, IDisposable
                     // If the type is missing, the definition is looked up as a procedure.
                     p["kind"] = _type ?? "procedures";
                     var r = await DataService.ExecuteAsync("sql-explorer", "definition", _scope!, p);
+                    if (generation != _tabGeneration) return; // superseded by a newer request
                     if (!r.Success) { _tabError = r.Error ?? "Load failed."; return; }
                     doc = r.Data;
                     break;
@@ -285,6 +290,7 @@ public partial class Explorer : ComponentBase, IDisposable
                     // parameter as well is not needed.
                     p.Remove("database"); // the name already carries the database
                     var r = await DataService.ExecuteAsync("sql-explorer", "query", _scope!, p);
+                    if (generation != _tabGeneration) return; // superseded by a newer request
                     if (!r.Success) { _tabError = r.Error ?? "Load failed."; return; }
                     doc = r.Data;
                     break;
@@ -296,8 +302,8 @@ public partial class Explorer : ComponentBase, IDisposable
             // first row. It is null when there are no rows, which shows the empty state.
             _definitionText = _tab == "Definition" ? _tabRows.FirstOrDefault()?.GetValueOrDefault("definition") : null;
         }
-        catch (System.Exception ex) { _tabError = ex.Message; }
-        finally { _tabLoading = false; StateHasChanged(); }
+        catch (System.Exception ex) { if (generation == _tabGeneration) _tabError = ex.Message; }
+        finally { if (generation == _tabGeneration) { _tabLoading = false; StateHasChanged(); } }
     }
 
     /// <summary>
