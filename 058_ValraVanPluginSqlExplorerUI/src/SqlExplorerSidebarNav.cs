@@ -298,11 +298,12 @@ public class SqlExplorerSidebarNav : ComponentBase, IDisposable
         c.Expanded = !c.Expanded;
         // The databases action runs at most once per node: only when expanding, only for SQL
         // Server providers, and only if nothing is loaded or in flight. A failed load leaves
-        // DbLoaded false, so collapsing and expanding again retries it, although the old DbError
-        // stays set.
+        // DbLoaded false, so collapsing and expanding again retries it and clears the old DbError
+        // first.
         if (!c.Expanded || !c.MultiDatabase || c.DbLoaded || c.DbLoading || _scope is null)
             return;
         c.DbLoading = true;
+        c.DbError = null;
         // Renders the "Loading databases…" line before the await, because the event handler's
         // automatic render only happens after the handler finishes.
         StateHasChanged();
