@@ -139,7 +139,7 @@ public sealed class ChannelBindRequestHandler : ISendHandler<ChannelBindRequestC
         message.Response = new ChannelBindRequestResponse(
             BindCode: code,
             BotUsername: cfg.BotUsername,
-            BotUrl: $"https://t.me/{cfg.BotUsername}",
+            BotUrl: $"https://t.me/{cfg.BotUsername}?start={code}",
             ExpiresAt: expiresAt);
     }
 

@@ -57,7 +57,7 @@ public class TelegramRoutingTests
 
         await handler.HandleAsync(command, CancellationToken.None);
 
-        Assert.Equal("https://t.me/the_bot", command.Response!.BotUrl);
+        Assert.Equal($"https://t.me/the_bot?start={command.Response!.BindCode}", command.Response.BotUrl);
         Assert.Equal(("u1", "t1", ""), Assert.Single(targets.Snapshot()));
         Assert.Equal(new BindCodeRedemption("u1", "t1"), await codes.RedeemAsync(command.Response.BindCode));
     }
