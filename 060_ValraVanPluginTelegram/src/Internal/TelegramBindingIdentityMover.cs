@@ -53,9 +53,10 @@ public sealed class TelegramBindingIdentityMover : IPluginUserStorageMover
         await foreach (var binding in _bindings.GetAllAsync(cancellationToken).ConfigureAwait(false))
         {
             seen++;
-            // Matching is ordinal and on user id only, so a binding under a previous id in any
-            // tenant is collected; the tenant check comes in the loop below.
-            if (previousUserIds.Contains(binding.UserId, StringComparer.Ordinal))
+            // Matching is ordinal on user id and tenant, so only a binding under a previous id in
+            // the tenant being migrated is collected.
+            if (previousUserIds.Contains(binding.UserId, StringComparer.Ordinal)
+                && string.Equals(binding.TenantId, tenantId, StringComparison.Ordinal))
             {
                 stale.Add(binding);
             }
