@@ -75,6 +75,10 @@ internal sealed class KeycloakTelegramBindingStore : ITelegramBindingStore
         // "-100123", with the TryParse calls below.
         var chatIdStr = binding.ChatId.ToString(CultureInfo.InvariantCulture);
 
+        // The previous binding is read so that its index entries can be dropped when it moves.
+        var previousChatIdAttr = await _admin.GetUserAttributeAsync(binding.UserId, ChatIdAttr, ct);
+        var previousTenant = await _admin.GetUserAttributeAsync(binding.UserId, TenantIdAttr, ct);
+
         // Write Keycloak first (authoritative)
         await _admin.SetUserAttributeAsync(binding.UserId, ChatIdAttr, chatIdStr, ct);
         await _admin.SetUserAttributeAsync(binding.UserId, TenantIdAttr, binding.TenantId, ct);
@@ -83,6 +87,17 @@ internal sealed class KeycloakTelegramBindingStore : ITelegramBindingStore
         if (!string.IsNullOrEmpty(binding.Username))
         {
             await _admin.SetUserAttributeAsync(binding.UserId, UsernameAttr, binding.Username, ct);
+        }
+
+        // Drop index entries of the previous binding when the chat or tenant changed
+        if (long.TryParse(previousChatIdAttr, NumberStyles.Integer, CultureInfo.InvariantCulture, out var previousChatId)
+            && previousChatId != binding.ChatId)
+        {
+            await _redis.KeyDeleteAsync(ReverseKey(previousChatId));
+        }
+        if (previousTenant is not null && !string.Equals(previousTenant, binding.TenantId, StringComparison.Ordinal))
+        {
+            await _redis.KeyDeleteAsync(ForwardKey(binding.UserId, previousTenant));
         }
 
         // Maintain Redis query index (reverse + forward)
@@ -150,6 +165,11 @@ internal sealed class KeycloakTelegramBindingStore : ITelegramBindingStore
 
         var username = await _admin.GetUserAttributeAsync(userId, UsernameAttr, ct) ?? string.Empty;
         var resolvedTenant = await _admin.GetUserAttributeAsync(userId, TenantIdAttr, ct);
+        if (!string.IsNullOrEmpty(tenantId) && !string.IsNullOrEmpty(resolvedTenant)
+            && !string.Equals(resolvedTenant, tenantId, StringComparison.Ordinal))
+        {
+            return null;
+        }
 
         var resolved = new TelegramBinding
         {
