@@ -202,7 +202,22 @@ internal sealed class VaultBackedTelegramRuntimeConfig : ITelegramRuntimeConfig
         {
             // Re-read under the lock — another caller may have generated it
             // while we were acquiring.
-            var current = await ReadOrFallbackAsync(tenantScope, "Plugins:Telegram:WebhookSecret", _fallback.WebhookSecret);
+            string? current;
+            try
+            {
+                current = await _config.GetAsync("telegram", "Plugins:Telegram:WebhookSecret", tenantScope);
+            }
+            catch (Exception ex)
+            {
+                // A failed read does not mean the key is unset; a stored secret
+                // may exist, so nothing is generated or written.
+                _logger.LogWarning(ex,
+                    "Failed to read WebhookSecret for tenant {Tenant}; not generating a new one",
+                    tenantId);
+                return _fallback.WebhookSecret;
+            }
+            if (string.IsNullOrEmpty(current))
+                current = _fallback.WebhookSecret;
             if (!string.IsNullOrEmpty(current))
                 return current;
 
