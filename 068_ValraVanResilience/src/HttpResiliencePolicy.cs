@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using Polly;
 using Polly.CircuitBreaker;
 using Polly.Retry;
+using Polly.Timeout;
 
 namespace ValraVan.Resilience;
 
@@ -50,7 +51,8 @@ public class HttpResiliencePolicy
                 {
                     // Retry on request failures and timeouts
                     if (args.Outcome.Exception is HttpRequestException ||
-                        args.Outcome.Exception is TimeoutException)
+                        args.Outcome.Exception is TimeoutException ||
+                        args.Outcome.Exception is TimeoutRejectedException)
                     {
                         return ValueTask.FromResult(true);
                     }
