@@ -82,44 +82,55 @@ public class EfCoreEventStore : IEventStore
         await _context.Events.AddRangeAsync(envelopes, cancellationToken).ConfigureAwait(false);
 
         int attempt = 1;
-        while (true)
+        try
         {
-            try
+            while (true)
             {
-                await _context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-                return;
+                try
+                {
+                    await _context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+                    return;
+                }
+                catch (DbUpdateException ex) when (IsUniqueConstraintViolation(ex))
+                {
+                    // Distinguish a real concurrency conflict (another writer advanced the
+                    // aggregate version past expectedVersion) from a sequence collision under
+                    // concurrent appenders. Only the latter retries with a fresh sequence base.
+                    var actualVersion = await GetAggregateVersionAsync(aggregateId, cancellationToken).ConfigureAwait(false);
+                    // The version is read again after the failed save; if another writer has moved it,
+                    // the collision was on the aggregate version and retrying cannot succeed.
+                    if (actualVersion != expectedVersion)
+                    {
+                        throw new ConcurrencyException(aggregateType, aggregateId, expectedVersion, actualVersion);
+                    }
+
+                    // Attempt counts saves, so at most five SaveChanges calls are made before the
+                    // provider's exception escapes unchanged.
+                    if (attempt >= MaxSequenceCollisionRetries)
+                    {
+                        throw;
+                    }
+
+                    // Reallocate sequences for the still-tracked envelopes before retrying.
+                    var reseedSequences = await AllocateSequencesAsync(envelopes.Count, cancellationToken).ConfigureAwait(false);
+                    for (int i = 0; i < envelopes.Count; i++)
+                    {
+                        // Sequences are reassigned in the same order, so the events of one batch keep
+                        // consecutive, ascending sequence numbers relative to each other.
+                        envelopes[i].Sequence = reseedSequences[i];
+                    }
+                }
+
+                attempt++;
             }
-            catch (DbUpdateException ex) when (IsUniqueConstraintViolation(ex))
+        }
+        catch
+        {
+            foreach (var envelope in envelopes)
             {
-                // Distinguish a real concurrency conflict (another writer advanced the
-                // aggregate version past expectedVersion) from a sequence collision under
-                // concurrent appenders. Only the latter retries with a fresh sequence base.
-                var actualVersion = await GetAggregateVersionAsync(aggregateId, cancellationToken).ConfigureAwait(false);
-                // The version is read again after the failed save; if another writer has moved it,
-                // the collision was on the aggregate version and retrying cannot succeed.
-                if (actualVersion != expectedVersion)
-                {
-                    throw new ConcurrencyException(aggregateType, aggregateId, expectedVersion, actualVersion);
-                }
-
-                // Attempt counts saves, so at most five SaveChanges calls are made before the
-                // provider's exception escapes unchanged.
-                if (attempt >= MaxSequenceCollisionRetries)
-                {
-                    throw;
-                }
-
-                // Reallocate sequences for the still-tracked envelopes before retrying.
-                var reseedSequences = await AllocateSequencesAsync(envelopes.Count, cancellationToken).ConfigureAwait(false);
-                for (int i = 0; i < envelopes.Count; i++)
-                {
-                    // Sequences are reassigned in the same order, so the events of one batch keep
-                    // consecutive, ascending sequence numbers relative to each other.
-                    envelopes[i].Sequence = reseedSequences[i];
-                }
+                _context.Entry(envelope).State = EntityState.Detached;
             }
-
-            attempt++;
+            throw;
         }
     }
 
