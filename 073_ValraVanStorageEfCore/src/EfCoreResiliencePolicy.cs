@@ -265,7 +265,7 @@ namespace ValraVan.Storage.EfCore
             Func<CancellationToken, Task<TResult>> operation,
             CancellationToken cancellationToken = default)
         {
-            // Number of deadlock retry runs started for this call; only the first
+            // Number of deadlock retry runs started for this call; each
             // one observes the caller's cancellation token.
             var attempts = 0;
 
@@ -279,10 +279,10 @@ namespace ValraVan.Storage.EfCore
                 }
                 catch (Exception ex) when (_options.EnableDeadlockRetry && _errorDetector.IsDeadlock(ex))
                 {
-                    // The counter is shared across all outer retry attempts of this call, so only
-                    // the first deadlock run can be cancelled through ct.
+                    // The counter is shared across all outer retry attempts of this call; every
+                    // deadlock run can be cancelled through ct.
                     attempts++;
-                    var deadlockCt = attempts == 1 ? ct : CancellationToken.None;
+                    var deadlockCt = ct;
                     try
                     {
                         var result = await _deadlockPipeline.ExecuteAsync(
