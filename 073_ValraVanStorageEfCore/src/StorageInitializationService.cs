@@ -1,6 +1,7 @@
 using ValraVan.Storage.Abstractions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -131,10 +132,9 @@ CREATE INDEX IF NOT EXISTS idx_focus_snapshots_chain ON focus_snapshots(parent_s
                 if (!outboxExists)
                 {
                     _logger.LogInformation("Creating missing OutboxEntries table...");
-                    // This only creates OutboxEntries when the database holds none of the model's
-                    // tables; with Events already present it may do nothing, and the log line
-                    // still reports creation.
-                    await dbContext.Database.EnsureCreatedAsync(cancellationToken).ConfigureAwait(false);
+                    // EnsureCreated does nothing once Events exists, so only the OutboxEntries table
+                    // and its indexes are generated from the model and executed.
+                    await CreateTableFromModelAsync(dbContext, "OutboxEntries", cancellationToken).ConfigureAwait(false);
                     _logger.LogInformation(
                         "PostgreSQL table OutboxEntries created");
                 }
@@ -525,6 +525,20 @@ VALUES ({0}, {1});", [id, version], cancellationToken).ConfigureAwait(false);
             int i => i > 0,
             _ => false
         };
+    }
+
+    private static async Task CreateTableFromModelAsync(DbContext context, string tableName, CancellationToken cancellationToken)
+    {
+        var model = context.GetService<IDesignTimeModel>().Model;
+        var operations = context.GetService<IMigrationsModelDiffer>()
+            .GetDifferences(null, model.GetRelationalModel())
+            .Where(o => (o is CreateTableOperation t && t.Name == tableName)
+                     || (o is CreateIndexOperation i && i.Table == tableName))
+            .ToList();
+        var commands = context.GetService<IMigrationsSqlGenerator>().Generate(operations, model);
+        await context.GetService<IMigrationCommandExecutor>()
+            .ExecuteNonQueryAsync(commands, context.GetService<IRelationalConnection>(), cancellationToken)
+            .ConfigureAwait(false);
     }
 
     public Task StopAsync(CancellationToken cancellationToken)
