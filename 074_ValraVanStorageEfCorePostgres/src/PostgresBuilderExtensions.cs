@@ -22,7 +22,7 @@ namespace ValraVan.Storage.EfCore.Postgres
             // implementation wins over these defaults.
             builder.Services.TryAddSingleton<IProviderErrorDetector, PostgresErrorDetector>();
             builder.Services.TryAddScoped<IEventSequenceAllocator, PostgresEventSequenceAllocator>();
-            // Only this overload registers the resumable event reader.
+            // Registers the resumable event reader.
             builder.Services.TryAddScoped<IResumableEventReader, PostgresResumableEventReader>();
 
             // Register base EF Core resilience infrastructure
@@ -57,6 +57,7 @@ namespace ValraVan.Storage.EfCore.Postgres
             // action.
             builder.Services.TryAddSingleton<IProviderErrorDetector, PostgresErrorDetector>();
             builder.Services.TryAddScoped<IEventSequenceAllocator, PostgresEventSequenceAllocator>();
+            builder.Services.TryAddScoped<IResumableEventReader, PostgresResumableEventReader>();
 
             // Register base EF Core resilience infrastructure
             builder.Services.AddEfCoreResilience();
@@ -89,6 +90,7 @@ namespace ValraVan.Storage.EfCore.Postgres
             // AddSingleton, so calling this twice adds duplicate registrations.
             builder.Services.TryAddSingleton<IProviderErrorDetector, PostgresErrorDetector>();
             builder.Services.TryAddScoped<IEventSequenceAllocator, PostgresEventSequenceAllocator>();
+            builder.Services.TryAddScoped<IResumableEventReader, PostgresResumableEventReader>();
 
             // Register resilience options
             builder.Services.AddSingleton(resilienceOptions);
