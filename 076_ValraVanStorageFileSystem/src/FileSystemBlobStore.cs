@@ -96,9 +96,16 @@ public sealed class FileSystemBlobStore : BlobStoreBase
 
         // Metadata lives under a separate root, so a bucket holding only leftover staging files
         // still counts as not empty here.
-        if (Directory.EnumerateFileSystemEntries(directory).Any())
+        if (Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories).Any())
         {
             throw new BlobStorageException($"The bucket '{bucketName}' is not empty.", bucketName);
+        }
+
+        // Folders left behind by deleted nested objects are removed deepest first.
+        foreach (var sub in Directory.EnumerateDirectories(directory, "*", SearchOption.AllDirectories)
+                                     .OrderByDescending(d => d.Length))
+        {
+            Directory.Delete(sub);
         }
 
         Directory.Delete(directory);
