@@ -16,15 +16,22 @@ public static class QdrantBuilderExtensions
         {
             var options = sp.GetRequiredService<IOptions<QdrantOptions>>().Value;
 
-            // An endpoint without a colon is replaced entirely, so a bare host such as "myhost" is
-            // dropped rather than given a port. The bound options object is changed in place, so
+            // An empty endpoint is replaced entirely; a bare host such as "myhost" is kept and
+            // given the fallback port below. The bound options object is changed in place, so
             // later readers of these options see the default.
-            if (string.IsNullOrWhiteSpace(options.Endpoint) || !options.Endpoint.Contains(':'))
+            if (string.IsNullOrWhiteSpace(options.Endpoint))
             {
                 options.Endpoint = "localhost:19811"; // default with explicit port
             }
 
-            var parts = options.Endpoint.Split(':');
+            var endpoint = options.Endpoint;
+            var schemeEnd = endpoint.IndexOf("://", StringComparison.Ordinal);
+            if (schemeEnd >= 0)
+            {
+                endpoint = endpoint.Substring(schemeEnd + 3).Split('/')[0];
+            }
+
+            var parts = endpoint.Split(':');
             var host = parts[0];
             // 6333 applies only when the text after the first colon is not an integer: "db:abc"
             // gives 6333, "db:7000" gives 7000.
