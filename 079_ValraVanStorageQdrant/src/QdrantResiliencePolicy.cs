@@ -218,7 +218,7 @@ public class QdrantResiliencePolicy : IResiliencePolicy
         }
 
         // Timeout
-        if (ex is TimeoutException)
+        if (ex is TimeoutException or Polly.Timeout.TimeoutRejectedException)
             return true;
 
         return false;
