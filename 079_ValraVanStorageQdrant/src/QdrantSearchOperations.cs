@@ -50,7 +50,7 @@ internal sealed class QdrantSearchOperations : QdrantOperationsBase
 
         var qdrantFilter = filter != null ? QdrantFilterBuilder.BuildFilter(filter) : null;
 
-        // The default scoreThreshold of 0.0 is sent as a real threshold rather than left out. The
+        // The default scoreThreshold of 0.0 means no threshold and is left out. The
         // whole call, not each item, is wrapped by the resilience policy.
         var results = await ExecuteWithResilienceAsync(
             async (ct) => await Client.SearchAsync(
@@ -62,7 +62,7 @@ internal sealed class QdrantSearchOperations : QdrantOperationsBase
                 offset: 0,
                 payloadSelector: null,
                 vectorsSelector: null,
-                scoreThreshold: (float)scoreThreshold,
+                scoreThreshold: scoreThreshold == 0.0 ? null : (float?)scoreThreshold,
                 vectorName: null,
                 readConsistency: null,
                 shardKeySelector: null,
@@ -74,7 +74,7 @@ internal sealed class QdrantSearchOperations : QdrantOperationsBase
         // runs again each time the returned sequence is enumerated.
         return results.Select(r => new SearchResult
         {
-            Id = r.Id.Uuid ?? r.Id.Num.ToString(CultureInfo.InvariantCulture),
+            Id = string.IsNullOrEmpty(r.Id.Uuid) ? r.Id.Num.ToString(CultureInfo.InvariantCulture) : r.Id.Uuid,
             Score = r.Score,
             Metadata = r.Payload.ToDictionary(kvp => kvp.Key, kvp => QdrantPayloadMapper.ConvertFromValue(kvp.Value))
         });
@@ -193,7 +193,7 @@ internal sealed class QdrantSearchOperations : QdrantOperationsBase
 
         return results.Select(r => new SearchResult
         {
-            Id = r.Id.Uuid ?? r.Id.Num.ToString(CultureInfo.InvariantCulture),
+            Id = string.IsNullOrEmpty(r.Id.Uuid) ? r.Id.Num.ToString(CultureInfo.InvariantCulture) : r.Id.Uuid,
             Score = r.Score,
             Metadata = r.Payload.ToDictionary(kvp => kvp.Key, kvp => QdrantPayloadMapper.ConvertFromValue(kvp.Value))
         });
