@@ -52,8 +52,9 @@ public class EventTypeRegistry : IEventTypeRegistry
 		discriminator ??= eventType.Name;
 
 		// Check for duplicate discriminator
-		if (_discriminatorToType.TryGetValue(discriminator, out var existingType))
+		if (!_discriminatorToType.TryAdd(discriminator, eventType))
 		{
+			var existingType = _discriminatorToType[discriminator];
 			// Registering the same type under the same discriminator again is a no-op, so repeated
 			// setup or assembly scans are harmless.
 			if (existingType != eventType)
@@ -66,9 +67,7 @@ public class EventTypeRegistry : IEventTypeRegistry
 			return;
 		}
 
-		// The check above and these two writes are not atomic; concurrent registration of one
-		// discriminator for two types can both pass the check.
-		_discriminatorToType[discriminator] = eventType;
+		// The discriminator was claimed atomically above, so only one type can own it.
 		_typeToDiscriminator[eventType] = discriminator;
 	}
 
