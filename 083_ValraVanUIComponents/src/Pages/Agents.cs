@@ -17,6 +17,8 @@ public class Agents : ComponentBase, IDisposable
     private List<UiAgentCard> _agents = [];
     private UiAgentCard? _selected;
     private bool _loading = true;
+    private bool _userCleared;
+    private string? _loadError;
     private string _userId = "anonymous";
     [Inject] private IIdentityContext Identity { get; set; } = null!;
     [Inject] private IUiAgentService AgentService { get; set; } = null!;
@@ -60,7 +62,7 @@ public class Agents : ComponentBase, IDisposable
         builder.AddComponentParameter(32, "HasSelection", (bool?)(_selected != null));
         // Clearing the selection is what makes the layout show the list again, since HasSelection
         // is derived from _selected.
-        builder.AddComponentParameter(33, "OnBack", EventCallback.Factory.Create(this, () => { _selected = null; }));
+        builder.AddComponentParameter(33, "OnBack", EventCallback.Factory.Create(this, () => { _selected = null; _userCleared = true; }));
         builder.AddComponentParameter(34, "BackLabel", "Agents");
         builder.AddAttribute(35, "ListHeader", (RenderFragment)RenderListHeader);
         builder.AddAttribute(44, "ListBody", (RenderFragment)RenderListBody);
@@ -124,7 +126,20 @@ public class Agents : ComponentBase, IDisposable
     {
         // The empty-state message is shown only after loading has finished. This keeps it from
         // flashing during the first fetch, when the list is still empty.
-        if (!_loading && _agents.Count == 0)
+        if (_loadError != null)
+        {
+            builder.OpenElement(205, "div");
+            builder.AddAttribute(206, "class", "ld-empty");
+            builder.AddContent(207, _loadError);
+            builder.OpenElement(208, "button");
+            builder.AddAttribute(209, "class", "btn btn-sm");
+            builder.AddAttribute(210, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadAgentsAsync));
+            builder.AddContent(211, "Retry");
+            builder.CloseElement();
+            builder.CloseElement();
+        }
+
+        if (!_loading && _loadError == null && _agents.Count == 0)
         {
             builder.OpenElement(45, "div");
             builder.AddAttribute(46, "class", "ld-empty");
@@ -457,11 +472,16 @@ public class Agents : ComponentBase, IDisposable
                 : [.. await AgentService.GetByUserAsync(_userId)];
             // Keep the same agent selected across refreshes by matching AgentId, because each load
             // replaces every card object. If that agent is gone, or nothing was selected, the
-            // first agent is selected instead. If the list is empty, nothing is selected.
+            // first agent is selected instead, unless the user cleared the selection with back.
+            // If the list is empty, nothing is selected.
             _selected = _agents.FirstOrDefault(a => a.AgentId == _selected?.AgentId)
-                        ?? _agents.FirstOrDefault();
+                        ?? (_userCleared ? null : _agents.FirstOrDefault());
+            _loadError = null;
         }
-        catch { }
+        catch (Exception)
+        {
+            _loadError = "Could not load agents. The list shown may be out of date.";
+        }
         _loading = false;
     }
 
@@ -471,7 +491,11 @@ public class Agents : ComponentBase, IDisposable
     /// </summary>
     private bool IsSelected(UiAgentCard a) => _selected != null && a.AgentId == _selected.AgentId;
 
-    private void Select(UiAgentCard a) => _selected = a;
+    private void Select(UiAgentCard a)
+    {
+        _selected = a;
+        _userCleared = false;
+    }
 
     /// <summary>
     /// Persists whatever FriendlyName currently holds, including null or an empty string. Empty
