@@ -495,17 +495,24 @@ public class ConsentRules : ComponentBase
         {
             await ConsentService.AddRuleAsync(req);
         }
-        catch (ArgumentException ex)
+        catch (Exception ex)
         {
-            // On an ArgumentException the dialog stays open and the list is not reloaded.
+            // On a failed add the dialog stays open and the list is not reloaded.
             _error = ex.Message;
             return;
         }
 
         _error = null;
         _showAddDialog = false;
-        var rules = await ConsentService.ListAllAsync();
-        _rules = rules.ToList();
+        try
+        {
+            var rules = await ConsentService.ListAllAsync();
+            _rules = rules.ToList();
+        }
+        catch (Exception ex)
+        {
+            _error = ex.Message;
+        }
     }
 
     /// <summary>
