@@ -34,6 +34,7 @@ public class Continuum : ComponentBase
     private bool _loadingDetails;
     private string? _detailsError;
     private UiDrillResponse? _drillResponse;
+    private int _drillVersion;
 
     /// <summary>
     /// Each RenderFragment method below restarts its sequence numbers at 0. They only need to be
@@ -371,13 +372,17 @@ public class Continuum : ComponentBase
 
     private async Task ClearAndBrowse()
     {
+        if (_searching)
+        {
+            return;
+        }
         _query = "";
         await LoadBrowseAsync();
     }
 
     private async Task OnSearchKeyPress(KeyboardEventArgs e)
     {
-        if (e.Key == "Enter")
+        if (e.Key == "Enter" && !_searching)
         {
             await PerformSearch();
         }
@@ -447,6 +452,7 @@ public class Continuum : ComponentBase
 
     private async Task OpenDrill(string id, string? itemKey)
     {
+        var version = ++_drillVersion;
         _showDrillPopup = true;
         _loadingDetails = true;
         _detailsError = null;
@@ -458,6 +464,10 @@ public class Continuum : ComponentBase
         try
         {
             var response = await SearchService.DrillAsync(id, itemKey, CancellationToken.None);
+            if (version != _drillVersion)
+            {
+                return;
+            }
             if (response is not null)
             {
                 _drillResponse = response;
@@ -469,13 +479,19 @@ public class Continuum : ComponentBase
         }
         catch (Exception ex)
         {
-            _detailsError = $"Exception: {ex.Message}";
+            if (version == _drillVersion)
+            {
+                _detailsError = $"Exception: {ex.Message}";
+            }
         }
         finally
         {
-            _loadingDetails = false;
-            // Runs on success and failure alike, so _loadingDetails never stays true once the call
-            // has ended.
+            if (version == _drillVersion)
+            {
+                _loadingDetails = false;
+            }
+            // Runs on success and failure alike, so _loadingDetails never stays true once the
+            // latest call has ended.
             StateHasChanged();
         }
     }
