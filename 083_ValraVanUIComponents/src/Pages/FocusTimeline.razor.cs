@@ -352,6 +352,18 @@ public class FocusTimeline : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
+        _loadedFocusKey = FocusKey;
+        await LoadAsync();
+    }
+
+    private string? _loadedFocusKey;
+
+    protected override async Task OnParametersSetAsync()
+    {
+        // The component is reused when only the route's FocusKey changes, so reload for the new focus.
+        if (FocusKey == _loadedFocusKey) return;
+        _loadedFocusKey = FocusKey;
+        _expanded.Clear();
         await LoadAsync();
     }
 
