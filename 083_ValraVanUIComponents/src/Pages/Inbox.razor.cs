@@ -1436,7 +1436,7 @@ public class Inbox : ComponentBase, IAsyncDisposable
     /// </summary>
     private Task ToggleChipAsync(string chip)
     {
-        _activeViewName = null;
+        DropTheViewsHiddenParts();
         switch (chip)
         {
             case "active":
@@ -1575,13 +1575,14 @@ public class Inbox : ComponentBase, IAsyncDisposable
                 // The list row may be stale. The fresh copy replaces it when found, and a null
                 // result keeps the snapshot.
                 var fresh = await InboxService.GetByIdAsync(item.Id, _userId, _tenantId);
-                if (fresh is not null)
+                if (fresh is not null && _selected?.Id == item.Id)
                     _selected = fresh;
             }
             catch (Exception ex)
             {
                 Logger.LogWarning(ex, "Failed to re-fetch inbox item {ItemId} on select; using list snapshot", item.Id);
             }
+            if (_selected?.Id != item.Id) return;
             // The timeline is keyed by the clicked id. Audit and related use _selected, which may
             // be the refreshed copy.
             await LoadTimelineAsync(item.Id);
@@ -1605,12 +1606,15 @@ public class Inbox : ComponentBase, IAsyncDisposable
         }
         try
         {
-            _selectedAggregate = await Lifecycle.GetAggregateAsync(key);
+            var aggregate = await Lifecycle.GetAggregateAsync(key);
+            if (_selected?.AggregateKey == key)
+                _selectedAggregate = aggregate;
         }
         catch (Exception ex)
         {
             Logger.LogWarning(ex, "Failed to resolve aggregate {AggregateKey}; lifecycle buttons will be hidden", key);
-            _selectedAggregate = null;
+            if (_selected?.AggregateKey == key)
+                _selectedAggregate = null;
         }
         StateHasChanged();
     }
@@ -1622,7 +1626,9 @@ public class Inbox : ComponentBase, IAsyncDisposable
         try
         {
             // The 100 limit here is what TimelineCountLabel's "100+" depends on.
-            _timelineItems = await InboxService.GetTimelineAsync(itemId, _userId, _tenantId, 100);
+            var timeline = await InboxService.GetTimelineAsync(itemId, _userId, _tenantId, 100);
+            if (_selected?.Id == itemId)
+                _timelineItems = timeline;
         }
         catch (Exception ex)
         {
@@ -1640,11 +1646,14 @@ public class Inbox : ComponentBase, IAsyncDisposable
         }
         try
         {
-            _relatedItems = await InboxService.GetRelatedAsync(item.CorrelationId, item.Id, _userId, _tenantId);
+            var related = await InboxService.GetRelatedAsync(item.CorrelationId, item.Id, _userId, _tenantId);
+            if (_selected?.Id == item.Id)
+                _relatedItems = related;
         }
         catch (Exception ex)
         {
-            _relatedItems = [];
+            if (_selected?.Id == item.Id)
+                _relatedItems = [];
             Logger.LogWarning(ex, "Failed to load related items for {Id}", item.Id);
         }
     }
@@ -1661,11 +1670,14 @@ public class Inbox : ComponentBase, IAsyncDisposable
         {
             // Audit entries are looked up by aggregate key, so rows without one show the "no
             // recorded actions" text.
-            _auditEvents = await AuditService.GetByResourceAsync("inbox-aggregate", resourceId, 100);
+            var events = await AuditService.GetByResourceAsync("inbox-aggregate", resourceId, 100);
+            if (_selected?.Id == item.Id)
+                _auditEvents = events;
         }
         catch (Exception ex)
         {
-            _auditEvents = [];
+            if (_selected?.Id == item.Id)
+                _auditEvents = [];
             Logger.LogWarning(ex, "Failed to load audit events for {Key}; Audit tab empty", resourceId);
         }
     }
@@ -1848,7 +1860,9 @@ public class Inbox : ComponentBase, IAsyncDisposable
             __builder.AddContent(511, ResurfaceCountdown(deferEnd));
             __builder.CloseElement();
         }
-        if (!string.IsNullOrEmpty(_selected.SourceUrl)) {
+        if (!string.IsNullOrEmpty(_selected.SourceUrl)
+            && Uri.TryCreate(_selected.SourceUrl, UriKind.Absolute, out var sourceUri)
+            && (sourceUri.Scheme == Uri.UriSchemeHttp || sourceUri.Scheme == Uri.UriSchemeHttps)) {
             __builder.OpenElement(512, "a");
             __builder.AddAttribute(513, "href", _selected.SourceUrl);
             __builder.AddAttribute(514, "target", "_blank");

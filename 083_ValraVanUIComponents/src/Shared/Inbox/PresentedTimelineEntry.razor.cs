@@ -129,7 +129,9 @@ namespace ValraVan.UI.Components.Shared.Inbox
                 __builder.CloseElement();
                 __builder.CloseElement();
             }
-            if (!string.IsNullOrEmpty(Item.SourceUrl))
+            if (!string.IsNullOrEmpty(Item.SourceUrl)
+                && Uri.TryCreate(Item.SourceUrl, UriKind.Absolute, out var sourceUri)
+                && (sourceUri.Scheme == Uri.UriSchemeHttp || sourceUri.Scheme == Uri.UriSchemeHttps))
             {
                 __builder.OpenElement(36, "a");
                 __builder.AddAttribute(37, "href", Item.SourceUrl);
