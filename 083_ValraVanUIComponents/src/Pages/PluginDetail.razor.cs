@@ -271,9 +271,16 @@ public class PluginDetail : ComponentBase
     {
         _operationExpiration.TryGetValue(operationString, out var currentExpiration);
         var req = new ValraVan.UI.Abstractions.Models.UiSetOperationConsentRequest(Key, operationString, level, currentExpiration);
-        var error = await PluginDetailService.SetOperationConsentAsync(req);
-        if (error != null) { _saveError = error; }
-        else { _operationConsent[operationString] = level; }
+        try
+        {
+            var error = await PluginDetailService.SetOperationConsentAsync(req);
+            if (error != null) { _saveError = error; }
+            else { _operationConsent[operationString] = level; }
+        }
+        catch (Exception ex)
+        {
+            _saveError = $"Failed to save: {ex.Message}";
+        }
         StateHasChanged();
     }
 
@@ -284,8 +291,15 @@ public class PluginDetail : ComponentBase
         _operationExpiration[operationString] = expiration;
         var level = GetOperationConsentLevel(operationString);
         var req = new ValraVan.UI.Abstractions.Models.UiSetOperationConsentRequest(Key, operationString, level, expiration);
-        var error = await PluginDetailService.SetOperationConsentAsync(req);
-        if (error != null) { _saveError = error; }
+        try
+        {
+            var error = await PluginDetailService.SetOperationConsentAsync(req);
+            if (error != null) { _saveError = error; }
+        }
+        catch (Exception ex)
+        {
+            _saveError = $"Failed to save: {ex.Message}";
+        }
         StateHasChanged();
     }
 
