@@ -535,8 +535,8 @@ public class Sagas : ComponentBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// Clears no earlier _error, so a load failure message stays visible even after a later
-    /// successful reload.
+    /// Clears any earlier _error once a reload succeeds, so an old failure message does not
+    /// keep hiding the saga list.
     /// </summary>
     private async Task LoadSagas()
     {
@@ -544,6 +544,7 @@ public class Sagas : ComponentBase, IAsyncDisposable
         try
         {
             _sagas = await SagaService.ListAsync(CancellationToken.None);
+            _error = null;
         }
         catch (Exception ex)
         {
