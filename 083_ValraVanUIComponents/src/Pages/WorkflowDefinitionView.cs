@@ -293,6 +293,12 @@ public class WorkflowDefinitionView : ComponentBase, IAsyncDisposable
             // is attempted against a container that is not in the tree.
             _diagramDirty = _detail is not null;
         }
+        catch (Exception ex)
+        {
+            _detail = null;
+            _diagramDirty = false;
+            _error = ex.Message;
+        }
         finally { _busy = false; }
     }
 
