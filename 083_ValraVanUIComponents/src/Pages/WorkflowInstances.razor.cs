@@ -60,6 +60,7 @@ public class WorkflowInstances : ComponentBase
     /// empty state before OnInitializedAsync completes.
     /// </summary>
     private bool _loading = true;
+    private int _loadVersion;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -266,8 +267,11 @@ public class WorkflowInstances : ComponentBase
     /// </summary>
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
-        _page = await CaseService.ListAsync(_definitionKey, _status, _node, PageSize, _offset);
+        var page = await CaseService.ListAsync(_definitionKey, _status, _node, PageSize, _offset);
+        if (version != _loadVersion) return;
+        _page = page;
         _loading = false;
     }
 
