@@ -206,7 +206,14 @@ public class DetailRenderer : ComponentBase, IDisposable
         _needsConsent = false;
         if (_consentGate is null || string.IsNullOrWhiteSpace(Model.DataSource)) return;
 
-        var result = await _consentGate.ExecuteWithConsentAsync(Model.DataSource, null);
+        var parameters = new Dictionary<string, string>();
+        if (!string.IsNullOrEmpty(Model.DataSourceParam) && Context.Has(Model.DataSourceParam))
+        {
+            var id = Context.Get<System.Text.Json.JsonElement>(Model.DataSourceParam);
+            if (id.ValueKind != System.Text.Json.JsonValueKind.Undefined)
+                parameters["id"] = id.ToString();
+        }
+        var result = await _consentGate.ExecuteWithConsentAsync(Model.DataSource, parameters);
         if (result is { Success: true, Data: not null })
         {
             var root = result.Data.RootElement;
