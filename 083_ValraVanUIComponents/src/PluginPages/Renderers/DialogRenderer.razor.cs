@@ -156,6 +156,9 @@ public class DialogRenderer : ComponentBase, IDisposable
                 AddValueBinding(builder, 54, key);
                 if (!string.IsNullOrEmpty(field.OptionsSource) && _dynamicOptions.TryGetValue(key, out var options))
                 {
+                    builder.OpenElement(59, "option");
+                    builder.AddAttribute(60, "value");
+                    builder.CloseElement();
                     foreach (var option in options)
                     {
                         builder.OpenElement(56, "option");
