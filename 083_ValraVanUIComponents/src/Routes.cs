@@ -15,12 +15,19 @@ namespace ValraVan.UI.Components
                 __fragmentBuilder.AddComponentParameter(6, "DefaultLayout", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Type>(typeof(ValraVan.UI.Components.Layout.MainLayout)));
                 __fragmentBuilder.AddAttribute(7, "NotAuthorized", (global::Microsoft.AspNetCore.Components.RenderFragment<global::Microsoft.AspNetCore.Components.Authorization.AuthenticationState>)((context) => (__builder2) =>
                 {
-                    // The current path relative to the base URI, e.g. "inbox?x=1", gives
-                    // "/auth/login?returnUrl=/inbox?x=1".
+                    // A signed-in user who lacks the required role or policy sees a message
+                    // instead of being sent to login.
+                    if (context.User.Identity?.IsAuthenticated == true)
+                    {
+                        __builder2.AddContent(35, "You are not authorized to view this page.");
+                        return;
+                    }
+                    // The current path relative to the base URI, e.g. "inbox?x=1", is passed as
+                    // "/inbox?x=1", escaped, in the returnUrl parameter.
                     string returnUrl = NavigationManager.ToBaseRelativePath(NavigationManager.Uri);
                     // forceLoad makes the browser issue a full request, so the server handles the
-                    // login URL instead of this router. This fragment renders no markup.
-                    NavigationManager.NavigateTo("/auth/login?returnUrl=/" + returnUrl, forceLoad: true);
+                    // login URL instead of this router. This branch renders no markup.
+                    NavigationManager.NavigateTo("/auth/login?returnUrl=" + global::System.Uri.EscapeDataString("/" + returnUrl), forceLoad: true);
                 }
                 ));
                 __fragmentBuilder.CloseComponent();
@@ -33,7 +40,7 @@ namespace ValraVan.UI.Components
                 __fragmentBuilder.CloseComponent();
             }
             ;
-            // Sequence numbers 0 to 34 identify each frame for render diffing. Each must stay
+            // Sequence numbers 0 to 35 identify each frame for render diffing. Each must stay
             // unique and tied to its position in this method.
             __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Routing.Router>(0);
             __builder.AddComponentParameter(1, "AppAssembly", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Reflection.Assembly>(typeof(ValraVan.UI.Components.Routes).Assembly));
