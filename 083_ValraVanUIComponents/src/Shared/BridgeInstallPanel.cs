@@ -80,9 +80,9 @@ public class BridgeInstallPanel : ComponentBase
     string Ps1Url => BootstrapBase + "/api/bridge/bootstrap.ps1";
 
     /// <summary>
-    /// On Linux, `sudo -E` keeps the caller's environment, so variables set in front of curl
-    /// (AGENT, SYSTEMD in the non-interactive variants) still reach bash running as root. macOS
-    /// runs bash as the current user, so plain `bash` already inherits them.
+    /// On Linux, `sudo -E` keeps the caller's environment for bash running as root. The
+    /// non-interactive variants set AGENT and SYSTEMD on the bash side of the pipe, because
+    /// variables set in front of curl reach only curl. macOS runs bash as the current user.
     /// </summary>
     string BootstrapCommand => _os switch
     {
@@ -123,13 +123,13 @@ public class BridgeInstallPanel : ComponentBase
         },
         "macos" => new[]
         {
-            $"AGENT=claude-code curl -sSL {ShUrl} | bash",
-            $"AGENT=copilot-cli curl -sSL {ShUrl} | bash",
+            $"curl -sSL {ShUrl} | AGENT=claude-code bash",
+            $"curl -sSL {ShUrl} | AGENT=copilot-cli bash",
         },
         _ => new[]
         {
-            $"AGENT=claude-code SYSTEMD=yes curl -sSL {ShUrl} | sudo -E bash",
-            $"AGENT=copilot-cli SYSTEMD=yes curl -sSL {ShUrl} | sudo -E bash",
+            $"curl -sSL {ShUrl} | sudo -E env AGENT=claude-code SYSTEMD=yes bash",
+            $"curl -sSL {ShUrl} | sudo -E env AGENT=copilot-cli SYSTEMD=yes bash",
         },
     };
 
