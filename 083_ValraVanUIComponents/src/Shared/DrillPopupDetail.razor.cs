@@ -669,6 +669,8 @@ public class DrillPopupDetail : ComponentBase, IAsyncDisposable
         // Prevent selecting graph tabs if the experience has no graph links
         if ((index == 1 || index == 2) && !HasGraphLinks)
             return;
+        if (index == 2 && _tab != 2)
+            _graphRendered = false;
         _tab = index;
         await OnTabChanged.InvokeAsync(index);
     }
