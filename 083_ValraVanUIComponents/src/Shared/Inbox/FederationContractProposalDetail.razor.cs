@@ -174,10 +174,11 @@ public class FederationContractProposalDetail : ComponentBase
 
         foreach (var p in permits.EnumerateArray())
         {
-            // GetString throws if "kind" or "direction" holds a non-string, non-null value. Such
-            // an entry is not skipped; it ends the render with an exception.
-            string? kind = p.TryGetProperty("kind", out var k) ? k.GetString() : null;
-            string? direction = p.TryGetProperty("direction", out var d) ? d.GetString() : null;
+            if (p.ValueKind != JsonValueKind.Object) continue;
+            // Only string values are read. A non-string "kind" skips the entry, and a non-string
+            // "direction" is treated as missing.
+            string? kind = p.TryGetProperty("kind", out var k) && k.ValueKind == JsonValueKind.String ? k.GetString() : null;
+            string? direction = p.TryGetProperty("direction", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString() : null;
             if (kind is null) continue;
             outList.Add(direction is null ? kind : $"{kind} ({direction})");
         }
