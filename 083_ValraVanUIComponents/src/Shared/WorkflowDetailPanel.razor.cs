@@ -111,6 +111,7 @@ public class WorkflowDetailPanel : ComponentBase
         _cases = string.IsNullOrWhiteSpace(AggregateKey)
             ? Array.Empty<UiWorkflowRow>()
             : await CaseService.ListForAggregateAsync(AggregateKey);
+        await InvokeAsync(StateHasChanged);
     }
 
     // Status as a chip colour + a short "what's it waiting on", both from the same row.
