@@ -16,7 +16,7 @@ public static class ActionSchemaForm
             using var doc = JsonDocument.Parse(inputSchema);
             // A schema without an object-valued "properties" yields no fields, which sends callers
             // to the raw JSON fallback.
-            if (!doc.RootElement.TryGetProperty("properties", out var props) || props.ValueKind != JsonValueKind.Object)
+            if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty("properties", out var props) || props.ValueKind != JsonValueKind.Object)
                 return [];
             var required = new HashSet<string>(StringComparer.Ordinal);
             if (doc.RootElement.TryGetProperty("required", out var req) && req.ValueKind == JsonValueKind.Array)
@@ -25,6 +25,7 @@ public static class ActionSchemaForm
             var fields = new List<ActionFormField>();
             foreach (var p in props.EnumerateObject())
             {
+                if (p.Value.ValueKind != JsonValueKind.Object) return [];
                 // A missing or non-string "type", such as an array of types, is treated as
                 // "string".
                 var type = p.Value.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString()! : "string";
