@@ -346,6 +346,14 @@ public class ConsentGate : ComponentBase, IDisposable
                 return;
             }
 
+            // A denial is a fixed rule outcome: show the block dialog instead
+            if (result.ErrorCode == "CONSENT_DENIED")
+            {
+                _blockMessage = result.Error ?? "This operation has been blocked by a consent rule.";
+                _blockVisible = true;
+                return;
+            }
+
             // Otherwise reopen the consent modal with the error
             _consentError = L.Error(result.ErrorCode, result.Error) is { Length: > 0 } e ? e : "Operation failed.";
             _consentVisible = true;
@@ -457,6 +465,11 @@ public class ConsentGate : ComponentBase, IDisposable
                 if (result.Success)
                 {
                     await FireActionCompletedAsync(result);
+                }
+                else if (result.ErrorCode == "CONSENT_DENIED")
+                {
+                    _blockMessage = result.Error ?? "This operation has been blocked by a consent rule.";
+                    _blockVisible = true;
                 }
                 else
                 {
