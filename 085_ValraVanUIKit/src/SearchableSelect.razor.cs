@@ -134,6 +134,9 @@ public class SearchableSelect<TItem> : ComponentBase
     /// </summary>
     private string? _selectedLabel, _activeValue;
 
+    /// <summary>The value that <c>_selectedLabel</c> belongs to.</summary>
+    private string? _selectedValue;
+
     private ElementReference _searchInput;
 
     // --- Helpers ---
@@ -152,7 +155,7 @@ public class SearchableSelect<TItem> : ComponentBase
                 if (!string.IsNullOrEmpty(found)) return found;
                 // Server mode needs this fallback: after a new query the picked item may be
                 // missing from _serverItems.
-                if (!string.IsNullOrEmpty(_selectedLabel)) return _selectedLabel;
+                if (!string.IsNullOrEmpty(_selectedLabel) && string.Equals(_selectedValue, Value, System.StringComparison.Ordinal)) return _selectedLabel;
                 if (!string.IsNullOrEmpty(ValueLabel)) return ValueLabel;
             }
             // With no usable placeholder the trigger shows "Select…".
@@ -258,11 +261,12 @@ public class SearchableSelect<TItem> : ComponentBase
         switch (e.Key)
         {
             case "ArrowDown":
-            // Space and Enter also fire the button's click, which calls Toggle; the keydown open
-            // runs too.
+                await OpenAsync().ConfigureAwait(true);
+                break;
+            // Space and Enter also fire the button's click, which calls Toggle; that click does the
+            // opening.
             case "Enter":
             case " ":
-                await OpenAsync().ConfigureAwait(true);
                 break;
         }
     }
@@ -299,6 +303,7 @@ public class SearchableSelect<TItem> : ComponentBase
             // Stored before the callback, so the trigger shows the label even if the parent
             // re-renders with a new result set.
             _selectedLabel = SafeLabel(item); // outlives the result set the pick came from
+            _selectedValue = v;
             await ValueChanged.InvokeAsync(v);
         }
         Close();
