@@ -543,8 +543,8 @@ public class StructuredEditorRenderer : ComponentBase
         }
 
         _touched = true;
-        // The binding uses lowercase "true"/"false" because the checkbox render compares against
-        // exactly "true".
+        // The binding uses lowercase "true"/"false". The checkbox render compares against "true"
+        // ignoring case, so seeded "True" also reads as checked.
         _stringBindings[code] = value ? "true" : "false";
         var element = JsonDocument.Parse(value ? "true" : "false").RootElement.Clone();
         _model.Set(code, element);
@@ -1114,7 +1114,7 @@ public class StructuredEditorRenderer : ComponentBase
                 return;
 
             case "bool":
-                var isChecked = _stringBindings.GetValueOrDefault(code, "false") == "true";
+                var isChecked = string.Equals(_stringBindings.GetValueOrDefault(code, "false"), "true", StringComparison.OrdinalIgnoreCase);
                 builder.OpenElement(0, "input");
                 builder.AddAttribute(1, "type", "checkbox");
                 builder.AddAttribute(2, "checked", isChecked);
