@@ -217,7 +217,7 @@ namespace ValraVan.Workflow.Application
 
                 return new EffectOutcome(true, false, null, null, pluginOpPayload);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) { await ReleaseAsync(idempotencyKey, CancellationToken.None).ConfigureAwait(false); throw; }
             catch (Exception ex)
             {
                 // even an unexpected throw must release the claimed marker (adversarial-review fix) -
