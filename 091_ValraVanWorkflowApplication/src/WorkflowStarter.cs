@@ -95,10 +95,10 @@ public sealed class WorkflowStarter : IWorkflowStarter
         if (request.InitialAdvance is null || _engine is null)
             return new WorkflowStartResult(workflowId, published.Version, false, null);
 
-        // "__initial__" resolves to the single transition leaving the definition's own initial
-        // node, not an overridden InitialNode; Single throws when there are zero or several.
+        // "__initial__" resolves to the single transition leaving the case's start node,
+        // including an overridden InitialNode; Single throws when there are zero or several.
         var transitionId = string.Equals(request.InitialAdvance.TransitionId, "__initial__", StringComparison.Ordinal)
-            ? def.Transitions.Single(t => string.Equals(t.FromNodeId, def.InitialNodeId, StringComparison.Ordinal)).Id
+            ? def.Transitions.Single(t => string.Equals(t.FromNodeId, initialNode, StringComparison.Ordinal)).Id
             : request.InitialAdvance.TransitionId;
 
         var advance = await _engine.AdvanceAsync(
