@@ -1,3 +1,4 @@
+using Dispatch.IO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -42,6 +43,33 @@ public class PostgresMigrationsTests
             Assert.Equal(db.Database.GetMigrations(), await db.Database.GetAppliedMigrationsAsync());
             var numbers = await scope.ServiceProvider.GetRequiredService<IEventSequenceAllocator>().AllocateAsync(3);
             Assert.Equal([1L, 2L, 3L], numbers);
+        }
+        finally
+        {
+            await db.Database.EnsureDeletedAsync();
+        }
+    }
+
+    [Fact]
+    public async Task A_start_on_a_schema_without_the_outbox_table_creates_it()
+    {
+        var services = new ServiceCollection().AddLogging();
+        new StorageBuilder(services, new ConfigurationBuilder().Build()).UsePostgres(ConnectionString);
+        await using var provider = services.BuildServiceProvider();
+        await using var scope = provider.CreateAsyncScope();
+        var db = scope.ServiceProvider.GetRequiredService<ValraVanDbContext>();
+        await db.Database.EnsureDeletedAsync();
+        try
+        {
+            await db.GetService<IRelationalDatabaseCreator>().CreateAsync();
+            var initialization = provider.GetServices<IHostedService>().OfType<StorageInitializationService>().Single();
+            await initialization.StartAsync(default);
+            // A database from before the outbox: Events is there, OutboxEntries is not.
+            await db.Database.ExecuteSqlRawAsync("DROP TABLE \"OutboxEntries\"");
+
+            await initialization.StartAsync(default);
+
+            Assert.Equal(0, await db.Set<OutboxEntry>().CountAsync());
         }
         finally
         {
