@@ -44,6 +44,23 @@ public class HttpResiliencePolicyTests
         Assert.Equal(3, calls);
     }
 
+    [Fact]
+    public async Task An_attempt_that_times_out_is_retried()
+    {
+        var policy = new HttpResiliencePolicy(HttpResilienceOptions.Create(2, 1, 1, 1, 0.5, 100, 30),
+            "test", NullLogger.Instance, _ => ValueTask.FromResult<TimeSpan?>(TimeSpan.Zero));
+        var calls = 0;
+
+        var response = await policy.ExecuteAsync(async ct =>
+        {
+            if (++calls == 1)
+                await Task.Delay(Timeout.Infinite, ct);
+            return new HttpResponseMessage(HttpStatusCode.OK);
+        });
+
+        Assert.Equal((HttpStatusCode.OK, 2), (response.StatusCode, calls));
+    }
+
     [Theory]
     [InlineData(500, true)]
     [InlineData(404, false)]
