@@ -41,6 +41,19 @@ public sealed class FileSystemBlobStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task A_bucket_emptied_of_nested_objects_can_be_deleted()
+    {
+        var store = Store();
+        await store.CreateBucketAsync("docs");
+        await store.PutObjectAsync("docs", "a/b/c.txt", new MemoryStream("x"u8.ToArray()), 1);
+        await store.DeleteObjectAsync("docs", "a/b/c.txt");
+
+        await store.DeleteBucketAsync("docs");
+
+        Assert.False(await store.BucketExistsAsync("docs"));
+    }
+
+    [Fact]
     public async Task Presigned_url_verifies_for_its_own_verb_object_and_lifetime_only()
     {
         var store = Store();
