@@ -100,6 +100,26 @@ public sealed class EfCoreSagaStoresTests : IDisposable
     }
 
     [Fact]
+    public async Task A_due_timeout_whose_type_no_longer_resolves_does_not_cost_the_earlier_ones()
+    {
+        var store = _sp.GetRequiredService<ISagaTimeoutStore>();
+        var now = DateTimeOffset.UtcNow;
+        foreach (var (id, secondsAgo) in new[] { ("due", 2), ("renamed", 1) })
+            await store.ScheduleAsync(new SagaTimeout
+            {
+                SagaName = "s", CorrelationId = id, DueAt = now.AddSeconds(-secondsAgo), MessageType = typeof(Reminder), Message = new Reminder(id),
+            }, default);
+        using (var scope = _sp.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<SagaDb>().Set<SagaTimeoutEntity>()
+                .Where(t => t.CorrelationId == "renamed")
+                .ExecuteUpdateAsync(s => s.SetProperty(t => t.MessageType, "Gone.Reminder, Gone"));
+        }
+
+        Assert.Equal("due", Assert.Single(await store.ClaimDueAsync(now, 10, default)).CorrelationId);
+    }
+
+    [Fact]
     public async Task Tombstone_store_remembers_completed_instances_until_expiry()
     {
         var store = _sp.GetRequiredService<ISagaTombstoneStore>();
