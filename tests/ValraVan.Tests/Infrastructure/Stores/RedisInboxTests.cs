@@ -53,4 +53,14 @@ public class RedisInboxTests
         Assert.Equal(InboxStatus.Failed, (await Stored(prefix, "m")).Status);
     }
 
+    [Fact]
+    public async Task Failed_messages_at_the_front_of_the_pending_set_do_not_hide_live_ones()
+    {
+        var inbox = Resolve(); // integer ids keep the pending set sorted, so "1" is read first
+        await inbox.AddAsync(new InboxMessage { Id = "1", MaxRetries = 1 });
+        await inbox.MarkAsFailedAsync("1", "boom"); // Failed, yet still in the pending set
+        await inbox.AddAsync(new InboxMessage { Id = "2" });
+
+        Assert.Equal(["2"], (await inbox.GetPendingAsync(limit: 1)).Select(m => m.Id));
+    }
 }
