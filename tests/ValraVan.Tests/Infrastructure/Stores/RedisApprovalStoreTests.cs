@@ -31,6 +31,18 @@ public class RedisApprovalStoreTests
         Assert.Empty(await store.GetActiveForUserAsync(user, "t1"));
     }
 
+    [Fact]
+    public async Task Saving_a_request_near_its_expiry_keeps_the_users_index_for_the_longer_lived_ones()
+    {
+        var store = new RedisApprovalStore(RedisTestDb.Redis);
+        var user = RedisTestDb.NewId("user");
+        await store.SaveAsync(Request(user, "t1", TimeSpan.FromMinutes(30)));
+        await store.SaveAsync(Request(user, "t1", TimeSpan.FromSeconds(20)));
+
+        var ttl = await RedisTestDb.Redis.GetDatabase().KeyTimeToLiveAsync("approval:user:t1:" + user);
+        Assert.InRange(ttl!.Value.TotalMinutes, 59.5, 60);
+    }
+
     [Theory]
     [InlineData(30, 60)] // kept for twice the remaining lifetime
     [InlineData(-5, 1)]  // already expired: one-minute floor
