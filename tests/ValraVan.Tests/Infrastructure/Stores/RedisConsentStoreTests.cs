@@ -24,6 +24,7 @@ public class RedisConsentStoreTests
         Assert.Contains(rules, r => r is { Capability: "read", Source: ConsentRuleSource.Tenant });
         Assert.Single(await store.GetRulesAsync(plugin, RedisTestDb.NewId("u"), tenant)); // other user: tenant rule only
         Assert.Empty(await store.GetRulesAsync(plugin, user, RedisTestDb.NewId("t")));
+        Assert.Single(await store.GetRulesAsync(null, user, tenant)); // no plugin: the wildcard rules alone
 
         Assert.Equal(1, await store.RemoveRuleAsync(plugin, "send", null, user, tenant));
         Assert.Single(await store.GetRulesAsync(plugin, user, tenant));
