@@ -15,9 +15,9 @@ namespace ValraVan.Tests.MCP.Server;
 public sealed class OAuthRegistrationEndpointTests
 {
     private static async Task<(HttpResponseMessage Response, JsonElement Body, FakeClientManager Manager)> RegisterAsync(
-        string? defaultTenant, bool managerFails = false)
+        string? defaultTenant, bool managerFails = false, bool registered = false)
     {
-        var manager = new FakeClientManager(managerFails);
+        var manager = new FakeClientManager(managerFails, registered);
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseTestServer();
         if (defaultTenant is not null) builder.Configuration["MultiTenancy:DefaultTenantId"] = defaultTenant;
@@ -57,7 +57,18 @@ public sealed class OAuthRegistrationEndpointTests
         Assert.Equal(error, body.GetProperty("error").GetString());
     }
 
-    private sealed class FakeClientManager(bool fails) : IOAuthClientManager
+    [Fact]
+    public async Task Refuses_an_anonymous_caller_the_credentials_of_an_already_registered_client()
+    {
+        var (response, body, manager) = await RegisterAsync("acme", registered: true);
+
+        Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
+        Assert.Equal("client_already_registered", body.GetProperty("error").GetString());
+        Assert.False(body.TryGetProperty("client_secret", out _));
+        Assert.Null(manager.Tenant);
+    }
+
+    private sealed class FakeClientManager(bool fails, bool registered) : IOAuthClientManager
     {
         public string? Tenant { get; private set; }
         public string[]? RedirectUris { get; private set; }
@@ -69,7 +80,8 @@ public sealed class OAuthRegistrationEndpointTests
             return Task.FromResult(new OAuthClient { ClientId = "client-" + tenantId, ClientSecret = "s", RedirectUris = redirectUris });
         }
 
-        public Task<OAuthClient?> GetClientAsync(string tenantId, CancellationToken cancellationToken = default) => Task.FromResult<OAuthClient?>(null);
+        public Task<OAuthClient?> GetClientAsync(string tenantId, CancellationToken cancellationToken = default) =>
+            Task.FromResult(registered ? new OAuthClient { ClientId = "client-" + tenantId, ClientSecret = "s" } : null);
         public Task RevokeClientAsync(string tenantId, CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 }
