@@ -73,6 +73,22 @@ public sealed class McpMiddlewareTests
     }
 
     [Fact]
+    public async Task Audit_runs_a_failing_non_tool_call_once_and_lets_its_error_through()
+    {
+        var context = Post("""{"jsonrpc":"2.0","id":1,"method":"tools/list"}""", signedIn: true);
+        var runs = 0;
+        var middleware = new McpAuditMiddleware(
+            _ => { runs++; throw new InvalidOperationException("handler failed"); },
+            ValraVan.Tests.Api.Services.Fake<ValraVan.Application.Audit.IAuditLogger>.Create().Object,
+            NullLogger<McpAuditMiddleware>.Instance);
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => middleware.InvokeAsync(context));
+
+        Assert.Equal("handler failed", ex.Message);
+        Assert.Equal(1, runs);
+    }
+
+    [Fact]
     public async Task Rate_limit_refuses_the_request_over_the_ip_limit_in_redis_and_skips_health()
     {
         using var limiter = new RedisRateLimiter(new RedisRateLimitOptions { ConnectionString = "127.0.0.1:6379", KeyPrefix = "test-" + Guid.NewGuid().ToString("N") });
