@@ -62,6 +62,16 @@ public class RememberForgetCommandTests
     }
 
     [Fact]
+    public async Task Two_memories_with_the_same_opening_words_get_a_focus_each()
+    {
+        var first = await Remember().HandleAsync(new RememberRequest("migrate", "Deploy checklist for the billing service: run migrations first") { UserId = "u1" });
+        var second = await Remember().HandleAsync(new RememberRequest("drain", "Deploy checklist for the billing service: drain the queue first") { UserId = "u1" });
+
+        Assert.NotEqual(first.Value!.Focus, second.Value!.Focus);
+        Assert.Equal(2, _vectors.Points.Count);
+    }
+
+    [Fact]
     public async Task An_anonymous_remember_writes_nothing_and_a_blank_forget_is_refused()
     {
         var refused = await Remember(signedIn: false).HandleAsync(new RememberRequest("k", "content"));
