@@ -13,9 +13,10 @@ public class GitHubPluginTests
     private GitHubPlugin Plugin() => new(new FakeHttpClientFactory(_http),
         Options.Create(new GitHubPluginOptions { ApiBaseUrl = "http://127.0.0.1:9", DefaultOwner = "acme" }));
 
-    private static PluginRequest Request(string parameters, string? credentials = """{"personalAccessToken":"ghp_secret"}""") => new()
+    private static PluginRequest Request(string parameters, string? credentials = """{"personalAccessToken":"ghp_secret"}""",
+        PluginOperation operation = PluginOperation.Create) => new()
     {
-        Operation = PluginOperation.Create,
+        Operation = operation,
         Parameters = JsonDocument.Parse(parameters),
         ResolvedCredentials = credentials is null ? null : JsonDocument.Parse(credentials),
         Context = new ScopeContext { UserId = "u1", TenantId = "t1" },
@@ -36,6 +37,21 @@ public class GitHubPluginTests
         Assert.Equal("Bearer ghp_secret", request.Headers.Authorization!.ToString());
         Assert.Equal("2022-11-28", request.Headers.GetValues("X-GitHub-Api-Version").Single());
         Assert.Equal("""{"title":"Crash","body":"","labels":["bug"]}""", body);
+    }
+
+    [Fact]
+    public async Task Update_without_an_action_patches_the_numbered_issue()
+    {
+        _http.Reply(HttpStatusCode.OK, """{"number":7,"state":"closed"}""");
+
+        var result = await Plugin().ExecuteAsync(Request("""{"resource":"issue","repo":"web","number":7,"body":{"state":"closed"}}""",
+            operation: PluginOperation.Update));
+
+        Assert.True(result.Success, result.Error);
+        var (request, body) = Assert.Single(_http.Requests);
+        Assert.Equal(HttpMethod.Patch, request.Method);
+        Assert.Equal("/repos/acme/web/issues/7", request.RequestUri!.AbsolutePath);
+        Assert.Equal("""{"state":"closed"}""", body);
     }
 
     [Fact]
