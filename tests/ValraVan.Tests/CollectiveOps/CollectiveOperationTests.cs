@@ -53,6 +53,21 @@ public class CollectiveOperationTests
         Assert.Contains(op.GetUncommittedEvents(), e => e is MembersRegressed);
     }
 
+    [Fact]
+    public void A_closed_operation_stays_closed_when_late_results_reach_the_goal()
+    {
+        var op = Launch(1.0, null, "a", "b");
+        op.Close("done");
+
+        op.RecordOutcomes([Out("a", MemberActionOutcomeKind.Applied), Out("b", MemberActionOutcomeKind.NoOp)]);
+        Assert.Equal(CollectiveOpStatus.Closed, op.Status);
+
+        op.RecordOutcomesWithPredicate([], [new MemberPredicateResult("a", false)]);
+        op.ReevaluatePredicates([new MemberPredicateResult("a", true)]);
+        Assert.Equal(CollectiveOpStatus.Closed, op.Status);
+        Assert.DoesNotContain(op.GetUncommittedEvents(), e => e is GoalReached);
+    }
+
     [Theory]
     [InlineData(MemberActionOutcomeKind.Applied, PredicateState.Unknown, true, false)]
     [InlineData(MemberActionOutcomeKind.NoOp, PredicateState.Unknown, true, false)]
