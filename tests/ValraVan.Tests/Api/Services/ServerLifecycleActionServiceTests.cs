@@ -55,4 +55,21 @@ public sealed class ServerLifecycleActionServiceTests
         await Assert.ThrowsAsync<ArgumentException>(() => service.LaunchBatchAsync("ticket", "close", policy: "all-or-nothing"));
         Assert.Empty(launched);
     }
+
+    [Fact]
+    public async Task A_batch_approval_reports_the_approved_members_and_the_open_ones()
+    {
+        var (approve, _) = Fake<ICollectiveOpApprovePort>.Create((_, _) =>
+            new CollectiveOpApproveResult(true, null, [new SkippedMember("c", "ineligible")]));
+        var (status, _) = Fake<ICollectiveOpStatusPort>.Create((_, _) => new Result<CollectiveOpSummary>(true,
+            new CollectiveOpSummary("op-1", "t1", CollectiveOpStatus.Active, 10, 4, 1, 2, 0.4), null));
+        var service = new ServerLifecycleActionService(Fake<ILifecycleEnginePort>.Create().Object,
+            Fake<ILifecycleSchemeStore>.Create().Object, Fake<ICollectiveOpLaunchPort>.Create().Object,
+            approve, status, Fake<ICollectiveOpRepository>.Create().Object, new TestIdentity("u1", "t1"));
+
+        var result = await service.ApproveBatchAsync("op-1", ["a", "b", "c"]);
+
+        Assert.Equal((3, 2, 4, 2), (result.TotalPending, result.Approved, result.Achieved, result.Failed));
+        Assert.Equal("c", Assert.Single(result.Drifted).MemberId);
+    }
 }
