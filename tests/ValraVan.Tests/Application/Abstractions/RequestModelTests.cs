@@ -25,4 +25,11 @@ public class RequestModelTests
     [InlineData(null, "a#b*c d", "inbox.unknown.a_b_c_d")]
     public void Inbox_routing_key_has_sanitized_segments(string? source, string contentType, string expected)
         => Assert.Equal(expected, InboxRoutingKeys.Build(new InboxItemEmitted { Source = source!, ContentType = contentType }));
+
+    [Fact]
+    public void Focus_key_with_a_trailing_line_feed_is_refused()
+    {
+        Assert.True(FocusKeyValidator.IsValid("team:alpha-1"));
+        Assert.False(FocusKeyValidator.IsValid("team:alpha-1\n"));
+    }
 }
