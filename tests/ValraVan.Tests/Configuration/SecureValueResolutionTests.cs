@@ -58,6 +58,16 @@ public sealed class SecureValueResolutionTests : IDisposable
         Assert.Equal("Host=db;Database=x", await database.BuildConnectionStringAsync(secrets));
     }
 
+    [Fact]
+    public async Task Database_connection_string_given_as_a_reference_is_read_through_the_secret_provider()
+    {
+        var secrets = NewProvider();
+        await secrets.SetSecretAsync("secrets/database/connection", "Host=db;Database=x");
+        var database = new DatabaseConfiguration { ConnectionString = new SecureValue<string>("vault:secrets/database/connection") };
+
+        Assert.Equal("Host=db;Database=x", await database.BuildConnectionStringAsync(secrets));
+    }
+
     [Theory]
     [InlineData(false, null, "localhost:6379,database=0,connectTimeout=5000")]
     [InlineData(true, null, "localhost:6379,database=0,connectTimeout=5000,ssl=true")]
