@@ -60,6 +60,21 @@ public sealed class VaultStoresTests
         Assert.Equal(Start(), Start());
     }
 
+    private sealed record Credentials(string User, int Port, bool Tls);
+
+    [Fact]
+    public async Task A_secret_with_number_and_boolean_fields_reads_back_from_Vault()
+    {
+        var (standIns, url) = await StandInServer.StartAsync();
+        await using var _ = standIns;
+        var options = new VaultOptions { Address = url, Token = "root", RequireHttps = false };
+        var vault = new VaultSharpSecretProvider(VaultClientFactory.Create(options), Options.Create(options), NullLogger<VaultSharpSecretProvider>.Instance);
+
+        await vault.SetSecretAsync("db/main", new Credentials("app", 5432, true));
+
+        Assert.Equal(new Credentials("app", 5432, true), await vault.GetSecretAsync<Credentials>("db/main"));
+    }
+
     [Fact]
     public async Task Plugin_settings_share_one_bag_per_scope_and_an_emptied_bag_is_removed()
     {
