@@ -3,10 +3,13 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using Npgsql;
 using ValraVan.Application.Abstractions.MultiTenant;
 using ValraVan.Infrastructure.MultiTenant;
 using ValraVan.Secrets.Local;
+using ValraVan.Storage.Abstractions;
 using ValraVan.Storage.EfCore;
+using ValraVan.Storage.EfCore.Postgres;
 
 namespace ValraVan.Tests.Infrastructure.MultiTenant;
 
@@ -53,5 +56,49 @@ public sealed class WorkspaceTenantMigrationTests : IDisposable
         aliases.CommandText = "select tenant_id from tenant_aliases where alias = $alias";
         aliases.Parameters.AddWithValue("$alias", "local");
         Assert.Equal("acme", await aliases.ExecuteScalarAsync());
+    }
+
+    [Fact]
+    public async Task On_PostgreSQL_a_stranded_row_clashing_with_one_under_the_workspace_tenant_stays_and_the_others_move()
+    {
+        var connectionString = new NpgsqlConnectionStringBuilder(
+            Environment.GetEnvironmentVariable("VALRAVAN_TEST_POSTGRES")
+            ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=valravan_test_storage")
+        {
+            Database = $"valravan_test_twm_{Guid.NewGuid():N}",
+        }.ConnectionString;
+        var services = new ServiceCollection().AddLogging();
+        new StorageBuilder(services, new ConfigurationBuilder().Build()).UsePostgres(connectionString);
+        await using var provider = services.BuildServiceProvider();
+        await using var scope = provider.CreateAsyncScope();
+        var db = scope.ServiceProvider.GetRequiredService<ValraVanDbContext>();
+        await db.Database.EnsureCreatedAsync();
+        try
+        {
+            await db.Database.ExecuteSqlRawAsync("""
+                create table dispatch_holders ("CaseId" text primary key, tenant_id text unique, tenant_name text);
+                insert into dispatch_holders values ('c1', 'local', 'x'), ('c2', 'acme', 'y');
+                create table plugin_notes ("Id" text primary key, tenant_id text, tenant_name text);
+                insert into plugin_notes values ('1', 'local', 'x');
+                """);
+
+            var secrets = new LocalSecretProvider(new LocalSecretStore(
+                new LocalSecretOptions { FilePath = _secrets },
+                new AesGcmSecretProtector(new byte[32])));
+            await new WorkspaceTenantMigration(provider.GetRequiredService<IServiceScopeFactory>(), new Workspace(),
+                secrets, new ConfigurationBuilder().Build(), NullLogger<WorkspaceTenantMigration>.Instance)
+                .StartAsync(CancellationToken.None);
+
+            await using var connection = new NpgsqlConnection(connectionString);
+            await connection.OpenAsync();
+            await using var read = new NpgsqlCommand(
+                """select (select string_agg("CaseId" || '=' || tenant_id, ',' order by "CaseId") from dispatch_holders) || ';' || (select string_agg("Id" || '=' || tenant_id, ',') from plugin_notes)""",
+                connection);
+            Assert.Equal("c1=local,c2=acme;1=acme", await read.ExecuteScalarAsync());
+        }
+        finally
+        {
+            await db.Database.EnsureDeletedAsync();
+        }
     }
 }
