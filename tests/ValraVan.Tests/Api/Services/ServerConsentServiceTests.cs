@@ -35,6 +35,21 @@ public sealed class ServerConsentServiceTests : IDisposable
         Assert.Empty(await service.ListAllAsync());
     }
 
+    [Fact]
+    public async Task Rules_for_two_operations_of_one_plugin_are_both_kept()
+    {
+        using var store = new FileConsentStore(_file);
+        IUiConsentService service = new ServerConsentService(store, Fake<IPluginRegistry>.Create().Object,
+            Fake<IPluginManifestOps>.Create().Object, new TestIdentity("u1", "t1"), new Anonymous(),
+            Fake<IAuditLogger>.Create().Object);
+
+        await service.AddRuleAsync(new UiAddConsentRuleRequest("shop", "sync-orders", UiConsentLevel.AllowOtp, null));
+        await service.AddRuleAsync(new UiAddConsentRuleRequest("shop", "refund", UiConsentLevel.Block, null));
+
+        Assert.Equal([("refund", UiConsentLevel.Block), ("sync-orders", UiConsentLevel.AllowOtp)],
+            (await service.ListAllAsync()).Select(r => (r.OperationDisplay, r.Level)).OrderBy(r => r.OperationDisplay));
+    }
+
     public void Dispose() => File.Delete(_file);
 
     private sealed class Anonymous : AuthenticationStateProvider
