@@ -115,6 +115,32 @@ public sealed class SqlExplorerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Describe_lists_a_foreign_key_that_references_a_table_in_another_schema()
+    {
+        var other = _schema + "_ref";
+        await using var conn = new NpgsqlConnection(ConnectionString);
+        await conn.OpenAsync();
+        await using (var create = new NpgsqlCommand($"""
+            CREATE SCHEMA {other};
+            CREATE TABLE {other}.makers (id int PRIMARY KEY);
+            CREATE TABLE {_schema}.parts (id int, maker_id int REFERENCES {other}.makers(id));
+            """, conn))
+            await create.ExecuteNonQueryAsync();
+        try
+        {
+            var described = await Run("describe", new { connection = "main", schema = _schema, table = "parts" });
+            var fk = Assert.Single(described.Item!.RootElement.GetProperty("relationships").EnumerateArray());
+            Assert.Equal((other, "makers", "id"), (fk.GetProperty("foreign_table_schema").GetString(),
+                fk.GetProperty("foreign_table_name").GetString(), fk.GetProperty("foreign_column_name").GetString()));
+        }
+        finally
+        {
+            await using var drop = new NpgsqlCommand($"DROP SCHEMA {other} CASCADE", conn);
+            await drop.ExecuteNonQueryAsync();
+        }
+    }
+
+    [Fact]
     public async Task Connections_open_only_under_defined_names_and_disconnect_ends_queries()
     {
         var undefined = await Assert.ThrowsAsync<PluginException>(() =>
