@@ -48,6 +48,18 @@ public sealed class PluginDbContextOptionsTests : IDisposable
         }
     }
 
+    private sealed class RankedNotesContext(DbContextOptions<RankedNotesContext> options) : DbContext(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            var note = modelBuilder.Entity<Note>();
+            note.ToTable("Notes");
+            note.Property<uint>("xmin").HasColumnType("xid").ValueGeneratedOnAddOrUpdate().IsConcurrencyToken();
+            // A required column added by a later plugin version, with a model default.
+            note.Property<int>("Rank").HasDefaultValue(5);
+        }
+    }
+
     private NotesContext Open() => new(PluginDbContextOptions.For<NotesContext>(new SqliteStore(_file), "Tests").Options);
 
     [Fact]
@@ -100,5 +112,24 @@ public sealed class PluginDbContextOptionsTests : IDisposable
         db.Notes.Add(new Note { Id = 1, Body = "b", Tag = "t" });
         db.SaveChanges();
         Assert.Equal("t", db.Notes.AsNoTracking().Single().Tag);
+    }
+
+    [Fact]
+    public void An_existing_database_gains_a_required_column_that_has_a_default()
+    {
+        using (var raw = new SqliteConnection($"Data Source={_file}"))
+        {
+            raw.Open();
+            using var cmd = raw.CreateCommand();
+            cmd.CommandText = """
+                CREATE TABLE "Notes" ("Id" INTEGER PRIMARY KEY, "Body" TEXT NOT NULL, "Data" TEXT NOT NULL, "Tag" TEXT, "xmin" INTEGER NOT NULL);
+                INSERT INTO "Notes" VALUES (1, 'b', '{}', NULL, 0);
+                """;
+            cmd.ExecuteNonQuery();
+        }
+
+        using var ranked = new RankedNotesContext(PluginDbContextOptions.For<RankedNotesContext>(new SqliteStore(_file), "Tests").Options);
+        PluginDbContextOptions.EnsureSchema(ranked);
+        Assert.Equal(5, ranked.Set<Note>().Select(n => EF.Property<int>(n, "Rank")).Single());
     }
 }
