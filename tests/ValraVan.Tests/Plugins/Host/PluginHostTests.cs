@@ -123,6 +123,26 @@ public sealed class PluginHostTests : IDisposable
         if (expectedError is null) Assert.Equal(42, result.Item!.RootElement.GetProperty("n").GetInt32());
     }
 
+    [Fact]
+    public async Task Lua_array_filled_out_of_order_comes_back_in_index_order()
+    {
+        var path = Path.Combine(_root, "probe.plugin.lua");
+        await File.WriteAllTextAsync(path, """
+            return { name = "probe", version = "1.0.0", operations = { "execute" },
+              execute = function(op, ctx, params)
+                local steps = {}
+                steps[2] = "second"
+                steps[1] = "first"
+                return { success = true, item = { steps = steps } }
+              end }
+            """);
+        using var plugin = await LuaPlugin.LoadAsync(path, new LuaSandboxOptions { MaxInstructions = 100_000 }, NullLogger.Instance);
+
+        var result = await plugin.ExecuteAsync(new PluginRequest { Operation = PluginOperation.Execute });
+
+        Assert.Equal(["first", "second"], result.Item!.RootElement.GetProperty("steps").EnumerateArray().Select(s => s.GetString()));
+    }
+
     private ServiceProvider BuildHost(bool requireSignature)
     {
         var services = new ServiceCollection().AddLogging();
