@@ -191,42 +191,25 @@ public class ExplorationStatusQueryTool : IFocusStatusQueryHandler
                 // reads and filtering only.
                 sw.Stop();
 
-                var focusKeyD = request.FocusKey;
-                var modeD = focus.Mode;
-                var sceneSetterD = focus.SceneSetterId;
-                var tempLeaderD = focus.TempLeaderId;
-                var taskListD = focus.TaskList;
-                var cursorsD = allCursors;
-                var votesD = votes;
-                var totalEntriesD = auditCount;
-                var auditEventsD = allEntries;
-                var livenessD = heartbeat;
-                var quorumStatusD = focus.QuorumStatus;
-                var windowedSummaryD = focus.HandoffSummary;
-                var statusQueryMsD = sw.ElapsedMilliseconds;
-                var infEventsD = inferenceEventsByAgent;
-                var runsD = inferenceRunsByAgent;
-                // Empty memory and a zero count are sent as null rather than as empty values.
-                var memD = memory.Count > 0 ? memory : null;
-                var memCountD = memoryCount > 0 ? memoryCount : (int?)null;
                 return Result<FocusStatusResponse>.Success(new FocusStatusResponse(
-                    focusKeyD,
-                    modeD,
-                    sceneSetterD,
-                    tempLeaderD,
-                    taskListD,
-                    cursorsD,
-                    votesD,
-                    totalEntriesD,
-                    auditEventsD,
-                    livenessD,
-                    quorumStatusD,
-                    windowedSummaryD,
-                    statusQueryMsD,
-                    infEventsD,
-                    runsD,
-                    memD,
-                    memCountD,
+                    request.FocusKey,
+                    focus.Mode,
+                    focus.SceneSetterId,
+                    focus.TempLeaderId,
+                    focus.TaskList,
+                    allCursors,
+                    votes,
+                    auditCount,
+                    allEntries,
+                    heartbeat,
+                    focus.QuorumStatus,
+                    focus.HandoffSummary,
+                    sw.ElapsedMilliseconds,
+                    inferenceEventsByAgent,
+                    inferenceRunsByAgent,
+                    // Empty memory and a zero count are sent as null rather than as empty values.
+                    memory.Count > 0 ? memory : null,
+                    memoryCount > 0 ? memoryCount : (int?)null,
                     focus.CommittedAt.HasValue ? "committed" : null,
                     focus.ParentSnapshotId,
                     deltaSummary));
@@ -236,41 +219,24 @@ public class ExplorationStatusQueryTool : IFocusStatusQueryHandler
             // unfiltered, and the delta summary is null.
             sw.Stop();
 
-            var focusKey2 = request.FocusKey;
-            var mode2 = focus.Mode;
-            var sceneSetter2 = focus.SceneSetterId;
-            var tempLeader2 = focus.TempLeaderId;
-            var taskList2 = focus.TaskList;
-            var cursors2 = cursorData;
-            var votes2 = votes;
-            var totalEntries2 = auditCount;
-            var auditEvents2 = auditEntries;
-            var liveness2 = heartbeat;
-            var quorumStatus2 = focus.QuorumStatus;
-            var windowedSummary2 = focus.HandoffSummary;
-            var statusQueryMs2 = sw.ElapsedMilliseconds;
-            var infEvents2 = inferenceEventsByAgent;
-            var runs2 = inferenceRunsByAgent;
-            var mem2 = memory.Count > 0 ? memory : null;
-            var memCount2 = memoryCount > 0 ? memoryCount : (int?)null;
             return Result<FocusStatusResponse>.Success(new FocusStatusResponse(
-                focusKey2,
-                mode2,
-                sceneSetter2,
-                tempLeader2,
-                taskList2,
-                cursors2,
-                votes2,
-                totalEntries2,
-                auditEvents2,
-                liveness2,
-                quorumStatus2,
-                windowedSummary2,
-                statusQueryMs2,
-                infEvents2,
-                runs2,
-                mem2,
-                memCount2,
+                request.FocusKey,
+                focus.Mode,
+                focus.SceneSetterId,
+                focus.TempLeaderId,
+                focus.TaskList,
+                cursorData,
+                votes,
+                auditCount,
+                auditEntries,
+                heartbeat,
+                focus.QuorumStatus,
+                focus.HandoffSummary,
+                sw.ElapsedMilliseconds,
+                inferenceEventsByAgent,
+                inferenceRunsByAgent,
+                memory.Count > 0 ? memory : null,
+                memoryCount > 0 ? memoryCount : (int?)null,
                 focus.CommittedAt.HasValue ? "committed" : null,
                 focus.ParentSnapshotId,
                 null));
