@@ -172,13 +172,12 @@ public sealed class PrometheusQueryService : ValraVan.Application.Abstractions.S
         var grafana = await CheckComponentHealthAsync(client, "grafana", _grafanaUrl, "/api/health", ct).ConfigureAwait(false);
         components.Add(grafana);
 
-        var components2 = components;
         // Unconfigured components count toward the total but not as healthy, so they pull the
         // stack to degraded or unhealthy.
-        var healthyCount = components2.Count(c => c.Status == "healthy");
-        var status = DeriveStatus(healthyCount, components2.Count);
+        var healthyCount = components.Count(c => c.Status == "healthy");
+        var status = DeriveStatus(healthyCount, components.Count);
 
-        return new StackHealthSummary(status, System.DateTime.UtcNow, components2);
+        return new StackHealthSummary(status, System.DateTime.UtcNow, components);
     }
 
     private static string DeriveStatus(int healthyCount, int totalCount)

@@ -22,13 +22,12 @@ public class EfCoreExperienceCategoryRepository : IExperienceCategoryRepository
         
         // The entity carries its own id from construction; only the timestamp is stamped here, on
         // the caller's instance.
-        var entityToInsert = entity;
-        entityToInsert.MarkAsUpdated();
+        entity.MarkAsUpdated();
 
-        context.Set<ExperienceCategory>().Add(entityToInsert);
+        context.Set<ExperienceCategory>().Add(entity);
         await context.SaveChangesAsync(cancellationToken);
         
-        return entityToInsert;
+        return entity;
     }
 
     public async Task<ExperienceCategory?> GetByIdAsync(string id, CancellationToken cancellationToken = default)
@@ -49,16 +48,15 @@ public class EfCoreExperienceCategoryRepository : IExperienceCategoryRepository
     {
         await using var context = await _factory.CreateDbContextAsync(cancellationToken);
         
-        var entityToUpdate = entity;
-        entityToUpdate.MarkAsUpdated();
+        entity.MarkAsUpdated();
 
         // In a fresh context, Update marks the entity and its reachable graph as modified, so
         // every column is written. If no row matches, SaveChanges throws instead of returning
         // null.
-        context.Set<ExperienceCategory>().Update(entityToUpdate);
+        context.Set<ExperienceCategory>().Update(entity);
         await context.SaveChangesAsync(cancellationToken);
         
-        return entityToUpdate;
+        return entity;
     }
 
     public async Task<bool> DeleteAsync(string id, CancellationToken cancellationToken = default)
