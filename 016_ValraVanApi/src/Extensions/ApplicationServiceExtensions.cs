@@ -143,7 +143,7 @@ public static class ApplicationServiceExtensions
         builder.Services.AddSingleton<IInboxRuleStore, EfCoreInboxRuleStore>();
         builder.Services.AddSingleton<IInboxEventTypeOverrideStore, EfCoreInboxEventTypeOverrideStore>();
         // Focus attachments — the one durable per-focus extension point plugins
-        // use to keep controls and show things (#148).
+        // use to keep controls and show things.
         builder.Services.AddSingleton<IFocusAttachmentStore, EfCoreFocusAttachmentStore>();
         // Singleton engine: any per-request state it needs has to come through its call arguments,
         // not through constructor injection of scoped services.
@@ -162,32 +162,32 @@ public static class ApplicationServiceExtensions
         // the insert above is the commit point, this publish is the
         // asynchronous apply to the derived view.
         builder.Services.AddHostedService<InboxViewReplicationService>();
-        // Sync-intent handler for inbox collectives (#32 Slice E): a DURABLE
+        // Sync-intent handler for inbox collectives: a DURABLE
         // hook — the committed intent is the apply's checkpoint, re-done on
         // worker start until it lands. Proves the named-intent contract
         // end-to-end (producer → SQLite → host-side apply), handing the
         // remaining domains their blueprint.
         builder.Services.AddScoped<ISyncIntentHandler, InboxOperationSyncHandler>();
-        // Pipeline D: the core's typed inbox read-model — cuts the field
-        // catalogue's dependency on the neighbourhood actions assembly (#25),
+        // The core's typed inbox read-model — cuts the field
+        // catalogue's dependency on the neighbourhood actions assembly,
         // the last production source of that type now routed through here.
         builder.Services.AddSingleton<IInboxFieldCatalog, InboxFieldCatalog>();
         // The Inbox is the main unit of work: it owns its cases and its quick
-        // actions (#137), and declares the channels collectives arrive by.
+        // actions, and declares the channels collectives arrive by.
         builder.Services.AddDispatchModules();
         // The producer is scoped, so hosted services or singletons that publish inbox items must
         // create a scope to resolve it.
         builder.Services.AddScoped<IInboxProducer, PostgresInboxProducer>();
 
         // Migrate pre-taxonomy inbox item metadata to the taxonomy's canonical
-        // `gfal/presenter` tag (#358) — a one-time sweep over commit history.
+        // `gfal/presenter` tag — a one-time sweep over commit history.
         builder.Services.AddHostedService<InboxPresenterMigrationService>();
 
         // Surface GitHub child aggregates (Issues / PRs / CI / Discussions) as normal
-        // Inbox items (#360) — a one-time-per-config-signature idempotent migration.
+        // Inbox items — a one-time-per-config-signature idempotent migration.
         builder.Services.AddHostedService<GitHubChildAggregateMigrationService>();
 
-        // Significance classifier (ADR 0013, Finish fills half 10): the ONE
+        // Significance classifier (ADR 0013): the ONE
         // policy seam deciding which atoms are Meaningful/Critical. Plugin-
         // extensible via IInboxEventSignificanceContributor; configured mappings
         // come from the InboxEventType entity and are loaded at startup.
@@ -196,7 +196,7 @@ public static class ApplicationServiceExtensions
 
         // Aggregate bucketing read side (replaces PeerBuckets — see §28 / 28c).
         builder.Services.AddScoped<IInboxAggregateStore, PostgresInboxAggregateStore>();
-        // Version-rule store + resolver singletons (SEC-1027 S2 Phases 2–3).
+        // Version-rule store + resolver singletons.
         builder.Services.AddSingleton<IVersionRuleStore, PostgresVersionRuleStore>();
         // Both the rule store and the resolver are singletons, so the resolver can hold the store
         // directly without a scope.
@@ -213,7 +213,7 @@ public static class ApplicationServiceExtensions
         builder.Services.AddSingleton<IBumpSignalProvider, LabelDrivenBumpSignalProvider>();        // order 2
         builder.Services.AddSingleton<IBumpSignalProvider, ManualBumpSignalProvider>();             // order 3
 
-        // Versioning policy store — persists ProjectVersioningPolicy rows (ADR 0039, Slice 1A).
+        // Versioning policy store — persists ProjectVersioningPolicy rows (ADR 0039).
         builder.Services.AddSingleton<IVersioningPolicyStore, PostgresVersioningPolicyStore>();
 
         // Config-driven policy loader — reads Versioning:Policies Option A seed config on startup.
@@ -221,7 +221,7 @@ public static class ApplicationServiceExtensions
 
         // Anchor-enforcement guard: the gating layer for the immutable
         // immutable-artefact annotations (ADR 0036 amendment "Immutable anchor").
-        // AOP-03 / ADR 0027 Phase 3: GuardOptions no longer carries the anchor registry
+        // GuardOptions no longer carries the anchor registry
         // (it travels in every IAnchorEscalationRequest). The worker still takes
         // the options for MaxWorkers capacity enforcement at startup.
         builder.Services.Configure<VersionAnchorGuardOptions>(
@@ -231,15 +231,15 @@ public static class ApplicationServiceExtensions
         builder.Services.AddScoped<IVersionAnchorGuard, VersionAnchorGuardService>();
 
         // Version-publish gating — a version intended for release opens a gated
-        // collective and resolves on approval (ADR 0036 / ADR 0040, SEC-1027 S3b).
+        // collective and resolves on approval (ADR 0036 / ADR 0040).
         builder.Services.AddScoped<IVersionPublishService, VersionPublishService>();
 
-        // First-class major-bump Action (ADR 0040, SEC-1027 S3a): gated
+        // First-class major-bump Action (ADR 0040): gated
         // 'version bump to major' through the standard inbox collective path.
         builder.Services.AddScoped<IMajorBumpService, VersionMajorBumpService>();
 
         // Graduation strategies — prerelease→stable transition, explicit user intent
-        // (Slice A + Slice C). 'tag-only' is registered as an alias so repos that
+        // 'tag-only' is registered as an alias so repos that
         // carry that value in ProjectVersioningPolicy.GraduationStrategy resolve
         // correctly without a DB migration. IGraduationStrategy is an open-generic-style
         // DI pattern resolved via IEnumerable<IGraduationStrategy>.
@@ -259,7 +259,7 @@ public static class ApplicationServiceExtensions
             strategyName: "tag-only"));
 
         // Version scheme families — SemVer + CalVer pure-string parser/sorter/formatter
-        // (Slice B). VersionSchemeResolver maps policy strings to IVersionScheme instances.
+        // VersionSchemeResolver maps policy strings to IVersionScheme instances.
         builder.Services.AddSingleton<IVersionScheme, SemVerVersionScheme>();
         // Both schemes reach VersionSchemeResolver as an enumerable; a single IVersionScheme
         // injection would get only CalVer, the last one registered.
@@ -267,7 +267,7 @@ public static class ApplicationServiceExtensions
         // The resolver maps policy strings to the scheme instances registered above.
         builder.Services.AddSingleton<IVersionSchemeResolver, VersionSchemeResolver>();
 
-        // Versioning provider catalogue — per-ecosystem reader/writer/version-stager (SEC-1027 S2).
+        // Versioning provider catalogue — per-ecosystem reader/writer/version-stager.
         builder.Services.AddScoped<IVersionChangelogService, ConventionalCommitsChangelogService>();
         // Two changelog services share one interface. Consumers of the enumerable get both in this
         // order; a single injection resolves the last one.
@@ -291,7 +291,7 @@ public static class ApplicationServiceExtensions
         // The service reads the Versioning:PerProject options bound just above.
         builder.Services.AddScoped<IProjectAttributionService, ProjectAttributionService>();
 
-        // Configured aggregate resolver — the upheaval-proof second level (AOP-01).
+        // Configured aggregate resolver — the upheaval-proof second level.
         // Resolution belongs to the domain; the engine merely consults this
         // configuration. The order is explicit in the one config key that owns it.
         builder.Services.Configure<InboxAggregateResolverOptions>(
@@ -300,7 +300,7 @@ public static class ApplicationServiceExtensions
         // registration order.
         builder.Services.AddScoped<IInboxAggregateResolver, InboxAggregateResolver>();
 
-        // SIG-13: reconciliation sweep - catches PRs that closed before their
+        // Reconciliation sweep - catches PRs that closed before their
         // inbox item existed and marks them RequiresReview. Must run BEFORE
         // IInboxReconciler's cleanup path so no item is orphaned.
         builder.Services.Configure<InboxReconciliationOptions>(
@@ -309,10 +309,10 @@ public static class ApplicationServiceExtensions
         // this registration enforces that order; it depends on the sweeper's own timing settings.
         builder.Services.AddHostedService<InboxReconciliationSweeper>();
 
-        // Escalation notifier + lifecycle orchestration service (RunGf Slice 6 follow-up).
-        // Notifier wired into RunGfEscalationHandler at Slice 5; lifecycle service
-        // wired into Inbox/Focus/Preferences API endpoints in Slice 6 follow-up
-        // commit 2. DbContext-scoped (B5 Session 2 portability) — the concrete
+        // Escalation notifier + lifecycle orchestration service.
+        // Notifier wired into RunGfEscalationHandler; lifecycle service
+        // wired into Inbox/Focus/Preferences API endpoints.
+        // DbContext-scoped — the concrete
         // stays Postgres-typed; the abstraction is scoped so one instance (and one
         // DbContext) serves a whole API request.
         builder.Services.AddSingleton<ValraVan.Application.Abstractions.Inbox.Escalation.IEscalationNotifier, InboxEscalationNotifier>();
@@ -320,7 +320,7 @@ public static class ApplicationServiceExtensions
         // notifier above is a singleton shared across requests.
         builder.Services.AddScoped<IInboxLifecycleService, InboxLifecycleService>();
 
-        // Escalation destination providers (RunGf Slice 6). Currently four
+        // Escalation destination providers. Currently four
         // providers: gf-local (direct work package, room-as-WWW routing),
         // jira (external webhook returning external_id URL in ack),
         // jira-cross-channel (GF collective in jira_escalation channel,
@@ -335,8 +335,8 @@ public static class ApplicationServiceExtensions
         builder.Services.AddScoped<IEscalationDestinationProvider, JiraCrossChannelEscalationProvider>();
         builder.Services.AddScoped<IEscalationDestinationProvider, GitHubCrossChannelEscalationProvider>();
 
-        // Multi-aggregate classification service (RunGf Slice 3). Cross-aggregate
-        // dedup of watcher cards replacing the Slice 0 inline heuristic. Used by
+        // Multi-aggregate classification service. Cross-aggregate
+        // dedup of watcher cards replacing the earlier inline heuristic. Used by
         // HeartbeatAggregator (Watcher group, novelty tier) and
         // InboxOfferStore.ListAsync terminal filter (closed/merged/dismissed
         // visibility). Schema amendments: GitHubIssue.State/ClosedAt;
@@ -344,17 +344,17 @@ public static class ApplicationServiceExtensions
         // hydrated by handler following the canonical RunGfKeyHelper pattern).
         builder.Services.AddScoped<IInboxClassificationService, InboxClassificationService>();
 
-        // CR-01 S3 (ADR 0047): chunked-resumable startup backfill that populates
+        // Chunked-resumable startup backfill (ADR 0047) that populates
         // View.CanonicalTags from Scope.Type/ID for legacy registered metadata
         // items that lack them. Idempotent; converges across restarts.
         builder.Services.AddScoped<InboxCanonicalTagsBackfillService>();
 
-        // 02b7bbf7 Phase 2 — populates the body-projection sibling entities
+        // Populates the body-projection sibling entities
         // (InboxMarkdownBody / InboxMedia / InboxCheckboxItem / InboxAsset).
         // Idempotent driver; runs after CanonicalTags backfill on startup.
         builder.Services.AddHostedService<InboxUnitOfWorkBackfillService>();
 
-        // GM SEC-1027 INI-026 S2a Integration: backdate TriageFiller
+        // Backdate TriageFiller
         // SolutionPresence on OPEN inbox items so their age reflects the
         // merge time of the diff that introduced them (via git log -L).
         builder.Services.AddHostedService<TriageFillerSolutionBackfillService>();
@@ -371,7 +371,7 @@ public static class ApplicationServiceExtensions
         // Hands the inbox events to every registered IInboxEventConsumer (ClickHouse projection…).
         builder.Services.AddHostedService<InboxEventConsumerHost>();
 
-        // Default-focus hygiene agent (#210 Slice 1) — host worker that drops
+        // Default-focus hygiene agent — host worker that drops
         // OpenQuestions and cadence-phased NextMilestone from default focus.
         builder.Services.Configure<DefaultFocusHygieneOptions>(
             builder.Configuration.GetSection("Focus:Hygiene"));
@@ -382,25 +382,25 @@ public static class ApplicationServiceExtensions
         // The agent reads options bound from Focus:Hygiene.
         builder.Services.AddHostedService<DefaultFocusHygieneAgent>();
 
-        // Lifecycle engine — #402, ADR 0003. Scheme-agnostic entity-centric lifecycles.
+        // Lifecycle engine — ADR 0003. Scheme-agnostic entity-centric lifecycles.
         builder.Services.AddLifecycleEngine();
-        // Lifecycle Case Step 7k: composite entity store (code-defined schemes
+        // Composite entity store (code-defined schemes
         // first, DB scheme second). Registered AFTER AddLifecycleEngine so it
         // overrides the code-only default — every consumer (evaluator,
         // orchestrator, the lifecycle read endpoints) resolves durable schemes.
         builder.Services.AddCaseBackedLifecycleEngine();
 
-        // DYN-15 / Slice 0: host-resident predicate core.
-        // Phase 2: PredicateServiceCollectionExtensions.AddPredicateCore() owns rule evaluator + Infrastructure description.
+        // Host-resident predicate core.
+        // PredicateServiceCollectionExtensions.AddPredicateCore() owns rule evaluator + Infrastructure description.
         builder.Services.AddPredicateCore();
 
-        // Dynamic validation Phase 1 (#428) — evaluates BuildFailure.is_blocking rows alongside PolicyRule on CaseResolutionIntent.
+        // Dynamic validation — evaluates BuildFailure.is_blocking rows alongside PolicyRule on CaseResolutionIntent.
         builder.Services.AddSingleton<ValidationRuleEvaluator>();
         // Scoped store; the singleton ValidationRuleEvaluator above must not hold it directly.
         builder.Services.AddScoped<IValidationRuleStore, EfCoreValidationRuleStore>();
         builder.Services.AddScoped<ValidationRuleAuthoringService>();
         // Routes lifecycle-event payloads onto the GitHub cards (inbox items)
-        // that one atom reached — forward-backlog #23 split, later half.
+        // that one atom reached.
         builder.Services.AddScoped<IValidationTargetContributor>(sp =>
             new GitHubInboxValidationTargetContributor(
                 "github-pr",
@@ -410,15 +410,15 @@ public static class ApplicationServiceExtensions
         // namespaces.
         builder.Services.AddScoped<ValraVan.Workflow.Abstractions.Execution.ILifecycleValidationGate, ValidationLifecycleGate>();
 
-        // DB-19 / #201 — storage provider switch + dual publisher registration
+        // Storage provider switch + dual publisher registration
         var storageProvider = builder.Configuration["Storage:Provider"];
         // Any value other than "Sqlite", in any letter case, including a missing key, selects
         // Postgres.
         bool useSqlite = string.Equals(storageProvider, "Sqlite", StringComparison.OrdinalIgnoreCase);
 
         // Resolved once: the CollectiveOps subsystem runs on the same database
-        // as the host (#189 slice b3 wired its auth schema here; the
-        // CollectiveOps schema + repositories followed in DB-21).
+        // as the host (its auth schema and the CollectiveOps schema +
+        // repositories).
         var sqliteConnStr = builder.Configuration.GetConnectionString("Sqlite") ?? "Data Source=valravan.db";
         // Extra DbContext options for the shared `cops` schema when running SQLite —
         // teaches EF Core the SQLite column-type idioms (`timestamptz`/`uuid`) so the
@@ -455,13 +455,13 @@ public static class ApplicationServiceExtensions
         // rely on.
         builder.Services.AddCollectiveOps();
 
-        // ADR 0028 S1 — fail-closed collective-op approval authorisation. The host has
+        // ADR 0028 — fail-closed collective-op approval authorisation. The host has
         // no native approver source yet, so unlock approval is denied until callback RBAC exists.
         builder.Services.AddScoped<ICollectiveOpApprovalAuthorizer, NoApproverSourceCollectiveOpAuthorizer>();
 
-        // ADR 0037 S3: SLA-sweeper escalation for unlock approval collectives.
+        // ADR 0037: SLA-sweeper escalation for unlock approval collectives.
         // Options bind from Workers:CollectiveOpSweep; escalator resolves the room
-        // name to RoomMembership user IDs (#189 RBAC swap: was Spectrum member IDs).
+        // name to RoomMembership user IDs.
         // TenantId is stamped at DI registration, mirroring AddCollectiveOps().
         builder.Services.AddOptions<CollectiveOpSweepOptions>()
             .Configure<IWorkspaceTenant>((o, workspace) =>
@@ -526,7 +526,7 @@ public static class ApplicationServiceExtensions
         builder.Services.AddScoped<ILifecycleCandidateSource, InboxLifecycleCandidateSource>();
         // The workflow effect executor looks status adapters up by key through this registry.
         builder.Services.TryAddScoped<IEntityStatusAdapterRegistry, EntityStatusAdapterRegistry>();
-        // F246 S1: alt-text enrichment sweep — IMAGE assets stuck in
+        // Alt-text enrichment sweep — IMAGE assets stuck in
         // pending/failed (e.g. AI runtime down at ingest) get re-queued here.
         builder.Services.Configure<MediaAltTextEnricherOptions>(o =>
         {
@@ -541,14 +541,14 @@ public static class ApplicationServiceExtensions
         // The enricher reads Enabled from these options; the default is true.
         builder.Services.AddHostedService<MediaAltTextEnricher>();
 
-        // B5 S7: register the EF Core lifecycle scheme store under its
+        // Register the EF Core lifecycle scheme store under its
         // concrete type (a scoped service for any downstream users), then
         // override ILifecycleSchemeStore with a composite that concatenates
         // in-code schemes first, EF Core schemes second. Default behaviour
         // (no EF Core schemes registered) is identical to the bare code
-        // store; B5+ schemes resolve cleanly without inbox/test breakage.
+        // store; EF Core schemes resolve cleanly without inbox/test breakage.
         builder.Services.AddScoped<EfCoreLifecycleSchemeStore>();
-        // S3: register the narrow tenant-scoped seam directly to the EF Core
+        // Register the narrow tenant-scoped seam directly to the EF Core
         // scheme store. EfCoreLifecycleSchemeStore already reads the ambient
         // IWorkspaceTenant tenant column internally — this seam exposes it
         // as ITenantScopedLifecycleSchemeStore for the tenant-governance read.
@@ -561,20 +561,19 @@ public static class ApplicationServiceExtensions
             sp.GetRequiredService<CodeLifecycleSchemeStore>(),
             sp.GetRequiredService<EfCoreLifecycleSchemeStore>()));
 
-        // Engine action evaluator — #216 step 2. Resolves EffectClaims from a
+        // Engine action evaluator. Resolves EffectClaims from a
         // ResolvedEffects via IEffectActionResolver, then walks the result
-        // through the invoker. Wires the per-scheme Effects config landed in
-        // B5 Slice 5a-pilot Step 2 to actual quick action invocations.
+        // through the invoker. Wires the per-scheme Effects config
+        // to actual quick action invocations.
         builder.Services.AddSingleton<LifecycleTriggerEvaluator>();
 
-        // Mutation conflict detector — #216 step 4. Redis-backed lock that
+        // Mutation conflict detector. Redis-backed lock that
         // enforces at-most-one in-flight mutating action per room. See ADR 0044
-        // (supersedes ADR 0025). Step 5 (#474) retired the legacy static gate
-        // that used to bypass the lifecycle path; the engine evaluator below is
-        // now the single path through which room sources fire actions.
+        // (supersedes ADR 0025). The engine evaluator below is
+        // the single path through which room sources fire actions.
         builder.Services.AddSingleton<IMutationConflictDetector, RedisMutationConflictDetector>();
 
-        // CollectiveOps B4 S0 — Slice 0/1 capabilities (ADR 0001 §3).
+        // CollectiveOps capabilities (ADR 0001 §3).
         // Configuration-driven: value comes from appsettings Transcription:* sections.
         builder.Services.Configure<TranscriptionOptions>(builder.Configuration.GetSection("Transcription"));
         // GetService, not GetRequiredService: the audio transcriber is optional and is passed as
@@ -582,9 +581,9 @@ public static class ApplicationServiceExtensions
         builder.Services.AddSingleton<ITranscriptionService>(sp => new HostTranscriptionService(
             sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<TranscriptionOptions>>(),
             sp.GetRequiredService<ILogger<HostTranscriptionService>>(),
-            sp.GetService<ValraVan.AI.Audio.IAudioTranscriber>()));  // DI-chain injection (SP-37 Slice 3)
+            sp.GetService<ValraVan.AI.Audio.IAudioTranscriber>()));  // DI-chain injection
 
-        // S6: Manifest-driven action provider. TryAdd lets existing provider
+        // Manifest-driven action provider. TryAdd lets existing provider
         // registrations win; manifest fills the gap for opt-in dry-run roles.
         builder.Services.AddSingleton<IPluginManifestOps, PluginManifestOps>();
         // TryAddEnumerable skips an implementation type already registered for IActionProvider, so
@@ -593,26 +592,26 @@ public static class ApplicationServiceExtensions
         builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IActionProvider, SystemToolActionProvider>());
         builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IActionProvider, CoreActionProvider>());
 
-        // S2: Roslyn-generated per-plugin action providers. Reads the IL trailer
+        // Roslyn-generated per-plugin action providers. Reads the IL trailer
         // appended by the source generator; TryAdd lets CoreAction / SlotAction /
         // TypedCommand / Manifest win for action ids they share. Launch /
         // resolver wiring still uses old providers; new ones are for the
-        // provider-equivalence test (S3) and human inspection.
+        // provider-equivalence test and human inspection.
         builder.Services.AddSingleton<IPluginActionSource, GeneratedActionProviderSource>();
-        // S3: activate the generated per-plugin IActionProvider classes.
+        // Activate the generated per-plugin IActionProvider classes.
         // TryAddEnumerable with lower precedence than CoreAction / SlotAction /
         // SystemToolAction so those win for shared ids.
         builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IActionProvider, TypedCommandActionProvider>());
         // Must stay a singleton of ActionCatalog: the provenance registration below casts the
         // resolved instance to that concrete type.
         builder.Services.AddSingleton<IActionCatalog, ActionCatalog>();
-        // B2 ledger Step 4: the write-surface gate reads the catalogue through
+        // The write-surface gate reads the catalogue through
         // this narrow read-only interface (two-factor: plugin code cannot write
         // affordances). The concrete registration above is the same instance.
         builder.Services.AddSingleton<IActionCatalogProvenance>(
             sp => (ActionCatalog)sp.GetRequiredService<IActionCatalog>());
 
-        // S5 (completion contract): the catalogue is discovery-first and
+        // Completion contract: the catalogue is discovery-first and
         // time-dependent — it must reflect the plugins actually loaded, which
         // happens after registration. ActionCatalogRefresher rebuilds it
         // whenever PluginLifecycleManager signals a load/unload, and once on
@@ -624,7 +623,7 @@ public static class ApplicationServiceExtensions
         builder.Services.AddHostedService<ActionCatalogRefresher>(sp =>
             sp.GetRequiredService<ActionCatalogRefresher>());
 
-        // B5 (ADR 0003): the lifecycle engine resolves the declared effect
+        // ADR 0003: the lifecycle engine resolves the declared effect
         // vocabulary — scheme source -> class rule -> command -> catalogued
         // action. Wired after IActionCatalog so trigger-state exit transitions
         // can invoke by command, not a hand-coded action string.
