@@ -7,8 +7,8 @@ using StackExchange.Redis;
 namespace ValraVan.Api.A2A;
 
 /// <summary>
-/// Redis-backed A2A task orchestrator — the multi-node counterpart of <see cref="A2ATaskOrchestrator"/>
-/// (#177). A task submitted on instance A is persisted to SharedRedis under
+/// Redis-backed A2A task orchestrator — the multi-node counterpart of <see cref="A2ATaskOrchestrator"/>.
+/// A task submitted on instance A is persisted to SharedRedis under
 /// <c>a2a:task:{id}</c>, so any other instance behind the LB can answer
 /// <see cref="GetTaskAsync"/> / <see cref="CancelTaskAsync"/> polls (e.g. <c>tasks/get</c> with
 /// the same taskId). Stored with a 24h TTL, mirroring the single-node <c>TaskTtl</c>.
@@ -323,7 +323,7 @@ public sealed class RedisA2ATaskOrchestrator : IA2ATaskOrchestrator
     /// <summary>
     /// TTL for the per-owner + all-tasks index SETs. Longer than <see cref="TaskTtl"/> (24h) so
     /// the index outlives a few idle task lifetimes; ListTasksAsync still prunes orphans for
-    /// any member whose task key has already TTL'd or vanished (#215).
+    /// any member whose task key has already TTL'd or vanished.
     /// </summary>
     private static readonly TimeSpan IndexSetTtl = TimeSpan.FromHours(48);
 

@@ -69,7 +69,7 @@ public sealed class AdminReplayController : ControllerBase
         return Ok(jobs);
     }
 
-    /// <summary>[F-S1] Update replay job progress — used by WorkerHostedService to persist real-time status.</summary>
+    /// <summary>Update replay job progress — used by WorkerHostedService to persist real-time status.</summary>
     [HttpPost("{jobId}/progress")]
     [ProducesResponseType(StatusCodes.Status204NoContent)]
     [ProducesResponseType(StatusCodes.Status404NotFound)]

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Options;
 namespace ValraVan.Api.Extensions;
 
 /// <summary>
-/// Issue #469: anonymous shell endpoint exposing the active tenant's id + public
+/// Anonymous shell endpoint exposing the active tenant's id + public
 /// URL so the browser bridge can open a scope-bound WS-MCP connection. Always
 /// 200; an empty tenant (default runtime without hosting config) yields blank
 /// fields rather than a 404 so the shell UI never branches on availability.

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace ValraVan.Api.Lifecycle;
 
 /// <summary>
-/// Phase 2d shim. <c>WorkflowApproverRuleAuthorizer</c> merged
+/// Shim. <c>WorkflowApproverRuleAuthorizer</c> merged
 /// workflow-defined approver rules; <c>ValraVan.Workflow.*</c> is gone and
 /// nothing has replaced it as an approver source. <b>This is the same
 /// fail-closed answer the previous authorizer gave when no rule matched

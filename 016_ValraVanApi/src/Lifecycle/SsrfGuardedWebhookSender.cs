@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 namespace ValraVan.Api.Lifecycle;
 
 /// <summary>
-/// WEBHOOK-SSRF #204 — the lifecycle webhook client the event pipeline
+/// The lifecycle webhook client the event pipeline
 /// and the test/resend endpoint use. The webhook target is an admin-editable
 /// arbitrary URL, so requests go through the SSRF-guarded "lifecycle-webhook"
 /// named HttpClient; the URL is vetted to be an absolute http(s) URL first.

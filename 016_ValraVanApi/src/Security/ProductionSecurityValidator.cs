@@ -4,7 +4,7 @@ namespace ValraVan.Api.Security;
 
 /// <summary>
 /// Validates that security-sensitive configuration options are not enabled in production environments.
-/// Bug #19: Prevents startup with insecure settings that could allow bypass of critical security checks.
+/// Prevents startup with insecure settings that could allow bypass of critical security checks.
 /// </summary>
 public static class ProductionSecurityValidator
 {

@@ -157,7 +157,7 @@ public sealed class PluginPageDataService : IPluginPageDataService
 
             return PluginPageResult.Ok(data);
         }
-        // Phase 6.4 — surface consent gates as a typed signal so the UI can
+        // Surface consent gates as a typed signal so the UI can
         // show a "confirm to proceed" modal and retry with the consent token.
         catch (PluginAbstr.Dispatch.PluginConsentException consentEx)
         {

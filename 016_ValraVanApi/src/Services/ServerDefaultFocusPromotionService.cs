@@ -16,7 +16,7 @@ using Microsoft.Extensions.Logging;
 namespace ValraVan.Api.Services;
 
 /// <summary>
-/// Server-side promotion engine (#944). Converts a hygiene cluster into a durable
+/// Server-side promotion engine. Converts a hygiene cluster into a durable
 /// <c>mem.focus.&lt;slug&gt;</c> — named or attached — and acts on the suggestion row.
 /// </summary>
 public sealed class ServerDefaultFocusPromotionService : IUiDefaultFocusPromotionService

@@ -10,7 +10,7 @@ using ValraVan.UI.Abstractions.Services;
 namespace ValraVan.Api.Services;
 
 /// <summary>
-/// #967 — the edge-location options the Settings page offers: the implicit
+/// The edge-location options the Settings page offers: the implicit
 /// <c>"server"</c> research target plus the caller's registered edge bridges.
 /// The registry holds present and absent devices alike, so the online signal
 /// is joined from <see cref="IBridgeInspector"/>:
