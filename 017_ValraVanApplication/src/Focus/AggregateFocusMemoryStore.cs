@@ -11,10 +11,10 @@ namespace ValraVan.Application.Focus;
 /// <summary>
 /// The default <see cref="IFocusMemoryStore"/> — an aggregate-backed, eventually-consistent
 /// replacement for a focus's event-sourced scratchpad, reusing N1's <c>Focus</c> aggregate
-/// instead of minting one per focus. See #1335 for the research, the friction it removes, and
-/// the accepted trade-off (the aggregate's 500-entry cap replaces the runaway event-store
-/// replay; eventual consistency replaces transaction-consistency — both correct for this
-/// hint-grade data, and neither was something the old store guaranteed).
+/// instead of minting one per focus. It accepts a trade-off: the aggregate's 500-entry cap
+/// replaces the runaway event-store replay; eventual consistency replaces
+/// transaction-consistency — both correct for this hint-grade data, and neither was something
+/// the old store guaranteed.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -9,10 +9,10 @@ using Microsoft.Extensions.Logging;
 namespace ValraVan.Application.Focus;
 
 /// <summary>
-/// N-E — detects coherent topic clusters accumulating in a user's default workspace
+/// Detects coherent topic clusters accumulating in a user's default workspace
 /// (the <c>_default</c> focus) and surfaces them as consent-gated promote-to-focus
 /// suggestions (Option-D inbox delivery). Detect-and-propose only; the user owns the
-/// decision. See issue #1334.
+/// decision.
 /// </summary>
 /// <remarks>
 /// <para>

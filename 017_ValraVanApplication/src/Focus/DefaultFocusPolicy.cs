@@ -4,7 +4,7 @@ namespace ValraVan.Application.Focus;
 
 /// <summary>
 /// Text recognition for ValraVan's system-scoped default workspaces —
-/// <c>_default</c> / <c>_default:{framework}:{userId}</c>. The single OSS source of truth (#1252),
+/// <c>_default</c> / <c>_default:{framework}:{userId}</c>. The single OSS source of truth,
 /// injected wherever a slug is rejected on the assumption no one could mean the default workspace.
 /// </summary>
 public sealed class DefaultFocusPolicy : IDefaultFocusPolicy

@@ -4,7 +4,7 @@ namespace ValraVan.Application.Heartbeat;
 
 /// <summary>
 /// Extracts searchable text from an event's payload so the embedding/heuristic
-/// stages see more than just source + type (Phase 3). Implementations live in
+/// stages see more than just source + type. Implementations live in
 /// <c>Application.Heartbeat.Enrichers</c>. Must never throw.
 /// </summary>
 public interface IEventEnricher

@@ -5,7 +5,7 @@ namespace ValraVan.Application.Heartbeat;
 /// <summary>
 /// Live tuning of heartbeat triage — the one adaptive control surface, persisted as a
 /// JSON system-config document so it is operator-settable from the dashboard
-/// (Phase 5 / user requirement: "everything must be operator controlled").
+/// ("everything must be operator controlled").
 /// Changes apply on the next evaluation; no restart, no code deploy.
 /// </summary>
 public interface IHeartbeatTriageRuntime

@@ -2,7 +2,7 @@ namespace ValraVan.Application.Heartbeat;
 
 /// <summary>
 /// Answers "was anything else still in flight recently" without standing up an
-/// evaluation per event (Phase 4.5.1 / DGE-0255-THREAD-ENRICHMENT). BBQueue events
+/// evaluation per event. BBQueue events
 /// and the user's message become processing threads visible to `thread list`, but
 /// heartbeat assessment is per event; this gives §7 clustering a cheap signal that
 /// a burst of threads is a traffic surge rather than N unrelated plugin crashes.

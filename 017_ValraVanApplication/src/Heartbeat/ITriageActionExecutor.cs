@@ -3,7 +3,7 @@ using ValraVan.Application.Heartbeat.Models;
 namespace ValraVan.Application.Heartbeat;
 
 /// <summary>
-/// Phase 5 — executes domain-specific triage actions (restart plugins, adjust pool
+/// Executes domain-specific triage actions (restart plugins, adjust pool
 /// capacity, purge buffers).
 /// </summary>
 public interface ITriageActionExecutor

@@ -3,7 +3,7 @@ using ValraVan.Plugin.Abstractions.Manifest;
 namespace ValraVan.Application.Plugins.Services;
 
 /// <summary>
-/// #2776 — App-layer implementation. Walks the manifest's declared fields, compares
+/// App-layer implementation. Walks the manifest's declared fields, compares
 /// against the inbound values + the keys already stored in the plugin's Vault entry,
 /// and returns a flat list of human-readable violations.
 /// </summary>
