@@ -49,14 +49,14 @@ public interface IInboxAggregateStore
     /// <summary>
     /// Reopens a resolved/closed aggregate (v1 CLOSED→OPEN reopen transition, design §6.1)
     /// conditional on state != Open, atomically — concurrent OpenAsync-reopens of the SAME
-    /// aggregate must converge to exactly one Open row (kept clarification #18, §7.3).
+    /// aggregate must converge to exactly one Open row (§7.3).
     /// </summary>
     Task ReopenAsync(string tenantId, string aggregateKey, string reason, CancellationToken ct = default);
 
     /// <summary>
-    /// System close-detection transition (kept clarification #6/#16) -- resolves an open,
+    /// System close-detection transition -- resolves an open,
     /// work/ticket/approval-kind thread WITHOUT ever writing a stored coordination state or
-    /// becoming the thread's current head (READ-TIME-ONLY rule #16: the
+    /// becoming the thread's current head (READ-TIME-ONLY rule: the
     /// "<see cref="InboxAggregateMessageKind.WorkStateChanged"/>" event row is attached as
     /// a historical body that never flips OpenTail). No-op if the aggregate isn't open.
     /// </summary>
@@ -68,7 +68,7 @@ public interface IInboxAggregateStore
     /// aggregate_tags/snapshot_captured_at. No-op if the aggregate isn't found. Tags here
     /// are snapshot-shaped only (whatever the provider said when last asked, fixed at query
     /// time); canonical classification is the OTHER STORE (canonical_tags), owned by
-    /// caller-or-inbox (kept clarification #19 rule (a), OQ-1) -- see
+    /// caller-or-inbox -- see
     /// <see cref="UpdateCanonicalTagsAsync"/> for the distinct read/write path.
     /// </summary>
     Task UpdateSnapshotAsync(string tenantId, string aggregateKey, RemoteSnapshot snapshot, CancellationToken ct = default);
@@ -85,8 +85,8 @@ public interface IInboxAggregateStore
     /// Client revisit-window expiry (design §12): closes this read's local, OpenTail-LESS
     /// "came back in view" presence (AggregateUiState Closed — OpenAggregateId stays pointing
     /// at the aggregate) WITHOUT touching the thread's real coordination state or its
-    /// OpenTail. Contrast <see cref="ResurfaceDueDeferredAsync"/> (task #16: the other OpenTail-less
-    /// archive MECHANIC, DONE), which has no automatic caller and archives authoritative
+    /// OpenTail. Contrast <see cref="ResurfaceDueDeferredAsync"/> (the other OpenTail-less
+    /// archive MECHANIC), which has no automatic caller and archives authoritative
     /// thread state — see body comment for the full distinction. No-op if the aggregate
     /// isn't found; still a no-op on OpenTail (canon:
     /// brain-run-develop-inbox-archive-resurface-link-canon:groups(active,archive,link)).
@@ -113,7 +113,7 @@ public interface IInboxAggregateStore
     Task SaveActivityAsync(string tenantId, Guid aggregateId, string aggregateKey, string source, string action, string actor, string? actorUserId, DateTime at, long lifecycleSequence, string? detailsJson, CancellationToken ct = default);
 
     /// <summary>
-    /// Lazily mints a stable correlation token for this aggregate's conversation group (task #42) if its
+    /// Lazily mints a stable correlation token for this aggregate's conversation group if its
     /// existing rows don't already converge on one — first from a participant with no token yet reports
     /// the minted value, unified backward forever after. <paramref name="fallbackToken"/> is the
     /// tenant-wide FindByCorrelation corpus's own value (plugin/agent/approval rows only) — used only when
@@ -123,13 +123,13 @@ public interface IInboxAggregateStore
     Task<string?> EnsureCorrelationAsync(string tenantId, string aggregateKey, string fallbackToken, CancellationToken ct = default);
 
     /// <summary>
-    /// Task #25: the other live-escalator's escalatorUserId (best-effort, null if there is none) — rides the
+    /// The other live-escalator's escalatorUserId (best-effort, null if there is none) — rides the
     /// handoff-detection event's own ParentOfChildSequence column rather than growing the event payload.
     /// </summary>
     Task<string?> GetActiveEscalatorAsync(string tenantId, string aggregateKey, CancellationToken ct = default);
 
     /// <summary>
-    /// Task #25: re-scopes the thread's CURRENT item (not an appended event) to a new canonical user —
+    /// Re-scopes the thread's CURRENT item (not an appended event) to a new canonical user —
     /// plain metadata, no event/classifier/OTP involvement. Returns the number of rows moved (0 if the
     /// head has a sibling already at the target scope, or nothing to move). <paramref name="priority"/>
     /// (null = leave alone): RE-RANKS the moved HEAD's inbox_priority column for its new effective scope
@@ -139,7 +139,7 @@ public interface IInboxAggregateStore
     Task<int> ReassignHeadAsync(string tenantId, string aggregateKey, string newUserId, string? priority, CancellationToken ct = default);
 
     /// <summary>
-    /// Classification seam (kept clarification #19): write-only into the open aggregate's
+    /// Classification seam: write-only into the open aggregate's
     /// canonical_tags column (D13, design §6.3 THREE-GROUPS; flat-list columns, not one
     /// aggregate_fields_json blob) — <see cref="UpdateSnapshotAsync"/> writes only
     /// snapshot_tags and is left wholly untouched (design §6.3). No-op if the aggregate
@@ -149,7 +149,7 @@ public interface IInboxAggregateStore
     Task UpdateCanonicalTagsAsync(string tenantId, string aggregateKey, string[] canonicalTags, CancellationToken ct = default);
 
     /// <summary>
-    /// Task #16: archive MECHANIC for system_defer/NeedsUser threads — returns every OPEN
+    /// Archive MECHANIC for system_defer/NeedsUser threads — returns every OPEN
     /// thread whose latest AggregateDeferred.Until has passed (<paramref name="asOf"/>) to
     /// NeedsRouting (fresh "New" surfacing, same Deferred-reset rule Escalate already uses)
     /// and appends an InboxTimeline.Resurfaced row, with its OWN activity row (distinct from
@@ -162,7 +162,7 @@ public interface IInboxAggregateStore
     Task<int> ResurfaceDueDeferredAsync(DateTime asOf, int max = 500, CancellationToken ct = default);
 
     /// <summary>
-    /// Task #16: bug #001's expiry SWEEP fix — closes open tickets whose OWN approval window
+    /// Expiry SWEEP — closes open tickets whose OWN approval window
     /// (ApprovalRowClosed, OverdueAt) has passed but whose work_state is still live, resolving
     /// their StateKind to the approval's own RowDisposition (ExpiredRejected → Closed, carried
     /// separately from the provider's generic Closed classification). Deliberately a SEPARATE

@@ -1,7 +1,7 @@
 namespace ValraVan.Application.Abstractions.Inbox;
 
 /// <summary>
-/// Agent-side related-knowledge query seam (task #40): gathers a thread's projected ticket
+/// Agent-side related-knowledge query seam: gathers a thread's projected ticket
 /// fields (aggregate_fields_json) plus recent UserMessage exchanges RETURNING messages and
 /// runs ONE related-knowledge query. Null = provider/infra failure — failure-honest degrade
 /// path reports IsAvailable=false upward (no valid synthetic "nothing beat the relevance

@@ -6,9 +6,9 @@ namespace ValraVan.Application.Abstractions.Inbox;
 /// </summary>
 public interface IInboxRuleAdminStore
 {
-    /// <summary>Fetch-then-evaluate seam for design §9.5's INBOX LOCK gate (bug #001) — every rule (enabled or not) for a tenant, for evaluation-time loading and GET /v1/inbox-rules.</summary>
+    /// <summary>Fetch-then-evaluate seam for design §9.5's INBOX LOCK gate — every rule (enabled or not) for a tenant, for evaluation-time loading and GET /v1/inbox-rules.</summary>
     Task<IReadOnlyList<InboxRuleData>> ListByTenantAsync(string tenantId, CancellationToken ct = default);
-    /// <summary>Enabled approval-kind rules only — the evaluation-time fetch (bug #001): a disabled locking rule must never gate anything.</summary>
+    /// <summary>Enabled approval-kind rules only — the evaluation-time fetch: a disabled locking rule must never gate anything.</summary>
     Task<IReadOnlyList<InboxRuleData>> ListEnabledApprovalGatesAsync(string tenantId, CancellationToken ct = default);
     /// <summary>
     /// Creating a rule returns the new rule's id.

@@ -76,7 +76,7 @@ public interface IInboxService
     Task<IReadOnlyList<InboxFilterTreeNode>> GetFilterTreeAsync(ScopeContext scope, CancellationToken ct = default);
 
     /// <summary>
-    /// Per-plugin/source unit-of-work roll-up (task #50): case-normalized
+    /// Per-plugin/source unit-of-work roll-up: case-normalized
     /// (TRIM + lower + space↔dash collapse) distinct value + occurrence count for
     /// one plugin's source across its scope-visible set, served from a
     /// (source, unit_of_work)-leading index overlay so it stays BOUNDED at corpus
@@ -86,7 +86,7 @@ public interface IInboxService
     Task<IReadOnlyList<InboxUnitOfWorkCount>> GetUnitOfWorkRollupAsync(ScopeContext scope, string source, CancellationToken ct = default);
 
     /// <summary>
-    /// Category roll-up (task #49): one event per resolution, so this is
+    /// Category roll-up: one event per resolution, so this is
     /// event-shaped — one row per resolved THREAD section (latestcommittedheads_by_scope_json_path
     /// ADDITIONAL sections gated on TimelineKind/Action='Resolved'), never a
     /// ticket-state (UnitOfWorkStatus) calculation. Unresolved threads are excluded

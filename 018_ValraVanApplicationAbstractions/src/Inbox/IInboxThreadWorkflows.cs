@@ -1,7 +1,7 @@
 namespace ValraVan.Application.Abstractions.Inbox;
 
 /// <summary>
-/// Task #19: query-time join from one aggregate's plain-data open-tail scalars (correlation
+/// Query-time join from one aggregate's plain-data open-tail scalars (correlation
 /// token(s), unit of work — never its manifest) to every plugin-owned RunningWorkflow row
 /// whose own RunningWorkflow.Identity carries the same token(s) or unit_of_work column. A
 /// binding is surfaced only if its owning plugin's workflows panel is actually loaded and

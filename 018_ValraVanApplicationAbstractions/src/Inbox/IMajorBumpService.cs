@@ -3,9 +3,9 @@ using ValraVan.Plugin.Abstractions;
 namespace ValraVan.Application.Abstractions.Inbox;
 
 /// <summary>
-/// Task #27: initiate a MajorBump for a UnitOfWork. Emits an InboxItemDraft in-process — the same
+/// Initiate a MajorBump for a UnitOfWork. Emits an InboxItemDraft in-process — the same
 /// call the real registering step handler's dispatch already makes via ResolveRequiredService
-/// once it moves behind a plugin boundary; in-process stand-in until then (#27's exit gate).
+/// once it moves behind a plugin boundary; in-process stand-in until then.
 /// </summary>
 public interface IMajorBumpService
 {

@@ -84,7 +84,7 @@ public sealed record InboxItemDraft
     /// <summary>父条目（审查条目指向被审查条目）。</summary>
     public Guid? ParentItemId { get; init; }
 
-    // ——— 团队寻址（版本分支模型，团队消息层 P1）———
+    // ——— 团队寻址（版本分支模型，团队消息层）———
 
     /// <summary>聚合键（如 sha256("{repo}#issue-{n}")），跨载体桥接一个任务的全部 PR/commit。</summary>
     public string? AggregateKey { get; init; }

@@ -4,7 +4,7 @@ namespace ValraVan.Application.Abstractions.Plugins;
 /// Snapshot of recent plugin activity derived from the failure tracker's
 /// process-lifetime counters. Live counters are read on each
 /// /api/plugins/health call so the next query reflects new activity.
-/// Per Sprint 02 CrR-2b / §13.2 disclosure shape.
+/// Per the §13.2 disclosure shape.
 /// </summary>
 /// <param name="RecentCallCount">
 /// Total invocations (success + failure) since the failure tracker last

@@ -2,13 +2,13 @@ namespace ValraVan.Application.Abstractions.Plugins;
 
 /// <summary>
 /// Capability disclosure record for a loaded plugin.
-/// CrR-2 (architecture sprint 02, §13.2; ADR-0080).
+/// §13.2; ADR-0080.
 /// Written once at copy-in by <c>PluginLoader</c>; surfaced in
 /// <c>GET /api/plugins/health</c> under <c>PluginHealth.Capabilities</c>.
 /// Never stored in IAuditHandle.Payload — ADR-0080 §4.
 /// </summary>
 /// <param name="ConfigNamespace">
-/// Configuration section key derived from plugin name (§11.4.2 CrF-4).
+/// Configuration section key derived from plugin name (§11.4.2).
 /// </param>
 /// <param name="HasUserCredentialResolver">
 /// True when the plugin implements IUserCredentialResolver.
@@ -25,16 +25,16 @@ public sealed record PluginCapabilities(
     bool                HasUserCredentialResolver,
     bool                HasConfigurationStore,
     System.Collections.Generic.IReadOnlyList<string> ForbiddenTypes,
-    // Sprint 02 CrR-2b (§13.2 disclosure shape): recent-activity snapshot
+    // §13.2 disclosure shape: recent-activity snapshot
     // derived from the failure tracker's process-lifetime counters. Null until
     // a plugin has been called at least once, OR until the registry surfaces
     // a tracker (DI absent). Snapshot — not live; the next /health query
     // reflects new activity.
     PluginActivitySnapshot? Activity = null,
-    // Sprint 03 CrG-2 (optional): this plugin's granted rate ceiling; 0 = no
+    // Optional: this plugin's granted rate ceiling; 0 = no
     // limit (trusted). Set only when the plugin requested Capability.RateLimit
     // and the operator granted it. See IPluginRateLimiter.
     int RateLimitPerMinute = 0,
-    // Sprint 03 CrG-3: how many invocations the current window has used, so an
+    // How many invocations the current window has used, so an
     // operator/UI can see how close a plugin is to its ceiling before a 429.
     int RateLimitWindowUsed = 0);
