@@ -6,8 +6,8 @@ namespace ValraVan.CollectiveOps.Abstractions;
 /// The primary checklist read model (§6.3, decision point 7) — the ONLY thing an agent needs for the
 /// primary checklist at any table. There is no Mongo collection per group and no per-viewer
 /// materialization (decision point 13) — this table roll-forward into Snowflake DIM/FACT is the FACT
-/// substrate (decision point 12), NOT a Mongo fork. A Postgres implementation is the dedicated later
-/// minimal-v1 slice; the §7-S0 in-memory implementation is <c>InMemoryCollectiveOpReadStore</c>.
+/// substrate (decision point 12), NOT a Mongo fork. The in-memory implementation is
+/// <c>InMemoryCollectiveOpReadStore</c>.
 /// </summary>
 public interface ICollectiveOpReadStore
 {
@@ -21,13 +21,13 @@ public interface ICollectiveOpReadStore
     /// <summary>List operations for a tenant — the primary query (§6.3 contract, decision point 13).
     /// Summaries only (headers + per-member status/version tokens); the §6.8 predicate-batch repair read
     /// is a SEPARATE, explicit path (<see cref="ListNeedingSweepAsync"/>) that must NOT leak into list
-    /// responses (P1-B review rework). Empty for an unknown tenant.</summary>
+    /// responses. Empty for an unknown tenant.</summary>
     Task<IReadOnlyList<CollectiveOpSummary>> ListAsync(string tenantId, CancellationToken ct = default);
 
     /// <summary>The explicit, separate sweep/repair read (DERIVATION.md §6.8) — NOT part of the agent
     /// list surface. One entry per public predicate-batch operation still collecting (or verifying),
     /// carrying the BATCH-normalized trigger facts the predicate scan needs; empty when none. Only the
     /// background sweep / an operator repair worker calls this — an agent must never infer eligibility
-    /// without confirmed trigger evaluation (the P1-B split).</summary>
+    /// without confirmed trigger evaluation.</summary>
     Task<IReadOnlyList<CollectiveOpSweepCandidate>> ListNeedingSweepAsync(string tenantId, CancellationToken ct = default);
 }

@@ -5,9 +5,8 @@ namespace ValraVan.CollectiveOps.Abstractions;
 /// engagement's <c>EngagementRepository</c> (VALRAVAN_COLLECTIVEOPS_DERIVATION.md "The Aggregate
 /// Boundary" / "Reference Pattern" — this mirror is why the pattern is confirmed, not asserted).
 /// <para>
-/// The concrete implementation is NOT this slice's concern. v1 is in-memory (the §7-S0 event store
-/// lands later); Postgres-backed reconstitution is the explicit non-goal (collectiveops minimal-v1
-/// non-goal 1). The aggregate buffers domain events the caller forwards to the transactional outbox
+/// The concrete implementation is NOT this interface's concern. v1 is in-memory;
+/// Postgres-backed reconstitution is an explicit non-goal. The aggregate buffers domain events the caller forwards to the transactional outbox
 /// (<c>IOutboxWriter.WriteAsync(uow.Events)</c>) — collectiveops deliberately reuses
 /// engagement's outbox/relay; the same substrate, not a fork (§5).
 /// </para>

@@ -2,8 +2,8 @@ namespace ValraVan.CollectiveOps.Abstractions;
 
 /// <summary>
 /// Whether a <see cref="CollectiveOperation.ApplyMemberAction(MemberActionRequest, MemberActionOutcome)"/>
-/// call's outcome was a real lifecycle/state mutation, an explicit no-op, or a failure (§7-S1 stuck-member
-/// fix). Surfaced back to the caller per-request in <c>MemberActionResult.Applied</c> so the host (which
+/// call's outcome was a real lifecycle/state mutation, an explicit no-op, or a failure.
+/// Surfaced back to the caller per-request in <c>MemberActionResult.Applied</c> so the host (which
 /// owns the persistence seam) knows whether to save.
 /// </summary>
 public enum MemberActionOutcomeKind

@@ -1,7 +1,7 @@
 namespace ValraVan.CollectiveOps.Abstractions;
 
 /// <summary>
-/// Whether the sensitive-action OTP gate applies (policy knob #13 — decision point 17).
+/// Whether the sensitive-action OTP gate applies (decision point 17).
 /// </summary>
 public enum OtpDisposition
 {
