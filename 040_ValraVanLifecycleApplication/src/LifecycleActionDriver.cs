@@ -5,7 +5,7 @@ using ValraVan.Lifecycle.Abstractions;
 
 namespace ValraVan.Lifecycle.Application;
 
-/// <summary>GF-P5-03/04: the reference <see cref="ICollectiveActionDriver"/> for
+/// <summary>The reference <see cref="ICollectiveActionDriver"/> for
 /// <see cref="LifecycleActionRef"/> — drives lifecycle-transition operations through
 /// <see cref="ILifecycleEnginePort"/> → <see cref="ILifecycleEngine"/>, so collective
 /// operations reuse the same engine that drives entity-instance lifecycles.</summary>

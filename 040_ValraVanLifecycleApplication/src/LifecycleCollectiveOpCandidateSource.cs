@@ -3,7 +3,7 @@ using ValraVan.Lifecycle.Abstractions;
 
 namespace ValraVan.Lifecycle.Application;
 
-/// <summary>GF-P5-03/04: a <see cref="ICollectiveOpCandidateSource"/> for the
+/// <summary>A <see cref="ICollectiveOpCandidateSource"/> for the
 /// lifecycle action domain. Sources candidates from an <see cref="ILifecycleCandidateSource"/>
 /// (the entity query layer) for the action's scheme.</summary>
 public sealed class LifecycleCollectiveOpCandidateSource : ICollectiveOpCandidateSource

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace ValraVan.Lifecycle.Application;
 
-/// <summary>GF-P5-03: the NReco-backed lambda self-state predicate evaluator shipped by
+/// <summary>The NReco-backed lambda self-state predicate evaluator shipped by
 /// Layer 5. NReco expressions never appear in the interface. Delegates to
 /// <see cref="NRecoPredicateCore"/>.</summary>
 public sealed class NRecoPredicateEvaluator : IPredicateEvaluator
