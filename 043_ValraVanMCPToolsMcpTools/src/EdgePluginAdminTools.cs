@@ -10,10 +10,10 @@ using ModelContextProtocol.Server;
 namespace ValraVan.MCP.Tools.McpTools;
 
 /// <summary>
-/// Admin MCP tools for edge-plugin lifecycle — STEP 3 of ValraVan-ui#254 (edge-topology S5c.4):
+/// Admin MCP tools for edge-plugin lifecycle:
 /// disable / enable a delivered edge plugin live so connected bridges refuse + re-queue it. Wraps
 /// <see cref="IEdgePluginEnablementStore"/> + the bridge assignment notifier; "lifecycle action for
-/// plugins needing an update" is these tools + #248 hot-swap. Never throws — <c>Try&lt;T&gt;</c>.
+/// plugins needing an update" is these tools + hot-swap. Never throws — <c>Try&lt;T&gt;</c>.
 /// </summary>
 [McpServerToolType]
 [Authorize]

@@ -3,7 +3,7 @@ using System;
 namespace ValraVan.MCP.Tools.McpTools.Ambient.Commands;
 
 /// <summary>
-/// Ambient AWL S2 WP5.3L1: the Inbox *actions* (ACCEPT / DEFER / REJECT / RESOLVE) exposed as MCP
+/// The Inbox *actions* (ACCEPT / DEFER / REJECT / RESOLVE) exposed as MCP
 /// tools. The item <c>Id</c> is supplied by the caller (it comes
 /// from <c>inbox.list</c>) — tools are pure transports (S20).
 /// </summary>

@@ -49,7 +49,7 @@ public static class AmbientSemanticToolsExtensions
 
         // Inbox: register the discrete MCP tools AND the unified
         // InboxLifecycleCommandTool that backs the inbox row of the
-        // transition-coverage matrix (Wave D4 / ADR-047).
+        // transition-coverage matrix (ADR-047).
         services.AddScoped<IInboxListCommandHandler, InboxListCommandTool>();
         services.AddScoped<IInboxGetCommandHandler, InboxGetCommandTool>();
         services.AddScoped<IInboxTimelineCommandHandler, InboxTimelineCommandTool>();
@@ -69,7 +69,7 @@ public static class AmbientSemanticToolsExtensions
             sp.GetRequiredService<InboxLifecycleCommandTool>());
         services.AddScoped<InboxTools>();
 
-        // Version commands + diagnostics (Wave F, ADR-049).
+        // Version commands + diagnostics (ADR-049).
         services.AddScoped<VersionCommandTool>();
         services.AddScoped<IVersionStatusCommandHandler>(sp =>
             sp.GetRequiredService<VersionCommandTool>());
@@ -90,47 +90,47 @@ public static class AmbientSemanticToolsExtensions
             sp.GetRequiredService<ProjectDetectCommandTool>());
         services.AddScoped<VersionTools>();
 
-        // Lifecycle (Wave F.P.2, ADR-049 D-5).
+        // Lifecycle (ADR-049 D-5).
         services.AddScoped<ILifecycleFireCommandHandler, LifecycleFireCommandTool>();
         services.AddScoped<LifecycleTools>();
 
-        // Lifecycle scheme registry (Wave F.3).
+        // Lifecycle scheme registry.
         services.AddScoped<ILifecycleSchemeGetCommandHandler, LifecycleSchemeGetCommandTool>();
         services.AddScoped<ILifecycleSchemePublishCommandHandler, LifecycleSchemePublishCommandTool>();
 
-        // Workflow definition registry (Wave G.P.1).
+        // Workflow definition registry.
         services.AddScoped<IWorkflowDefinitionPublishCommandHandler, WorkflowDefinitionPublishCommandTool>();
         services.AddScoped<IWorkflowDefinitionRetireCommandHandler, WorkflowDefinitionRetireCommandTool>();
         services.AddScoped<IWorkflowDefinitionGetCommandHandler, WorkflowDefinitionGetCommandTool>();
         services.AddScoped<IWorkflowDefinitionListCommandHandler, WorkflowDefinitionListCommandTool>();
         services.AddScoped<WorkflowDefinitionTools>();
 
-        // Workflow execution state (Wave G.P.2).
+        // Workflow execution state.
         services.AddScoped<IWorkflowListCommandHandler, WorkflowListCommandTool>();
         services.AddScoped<IWorkflowGetCommandHandler, WorkflowGetCommandTool>();
         services.AddScoped<IWorkflowStartCommandHandler, WorkflowStartCommandTool>();
         services.AddScoped<IWorkflowRebuildCommandHandler, WorkflowRebuildCommandTool>();
         services.AddScoped<WorkflowQueryTools>();
 
-        // Automation rules (Wave G.P.3 — ADR-050).
+        // Automation rules (ADR-050).
         services.AddScoped<IAutomationRuleUpsertCommandHandler, AutomationRuleUpsertCommandTool>();
         services.AddScoped<IAutomationRuleDeleteCommandHandler, AutomationRuleDeleteCommandTool>();
         services.AddScoped<IAutomationRulePlatformEnableCommandHandler, AutomationRulePlatformEnableCommandTool>();
         services.AddScoped<IAutomationRuleListCommandHandler, AutomationRuleListCommandTool>();
         services.AddScoped<AutomationRuleTools>();
 
-        // Validation rules (Wave H.P.1 — ADR-051).
+        // Validation rules (ADR-051).
         services.AddScoped<IValidationRulePublishCommandHandler, ValidationRulePublishCommandTool>();
         services.AddScoped<IValidationRuleListCommandHandler, ValidationRuleListCommandTool>();
         services.AddScoped<IValidationRuleDryRunCommandHandler, ValidationRuleDryRunCommandTool>();
         services.AddScoped<IValidationRulePromoteCommandHandler, ValidationRulePromoteCommandTool>();
         services.AddScoped<IValidationRuleRetireCommandHandler, ValidationRuleRetireCommandTool>();
 
-        // LifecycleScheme catalogue tools (Wave H.P.2 — ADR-051).
+        // LifecycleScheme catalogue tools (ADR-051).
         services.AddScoped<LifecycleSchemeTools>();
         services.AddScoped<ValidationRuleTools>();
 
-        // Collective-op (Wave D.3, ADR-052).
+        // Collective-op (ADR-052).
         // fire_and_forget semantics — pair launch with wait_for_spawn_events
         // for blocking collection.
         services.AddScoped<ICollectiveOpLaunchCommandHandler, CollectiveOpLaunchCommandTool>();
@@ -146,7 +146,7 @@ public static class AmbientSemanticToolsExtensions
         // Focus / exploration (F5-c). FocusDataAccessor is the
         // daemon-bound persistence root shared by the focus handlers
         // registered below.
-        // Focus/exploration handlers (F5-c, ADR-045 D-5, 2026-05-26).
+        // Focus/exploration handlers (ADR-045 D-5).
         services.AddScoped<ValraVan.MCP.Tools.McpTools.Ambient.Commands.FocusDataAccessor>();
         services.AddScoped<IFocusStageCommandHandler, FocusStageCommandHandler>();
         // Registered concretely and forwarded so the interface and the concrete type resolve to
@@ -183,7 +183,7 @@ public static class AmbientSemanticToolsExtensions
     }
 
     /// <summary>
-    /// Registers the external-agent provider SURFACE (F4-follow-on, ADR-054):
+    /// Registers the external-agent provider SURFACE (ADR-054):
     /// the three IAgentProvider implementations + the options they read
     /// (AgentProviders config section → AgentProviderOptions; AgentBudget
     /// section → AgentBudgetOptions) + the A2A health check.
