@@ -73,7 +73,7 @@ public sealed class PluginConstructorAuditHostedService : IHostedService
         }
         else
         {
-            // Non-strict: this is the AF-5.05d Phase 1 business impact
+            // Non-strict: this is the business impact
             // disclosure path — log the violations so an operator (or a
             // CI gate grepping logs) can see them. Production wants
             // strict mode → flip the config to true once remediated.

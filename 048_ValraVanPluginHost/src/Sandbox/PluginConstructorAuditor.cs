@@ -3,8 +3,8 @@ using System.Reflection;
 namespace ValraVan.Plugin.Host.Sandbox;
 
 /// <summary>
-/// AF-5.05d Surface 3 — structural defense against the
-/// <c>WordpressPlugin</c> / <c>GeminiPlugin</c> #504 failure mode.
+/// Structural defense against the
+/// <c>WordpressPlugin</c> / <c>GeminiPlugin</c> failure mode.
 ///
 /// <para>The original bug: plugin constructors declared a typed dependency
 /// on <c>ISecretStore</c> (cross-plugin credential access). The plugin's
@@ -45,7 +45,7 @@ public sealed class PluginConstructorAuditor
     /// </summary>
     private static readonly HashSet<string> ForbiddenTypeNames = new(StringComparer.OrdinalIgnoreCase)
     {
-        // The Gemini/Wordpress #504 root cause: the declaration is enough.
+        // The Gemini/Wordpress root cause: the declaration is enough.
         // Even if the ctor body never touches the field, the structural
         // footprint is "this plugin reaches for cross-plugin credentials."
         "ValraVan.Identity.Abstractions.ISecretStore",
