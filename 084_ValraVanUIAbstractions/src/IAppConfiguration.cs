@@ -16,7 +16,7 @@ namespace ValraVan.UI.Abstractions
         /// <summary>Public origin of this instance for OIDC redirects, from
         /// OIDC:PublicBaseUrl. Null when unset —
         /// then the redirect falls back to HttpRequest.Scheme/Host, which is wrong
-        /// behind a TLS-terminating proxy (gives http:// — see #199).</summary>
+        /// behind a TLS-terminating proxy (gives http://).</summary>
         string OidcPublicBaseUrl { get; }
     }
 }

@@ -5,10 +5,10 @@ using System.Linq;
 namespace ValraVan.UI.Abstractions.Models;
 
 /// <summary>
-/// Arranges an adjacency-list tree ("Editor" tree knowledge, M0.1) into the generic
-/// hierarchy-tree shape, so every consumer host renders the S2 versioned-Deck tree —
-/// grouped by the S3 facets — exactly the same. Never mutates the input nodes
-/// (R-UI-3: presentation models copy, never alias).
+/// Arranges an adjacency-list tree ("Editor" tree knowledge) into the generic
+/// hierarchy-tree shape, so every consumer host renders the versioned-Deck tree —
+/// grouped by the facets — exactly the same. Never mutates the input nodes
+/// (presentation models copy, never alias).
 /// </summary>
 public static class HierarchyTreeBuilder
 {

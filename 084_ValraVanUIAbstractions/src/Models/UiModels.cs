@@ -4,8 +4,8 @@ namespace ValraVan.UI.Abstractions.Models;
 // agent-list-view card the Participating Agents tab builds up from the
 // host's authoritative sources (design doc §4 "Agent-list-view card
 // sources"). All identity/coordination-binding/resource-binding
-// fields are read-only here — that display→edit demotion is task
-// #137/#138's job, not this model's. It is a plain DTO (settable
+// fields are read-only here — that display→edit demotion is not
+// this model's job. It is a plain DTO (settable
 // get/set), so Razor two-way binding / computed-column sorting can
 // mutate it in place and the host re-snapshot-swaps it as a whole; it is
 // never shared by reference across the boundary.
@@ -54,12 +54,12 @@ public sealed class UiAgentCard
     /// </summary>
     public string Kind { get; set; } = "api";
 
-    /// <summary>Whether the operator may borrow this agent's compute (read-only, Task #12 design doc §19d).</summary>
+    /// <summary>Whether the operator may borrow this agent's compute (read-only, design doc §19d).</summary>
     public bool Borrowable { get; set; }
 
     /// <summary>
     /// The operator's per-agent local override of <see cref="Borrowable"/>
-    /// (Task #72; criterion 3.4's "manual toggle"). <c>null</c> = no
+    /// (a "manual toggle"). <c>null</c> = no
     /// override, read the platform <see cref="Borrowable"/> field as-is
     /// (display only — NOT editable). <c>true</c>/<c>false</c> = an
     /// operator-set HOST-LOCAL override. Deliberately host-local, NOT a
@@ -71,7 +71,7 @@ public sealed class UiAgentCard
     /// <summary>Skills this agent is assigned, stored colon-delimited as in the Registry convention ("backend:qa:sysadmin").</summary>
     public List<string> Skills { get; set; } = new();
 
-    /// <summary>Maximum concurrent tasks this agent may be assigned (default 1; Task #22's per-agent workflow-step capacity reads this).</summary>
+    /// <summary>Maximum concurrent tasks this agent may be assigned (default 1; the per-agent workflow-step capacity reads this).</summary>
     public int MaxConcurrency { get; set; } = 1;
 
     /// <summary>Task IDs currently assigned to this agent and not yet finished (display; empty when idle).</summary>

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace ValraVan.UI.Abstractions.Services
 {
     /// <summary>
-    /// #347: operator-facing agent play/stop toggle — the shared platform-wide halt
+    /// Operator-facing agent play/stop toggle — the shared platform-wide halt
     /// every agent's work loop observes. Surfaced on the Diagnostics dashboard.
     /// </summary>
     public interface IUiAgentControlService

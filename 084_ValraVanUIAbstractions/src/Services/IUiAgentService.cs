@@ -24,7 +24,7 @@ namespace ValraVan.UI.Abstractions.Services
         /// Null friendly name clears it.
         /// </summary>
         Task UpdateFriendlyNameAsync(string agentId, string? friendlyName, CancellationToken ct = default);
-        /// <summary>Flip an agent's borrowability (issue #767).</summary>
+        /// <summary>Flip an agent's borrowability.</summary>
         Task UpdateBorrowableAsync(string agentId, bool borrowable, CancellationToken ct = default);
     }
 }

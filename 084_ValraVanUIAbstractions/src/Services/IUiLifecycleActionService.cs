@@ -5,7 +5,7 @@ using ValraVan.UI.Abstractions.Models;
 
 namespace ValraVan.UI.Abstractions.Services;
 
-/// <summary>Execute surface for the lifecycle runtime (issue #689): single transitions and
+/// <summary>Execute surface for the lifecycle runtime: single transitions and
 /// collective batch operations.</summary>
 public interface IUiLifecycleActionService
 {
