@@ -3,7 +3,7 @@ using ValraVan.Plugin.Abstractions.Validation;
 namespace ValraVan.Validation.Application;
 
 /// <summary>
-/// #334.7 — the TENANT governance surface for validation rules: the immutable version ledger
+/// The TENANT governance surface for validation rules: the immutable version ledger
 /// (<c>raw.validation_rule_versions</c>, seeded from the install-time rule bundle) plus the tenant's signed override
 /// rules, with every governance motion auditable as its own version row. Read methods return THE RESOLVED RULE SET
 /// (see <see cref="ValidationRuleResolver"/> — supersession is explicit and whitelisted, never code equality). Writes

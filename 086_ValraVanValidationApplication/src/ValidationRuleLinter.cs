@@ -7,13 +7,13 @@ using ValraVan.Predicates;
 namespace ValraVan.Validation.Application;
 
 /// <summary>
-/// #334.5 rung 5 — the install-time rule LINTER: a provider's validation.json proposal is linted against its OWN declared
+/// The install-time rule LINTER: a provider's validation.json proposal is linted against its OWN declared
 /// context schema BEFORE it is sealed into the plugin bundle. Pure questions a rule can never opt out of: is the code
 /// well-formed, does the target exist on the plugin's surface (an unknown target = a hard lint FAIL — a rule citing a
 /// column the plugin never declared can never fire, so the manifest claim is wrong), are the params well-formed for the
 /// kind (a regex that does not compile, a range that is incoherent, a checksum scheme the runtime does not even know),
 /// and does the condition PARSE against the declared schema (not merely "contains =="). Untyped variables evaluate to null
-/// and are declared unknown — a null comparison went silently permissive for seven letters (#332 rung 6 + #334.2).
+/// and are declared unknown — a null comparison went silently permissive for seven letters.
 /// </summary>
 public static class ValidationRuleLinter
 {
