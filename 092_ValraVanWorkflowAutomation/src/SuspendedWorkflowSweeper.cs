@@ -9,11 +9,11 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 /// <summary>
-/// FEAT-WF-003 slice 4b - resumes suspended workflow cases once the
-/// thing they were waiting on has resolved granularly. Comment 16.
+/// Resumes suspended workflow cases once the
+/// thing they were waiting on has resolved granularly.
 ///
-/// Phase L redefined what <c>waitingRefId</c> means on a
-/// <see cref="SuspensionRecord"/>: EITHER an approval-request id
+/// <c>waitingRefId</c> on a
+/// <see cref="SuspensionRecord"/> is EITHER an approval-request id
 /// (signal/timer) OR the child workflow CaseId (call activity). This
 /// sweeper resolves BOTH - it replaces the old approval-only behaviour
 /// so a parent suspended on a call activity now resumes when its
