@@ -1,6 +1,6 @@
 namespace ValraVan.Plugin.Telegram;
 
-/// <summary>Persistence for short-lived bind codes. Redis-backed per Phase 4 master prompt section 1.1 storage decision.</summary>
+/// <summary>Persistence for short-lived bind codes. Redis-backed.</summary>
 public interface IBindCodeStore
 {
     /// <summary>Issue a code that resolves to (userId, tenantId) on first redemption, valid until the supplied TTL elapses. Returns the code and its expiration.</summary>

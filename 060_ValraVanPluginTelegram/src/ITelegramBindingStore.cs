@@ -1,6 +1,6 @@
 namespace ValraVan.Plugin.Telegram;
 
-/// <summary>Persistence for the (UserId, TenantId) → (ChatId, Username) binding. Redis-backed per Phase 4 master prompt section 1.1 storage decision.</summary>
+/// <summary>Persistence for the (UserId, TenantId) → (ChatId, Username) binding. Redis-backed.</summary>
 public interface ITelegramBindingStore
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace ValraVan.Plugin.Telegram;
 
-/// <summary>Thin wrapper over Telegram Bot API for the operations Phase 4 needs.</summary>
+/// <summary>Thin wrapper over Telegram Bot API for the operations the plugin needs.</summary>
 public interface ITelegramClient
 {
     /// <summary>
@@ -9,7 +9,7 @@ public interface ITelegramClient
     /// </summary>
     Task<bool> SendMessageAsync(long chatId, string text, CancellationToken ct = default);
 
-    /// <summary>Register or update the bot's webhook. Phase 4 master prompt section 1.1 step 4.</summary>
+    /// <summary>Register or update the bot's webhook.</summary>
     Task<bool> SetWebhookAsync(string url, string secretToken, CancellationToken ct = default);
 
     /// <summary>True when the resolved bot token is non-empty. Used by Configure flows to short-circuit before any outbound call.</summary>
@@ -52,13 +52,13 @@ public interface ITelegramClient
         string botToken, long chatId, string text, string? parseMode = null, CancellationToken ct = default);
 
     /// <summary><see cref="SendMessageReturningIdAsync"/> with a pick-list keyboard attached —
-    /// the focus_pick picker (#53).</summary>
+    /// the focus_pick picker.</summary>
     Task<long?> SendMessageWithKeyboardReturningIdAsync(
         string botToken, long chatId, string text, InlineKeyboard keyboard, string? parseMode,
         CancellationToken ct = default);
 
     /// <summary>In-place message edit (Bot API editMessageText) — the picker disables its
-    /// keyboard once a pick lands (#53).</summary>
+    /// keyboard once a pick lands.</summary>
     Task<bool> EditMessageTextAsync(
         string botToken, long chatId, long messageId, string text, string? parseMode,
         CancellationToken ct = default);

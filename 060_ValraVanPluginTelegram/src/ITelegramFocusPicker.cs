@@ -1,8 +1,7 @@
 namespace ValraVan.Plugin.Telegram;
 
 /// <summary>Short-lived store binding a sent picker message to its focus options, so the
-/// callback that fires when a button is tapped knows which project each choice names (issue
-/// #53).</summary>
+/// callback that fires when a button is tapped knows which project each choice names.</summary>
 public interface ITelegramFocusPicker
 {
     /// <summary>

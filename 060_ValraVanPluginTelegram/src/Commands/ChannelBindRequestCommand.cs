@@ -4,7 +4,7 @@ using ValraVan.Plugin.Abstractions.Dispatch;
 namespace ValraVan.Plugin.Telegram.Commands;
 
 /// <summary>
-/// Phase 4 master-prompt section 1.1 step 4-6. Registers the Telegram webhook for
+/// Registers the Telegram webhook for
 /// the plugin's current host and issues a per-request bind code. The user opens
 /// <c>t.me/{BotUsername}?start={Code}</c>; the bot delivers the code back, where it
 /// is redeemed into a binding.

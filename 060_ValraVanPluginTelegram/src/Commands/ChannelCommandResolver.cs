@@ -5,7 +5,7 @@ using ValraVan.Plugin.Abstractions.Dispatch;
 namespace ValraVan.Plugin.Telegram.Commands;
 
 /// <summary>
-/// Phase 4 master-prompt section 1.1. Resolves the <c>channel_*</c> operations that
+/// Resolves the <c>channel_*</c> operations that
 /// Ops runtime sends over the bus (per <c>RemotePluginCommandDispatcher._nativeChannelOperations</c>)
 /// into the in-process <see cref="IPluginCommand"/> objects that the handlers consume.
 /// </summary>

@@ -4,7 +4,7 @@ using ValraVan.Plugin.Abstractions.Dispatch;
 namespace ValraVan.Plugin.Telegram.Commands;
 
 /// <summary>
-/// Phase 4 master-prompt section 1.1 step 7-8. Returns the user's current binding state.
+/// Returns the user's current binding state.
 /// </summary>
 public sealed class ChannelStatusCommand : IPluginCommand
 {

@@ -4,7 +4,7 @@ using ValraVan.Plugin.Abstractions.Dispatch;
 namespace ValraVan.Plugin.Telegram.Commands;
 
 /// <summary>
-/// Phase 4 master-prompt section 1.1 step 9-11. Removes the user's binding and stops polling
+/// Removes the user's binding and stops polling
 /// the user's bot. Idempotent.
 /// </summary>
 public sealed class ChannelUnbindCommand : IPluginCommand

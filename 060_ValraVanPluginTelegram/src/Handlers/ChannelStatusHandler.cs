@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 namespace ValraVan.Plugin.Telegram.Handlers;
 
 /// <summary>
-/// Phase 4 master-prompt section 1.1 step 7-8. Returns the user's current binding state.
+/// Returns the user's current binding state.
 /// Goes through <see cref="ITelegramRuntimeConfig.GetForUserAsync"/> so the BotToken resolves from
 /// Vault rather than the env-only stub-Settings bag.
 /// </summary>

@@ -4,7 +4,7 @@ using ValraVan.Plugin.Telegram.Commands;
 namespace ValraVan.Plugin.Telegram.Handlers;
 
 /// <summary>
-/// Phase 4 master-prompt section 1.1 step 9-11. Removes the user's binding. Idempotent —
+/// Removes the user's binding. Idempotent —
 /// re-unbinding an already-unbound user returns Success=true with no side effect.
 /// </summary>
 public sealed class ChannelUnbindHandler : ISendHandler<ChannelUnbindCommand>
