@@ -96,7 +96,7 @@ public sealed class LifecycleActionDriver : ICollectiveActionDriver
                 MemberActionOutcomeKind.Failed, "lifecycle_scheme_not_found");
         }
 
-        // Idempotency (GAP-2): a member already at its target needs no fire.
+        // Idempotency: a member already at its target needs no fire.
         if (await this.IsAtTargetAsync(member, action, ct).ConfigureAwait(false))
         {
             return new MemberActionResult(MemberActionOutcomeKind.NoOp);

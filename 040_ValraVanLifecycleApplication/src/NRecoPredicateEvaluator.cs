@@ -34,7 +34,7 @@ public sealed class NRecoPredicateEvaluator : IPredicateEvaluator
         catch (Exception ex)
         {
             // Malformed predicates must NOT silently complete an operation
-            // (CRIT-6 fail-closed): log and report not-satisfied.
+            // (fail-closed): log and report not-satisfied.
             this.logger.LogWarning(ex,
                 "Collective-op goal predicate '{Predicate}' failed to evaluate; " +
                 "treating member as not-satisfied (fail-closed)", predicate);

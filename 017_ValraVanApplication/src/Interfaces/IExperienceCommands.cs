@@ -16,7 +16,7 @@ public interface IExperienceCommands
 
     /// <summary>
     /// Synchronous embed-at-ingest path for automated producers that need the
-    /// row recallable in the same request (DGE-0255-INGEST-SEMANTIC-COHERENCE).
+    /// row recallable in the same request.
     /// On any embedding failure the Qdrant point is deleted, the row stays
     /// durable at Undispatched, and the final status rides in the result's Message.
     /// </summary>
@@ -39,7 +39,7 @@ public interface IExperienceCommands
 
     /// <summary>
     /// Deletes an experience. Idempotent: a missing row is still removed from the
-    /// named vector collection (DGE-0214-ORPHAN-VEC-REPAIR), and a deletion that
+    /// named vector collection, and a deletion that
     /// leaves a point that cannot be removed back is reported as such.
     /// </summary>
     Task<ExperienceDeletionOutcome> DeleteExperienceAsync(string id, CancellationToken cancellationToken = default);

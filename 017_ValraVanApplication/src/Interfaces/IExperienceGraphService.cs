@@ -92,7 +92,7 @@ public interface IExperienceGraphService
     /// <summary>
     /// Marks every experience in the corpus for graph recomputation so the next
     /// detached DiscoverSoftLinks run re-derives the whole node map from the
-    /// current kind partition (DGE-0220-LINK-KIND). Idempotent.
+    /// current kind partition. Idempotent.
     /// </summary>
     /// <returns>How many experiences were enqueued.</returns>
     Task<int> MarkAllForSoftLinkRecomputeAsync(CancellationToken cancellationToken = default);

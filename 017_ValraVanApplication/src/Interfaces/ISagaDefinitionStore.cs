@@ -4,7 +4,7 @@ using ValraVan.Domain.Entities;
 namespace ValraVan.Application.Interfaces;
 
 /// <summary>
-/// The declarative saga catalog (DGE-0236-SAGA-REGISTRY). A trigger is declared once,
+/// The declarative saga catalog. A trigger is declared once,
 /// globally: tenant flows only BIND to a saga id. This store is the lookup surface that
 /// CatalogLoader populates at plugin start (manifest-declared triggers, tenantId == "") and
 /// that the native-agent flow calls populate at each checkpoint (the agent IS a saga).

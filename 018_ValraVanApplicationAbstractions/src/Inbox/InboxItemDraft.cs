@@ -67,7 +67,7 @@ public sealed record InboxItemDraft
     /// <summary>绝对过期时间；null 表示不自动过期。</summary>
     public DateTime? ExpiresAt { get; init; }
 
-    /// <summary>远端（Issue 服务）最后更新时间，用于双向同步对账（ONE-66）。本地新建为 null。</summary>
+    /// <summary>远端（Issue 服务）最后更新时间，用于双向同步对账。本地新建为 null。</summary>
     public DateTime? RemoteUpdatedAt { get; init; }
 
     /// <summary>远端版本标记（如 issue 编号）；下一版契约版本化可扩展为 sha。</summary>

@@ -1,6 +1,6 @@
 namespace ValraVan.Application.Abstractions.Inbox;
 
-/// <summary>CraftSchematic ONE-58 注入辩论前的经验检索快照。</summary>
+/// <summary>CraftSchematic 注入辩论前的经验检索快照。</summary>
 public sealed record InboxKnowledgeResult(
     IReadOnlyList<InboxRelatedExperience> Related,
     string Note);

@@ -40,7 +40,7 @@ public static class McpHostApplicationBuilderExtensions
         // Register MCP infrastructure defaults (cache, rate limiting, A2A bridge)
         builder.Services.AddMcpInfrastructureDefaults();
 
-        // Register Plugin Tool Registry (PIS-79) - singleton registry + populator
+        // Register Plugin Tool Registry - singleton registry + populator
         builder.Services.AddSingleton<IMcpToolRegistry, InMemoryMcpToolRegistry>();
         builder.Services.AddSingleton<PluginManifestToolPopulator>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<PluginManifestToolPopulator>());

@@ -7,7 +7,7 @@ namespace ValraVan.Plugin.Host.Sandbox;
 /// <summary>
 /// Config-backed rate-limit override store. Persists per-plugin overrides under
 /// <c>plugin:sandbox:rate-limit-override:{pluginKey}</c> with an in-memory cache that
-/// subscribes to change events for fast read-path lookups. Per CRIT-02, multi-tenant
+/// subscribes to change events for fast read-path lookups. Multi-tenant
 /// isolation comes automatically from the underlying <c>IConfigurationStore</c> scope —
 /// no tenant id appears in the key.
 ///

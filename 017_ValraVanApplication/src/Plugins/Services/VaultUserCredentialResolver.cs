@@ -41,7 +41,7 @@ public class VaultUserCredentialResolver : IUserCredentialResolver
         Enumerable.Range(0, LockStripeCount).Select(_ => new SemaphoreSlim(1, 1)).ToArray();
 
     /// <summary>
-    /// CAB-2400: regex matching the "safe segment" shape allowed for
+    /// Regex matching the "safe segment" shape allowed for
     /// Vault path components.
     /// </summary>
     private static readonly Regex SafePathSegment = new(
@@ -292,7 +292,7 @@ public class VaultUserCredentialResolver : IUserCredentialResolver
     {
         var custodyKey = context.EffectiveCustodyKey;
 
-        // CAB-2400: Strict regex validation for Vault path components.
+        // Strict regex validation for Vault path components.
         // Refuse anything outside the safe segment shape.
         if (!SafePathSegment.IsMatch(context.TenantId))
         {
