@@ -100,10 +100,10 @@ public sealed class AttachmentOcrTextExtractor : IAttachmentOcrTextExtractor
                 $"Response Content-Length ({cl}) exceeds attachment byte cap ({maxBytes}).");
         }
 
-        var ct0 = resp.Content.Headers.ContentType?.MediaType;
-        if (ct0 is not null && !ct0.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+        var mediaType = resp.Content.Headers.ContentType?.MediaType;
+        if (mediaType is not null && !mediaType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
         {
-            _logger.LogDebug("AttachmentOcrTextExtractor: {Url} returned content-type '{Ct}'; skipping (not an image).", url, ct0);
+            _logger.LogDebug("AttachmentOcrTextExtractor: {Url} returned content-type '{Ct}'; skipping (not an image).", url, mediaType);
             return null;
         }
 
