@@ -209,7 +209,7 @@ public class ExplorationStatusQueryTool : IFocusStatusQueryHandler
                     inferenceRunsByAgent,
                     // Empty memory and a zero count are sent as null rather than as empty values.
                     memory.Count > 0 ? memory : null,
-                    memoryCount > 0 ? memoryCount : (int?)null,
+                    memoryCount > 0 ? memoryCount : null,
                     focus.CommittedAt.HasValue ? "committed" : null,
                     focus.ParentSnapshotId,
                     deltaSummary));
@@ -236,7 +236,7 @@ public class ExplorationStatusQueryTool : IFocusStatusQueryHandler
                 inferenceEventsByAgent,
                 inferenceRunsByAgent,
                 memory.Count > 0 ? memory : null,
-                memoryCount > 0 ? memoryCount : (int?)null,
+                memoryCount > 0 ? memoryCount : null,
                 focus.CommittedAt.HasValue ? "committed" : null,
                 focus.ParentSnapshotId,
                 null));
