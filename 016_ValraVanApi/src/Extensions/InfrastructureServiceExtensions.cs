@@ -99,7 +99,7 @@ public static class InfrastructureServiceExtensions
             options.InstanceName = "ValraVan:";
         });
 
-        // Agent endpoint registry (A2A integration Phase 1) — MCP agents auto-
+        // Agent endpoint registry (A2A integration) — MCP agents auto-
         // register on Initialize, TTL 180s, renewed on activity.
         builder.Services.AddAgentRegistryServices(builder.Configuration);
         builder.Services.Configure<AgentRegistryOptions>(builder.Configuration.GetSection(AgentRegistryOptions.SectionName));
@@ -419,7 +419,7 @@ public static class InfrastructureServiceExtensions
         builder.Services.AddScoped<IUiLifecycleActionService, ServerLifecycleActionService>();
         // IUiEscalationService — operator escalations.
         builder.Services.AddScoped<IUiEscalationService, ServerEscalationService>();
-        // IUiDefaultFocusPromotionService — default-Focus promotion (US-011 Task 5) — PD001:
+        // IUiDefaultFocusPromotionService — default-Focus promotion — PD001:
         // the entitlement snapshot is tenant-scoped and the promotion MINTS a Focus, so this
         // is SCOPED and reads the tenant per call (host OR ambient principal) during a dispatch
         // that runs under the per-invocation tenant identity. See DefaultFocusPromotionCore.
@@ -431,7 +431,7 @@ public static class InfrastructureServiceExtensions
         // Scoped, like the other workflow UI services.
         builder.Services.AddScoped<IUiWorkflowService, ServerWorkflowService>();
 
-        // Inbox thread → workflow correlation lookup (US-010): populates the
+        // Inbox thread → workflow correlation lookup: populates the
         // InboxView "Worflow" tab via the messageThreadId→workflowId map the
         // runtime maintains (transport key "message:<runtimeMessageId>").
         builder.Services.AddScoped<IInboxThreadWorkflows, InboxThreadWorkflowLookup>();
@@ -467,7 +467,7 @@ public static class InfrastructureServiceExtensions
         // Inbox agent Point-of-View — the agent twin of ServerInboxService: the same
         // SCOPED landscape, but read from the agent's standpoint (US/U/DF per focusId) and resolving
         // the Id through the operator_agent principal registry. TryAdd = a definition-purchased entity's
-        // own registration wins last (Phase 2 ENTITY_CUSTOM).
+        // own registration wins last (ENTITY_CUSTOM).
         builder.Services.TryAddScoped<IInboxAgentPov, InboxAgentPov>();
         // Uses whichever IInboxAgentPov registration ends up winning, this default or an entity's
         // own.
@@ -479,15 +479,15 @@ public static class InfrastructureServiceExtensions
 
         // Members page roster service (members directory plan §11) — SCOPED: the
         // roster reads are tenant-bound (PD001 ambient-identity walk, never a route
-        // attribute). Plugin-agnostic, presence-free (M1 boundary).
+        // attribute). Plugin-agnostic, presence-free.
         builder.Services.AddScoped<IUiMembersService, ServerMembersService>();
 
-        // Headless-lifecycle failure observability (headless-lifecycle-readiness plan
-        // W2b): the executing-agents delivery-outcome summary + the Lifecycle Failures
+        // Headless-lifecycle failure observability (headless-lifecycle-readiness plan):
+        // the executing-agents delivery-outcome summary + the Lifecycle Failures
         // page backing. SCOPED: both paths are tenant-bound (PD001 ambient-identity
         // walk, never a route attribute).
         builder.Services.AddScoped<IUiLifecycleFailureService, ServerLifecycleFailureService>();
-        // Typed lifecycle schemes (RC-3 C2 — plans: docs/development/rc3-typed-lifecycle-schemes.md):
+        // Typed lifecycle schemes (plans: docs/development/rc3-typed-lifecycle-schemes.md):
         // the Scheme detail page backing. SCOPED: the configuration read is
         // tenant-bound (PD001 ambient-identity walk, never a route attribute).
         builder.Services.AddScoped<IUiLifecycleSchemeService, ServerLifecycleSchemeService>();
@@ -551,7 +551,7 @@ public static class InfrastructureServiceExtensions
         // Filters navigation menu items based on feature flags and plugin activation status
         builder.Services.AddScoped<PluginPageVisibilityResolver>();
 
-        // Generic plugin-driven page (ko-fi-plugin-ui-architecture-v1 step 3d) — the
+        // Generic plugin-driven page (ko-fi-plugin-ui-architecture-v1) — the
         // same IPluginUiHost.GetPage descriptor the Kit renders, fetched server-side
         // with the route's knob values so the body page doesn't approximate RenderRequest.
         builder.Services.AddScoped<IUiPluginPageService, ServerPluginPageService>();
@@ -574,7 +574,7 @@ public static class InfrastructureServiceExtensions
             builder.Configuration.GetSection("Plugins:Otp"));
 
         // Telegram messaging — transport-level only (OTP / one-shot delivery). Behavioral
-        // bridging (SAGA001 Phase 2): ValraVan.Plugin.Telegram handles RuntimeMessageRequested
+        // bridging: ValraVan.Plugin.Telegram handles RuntimeMessageRequested
         // with focus→chat lookup, so Telegram is a first-class runtime messaging transport.
         builder.Services.AddTelegramMessaging(builder.Configuration);
 
@@ -613,7 +613,7 @@ public static class InfrastructureServiceExtensions
         // Registered after the store, signal, throttle and decision services it likely depends on,
         // though the order of registration does not affect how they resolve.
         builder.Services.AddSingleton<IApprovalCoordinator, ApprovalCoordinator>();
-        // Declarative per-principal approval caps (v2.1 follow-up #1 — descriptor.json
+        // Declarative per-principal approval caps (descriptor.json
         // "approverCaps", file-backed; authority.txt remains the v2 §6.1 fallback).
         builder.Services.AddSingleton<IApproverDirectory, ApproverDirectory>();
         // Approval notifications go into the inbox. This is a singleton alongside the approver
