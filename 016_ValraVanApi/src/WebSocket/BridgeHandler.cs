@@ -34,7 +34,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
     private readonly BridgeInferenceHandler _inferenceHandler;
     private readonly IInferenceEventBatcher _inferenceEventBatcher;
 
-    // /topology diagram S2 — read-only fleet snapshot for IBridgeInspector.
+    // /topology diagram — read-only fleet snapshot for IBridgeInspector.
     public IReadOnlyList<BridgeSnapshot> Snapshot() =>
         _bridges.Values.Select(b => new BridgeSnapshot(
             b.Id, b.UserId, b.ConnectedAt,
@@ -48,7 +48,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
     // bridges + 1 transient slot the original 3-cap was hit during reconnect
     // overlap and the legit survivor was evicted. 5 leaves headroom for the
     // observed steady state while still capping a runaway/abusive client at a
-    // small, bounded number (QUOTAS-1: real limits, predictable fingerprint).
+    // small, bounded number (real limits, predictable fingerprint).
     private const int MaxBridgesPerUser = 5;
 
     // Stale bridge eviction: connections with no heartbeat for this long are force-closed.
@@ -126,7 +126,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         // a bridge restart rebinds every conversation rather than orphaning them.
         var derivedBridgeId = BridgeIdentity.Derive(clientId, bridgeId);
 
-        // Enrollment epoch supersession (B1, reliability R3 — symmetric with hub-1).
+        // Enrollment epoch supersession (reliability R3 — symmetric with hub-1).
         // The bridge sends the `iat` of the bridge OAuth JWT it is dialing with; a
         // missing, unparsable or non-positive value counts as 0. Two cooperating rules
         // apply to an existing live connection of the same bridge identity:
@@ -141,7 +141,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         // sends no epoch competes at 0.
         var enrollmentEpoch = ParseEpoch(proofEpoch.ToString());
 
-        // T3 (agents-fresh-2026-06-12): fenced conversion dispatch keys on the STABLE
+        // Fenced conversion dispatch keys on the STABLE
         // per-bridge identity, NOT the ephemeral per-handshake {bridgeId}. View IT as
         // "the same bridge" when its derived GUID matches.
         var existingSameBridge = _bridges.Values.FirstOrDefault(b =>
@@ -178,7 +178,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
             existingSameBridge.WebSocket.Abort();
         }
 
-        // QUOTAS-1 (2026-06-10): real per-user bridge cap. If the user has
+        // Real per-user bridge cap. If the user has
         // already reached MaxBridgesPerUser connections, reject the handshake
         // with a v16 WebSocket PolicyViolation close — Bridge logs the
         // backoff message and exits cleanly (exit 64 → don't watchdog-restart).
@@ -218,7 +218,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
             return;
         }
 
-        // T3 (agents-fresh-2026-06-12) — PROACTIVE single-active fence. The supersession
+        // PROACTIVE single-active fence. The supersession
         // block above only looked at the first same-identity holder registered before this
         // connect. Two concurrent sockets for one stable identity that connect in the same
         // scheduling window can still both be registered, because the post-publish
@@ -278,8 +278,8 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
             }
         }
 
-        // Archi-33 / Bridge Registry (2026-06-15): every mutation above — the
-        // supersession evict, the MaxBridgesPerUser cap, and the T3 single-active fence —
+        // Bridge Registry: every mutation above — the
+        // supersession evict, the MaxBridgesPerUser cap, and the single-active fence —
         // runs BEFORE this, so a SIBLING-winning connect returns early and never reaches
         // the Upsert below. Only the proven winner persists its presence, so the row's
         // ConnectedAt is exactly this socket's registration time.
@@ -298,7 +298,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
             "Bridge {BridgeId} connected for user {UserId} (install {Install}, enrollment epoch {EnrollmentEpoch})",
             bridgeId, userId, derivedBridgeId, enrollmentEpoch);
 
-        // UC2 W1 — before anything (including the assignment push) reaches this
+        // Before anything (including the assignment push) reaches this
         // bridge, perform the key-assignment handshake. The key is server-assigned
         // and SENT RAW over its own just-established TLS channel, and persisted
         // against the bridge identity. Old/unupgraded bridges simply never send
@@ -371,10 +371,10 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
             // fails.
             if (webSocket.State == WebSocketState.Open)
             {
-                // Audit-C1 fix (2026-06-10): CloseAsync blocks indefinitely on
+                // CloseAsync blocks indefinitely on
                 // half-open TCP sockets, which is how the bridge handler thread
                 // pool drained to zero (34 simultaneous sockets stuck in CLOSING
-                // for 1h46m during the IO.WPL-39 incident). Bound the close so
+                // for 1h46m during an incident). Bound the close so
                 // the finally block always releases its semaphore + dictionary
                 // slot, and the handler never lingers past the timeout.
                 using var closeCts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
@@ -387,9 +387,9 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
 
     private async Task ReceiveMessagesAsync(BridgeConnection connection, CancellationToken ct)
     {
-        // P1-2 (2026-06-13): 8K receive buffer (was 4K). TLS-framed bridge→server
+        // 8K receive buffer (was 4K). TLS-framed bridge→server
         // messages can carry 16-128 KB payloads (bulk source writes, receipt
-        // bundles after the I9.11 7-field upgrade); 8 KB sits on both sides of
+        // bundles after the 7-field upgrade); 8 KB sits on both sides of
         // the per-read segment boundary in the typical case and cuts segment-
         // assembly churn by ~30%. Larger payloads still work via the MemoryStream
         // accumulator — this is throughput, not correctness.
@@ -414,7 +414,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
                 // being read into the message.
                 messageStream.Write(buffer, 0, result.Count);
 
-                // I8.10 — cap bridge-message frames at A2A total-task-bytes (1 MiB).
+                // Cap bridge-message frames at A2A total-task-bytes (1 MiB).
                 // Outside the enforcer budget, so we hard-close with policy-violation
                 // rather than reject silently. A bridge carrying large mobile-device
                 // payloads must switch to the control-plane webhook bearer route.
@@ -433,7 +433,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
                     // message instead of allocating a new one.
                     messageStream.SetLength(0);
 
-                    // QUOTAS-1 fix (2026-06-10): per-bridge token-bucket on
+                    // Per-bridge token-bucket on
                     // receive. The SemaphoreSlim(1,1).WaitAsync() around
                     // WebSocket.SendAsync bounds the send-side fd consumer,
                     // but a malicious bridge can still pump message frames
@@ -474,20 +474,20 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
                 case "register_agents":
                     // Auto-provision local agents (no API key needed — user already authenticated).
                     await _agentHandler.HandleRegisterAgentsAsync(connection, doc.RootElement);
-                    // GAP-4: adopt the edge's HOSTNAME now that the registry row exists, so
+                    // Adopt the edge's HOSTNAME now that the registry row exists, so
                     // the Bridges page shows a recognisable machine name rather than a GUID.
                     await _provisioner.CaptureBridgeDisplayNameAsync(connection, doc.RootElement);
                     break;
 
                 case "register_bridge_plugins":
-                    // WPL-18: the bridge advertises its edge plugins + per-plugin ops so a
+                    // The bridge advertises its edge plugins + per-plugin ops so a
                     // direct MCP call to the plugin's server can run locally and so the host
                     // (bridge_plugin_op) knows which plugins live at the edge.
                     HandleRegisterBridgePlugins(connection, doc.RootElement);
                     break;
 
                 case "bridge_plugin_result":
-                    // WPL-18: completion of a server-initiated bridge_plugin_op — resolve the
+                    // Completion of a server-initiated bridge_plugin_op — resolve the
                     // pending caller by execId.
                     HandleBridgeExecResult(doc.RootElement);
                     break;
@@ -587,7 +587,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
     }
 
     /// <summary>
-    /// Archi-16 / Slice B4 revocation push: re-emit the tenant's signed
+    /// Revocation push: re-emit the tenant's signed
     /// <c>assignment_snapshot</c> to EVERY live bridge streamed for
     /// <paramref name="userSub"/>. Called by the supersede handler AFTER persist, so every
     /// non-upgrading user re-evaluates against the truthful snapshot: old-bound bridges
@@ -607,7 +607,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
     }
 
     /// <summary>
-    /// T5 (agents-fresh-2026-06-12): eager fleet-wide trust-anchor delivery. Called after an
+    /// Eager fleet-wide trust-anchor delivery. Called after an
     /// imprint registers a NEW sealing bridge — every connection still holding the cached
     /// pre-imprint (empty) anchor re-pushes the now-populated anchor + kid-context over its
     /// own live downstream channel, instead of waiting for a reconnect. Idempotent on the
@@ -627,9 +627,9 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         }
     }
 
-    // credential-at-rest Phase 5 — re-emit revoke_plugin to every live bridge so the
+    // Credential-at-rest — re-emit revoke_plugin to every live bridge so the
     // worker evicts a newly-revoked plugin's signing key and delivered cert (validate()
-    // no longer trusts it; Archi-61). Fire-and-forget; a missed push self-heals on the
+    // no longer trusts it). Fire-and-forget; a missed push self-heals on the
     // next assignment_snapshot/trust_anchor push the bridge gets on reconnect.
     public async Task RevokePluginAsync(string tenantId, string plugin, CancellationToken ct = default)
     {
@@ -645,7 +645,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         }
     }
 
-    // WPL-18: record the edge-plugin → local-ops map a bridge advertises on
+    // Record the edge-plugin → local-ops map a bridge advertises on
     // register (root.plugins[] of { plugin, operations[] }). Last registration
     // wins so a bridge config reload re-syncs the set.
     private void HandleRegisterBridgePlugins(BridgeConnection connection, JsonElement root)
@@ -676,7 +676,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
     }
 
     /// <summary>
-    /// WPL-18: route a server-initiated plugin op to this user's connected bridge and await
+    /// Route a server-initiated plugin op to this user's connected bridge and await
     /// its uniform-envelope result. Returns null when the user has no connected bridge or
     /// the correlated result does not arrive within <see cref="BridgeExecTimeout"/>; the
     /// raw envelope JSON otherwise (possibly an <c>ok:false</c> error envelope). No
@@ -754,7 +754,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
     }
 
     /// <summary>
-    /// WPL-18: resolve the awaiting caller for a bridge_plugin_op by execId. The bridge
+    /// Resolve the awaiting caller for a bridge_plugin_op by execId. The bridge
     /// serialises the result envelope object in place of the opaque resultJson; we clone
     /// the root and hand it to the caller for faithful pass-through.
     /// </summary>
@@ -827,7 +827,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
     }
 
     /// <summary>
-    /// Archi-16 / Slice B1 reconnect-supersedes-holder: a reconnect under the SAME derived
+    /// Reconnect-supersedes-holder: a reconnect under the SAME derived
     /// stable identity (BridgeIdentity.Derive(clientId, bridgeId)) is a NEWER instance of the
     /// existing bridge and takes over. Returns true only when the newcomer is genuinely
     /// STALE — its enrollment epoch is strictly older than the live connection's; the
@@ -880,7 +880,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
             }
         }
 
-        // Belt-and-braces for IO.WPL-39 (QUOTAS-1, 2026-06-10):
+        // Belt-and-braces:
         // clean up mapping + tracking rows for any agent that has no live bridge.
         var liveAgentIds = new HashSet<string>();
         foreach (var bridge in _bridges.Values)
@@ -906,7 +906,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
         // exits early.
         _disposed = true;
         _staleBridgeTimer.Dispose();
-        // FIX-007: dispose the batcher's timer so it doesn't keep firing against
+        // Dispose the batcher's timer so it doesn't keep firing against
         // a disposed handler. Batcher was injected as a singleton but the
         // SHUTDOWN path needs to release the timer explicitly.
         _inferenceEventBatcher.Dispose();
