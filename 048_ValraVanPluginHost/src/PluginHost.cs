@@ -390,7 +390,7 @@ public sealed class PluginHost : IPluginHost, IPluginRegistry
     }
 
     /// <summary>
-    /// PD-3 bridge-route override for sql-explorer: when the selected connection is edge-reachable,
+    /// Bridge-route override for sql-explorer: when the selected connection is edge-reachable,
     /// the operation runs through the delivered sql-explorer plugin on that connection's edge bridge
     /// instead of on Core. <c>disconnect</c> only stops tracking the connection and always succeeds.
     /// Returns <c>null</c> when no edge route applies, so the caller runs on Core as before.

@@ -18,7 +18,7 @@ namespace ValraVan.Workflow.Application
     /// </summary>
     public sealed class WorkflowEffectExecutor
     {
-        /// <summary>Covers redelivery / an outbox re-poll (plan 016 Q1); expired markers are purged by the host retention task.</summary>
+        /// <summary>Covers redelivery / an outbox re-poll; expired markers are purged by the host retention task.</summary>
         public static TimeSpan IdempotencyTtl { get; } = TimeSpan.FromDays(30);
 
         public const string AdapterUnknown = "ADAPTER_UNKNOWN";
@@ -93,7 +93,7 @@ namespace ValraVan.Workflow.Application
             // action-id-keyed dispatch (ADR-014) needs the action catalog; entity (status) effects
             // do not reference an action at all (OOP model: the declaration IS the definition) - no resolution
             var resolution = effect.Kind == WorkflowEffectKind.StatusProjection ? null : _actionResolver.Resolve(effect.ActionId);
-            if (resolution is not null && !resolution.Found) // plan 16 V3: orphan effect - warn/fail per policy, never silent
+            if (resolution is not null && !resolution.Found) // orphan effect - warn/fail per policy, never silent
             {
                 // Orphan handling runs before the idempotency claim, so a dropped or failed orphan
                 // never writes a marker and never needs a release.

@@ -50,7 +50,7 @@ public sealed class AuditController : ControllerBase
         return Ok(recent);
     }
 
-    /// <summary>[F-A2] Export audit events (CSV or JSON) for SOX/GDPR compliance (admin only).</summary>
+    /// <summary>Export audit events (CSV or JSON) for SOX/GDPR compliance (admin only).</summary>
     [HttpGet("export")]
     [Authorize(Roles = "admin,ValraVan-admin")]
     public async Task<IActionResult> Export(

@@ -9,7 +9,7 @@ using ValraVan.Plugin.Host;
 namespace ValraVan.Api.Services;
 
 /// <summary>
-/// Option O6 (Apply path) — compiles an AI-authored plugin draft and (re)loads
+/// Apply path — compiles an AI-authored plugin draft and (re)loads
 /// the resulting DLL into the in-process <see cref="IPluginLoader"/>.
 ///
 /// Flow (<see cref="DeployAsync"/>):
@@ -71,7 +71,7 @@ public sealed class PluginDeploymentService : IPluginDeploymentService
                 $"Plugin key '{draft.Key}' is reserved for system plugins.", sw.ElapsedMilliseconds);
         }
 
-        // O13.1 source-edit-detection: if the draft pinned plugin.json with a
+        // Source-edit-detection: if the draft pinned plugin.json with a
         // SHA256 of its bytes, compare it now. An operator who edited
         // plugin.json in the workspace cannot smuggle a different plugin
         // through draft→deploy. Drafts without a pinned hash
@@ -127,7 +127,7 @@ public sealed class PluginDeploymentService : IPluginDeploymentService
                 sw.ElapsedMilliseconds);
         }
 
-        // O13.1 csproj safety: refuse if the plugin's csproj contains MSBuild
+        // Csproj safety: refuse if the plugin's csproj contains MSBuild
         // constructs that can run arbitrary commands or pull in foreign
         // targets at build time: <Exec>, <UsingTask>, <Target>, <Import>,
         // <CallTarget>, pre/post build events and GeneratePathProperty.
@@ -247,7 +247,7 @@ public sealed class PluginDeploymentService : IPluginDeploymentService
                 sw.ElapsedMilliseconds);
         }
 
-        // O13.1: AFTER publish succeeds + DLL is on disk, rewrite the
+        // AFTER publish succeeds + DLL is on disk, rewrite the
         // manifest's hash.value field to hash the ACTUAL compiled DLL bytes,
         // then write the rewritten plugin.json to the publish dir alongside
         // the DLL. If the rewrite fails, fall back to a verbatim copy.
@@ -530,7 +530,7 @@ public sealed class PluginDeploymentService : IPluginDeploymentService
         psi.ArgumentList.Add(outDir); psi.ArgumentList.Add(outDir);
     }
 
-    /// <summary>O13.1: read the source plugin.json and rewrite the top-level
+    /// <summary>Read the source plugin.json and rewrite the top-level
     /// <c>hash.value</c> field to the SHA256 of the COMPILED DLL bytes at
     /// <paramref name="dllPath"/>. This anchors the manifest to the exact
     /// bytes the host loads; any hash.value shipped with the plugin is
@@ -660,7 +660,7 @@ public sealed class PluginDeploymentService : IPluginDeploymentService
 
 /// <summary>Configuration knobs for the plugin deployment service.
 ///
-/// O13.1 sandbox knobs (defence-in-depth alongside the csproj safety check
+/// Sandbox knobs (defence-in-depth alongside the csproj safety check
 /// in PluginDeploymentService.DeployAsync):
 ///   SandboxUid       — uid dotnet publish runs as (default 0 = unsandboxed
 ///                      dev mode). On Linux a non-zero value triggers chown

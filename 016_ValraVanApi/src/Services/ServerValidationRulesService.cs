@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace ValraVan.Api.Services;
 
 /// <summary>
-/// Admin-plane authoring facade (ADR-0014 M15.2.3) — the server twin of the Tauri
+/// Admin-plane authoring facade (ADR-0014) — the server twin of the Tauri
 /// <c>ValidationRulesService</c>, over the very same Application seams (authoring / store /
 /// evaluator / contributors), so the web gets version + lint + dry-run + promote/retire with
 /// zero forking. Every method resolves the operator's tenant from <see cref="IIdentityContext"/>
@@ -187,7 +187,7 @@ public sealed class ServerValidationRulesService : IUiValidationRulesService
     }
 
     /// <summary>
-    /// Advisory editor hints for a loaded entity (ADR-0014 §3.6 / M15.2.4): the ACTIVE
+    /// Advisory editor hints for a loaded entity (ADR-0014 §3.6): the ACTIVE
     /// editor-surface violations, mapped from the REST <c>value.violations[]</c> contract
     /// (<see cref="RuleOutcome.Rule"/>'s target/severity + its <c>en</c> message, falling
     /// back to an actionable natural-language default). Advisory-only by construction —

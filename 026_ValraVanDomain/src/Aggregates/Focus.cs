@@ -48,7 +48,7 @@ public class Focus : AggregateRoot
     public string? SnapshotId { get; private set; }
     public string? DigestSummary { get; private set; }
 
-    // ===== Memory Layer (Phase 5.5) =====
+    // ===== Memory Layer =====
     /// <summary>
     /// Bounded materialized memory view. Capped at <see cref="MaxMaterializedMemories"/>;
     /// trimmed on append. For aggregates with longer official history (template stage),

@@ -98,7 +98,7 @@ public class McpToolAuthenticationMiddleware
                 return;
             }
 
-            // M12: Reject oversized requests — ContentLength set by Kestrel, can't be spoofed mid-stream
+            // Reject oversized requests — ContentLength set by Kestrel, can't be spoofed mid-stream
             if (context.Request.ContentLength > 65536)
             {
                 // A missing Content-Length (chunked) is null, and the comparison is false, so such

@@ -14,7 +14,7 @@ public sealed class GitHubGitRefGetHandler : ISendHandler<GitHubGitRefGetCommand
 
     public async Task HandleAsync(GitHubGitRefGetCommand message, CancellationToken ct)
     {
-        // 9.2 / Lens-4 read-path repo + ref validation.
+        // Read-path repo + ref validation.
         GitHubRepoSpec.Validate(message.Repo, "Repo");
         // Leading slashes are stripped, so "/heads/main" and "heads/main" give the same path.
         ArgumentException.ThrowIfNullOrWhiteSpace(message.Ref);

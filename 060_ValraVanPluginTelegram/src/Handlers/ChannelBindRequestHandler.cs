@@ -9,7 +9,7 @@ using Microsoft.Extensions.Options;
 namespace ValraVan.Plugin.Telegram.Handlers;
 
 /// <summary>
-/// Phase 4 master-prompt section 1.1 step 4-6. Registers the Telegram webhook
+/// Registers the Telegram webhook
 /// against the current host and issues a per-request bind code. The user opens
 /// <c>t.me/{BotUsername}?start={Code}</c> in the bot UI, which posts the code back to our
 /// webhook, where it is redeemed into a (UserId, TenantId, ChatId) binding.
@@ -34,7 +34,7 @@ public sealed class ChannelBindRequestHandler : ISendHandler<ChannelBindRequestC
     /// <summary>
     /// The legacy webhook-URL path segment from earlier revisions. Present only as a detection
     /// sentinel: a tenant whose persisted WebhookUrl ends in it still carries the old derivation,
-    /// so the handler re-derives rather than echoing that value back (#51).
+    /// so the handler re-derives rather than echoing that value back.
     /// </summary>
     internal const string LegacyWebhookPath = "/api/integrations/telegram/webhook";
 
@@ -72,7 +72,7 @@ public sealed class ChannelBindRequestHandler : ISendHandler<ChannelBindRequestC
         // code, so callers can tell retrying apart from configuring.
         if (!cfg.IsConfigured)
         {
-            // Vault unreachable walks the same path as having no token (#14) — say
+            // Vault unreachable walks the same path as having no token — say
             // so, because the fix is "try again", not "go configure the plugin".
             if (cfg.ResolveStatus == TelegramResolveStatus.VaultUnavailable)
             {
@@ -145,7 +145,7 @@ public sealed class ChannelBindRequestHandler : ISendHandler<ChannelBindRequestC
 
     /// <summary>
     /// Resolves the tenant's effective webhook URL, deriving + persisting the canonical one
-    /// when the stored value is unusable — empty, or still the legacy derivation (#51).
+    /// when the stored value is unusable — empty, or still the legacy derivation.
     /// Returns the input unchanged when it is a custom URL.
     /// </summary>
     private async Task<string> EnsureWebhookUrlAsync(string current, string tenantId, CancellationToken ct)

@@ -163,7 +163,7 @@ public class AmbientToolBridge : IAgentToolBridge
             return new AgentToolCallResult { Success = false, Error = "Re-entrant tool call detected — bridge does not support nested invocations", DurationMs = sw.ElapsedMilliseconds };
         }
 
-        // 1. Wall-clock timeout guard (C-02)
+        // 1. Wall-clock timeout guard
         if (_budgetOptions.EnforceBridgeTimeout && _agentStopwatch.ElapsedMilliseconds >= _timeoutMs)
         {
             await EmitAuditAsync("agent_budget_exceeded", $"Wall-clock timeout exceeded: {_agentStopwatch.ElapsedMilliseconds}ms >= {_timeoutMs}ms").ConfigureAwait(false);
@@ -175,7 +175,7 @@ public class AmbientToolBridge : IAgentToolBridge
             };
         }
 
-        // 1b. Timeout warning (C-02) — emit once at threshold
+        // 1b. Timeout warning — emit once at threshold
         if (_budgetOptions.EnforceBridgeTimeout && !_timeoutWarningEmitted)
         {
             // Worked example: timeoutMs 300000 with a threshold of 0.8 gives a warning at 240000
@@ -188,7 +188,7 @@ public class AmbientToolBridge : IAgentToolBridge
             }
         }
 
-        // 2. Loop detection (C-01) — check BEFORE executing the tool
+        // 2. Loop detection — check BEFORE executing the tool
         var loopResult = _loopDetector.RecordAndCheck(toolName, parameters);
         // The detector records the call before the check, so even a rejected call adds to the loop
         // history.
