@@ -574,7 +574,7 @@ public static class InfrastructureServiceExtensions
             builder.Configuration.GetSection("Plugins:Otp"));
 
         // Telegram messaging — transport-level only (OTP / one-shot delivery). Behavioral
-        // bridging: ValraVan.Plugin.Telegram handles RuntimeMessageRequested
+        // bridging (SAGA001): ValraVan.Plugin.Telegram handles RuntimeMessageRequested
         // with focus→chat lookup, so Telegram is a first-class runtime messaging transport.
         builder.Services.AddTelegramMessaging(builder.Configuration);
 
