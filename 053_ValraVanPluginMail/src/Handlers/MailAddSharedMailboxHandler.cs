@@ -132,7 +132,7 @@ public sealed class MailAddSharedMailboxHandler : ISendHandler<MailAddSharedMail
             return;
         }
 
-        var message2 = (int)response.StatusCode switch
+        var refusal = (int)response.StatusCode switch
         {
             404 => $"Microsoft 365 has no mailbox '{address}'. Check the address.",
             403 => $"'{address}' exists, but this account has no delegate access to it. Add the account as a member of the shared mailbox in Exchange, then try again.",
@@ -140,6 +140,6 @@ public sealed class MailAddSharedMailboxHandler : ISendHandler<MailAddSharedMail
             _ => $"Microsoft 365 refused a read of '{address}' ({(int)response.StatusCode})."
         };
 
-        throw new PluginException(message2, "SHARED_MAILBOX_UNREACHABLE");
+        throw new PluginException(refusal, "SHARED_MAILBOX_UNREACHABLE");
     }
 }
