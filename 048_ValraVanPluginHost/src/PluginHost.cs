@@ -517,7 +517,7 @@ public sealed class PluginHost : IPluginHost, IPluginRegistry
         }
 
         // The edge plugin rebuilds a provider from the connection string and runs the operation there.
-        var descriptive = act switch
+        var opArgsJson = act switch
         {
             "connect" => System.Text.Json.JsonSerializer.Serialize(new
             {
@@ -528,7 +528,6 @@ public sealed class PluginHost : IPluginHost, IPluginRegistry
             "query" or "explain" => BuildEdgeQueryPayload(pe, route.ConnectionString, route.Provider, route.AllowLoopback),
             _ => BuildEdgeCatalogPayload(pe, route.ConnectionString, route.Provider, route.AllowLoopback)
         };
-        var opArgsJson = descriptive;
 
         // The gateway is non-null here because ExecuteAsyncInner only calls the edge route when it
         // is set; the plugin name sent to the bridge is fixed to "sql-explorer".

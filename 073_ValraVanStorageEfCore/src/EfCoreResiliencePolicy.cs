@@ -282,12 +282,11 @@ namespace ValraVan.Storage.EfCore
                     // The counter is shared across all outer retry attempts of this call; every
                     // deadlock run can be cancelled through ct.
                     attempts++;
-                    var deadlockCt = ct;
                     try
                     {
                         var result = await _deadlockPipeline.ExecuteAsync(
                             async innerCt => await operation(innerCt).ConfigureAwait(false),
-                            deadlockCt).ConfigureAwait(false);
+                            ct).ConfigureAwait(false);
                         return result;
                     }
                     catch (Exception deadlockFailure)

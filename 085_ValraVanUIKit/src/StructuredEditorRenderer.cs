@@ -784,24 +784,23 @@ public class StructuredEditorRenderer : ComponentBase
                 __builder.AddAttribute(62, "style", "gap:6px;align-items:center;margin-bottom:12px;flex-wrap:wrap");
                 foreach (var variant in dim.Values)
                 {
-                    var v = variant;
-                    var active = v.Key == dim.Current;
+                    var active = variant.Key == dim.Current;
                     // Peers are disabled while the form has unsaved edits: a dim switch would
                     // silently drop them.
                     __builder.OpenElement(63, "button");
                     __builder.AddAttribute(64, "class", "btn btn-sm " + (active ? "accent" : "ghost"));
-                    __builder.AddAttribute(65, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnDimensionChange.InvokeAsync(v.Key)));
+                    __builder.AddAttribute(65, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnDimensionChange.InvokeAsync(variant.Key)));
                     // The active value is always disabled. Its peers are disabled while there are
                     // unsaved edits.
                     __builder.AddAttribute(66, "disabled", active || IsDirty);
                     __builder.AddAttribute(67, "title", IsDirty && !active ? "Save your changes before switching" : null);
-                    __builder.AddContent(68, v.Label);
-                    if (v.State is not null)
+                    __builder.AddContent(68, variant.Label);
+                    if (variant.State is not null)
                     {
                         __builder.OpenElement(69, "span");
                         __builder.AddAttribute(70, "class", "chip muted");
                         __builder.AddAttribute(71, "style", "font-size:10px;margin-left:4px");
-                        __builder.AddContent(72, v.State);
+                        __builder.AddContent(72, variant.State);
                         __builder.CloseElement();
                     }
                     __builder.CloseElement();

@@ -113,19 +113,18 @@ public class RedisAuditLogger : IAuditLogger, IAsyncDisposable, IDisposable
         int limit = 100,
         CancellationToken cancellationToken = default)
     {
-        var db = _db;
         var indexKey = BuildActorIndexKey(actorId);
 
         // Scores are DateTime ticks, so from and until bound the range directly; a missing bound
         // becomes infinity. Results come newest first and are capped at limit.
-        var eventIds = await db.SortedSetRangeByScoreAsync(
+        var eventIds = await _db.SortedSetRangeByScoreAsync(
             indexKey,
             from?.Ticks ?? double.NegativeInfinity,
             until?.Ticks ?? double.PositiveInfinity,
             order: Order.Descending,
             take: limit);
 
-        return await GetEventsByIdsAsync(db, eventIds);
+        return await GetEventsByIdsAsync(_db, eventIds);
     }
 
     /// <inheritdoc />
@@ -137,21 +136,20 @@ public class RedisAuditLogger : IAuditLogger, IAsyncDisposable, IDisposable
         int limit = 100,
         CancellationToken cancellationToken = default)
     {
-        var db = _db;
         // With no resourceId the query reads the index that holds every event of that type, not
         // just one resource.
         var indexKey = resourceId != null
             ? BuildResourceIndexKey(resourceType, resourceId)
             : BuildResourceTypeIndexKey(resourceType);
 
-        var eventIds = await db.SortedSetRangeByScoreAsync(
+        var eventIds = await _db.SortedSetRangeByScoreAsync(
             indexKey,
             from?.Ticks ?? double.NegativeInfinity,
             until?.Ticks ?? double.PositiveInfinity,
             order: Order.Descending,
             take: limit);
 
-        return await GetEventsByIdsAsync(db, eventIds);
+        return await GetEventsByIdsAsync(_db, eventIds);
     }
 
     /// <inheritdoc />
@@ -162,17 +160,16 @@ public class RedisAuditLogger : IAuditLogger, IAsyncDisposable, IDisposable
         int limit = 100,
         CancellationToken cancellationToken = default)
     {
-        var db = _db;
         var indexKey = BuildActionIndexKey(action);
 
-        var eventIds = await db.SortedSetRangeByScoreAsync(
+        var eventIds = await _db.SortedSetRangeByScoreAsync(
             indexKey,
             from?.Ticks ?? double.NegativeInfinity,
             until?.Ticks ?? double.PositiveInfinity,
             order: Order.Descending,
             take: limit);
 
-        return await GetEventsByIdsAsync(db, eventIds);
+        return await GetEventsByIdsAsync(_db, eventIds);
     }
 
     /// <inheritdoc />
@@ -180,18 +177,17 @@ public class RedisAuditLogger : IAuditLogger, IAsyncDisposable, IDisposable
         int limit = 100,
         CancellationToken cancellationToken = default)
     {
-        var db = _db;
         var timelineKey = BuildTimelineKey();
 
         // Rank range 0..limit-1 in descending order returns the newest limit events; a limit of 0
         // gives stop -1, which Redis reads as the last element, so every entry comes back.
-        var eventIds = await db.SortedSetRangeByRankAsync(
+        var eventIds = await _db.SortedSetRangeByRankAsync(
             timelineKey,
             start: 0,
             stop: limit - 1,
             order: Order.Descending);
 
-        return await GetEventsByIdsAsync(db, eventIds);
+        return await GetEventsByIdsAsync(_db, eventIds);
     }
 
     /// <summary>
@@ -322,7 +318,6 @@ public class RedisAuditLogger : IAuditLogger, IAsyncDisposable, IDisposable
 
         try
         {
-            var db = _db;
             var flushed = 0;
 
             // Drains in chunks of BatchSize until the queue is empty or a chunk has a failure.
@@ -344,7 +339,7 @@ public class RedisAuditLogger : IAuditLogger, IAsyncDisposable, IDisposable
                 {
                     try
                     {
-                        await WriteEventAsync(db, auditEvent);
+                        await WriteEventAsync(_db, auditEvent);
                         flushed++;
                     }
                     catch (Exception ex)

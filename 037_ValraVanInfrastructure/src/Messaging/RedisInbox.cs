@@ -137,13 +137,12 @@ public class RedisInbox : IInbox
         var messages = new List<InboxMessage>();
 
         // Fetch every ID, since some may be expired or failed; the limit applies to results
-        var idsToFetch = messageIds;
-        if (idsToFetch.Length == 0)
+        if (messageIds.Length == 0)
             return messages;
         var now = DateTime.UtcNow;
 
         // Batch fetch all message details
-        var keys = idsToFetch.Select(id => (RedisKey)GetKey(id.ToString())).ToArray();
+        var keys = messageIds.Select(id => (RedisKey)GetKey(id.ToString())).ToArray();
         var values = await _db.StringGetAsync(keys);
 
         for (int i = 0; i < values.Length; i++)
@@ -274,11 +273,10 @@ public class RedisInbox : IInbox
         var now = DateTime.UtcNow;
 
         // Batch fetch to reduce round trips; every ID, since some may be expired or failed
-        var idsToFetch = messageIds;
-        if (idsToFetch.Length == 0)
+        if (messageIds.Length == 0)
             return messages;
 
-        var keys = idsToFetch.Select(id => (RedisKey)GetKey(id.ToString())).ToArray();
+        var keys = messageIds.Select(id => (RedisKey)GetKey(id.ToString())).ToArray();
         var values = await _db.StringGetAsync(keys);
 
         for (int i = 0; i < values.Length; i++)
