@@ -834,7 +834,7 @@ public sealed class LuaPlugin : IPlugin, IDisposable
         // stop the script or free the guard.
         if (_options.MaxInstructions > 0)
         {
-            co.AutoYieldCounter = (long)_options.MaxInstructions;
+            co.AutoYieldCounter = _options.MaxInstructions;
         }
 
         // Lua errors raised inside the coroutine surface here as ScriptRuntimeException, and they
