@@ -15,7 +15,7 @@ public class ClickHouseHostTests
         var (standIns, baseUrl) = await StandInServer.StartAsync();
         await using var _ = standIns;
         using var clickHouse = new HttpClient { BaseAddress = new Uri(baseUrl) };
-        var schema = await File.ReadAllTextAsync(Path.Combine(RepoRoot(), "036_ValraVanInfrastructureClickHouse", "schema", "gf_events.sql"));
+        var schema = await File.ReadAllTextAsync(Path.Combine(RepoRoot(), "ValraVan.Infrastructure.ClickHouse", "schema", "gf_events.sql"));
         foreach (var statement in string.Join('\n', schema.Split('\n').Where(l => !l.StartsWith("--"))).Split(';').Where(s => s.Trim().Length > 0))
             (await clickHouse.PostAsync("/clickhouse", new StringContent(statement))).EnsureSuccessStatusCode();
 
