@@ -75,7 +75,7 @@ public sealed class FileConsentStore : IConsentStore, IDisposable
         await _lock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            // Replace exact duplicate (same plugin+capability+operation+source)
+            // Replace exact duplicate (same plugin+capability+operation+operationString+source)
             _rules.RemoveAll(r =>
                 string.Equals(r.PluginName, rule.PluginName, StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(r.Capability, rule.Capability, StringComparison.OrdinalIgnoreCase) &&
@@ -129,6 +129,7 @@ public sealed class FileConsentStore : IConsentStore, IDisposable
                     string.Equals(r.PluginName, rule.PluginName, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(r.Capability, rule.Capability, StringComparison.OrdinalIgnoreCase) &&
                     r.Operation == rule.Operation &&
+                    string.Equals(r.OperationString, rule.OperationString, StringComparison.OrdinalIgnoreCase) &&
                     r.Source == rule.Source);
                 _rules.Add(rule);
             }
