@@ -265,10 +265,6 @@ namespace ValraVan.Storage.EfCore
             Func<CancellationToken, Task<TResult>> operation,
             CancellationToken cancellationToken = default)
         {
-            // Number of deadlock retry runs started for this call; each
-            // one observes the caller's cancellation token.
-            var attempts = 0;
-
             // Deadlocks are caught inside the general pipeline's callback. The outer retry
             // therefore sees a deadlock only after the deadlock retries have been used up.
             return await _pipeline.ExecuteAsync(async ct =>
@@ -279,9 +275,7 @@ namespace ValraVan.Storage.EfCore
                 }
                 catch (Exception ex) when (_options.EnableDeadlockRetry && _errorDetector.IsDeadlock(ex))
                 {
-                    // The counter is shared across all outer retry attempts of this call; every
-                    // deadlock run can be cancelled through ct.
-                    attempts++;
+                    // Every deadlock run can be cancelled through ct.
                     try
                     {
                         var result = await _deadlockPipeline.ExecuteAsync(

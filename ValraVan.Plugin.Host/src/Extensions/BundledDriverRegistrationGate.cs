@@ -19,7 +19,7 @@ namespace ValraVan.Plugin.Host.Extensions;
 /// </summary>
 internal sealed class BundledDriverRegistrationGate
 {
-    // Simple Interlocked flag. Thread-safe.
+    // Flag set under _registrationLock; callers wait for the first registration to finish.
     private int _registered;
     private readonly object _registrationLock = new();
 

@@ -33,8 +33,8 @@ public static class QdrantBuilderExtensions
 
             var parts = endpoint.Split(':');
             var host = parts[0];
-            // 6333 applies only when the text after the first colon is not an integer: "db:abc"
-            // gives 6333, "db:7000" gives 7000.
+            // 6333 applies when there is no port or it is not an integer: "db" and "db:abc" give
+            // 6333, "db:7000" gives 7000.
             var port = parts.Length > 1 && int.TryParse(parts[1], out var p) ? p : 6333;
 
             // Optional: the client gets null when no logger factory is registered.
