@@ -92,8 +92,8 @@ public sealed class EfCoreSagaTimeoutStore<TContext> : ISagaTimeoutStore
                 }
                 catch (Exception)
                 {
-                    // A claimed row that cannot be read is dropped, so the rest of the batch is
-                    // still handed out.
+                    // A claimed row that cannot be read is already deleted, so its timeout is lost
+                    // for good; the rest of the batch is still handed out.
                 }
             }
         }

@@ -363,6 +363,7 @@ public sealed partial class DispatchBackgroundService : BackgroundService
         // ExecuteAsync may still be running partition tasks; their Release handles the resulting
         // ObjectDisposedException.
         _semaphore.Dispose();
+        _dispatchCts.Dispose();
         base.Dispose();
     }
 

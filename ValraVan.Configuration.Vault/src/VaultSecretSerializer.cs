@@ -33,14 +33,14 @@ internal static class VaultSecretSerializer
     /// </summary>
     public static T FromDataMap<T>(IDictionary<string, object> data) where T : class
     {
-        var stringData = new Dictionary<string, object>();
+        var values = new Dictionary<string, object>();
         foreach (var kvp in data)
         {
             // Every value is kept as-is, so nested objects and numbers reach
             // Deserialize with their JSON types.
-            stringData[kvp.Key] = kvp.Value;
+            values[kvp.Key] = kvp.Value;
         }
-        var json = JsonSerializer.Serialize(stringData, s_jsonOptions);
+        var json = JsonSerializer.Serialize(values, s_jsonOptions);
 
         // Property names are matched case-insensitively, and a null result is suppressed rather
         // than checked.

@@ -607,7 +607,7 @@ public class BridgeHandler : IDisposable, IBridgeInspector, IBridgeAssignmentNot
     }
 
     /// <summary>
-    /// Eager fleet-wide trust-anchor delivery. Called after an
+    /// Eager tenant-wide trust-anchor delivery. Called after an
     /// imprint registers a NEW sealing bridge — every connection still holding the cached
     /// pre-imprint (empty) anchor re-pushes the now-populated anchor + kid-context over its
     /// own live downstream channel, instead of waiting for a reconnect. Idempotent on the
