@@ -14,7 +14,7 @@ public sealed class GitHubCompareHandler : ISendHandler<GitHubCompareCommand>
 
     public async Task HandleAsync(GitHubCompareCommand message, CancellationToken ct)
     {
-        // 9.2: validate BEFORE interpolation.
+        // Validate BEFORE interpolation.
         GitHubRepoSpec.Validate(message.Repo, "Repo");
         // Base and head must be non-blank; they are trimmed and joined with three dots, e.g.
         // "main...feature".
@@ -23,17 +23,8 @@ public sealed class GitHubCompareHandler : ISendHandler<GitHubCompareCommand>
 
         (HttpClient http, _) = await _clients.CreateAsync(message.Context, ct);
         HttpResponseMessage resp = await http.GetAsync(
-            $"/repos/{message.Repo}/compare/{RefPath(message.Base.Trim())}...{RefPath(message.Head.Trim())}", ct);
+            $"/repos/{message.Repo}/compare/{GitHubRepoSpec.RefPath(message.Base.Trim())}...{GitHubRepoSpec.RefPath(message.Head.Trim())}", ct);
         await GitHubPlugin.EnsureSuccessAsync(resp, ct);
         message.Response = SafeJson.Parse(await resp.Content.ReadAsStringAsync(ct));
-    }
-
-    /// <summary>Each segment of a ref is encoded on its own, so "feature/x" keeps its slash.</summary>
-    private static string RefPath(string reference)
-    {
-        string[] segments = reference.Split('/');
-        if (Array.Exists(segments, s => s is "." or ".."))
-            throw new ArgumentException("Ref must not contain '.' or '..' segments.", nameof(reference));
-        return string.Join('/', Array.ConvertAll(segments, Uri.EscapeDataString));
     }
 }

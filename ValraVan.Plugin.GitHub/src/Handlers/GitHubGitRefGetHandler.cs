@@ -22,13 +22,7 @@ public sealed class GitHubGitRefGetHandler : ISendHandler<GitHubGitRefGetCommand
         (HttpClient http, _) = await _clients.CreateAsync(message.Context, ct);
 
         // The ref path may contain slashes → each segment is encoded on its own.
-        string[] segments = message.Ref.TrimStart('/').Split('/');
-        foreach (string segment in segments)
-        {
-            if (segment is "." or "..")
-                throw new ArgumentException("Ref must not contain '.' or '..' segments.", nameof(message));
-        }
-        string path = string.Join('/', Array.ConvertAll(segments, Uri.EscapeDataString));
+        string path = GitHubRepoSpec.RefPath(message.Ref.TrimStart('/'), nameof(message));
         // The segments are joined with slashes, so "heads/main" keeps its slash as a path separator.
         HttpResponseMessage resp = await http.GetAsync($"/repos/{message.Repo}/git/ref/{path}", ct);
         await GitHubPlugin.EnsureSuccessAsync(resp, ct);

@@ -32,4 +32,13 @@ internal static partial class GitHubRepoSpec
         // Returns the input unchanged on success so callers can validate and assign in one step.
         return ownerRepo!;
     }
+
+    /// <summary>Each segment of a ref is encoded on its own, so "feature/x" keeps its slash.</summary>
+    public static string RefPath(string reference, string paramName = "reference")
+    {
+        string[] segments = reference.Split('/');
+        if (Array.Exists(segments, s => s is "." or ".."))
+            throw new ArgumentException("Ref must not contain '.' or '..' segments.", paramName);
+        return string.Join('/', Array.ConvertAll(segments, Uri.EscapeDataString));
+    }
 }
