@@ -378,14 +378,15 @@ namespace ValraVan.UI.Components.Pages
                 var end = _endDate?.Date.AddDays(1).ToUniversalTime(); // inclusive end-day
 
                 // Actor search takes precedence. When search text is present, the action dropdown
-                // is not used. The date range reaches the service only through the actor or action
-                // branches; the final branch loads the latest 100 regardless of dates.
+                // is not used. The date range reaches the service through the actor or action
+                // branches; the final branch keeps those of the latest 100 that fall in the range.
                 if (!string.IsNullOrWhiteSpace(_searchText))
                     _auditEvents = await AuditService.GetByActorAsync(_searchText.Trim(), start, end, 100);
                 else if (_selectedAction.HasValue)
                     _auditEvents = await AuditService.GetByActionAsync(_selectedAction.Value, start, end, 100);
                 else
-                    _auditEvents = await AuditService.GetRecentAsync(100);
+                    _auditEvents = (await AuditService.GetRecentAsync(100))
+                        .Where(e => (start is null || e.Timestamp >= start) && (end is null || e.Timestamp < end)).ToList();
             }
             catch (Exception ex)
             {
