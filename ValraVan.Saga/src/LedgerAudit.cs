@@ -50,11 +50,11 @@ public static class LedgerAudit
 
             records.Add(new LedgerAuditRecord(LedgerAuditEvent.Attempted, step.StepId, null, null));
 
-            // A running step has an Attempted record but no outcome, so a later projection with
-            // this step in alreadyRecorded would never emit its outcome.
-            if (step.Status == SagaStepStatus.Running)
+            // A running or suspended step has an Attempted record but no outcome yet, so a later
+            // projection with this step in alreadyRecorded would never emit its outcome.
+            if (step.Status is SagaStepStatus.Running or SagaStepStatus.Suspended)
             {
-                continue; // Still running: no outcome decision yet.
+                continue; // Still running or waiting: no outcome decision yet.
             }
 
             // Compensated and CompensationFailed steps count as Applied here because they had

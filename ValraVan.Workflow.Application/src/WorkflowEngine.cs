@@ -301,8 +301,8 @@ public sealed partial class WorkflowEngine
         public static FireStart Fresh => new(null, -1);
 
         /// <summary>
-        /// Continue resumes the saga ledger that suspended; effects up to and including the
-        /// suspended index count as already audited.
+        /// Continue resumes the saga ledger that suspended; effects before the suspended index
+        /// count as already audited.
         /// </summary>
         public static FireStart Continue(string ledgerId, int suspendedAt) => new(ledgerId, suspendedAt);
 

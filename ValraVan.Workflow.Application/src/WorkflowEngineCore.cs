@@ -28,9 +28,11 @@ public sealed partial class WorkflowEngine
                 @case.Version, token.Id.Value);
 
         // Every step of a RESUMED fire that an earlier leg already settled. Built from the
-        // transition's FULL effect list rather than the tail just executed.
+        // transition's FULL effect list rather than the tail just executed. The suspended step is
+        // left out: the earlier leg recorded only its attempt, so this leg records it with its
+        // outcome.
         HashSet<string>? alreadyRecorded = start.ContinuesALedger
-            ? transition.Effects.Take(start.ResumeAfterIndex + 1)
+            ? transition.Effects.Take(start.ResumeAfterIndex)
                 .Select(e => e.Id).ToHashSet(StringComparer.Ordinal)
             : null;
 

@@ -31,4 +31,20 @@ public class WorkflowSuspensionTests
         Assert.True((await h.LoadAsync(id)).Completed);
         Assert.Equal(WorkflowEngine.CaseNotFound, (await h.Engine.ResumeAsync("req-1", decision)).ErrorCode);
     }
+
+    [Fact]
+    public async Task An_approved_wait_records_its_effect_as_applied_not_failed()
+    {
+        var def = Def("approval", [Node("Draft"), Node("Done", true)],
+            [Arc("approve", "Draft", "Done", effects: [Op("ask", "ask", suspend: true), Op("notify", "notify")])]);
+        await using var h = new WorkflowHarness();
+        h.Invoker.Waiting.Add("ask");
+        var id = await h.StartAsync(def);
+
+        await h.AdvanceAsync(id, def, "approve");
+        await h.Engine.ResumeAsync("req-1", ResumeDecision.Approved);
+
+        Assert.Equal(["ask", "notify"], (await h.LoadAsync(id)).AppliedEffectsFor(TokenId.First).Select(a => a.EffectId));
+        Assert.DoesNotContain(await h.Events.GetEventsAsync(id), e => e.EventType == "EffectFailed");
+    }
 }
