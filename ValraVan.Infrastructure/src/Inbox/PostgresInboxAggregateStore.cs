@@ -432,12 +432,12 @@ public sealed class PostgresInboxAggregateStore : IInboxAggregateStore
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         var now = DateTime.UtcNow;
 
-        // Any non-completed status qualifies, deferred included. The deferral is cleared together
+        // Any non-terminal status qualifies, deferred included. The deferral is cleared together
         // with the status change.
         var affected = await db.InboxItems
             .Where(e => e.TenantId == tenantId && e.AggregateKey == aggregateKey
                 && e.ParentItemId == null
-                && e.Status != "completed")
+                && e.Status != "completed" && e.Status != "rejected")
             .ExecuteUpdateAsync(s => s
                 .SetProperty(e => e.Status, "completed")
                 .SetProperty(e => e.Resolution, resolution)

@@ -97,4 +97,24 @@ public sealed class InboxStoresTests
         Assert.Equal(LocalStatus.Acked, (await store.GetByKeyAsync("t1", key))!.Lifecycle.Status);
         Assert.Equal("u1", (await ctx.InboxActivity.SingleAsync(a => a.Action == "acked")).Actor);
     }
+
+    [Fact]
+    public async Task Remote_close_leaves_a_rejected_head_rejected()
+    {
+        await using var db = await MigratedSqlite.CreateAsync();
+        var store = new PostgresInboxAggregateStore(db.Factory, Producer(db), NullLogger<PostgresInboxAggregateStore>.Instance);
+        const string key = "github:t1:acme/web#43";
+
+        var head = await store.GetOrCreateAsync("t1", key,
+            _ => Task.FromResult(new RemoteSnapshot { Source = "github", Title = "PR 43", UserId = "u1" }));
+        head.Resolve(InboxResolution.Rejected, "not wanted", "u1");
+        await store.SaveLifecycleAsync(head, head.DequeueEvents());
+
+        await store.ResolveRemoteClosedAsync("t1", key, "closed upstream");
+
+        await using var ctx = await db.Factory.CreateDbContextAsync();
+        var row = await ctx.InboxItems.SingleAsync(e => e.AggregateKey == key);
+        Assert.Equal("rejected", row.Status);
+        Assert.Equal("not wanted", row.ResolutionNotes);
+    }
 }
