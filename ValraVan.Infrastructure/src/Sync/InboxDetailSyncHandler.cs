@@ -41,7 +41,7 @@ public sealed class InboxDetailSyncHandler(
 
         if (!actor.Value.Configured)
         {
-            await ReportAsync(intent, null,
+            await ReportAsync(intent, origin, null,
                 "This instance accepts no commands: Sync:CommandActor is unset.", cancellationToken).ConfigureAwait(false);
             return;
         }
@@ -58,7 +58,7 @@ public sealed class InboxDetailSyncHandler(
 
         if (ask is null || string.IsNullOrWhiteSpace(ask.ItemId))
         {
-            await ReportAsync(intent, null, "The request was not readable.", cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, null, "The request was not readable.", cancellationToken).ConfigureAwait(false);
             return;
         }
 
@@ -70,14 +70,14 @@ public sealed class InboxDetailSyncHandler(
         {
             if (!Guid.TryParse(ask.ItemId, out Guid aggregateId))
             {
-                await ReportAsync(intent, null, "That item id is not readable.", cancellationToken).ConfigureAwait(false);
+                await ReportAsync(intent, origin, null, "That item id is not readable.", cancellationToken).ConfigureAwait(false);
                 return;
             }
 
             InboxItem? head = await inbox.GetByIdAsync(scope, aggregateId, cancellationToken).ConfigureAwait(false);
             if (head is null)
             {
-                await ReportAsync(intent, null, "That item is not on this instance.", cancellationToken).ConfigureAwait(false);
+                await ReportAsync(intent, origin, null, "That item is not on this instance.", cancellationToken).ConfigureAwait(false);
                 return;
             }
 
@@ -104,12 +104,12 @@ public sealed class InboxDetailSyncHandler(
                 auditRows.Count > Limit,
                 cases.Take(Limit).Select(Case).ToList(),
                 cases.Count > Limit);
-            await ReportAsync(intent, answer, null, cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, answer, null, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
             logger.LogWarning(ex, "Could not read the detail for inbox item {ItemId}", ask.ItemId);
-            await ReportAsync(intent, null, "This instance could not read that item's history.",
+            await ReportAsync(intent, origin, null, "This instance could not read that item's history.",
                 cancellationToken).ConfigureAwait(false);
         }
     }
@@ -124,13 +124,14 @@ public sealed class InboxDetailSyncHandler(
         => new(c.Id, $"{c.DefinitionKey}@{c.DefinitionVersion}", c.Status, c.StartedAt, c.LastEventAt,
             c.TokenCount, c.SuspendedCount, c.FailureReason);
 
-    private async Task ReportAsync(SyncIntent intent, Answer? answer, string? detail, CancellationToken ct)
+    private async Task ReportAsync(SyncIntent intent, string origin, Answer? answer, string? detail, CancellationToken ct)
     {
         SyncIntent result = new(
             ResultKind,
             1,
             intent.CommandId,
-            JsonSerializer.SerializeToElement(new { found = answer is not null, detail, answer }, SyncIntent.Json));
+            JsonSerializer.SerializeToElement(new { found = answer is not null, detail, answer }, SyncIntent.Json),
+            origin);
 
         if (!await appender.AppendAsync(result, ct).ConfigureAwait(false))
         {

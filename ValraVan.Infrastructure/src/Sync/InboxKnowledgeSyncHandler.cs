@@ -35,12 +35,12 @@ public sealed class InboxKnowledgeSyncHandler(
         ArgumentNullException.ThrowIfNull(intent);
         if (!actor.Value.Configured)
         {
-            await ReportAsync(intent, null, "This instance accepts no commands: Sync:CommandActor is unset.", cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, null, "This instance accepts no commands: Sync:CommandActor is unset.", cancellationToken).ConfigureAwait(false);
             return;
         }
         if (knowledge is null)
         {
-            await ReportAsync(intent, null, "This instance has no knowledge lookup.", cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, null, "This instance has no knowledge lookup.", cancellationToken).ConfigureAwait(false);
             return;
         }
 
@@ -49,26 +49,26 @@ public sealed class InboxKnowledgeSyncHandler(
         catch (JsonException) { ask = null; }
         if (ask is null || string.IsNullOrWhiteSpace(ask.AggregateKey))
         {
-            await ReportAsync(intent, null, "The request was not readable.", cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, null, "The request was not readable.", cancellationToken).ConfigureAwait(false);
             return;
         }
 
         try
         {
             var found = await knowledge.FindForThreadAsync(ask.AggregateKey, ask.Text, Limit, cancellationToken).ConfigureAwait(false);
-            await ReportAsync(intent, found, found is null ? "Nothing related was found." : null, cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, found, found is null ? "Nothing related was found." : null, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             logger.LogWarning(ex, "Could not look up knowledge for thread {AggregateKey}", ask.AggregateKey);
-            await ReportAsync(intent, null, "This instance could not look that up.", cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, null, "This instance could not look that up.", cancellationToken).ConfigureAwait(false);
         }
     }
 
-    private async Task ReportAsync(SyncIntent intent, InboxKnowledgeResult? answer, string? detail, CancellationToken ct)
+    private async Task ReportAsync(SyncIntent intent, string origin, InboxKnowledgeResult? answer, string? detail, CancellationToken ct)
     {
         var result = new SyncIntent(ResultKind, 1, intent.CommandId,
-            JsonSerializer.SerializeToElement(new { found = answer is not null, detail, answer }, SyncIntent.Json));
+            JsonSerializer.SerializeToElement(new { found = answer is not null, detail, answer }, SyncIntent.Json), origin);
         if (!await appender.AppendAsync(result, ct).ConfigureAwait(false))
             logger.LogWarning("Could not append the knowledge for request {CommandId}; the asker will not see it.", intent.CommandId);
     }

@@ -37,7 +37,7 @@ public sealed class InboxPovSyncHandler(
         ArgumentNullException.ThrowIfNull(intent);
         if (!actor.Value.Configured)
         {
-            await ReportAsync(intent, null, "This instance accepts no commands: Sync:CommandActor is unset.", cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, null, "This instance accepts no commands: Sync:CommandActor is unset.", cancellationToken).ConfigureAwait(false);
             return;
         }
 
@@ -46,7 +46,7 @@ public sealed class InboxPovSyncHandler(
         catch (JsonException) { ask = null; }
         if (ask is null || !Guid.TryParse(ask.ItemId, out var itemId))
         {
-            await ReportAsync(intent, null, "The request was not readable.", cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, null, "The request was not readable.", cancellationToken).ConfigureAwait(false);
             return;
         }
 
@@ -56,24 +56,24 @@ public sealed class InboxPovSyncHandler(
             var item = await inbox.GetByIdAsync(scope, itemId, cancellationToken).ConfigureAwait(false);
             if (item is null)
             {
-                await ReportAsync(intent, null, "That item is not on this instance.", cancellationToken).ConfigureAwait(false);
+                await ReportAsync(intent, origin, null, "That item is not on this instance.", cancellationToken).ConfigureAwait(false);
                 return;
             }
 
             var answer = await pov.AskAsync(item, actor.Value.TenantId, cancellationToken).ConfigureAwait(false);
-            await ReportAsync(intent, answer, answer.Error, cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, answer, answer.Error, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             logger.LogWarning(ex, "Could not ask the agent about inbox item {ItemId}", ask.ItemId);
-            await ReportAsync(intent, null, "This instance could not ask the agent.", cancellationToken).ConfigureAwait(false);
+            await ReportAsync(intent, origin, null, "This instance could not ask the agent.", cancellationToken).ConfigureAwait(false);
         }
     }
 
-    private async Task ReportAsync(SyncIntent intent, InboxPovResult? answer, string? detail, CancellationToken ct)
+    private async Task ReportAsync(SyncIntent intent, string origin, InboxPovResult? answer, string? detail, CancellationToken ct)
     {
         var result = new SyncIntent(ResultKind, 1, intent.CommandId,
-            JsonSerializer.SerializeToElement(new { found = answer is not null, detail, answer }, SyncIntent.Json));
+            JsonSerializer.SerializeToElement(new { found = answer is not null, detail, answer }, SyncIntent.Json), origin);
         if (!await appender.AppendAsync(result, ct).ConfigureAwait(false))
             logger.LogWarning("Could not append the point of view for request {CommandId}; the asker will not see it.", intent.CommandId);
     }

@@ -121,4 +121,22 @@ public sealed class SyncTests
         await using var ctx = await db.Factory.CreateDbContextAsync();
         Assert.Equal(8, (await ctx.SyncCursors.SingleAsync(c => c.Origin == SyncPullService.CursorOrigin)).Offset);
     }
+
+    [Fact]
+    public async Task A_detail_answer_goes_back_to_the_peer_that_asked()
+    {
+        await using var db = await MigratedSqlite.CreateAsync();
+        var itemId = await new PostgresInboxProducer(db.Factory, new NoRules(), NullLogger<PostgresInboxProducer>.Instance, errorDetector: db.ErrorDetector)
+            .EmitAsync(ScopeContext.FromAuthenticated("u1", "t1"), new InboxItemDraft { Title = "Build failed", Source = "ci" });
+        var journal = Appender(Options());
+        var actor = Microsoft.Extensions.Options.Options.Create(new SyncCommandActorOptions { TenantId = "t1", UserId = "u1" });
+        var handler = new InboxDetailSyncHandler(new PostgresInboxStore(db.Factory), null!, journal, actor,
+            NullLogger<InboxDetailSyncHandler>.Instance);
+
+        await handler.HandleAsync(Intent(InboxDetailSyncHandler.IntentKind, "ask-1", new { itemId = itemId.ToString() }), "phone", default);
+
+        var answer = Assert.Single(journal.Pending()).Intent;
+        Assert.True(answer.Payload.GetProperty("found").GetBoolean());
+        Assert.Equal("phone", answer.TargetOrigin);
+    }
 }
