@@ -252,10 +252,11 @@ public class RedisAgentRegistry : IAgentRegistry
             batch.SetRemoveAsync(OnlineKey, agentId)
         };
 
-        // Only the skill indexes are cleared here. The workstation set is not touched in this
-        // method.
+        // The skill and workstation indexes are cleared too, so no lookup finds the agent.
         foreach (var skill in card.Skills)
             tasks.Add(batch.SetRemoveAsync($"{Prefix}skill:{skill}", agentId));
+        if (!string.IsNullOrEmpty(card.WorkstationName))
+            tasks.Add(batch.SetRemoveAsync($"{Prefix}workstation:{card.WorkstationName}", agentId));
 
         batch.Execute();
         await Task.WhenAll(tasks);
