@@ -43,6 +43,7 @@ public class RedisConfigurationStore : IConfigurationStore
         connectionOptions.ConnectRetry = _options.ConnectRetry;
         // The option takes milliseconds, so the 5 second default becomes 5000.
         connectionOptions.ConnectTimeout = (int)_options.ConnectTimeout.TotalMilliseconds;
+        connectionOptions.SyncTimeout = (int)_options.SyncTimeout.TotalMilliseconds;
 
         // This call blocks until the connect attempt finishes or times out.
         _redis = ConnectionMultiplexer.Connect(connectionOptions);

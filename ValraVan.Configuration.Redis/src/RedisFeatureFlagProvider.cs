@@ -35,6 +35,7 @@ namespace ValraVan.Configuration.Redis
             configOptions.AbortOnConnectFail = false;
             configOptions.ConnectRetry = _options.ConnectRetry;
             configOptions.ConnectTimeout = (int)_options.ConnectTimeout.TotalMilliseconds;
+            configOptions.SyncTimeout = (int)_options.SyncTimeout.TotalMilliseconds;
 
             _redis = ConnectionMultiplexer.Connect(configOptions);
             _ownsConnection = true;

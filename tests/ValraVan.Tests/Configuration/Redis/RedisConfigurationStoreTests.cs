@@ -64,6 +64,22 @@ public class RedisConfigurationStoreTests
     }
 
     [Fact]
+    public async Task A_read_from_an_unreachable_server_gives_up_after_the_set_sync_timeout()
+    {
+        var store = new RedisConfigurationStore(new RedisConfigurationStoreOptions
+        {
+            ConnectionString = "127.0.0.1:1", ConnectRetry = 0,
+            ConnectTimeout = TimeSpan.FromMilliseconds(200), SyncTimeout = TimeSpan.FromMilliseconds(300),
+        });
+
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        await Assert.ThrowsAnyAsync<Exception>(() => store.ExistsAsync("k"));
+
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(3), $"waited {clock.Elapsed}");
+        store.Dispose();
+    }
+
+    [Fact]
     public async Task Writes_reach_matching_subscribers_through_the_change_feed()
     {
         var store = ResolveStore();
