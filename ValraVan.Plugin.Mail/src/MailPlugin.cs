@@ -23,14 +23,17 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly MailPluginOptions _options;
     private readonly ILogger<MailPlugin> _logger;
+    private readonly IUserCredentialResolver? _credentials;
 
-    public MailPlugin(IHttpClientFactory httpClientFactory, IOptions<MailPluginOptions> options, ILogger<MailPlugin> logger)
+    public MailPlugin(IHttpClientFactory httpClientFactory, IOptions<MailPluginOptions> options, ILogger<MailPlugin> logger,
+        IUserCredentialResolver? credentials = null)
         : base("mail", "Mail — search, read, list, draft and send email via Microsoft Graph and Gmail", "0.1.0",
             knowledgeStore: null, logger: logger)
     {
         _httpClientFactory = httpClientFactory;
         _options = options.Value;
         _logger = logger;
+        _credentials = credentials;
     }
 
     /// <summary>
@@ -293,7 +296,7 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
     /// <summary>
     /// Adds an OAuth connection (shared or personal mailbox) for the current user.
     /// </summary>
-    private Task<PluginResult> AddConnectionAsync(PluginRequest request, CancellationToken ct)
+    private async Task<PluginResult> AddConnectionAsync(PluginRequest request, CancellationToken ct)
     {
         var name = Require<string>(request, "name");
         var provider = Require<string>(request, "provider");
@@ -315,18 +318,20 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
             AccessToken = accessToken,
             Email = email,
         };
+        await (_credentials ?? throw new PluginException("No credential store is available to the plugin.", PluginErrorCodes.CredentialsNotConfigured))
+            .SetAsync(request.Context, Name, credentials, ct);
 
         _logger.LogInformation(
             "Added mail connection {Name} ({Provider}) for user {User}",
             name, provider, UserId(request));
 
-        return Task.FromResult(Ok(new { added = true, name, provider }));
+        return Ok(new { added = true, name, provider });
     }
 
     /// <summary>
     /// Removes a mail connection for the current user.
     /// </summary>
-    private Task<PluginResult> RemoveConnectionAsync(PluginRequest request, CancellationToken ct)
+    private async Task<PluginResult> RemoveConnectionAsync(PluginRequest request, CancellationToken ct)
     {
         var name = Require<string>(request, "name");
 
@@ -336,12 +341,14 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
         // with no connections gets the same error.
         if (!credentials.Connections.Remove(name))
             throw new PluginException($"Connection '{name}' not found.", "CONNECTION_NOT_FOUND");
+        await (_credentials ?? throw new PluginException("No credential store is available to the plugin.", PluginErrorCodes.CredentialsNotConfigured))
+            .SetAsync(request.Context, Name, credentials, ct);
 
         _logger.LogInformation(
             "Removed mail connection {Name} for user {User}",
             name, UserId(request));
 
-        return Task.FromResult(Ok(new { removed = true, name }));
+        return Ok(new { removed = true, name });
     }
 
     /// <summary>

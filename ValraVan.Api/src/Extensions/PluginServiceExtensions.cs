@@ -238,7 +238,7 @@ public static class PluginServiceExtensions
                 var http = sp.GetRequiredService<System.Net.Http.IHttpClientFactory>();
                 var options = sp.GetRequiredService<IOptions<MailPluginOptions>>();
                 var logger = sp.GetRequiredService<ILogger<MailPlugin>>();
-                return new MailPlugin(http, options, logger);
+                return new MailPlugin(http, options, logger, sp.GetService<IUserCredentialResolver>());
             });
             builder.Services.AddSingleton<ValraVan.Plugin.Abstractions.OAuth.IPluginOAuthCredentialProjector,
                 Plugin.Mail.OAuth.MailOAuthCredentialProjector>();

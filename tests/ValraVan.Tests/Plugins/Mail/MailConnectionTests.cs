@@ -72,6 +72,22 @@ public class MailConnectionTests
         Assert.Single(api.Sent);
     }
 
+    [Fact]
+    public async Task Plugin_add_connection_is_saved_to_the_callers_document()
+    {
+        var docs = new CredentialDocs();
+        var plugin = new MailPlugin(new MailApi(_ => (HttpStatusCode.OK, "{}")), Options.Create(new MailPluginOptions()), NullLogger<MailPlugin>.Instance, docs);
+
+        var added = await plugin.ExecuteAsync(new PluginRequest
+        {
+            Operation = PluginOperation.Execute, Context = Mail.User,
+            Parameters = JsonDocument.Parse("""{"action":"add_connection","name":"work","provider":"microsoft","accessToken":"tok"}"""),
+        });
+
+        Assert.True(added.Success);
+        Assert.Equal("tok", Assert.Single(docs.Mail.Connections, c => c.Key == "work").Value.AccessToken);
+    }
+
     private sealed class ProviderStore : ITenantOAuthProviderStore
     {
         public List<(string Tenant, string Provider, TenantOAuthProvider Value)> Saved { get; } = [];
