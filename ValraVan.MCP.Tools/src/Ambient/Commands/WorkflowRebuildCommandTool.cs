@@ -48,6 +48,12 @@ public sealed class WorkflowRebuildCommandTool : IWorkflowRebuildCommandHandler
             return Result<WorkflowRebuildResponse>.Failure(new Error(
                 "no_tenant", "Authenticated user has no tenant claim"));
         }
+        // The rebuild reads every tenant's events, so it is for operators: either admin role name.
+        if (!user.IsInRole("admin") && !user.IsInRole("ValraVan-admin"))
+        {
+            return Result<WorkflowRebuildResponse>.Failure(new Error(
+                "forbidden", "Workflow rebuild requires the admin role"));
+        }
 
         var result = await _rebuilder.RebuildAsync(ct).ConfigureAwait(false);
         return Result<WorkflowRebuildResponse>.Success(new WorkflowRebuildResponse(

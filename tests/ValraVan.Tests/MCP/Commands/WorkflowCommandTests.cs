@@ -91,4 +91,16 @@ public class WorkflowCommandTests(McpWorkflowDatabase database) : IClassFixture<
 
         Assert.Equal("invalid_input", result.Error!.Code);
     }
+
+    [Fact]
+    public async Task A_rebuild_by_a_tenant_user_without_the_admin_role_is_refused()
+    {
+        await using var h = new WorkflowHarness();
+        await using var db = database.Create();
+        var rebuilder = new WorkflowReadModelRebuilder(h.Events, h.Cases(), new PostgresWorkflowReadStore(db));
+
+        var result = await new WorkflowRebuildCommandTool(rebuilder, McpCaller.Identity, McpCaller.Http()).HandleAsync();
+
+        Assert.Equal("forbidden", result.Error?.Code);
+    }
 }
