@@ -277,10 +277,6 @@ public static class MiddlewarePipelineExtensions
 
         app.UseSecurityHeaders();
 
-        // Placed after the static-file middleware, so static downloads are not counted against any
-        // quota.
-        app.UseRateLimiter();
-
         // Request logging
         app.UseSerilogRequestLogging();
 
@@ -303,8 +299,8 @@ public static class MiddlewarePipelineExtensions
              || path.StartsWithSegments("/health/ready"))
             {
                 // The endpoint is already selected here by routing, so invoking its delegate
-                // directly skips authentication, tenant resolution and authorization for health
-                // probes.
+                // directly skips authentication, rate limiting, tenant resolution and authorization
+                // for health probes.
                 var endpoint = context.GetEndpoint();
                 if (endpoint?.RequestDelegate is { } rd)
                 {
@@ -328,6 +324,9 @@ public static class MiddlewarePipelineExtensions
         // Authentication must come before tenant resolution and authorization, which read the
         // signed-in user.
         app.UseAuthentication();
+        // Placed after the static-file middleware, so static downloads are not counted against any
+        // quota, and after authentication, so signed-in callers are keyed on their subject.
+        app.UseRateLimiter();
         app.UseTenantResolution();
         app.UseAuthorization();
     }

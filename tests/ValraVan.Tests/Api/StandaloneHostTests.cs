@@ -40,4 +40,29 @@ public sealed class StandaloneHostTests
         var tools = await host.McpAsync("tools/list");
         Assert.Contains(tools.GetProperty("tools").EnumerateArray(), t => t.GetProperty("name").GetString() == "help");
     }
+
+    [Fact]
+    public async Task A_signed_in_caller_has_one_request_quota_whatever_address_it_calls_from()
+    {
+        await using var host = await RunningHost.StartAsync();
+
+        // The global limit is 100 requests a minute per key, with 10 more queued.
+        for (var i = 0; i < 100; i++)
+            using (var spent = await SendAsync("10.0.0.1", default))
+                Assert.Equal(HttpStatusCode.OK, spent.StatusCode);
+
+        // From another address the same subject's quota is spent: ten calls queue and one is refused.
+        using var cancel = new CancellationTokenSource();
+        var calls = Enumerable.Range(0, 11).Select(_ => SendAsync("10.0.0.2", cancel.Token)).ToList();
+        using var first = await await Task.WhenAny(calls);
+        cancel.Cancel();
+        Assert.Equal(HttpStatusCode.TooManyRequests, first.StatusCode);
+
+        Task<HttpResponseMessage> SendAsync(string address, CancellationToken ct)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "/api/tenant/info");
+            request.Headers.Add("X-Forwarded-For", address);
+            return host.Http.SendAsync(request, ct);
+        }
+    }
 }
