@@ -21,6 +21,8 @@ public sealed class HeartbeatPulseService : BackgroundService
     private readonly IHeartbeatTriageRuntime? _runtime;
     private readonly ILogger<HeartbeatPulseService> _logger;
     private bool _reportedDisabled;
+    // Wait used while the interval is zero or negative: the options' default interval.
+    private const int IdlePulseIntervalSeconds = 300;
 
     public HeartbeatPulseService(
         IServiceScopeFactory scopeFactory,
@@ -39,7 +41,7 @@ public sealed class HeartbeatPulseService : BackgroundService
         // The first delay is taken from the runtime or boot options before the loop; later ticks
         // re-read the runtime each time.
         var effective = _runtime is null ? _boot : (await _runtime.GetAsync(stoppingToken).ConfigureAwait(false)).Options;
-        var delay = TimeSpan.FromSeconds(effective.PulseIntervalSeconds);
+        var delay = TimeSpan.FromSeconds(effective.PulseIntervalSeconds > 0 ? effective.PulseIntervalSeconds : IdlePulseIntervalSeconds);
         var activityWindow = TimeSpan.FromSeconds(effective.ActivityWindowSeconds);
 
         while (!stoppingToken.IsCancellationRequested)
@@ -49,7 +51,7 @@ public sealed class HeartbeatPulseService : BackgroundService
 
             // Without a runtime the boot values stay fixed for the service lifetime.
             effective = _runtime is null ? effective : (await _runtime.GetAsync(stoppingToken).ConfigureAwait(false)).Options;
-            delay = TimeSpan.FromSeconds(effective.PulseIntervalSeconds);
+            delay = TimeSpan.FromSeconds(effective.PulseIntervalSeconds > 0 ? effective.PulseIntervalSeconds : IdlePulseIntervalSeconds);
             activityWindow = TimeSpan.FromSeconds(effective.ActivityWindowSeconds);
 
             // The disabled message is logged once per disabled stretch; _reportedDisabled resets
@@ -63,8 +65,8 @@ public sealed class HeartbeatPulseService : BackgroundService
                 }
                 continue;
             }
-            // A non-positive interval skips publishing; the next Task.Delay then uses that same
-            // zero or negative delay.
+            // A non-positive interval skips publishing; the next Task.Delay then waits the idle
+            // interval instead.
             if (effective.PulseIntervalSeconds <= 0) continue;
             _reportedDisabled = false;
 

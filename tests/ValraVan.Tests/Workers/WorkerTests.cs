@@ -99,6 +99,32 @@ public class WorkerTests
         Assert.Null(evt.EntityKey);
     }
 
+    public sealed class TriageRuntime(HeartbeatTriageOptions options)
+    {
+        public int Reads;
+        public Task<EffectiveTriage> GetAsync(CancellationToken ct)
+        {
+            Interlocked.Increment(ref Reads);
+            return Task.FromResult(new EffectiveTriage(options, false));
+        }
+    }
+
+    [Fact]
+    public async Task Pulse_service_waits_between_ticks_when_the_interval_is_zero()
+    {
+        var runtime = new TriageRuntime(new HeartbeatTriageOptions { PulseIntervalSeconds = 0, Enabled = true });
+        using var sp = new ServiceCollection().BuildServiceProvider();
+        using var service = new HeartbeatPulseService(sp.GetRequiredService<IServiceScopeFactory>(),
+            Options.Create(new HeartbeatTriageOptions()), NullLogger<HeartbeatPulseService>.Instance,
+            PortFake.Of<IHeartbeatTriageRuntime>(runtime));
+
+        await service.StartAsync(default);
+        await Task.Delay(200);
+        await service.StopAsync(default);
+
+        Assert.Equal(1, Volatile.Read(ref runtime.Reads));
+    }
+
     [Fact]
     public async Task Usage_polling_opts_out_exhausted_agents_and_restores_them_after_reset()
     {
