@@ -230,7 +230,23 @@ public partial class ExperienceGraphService : IExperienceGraphService
 
     public async Task RemoveLinkAsync(string linkId, CancellationToken cancellationToken = default)
     {
+        // The link document names both endpoints, so it is read before it is deleted and the
+        // nodes' pointers to it are dropped after.
+        var linkJson = await _graphStore.GetLinkJsonAsync(linkId, cancellationToken).ConfigureAwait(false);
         await _graphStore.DeleteLinkAsync(linkId, cancellationToken).ConfigureAwait(false);
+        var link = string.IsNullOrEmpty(linkJson) ? null : JsonSerializer.Deserialize<ExperienceGraphLink>(linkJson, SafeJson.CamelCase);
+        if (link is not null)
+        {
+            var source = await GetGraphNodeAsync(link.SourceId, cancellationToken).ConfigureAwait(false);
+            var keptOutgoing = source.OutgoingLinks.Where(l => l.Id != linkId).ToList();
+            if (keptOutgoing.Count != source.OutgoingLinks.Count)
+                await StoreNodeAsync(source with { OutgoingLinks = keptOutgoing }, cancellationToken).ConfigureAwait(false);
+
+            var target = await GetGraphNodeAsync(link.TargetId, cancellationToken).ConfigureAwait(false);
+            var keptIncoming = target.IncomingLinks.Where(l => l.Id != linkId).ToList();
+            if (keptIncoming.Count != target.IncomingLinks.Count)
+                await StoreNodeAsync(target with { IncomingLinks = keptIncoming }, cancellationToken).ConfigureAwait(false);
+        }
         _logger.LogInformation("Removed link: {LinkId}", linkId);
     }
     #endregion

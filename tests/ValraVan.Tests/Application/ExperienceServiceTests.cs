@@ -1,12 +1,15 @@
 using ValraVan.AI.Embeddings;
+using ValraVan.Application.Abstractions;
 using ValraVan.Application.DTOs;
 using ValraVan.Application.Extensions;
 using ValraVan.Application.Interfaces;
+using ValraVan.Application.Services;
 using ValraVan.Domain.Aggregates;
 using ValraVan.Domain.Repositories;
 using ValraVan.SharedKernel;
 using ValraVan.Storage.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ValraVan.Tests.Application;
 
@@ -104,6 +107,31 @@ public class ExperienceServiceTests
 
         Assert.Equal(ErrorCodes.Validation, result.Error!.Code);
         Assert.Empty(_rows.Rows);
+    }
+
+    [Fact]
+    public async Task A_removed_hard_link_is_no_longer_followed_from_either_end()
+    {
+        var graph = new MemGraph();
+        var service = new ExperienceGraphService(PortFake.Of<IExperienceRepository>(_rows), PortFake.Of<IVectorStore>(_vectors),
+            PortFake.Of<IEmbeddingService>(new WordHashEmbeddings()), PortFake.Of<IGraphStore>(graph), NullLogger<ExperienceGraphService>.Instance);
+        var link = await service.CreateHardLinkAsync("a", "b", "caused-by");
+
+        await service.RemoveLinkAsync(link.Id);
+
+        Assert.Equal(new[] { "a" }, (await service.TraverseGraphAsync("a")).Select(n => n.ExperienceId));
+        Assert.Equal(new[] { "b" }, (await service.TraverseGraphAsync("b")).Select(n => n.ExperienceId));
+    }
+
+    public sealed class MemGraph
+    {
+        public readonly Dictionary<string, string> Nodes = new(), Links = new();
+
+        public Task<string> GetNodeJsonAsync(string id, CancellationToken ct) => Task.FromResult(Nodes.GetValueOrDefault(id)!);
+        public Task SetNodeJsonAsync(string id, string json, CancellationToken ct) { Nodes[id] = json; return Task.CompletedTask; }
+        public Task<string> GetLinkJsonAsync(string id, CancellationToken ct) => Task.FromResult(Links.GetValueOrDefault(id)!);
+        public Task SetLinkJsonAsync(string id, string json, CancellationToken ct) { Links[id] = json; return Task.CompletedTask; }
+        public Task DeleteLinkAsync(string id, CancellationToken ct) { Links.Remove(id); return Task.CompletedTask; }
     }
 
     public sealed class MemExperiences
