@@ -293,6 +293,9 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
 
     // ── Connection management ──────────────────────────────────
 
+    private IUserCredentialResolver Credentials() => _credentials
+        ?? throw new PluginException("No credential store is available to the plugin.", PluginErrorCodes.CredentialsNotConfigured);
+
     /// <summary>
     /// Adds an OAuth connection (shared or personal mailbox) for the current user.
     /// </summary>
@@ -318,8 +321,7 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
             AccessToken = accessToken,
             Email = email,
         };
-        await (_credentials ?? throw new PluginException("No credential store is available to the plugin.", PluginErrorCodes.CredentialsNotConfigured))
-            .SetAsync(request.Context, Name, credentials, ct);
+        await Credentials().SetAsync(request.Context, Name, credentials, ct);
 
         _logger.LogInformation(
             "Added mail connection {Name} ({Provider}) for user {User}",
@@ -341,8 +343,7 @@ public sealed class MailPlugin : PluginBase, IPluginPageProvider
         // with no connections gets the same error.
         if (!credentials.Connections.Remove(name))
             throw new PluginException($"Connection '{name}' not found.", "CONNECTION_NOT_FOUND");
-        await (_credentials ?? throw new PluginException("No credential store is available to the plugin.", PluginErrorCodes.CredentialsNotConfigured))
-            .SetAsync(request.Context, Name, credentials, ct);
+        await Credentials().SetAsync(request.Context, Name, credentials, ct);
 
         _logger.LogInformation(
             "Removed mail connection {Name} for user {User}",

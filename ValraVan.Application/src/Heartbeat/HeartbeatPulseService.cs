@@ -22,7 +22,7 @@ public sealed class HeartbeatPulseService : BackgroundService
     private readonly ILogger<HeartbeatPulseService> _logger;
     private bool _reportedDisabled;
     // Wait used while the interval is zero or negative: the options' default interval.
-    private const int IdlePulseIntervalSeconds = 300;
+    private static readonly int IdlePulseIntervalSeconds = new HeartbeatTriageOptions().PulseIntervalSeconds;
 
     public HeartbeatPulseService(
         IServiceScopeFactory scopeFactory,
