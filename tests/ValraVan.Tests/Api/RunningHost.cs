@@ -173,7 +173,14 @@ public sealed class RunningHost : IAsyncDisposable
         {
             await host.StopAsync();
             // Another process of the run can take the port between FreePort and the host's bind.
-            if (host.Log.Contains("address already in use")) return await StartAsync(home, settings);
+            // The restart keeps the first try's log, which holds what was logged only once (the
+            // minted workspace id).
+            if (host.Log.Contains("address already in use"))
+            {
+                var again = await StartAsync(home, settings);
+                lock (again._log) again._log.Insert(0, host.Log);
+                return again;
+            }
             throw;
         }
         return host;
