@@ -735,8 +735,9 @@ public class LifecycleSchemeDesigner : ComponentBase, IAsyncDisposable
     {
         _ld?.CloseNav();
         // Pending edits for the outgoing transition must be written into _rt before the selection
-        // changes. Otherwise LoadEffectsForSelected would discard them.
-        FlushSelectedEffects();
+        // changes. Otherwise LoadEffectsForSelected would discard them. In the JSON view the text
+        // holds the edits, so it is reparsed as leaving through Structured does.
+        if (_showJson) SetJsonView(false); else FlushSelectedEffects();
         _skeletonForm = SkeletonForm.None;
         _formError = null;
         _selectedTransition = transitionId;
@@ -748,7 +749,7 @@ public class LifecycleSchemeDesigner : ComponentBase, IAsyncDisposable
 
     private void BeginAddState()
     {
-        _showJson = false;
+        if (_showJson) SetJsonView(false);
         _skeletonForm = SkeletonForm.AddState;
         _formError = null;
         _newStateId = "";
@@ -759,7 +760,7 @@ public class LifecycleSchemeDesigner : ComponentBase, IAsyncDisposable
 
     private void BeginAddTransition()
     {
-        _showJson = false;
+        if (_showJson) SetJsonView(false);
         _skeletonForm = SkeletonForm.AddTransition;
         _formError = null;
         _newTransId = "";
@@ -830,16 +831,17 @@ public class LifecycleSchemeDesigner : ComponentBase, IAsyncDisposable
     /// re-serialize, and mark dirty. Returns success.</summary>
     private bool ApplyStructuralEdit(Action edit)
     {
-        // Structural edits need the parsed model. When the JSON view holds text that does not
-        // parse, the user must fix it there first.
+        // Structural edits need the parsed model. In the JSON view it is reparsed from the text
+        // first. When that text does not parse, the user must fix it there first.
+        if (_showJson) RebuildRoundTrip();
         if (_rt is null)
         {
             _formError = "The scheme JSON isn't parseable — fix it in the JSON view first.";
             return false;
         }
         // Effects are flushed before the edit, so effect changes on the selected transition
-        // survive the re-serialization below.
-        FlushSelectedEffects();
+        // survive the re-serialization below. In the JSON view they are already in the text.
+        if (!_showJson) FlushSelectedEffects();
         try { edit(); }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {
@@ -935,9 +937,9 @@ public class LifecycleSchemeDesigner : ComponentBase, IAsyncDisposable
     {
         // When entering the JSON view, structured edits are written into the text first. When
         // leaving it, the text is reparsed and becomes the source of truth for the lists, the
-        // effects and the diagram.
-        if (json) { FlushSelectedEffects(); }
-        else
+        // effects and the diagram. Clicking the view already shown does neither.
+        if (json) { if (!_showJson) FlushSelectedEffects(); }
+        else if (_showJson)
         {
             RebuildRoundTrip();
             RefreshViews();
