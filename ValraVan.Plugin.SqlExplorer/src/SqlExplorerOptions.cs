@@ -5,7 +5,7 @@ namespace ValraVan.Plugin.SqlExplorer;
 /// <summary>
 /// Settings of the SQL explorer (section <c>Plugins:SqlExplorer</c>): the connection definitions
 /// and the default query limits. Handlers add user-only connections to <see cref="Connections"/>
-/// at run time.
+/// at run time, each under its owner's user id.
 /// </summary>
 public sealed class SqlExplorerOptions
 {
@@ -35,4 +35,7 @@ public sealed class ConnectionDefinition
 
     /// <summary>Null defers to the provider stored with the user's credential.</summary>
     public string? Provider { get; set; }
+
+    /// <summary>Null for a connection the plugin configures; the user id for one a user added.</summary>
+    public string? Owner { get; set; }
 }

@@ -8,7 +8,8 @@ namespace ValraVan.Plugin.SqlExplorer;
 
 /// <summary>
 /// The open database connections, one per user and connection name (the name compared ignoring
-/// case). A connection opens only under a name defined in <see cref="SqlExplorerOptions.Connections"/>;
+/// case). A connection opens only under a name defined in <see cref="SqlExplorerOptions.Connections"/>
+/// by the plugin or by that user;
 /// connecting again under the same name replaces and closes the earlier connection.
 /// </summary>
 public sealed class ConnectionManager : IAsyncDisposable
@@ -31,7 +32,7 @@ public sealed class ConnectionManager : IAsyncDisposable
         ConnectionDefinition? definition;
         lock (_options.Connections)
             definition = _options.Connections.FirstOrDefault(c =>
-                string.Equals(c.Name, connectionName, StringComparison.OrdinalIgnoreCase));
+                string.Equals(c.Name, connectionName, StringComparison.OrdinalIgnoreCase) && (c.Owner is null || c.Owner == userId));
         if (definition is null)
             throw new PluginException($"Connection '{connectionName}' not defined.", "CONNECTION_NOT_FOUND");
 

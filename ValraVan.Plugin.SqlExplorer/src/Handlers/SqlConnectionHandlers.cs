@@ -51,7 +51,8 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
 
             ConnectionDefinition[] defined;
             lock (_options.Connections)
-                defined = _options.Connections.ToArray();
+                defined = _options.Connections
+                    .Where(c => c.Owner is null || c.Owner == message.Context.UserId).ToArray();
             var names = defined.Select(c => c.Name)
                 .Concat(creds?.Connections.Keys ?? Enumerable.Empty<string>())
                 .Distinct(StringComparer.OrdinalIgnoreCase);
@@ -167,7 +168,8 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
                 entry.Provider = message.Provider;
                 lock (_options.Connections)
                     foreach (var definition in _options.Connections.Where(c =>
-                                 string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)))
+                                 string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)
+                                 && c.Owner == message.Context.UserId))
                         definition.Provider = message.Provider;
             }
             if (message.AllowLoopback is { } allowLoopback)

@@ -84,7 +84,8 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             ConnectionDefinition? existingDefinition;
             lock (_options.Connections)
                 existingDefinition = _options.Connections.FirstOrDefault(c =>
-                    string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)
+                    && (c.Owner is null || c.Owner == message.Context.UserId));
 
             // A provider configured in the plugin always wins over the one stored with the user's
             // credential; a blank user provider counts as missing.
@@ -96,7 +97,8 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
                 // with case-insensitive duplicates removed.
                 string[] configuredNames;
                 lock (_options.Connections)
-                    configuredNames = _options.Connections.Select(c => c.Name).ToArray();
+                    configuredNames = _options.Connections
+                        .Where(c => c.Owner is null || c.Owner == message.Context.UserId).Select(c => c.Name).ToArray();
                 var available = configuredNames
                     .Concat(userCredentials?.Connections.Keys ?? Enumerable.Empty<string>())
                     .Distinct(StringComparer.OrdinalIgnoreCase);
@@ -119,13 +121,14 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             // Register user-only connection in options so ConnectionManager can find it
             if (existingDefinition is null)
             {
-                // The definition is added to the shared options before the host check, so it stays
-                // registered even if the host is refused or the connection fails.
+                // The definition is added to the options under the user's id before the host check, so
+                // it stays registered even if the host is refused or the connection fails.
                 lock (_options.Connections)
                 {
                     if (!_options.Connections.Any(c =>
-                            string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)))
-                        _options.Connections.Add(new ConnectionDefinition { Name = message.Connection, Provider = provider });
+                            string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)
+                            && (c.Owner is null || c.Owner == message.Context.UserId)))
+                        _options.Connections.Add(new ConnectionDefinition { Name = message.Connection, Provider = provider, Owner = message.Context.UserId });
                 }
             }
 
@@ -199,10 +202,11 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             lock (_options.Connections)
                 nameTaken = current?.ResolveKey(message.Connection) != null
                          || _options.Connections.Any(c =>
-                                string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase));
-            // The name is taken if it exists in the user's credentials under any casing or in the
-            // plugin configuration, which also blocks adding a name already configured for
-            // everyone.
+                                string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)
+                                && (c.Owner is null || c.Owner == message.Context.UserId));
+            // The name is taken if it exists in the user's credentials under any casing, among the
+            // user's own definitions or in the plugin configuration, which also blocks adding a name
+            // already configured for everyone. Another user's connection of that name does not.
             if (nameTaken)
             {
                 throw new PluginException(
@@ -224,10 +228,10 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
                         "MISSING_CONNECTION_STRING");
                 }
 
-                // Edge connections are registered in the shared options with the requested
-                // provider before the credential is saved.
+                // Edge connections are registered in the options under the user's id with the
+                // requested provider before the credential is saved.
                 lock (_options.Connections)
-                    _options.Connections.Add(new ConnectionDefinition { Name = message.Connection, Provider = message.Provider });
+                    _options.Connections.Add(new ConnectionDefinition { Name = message.Connection, Provider = message.Provider, Owner = message.Context.UserId });
                 var credEdge = current ?? new SqlConnectionCredentials();
                 credEdge.Connections[message.Connection] = new SingleConnectionCredential
                 {
@@ -270,7 +274,8 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
                 _options.Connections.Add(new ConnectionDefinition
                 {
                     Name = message.Connection,
-                    Provider = message.Provider
+                    Provider = message.Provider,
+                    Owner = message.Context.UserId
                 });
 
             var dialect = DialectFactory.Create(message.Provider);
@@ -288,7 +293,8 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             {
                 lock (_options.Connections)
                     _options.Connections.RemoveAll(c =>
-                        string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase));
+                        string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)
+                        && c.Owner == message.Context.UserId);
                 throw new PluginException(
                     $"Connection failed: {ex.Message}", "CONNECTION_FAILED");
             }
@@ -334,12 +340,13 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             // The live connection is closed first, whether or not the name turns out to exist.
             await _connectionManager.DisconnectAsync(message.Context.UserId, message.Connection);
 
-            // Removal from options is case-insensitive and also drops a plugin-configured
-            // definition of the same name from memory.
+            // Removal from options is case-insensitive and drops only the user's own definition; a
+            // plugin-configured one or another user's of the same name stays.
             bool removedFromMemory;
             lock (_options.Connections)
                 removedFromMemory = _options.Connections.RemoveAll(c =>
-                    string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)) > 0;
+                    string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)
+                    && c.Owner == message.Context.UserId) > 0;
 
             var current = await _credentialResolver.GetAsync<SqlConnectionCredentials>(
                 message.Context, "sql-explorer", ct);
@@ -354,7 +361,8 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             if (removedFromBlob)
                 await _credentialResolver.SetAsync(message.Context, "sql-explorer", current, ct);
 
-            // Quiet no-op only if it wasn't configured anywhere — i.e. a typo.
+            // Not found only if the user had it nowhere — i.e. a typo, or a name only the plugin
+            // configures.
             if (!removedFromMemory && !removedFromBlob)
                 throw new PluginException(
                     $"Connection '{message.Connection}' not found.", "CONNECTION_NOT_FOUND");        

@@ -8,6 +8,7 @@ using ValraVan.Plugin.SqlExplorer;
 using ValraVan.Plugin.SqlExplorer.Commands;
 using ValraVan.Plugin.SqlExplorer.Dialects;
 using ValraVan.Plugin.SqlExplorer.Handlers;
+using ValraVan.Tests.Plugins.Mail;
 
 namespace ValraVan.Tests.Plugins.SqlExplorer;
 
@@ -168,6 +169,23 @@ public sealed class SqlExplorerTests : IAsyncLifetime
 
         var ex = await Assert.ThrowsAsync<PluginException>(() => handler.HandleAsync(command, default));
         Assert.Equal("SSRF_BLOCKED", ex.ErrorCode);
+    }
+
+    [Fact]
+    public async Task A_users_connection_is_added_and_removed_apart_from_other_users_and_the_configured_ones()
+    {
+        Task Add(ScopeContext user) => new SqlAddConnectionHandler(_manager, _options, new CredentialDocs(), NullLogger<SqlAddConnectionHandler>.Instance).HandleAsync(
+            new SqlAddConnectionCommand { Connection = "mine", Provider = "postgres", ConnectionString = ConnectionString, Reachability = "edge", Context = user }, default);
+        Task Remove(string name) => new SqlRemoveConnectionHandler(_manager, _options, new CredentialDocs())
+            .HandleAsync(new SqlRemoveConnectionCommand { Connection = name, Context = _user }, default);
+
+        await Add(_user);
+        await Add(ScopeContext.FromAuthenticated("u2", "t1"));
+        await Remove("mine");
+        Assert.Equal("CONNECTION_NOT_FOUND", (await Assert.ThrowsAsync<PluginException>(() => Remove("main"))).ErrorCode);
+
+        foreach (var name in new[] { "mine", "main" })
+            await _manager.ConnectAsync("u2", name, DialectFactory.Create("postgres"), ConnectionString, 30, 10);
     }
 
     [Fact]
