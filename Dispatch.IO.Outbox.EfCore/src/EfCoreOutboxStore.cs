@@ -82,16 +82,22 @@ public sealed class EfCoreOutboxStore : IOutboxStore
             }
 
             var lockedUntil = DateTimeOffset.UtcNow.Add(lockDuration);
+            // The update checks the claim condition again, so a row another dispatcher claimed
+            // after the candidate read is left to that dispatcher.
             var claimed = await _db.Set<OutboxEntry>()
-                .Where(e => ids.Contains(e.Id))
+                .Where(e => ids.Contains(e.Id)
+                         && e.Status == EntryStatus.Pending
+                         && (e.LockedUntil == null || e.LockedUntil < now)
+                         && (e.RetryAfter == null || e.RetryAfter < now))
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(e => e.LockedUntil, lockedUntil),
                     cancellationToken).ConfigureAwait(false);
 
-            // Untracked, so the stamped LockedUntil is read back rather than a tracked stale copy.
+            // Untracked, so the stamped LockedUntil is read back rather than a tracked stale copy;
+            // only rows carrying this claim's LockedUntil are returned.
             var rows = await _db.Set<OutboxEntry>()
                 .AsNoTracking()
-                .Where(e => ids.Contains(e.Id))
+                .Where(e => ids.Contains(e.Id) && e.LockedUntil == lockedUntil)
                 .OrderBy(e => e.CreatedAt)
                 .ThenBy(e => e.Sequence)
                 .ToListAsync(cancellationToken)

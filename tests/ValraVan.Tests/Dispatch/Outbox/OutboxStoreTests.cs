@@ -1,7 +1,10 @@
+using System.Data.Common;
 using Dispatch.IO;
 using Dispatch.IO.Outbox.EfCore;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 
 namespace ValraVan.Tests.Dispatch.Outbox;
 
@@ -71,5 +74,50 @@ public class OutboxStoreTests
         var entry = host.Single();
         Assert.Equal((EntryStatus.Failed, retriesBefore + 1, (DateTimeOffset?)null), (entry.Status, entry.RetryCount, entry.LockedUntil));
         Assert.InRange(entry.RetryAfter!.Value, before.AddSeconds(expectedSeconds), DateTimeOffset.UtcNow.AddSeconds(expectedSeconds));
+    }
+
+    /// <summary>Runs an action once, after the first reader command on its context.</summary>
+    private sealed class AfterFirstRead(Func<Task> action) : DbCommandInterceptor
+    {
+        private Func<Task>? _action = action;
+
+        public override async ValueTask<DbDataReader> ReaderExecutedAsync(DbCommand command, CommandExecutedEventData eventData, DbDataReader result, CancellationToken ct = default)
+        {
+            if (Interlocked.Exchange(ref _action, null) is { } run) await run();
+            return result;
+        }
+    }
+
+    [Fact]
+    public async Task On_PostgreSQL_a_row_claimed_by_another_dispatcher_after_the_candidate_read_is_not_claimed_again()
+    {
+        var connectionString = new NpgsqlConnectionStringBuilder(
+            Environment.GetEnvironmentVariable("VALRAVAN_TEST_POSTGRES")
+            ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=valravan_test_storage")
+        {
+            Database = $"valravan_test_outbox_{Guid.NewGuid():N}",
+        }.ConnectionString;
+        OutboxDbContext Context(params IInterceptor[] interceptors) =>
+            new(new DbContextOptionsBuilder<OutboxDbContext>().UseNpgsql(connectionString).AddInterceptors(interceptors).Options);
+        await using var first = Context();
+        await first.Database.EnsureCreatedAsync();
+        try
+        {
+            first.OutboxEntries.Add(new OutboxEntry { Id = Guid.NewGuid(), MessageType = "shipped", CreatedAt = DateTimeOffset.UtcNow });
+            await first.SaveChangesAsync();
+
+            // The second dispatcher reads its candidates; the first claims them before the second's update.
+            IReadOnlyList<OutboxEntry> firstClaim = [];
+            await using var second = Context(new AfterFirstRead(async () =>
+                firstClaim = await new EfCoreOutboxStore(first).ClaimBatchAsync(10, TimeSpan.FromMinutes(1), default)));
+            var secondClaim = await new EfCoreOutboxStore(second).ClaimBatchAsync(10, TimeSpan.FromMinutes(1), default);
+
+            Assert.Single(firstClaim);
+            Assert.Empty(secondClaim);
+        }
+        finally
+        {
+            await first.Database.EnsureDeletedAsync();
+        }
     }
 }
