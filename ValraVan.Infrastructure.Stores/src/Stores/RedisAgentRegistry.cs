@@ -441,13 +441,18 @@ public class RedisAgentRegistry : IAgentRegistry
             TimeSpan.FromSeconds(_options.HeartbeatTimeoutSeconds));
 
         // Also update the card's LastHeartbeat
-        var card = await GetAsync(agentId, ct);
+        var json = await _db.StringGetAsync(Prefix + agentId);
+        var card = json.IsNullOrEmpty ? null : JsonSerializer.Deserialize<AgentCard>(json.ToString(), SafeJson.CamelCase);
         if (card is not null)
         {
-            // The whole card is reread and rewritten, so any field changed concurrently by another
-            // instance since the read is lost.
+            // The card is written back only while it still holds what was read. A status or task
+            // change made by another call since the read is kept, and the card keeps its earlier
+            // LastHeartbeat until the next heartbeat.
             card.LastHeartbeat = DateTime.UtcNow;
-            await SaveCardAsync(card);
+            var tx = _db.CreateTransaction();
+            tx.AddCondition(Condition.StringEqual(Prefix + agentId, json));
+            _ = tx.StringSetAsync(Prefix + agentId, JsonSerializer.Serialize(card, SafeJson.CamelCase));
+            await tx.ExecuteAsync();
         }
     }
 
