@@ -312,9 +312,15 @@ public class GFS3BlobStore : BlobStoreBase
 
             return true;
         }
-        catch
+        catch (AmazonS3Exception ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
         {
             return false;
+        }
+        catch (Exception ex)
+        {
+            throw new BlobStorageException(
+                $"Failed to check existence of '{objectName}' in bucket '{bucketName}'",
+                ex, bucketName, objectName);
         }
     }
 

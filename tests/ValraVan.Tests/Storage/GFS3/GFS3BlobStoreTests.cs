@@ -50,4 +50,21 @@ public class GFS3BlobStoreTests
         Assert.False(await store.ObjectExistsAsync("media", "t1/b.txt"));
         Assert.Empty(await store.ListObjectsAsync("media", recursive: true));
     }
+
+    [Fact]
+    public async Task An_existence_check_against_a_store_that_cannot_be_reached_fails_instead_of_reporting_absent()
+    {
+        var (standIns, baseUrl) = await StandInServer.StartAsync();
+        await standIns.DisposeAsync();
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["GFS3:Endpoint"] = baseUrl + "/s3", ["GFS3:UseSSL"] = "false",
+            ["GFS3:AccessKey"] = "i19b", ["GFS3:SecretKey"] = "i19b-secret",
+        }).Build();
+        var services = new ServiceCollection();
+        new StorageBuilder(services, configuration).UseGFS3(configuration, "GFS3");
+        await using var provider = services.BuildServiceProvider();
+
+        await Assert.ThrowsAsync<BlobStorageException>(() => provider.GetRequiredService<IBlobStore>().ObjectExistsAsync("media", "t1/a.txt"));
+    }
 }
