@@ -103,8 +103,8 @@ public sealed class WorkspaceTenantMigration(
         // two needs the value a client's absence otherwise collapses to, so only there does
         // the fingerprint go.
         List<(string Table, string Column)> stamped = await DiscoverAsync(context, ct).ConfigureAwait(false);
-        // Counts are keyed by table name only. The same table name discovered in two schemas keeps
-        // only the last count.
+        // Counts are keyed by the table's quoted name, schema-qualified on PostgreSQL, so the same
+        // table name discovered in two schemas keeps a count for each.
         Dictionary<string, int> found = await CountAsync(context, stamped, sources, ct).ConfigureAwait(false);
 
         // Rows are rewritten only when some table still holds a source value. Events, aliases,
@@ -212,13 +212,14 @@ public sealed class WorkspaceTenantMigration(
         await OpenAsync(connection, ct).ConfigureAwait(false);
 
         // SQLite (the Standalone profile) has no pg_catalog or information_schema: its own catalogue
-        // lists the tables and their columns, in the one schema a database file has.
+        // lists the tables and their columns, in the one schema a database file has. Each table
+        // comes back as its quoted name, ready for the statements that read and move its rows.
         if (IsSqlite(connection))
         {
             return (await QueryPairsAsync(
                 connection,
                 $"""
-                select m.name, c.name from sqlite_master m join pragma_table_info(m.name) c
+                select '"' || replace(m.name, '"', '""') || '"', c.name from sqlite_master m join pragma_table_info(m.name) c
                 where m.type = 'table' and c.name = 'tenant_id' and m.name <> '{TenantTable}'
                   and exists (select 1 from pragma_table_info(m.name) t where t.name = 'tenant_name')
                 """,
@@ -256,11 +257,12 @@ public sealed class WorkspaceTenantMigration(
         {
             // A table qualifies only if it has both tenant_id and tenant_name and is not the
             // tenants table itself. Doubling the single quote keeps a schema name containing '
-            // inside its literal.
+            // inside its literal. Each table comes back qualified with its schema and quoted, so
+            // it is found there even when that schema is outside the search path.
             columns.AddRange(await QueryPairsAsync(
                 connection,
                 $"""
-                select c.table_name, c.column_name
+                select format('%I.%I', c.table_schema, c.table_name), c.column_name
                 from information_schema.columns c
                 where c.column_name = 'tenant_id'
                   and c.table_schema = '{schema.Replace("'", "''")}'
@@ -274,8 +276,8 @@ public sealed class WorkspaceTenantMigration(
                 ct).ConfigureAwait(false));
         }
 
-        // Pairs are compared as (table, column) without the schema, so the same table name found
-        // in two schemas collapses to a single entry.
+        // Pairs are compared as (table, column) with the table schema-qualified, so the same table
+        // name found in two schemas stays two entries.
         return columns.Distinct().ToList();
     }
 
@@ -315,9 +317,9 @@ public sealed class WorkspaceTenantMigration(
         foreach ((string table, string column) in columns)
         {
             await using DbCommand command = connection.CreateCommand();
-            // Identifiers are quoted with any embedded double quotes doubled. The source values go
-            // in as parameters, never as SQL text.
-            command.CommandText = $"select count(*) from \"{table.Replace("\"", "\"\"")}\" where \"{column.Replace("\"", "\"\"")}\" in ({Parameters(command, sources)})";
+            // The table arrives quoted; the column is quoted with any embedded double quotes
+            // doubled. The source values go in as parameters, never as SQL text.
+            command.CommandText = $"select count(*) from {table} where \"{column.Replace("\"", "\"\"")}\" in ({Parameters(command, sources)})";
             counts[table] = Convert.ToInt32(await command.ExecuteScalarAsync(ct).ConfigureAwait(false));
         }
 
@@ -453,7 +455,7 @@ public sealed class WorkspaceTenantMigration(
 
         await using DbCommand select = connection.CreateCommand();
         select.Transaction = transaction;
-        select.CommandText = $"select \"{rowKey!}\" from \"{table.Replace("\"", "\"\"")}\" where \"{column.Replace("\"", "\"\"")}\" in ({Parameters(select, sources)})";
+        select.CommandText = $"select \"{rowKey!}\" from {table} where \"{column.Replace("\"", "\"\"")}\" in ({Parameters(select, sources)})";
 
         // Keys are read in full, and the reader is disposed, before any update runs. The same
         // connection cannot run a new command while a reader is still open on it.
@@ -477,7 +479,7 @@ public sealed class WorkspaceTenantMigration(
         update.Transaction = transaction;
         // The WHERE clause repeats the source filter on top of the key. A row that another writer
         // moved between the select and this update matches nothing and adds 0 to the count.
-        update.CommandText = $"update \"{table.Replace("\"", "\"\"")}\" set \"{column.Replace("\"", "\"\"")}\" = {Parameter(update, "@target", target)} where \"{column.Replace("\"", "\"\"")}\" in ({Parameters(update, sources)}) and \"{rowKey!}\" = @id";
+        update.CommandText = $"update {table} set \"{column.Replace("\"", "\"\"")}\" = {Parameter(update, "@target", target)} where \"{column.Replace("\"", "\"\"")}\" in ({Parameters(update, sources)}) and \"{rowKey!}\" = @id";
         int moved = 0;
 
         foreach (object? id in keys)
@@ -543,7 +545,7 @@ public sealed class WorkspaceTenantMigration(
         {
             await using DbCommand retry = connection.CreateCommand();
             retry.Transaction = transaction;
-            retry.CommandText = $"update \"{table.Replace("\"", "\"\"")}\" set \"tenant_id\" = {Parameter(retry, "@target", target)} where \"{rowKey}\" = @id";
+            retry.CommandText = $"update {table} set \"tenant_id\" = {Parameter(retry, "@target", target)} where \"{rowKey}\" = @id";
             Parameter(retry, "@id", id);
             await retry.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
@@ -573,10 +575,10 @@ public sealed class WorkspaceTenantMigration(
         await using DbCommand command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = IsSqlite(connection)
-            ? "select name from pragma_table_info(@t)"
+            ? """select name from pragma_table_info((select m.name from sqlite_master m where '"' || replace(m.name, '"', '""') || '"' = @t))"""
             : """
-            select column_name from information_schema.columns
-            where table_schema = current_schema() and table_name = @t
+            select attname from pg_catalog.pg_attribute
+            where attrelid = @t::regclass and attnum > 0 and not attisdropped
             """;
         Parameter(command, "@t", table);
 

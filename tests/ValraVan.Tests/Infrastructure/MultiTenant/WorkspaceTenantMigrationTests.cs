@@ -101,4 +101,46 @@ public sealed class WorkspaceTenantMigrationTests : IDisposable
             await db.Database.EnsureDeletedAsync();
         }
     }
+
+    [Fact]
+    public async Task On_PostgreSQL_rows_in_a_schema_outside_the_search_path_move_to_the_workspace_tenant()
+    {
+        var connectionString = new NpgsqlConnectionStringBuilder(
+            Environment.GetEnvironmentVariable("VALRAVAN_TEST_POSTGRES")
+            ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=valravan_test_storage")
+        {
+            Database = $"valravan_test_twm_{Guid.NewGuid():N}",
+        }.ConnectionString;
+        var services = new ServiceCollection().AddLogging();
+        new StorageBuilder(services, new ConfigurationBuilder().Build()).UsePostgres(connectionString);
+        await using var provider = services.BuildServiceProvider();
+        await using var scope = provider.CreateAsyncScope();
+        var db = scope.ServiceProvider.GetRequiredService<ValraVanDbContext>();
+        await db.Database.EnsureCreatedAsync();
+        try
+        {
+            await db.Database.ExecuteSqlRawAsync("""
+                create schema side;
+                create table side.tenants ("Id" text primary key);
+                create table side.plugin_notes ("Id" text primary key, tenant_id text, tenant_name text);
+                insert into side.plugin_notes values ('1', 'local', 'x');
+                """);
+
+            var secrets = new LocalSecretProvider(new LocalSecretStore(
+                new LocalSecretOptions { FilePath = _secrets },
+                new AesGcmSecretProtector(new byte[32])));
+            await new WorkspaceTenantMigration(provider.GetRequiredService<IServiceScopeFactory>(), new Workspace(),
+                secrets, new ConfigurationBuilder().Build(), NullLogger<WorkspaceTenantMigration>.Instance)
+                .StartAsync(CancellationToken.None);
+
+            await using var connection = new NpgsqlConnection(connectionString);
+            await connection.OpenAsync();
+            await using var read = new NpgsqlCommand("select tenant_id from side.plugin_notes", connection);
+            Assert.Equal("acme", await read.ExecuteScalarAsync());
+        }
+        finally
+        {
+            await db.Database.EnsureDeletedAsync();
+        }
+    }
 }
