@@ -48,6 +48,12 @@ public sealed class FileConsentStore : IConsentStore, IDisposable
             var loaded = JsonSerializer.Deserialize<List<ConsentRule>>(text, s_jsonOpts);
             if (loaded is not null) _rules = [.. loaded.Where(r => !r.IsExpired)];
         }
+        // A file that holds text but does not parse is not read as empty, or the next save would
+        // overwrite every rule in it; the load fails and the file is left as it is.
+        catch (JsonException ex) when (new FileInfo(_filePath).Length > 0)
+        {
+            throw new InvalidDataException($"Consent file '{_filePath}' is malformed; fix or remove it.", ex);
+        }
         catch (JsonException) { _rules = []; }
     }
 

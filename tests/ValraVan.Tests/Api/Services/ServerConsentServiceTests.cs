@@ -50,6 +50,16 @@ public sealed class ServerConsentServiceTests : IDisposable
             (await service.ListAllAsync()).Select(r => (r.OperationDisplay, r.Level)).OrderBy(r => r.OperationDisplay));
     }
 
+    [Fact]
+    public async Task A_consent_file_cut_short_fails_to_load_and_is_left_as_it_was()
+    {
+        const string cutShort = "[{\"pluginName\":\"shop\",\"operationString\":\"sync-orders\",\"level\":\"allow\"";
+        await File.WriteAllTextAsync(_file, cutShort);
+
+        Assert.Throws<InvalidDataException>(() => new FileConsentStore(_file));
+        Assert.Equal(cutShort, await File.ReadAllTextAsync(_file));
+    }
+
     public void Dispose() => File.Delete(_file);
 
     private sealed class Anonymous : AuthenticationStateProvider
