@@ -168,16 +168,17 @@ public sealed class ServerConsentService : IUiConsentService
         ConsentRuleSource domainSource = MapSourceToDomain(source);
 
         // Con identity: rimozione filtrata per tier e scope utente/tenant.
-        // Senza identity: rimozione per plugin/capability/operation.
+        // Senza identity: stessa rimozione nel tier bare-default (utente/tenant null).
         ScopeContext? scope = await ResolveScopeAsync();
-        // The unscoped overload takes no operation string or source, so free-form operations and
-        // the requested tier are ignored when no identity is resolved.
+        // Without a resolved identity, null user and tenant address the bare-default tier, the
+        // rows the unscoped overloads use, still matched by operation string and tier.
         int removedCount = scope is not null
             ? await _consentStore.RemoveRuleAsync(
                 pluginName, capability, operation, operationString,
                 domainSource, scope.UserId, scope.TenantId, ct)
             : await _consentStore.RemoveRuleAsync(
-                pluginName, capability, operation, ct);
+                pluginName, capability, operation, operationString,
+                domainSource, null, null, ct);
 
         // QA-Zeta audit: removal is audited with ACTUAL matched-row
         // count — a remove against a non-existent rule logs truthfully

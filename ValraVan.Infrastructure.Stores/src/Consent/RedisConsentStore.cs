@@ -228,6 +228,9 @@ public sealed class RedisConsentStore : IConsentStore
     {
         var db = _redis.GetDatabase();
         var pluginSlot = pluginName ?? WildcardPlugin;
+        // Both null address the bare-default tier, the same key as the unscoped overloads.
+        userId ??= GlobalUserId;
+        tenantId ??= GlobalTenantId;
         // This overload can target tenant keys, unlike the one above, which only ever touches the
         // user key.
         var key = source == ConsentRuleSource.Tenant ? TenantKey(pluginSlot, tenantId) : UserKey(pluginSlot, userId, tenantId);

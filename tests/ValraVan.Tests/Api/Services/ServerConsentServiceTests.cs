@@ -51,6 +51,21 @@ public sealed class ServerConsentServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Without_a_tenant_removing_a_free_form_operation_keeps_the_other_operations_rule()
+    {
+        using var store = new FileConsentStore(_file);
+        IUiConsentService service = new ServerConsentService(store, Fake<IPluginRegistry>.Create().Object,
+            Fake<IPluginManifestOps>.Create().Object, new TestIdentity("u1", null), new Anonymous(),
+            Fake<IAuditLogger>.Create().Object);
+        await service.AddRuleAsync(new UiAddConsentRuleRequest("shop", "sync-orders", UiConsentLevel.AllowOtp, null));
+        await service.AddRuleAsync(new UiAddConsentRuleRequest("shop", "refund", UiConsentLevel.Block, null));
+
+        await service.RemoveRuleAsync("shop", null!, "sync-orders");
+
+        Assert.Equal("refund", Assert.Single(await service.ListAllAsync()).OperationDisplay);
+    }
+
+    [Fact]
     public async Task A_consent_file_cut_short_fails_to_load_and_is_left_as_it_was()
     {
         const string cutShort = "[{\"pluginName\":\"shop\",\"operationString\":\"sync-orders\",\"level\":\"allow\"";
