@@ -91,7 +91,7 @@ internal sealed class PluginDatabaseProvisioner : IPluginDatabaseProvisioner
             throw new InvalidOperationException($"Target database '{database}' is not a safe identifier.");
         }
 
-        var vaultPath = PluginRelationalNaming.PasswordVaultPath(tenantId, pluginKey);
+        var vaultPath = PluginRelationalNaming.PasswordVaultPath(pluginKey);
         var secret = await _secretProvider.GetSecretAsync<PluginDbSecret>(vaultPath, ct).ConfigureAwait(false);
         var password = secret?.Password;
         // The vault password is reused when present, so a rerun resets the role to the same

@@ -92,7 +92,7 @@ internal sealed class PluginRelationalStoreFactoryImpl : IPluginRelationalStoreF
     /// </summary>
     private async Task<string?> ReadPasswordAsync(string pluginKey, string tenantId)
     {
-        var vaultPath = PluginRelationalNaming.PasswordVaultPath(tenantId, pluginKey);
+        var vaultPath = PluginRelationalNaming.PasswordVaultPath(pluginKey);
         var secret = await _secretProvider.GetSecretAsync<PluginDbSecret>(vaultPath, default).ConfigureAwait(false);
         return secret?.Password;
     }

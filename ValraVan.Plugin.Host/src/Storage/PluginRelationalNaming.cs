@@ -42,7 +42,7 @@ public static partial class PluginRelationalNaming
     /// <summary>Postgres role name for the plugin's owned data.</summary>
     public static string RoleName(string normalizedKey) => $"gf_plugin_{normalizedKey}";
 
-    /// <summary>Vault path where the plugin's password is stored.</summary>
-    public static string PasswordVaultPath(string tenantId, string pluginKey)
-        => $"tenants/{tenantId}/_infra/plugin-db/{pluginKey}";
+    /// <summary>Vault path where the plugin's password is stored; its role serves every tenant, so the path names no tenant.</summary>
+    public static string PasswordVaultPath(string pluginKey)
+        => $"_infra/plugin-db/{pluginKey}";
 }

@@ -87,6 +87,40 @@ public sealed class PluginRelationalStoreTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task Postgres_provisioning_for_a_second_tenant_keeps_the_first_tenants_login()
+    {
+        var admin = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("VALRAVAN_TEST_POSTGRES")
+            ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres") { Database = "postgres", Pooling = false };
+        var key = "hosttest" + Guid.NewGuid().ToString("N")[..8];
+        var database = "valravan_test_" + key;
+        await AdminAsync(admin, $"CREATE DATABASE {database}");
+        try
+        {
+            var hostConn = new NpgsqlConnectionStringBuilder(admin.ConnectionString) { Database = database }.ConnectionString;
+            var config = Config(
+                ("ConnectionStrings:Postgres", hostConn),
+                ("ConnectionStrings:PostgresPrivileged", hostConn),
+                ("Standalone:Secrets:FilePath", Path.Combine(_root, "secrets.enc")),
+                ("Standalone:Secrets:KeyPath", Path.Combine(_root, "secret.key")),
+                ("Standalone:Secrets:StatePath", Path.Combine(_root, "secrets.state")));
+            var services = new ServiceCollection().AddLogging().AddSingleton(config);
+            services.AddLocalSecrets(config);
+            await using var sp = services.AddPluginRelationalStore().BuildServiceProvider();
+
+            await sp.GetRequiredService<IPluginDatabaseProvisioner>().EnsureProvisionedAsync(key, "t1", default);
+            await sp.GetRequiredService<IPluginDatabaseProvisioner>().EnsureProvisionedAsync(key, "t2", default);
+
+            Assert.Equal("gf_plugin_" + key,
+                await Scalar(sp.GetRequiredService<IPluginRelationalStoreFactory>().Create(key, "t1"), "SELECT current_user"));
+        }
+        finally
+        {
+            NpgsqlConnection.ClearAllPools();
+            await AdminAsync(admin, $"DROP DATABASE IF EXISTS {database} WITH (FORCE); DROP ROLE IF EXISTS gf_plugin_{key}");
+        }
+    }
+
     /// <summary>The plugin's own migration, run by the provisioner on the privileged connection.</summary>
     private sealed class NotesSchema(string key) : IPluginSchemaContributor
     {
