@@ -73,8 +73,16 @@ public sealed class HeartbeatPulseService : BackgroundService
             using var scope = _scopeFactory.CreateScope();
             var publisher = scope.ServiceProvider
                 .GetRequiredService<IHeartbeatPulsePublisher>();
-            // Receives the activity window from the same tick's settings as the next delay.
-            await publisher.PublishPulseAsync(activityWindow, stoppingToken).ConfigureAwait(false);
+            // Receives the activity window from the same tick's settings as the next delay. A failed
+            // pulse is logged and the next tick tries again.
+            try
+            {
+                await publisher.PublishPulseAsync(activityWindow, stoppingToken).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
+            {
+                _logger.LogWarning(ex, "Heartbeat pulse failed; the next tick tries again");
+            }
         }
     }
 }

@@ -125,6 +125,33 @@ public class WorkerTests
         Assert.Equal(1, Volatile.Read(ref runtime.Reads));
     }
 
+    public sealed class FailingPulse
+    {
+        public int Calls;
+        public Task PublishPulseAsync(TimeSpan window, CancellationToken ct)
+        {
+            Interlocked.Increment(ref Calls);
+            return Task.FromException(new InvalidOperationException("broker down"));
+        }
+    }
+
+    [Fact]
+    public async Task Pulse_service_keeps_running_after_a_pulse_fails()
+    {
+        var pulse = new FailingPulse();
+        using var sp = new ServiceCollection().AddScoped(_ => PortFake.Of<IHeartbeatPulsePublisher>(pulse)).BuildServiceProvider();
+        using var service = new HeartbeatPulseService(sp.GetRequiredService<IServiceScopeFactory>(),
+            Options.Create(new HeartbeatTriageOptions { PulseIntervalSeconds = 1 }), NullLogger<HeartbeatPulseService>.Instance);
+
+        await service.StartAsync(default);
+        for (var i = 0; i < 50 && Volatile.Read(ref pulse.Calls) == 0; i++) await Task.Delay(100);
+        await Task.Delay(200);
+
+        Assert.Equal(1, Volatile.Read(ref pulse.Calls));
+        Assert.False(service.ExecuteTask!.IsCompleted);
+        await service.StopAsync(default);
+    }
+
     [Fact]
     public async Task Usage_polling_opts_out_exhausted_agents_and_restores_them_after_reset()
     {
