@@ -1,6 +1,8 @@
 using System.Threading.Channels;
 using Dispatch;
 using Dispatch.IO;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -150,6 +152,55 @@ public class WorkerTests
         Assert.Equal(1, Volatile.Read(ref pulse.Calls));
         Assert.False(service.ExecuteTask!.IsCompleted);
         await service.StopAsync(default);
+    }
+
+    public sealed class EmptyHub : Microsoft.AspNetCore.SignalR.Hub;
+
+    public sealed class Gateway(int port)
+    {
+        public int Created;
+        public HttpClient CreateClient(string name)
+        {
+            Interlocked.Increment(ref Created);
+            return new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromMilliseconds(200) };
+        }
+        public Task<IReadOnlyList<ValraVan.Webhook.Contracts.WebhookRegistration>> BuildRegistrationsAsync(CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<ValraVan.Webhook.Contracts.WebhookRegistration>>([]);
+        public Task WaitAsync(CancellationToken ct) => Task.Delay(Timeout.Infinite, ct);
+    }
+
+    [Fact]
+    public async Task Hub_consumer_keeps_running_when_the_registration_push_times_out()
+    {
+        var web = WebApplication.CreateSlimBuilder();
+        web.WebHost.UseUrls("http://127.0.0.1:0");
+        web.Services.AddSignalR();
+        await using var app = web.Build();
+        app.MapHub<EmptyHub>("/hub");
+        await app.StartAsync();
+        // The gateway accepts the connection and never answers, so the push runs into the client timeout.
+        using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        var gateway = new Gateway(((System.Net.IPEndPoint)silent.LocalEndpoint).Port);
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            [WebhookHubSignalRConsumer.UrlKey] = app.Urls.First() + "/hub", [WebhookHubSignalRConsumer.TokenKey] = "t",
+        }).Build();
+        using var sp = new ServiceCollection().AddMemoryCache()
+            .AddScoped(_ => PortFake.Of<ValraVan.Application.Abstractions.Webhooks.IWebhookCatalogService>(gateway)).BuildServiceProvider();
+        var router = new WebhookEventRouter(sp.GetRequiredService<IServiceScopeFactory>(), sp.GetRequiredService<Microsoft.Extensions.Caching.Memory.IMemoryCache>(),
+            PortFake.Of<ValraVan.Application.Abstractions.MultiTenant.IWorkspaceTenant>(new object()), NullLogger<WebhookEventRouter>.Instance);
+        using var consumer = new WebhookHubSignalRConsumer(router, config, sp.GetRequiredService<IServiceScopeFactory>(),
+            PortFake.Of<IHttpClientFactory>(gateway), PortFake.Of<ValraVan.Application.Abstractions.Webhooks.IWebhookRegistrationSignal>(gateway),
+            NullLogger<WebhookHubSignalRConsumer>.Instance);
+
+        await consumer.StartAsync(default);
+        for (var i = 0; i < 100 && Volatile.Read(ref gateway.Created) == 0; i++) await Task.Delay(100);
+        await Task.Delay(600);
+
+        Assert.Equal(1, Volatile.Read(ref gateway.Created));
+        Assert.False(consumer.ExecuteTask!.IsCompleted);
+        await consumer.StopAsync(default);
     }
 
     [Fact]
