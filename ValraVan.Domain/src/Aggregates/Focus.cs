@@ -212,19 +212,16 @@ public class Focus : AggregateRoot
             NewMode = FocusMode.Exploring,
             Reason = "Staged for exploration"
         });
+        // The scene setter and the staged text travel on the task-list event, so replay rebuilds
+        // them. An empty focusText keeps the current text.
         RaiseEvent(new FocusTaskListCreatedEvent
         {
             FocusId = Id,
             FocusKey = FocusKey,
-            Tasks = tasks
+            Tasks = tasks,
+            SceneSetterId = sceneSetterId,
+            FocusText = focusText
         });
-        // These fields are set directly rather than through an event, so replay does not rebuild
-        // SceneSetterId or the staged text. An empty focusText keeps the current text.
-        SceneSetterId = sceneSetterId;
-        if (!string.IsNullOrEmpty(focusText))
-        {
-            FocusText = focusText;
-        }
     }
 
     /// <summary>
@@ -736,6 +733,9 @@ public class Focus : AggregateRoot
                 Mode = e.NewMode;
                 break;
             case FocusTaskListCreatedEvent e:
+                // Only staging sets these; AddTasks leaves both null.
+                if (e.SceneSetterId is not null) SceneSetterId = e.SceneSetterId;
+                if (!string.IsNullOrEmpty(e.FocusText)) FocusText = e.FocusText;
                 // Incoming tasks always start as Pending, whatever status the snapshot carried.
                 var incoming = e.Tasks.Select(t => new FocusTask
                 {

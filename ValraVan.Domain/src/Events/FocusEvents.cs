@@ -21,12 +21,15 @@ public class FocusModeChangedEvent : DomainEvent, IFocusLifecycleEvent
     public string? Reason { get; init; }
 }
 
-/// <summary>Tasks staged on a focus; a second event appends to the existing list.</summary>
+/// <summary>Tasks staged on a focus; a second event appends to the existing list. Staging also
+/// carries the scene setter and the staged text, which later task additions leave null.</summary>
 public class FocusTaskListCreatedEvent : DomainEvent, IFocusLifecycleEvent
 {
     public string FocusId { get; init; } = string.Empty;
     public string FocusKey { get; init; } = string.Empty;
     public List<FocusTaskSnapshot> Tasks { get; init; } = [];
+    public string? SceneSetterId { get; init; }
+    public string? FocusText { get; init; }
 }
 
 public class FocusItemAddedEvent : DomainEvent, IFocusLifecycleEvent

@@ -31,6 +31,18 @@ public class FocusTests
     }
 
     [Fact]
+    public void Replay_keeps_the_scene_setter_and_the_staged_text()
+    {
+        var focus = Focus.Create("f1", "draft", "agent-a");
+        focus.Stage("find the leak", "setter", []);
+        focus.AddTasks([new FocusTaskSnapshot { Id = "t1", Description = "scan" }]);
+
+        var replayed = Focus.FromEvents("f1", focus.GetUncommittedEvents().ToList());
+
+        Assert.Equal(("setter", "find the leak"), (replayed.SceneSetterId, replayed.FocusText));
+    }
+
+    [Fact]
     public void ClaimTask_guards_missing_list_unknown_task_repeat_claim_and_open_dependency()
     {
         Assert.Throws<InvalidOperationException>(() => Focus.Create("f", "x", "a").ClaimTask("t1", "a"));
