@@ -7,6 +7,8 @@ public sealed class FocusData
 {
     public string FocusKey { get; set; } = "";
     public string? TenantId { get; set; }
+    public string AgentId { get; set; } = "";
+    public DateTime? CreatedAt { get; set; }
     public string FocusText { get; set; } = "";
     public float[]? FocusVector { get; set; }
     public string Status { get; set; } = "active";

@@ -162,7 +162,8 @@ public class Focus : AggregateRoot
         DateTime? committedAt, string? committedBy,
         string? snapshotId, string? digestSummary,
         float[]? focusVector, long snapshotVersion,
-        List<FocusMemory>? memories = null, int memoryCount = 0, string? tenantId = null)
+        List<FocusMemory>? memories = null, int memoryCount = 0, string? tenantId = null,
+        string? agentId = null, DateTime? createdAt = null)
     {
         var focus = new Focus
         {
@@ -175,6 +176,9 @@ public class Focus : AggregateRoot
         focus.MemoryCount = memoryCount;
         focus.FocusText = focusText ?? string.Empty;
         focus.TenantId = tenantId;
+        focus.AgentId = agentId ?? string.Empty;
+        // A snapshot written without a creation time keeps the load time.
+        focus.CreatedAt = createdAt ?? focus.CreatedAt;
         focus.Status = status;
         focus.Mode = mode;
         focus.SceneSetterId = sceneSetterId;

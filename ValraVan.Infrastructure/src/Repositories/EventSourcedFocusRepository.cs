@@ -195,6 +195,8 @@ public class EventSourcedFocusRepository : IFocusRepository
         {
             FocusKey = focus.FocusKey,
             TenantId = focus.TenantId,
+            AgentId = focus.AgentId,
+            CreatedAt = focus.CreatedAt,
             FocusText = focus.FocusText,
             FocusVector = focus.FocusVector,
             Status = focus.Status.ToString().ToLowerInvariant(),
@@ -384,7 +386,9 @@ public class EventSourcedFocusRepository : IFocusRepository
                     Metadata = m.Metadata
                 }).ToList(),
                 memoryCount: data.MemoryCount,
-                tenantId: data.TenantId);
+                tenantId: data.TenantId,
+                agentId: data.AgentId,
+                createdAt: data.CreatedAt);
 
             // Apply delta events after snapshot version (snapshot.Version = next stream position)
             if (focus.Version > 0)

@@ -94,6 +94,20 @@ public class FocusTests
     }
 
     [Fact]
+    public void A_focus_restored_from_a_snapshot_keeps_its_agent_and_creation_time_into_the_commit()
+    {
+        var created = DateTime.UtcNow.AddHours(-2);
+        var focus = Focus.FromSnapshot("f1", "f1", "x", FocusStatus.Active, FocusMode.Exploring, "setter", null, [], [],
+            null, null, null, null, null, null, null, null, null, null, 5, tenantId: "t1", agentId: "agent-a", createdAt: created);
+
+        focus.Commit("lead", "digest");
+
+        var committed = Assert.IsType<FocusCommittedEvent>(focus.GetUncommittedEvents().Last());
+        Assert.Equal(("agent-a", "t1"), (focus.AgentId, committed.Snapshot.TenantId));
+        Assert.InRange(committed.Snapshot.Stats.FocusDuration, TimeSpan.FromHours(2), TimeSpan.FromHours(2.1));
+    }
+
+    [Fact]
     public void Memory_view_is_capped_while_the_lifetime_count_keeps_growing()
     {
         var focus = Focus.Create("f1", "x", "a");
