@@ -46,6 +46,7 @@ public partial class FocusDetailView : IAsyncDisposable
     private bool _loadingDrill;
     private string? _drillError;
     private UiDrillResponse? _drillResponse;
+    private int _drillVersion;
     private Dictionary<string, IReadOnlyList<UiInferenceEventEntry>>? _inferenceStreams;
     private List<ChatMessage> _chatMessages = new();
     private string? _selectedAgentId;
@@ -63,10 +64,14 @@ public partial class FocusDetailView : IAsyncDisposable
             return;
 
         _loadedKey = FocusKey;
+        // Each key's load takes a new number. A load still in flight for an earlier key sees its
+        // number is stale after its await and leaves the new key's state alone.
+        var version = ++_loadVersion;
         _loading = true;
         _error = null;
         _focusStatus = null;
         _itemsLoaded = false;
+        _loadingItems = false;
         _focusItems = null;
         _attachments = null;
         _focusMemories = null;
@@ -76,6 +81,7 @@ public partial class FocusDetailView : IAsyncDisposable
         _focusText = null;
         _relatedExperiences = null;
         _relatedLoaded = false;
+        _loadingRelated = false;
         _showDrillPopup = false;
         _drillResponse = null;
         _expandedCursors.Clear();
@@ -99,12 +105,14 @@ public partial class FocusDetailView : IAsyncDisposable
         try
         {
             var statusValue = await FocusService.GetStatusAsync(FocusKey!, _disposeCts.Token);
+            if (version != _loadVersion) return;
             if (statusValue != null)
             {
                 _focusStatus = statusValue;
                 _inferenceStreams = _focusStatus.InferenceStreams;
 
                 await BuildAgentNameCacheAsync();
+                if (version != _loadVersion) return;
 
                 // Selection was cleared just above, so this always picks the first cursor on load.
                 if (_selectedAgentId == null)
@@ -136,20 +144,21 @@ public partial class FocusDetailView : IAsyncDisposable
             // best-effort so a slow/failed file listing never blocks the tabs.
             try
             {
-                _attachments = await FocusService.ListAttachmentsAsync(FocusKey!, _disposeCts.Token);
+                var attachments = await FocusService.ListAttachmentsAsync(FocusKey!, _disposeCts.Token);
+                if (version == _loadVersion) _attachments = attachments;
             }
             catch
             {
-                _attachments = null;
+                if (version == _loadVersion) _attachments = null;
             }
         }
         catch (Exception ex)
         {
-            _error = "Exception: " + ex.Message;
+            if (version == _loadVersion) _error = "Exception: " + ex.Message;
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
 
         // Eagerly load focus items if the initial tab is Knowledge
@@ -243,11 +252,13 @@ public partial class FocusDetailView : IAsyncDisposable
         // _loadingItems stops a second call from starting while the first is still awaiting.
         if (_itemsLoaded || _loadingItems || FocusKey == null) return;
 
+        var version = _loadVersion;
         _loadingItems = true;
 
         try
         {
             var exploreResult = await FocusService.GetExploreAsync(FocusKey, limit: 50);
+            if (version != _loadVersion) return;
             _focusText = exploreResult.FocusText;
             _focusItems = exploreResult.Items.ToList();
             // Section renders only when non-empty.
@@ -257,14 +268,17 @@ public partial class FocusDetailView : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            _error = "Failed to load items: " + ex.Message;
+            if (version == _loadVersion) _error = "Failed to load items: " + ex.Message;
         }
         finally
         {
-            _loadingItems = false;
             // This is set in finally, so the empty state can show after a failed load instead of a
-            // skeleton that never ends.
-            _itemsLoaded = true;
+            // skeleton that never ends. A load for an earlier key leaves the new key's flags alone.
+            if (version == _loadVersion)
+            {
+                _loadingItems = false;
+                _itemsLoaded = true;
+            }
         }
     }
 
@@ -279,6 +293,7 @@ public partial class FocusDetailView : IAsyncDisposable
         if (_relatedLoaded || _loadingRelated || FocusKey == null)
             return;
 
+        var version = _loadVersion;
         _loadingRelated = true;
         try
         {
@@ -288,18 +303,22 @@ public partial class FocusDetailView : IAsyncDisposable
                     focusKey: FocusKey!,
                     limit: 8,
                     queryHint: _focusText);
+                if (version != _loadVersion) return;
                 _relatedExperiences = results.ToList();
             }
             catch (Exception ex)
             {
                 Logger.LogDebug(ex, "similar() failed for focus {Focus}; related-experiences section will be empty", FocusKey);
-                _relatedExperiences = null;
+                if (version == _loadVersion) _relatedExperiences = null;
             }
         }
         finally
         {
-            _loadingRelated = false;
-            _relatedLoaded = true;
+            if (version == _loadVersion)
+            {
+                _loadingRelated = false;
+                _relatedLoaded = true;
+            }
             // This runs without an await from the caller, so it needs InvokeAsync to re-render
             // once it finishes.
             await InvokeAsync(StateHasChanged);
@@ -326,6 +345,7 @@ public partial class FocusDetailView : IAsyncDisposable
 
     private async Task OpenDrill(string id, string? itemKey = null)
     {
+        var version = ++_drillVersion;
         _showDrillPopup = true;
         _loadingDrill = true;
         _drillError = null;
@@ -336,6 +356,8 @@ public partial class FocusDetailView : IAsyncDisposable
         try
         {
             var response = await FocusService.DrillAsync(id, itemKey);
+            // A newer drill started while this one loaded; its answer is the one to show.
+            if (version != _drillVersion) return;
             if (response != null)
             {
                 _drillResponse = response;
@@ -347,11 +369,11 @@ public partial class FocusDetailView : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            _drillError = "Exception: " + ex.Message;
+            if (version == _drillVersion) _drillError = "Exception: " + ex.Message;
         }
         finally
         {
-            _loadingDrill = false;
+            if (version == _drillVersion) _loadingDrill = false;
             StateHasChanged();
         }
     }
@@ -655,6 +677,9 @@ public partial class FocusDetailView : IAsyncDisposable
                 // Up to 200 events are fetched for the chosen run. On failure the current stream
                 // stays in place and messages are rebuilt from it.
                 var events = await FocusService.GetRunEventsAsync(FocusKey, _selectedAgentId, runId, 200);
+                // A newer run, agent or focus was picked while these loaded; that pick rebuilt the
+                // messages itself.
+                if (runId != _selectedRunId) return;
 
                 if (_inferenceStreams == null)
                     _inferenceStreams = new Dictionary<string, IReadOnlyList<UiInferenceEventEntry>>();
@@ -666,6 +691,7 @@ public partial class FocusDetailView : IAsyncDisposable
     }
 
     private string? _loadedKey; // track what we already loaded to avoid repeated reloads
+    private int _loadVersion;
 
     /// <summary>
     /// SSE event method called from JavaScript - routes to debounced refresh.
@@ -719,6 +745,7 @@ public partial class FocusDetailView : IAsyncDisposable
 
             // Run the service call on the threadpool; only marshal state mutations
             // back to Blazor's sync context.
+            var version = _loadVersion;
             var statusValue = await FocusService.GetStatusAsync(FocusKey, ct).ConfigureAwait(false);
             // The token is checked again after the await, because disposal may have happened while
             // the request was in flight.
@@ -730,6 +757,8 @@ public partial class FocusDetailView : IAsyncDisposable
 
             await InvokeAsync(() =>
             {
+                // The focus changed while this refresh was in flight; its status belongs to the old key.
+                if (version != _loadVersion) return;
                 _focusStatus = statusValue;
                 _lastRefresh = DateTime.UtcNow;
 
