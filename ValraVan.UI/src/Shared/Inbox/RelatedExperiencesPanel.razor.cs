@@ -41,6 +41,7 @@ public class RelatedExperiencesPanel : ComponentBase
     private bool _drillLoading;
     private string? _drillError;
     private UiDrillResponse? _drill;
+    private int _drillVersion;
 
     protected override async Task OnParametersSetAsync()
     {
@@ -58,6 +59,8 @@ public class RelatedExperiencesPanel : ComponentBase
             _selectedId = null;
             _drillVisible = false;
             _drill = null;
+            // A drill still in flight for the earlier item is stale from here on.
+            _drillVersion++;
             // This starts empty so that a failed or skipped query still commits as zero rows and
             // fires OnLoaded with 0.
             IReadOnlyList<UiRelatedExperience> fetched = Array.Empty<UiRelatedExperience>();
@@ -97,6 +100,7 @@ public class RelatedExperiencesPanel : ComponentBase
     /// drilldown content for the embedded detail.</summary>
     private async Task OpenAsync(string experienceId)
     {
+        var version = ++_drillVersion;
         _selectedId = experienceId;
         _drillVisible = true;
         _drillLoading = true;
@@ -105,14 +109,17 @@ public class RelatedExperiencesPanel : ComponentBase
         StateHasChanged();
         try
         {
-            _drill = await Search.DrillAsync(experienceId, itemKey: null);
+            var drill = await Search.DrillAsync(experienceId, itemKey: null);
+            // A newer selection started while this one loaded; its answer is the one to show.
+            if (version != _drillVersion) return;
+            _drill = drill;
             // A null response is shown as an error rather than an empty detail.
             if (_drill is null) _drillError = "Could not load the experience.";
         }
-        catch (Exception ex) { _drillError = ex.Message; }
+        catch (Exception ex) { if (version == _drillVersion) _drillError = ex.Message; }
         finally
         {
-            _drillLoading = false;
+            if (version == _drillVersion) _drillLoading = false;
             StateHasChanged();
         }
     }
