@@ -38,4 +38,7 @@ public sealed class ConnectionDefinition
 
     /// <summary>Null for a connection the plugin configures; the user id for one a user added.</summary>
     public string? Owner { get; set; }
+
+    /// <summary>Whether the user sees this definition: one the plugin configures, or the user's own.</summary>
+    public bool IsVisibleTo(string userId) => Owner is null || Owner == userId;
 }

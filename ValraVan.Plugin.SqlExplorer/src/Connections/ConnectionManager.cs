@@ -32,7 +32,7 @@ public sealed class ConnectionManager : IAsyncDisposable
         ConnectionDefinition? definition;
         lock (_options.Connections)
             definition = _options.Connections.FirstOrDefault(c =>
-                string.Equals(c.Name, connectionName, StringComparison.OrdinalIgnoreCase) && (c.Owner is null || c.Owner == userId));
+                string.Equals(c.Name, connectionName, StringComparison.OrdinalIgnoreCase) && c.IsVisibleTo(userId));
         if (definition is null)
             throw new PluginException($"Connection '{connectionName}' not defined.", "CONNECTION_NOT_FOUND");
 

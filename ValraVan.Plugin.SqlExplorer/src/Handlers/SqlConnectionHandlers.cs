@@ -52,7 +52,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             ConnectionDefinition[] defined;
             lock (_options.Connections)
                 defined = _options.Connections
-                    .Where(c => c.Owner is null || c.Owner == message.Context.UserId).ToArray();
+                    .Where(c => c.IsVisibleTo(message.Context.UserId)).ToArray();
             var names = defined.Select(c => c.Name)
                 .Concat(creds?.Connections.Keys ?? Enumerable.Empty<string>())
                 .Distinct(StringComparer.OrdinalIgnoreCase);

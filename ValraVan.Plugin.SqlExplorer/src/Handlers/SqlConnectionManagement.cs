@@ -85,7 +85,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
             lock (_options.Connections)
                 existingDefinition = _options.Connections.FirstOrDefault(c =>
                     string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)
-                    && (c.Owner is null || c.Owner == message.Context.UserId));
+                    && c.IsVisibleTo(message.Context.UserId));
 
             // A provider configured in the plugin always wins over the one stored with the user's
             // credential; a blank user provider counts as missing.
@@ -98,7 +98,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
                 string[] configuredNames;
                 lock (_options.Connections)
                     configuredNames = _options.Connections
-                        .Where(c => c.Owner is null || c.Owner == message.Context.UserId).Select(c => c.Name).ToArray();
+                        .Where(c => c.IsVisibleTo(message.Context.UserId)).Select(c => c.Name).ToArray();
                 var available = configuredNames
                     .Concat(userCredentials?.Connections.Keys ?? Enumerable.Empty<string>())
                     .Distinct(StringComparer.OrdinalIgnoreCase);
@@ -127,7 +127,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
                 {
                     if (!_options.Connections.Any(c =>
                             string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)
-                            && (c.Owner is null || c.Owner == message.Context.UserId)))
+                            && c.IsVisibleTo(message.Context.UserId)))
                         _options.Connections.Add(new ConnectionDefinition { Name = message.Connection, Provider = provider, Owner = message.Context.UserId });
                 }
             }
@@ -203,7 +203,7 @@ namespace ValraVan.Plugin.SqlExplorer.Handlers
                 nameTaken = current?.ResolveKey(message.Connection) != null
                          || _options.Connections.Any(c =>
                                 string.Equals(c.Name, message.Connection, StringComparison.OrdinalIgnoreCase)
-                                && (c.Owner is null || c.Owner == message.Context.UserId));
+                                && c.IsVisibleTo(message.Context.UserId));
             // The name is taken if it exists in the user's credentials under any casing, among the
             // user's own definitions or in the plugin configuration, which also blocks adding a name
             // already configured for everyone. Another user's connection of that name does not.

@@ -60,50 +60,27 @@ public sealed class WorkspaceTenantMigrationTests : IDisposable
 
     [Fact]
     public async Task On_PostgreSQL_a_stranded_row_clashing_with_one_under_the_workspace_tenant_stays_and_the_others_move()
-    {
-        var connectionString = new NpgsqlConnectionStringBuilder(
-            Environment.GetEnvironmentVariable("VALRAVAN_TEST_POSTGRES")
-            ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=valravan_test_storage")
-        {
-            Database = $"valravan_test_twm_{Guid.NewGuid():N}",
-        }.ConnectionString;
-        var services = new ServiceCollection().AddLogging();
-        new StorageBuilder(services, new ConfigurationBuilder().Build()).UsePostgres(connectionString);
-        await using var provider = services.BuildServiceProvider();
-        await using var scope = provider.CreateAsyncScope();
-        var db = scope.ServiceProvider.GetRequiredService<ValraVanDbContext>();
-        await db.Database.EnsureCreatedAsync();
-        try
-        {
-            await db.Database.ExecuteSqlRawAsync("""
-                create table dispatch_holders ("CaseId" text primary key, tenant_id text unique, tenant_name text);
-                insert into dispatch_holders values ('c1', 'local', 'x'), ('c2', 'acme', 'y');
-                create table plugin_notes ("Id" text primary key, tenant_id text, tenant_name text);
-                insert into plugin_notes values ('1', 'local', 'x');
-                """);
-
-            var secrets = new LocalSecretProvider(new LocalSecretStore(
-                new LocalSecretOptions { FilePath = _secrets },
-                new AesGcmSecretProtector(new byte[32])));
-            await new WorkspaceTenantMigration(provider.GetRequiredService<IServiceScopeFactory>(), new Workspace(),
-                secrets, new ConfigurationBuilder().Build(), NullLogger<WorkspaceTenantMigration>.Instance)
-                .StartAsync(CancellationToken.None);
-
-            await using var connection = new NpgsqlConnection(connectionString);
-            await connection.OpenAsync();
-            await using var read = new NpgsqlCommand(
-                """select (select string_agg("CaseId" || '=' || tenant_id, ',' order by "CaseId") from dispatch_holders) || ';' || (select string_agg("Id" || '=' || tenant_id, ',') from plugin_notes)""",
-                connection);
-            Assert.Equal("c1=local,c2=acme;1=acme", await read.ExecuteScalarAsync());
-        }
-        finally
-        {
-            await db.Database.EnsureDeletedAsync();
-        }
-    }
+        => Assert.Equal("c1=local,c2=acme;1=acme", await MigrateOnPostgresAsync("""
+            create table dispatch_holders ("CaseId" text primary key, tenant_id text unique, tenant_name text);
+            insert into dispatch_holders values ('c1', 'local', 'x'), ('c2', 'acme', 'y');
+            create table plugin_notes ("Id" text primary key, tenant_id text, tenant_name text);
+            insert into plugin_notes values ('1', 'local', 'x');
+            """,
+            """select (select string_agg("CaseId" || '=' || tenant_id, ',' order by "CaseId") from dispatch_holders) || ';' || (select string_agg("Id" || '=' || tenant_id, ',') from plugin_notes)"""));
 
     [Fact]
     public async Task On_PostgreSQL_rows_in_a_schema_outside_the_search_path_move_to_the_workspace_tenant()
+        => Assert.Equal("acme", await MigrateOnPostgresAsync("""
+            create schema side;
+            create table side.tenants ("Id" text primary key);
+            create table side.plugin_notes ("Id" text primary key, tenant_id text, tenant_name text);
+            insert into side.plugin_notes values ('1', 'local', 'x');
+            """,
+            "select tenant_id from side.plugin_notes"));
+
+    /// <summary>Runs the migration on a fresh PostgreSQL database set up by <paramref name="setup"/>
+    /// and answers what <paramref name="read"/> reads afterwards.</summary>
+    private async Task<object?> MigrateOnPostgresAsync(string setup, string read)
     {
         var connectionString = new NpgsqlConnectionStringBuilder(
             Environment.GetEnvironmentVariable("VALRAVAN_TEST_POSTGRES")
@@ -119,12 +96,7 @@ public sealed class WorkspaceTenantMigrationTests : IDisposable
         await db.Database.EnsureCreatedAsync();
         try
         {
-            await db.Database.ExecuteSqlRawAsync("""
-                create schema side;
-                create table side.tenants ("Id" text primary key);
-                create table side.plugin_notes ("Id" text primary key, tenant_id text, tenant_name text);
-                insert into side.plugin_notes values ('1', 'local', 'x');
-                """);
+            await db.Database.ExecuteSqlRawAsync(setup);
 
             var secrets = new LocalSecretProvider(new LocalSecretStore(
                 new LocalSecretOptions { FilePath = _secrets },
@@ -135,8 +107,8 @@ public sealed class WorkspaceTenantMigrationTests : IDisposable
 
             await using var connection = new NpgsqlConnection(connectionString);
             await connection.OpenAsync();
-            await using var read = new NpgsqlCommand("select tenant_id from side.plugin_notes", connection);
-            Assert.Equal("acme", await read.ExecuteScalarAsync());
+            await using var command = new NpgsqlCommand(read, connection);
+            return await command.ExecuteScalarAsync();
         }
         finally
         {

@@ -57,17 +57,7 @@ public sealed class PluginRelationalStoreTests : IDisposable
         await AdminAsync(admin, $"DROP DATABASE IF EXISTS {database} WITH (FORCE); CREATE DATABASE {database}");
         try
         {
-            var hostConn = new NpgsqlConnectionStringBuilder(admin.ConnectionString) { Database = database }.ConnectionString;
-            var config = Config(
-                ("ConnectionStrings:Postgres", hostConn),
-                ("ConnectionStrings:PostgresPrivileged", hostConn),
-                ("Standalone:Secrets:FilePath", Path.Combine(_root, "secrets.enc")),
-                ("Standalone:Secrets:KeyPath", Path.Combine(_root, "secret.key")),
-                ("Standalone:Secrets:StatePath", Path.Combine(_root, "secrets.state")));
-            var services = new ServiceCollection().AddLogging().AddSingleton(config);
-            services.AddLocalSecrets(config);
-            services.AddSingleton<IPluginSchemaContributor>(new NotesSchema(key));
-            await using var sp = services.AddPluginRelationalStore().BuildServiceProvider();
+            await using var sp = PostgresServices(admin, database, new NotesSchema(key));
 
             await sp.GetRequiredService<IPluginDatabaseProvisioner>().EnsureProvisionedAsync(key, "t1", default);
             var store = sp.GetRequiredService<IPluginRelationalStoreFactory>().Create(key, "t1");
@@ -97,16 +87,7 @@ public sealed class PluginRelationalStoreTests : IDisposable
         await AdminAsync(admin, $"CREATE DATABASE {database}");
         try
         {
-            var hostConn = new NpgsqlConnectionStringBuilder(admin.ConnectionString) { Database = database }.ConnectionString;
-            var config = Config(
-                ("ConnectionStrings:Postgres", hostConn),
-                ("ConnectionStrings:PostgresPrivileged", hostConn),
-                ("Standalone:Secrets:FilePath", Path.Combine(_root, "secrets.enc")),
-                ("Standalone:Secrets:KeyPath", Path.Combine(_root, "secret.key")),
-                ("Standalone:Secrets:StatePath", Path.Combine(_root, "secrets.state")));
-            var services = new ServiceCollection().AddLogging().AddSingleton(config);
-            services.AddLocalSecrets(config);
-            await using var sp = services.AddPluginRelationalStore().BuildServiceProvider();
+            await using var sp = PostgresServices(admin, database);
 
             await sp.GetRequiredService<IPluginDatabaseProvisioner>().EnsureProvisionedAsync(key, "t1", default);
             await sp.GetRequiredService<IPluginDatabaseProvisioner>().EnsureProvisionedAsync(key, "t2", default);
@@ -119,6 +100,23 @@ public sealed class PluginRelationalStoreTests : IDisposable
             NpgsqlConnection.ClearAllPools();
             await AdminAsync(admin, $"DROP DATABASE IF EXISTS {database} WITH (FORCE); DROP ROLE IF EXISTS gf_plugin_{key}");
         }
+    }
+
+    /// <summary>The relational store over <paramref name="database"/> with local secrets, as the host
+    /// composes it, with the given plugin migrations.</summary>
+    private ServiceProvider PostgresServices(NpgsqlConnectionStringBuilder admin, string database, params IPluginSchemaContributor[] schemas)
+    {
+        var hostConn = new NpgsqlConnectionStringBuilder(admin.ConnectionString) { Database = database }.ConnectionString;
+        var config = Config(
+            ("ConnectionStrings:Postgres", hostConn),
+            ("ConnectionStrings:PostgresPrivileged", hostConn),
+            ("Standalone:Secrets:FilePath", Path.Combine(_root, "secrets.enc")),
+            ("Standalone:Secrets:KeyPath", Path.Combine(_root, "secret.key")),
+            ("Standalone:Secrets:StatePath", Path.Combine(_root, "secrets.state")));
+        var services = new ServiceCollection().AddLogging().AddSingleton(config);
+        services.AddLocalSecrets(config);
+        foreach (var schema in schemas) services.AddSingleton(schema);
+        return services.AddPluginRelationalStore().BuildServiceProvider();
     }
 
     /// <summary>The plugin's own migration, run by the provisioner on the privileged connection.</summary>

@@ -19,14 +19,7 @@ public class GFS3BlobStoreTests
     {
         var (standIns, baseUrl) = await StandInServer.StartAsync();
         await using var _ = standIns;
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["GFS3:Endpoint"] = baseUrl + "/s3", ["GFS3:UseSSL"] = "false",
-            ["GFS3:AccessKey"] = "i19b", ["GFS3:SecretKey"] = "i19b-secret",
-        }).Build();
-        var services = new ServiceCollection();
-        new StorageBuilder(services, configuration).UseGFS3(configuration, "GFS3");
-        await using var provider = services.BuildServiceProvider();
+        await using var provider = Compose(baseUrl);
         var store = provider.GetRequiredService<IBlobStore>();
 
         await store.CreateBucketAsync("media");
@@ -56,6 +49,14 @@ public class GFS3BlobStoreTests
     {
         var (standIns, baseUrl) = await StandInServer.StartAsync();
         await standIns.DisposeAsync();
+        await using var provider = Compose(baseUrl);
+
+        await Assert.ThrowsAsync<BlobStorageException>(() => provider.GetRequiredService<IBlobStore>().ObjectExistsAsync("media", "t1/a.txt"));
+    }
+
+    /// <summary>The GFS3 driver over the stand-in at <paramref name="baseUrl"/>, as the host composes it.</summary>
+    private static ServiceProvider Compose(string baseUrl)
+    {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["GFS3:Endpoint"] = baseUrl + "/s3", ["GFS3:UseSSL"] = "false",
@@ -63,8 +64,6 @@ public class GFS3BlobStoreTests
         }).Build();
         var services = new ServiceCollection();
         new StorageBuilder(services, configuration).UseGFS3(configuration, "GFS3");
-        await using var provider = services.BuildServiceProvider();
-
-        await Assert.ThrowsAsync<BlobStorageException>(() => provider.GetRequiredService<IBlobStore>().ObjectExistsAsync("media", "t1/a.txt"));
+        return services.BuildServiceProvider();
     }
 }
