@@ -30,9 +30,7 @@ public sealed class ChannelStatusHandler : ISendHandler<ChannelStatusCommand>
         var userId = message.Context.UserId;
         var tenantId = message.Context.TenantId;
 
-        // This call's result is discarded; IsConfigured below is always reported as true whatever
-        // the resolution returned.
-        await _runtimeConfig.GetForUserAsync(userId, tenantId, string.Empty, ct);
+        var cfg = await _runtimeConfig.GetForUserAsync(userId, tenantId, string.Empty, ct);
         // A missing binding yields Bound=false and null detail fields rather than an error.
         var binding = await _bindings.GetAsync(userId, tenantId, ct);
         message.Response = new ChannelStatusResponse(
@@ -40,7 +38,7 @@ public sealed class ChannelStatusHandler : ISendHandler<ChannelStatusCommand>
             Username: binding?.Username,
             ChatId: binding?.ChatId,
             BoundAt: binding?.BoundAt,
-            IsConfigured: true,
+            IsConfigured: cfg.IsConfigured,
             LastInboundAt: null);
     }
 }

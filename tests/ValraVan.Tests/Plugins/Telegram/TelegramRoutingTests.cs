@@ -77,6 +77,19 @@ public class TelegramRoutingTests
     }
 
     [Fact]
+    public async Task Status_without_a_bot_token_reports_the_channel_not_configured()
+    {
+        var handler = new ChannelStatusHandler(new MemoryBindingStore(),
+            new FixedRuntimeConfig(new TelegramRuntimeOptions("", "", "", "", TelegramResolveStatus.NotConfigured)),
+            NullLogger<ChannelStatusHandler>.Instance);
+        var command = new ChannelStatusCommand { Context = ScopeContext.FromAuthenticated("u1", "t1") };
+
+        await handler.HandleAsync(command, CancellationToken.None);
+
+        Assert.False(command.Response!.IsConfigured);
+    }
+
+    [Fact]
     public async Task Approval_notifier_sends_approve_and_deny_buttons_to_the_bound_chat()
     {
         var api = new BotApiRecorder();
